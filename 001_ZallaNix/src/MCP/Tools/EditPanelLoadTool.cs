@@ -1,0 +1,18 @@
+using System.Threading.Tasks;
+using Newtonsoft.Json.Linq;
+
+namespace ZallaNix.MCP.Tools
+{
+    internal static class EditPanelLoadTool
+    {
+        /// <summary>
+        /// Only a null request is rejected here; the service reads and validates every field.
+        /// </summary>
+        public static Task<JToken> ExecuteAsync(JObject args)
+        {
+            if (args is null) throw new McpException(JsonRpcErrors.InvalidParams, "request is required.");
+            return RevitDispatcher.RunAsync<JToken>(uiapp =>
+                PanelLoads.PanelLoadsService.Edit(uiapp, args));
+        }
+    }
+}
