@@ -11,7 +11,6 @@ using ZallaNix.Utilities.Extensions;
 using MessageBox = System.Windows.MessageBox;
 using View = Autodesk.Revit.DB.View;
 using Autodesk.Revit.Exceptions;
-using Segment.Model;
 
 namespace ZallaNix
 {

@@ -12,9 +12,6 @@ using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Electrical;
 using Autodesk.Revit.UI;
 
-using ZallaNix.Utilities.Control.TreeView;
-using ZallaNix.Utilities.Control.EditInPlaceDataGrid;
-using static ZallaNix.EventManager_ExC;
 
 
 namespace ZallaNix

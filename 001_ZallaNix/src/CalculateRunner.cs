@@ -8,7 +8,6 @@ using ZallaNix.MCP;
 using ZallaNix.MCP.Tools;
 using ZallaNix.Utilities;
 using ZallaNix.Utilities.Extensions;
-using Segment;
 using Segment.Model;
 
 namespace ZallaNix

@@ -1,8 +1,6 @@
 using System.Linq;
 using ZallaNix.UIForm;
 using ZallaNix.UIForm.Custom;
-using ZallaNix.UIForm.Custom.Views;
-using ZallaNix.UIForm.Custom.Views.ViewHome.Circuits;
 
 namespace ZallaNix;
 

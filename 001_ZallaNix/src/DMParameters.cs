@@ -10,7 +10,6 @@ using Autodesk.Revit.ApplicationServices;
 using Autodesk.Revit.DB.Electrical;
 using Autodesk.Revit.DB.Mechanical;
 using Autodesk.Revit.UI;
-using RevitCommonAPI;
 
 using ZallaNix.Utilities.Extensions;
 

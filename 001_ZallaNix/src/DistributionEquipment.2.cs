@@ -11,7 +11,7 @@ using System.Text;
 using Autodesk.Revit.UI;
 using Autodesk.Revit.Exceptions;
 using Autodesk.Revit.UI.Selection;
-using GenerateSingleLine.GenerateSettings;
+using static ZallaNix.GenerateSingleLine.GenerateSettings;
 using InvalidOperationException = Autodesk.Revit.Exceptions.InvalidOperationException;
 using OperationCanceledException = Autodesk.Revit.Exceptions.OperationCanceledException;
 

@@ -4,7 +4,6 @@ using System.Linq;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 using Autodesk.Revit.DB.Electrical;
-using PLUSManaged;
 using Document = Autodesk.Revit.DB.Document;
 using XYZ = Autodesk.Revit.DB.XYZ;
 using ZallaNix.Utilities.Extensions;

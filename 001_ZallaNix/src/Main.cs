@@ -29,7 +29,6 @@ using ZallaNix.Utilities.Scheduler;
 using ZallaNix.Utilities.Wiring;
 using ZallaNix.Utilities.Extensions;
 
-using Graph = ZallaNix.RiserDiagram.Graph;
 using DMPluginWPF;
 using System.Security.Cryptography;
 using System.Windows.Threading;

@@ -7,7 +7,6 @@ using System.Linq;
 #if REVIT2022 || REVIT2024 || REVIT2025
 using Alternative_Forms_UI;
 #else
-using Alternative_Forms_UI_2019;
 #endif
 
 namespace ZallaNix

@@ -3,8 +3,6 @@ using Autodesk.Revit.DB.Electrical;
 using Autodesk.Revit.DB.Plumbing;
 using Autodesk.Revit.UI;
 using ZallaNix.Utilities.Extensions;
-using NPOI.SS.Formula.Functions;
-using NPOI.SS.Formula.PTG;
 using System;
 using System.Collections.Generic;
 using System.Linq;

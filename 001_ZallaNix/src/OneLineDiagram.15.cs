@@ -5,13 +5,11 @@ using Autodesk.Revit.Attributes;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Structure;
 using Autodesk.Revit.UI;
-using ZallaNix.Classes;
-using ZallaNix.ItemClasses;
 using ZallaNix.UIForm;
 using ZallaNix.Utilities.Extensions;
 using System;
 using Autodesk.Revit.DB.Electrical;
-using GenerateSingleLine.GenerateSettings;
+using static ZallaNix.GenerateSingleLine.GenerateSettings;
 
 using Document = Autodesk.Revit.DB.Document;
 #if REVIT2023 || REVIT2024 || REVIT2025 || REVIT2026

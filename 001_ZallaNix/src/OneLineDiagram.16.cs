@@ -3,7 +3,6 @@ using Autodesk.Revit.ApplicationServices;
 using Autodesk.Revit.Attributes;
 using Autodesk.Revit.DB.Electrical;
 using Autodesk.Revit.UI.Selection;
-using ZallaNix.OLD;
 using ZallaNix.UIForm;
 using Newtonsoft.Json;
 
@@ -22,12 +21,8 @@ using Autodesk.Revit.UI.Events;
 using ZallaNix.Customization;
 using static DistributionEquipment;
 using static DMUtil;
-using static DMUtil_Parameters;
 using Utilities.Extensions;
 using Utilities.Shared;
-using static Grab2019;
-using static Ray;
-using static DmEvents;
 using static OneLineDiagram;
 
 public static partial class OneLineDiagram {

@@ -18,7 +18,6 @@ using Autodesk.Revit.UI;
 using Autodesk.Revit.UI.Events;
 using Autodesk.Revit.UI.Selection;
 using Document = Autodesk.Revit.DB.Document;
-using Segment.Model;
 using System.Collections;
 using Autodesk.Revit.ApplicationServices;
 using System.IO;

@@ -7,7 +7,6 @@ using Autodesk.Revit.UI;
 using Autodesk.Revit.UI.Selection;
 using ZallaNix.Utilities.Extensions;
 using ZallaNix.Utilities.Shared;
-using static ZallaNix.Utilities.Shared.SharedSettings;
 
 namespace ZallaNix
 {

@@ -12,7 +12,6 @@ using Autodesk.Revit.UI.Selection;
 
 using ZallaNix.Utilities.Extensions;
 
-using DM_Utilities.DM_ParameterService;
 
 namespace ZallaNix
 {

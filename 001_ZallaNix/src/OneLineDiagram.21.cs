@@ -3,8 +3,6 @@ using Autodesk.Revit.DB.Electrical;
 using Autodesk.Revit.DB.Events;
 using Autodesk.Revit.UI;
 using Autodesk.Revit.UI.Events;
-using ZallaNix.One_Line_Diagram.Commands;
-using ZallaNix.One_Line_Diagram.Utilities;
 using ZallaNix.Utilities.Extensions;
 using System;
 using System.Collections.Generic;

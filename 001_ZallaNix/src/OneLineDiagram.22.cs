@@ -6,8 +6,6 @@ using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Electrical;
 using ZallaNix.UIForm;
 using ZallaNix.Utilities.Extensions;
-using ZallaNix.Workflows.Generation.Circuits;
-using ZallaNix.Workflows.Generation.OneLines;
 
 using SW = System.Windows;
 using SWF = System.Windows.Forms;

@@ -18,9 +18,7 @@ using Autodesk.Revit.UI.Events;
 using ZallaNix.UIForm;
 using Exception = System.Exception;
 using ZallaNix.Customization;
-using LogicNP.CryptoLicensing;
 using Newtonsoft.Json;
-using ZallaNix.klsConduit;
 
 namespace ZallaNix
 {

@@ -18,7 +18,6 @@ using Curve = Autodesk.Revit.DB.Curve;
 using View = Autodesk.Revit.DB.View;
 using Color = System.Windows.Media.Color;
 using Binding = System.Windows.Data.Binding;
-using FlowDirectionType = ZallaNix.OneLineDiagram.FeederSegments.FlowDirectionType;
 
 namespace ZallaNix
 {

@@ -4,15 +4,7 @@ using Autodesk.Revit.UI;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using ZallaNix.UI;
-using MathLib;
-using ZallaNix.InformationDataModels;
-using DorleRaFrameworkLib;
-using DorleRaFacility;
 using ZallaNix.Utilities.Extensions;
-using ZallaNix.Commands;
-using ZallaNix.ExtensibleStorage.Database;
-using ZallaNix.ExtensibleStorage;
 using Transaction = Autodesk.Revit.DB.Transaction;
 
 namespace ZallaNix

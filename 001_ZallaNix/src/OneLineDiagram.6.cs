@@ -1,8 +1,6 @@
 using Autodesk.Revit.DB;
 using System.Collections.Generic;
 using ZallaNix.Utilities.Extensions;
-using ZallaNix.Utilities.Settings;
-using ZallaNix.Utilities.DataSchemas;
 using System.Linq;
 using System.Windows.Controls;
 using System;
@@ -15,7 +13,6 @@ using Autodesk.Revit.DB.Mechanical;
 using ADWindows = Autodesk.Revit.UI;
 
 
-using ZallaNix.Utilities.Forms;
 
 namespace ZallaNix
 {

@@ -12,7 +12,6 @@ using Autodesk.Revit.DB.ExtensibleStorage;
 using Autodesk.Revit.DB.Plumbing;
 using Autodesk.Revit.DB.Structure;
 using Autodesk.Revit.UI;
-using ZallaNix.ElecCalcObjects;
 using ZallaNix.Utilities.Extensions;
 
 namespace ZallaNix

@@ -12,7 +12,6 @@ using Autodesk.Revit.Exceptions;
 
 using ZallaNix.Utilities.Extensions;
 
-using NativeBim;
 
 namespace ZallaNix
 {

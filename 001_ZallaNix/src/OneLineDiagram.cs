@@ -10,21 +10,13 @@ using Autodesk.Revit.UI;
 using Autodesk.Revit.Exceptions;
 using Autodesk.Revit.UI.Selection;
 using ZallaNix;
-using DMtoRvt;
 using ZallaNix.UIForm;
 using System.Diagnostics;
 using System.Windows.Forms;
-using ZallaNix.Utilities.Validation;
 using System.Data;
-using ZallaNix.Utilities.Elements;
 using ZallaNix.Utilities;
-using ZallaNix.Utilities.RevitCommandHandling;
-using ZallaNix.Utilities.Logging;
-using ZallaNix.Utilities.UI;
 using ZallaNix.Utilities.Extensions;
-using ZallaNix.Utilities.PointCurveIntersection;
 using System.Text;
-using Segment.Model;
 
 #endregion // Namespaces
 

@@ -1,6 +1,5 @@
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Electrical;
-using ZallaNix.Report.NEC;
 using Microsoft.Win32;
 using System;
 using System.Collections.Generic;

@@ -1,9 +1,5 @@
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Electrical;
-using NORVATEC.DMServices.DataExchange;
-using NORVATEC.DMServices.Messaging;
-using NORVATEC.SYVAREN.Electrical.One.DataModel;
-using NORVATEC.SYVAREN.Electrical.One.Utilities;
 using System.Collections.Generic;
 
 namespace ZallaNix

@@ -1,10 +1,7 @@
 using System.Linq;
 using System.Windows;
-using Autodesk.ADN.Toolkit.UI;
 using Autodesk.Revit.DB;
 using ZallaNix.Utilities.Extensions;
-using DMWPF;
-using DMWPF.Utils;
 namespace ZallaNix.UIForm
 {
     /// <summary>

@@ -10,7 +10,6 @@ using System.ComponentModel;
 using System.Linq;
 using Autodesk.Revit.UI;
 using System.Collections.Generic;
-using ZallaNix.Model;
 
 namespace ZallaNix.UIForm
 {

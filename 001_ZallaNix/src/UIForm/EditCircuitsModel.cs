@@ -1,8 +1,7 @@
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Electrical;
 using ZallaNix.UIForm;
-using Group = OneLineDiagram.EquipmentGraphics.Group;
-using PLUSManaged;
+using Group = ZallaNix.OneLineDiagram.EquipmentGraphics.Group;
 using System.Collections.Generic;
 using System.Linq;
 

@@ -7,7 +7,6 @@ using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 using Autodesk.Revit.Exceptions;
 using Autodesk.Revit.DB.Electrical;
-using ZallaNix.FamilyUtil;
 using ZallaNix.Utilities;
 using ZallaNix.Utilities.Extensions;
 using System.Windows;
@@ -15,7 +14,6 @@ using Autodesk.Revit.DB.ExtensibleStorage;
 using System.Collections;
 using System.Security.Cryptography.Xml;
 
-using PLUSManaged;
 using ZallaNix.UIForm;
 // COLORS USE THIS NAMESPACE
 using DM = System.Windows.Media;

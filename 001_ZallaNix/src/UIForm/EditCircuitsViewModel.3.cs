@@ -1,11 +1,7 @@
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Electrical;
-using ZallaNix.Folder_1;
-using ZallaNix.Pat;
-using ZallaNix.Resources;
 using ZallaNix.UIForm;
 using ZallaNix.Utilities.Extensions;
-using ZallaNix.Utilities.Revit;
 using ZallaNix.Utilities.Shared;
 using ZallaNix.Utilities.Units;
 using Newtonsoft.Json;

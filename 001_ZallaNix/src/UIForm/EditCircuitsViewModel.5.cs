@@ -1,6 +1,3 @@
-using DorleRa;
-using DorleRa.AutoUpdater.Utilities;
-using DorleRa.UIForms;
 using System;
 using System.Collections.Generic;
 using System.Drawing;
@@ -9,18 +6,10 @@ using System.Linq;
 using System.Windows.Forms;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
-using PoleGraphics = OneLineDiagram.PoleGraphics;
-using Domain.Circuit;
-using ClassData;
-using ZallaNix.UIListBox;
 using ZallaNix.Utilities;
 using ZallaNix.Utilities.Extensions;
-using UIFrameworkServices;
-using static ZallaNix.UIForm.AvailableLiveSelectionView;
 using Autodesk.Revit.UI.Selection;
 using System.Windows.Input;
-using static ZallaNix.UIForm.SearchAndSelectLocationAndNameViewModel;
-using static ElectricalCalculationRevit.Calculations.DiversifiedLoadsBalancingService;
 
 namespace ZallaNix.UIForm
 {

@@ -1,8 +1,4 @@
-using DorleRaLibrary;
-using DorleRaLibrary.Frame;
-using MoreLinq;
-using static OneLineDiagram.EquipmentGraphics;
-using Research.DynamicDataDisplay.Common.Auxiliary;
+using static ZallaNix.OneLineDiagram.EquipmentGraphics;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -1,9 +1,7 @@
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Electrical;
-using ZallaNix.Models;
 using ZallaNix.Utilities.Extensions;
 using ZallaNix.Utilities.Shared;
-using PLUSManaged;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -1,7 +1,6 @@
 using System;
 using System.Windows;
 using System.Windows.Controls;
-using Autodesk.ADN.Toolkit.UI;
 using ZallaNix.Utilities.Extensions;
 
 namespace ZallaNix.UIForm

@@ -4,7 +4,7 @@ using System.Linq;
 using Autodesk.Revit.UI;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.Attributes;
-using OneLineDiagram;
+using static ZallaNix.OneLineDiagram;
 
 namespace ZallaNix.UIForm
 {

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using static ZallaNix.UIForm.EditFamilyFireDeviceViewModel;
-using static ZallaNix.Utilities.ConnectorModel.CEI;
 using ZallaNix.Utilities;
 using ZallaNix.UIForm.Custom;
 using ZallaNix.Utilities.Shared;

@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Windows.Input;
 using ZallaNix.Utilities;
-using ZallaNix.Utilities.PanelScheduleLib;
 using ZallaNix.Utilities.Shared;
 using ZallaNix.UIForm.Custom;
 

@@ -1,8 +1,6 @@
 using Autodesk.Revit.DB;
-using ZallaNix.Utilities.Family;
 using ZallaNix.Utilities.Shared;
 using ZallaNix.UIForm.Custom;
-using ZallaNix.UIForm.Utilities;
 using System.Collections.Generic;
 using System.Data;
 using System.Linq;

@@ -8,7 +8,6 @@ using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Electrical;
 using ZallaNix.UIForm.Custom;
 using ZallaNix.Utilities.Shared;
-using ZallaNix.Utilities.Static;
 using ElectricalSystemType = Autodesk.Revit.DB.Electrical.ElectricalSystemType;
 
 namespace ZallaNix.UIForm

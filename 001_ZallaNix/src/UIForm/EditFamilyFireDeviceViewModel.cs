@@ -6,7 +6,6 @@ using ZallaNix.Utilities;
 using ZallaNix.Utilities.Extensions;
 using ZallaNix.Utilities.Shared;
 using ZallaNix.Utilities.Units;
-using PLUSManaged;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using OneLineDiagram;
+using static ZallaNix.OneLineDiagram;
 
 namespace ZallaNix.UIForm
 {

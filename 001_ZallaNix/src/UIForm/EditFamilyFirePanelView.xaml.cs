@@ -8,7 +8,6 @@ using Autodesk.Revit.DB.Structure;
 using Autodesk.Revit.DB.Mechanical;
 using Autodesk.Revit.DB.Electrical;
 using Newtonsoft.Json.Linq;
-using RevitUtility.UIForm;
 using Newtonsoft.Json;
 using ZallaNix.Utilities.Shared;
 

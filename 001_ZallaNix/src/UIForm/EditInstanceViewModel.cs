@@ -15,7 +15,6 @@ using System.Linq;
 using System.Text;
 using System.Windows;
 using System.Xml.Linq;
-using static ZallaNix.Utilities.Shared.FamilyOptions;
 
 using ZallaNix.Utilities.Extensions;
 using ZallaNix.Utilities.Shared;

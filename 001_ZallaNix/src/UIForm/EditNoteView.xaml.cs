@@ -1,7 +1,6 @@
 using System;
 using System.Windows;
 using System.Windows.Controls;
-using Autodesk.ADN.Toolkit.UI;
 #region Namespaces
 #endregion
 namespace ZallaNix.UIForm

@@ -1,7 +1,6 @@
 using System.Windows;
 using System.Windows.Input;
 #region Namespaces
-using DMWPF.Utils;
 #endregion
 
 namespace ZallaNix.UIForm

@@ -1,11 +1,10 @@
 using System.Collections.Generic;
 using System.Linq;
-using OneLineDiagram;
+using static ZallaNix.OneLineDiagram;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
-using Utils2025.Panels;
-using Group = OneLineDiagram.EquipmentGraphics.Group;
-using OneLine = OneLineDiagram.EquipmentGraphics.OneLine;
+using Group = ZallaNix.OneLineDiagram.EquipmentGraphics.Group;
+using OneLine = ZallaNix.OneLineDiagram.EquipmentGraphics.OneLine;
 
 namespace ZallaNix.UIForm
 {

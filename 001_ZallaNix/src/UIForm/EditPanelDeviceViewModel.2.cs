@@ -12,15 +12,12 @@ namespace ZallaNix.UIForm
 	using Autodesk.Revit.UI;
 	using Autodesk.Revit.Exceptions;
 	
-	using FireBIM2025.Mvvm;
 	
 	using ZallaNix.Utilities;
-	using ZallaNix.PanelListUpdate;
-	using ZallaNix.UIForm.PanelTreeModel;
 	using ZallaNix.Utilities.Shared;
 	
-	using OneLineDiagram = ZallaNix.FamilyDataObject.OneLineDiagram;
-	using ElementInfo    = ZallaNix.FamilyDataObject.ElementInfo;
+	using OneLineDiagram = ZallaNix.OneLineDiagram;
+	using ElementInfo    = ZallaNix.ElementInfo;
 	
 	public partial class EditPanelDeviceViewModel : PanelTreeListMultiViewModelBase
 	{

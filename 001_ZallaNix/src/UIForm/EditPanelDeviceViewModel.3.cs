@@ -2,16 +2,10 @@ using System;
 using System.Linq;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Electrical;
-using ZallaNix.Autodesk.Services;
-using ZallaNix.CircuitSizerError;
-using ZallaNix.DMComponents;
-using ZallaNix.InfoTag.DataBinding;
-using ZallaNix.Tools;
 using ZallaNix.Utilities.Shared;
 using Newtonsoft.Json;
 using 
 ZallaNix.Utilities;
-using ZallaNix.FireAlarm.Sizer;
 using System.Collections.Generic;
 using System.Data;
 using System.IO;

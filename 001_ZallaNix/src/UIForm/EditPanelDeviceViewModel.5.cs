@@ -1,6 +1,5 @@
 using Autodesk.Revit.DB;
 using ZallaNix.Utilities.Shared;
-using ZallaNix.Utilities.Units;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;

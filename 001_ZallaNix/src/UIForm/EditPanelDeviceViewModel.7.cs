@@ -1,4 +1,3 @@
-using Utils2025.Panels;
 using ZallaNix.Utilities.Extensions;
 using ZallaNix.Utilities.Shared;
 using System;

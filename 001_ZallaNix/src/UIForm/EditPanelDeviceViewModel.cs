@@ -4,7 +4,6 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Input;
 using System.Collections.ObjectModel;
-using ZallaNix.Utilities.PersonalizedDataClass;
 using ZallaNix.Utilities.Shared;
 using ZallaNix.Utilities.Extensions;
 using ZallaNix.Utilities.Units;

@@ -6,8 +6,6 @@ using System.Windows.Controls;
 using ZallaNix.Utilities.Extensions;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Electrical;
-using Autodesk.ADN.Toolkit.UI;
-using DMWPF;
 #endregion
 
 namespace ZallaNix.UIForm

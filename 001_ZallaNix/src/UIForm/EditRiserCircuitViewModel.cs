@@ -1,7 +1,6 @@
 #region Namespaces
 using System.Collections.Generic;
 using System.Windows.Input;
-using DMWPF.Utils;
 #endregion
 
 namespace ZallaNix.UIForm

@@ -1,5 +1,5 @@
 using Autodesk.Revit.DB;
-using OneLineDiagram;
+using static ZallaNix.OneLineDiagram;
 
 namespace ZallaNix.UIForm
 {

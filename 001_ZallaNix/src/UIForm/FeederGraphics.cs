@@ -2,11 +2,11 @@ using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Linq;
 using Autodesk.Revit.DB;
-using OneLineDiagram;
+using static ZallaNix.OneLineDiagram;
 using GroupVM = ZallaNix.UIForm.GraphicGroupVM;
 using OneLineVM = ZallaNix.UIForm.GraphicChoiceVM;
-using G = OneLineDiagram.FeederGraphics.Group;
-using GL = OneLineDiagram.FeederGraphics.OneLine;
+using G = ZallaNix.OneLineDiagram.FeederGraphics.Group;
+using GL = ZallaNix.OneLineDiagram.FeederGraphics.OneLine;
 
 namespace ZallaNix.UIForm
 {

@@ -1,10 +1,8 @@
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
-using CtlDocSettings;
 using ZallaNix.Circuit;
 using ZallaNix.OneLineDiagram;
 using ZallaNix.Utilities.Extensions;
-using LogicNP.CryptoLicensing;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;

@@ -6,10 +6,9 @@ using Autodesk.Revit.DB;
 using System.Collections.ObjectModel
     ;
 using ZallaNix.Utilities.Extensions;
-using static ZallaNix.Utilities.Extensions.DmExtensions;
-using static OneLineDiagram.EquipmentGraphics;
-using Group = OneLineDiagram.EquipmentGraphics.Group;
-using OneLine = OneLineDiagram.EquipmentGraphics.OneLine;
+using static ZallaNix.OneLineDiagram.EquipmentGraphics;
+using Group = ZallaNix.OneLineDiagram.EquipmentGraphics.Group;
+using OneLine = ZallaNix.OneLineDiagram.EquipmentGraphics.OneLine;
 namespace ZallaNix.UIForm
 {
     /// <summary>

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Windows.Input;
 using Autodesk.Revit.DB;
-using ZallaNix.Model;
 using ZallaNix.Utilities.Extensions;
 
 namespace ZallaNix.UIForm

@@ -5,7 +5,6 @@ using System.Linq;
 using System.Windows;
 using Autodesk.Revit.DB;
 using ZallaNix.Utilities.Shared;
-using Segment.Revit.DMCommand;
 
 namespace ZallaNix.UIForm
 {

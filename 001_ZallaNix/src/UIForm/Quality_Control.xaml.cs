@@ -8,9 +8,6 @@ using ZallaNix.Utilities;
 using ZallaNix.Utilities.Extensions;
 using ZallaNix.UIForm.Quality_Control_Fields;
 using ZallaNix.UIForm.Custom;
-using NPOI.HSSF.UserModel;
-using NPOI.XSSF.UserModel;
-using NPOI.SS.UserModel;
 
 namespace ZallaNix.UIForm
 {

@@ -5,11 +5,11 @@ using System.Collections.Generic;
 using ZallaNix.UIForm.Quality_Control_Fields;
 using ZallaNix.UIForm.Custom;
 using ZallaNix.UIForm.Quality_Control_Fields.Panel_Fields;
-using ZallaNix.UIForm.Quality_Control_Fields.Branch_Circuit_Fields;
-using ZallaNix.UIForm.Quality_Control_Fields.Instance_Fields;
+using static ZallaNix.UIForm.Quality_Control_Fields.Branch_Circuit_Fields;
+using static ZallaNix.UIForm.Quality_Control_Fields.Instance_Fields;
 using System;
 using Autodesk.Revit.DB;
-using OneLineDiagram;
+using static ZallaNix.OneLineDiagram;
 
 namespace ZallaNix.UIForm
 {

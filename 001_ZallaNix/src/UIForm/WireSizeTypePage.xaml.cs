@@ -1,5 +1,4 @@
 using Autodesk.Revit.DB.Electrical;
-using Autodesk.Windows;
 using ZallaNix.Utilities.Units;
 using System;
 using System.Collections.Generic;

@@ -1,4 +1,3 @@
-using DMU = ZallaNix.Utilities.DMDevelopment;
 using System;
 using System.Linq;
 using Autodesk.Revit.DB;
@@ -7,11 +6,9 @@ using Autodesk.Revit.UI;
 using Autodesk.Revit.UI.Events;
 using Autodesk.Revit.DB.Events;
 using Autodesk.Revit.ApplicationServices;
-using ZallaNix.Utilities.Startup;
 using Autodesk.Revit.UI.Selection;
 using ZallaNix;
 using System.Windows.Controls;
-using ZallaNix.Commands.Branch;
 
 namespace ZallaNix.Utilities
 {

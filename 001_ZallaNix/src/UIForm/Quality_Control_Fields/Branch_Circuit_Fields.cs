@@ -8,7 +8,6 @@ using Autodesk.Revit.DB.Electrical;
 using Autodesk.Revit.UI;
 
 using ZallaNix.Utilities.Extensions;
-using ZallaNix.ProjectSetup.Data_Field.Circuit;
 using ZallaNix.OneLineDiagram.EquipmentGraphics;
 using System.Linq.Expressions;
 

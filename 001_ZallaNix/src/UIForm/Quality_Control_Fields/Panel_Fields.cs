@@ -10,10 +10,7 @@ using Autodesk.Revit.UI;
 using WinForms = System.Windows.Forms;
 
 using ZallaNix.Utilities.Extensions;
-using ZallaNix.ProjectSetup.Data_Field.Panel;
-using ZallaNix.ProjectSetup.Data_Field.Circuit;
 using ZallaNix.UIForm.Quality_Control;
-using static ZallaNix.UIForm.Fillable_Fields.FillableFields;
 using ZallaNix.OneLineDiagram.EquipmentGraphics;
 
 namespace ZallaNix.UIForm.Quality_Control_Fields
