@@ -1,0 +1,19 @@
+// Stand-in for the Revit API (not Autodesk's code): the session's application with its open documents.
+using System.Collections.Generic;
+using Autodesk.Revit.DB;
+
+namespace Autodesk.Revit.ApplicationServices
+{
+    public partial class Application
+    {
+        private readonly List<Document> documents = new List<Document>();
+
+        public string VersionNumber { get; set; } = "2025";
+        public string VersionName => "Autodesk Revit " + VersionNumber;
+        public string Username { get; set; } = System.Environment.UserName;
+        public IList<Document> Documents => documents.AsReadOnly();
+
+        internal void AddDocument(Document d) => documents.Add(d);
+        internal void RemoveDocument(Document d) => documents.Remove(d);
+    }
+}

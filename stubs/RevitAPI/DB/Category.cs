@@ -1,0 +1,13 @@
+// Stand-in for the Revit API (not Autodesk's code): an element category.
+namespace Autodesk.Revit.DB
+{
+    public partial class Category
+    {
+        public Category(BuiltInCategory bic, string name) { BuiltInCategory = bic; Name = name; Id = new ElementId(bic); }
+        public BuiltInCategory BuiltInCategory { get; }
+        public string Name { get; }
+        public ElementId Id { get; }
+        public override bool Equals(object obj) => obj is Category c && c.BuiltInCategory == BuiltInCategory;
+        public override int GetHashCode() => BuiltInCategory.GetHashCode();
+    }
+}

@@ -1,0 +1,91 @@
+// Stand-in for the Revit API (not Autodesk's code): a document keeps its elements in memory by id.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Autodesk.Revit.ApplicationServices;
+
+namespace Autodesk.Revit.DB
+{
+    public partial class Document : IDisposable
+    {
+        private readonly Dictionary<long, Element> elements = new Dictionary<long, Element>();
+        private long nextId = 100000;
+        internal int openTransactions;
+        private readonly List<Action> undo = new List<Action>();
+
+        public Document(Application application, string title, bool isFamilyDocument = false)
+        {
+            Application = application;
+            Title = title;
+            IsFamilyDocument = isFamilyDocument;
+            application?.AddDocument(this);
+        }
+
+        public Application Application { get; }
+        public string Title { get; set; }
+        public string PathName { get; set; } = "";
+        public bool IsFamilyDocument { get; }
+        public bool IsWorkshared { get; set; }
+        public bool IsReadOnly { get; set; }
+        public bool IsValidObject { get; private set; } = true;
+        public bool IsModifiable => openTransactions > 0;
+        public View ActiveView { get; set; }
+
+        /// <summary>Adds an element to the document under a new id, or the id it already has (stand-in: how a model is built).</summary>
+        public T AddElement<T>(T element) where T : Element
+        {
+            if (element.Id == ElementId.InvalidElementId) element.Id = new ElementId(nextId++);
+            else nextId = Math.Max(nextId, element.Id.Value + 1);
+            element.Document = this;
+            elements[element.Id.Value] = element;
+            if (IsModifiable) RecordUndo(() => { elements.Remove(element.Id.Value); element.Document = null; });
+            return element;
+        }
+
+        /// <summary>Keeps how to take back a change, so that a rolled-back transaction or group undoes it.</summary>
+        internal void RecordUndo(Action takeBack) => undo.Add(takeBack);
+        internal int UndoMark => undo.Count;
+        internal void UndoTo(int mark)
+        {
+            for (int i = undo.Count - 1; i >= mark; i--) undo[i]();
+            undo.RemoveRange(mark, undo.Count - mark);
+        }
+
+        internal bool Contains(Element e) => elements.TryGetValue(e.Id.Value, out var x) && ReferenceEquals(x, e);
+        internal IEnumerable<Element> AllElements => elements.Values;
+
+        internal void CheckModifiable()
+        {
+            if (!IsModifiable)
+                throw new Exceptions.ModificationOutsideTransactionException("Attempt to modify the model outside of transaction.");
+        }
+
+        public Element GetElement(ElementId id) => id != null && elements.TryGetValue(id.Value, out var e) ? e : null;
+        public Element GetElement(string uniqueId) => elements.Values.FirstOrDefault(e => e.UniqueId == uniqueId);
+
+        public ICollection<ElementId> Delete(ElementId id)
+        {
+            CheckModifiable();
+            if (!elements.Remove(id.Value, out var e)) throw new Exceptions.ArgumentException("The element does not exist in the document.");
+            var deleted = new List<ElementId> { id };
+            foreach (var owned in elements.Values.Where(x => x.OwnerViewId == id).ToList())
+                deleted.AddRange(Delete(owned.Id));
+            e.Document = null;
+            RecordUndo(() => { elements[id.Value] = e; e.Document = this; });
+            return deleted;
+        }
+
+        public ICollection<ElementId> Delete(ICollection<ElementId> ids) => ids.SelectMany(Delete).ToList();
+
+        public bool Close() => Close(false);
+        public bool Close(bool saveModified)
+        {
+            IsValidObject = false;
+            Application?.RemoveDocument(this);
+            return true;
+        }
+
+        public void Dispose() { }
+        public override string ToString() => Title;
+    }
+}

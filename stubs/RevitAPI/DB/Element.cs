@@ -1,0 +1,67 @@
+// Stand-in for the Revit API (not Autodesk's code): an element of a document with its parameters and stored entities.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Autodesk.Revit.DB.ExtensibleStorage;
+
+namespace Autodesk.Revit.DB
+{
+    public partial class Element : IDisposable
+    {
+        private readonly List<Parameter> parameters = new List<Parameter>();
+        private readonly Dictionary<Guid, Entity> entities = new Dictionary<Guid, Entity>();
+        private string name = "";
+
+        public Document Document { get; internal set; }
+        public ElementId Id { get; internal set; } = ElementId.InvalidElementId;
+        public string UniqueId => Document == null ? Id.ToString() : Document.Title + "-" + Id.Value;
+        public virtual string Name { get => name; set => name = value ?? ""; }
+        public Category Category { get; set; }
+        public bool IsValidObject => Document != null && Document.Contains(this);
+        /// <summary>the id of the element's type (stand-in: set by whoever builds the model)</summary>
+        public ElementId TypeId { get; set; } = ElementId.InvalidElementId;
+        public virtual ElementId GetTypeId() => TypeId;
+        public ElementId OwnerViewId { get; set; } = ElementId.InvalidElementId;
+        public ElementId LevelId { get; set; } = ElementId.InvalidElementId;
+
+        public IList<Parameter> Parameters => parameters;
+
+        /// <summary>Adds a parameter to the element (stand-in: how a model gets its values).</summary>
+        public Parameter AddParameter(Parameter p)
+        {
+            p.Element = this;
+            parameters.Add(p);
+            return p;
+        }
+
+        public Parameter get_Parameter(BuiltInParameter bip) =>
+            parameters.FirstOrDefault(p => p.Definition is InternalDefinition d && d.BuiltInParameter == bip);
+        public Parameter get_Parameter(Guid guid) => parameters.FirstOrDefault(p => p.IsShared && p.GUID == guid);
+        public Parameter get_Parameter(Definition def) => parameters.FirstOrDefault(p => p.Definition == def || p.Definition.Name == def?.Name);
+        public Parameter LookupParameter(string name) => parameters.FirstOrDefault(p => p.Definition.Name == name);
+        public IList<Parameter> GetParameters(string name) => parameters.Where(p => p.Definition.Name == name).ToList();
+
+        public Entity GetEntity(Schema schema) =>
+            schema != null && entities.TryGetValue(schema.GUID, out var e) ? e.Copy() : new Entity();
+        public void SetEntity(Entity entity)
+        {
+            if (entity == null || !entity.IsValid()) throw new ArgumentException("The entity is not valid.");
+            Document?.CheckModifiable();
+            var guid = entity.Schema.GUID;
+            var had = entities.TryGetValue(guid, out var old);
+            Document?.RecordUndo(() => { if (had) entities[guid] = old; else entities.Remove(guid); });
+            entities[guid] = entity.Copy();
+        }
+        public bool DeleteEntity(Schema schema)
+        {
+            Document?.CheckModifiable();
+            if (!entities.Remove(schema.GUID, out var old)) return false;
+            Document?.RecordUndo(() => entities[schema.GUID] = old);
+            return true;
+        }
+        public IList<Guid> GetEntitySchemaGuids() => entities.Keys.ToList();
+
+        public void Dispose() { }
+        public override string ToString() => GetType().Name + " " + Id;
+    }
+}

@@ -1,0 +1,34 @@
+// Stand-in for the Revit API (not Autodesk's code): the exceptions the add-in catches.
+using System;
+
+namespace Autodesk.Revit.Exceptions
+{
+    public class ApplicationException : System.ApplicationException
+    {
+        public ApplicationException() { }
+        public ApplicationException(string message) : base(message) { }
+    }
+
+    public class InvalidOperationException : ApplicationException
+    {
+        public InvalidOperationException() { }
+        public InvalidOperationException(string message) : base(message) { }
+    }
+
+    public class ModificationOutsideTransactionException : InvalidOperationException
+    {
+        public ModificationOutsideTransactionException(string message) : base(message) { }
+    }
+
+    public class OperationCanceledException : ApplicationException
+    {
+        public OperationCanceledException() { }
+        public OperationCanceledException(string message) : base(message) { }
+    }
+
+    public class ArgumentException : ApplicationException
+    {
+        public ArgumentException() { }
+        public ArgumentException(string message) : base(message) { }
+    }
+}

@@ -1,0 +1,33 @@
+// Stand-in for the Revit API (not Autodesk's code): the UI session, the active document and the command entry points.
+using Autodesk.Revit.DB;
+
+namespace Autodesk.Revit.UI
+{
+    public enum Result { Failed = -1, Succeeded = 0, Cancelled = 1 }
+
+    public partial class UIApplication
+    {
+        public UIApplication(ApplicationServices.Application application) { Application = application; }
+        public ApplicationServices.Application Application { get; }
+        public UIDocument ActiveUIDocument { get; set; }
+    }
+
+    public partial class UIDocument
+    {
+        public UIDocument(Document document) { Document = document; }
+        public Document Document { get; }
+        public View ActiveView { get => Document.ActiveView; set => Document.ActiveView = value; }
+        public UIApplication Application { get; set; }
+    }
+
+    public partial class ExternalCommandData
+    {
+        public ExternalCommandData(UIApplication application) { Application = application; }
+        public UIApplication Application { get; }
+    }
+
+    public interface IExternalCommand
+    {
+        Result Execute(ExternalCommandData commandData, ref string message, ElementSet elements);
+    }
+}
