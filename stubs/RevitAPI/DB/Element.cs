@@ -63,5 +63,9 @@ namespace Autodesk.Revit.DB
 
         public void Dispose() { }
         public override string ToString() => GetType().Name + " " + Id;
+        /// <summary>the group the element belongs to, or InvalidElementId</summary>
+        public ElementId GroupId { get; set; } = ElementId.InvalidElementId;
+        /// <summary>stand-in: the user who owns the element in a workshared document ("" when no one does)</summary>
+        public string CheckoutOwner { get; set; } = "";
     }
 }
