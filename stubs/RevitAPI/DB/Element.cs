@@ -63,5 +63,31 @@ namespace Autodesk.Revit.DB
 
         public void Dispose() { }
         public override string ToString() => GetType().Name + " " + Id;
+
+        /// <summary>where the element is placed (stand-in: set by whoever builds the model)</summary>
+        public Location Location { get; set; }
+        /// <summary>the element's extent in model space (stand-in: set by whoever builds the model; it moves with the element)</summary>
+        public BoundingBoxXYZ BoundingBox { get; set; }
+        public BoundingBoxXYZ get_BoundingBox(View view) =>
+            BoundingBox == null ? null : new BoundingBoxXYZ { Min = BoundingBox.Min, Max = BoundingBox.Max };
+        /// <summary>Moves the location and the box by a vector (what moving an element does here).</summary>
+        internal void MoveBy(XYZ v)
+        {
+            Document?.CheckModifiable();
+            if (Location is LocationPoint lp)
+            {
+                var old = lp.Point;
+                Document?.RecordUndo(() => lp.Point = old);
+                lp.Move(v);
+            }
+            if (BoundingBox != null)
+            {
+                var box = BoundingBox;
+                Document?.RecordUndo(() => BoundingBox = box);
+                BoundingBox = new BoundingBoxXYZ { Min = box.Min + v, Max = box.Max + v };
+            }
+        }
+        /// <summary>who holds the element in a workshared document, "" for nobody (stand-in state)</summary>
+        public string WorksharingOwner { get; set; } = "";
     }
 }

@@ -1,0 +1,358 @@
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.Linq;
+
+using Autodesk.Revit.DB;
+
+namespace ZallaNix
+{
+    /// <summary>
+    /// Elements: where an instance sits, its parameters, and which elements this user holds in a
+    /// workshared project.
+    /// </summary>
+    public static partial class DMUtil
+    {
+        #region Placement
+
+        /// <summary>
+        /// The point an instance is placed at, or null for an instance without a point location.
+        /// </summary>
+        public static XYZ InsertionPoint(this FamilyInstance fi)
+        {
+            return (fi?.Location as LocationPoint)?.Point;
+        }
+
+        /// <summary>
+        /// The middle of the instance's box, or its insertion point when it has no box.
+        /// </summary>
+        public static XYZ CenterPoint(FamilyInstance fi)
+        {
+            BoundingBoxXYZ box = fi.get_BoundingBox(null);
+            if (box == null)
+                return InsertionPoint(fi);
+            return (box.Min + box.Max) / 2.0;
+        }
+
+        /// <summary>
+        /// The instance's rotation in the plane, in radians (0 without a point location).
+        /// </summary>
+        public static double GetRotation(this FamilyInstance fi)
+        {
+            return (fi?.Location as LocationPoint)?.Rotation ?? 0.0;
+        }
+
+        public static void Move(FamilyInstance fi, XYZ offset)
+        {
+            Move(fi, offset, false);
+        }
+
+        /// <summary>
+        /// Moves the instance by the offset; a zero offset changes nothing. Moving never snaps here,
+        /// so bNoSnap changes nothing either.
+        /// </summary>
+        public static void Move(FamilyInstance fi, XYZ offset, bool bNoSnap)
+        {
+            if (offset == null || offset.IsZeroLength())
+                return;
+            ElementTransformUtils.MoveElement(fi.Document, fi.Id, offset);
+        }
+
+        /// <summary>
+        /// The box of the element in the view; an element without one gets an empty box at its
+        /// insertion point (or the origin), so callers never see null.
+        /// </summary>
+        public static BoundingBoxXYZ BoundingBoxNotNull(this Element e, View view)
+        {
+            BoundingBoxXYZ box = e.get_BoundingBox(view);
+            if (box != null)
+                return box;
+            XYZ p = (e.Location as LocationPoint)?.Point ?? XYZ.Zero;
+            return new BoundingBoxXYZ { Min = p, Max = p };
+        }
+
+        public static FamilyInstance GetFamilyInstanceFromElement(this Element e)
+        {
+            return e as FamilyInstance;
+        }
+
+        /// <summary>
+        /// True when the document's active view is a drafting view; says so to the user when not.
+        /// </summary>
+        public static bool IsDraftingView(this Document doc)
+        {
+            return IsDraftingView(doc.ActiveView, true);
+        }
+
+        public static bool IsDraftingView(this View view, bool bDisplayError)
+        {
+            if (view != null && view.ViewType == ViewType.DraftingView)
+                return true;
+            if (bDisplayError)
+                MessageBox("You cannot run this command in the current view.", "Make a drafting view the active view and run the command again.");
+            return false;
+        }
+
+        #endregion
+
+        #region Parameters
+
+        /// <summary>
+        /// Stores a value in a parameter in its own storage type. A missing or read-only parameter
+        /// is left alone.
+        /// </summary>
+        private static void SetValue(Parameter p, object value)
+        {
+            if (p == null || p.IsReadOnly)
+                return;
+            switch (p.StorageType)
+            {
+                case StorageType.Double:
+                    p.Set(Convert.ToDouble(value, CultureInfo.InvariantCulture));
+                    break;
+                case StorageType.Integer:
+                    p.Set(value is bool b ? (b ? 1 : 0) : Convert.ToInt32(value, CultureInfo.InvariantCulture));
+                    break;
+                case StorageType.String:
+                    p.Set(Convert.ToString(value, CultureInfo.InvariantCulture));
+                    break;
+                case StorageType.ElementId:
+                    if (value is ElementId id) p.Set(id);
+                    break;
+            }
+        }
+
+        public static void SetParam(this Element e, Guid guid, double value)
+        {
+            SetValue(e.get_Parameter(guid), value);
+        }
+
+        public static void SetParam(this Element e, Guid guid, int value)
+        {
+            SetValue(e.get_Parameter(guid), value);
+        }
+
+        /// <summary>
+        /// Writes text to a shared parameter. Unless bForce is set, a value equal to the stored one
+        /// is not written again; with it the write always happens (even of an empty text).
+        /// </summary>
+        public static void SetParam(this Element e, Guid guid, string value, bool bForce)
+        {
+            Parameter p = e.get_Parameter(guid);
+            if (p == null)
+                return;
+            if (!bForce && p.StorageType == StorageType.String && (p.AsString() ?? "") == (value ?? ""))
+                return;
+            SetValue(p, value ?? "");
+        }
+
+        public static void SetParam(this Element e, string sName, double value)
+        {
+            SetValue(e.LookupParameter(sName), value);
+        }
+
+        public static void SetParam(this Element e, string sName, bool value)
+        {
+            SetValue(e.LookupParameter(sName), value ? 1 : 0);
+        }
+
+        public static void SetParam(this Element e, BuiltInParameter bip, int value)
+        {
+            SetValue(e.get_Parameter(bip), value);
+        }
+
+        public static void SetParam(this Element e, BuiltInParameter bip, double value)
+        {
+            SetValue(e.get_Parameter(bip), value);
+        }
+
+        public static void SetParam(this Element e, BuiltInParameter bip, string value)
+        {
+            SetValue(e.get_Parameter(bip), value ?? "");
+        }
+
+        public static double GetParamDouble(Element e, string sName)
+        {
+            return e.LookupParameter(sName)?.AsDouble() ?? 0.0;
+        }
+
+        public static double GetParamDouble(Element e, BuiltInParameter bip)
+        {
+            return e.get_Parameter(bip)?.AsDouble() ?? 0.0;
+        }
+
+        /// <summary>
+        /// The text of a parameter, "" when the element does not have it.
+        /// </summary>
+        public static string GetParamString(Element e, Guid guid)
+        {
+            return ParamText(e.get_Parameter(guid));
+        }
+
+        public static string GetParamString(Element e, BuiltInParameter bip)
+        {
+            return ParamText(e.get_Parameter(bip));
+        }
+
+        private static string ParamText(Parameter p)
+        {
+            if (p == null) return "";
+            return (p.StorageType == StorageType.String ? p.AsString() : p.AsValueString()) ?? "";
+        }
+
+        public static int GetParamInt(Element e, BuiltInParameter bip)
+        {
+            return e.get_Parameter(bip)?.AsInteger() ?? 0;
+        }
+
+        public static ElementId GetParamId(Element e, BuiltInParameter bip)
+        {
+            return e.get_Parameter(bip)?.AsElementId() ?? ElementId.InvalidElementId;
+        }
+
+        /// <summary>
+        /// The value of one shared or family parameter of an instance, kept while the instance is
+        /// replaced or its type changed.
+        /// </summary>
+        public class ParameterInfo
+        {
+            public string Name;
+            public Guid Guid;
+            public bool IsShared;
+            public StorageType StorageType;
+            public object Value;
+        }
+
+        /// <summary>
+        /// The values of the instance's writable shared and family parameters (built-in ones are
+        /// left out).
+        /// </summary>
+        public static List<ParameterInfo> SaveSharedAndFamilyParameters(FamilyInstance fi)
+        {
+            var list = new List<ParameterInfo>();
+            foreach (Parameter p in fi.Parameters)
+            {
+                if (p.IsReadOnly || p.Definition is InternalDefinition id && id.BuiltInParameter != BuiltInParameter.INVALID)
+                    continue;
+                object value;
+                switch (p.StorageType)
+                {
+                    case StorageType.Double: value = p.AsDouble(); break;
+                    case StorageType.Integer: value = p.AsInteger(); break;
+                    case StorageType.String: value = p.AsString(); break;
+                    case StorageType.ElementId: value = p.AsElementId(); break;
+                    default: continue;
+                }
+                list.Add(new ParameterInfo
+                {
+                    Name = p.Definition.Name,
+                    IsShared = p.IsShared,
+                    Guid = p.IsShared ? p.GUID : Guid.Empty,
+                    StorageType = p.StorageType,
+                    Value = value,
+                });
+            }
+            return list;
+        }
+
+        /// <summary>
+        /// Writes saved values back to the parameters of the same name (or GUID) that the instance
+        /// has.
+        /// </summary>
+        public static void RestoreSharedAndFamilyParameters(FamilyInstance fi, List<ParameterInfo> parameters)
+        {
+            foreach (ParameterInfo info in parameters)
+            {
+                Parameter p = info.IsShared ? fi.get_Parameter(info.Guid) : fi.LookupParameter(info.Name);
+                if (p == null || p.StorageType != info.StorageType)
+                    continue;
+                if (info.Value == null && p.StorageType == StorageType.String)
+                {
+                    SetValue(p, "");
+                    continue;
+                }
+                if (info.Value != null)
+                    SetValue(p, info.Value);
+            }
+        }
+
+        /// <summary>
+        /// Copies the shared and family parameter values of one instance to another.
+        /// </summary>
+        public static void CopySharedAndFamilyParameters(FamilyInstance fiTo, FamilyInstance fiFrom)
+        {
+            RestoreSharedAndFamilyParameters(fiTo, SaveSharedAndFamilyParameters(fiFrom));
+        }
+
+        #endregion
+
+        #region Worksharing
+
+        /// <summary>
+        /// While a WorkeshareCaches is open: the elements (by id) this user is known to hold, so
+        /// that each is checked out at most once. Null when no cache is open.
+        /// </summary>
+        public static Dictionary<int, bool> cache_elementCheckedout;
+
+        /// <summary>
+        /// Opens the worksharing cache for a command; caches opened inside share the outer one,
+        /// and the last one closed drops it.
+        /// </summary>
+        public sealed class WorkeshareCaches : IDisposable
+        {
+            private static int iCacheCount;
+            private bool bDisposed;
+
+            public WorkeshareCaches()
+            {
+                iCacheCount++;
+                if (iCacheCount == 1)
+                    cache_elementCheckedout = new Dictionary<int, bool>();
+            }
+
+            public void Dispose()
+            {
+                if (bDisposed)
+                    return;
+                bDisposed = true;
+                iCacheCount--;
+                if (iCacheCount > 0)
+                    return;
+                cache_elementCheckedout = null;
+            }
+        }
+
+        /// <summary>
+        /// An element this user made (or otherwise holds) is editable: it is recorded in the cache.
+        /// </summary>
+        public static void MarkEditable(this Element e)
+        {
+            if (e != null && cache_elementCheckedout != null)
+                cache_elementCheckedout[(int)e.Id.Value] = true;
+        }
+
+        /// <summary>
+        /// Checks out, in one request, the elements of a workshared document that this user does not
+        /// hold yet (per the cache), and records the ones obtained.
+        /// </summary>
+        public static void CheckoutElements(Document doc, List<ElementId> ids)
+        {
+            if (doc == null || !doc.IsWorkshared || ids == null)
+                return;
+            var wanted = ids.Where(id => id != null && id != ElementId.InvalidElementId)
+                .Where(id => cache_elementCheckedout == null || !cache_elementCheckedout.ContainsKey((int)id.Value))
+                .Distinct()
+                .ToList();
+            if (wanted.Count == 0)
+                return;
+            ICollection<ElementId> obtained = WorksharingUtils.CheckoutElements(doc, wanted);
+            if (cache_elementCheckedout != null)
+            {
+                foreach (ElementId id in obtained)
+                    cache_elementCheckedout[(int)id.Value] = true;
+            }
+        }
+
+        #endregion
+    }
+}

@@ -1,0 +1,26 @@
+// Stand-in for the Revit API (not Autodesk's code): checking out elements of a workshared document for the current user.
+using System.Collections.Generic;
+
+namespace Autodesk.Revit.DB
+{
+    public static partial class WorksharingUtils
+    {
+        /// <summary>Gives the current user the elements that nobody else holds; returns those the user now holds.</summary>
+        public static ICollection<ElementId> CheckoutElements(Document document, ICollection<ElementId> elementIds)
+        {
+            string user = document.Application?.Username ?? "";
+            var held = new List<ElementId>();
+            foreach (var id in elementIds)
+            {
+                var e = document.GetElement(id);
+                if (e == null) continue;
+                if (e.WorksharingOwner == "" || e.WorksharingOwner == user)
+                {
+                    e.WorksharingOwner = user;
+                    held.Add(id);
+                }
+            }
+            return held;
+        }
+    }
+}
