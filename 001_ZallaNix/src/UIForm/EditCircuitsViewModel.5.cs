@@ -838,24 +838,13 @@ namespace ZallaNix.UIForm
 
         #region General
 
-        private bool IsVaries(string value) => value == EditMultiUtil.Varies;
+        private bool IsVaries(string value) => EditMultiUtil.IsVaries(value);
 
-        private bool IsDefault(string value)
-        {
-            if (!string.IsNullOrEmpty(value))
-            {
-                // Any text starting with "Default (" counts, so labels built by MakeDefault, such
-                // as "Default (X)", are covered. The bare option strings are matched as well.
-                return (value.Length >= 9 && value.Substring(0, 9) == "Default (")
-                    || (value == sUseProjectOptions) || (value == sUseCircuitTypeSettings);
-            }
+        private bool IsDefault(string value) => EditMultiUtil.IsDefault(value);
 
-            return false;
-        }
+        private bool IsNone(string value) => EditMultiUtil.IsNone(value);
 
-        private bool IsNone(string value) => value == sNone;
-
-        private string MakeDefault(string value) => "Default (" + value + ")";
+        private string MakeDefault(string value) => EditMultiUtil.MakeDefault(value);
 
         #endregion //General
 

@@ -18,6 +18,7 @@ namespace Autodesk.Revit.UI
         public Document Document { get; }
         public View ActiveView { get => Document.ActiveView; set => Document.ActiveView = value; }
         public UIApplication Application { get; set; }
+        public Selection.Selection Selection { get; } = new Selection.Selection();
     }
 
     public partial class ExternalCommandData
