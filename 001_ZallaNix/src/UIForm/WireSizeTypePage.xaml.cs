@@ -8,7 +8,6 @@ using System.Windows.Controls;
 using System.Windows.Interop;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.ExtensibleStorage;
-using ZallaNix.Utilities.Core;
 
 namespace ZallaNix.UIForm
 {
@@ -144,7 +143,7 @@ namespace ZallaNix.UIForm
                                           // we remove it from the dictionary.
             if (new_name == "None")
             {
-                ZallaNix.Utilities.Core.DMUtil.MessageBox("Cable type cannot be named \"None\".");
+                DMUtil.MessageBox("Cable type cannot be named \"None\".");
                 this.name = old_name;
                 return;
             }
@@ -158,7 +157,7 @@ namespace ZallaNix.UIForm
                 var sxWireSizeGroup = entity.Get<IDictionary<Int32, string>>(WireSizeSchema.GetField("sxWireSizeGroup"));
                 if (sxWireSizeGroup.ContainsKey(x))
                 {
-                    ZallaNix.Utilities.Core.DMUtil.MessageBox("Cable type with that name already exists.");
+                    DMUtil.MessageBox("Cable type with that name already exists.");
                     this.name = old_name;
                     return;
                 }
@@ -179,7 +178,7 @@ namespace ZallaNix.UIForm
                 foreach (Autodesk.Revit.DB.Element e in Circuit.FindAllCircuits(doc))
                 {
                     ElectricalSystem circuit = (ElectricalSystem)e;
-                    DMElementInfo dmci = Utilities.Core.ElementInfo.GetCircuitInfo(circuit);
+                    DMElementInfo dmci = ElementInfo.GetCircuitInfo(circuit);
                     dmci.UpdateString("sxWireSize", old_name, new_name);
                     dmci.SaveDuringTransaction();
                 }

@@ -12,7 +12,6 @@ using System.Globalization;
 using Autodesk.Revit.UI;
 using Autodesk.Windows;
 using System.Windows.Input;
-using ZallaNix.Utilities.Core;
 
 namespace ZallaNix.UIForm
 {

@@ -31,6 +31,18 @@ namespace Autodesk.Revit.UI.Selection
             return new Reference(o is Element e ? e.Id : (ElementId)o);
         }
 
+        public IList<Reference> PickObjects(ObjectType objectType) => PickObjects(objectType, "");
+        /// <summary>Takes every element queued ahead of the next point (stand-in); none queued is a cancel.</summary>
+        public IList<Reference> PickObjects(ObjectType objectType, string statusPrompt)
+        {
+            var picked = new List<Reference>();
+            while (Picks.Count > 0 && Picks.Peek() is not XYZ)
+                picked.Add(PickObject(objectType, statusPrompt));
+            if (picked.Count == 0)
+                throw new Exceptions.OperationCanceledException("The user aborted the pick operation.");
+            return picked;
+        }
+
         public XYZ PickPoint() => PickPoint("");
         public XYZ PickPoint(string statusPrompt)
         {
