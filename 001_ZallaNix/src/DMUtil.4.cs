@@ -111,6 +111,39 @@ namespace ZallaNix
             }
         }
 
+        /// <summary>
+        /// Lets the user place one instance of the type in the active view and returns it; null
+        /// when the user places none.
+        /// </summary>
+        public static FamilyInstance InsertSingleFamilyInstance(FamilySymbol symbol, UIApplication uiapp)
+        {
+            UIDocument uidoc = uiapp.ActiveUIDocument;
+            Document doc = uidoc.Document;
+            var before = new HashSet<ElementId>(new FilteredElementCollector(doc).OfClass(typeof(FamilyInstance)).ToElementIds());
+            try
+            {
+                uidoc.PromptForFamilyInstancePlacement(symbol);
+            }
+            catch (Autodesk.Revit.Exceptions.OperationCanceledException)
+            {
+                // Esc ends the placement; what was placed stays.
+            }
+            return new FilteredElementCollector(doc).OfClass(typeof(FamilyInstance)).ToElements()
+                .OfType<FamilyInstance>()
+                .Where(fi => !before.Contains(fi.Id) && fi.Symbol?.Id == symbol.Id)
+                .OrderBy(fi => fi.Id.Value)
+                .FirstOrDefault();
+        }
+
+        /// <summary>
+        /// Opens a copy of the family's document for editing (the caller closes it). Opening a
+        /// family raises no warnings through the API, so there are none to answer here.
+        /// </summary>
+        public static Document EditFamilyWithoutWarnings(Document doc, Family family)
+        {
+            return doc.EditFamily(family);
+        }
+
         #endregion
 
         #region Highlighting

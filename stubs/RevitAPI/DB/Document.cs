@@ -87,5 +87,13 @@ namespace Autodesk.Revit.DB
 
         public void Dispose() { }
         public override string ToString() => Title;
+
+        /// <summary>Opens a copy of the family's document for editing; not while a transaction is open.</summary>
+        public Document EditFamily(Family family)
+        {
+            if (IsModifiable) throw new Exceptions.InvalidOperationException("The document is currently modifiable.");
+            if (family == null || family.Document != this) throw new Exceptions.ArgumentException("The family is not in this document.");
+            return family.FamilyDocumentBuilder?.Invoke(Application) ?? new Document(Application, family.Name + ".rfa", true);
+        }
     }
 }

@@ -19,6 +19,26 @@ namespace Autodesk.Revit.UI
         public View ActiveView { get => Document.ActiveView; set => Document.ActiveView = value; }
         public UIApplication Application { get; set; }
         public Selection.Selection Selection { get; } = new Selection.Selection();
+
+        /// <summary>Places instances of the type at the points queued in Selection.Picks, each in its own transaction, until
+        /// no point is queued; then ends as Revit does when the user presses Esc.</summary>
+        public void PromptForFamilyInstancePlacement(FamilySymbol familySymbol)
+        {
+            while (Selection.Picks.Count > 0 && Selection.Picks.Peek() is XYZ p)
+            {
+                Selection.Picks.Dequeue();
+                using var t = new Transaction(Document, "Place " + familySymbol.Name);
+                t.Start();
+                var view = Document.ActiveView;
+                Document.AddElement(new FamilyInstance(familySymbol)
+                {
+                    Location = new LocationPoint(p),
+                    OwnerViewId = view != null && view.ViewType == ViewType.DraftingView ? view.Id : ElementId.InvalidElementId,
+                });
+                t.Commit();
+            }
+            throw new Exceptions.OperationCanceledException("The user aborted the placement.");
+        }
     }
 
     public partial class ExternalCommandData
