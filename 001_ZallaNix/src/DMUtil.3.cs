@@ -211,6 +211,65 @@ namespace ZallaNix
         }
 
         /// <summary>
+        /// The value of a family parameter for the current type of a family document (0 when the
+        /// family has no such parameter or the type no value).
+        /// </summary>
+        public static double GetParamDouble(Document famDoc, string sName)
+        {
+            FamilyManager fm = famDoc.FamilyManager;
+            FamilyParameter fp = fm?.get_Parameter(sName);
+            if (fp == null || fm.CurrentType == null)
+                return 0.0;
+            return fm.CurrentType.AsDouble(fp) ?? 0.0;
+        }
+
+        /// <summary>
+        /// Makes the type of that name the current type of the family document (in the caller's
+        /// transaction). A name the family does not have changes nothing.
+        /// </summary>
+        public static void SetFamilyType(Document famDoc, string sTypeName)
+        {
+            FamilyManager fm = famDoc.FamilyManager;
+            FamilyType type = fm?.Types.FirstOrDefault(t => t.Name == sTypeName);
+            if (type != null && fm.CurrentType != type)
+                fm.CurrentType = type;
+        }
+
+        /// <summary>
+        /// Gives the opened family document the instance's type and the values of the instance's
+        /// parameters that the family has under the same name and storage, so that the family's
+        /// graphics are laid out as the instance shows them.
+        /// </summary>
+        public static void UpdateFamilyGraphicsParameters(Document famDoc, FamilyInstance fi)
+        {
+            FamilyManager fm = famDoc.FamilyManager;
+            if (fm == null)
+                return;
+            using (Transaction t = new Transaction(famDoc, "Update graphics parameters"))
+            {
+                t.Start();
+                if (fi.Symbol != null)
+                    SetFamilyType(famDoc, fi.Symbol.Name);
+                if (fm.CurrentType != null)
+                {
+                    foreach (Parameter p in fi.Parameters)
+                    {
+                        FamilyParameter fp = fm.get_Parameter(p.Definition.Name);
+                        if (fp == null || fp.StorageType != p.StorageType || !p.HasValue)
+                            continue;
+                        switch (p.StorageType)
+                        {
+                            case StorageType.Double: fm.Set(fp, p.AsDouble()); break;
+                            case StorageType.Integer: fm.Set(fp, p.AsInteger()); break;
+                            case StorageType.String: fm.Set(fp, p.AsString() ?? ""); break;
+                        }
+                    }
+                }
+                t.Commit();
+            }
+        }
+
+        /// <summary>
         /// The value of one shared or family parameter of an instance, kept while the instance is
         /// replaced or its type changed.
         /// </summary>

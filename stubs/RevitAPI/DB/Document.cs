@@ -95,5 +95,9 @@ namespace Autodesk.Revit.DB
             if (family == null || family.Document != this) throw new Exceptions.ArgumentException("The family is not in this document.");
             return family.FamilyDocumentBuilder?.Invoke(Application) ?? new Document(Application, family.Name + ".rfa", true);
         }
+
+        private FamilyManager familyManager;
+        /// <summary>the family's types and parameters; null in a project document</summary>
+        public FamilyManager FamilyManager => IsFamilyDocument ? familyManager ??= new FamilyManager(this) : null;
     }
 }

@@ -1,0 +1,77 @@
+// Stand-in for the Revit API (not Autodesk's code): the types and parameters of the family edited in a family document.
+using System.Collections.Generic;
+using System.Linq;
+
+namespace Autodesk.Revit.DB
+{
+    public partial class FamilyParameter
+    {
+        public FamilyParameter(Definition definition, StorageType storageType, bool isInstance = false)
+        {
+            Definition = definition;
+            StorageType = storageType;
+            IsInstance = isInstance;
+        }
+        public Definition Definition { get; }
+        public StorageType StorageType { get; }
+        public bool IsInstance { get; }
+    }
+
+    public partial class FamilyManager
+    {
+        private readonly Document document;
+        private readonly List<FamilyType> types = new List<FamilyType>();
+        private readonly List<FamilyParameter> parameters = new List<FamilyParameter>();
+        private FamilyType currentType;
+
+        internal FamilyManager(Document document) { this.document = document; }
+
+        public IEnumerable<FamilyType> Types => types.ToList();
+        public IList<FamilyParameter> Parameters => parameters.ToList();
+
+        /// <summary>The type whose values are read and set; setting it needs an open transaction.</summary>
+        public FamilyType CurrentType
+        {
+            get => currentType;
+            set
+            {
+                document.CheckModifiable();
+                var old = currentType;
+                document.RecordUndo(() => currentType = old);
+                currentType = value;
+            }
+        }
+
+        /// <summary>Adds a type to the family (stand-in: how a family document is built).</summary>
+        public FamilyType AddType(FamilyType type)
+        {
+            types.Add(type);
+            currentType ??= type;
+            return type;
+        }
+
+        /// <summary>Adds a parameter to the family (stand-in: how a family document is built).</summary>
+        public FamilyParameter AddParameter(FamilyParameter parameter)
+        {
+            parameters.Add(parameter);
+            return parameter;
+        }
+
+        public FamilyParameter get_Parameter(string name) => parameters.FirstOrDefault(p => p.Definition.Name == name);
+
+        public void Set(FamilyParameter parameter, double value) => Store(parameter, StorageType.Double, value);
+        public void Set(FamilyParameter parameter, int value) => Store(parameter, StorageType.Integer, value);
+        public void Set(FamilyParameter parameter, string value) => Store(parameter, StorageType.String, value);
+
+        private void Store(FamilyParameter parameter, StorageType type, object value)
+        {
+            if (parameter.StorageType != type) throw new Exceptions.ArgumentException("The parameter's storage type is " + parameter.StorageType + ".");
+            if (currentType == null) throw new Exceptions.InvalidOperationException("The family has no current type.");
+            document.CheckModifiable();
+            var t = currentType;
+            bool had = t.values.TryGetValue(parameter, out var old);
+            document.RecordUndo(() => { if (had) t.values[parameter] = old; else t.values.Remove(parameter); });
+            t.values[parameter] = value;
+        }
+    }
+}
