@@ -6,7 +6,6 @@ using Newtonsoft.Json.Linq;
 using ZallaNix.UIForm;                  // EditFamilyFireDeviceDataModel / EditFamilyFirePanelDataModel
 using ZallaNix.Utilities.Shared;       // ElementInfo
 using ZallaNix.Utilities.InOut;        // OneLineDiagram
-using DMElementInfo = ZallaNix.Utilities.Shared.ElementInfo;
 
 namespace ZallaNix.MCP.FamilyEdit
 {

@@ -88,6 +88,7 @@ namespace Autodesk.Revit.DB.ExtensibleStorage
             foreach (var f in fields) { f.Schema = s; s.fields.Add(f); }
             return Schema.Register(s);
         }
+        public SchemaBuilder SetApplicationGUID(Guid applicationGuid) => this;
     }
 
     public partial class Entity
