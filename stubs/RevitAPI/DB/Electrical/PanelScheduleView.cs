@@ -1,0 +1,24 @@
+// Stand-in for the Revit API (not Autodesk's code): a panel schedule view shows one panel's circuits.
+namespace Autodesk.Revit.DB
+{
+    public partial class TableView : View
+    {
+    }
+}
+
+namespace Autodesk.Revit.DB.Electrical
+{
+    public partial class PanelScheduleView : TableView
+    {
+        private ElementId panelId = ElementId.InvalidElementId;
+
+        /// <summary>Makes the schedule of a panel (needs an open transaction).</summary>
+        public static PanelScheduleView CreateInstanceView(Document document, ElementId panelId)
+        {
+            document.CheckModifiable();
+            return document.AddElement(new PanelScheduleView { panelId = panelId });
+        }
+
+        public ElementId GetPanel() => panelId;
+    }
+}
