@@ -43,6 +43,7 @@ namespace Autodesk.Revit.DB
         SYMBOL_ID_PARAM = -1001036,
         SYMBOL_NAME_PARAM = -1001037,
         TEXT_SIZE = -1001038,
+        RBS_ELEC_APPARENT_LOAD = -1001039,
     }
 
     public enum BuiltInCategory

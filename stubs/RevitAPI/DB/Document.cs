@@ -87,5 +87,12 @@ namespace Autodesk.Revit.DB
 
         public void Dispose() { }
         public override string ToString() => Title;
+
+        private FamilyManager familyManager;
+        private Family ownerFamily;
+        /// <summary>the types and parameters of the family a family document edits (null in a project)</summary>
+        public FamilyManager FamilyManager => IsFamilyDocument ? familyManager ??= new FamilyManager() : null;
+        /// <summary>the family a family document edits (null in a project)</summary>
+        public Family OwnerFamily => IsFamilyDocument ? ownerFamily ??= AddElement(new Family { Name = Title }) : null;
     }
 }

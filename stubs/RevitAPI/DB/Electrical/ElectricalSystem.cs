@@ -26,7 +26,7 @@ namespace Autodesk.Revit.DB.Electrical
         {
             Document?.CheckModifiable();
             foreach (Element e in components)
-                if (!members.Contains(e)) { members.Add(e); Document?.RecordUndo(() => members.Remove(e)); }
+                if (!members.Contains(e)) { members.Add(e); Document?.RecordUndo(() => members.Remove(e)); JoinConnector(e, SystemType); }
             return true;
         }
     }
