@@ -1,0 +1,44 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Text.RegularExpressions;
+using System.Xml.Linq;
+using Autodesk.Revit.UI;
+using Xunit;
+
+namespace ZallaNix.Tests
+{
+    public class LoaderTests
+    {
+        static string Root()
+        {
+            var dir = new DirectoryInfo(AppContext.BaseDirectory);
+            while (!File.Exists(Path.Combine(dir.FullName, "ZallaNix.sln"))) dir = dir.Parent;
+            return dir.FullName;
+        }
+
+        // The add-in's output folder in this test's configuration (bin/<config>/<tfm>/).
+        static string AddinOutput()
+        {
+            var testOut = new DirectoryInfo(AppContext.BaseDirectory);
+            return Path.Combine(Root(), "bin", testOut.Parent.Name, testOut.Name);
+        }
+
+        [Fact]
+        public void EveryButtonCommandHasItsLoaderClassAndTheManifestNamesTheAddin()
+        {
+            string[] commands = Regex.Matches(File.ReadAllText(Path.Combine(Root(), "001_ZallaNix", "src", "Main.cs")), "\"(cmd_\\w+)\"")
+                .Select(m => m.Groups[1].Value).Distinct().ToArray();
+            Assert.True(commands.Length > 50);
+
+            Assembly loader = Assembly.LoadFrom(Path.Combine(AddinOutput(), "Loader", "FireBIMLoader2025.dll"));
+            Assert.DoesNotContain(commands, c => !typeof(IExternalCommand).IsAssignableFrom(loader.GetType("DMLoader." + c)));
+            Assert.True(typeof(IExternalCommandAvailability).IsAssignableFrom(loader.GetType("DMLoader.AlwaysAvailable")));
+
+            XElement addin = XDocument.Load(Path.Combine(AddinOutput(), "ZallaNix.addin")).Root.Element("AddIn");
+            Assert.Equal("ZallaNix.Main", addin.Element("FullClassName").Value);
+            Assert.True(File.Exists(Path.Combine(AddinOutput(), addin.Element("Assembly").Value)));
+        }
+    }
+}
