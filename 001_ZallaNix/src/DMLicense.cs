@@ -15,7 +15,7 @@ namespace ZallaNix;
 /// carries the user alone or, beside a licence file, as the safety licence while the file is not in force.
 /// Feature 1 of <c>cl</c> makes the licence permanent: its end date then ends support and upgrades, and a
 /// version released after that date is not covered. Without a licence in force the add-in runs in demo
-/// mode and marks what it writes (<see cref="DemoValue(string)"/>).
+/// mode and replaces the labels it writes (<see cref="DemoValue(string)"/>).
 /// </summary>
 public static partial class DMLicense
 {
@@ -75,7 +75,7 @@ public static partial class DMLicense
     /// <summary>
     /// Checks the licence alone (no document set-up). A permanent licence covers only the versions
     /// released before its support and upgrades ended (releaseDate). With showMessage the user is told why
-    /// the check failed.
+    /// the check failed. The licence belongs to the computer, not to uidoc's document.
     /// </summary>
     public static bool CheckJustLicense(bool showMessage, UIDocument uidoc, DateTime releaseDate)
     {
@@ -113,20 +113,23 @@ public static partial class DMLicense
         return $"Your license expires on {end.ToShortDateString()}.";
     }
 
-    /// <summary>In demo mode a value the add-in writes is marked; otherwise it is returned as is.</summary>
+    /// <summary>
+    /// A label the add-in writes (schedule names and headers, circuit labels, device addresses, riser
+    /// text): in demo mode it is replaced with the demo text, so the numbers still show but the output
+    /// can't be used as it stands.
+    /// </summary>
     public static string DemoValue(string value)
     {
-        if (!IsDemo) return value;
-        return string.IsNullOrEmpty(value) ? sDemo : value + " " + sDemo;
+        return IsDemo ? sDemo : value;
     }
 
-    /// <summary>A shared parameter's text copied onto a riser graphic; marked like any other value.</summary>
+    /// <summary>A shared parameter's text copied onto a riser graphic; replaced like any other label.</summary>
     public static string DemoValue(Guid guid, string value)
     {
         return DemoValue(value);
     }
 
-    /// <summary>Marks each line of a multi-line value in demo mode.</summary>
+    /// <summary>Replaces each line of a multi-line label in demo mode.</summary>
     public static string DemoLines(string lines)
     {
         if (!IsDemo || lines == null) return lines;
