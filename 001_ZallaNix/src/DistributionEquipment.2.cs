@@ -638,13 +638,13 @@ namespace ZallaNix
 			var results = Circuit.CircuitTypeServices.ComputeCircuitNumbers(lstCircuits, es.BaseEquipment, doc);
 			if (results.TryGetValue(es.Id, out var item))
 			{
-				if (item.useSpares && !string.IsNullOrEmpty(item.sparesNamePrefix))
+				if (item.IsFixedNumber && !string.IsNullOrEmpty(item.NumberString))
 				{
-					return item.pole + " " + item.sparesNamePrefix;
+					return item.TypePrefix + " " + item.NumberString;
 				}
 				else
 				{
-					return item.pole + " " + item.sparesNamePrefix;
+					return item.TypePrefix + " " + item.NumberString;
 				}
 			}
 			else

@@ -26,16 +26,6 @@ namespace ZallaNix
     {
         public partial class FeederGraphicSegment
         {
-            public FamilyInstance Feeder
-            {
-                get;
-                set;
-            }
-            public int iConnectionNumber
-            {
-                get;
-                set;
-            }
             public void UpdateIsDefaultSegment(string sGraphics, int iGroupId)
             {
                 // Revit allows model changes only inside a started transaction. Because this opens
@@ -275,7 +265,7 @@ namespace ZallaNix
                 ContainsEnd = null;
             }
 
-            public BoundingBoxXYZ GetOverlap(bool checkOverlapStart, bool checkOverlapEnd)
+            public BoundingBoxXYZ GetOverlap(bool checkOverlapStart = false, bool checkOverlapEnd = false)
             {
                 // Both flags pick the box widened on both sides, one flag picks the box widened on
                 // that side only, and no flag picks the bare overlap. Any of them can be null when

@@ -17,10 +17,6 @@ namespace ZallaNix
 {
     static public partial class OneLineDiagram
     {
-        private static string SymbolLocation = null;
-
-        public static string SegmentLength { get { return ("Segment Length"); } }
-
         /// <summary>
         /// Swaps two parallel segments on different feeders, then walks each feeder in both
         /// directions and keeps swapping corresponding segments while the two runs still cross each

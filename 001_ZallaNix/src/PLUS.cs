@@ -632,10 +632,10 @@ public class cmd_Riser_3_1_CircuitInsert : IExternalCommand
 					{
 						using (new DMUtil.WorkeshareCaches())
 						{
-							// emptyCaches starts the equipment caches empty, so insertion never
+							// The equipment caches start empty, so insertion never
 							// sees equipment data cached by an earlier command. The family info
 							// cache is innermost and is disposed first.
-							using (new DistributionEquipment.Caches(emptyCaches: true))
+							using (new DistributionEquipment.Caches(true))
 							{
 								using (new ElementInfo.FamilyInfoCache())
 								{

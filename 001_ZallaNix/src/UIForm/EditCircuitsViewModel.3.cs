@@ -414,7 +414,7 @@ namespace ZallaNix.UIForm
         public string WireSizeSelectedItem { get => wireSizeSelectedItem; set => SetWireSizeSelectedItem(value); }
         private void SetWireSizeSelectedItem(string value)
         {
-            WithUpdates(updateFixed: false, updateSize: true, updateMakeUp: true, updateVD: false, () =>
+            WithUpdates(false, true, true, false, () =>
             {
                 wireSizeSelectedItem = value;
                 SaveField(WireSizeSave, value);
@@ -711,7 +711,7 @@ namespace ZallaNix.UIForm
 
         private void SetCircuitLengthText(string value)
         {
-            WithUpdates(updateFixed: true, updateSize: true, updateMakeUp: true, updateVD: false, () =>
+            WithUpdates(true, true, true, false, () =>
             {
                 value = DMUtil.StripNegativeSign(value);
                 circuitLengthText = value;
@@ -756,10 +756,10 @@ namespace ZallaNix.UIForm
         private void SetCircuitLengthSelectedItem(string value)
         {
             WithUpdates(
-                updateFixed: true,
-                updateSize: true,
-                updateMakeUp: true,
-                updateVD: false,
+                true,
+                true,
+                true,
+                false,
                 () =>
                 {
                     // When switching to right angles, the angle currently shown is saved first.
@@ -964,7 +964,7 @@ namespace ZallaNix.UIForm
 
         private void SetBuildingAngleText(string value)
         {
-            WithUpdates(updateFixed: true, updateSize: true, updateMakeUp: true, updateVD: false, () =>
+            WithUpdates(true, true, true, false, () =>
             {
                 SaveField(BuildingAngleSave, value);
                 RaisePropertyChanged("CircuitLengthText");

@@ -555,7 +555,7 @@ namespace ZallaNix.UIForm
 
         private void SetEolDeviceLabelSelectedItem(string value)
         {
-            WithUpdates(elocRefresh: false, modifiedFlagsRefresh: false, void_: true, false, () =>
+            WithUpdates(false, false, true, false, () =>
             {
                 eolDeviceLabelSelectedItem = value;
                 SaveField(EolDeviceLabelSave, value);
@@ -651,7 +651,7 @@ namespace ZallaNix.UIForm
 
         private void SetEolDeviceLabelText(string value)
         {
-            WithUpdates(elocRefresh: false, modifiedFlagsRefresh: false, void_: true, false, () =>
+            WithUpdates(false, false, true, false, () =>
             {
                 eolDeviceLabelText = value;
                 RaisePropertyChanged(nameof(EolDeviceLabelText));

@@ -224,7 +224,7 @@ namespace ZallaNix.UIForm
 
             using (new ElementInfo.FamilyInfoCache())
             {
-                using (new DistributionEquipment.Caches(useEquipmentCaches: true))
+                using (new DistributionEquipment.Caches(true))
                 {
                     // IgnoreClearCircuits is set for the whole load. The error path resets it
                     // before returning so that later selection changes are not suppressed.

@@ -53,7 +53,7 @@ namespace ZallaNix.MCP.PanelEditFire {
             using (report = new McpWriteScope(uidoc.Application, 1)) {
             using (new DMUtil.WorkeshareCaches()) {
             using (new OneLineDiagram.Caches()) {
-            using (new DistributionEquipment.Caches(readOnly: true)) {
+            using (new DistributionEquipment.Caches(true)) {
             using (new ElementInfo.FamilyInfoCache()) {
                 foreach (FamilyInstance fi in resolved) {
                     // Ids past maxResults are not described; the collection reports the overflow
@@ -135,7 +135,7 @@ namespace ZallaNix.MCP.PanelEditFire {
             using (SuppressRevitDialogs dialogScope = new(uidoc.Application, 1))
             using (new DMUtil.WorkeshareCaches()) {
             using (new OneLineDiagram.Caches()) {
-            using (new DistributionEquipment.Caches(readOnly: true)) {
+            using (new DistributionEquipment.Caches(true)) {
             using (new ElementInfo.FamilyInfoCache()) {
                 using TransactionGroup group = new(doc, "Set panels (MCP)");
                 group.Start();
