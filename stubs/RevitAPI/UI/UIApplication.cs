@@ -10,6 +10,38 @@ namespace Autodesk.Revit.UI
         public UIApplication(ApplicationServices.Application application) { Application = application; }
         public ApplicationServices.Application Application { get; }
         public UIDocument ActiveUIDocument { get; set; }
+
+        // Stand-in: Revit's thread, which runs raised external events with this UIApplication.
+        private System.Collections.Concurrent.BlockingCollection<System.Action> revitQueue;
+        private System.Threading.Thread revitThread;
+        internal static UIApplication RevitThreadApplication { get; private set; }
+
+        /// <summary>Stand-in: starts Revit's thread for this session (the host does this once).</summary>
+        public void StartRevitThread()
+        {
+            revitQueue = new System.Collections.Concurrent.BlockingCollection<System.Action>();
+            var queue = revitQueue;
+            revitThread = new System.Threading.Thread(() =>
+            {
+                // Revit reports a handler's exception and keeps its thread running.
+                foreach (var work in queue.GetConsumingEnumerable())
+                    try { work(); } catch (System.Exception) { }
+            }) { IsBackground = true, Name = "Revit" };
+            revitThread.Start();
+            RevitThreadApplication = this;
+        }
+
+        /// <summary>Stand-in: stops Revit's thread once the events already raised have run.</summary>
+        public void StopRevitThread()
+        {
+            if (RevitThreadApplication == this) RevitThreadApplication = null;
+            revitQueue?.CompleteAdding();
+            revitThread?.Join();
+            revitQueue = null;
+            revitThread = null;
+        }
+
+        internal void PostToRevitThread(System.Action work) => revitQueue.Add(work);
     }
 
     public partial class UIDocument

@@ -7,6 +7,7 @@ using ZallaNix.UIForm;                  // EditFamilyFireDeviceDataModel / EditF
 using ZallaNix.Utilities.Shared;       // ElementInfo
 using ZallaNix.Utilities.InOut;        // OneLineDiagram
 using DMElementInfo = ZallaNix.Utilities.Shared.ElementInfo;
+using JsonRpc = ZallaNix.MCP.JsonRpcErrors;
 
 namespace ZallaNix.MCP.FamilyEdit
 {

@@ -7,6 +7,7 @@ using ZallaNix.MCP;
 using ZallaNix.Utilities.Extensions;
 using ZallaNix.UIForm;
 using Newtonsoft.Json.Linq;
+using DmErrorCode = ZallaNix.MCP.JsonRpcErrors;
 
 namespace ZallaNix.MCP.InstanceEdit
 {

@@ -6,6 +6,7 @@ using Autodesk.Revit.UI;
 using Newtonsoft.Json.Linq;
 using ZallaNix.UIForm;
 using ZallaNix.Utilities.Extensions;
+using MCPErrorCode = ZallaNix.MCP.JsonRpcErrors;
 
 namespace ZallaNix.MCP.PanelEditFire {
 

@@ -8,6 +8,7 @@ using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Electrical;
 using Autodesk.Revit.UI;
 using Newtonsoft.Json.Linq;
+using McpErrors = ZallaNix.MCP.JsonRpcErrors;
 
 /// <summary>
 /// configure Electrical Settings -> Demand Factors: create, edit, delete. A demand factor is a rule (constant / by

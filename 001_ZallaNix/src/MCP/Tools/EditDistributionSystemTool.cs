@@ -7,6 +7,7 @@ using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Electrical;
 using Autodesk.Revit.UI;
 using Newtonsoft.Json.Linq;
+using McpErrors = ZallaNix.MCP.JsonRpcErrors;
 
 /// <summary>
 /// configure Electrical Settings -> Distribution Systems: create, edit, delete. The substance of the NEC voltage choices
