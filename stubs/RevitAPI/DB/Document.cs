@@ -87,5 +87,14 @@ namespace Autodesk.Revit.DB
 
         public void Dispose() { }
         public override string ToString() => Title;
+
+        /// <summary>Failures posted in the open transaction, handed to its preprocessor at commit.</summary>
+        internal List<FailureMessage> PostedFailures { get; } = new List<FailureMessage>();
+        public FailureMessageKey PostFailure(FailureMessage failure)
+        {
+            CheckModifiable();
+            PostedFailures.Add(failure);
+            return new FailureMessageKey();
+        }
     }
 }

@@ -1,5 +1,6 @@
 // Stand-in for the Revit API (not Autodesk's code): transactions keep their status; an open one lets the document be modified.
 using System;
+using System.Linq;
 
 namespace Autodesk.Revit.DB
 {
@@ -33,13 +34,13 @@ namespace Autodesk.Revit.DB
             return status = TransactionStatus.Started;
         }
 
-        public TransactionStatus Commit() => End(TransactionStatus.Committed);
+        public TransactionStatus Commit() => CommitWithFailures();
         public TransactionStatus RollBack() => End(TransactionStatus.RolledBack);
 
         private TransactionStatus End(TransactionStatus to)
         {
             if (status != TransactionStatus.Started) throw new Exceptions.InvalidOperationException("The transaction has not been started.");
-            if (to == TransactionStatus.RolledBack) document.UndoTo(mark);
+            if (to == TransactionStatus.RolledBack) { document.UndoTo(mark); document.PostedFailures.Clear(); }
             document.openTransactions--;
             return status = to;
         }
@@ -47,6 +48,21 @@ namespace Autodesk.Revit.DB
         public void Dispose()
         {
             if (status == TransactionStatus.Started) RollBack();
+        }
+
+        // The failures posted while the transaction is open; the preprocessor sees them at commit,
+        // and an error left unresolved rolls the transaction back.
+        private FailureHandlingOptions failureOptions = new FailureHandlingOptions();
+        public FailureHandlingOptions GetFailureHandlingOptions() => failureOptions;
+        public void SetFailureHandlingOptions(FailureHandlingOptions options) => failureOptions = options ?? new FailureHandlingOptions();
+        internal TransactionStatus CommitWithFailures()
+        {
+            if (status != TransactionStatus.Started || document.PostedFailures.Count == 0) return End(TransactionStatus.Committed);
+            var accessor = new FailuresAccessor(document.PostedFailures);
+            document.PostedFailures.Clear();
+            var result = failureOptions.Preprocessor?.PreprocessFailures(accessor) ?? FailureProcessingResult.Continue;
+            bool error = accessor.Remaining.Any(m => m.Severity >= FailureSeverity.Error);
+            return End(result == FailureProcessingResult.ProceedWithRollBack || error ? TransactionStatus.RolledBack : TransactionStatus.Committed);
         }
     }
 
