@@ -4,6 +4,7 @@ using System.Linq;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 using Newtonsoft.Json.Linq;
+using ZallaNix.MCP.Tools;
 
 namespace ZallaNix.MCP
 {
@@ -35,11 +36,14 @@ namespace ZallaNix.MCP
             {
                 if (active?.Document == null)
                     throw new McpException(JsonRpcErrors.NotFound, "No document is open in Revit.", new JObject { ["kind"] = "NoActiveDocument" });
+                McpUnits.Use(active.Document);
                 return active;
             }
             Document doc = FindOpen(uiapp, title)
                 ?? throw new McpException(JsonRpcErrors.NotFound, $"{TitleKey} '{title}': no open document has this title. Open: {OpenTitles(uiapp)}.",
                     new JObject { ["kind"] = "NotFound" });
+            // Lengths in this call's arguments and results are in this document's unit.
+            McpUnits.Use(doc);
             return active?.Document == doc ? active : new UIDocument(doc) { Application = uiapp };
         }
 
@@ -58,6 +62,7 @@ namespace ZallaNix.MCP
                     throw new McpException(JsonRpcErrors.InvalidParams,
                         $"{key} is required (the title of a family open for editing), unless the active document is a family.",
                         new JObject { ["kind"] = "NoFamilyDocument" });
+                McpUnits.Use(doc);
                 return doc;
             }
             doc = FindOpen(uiapp, title);
@@ -67,6 +72,7 @@ namespace ZallaNix.MCP
             if (!doc.IsFamilyDocument)
                 throw new McpException(JsonRpcErrors.InvalidParams, $"{key} '{title}' is a project, not a family document.",
                     new JObject { ["kind"] = "NotAFamilyDocument" });
+            McpUnits.Use(doc);
             return doc;
         }
 

@@ -90,6 +90,11 @@ namespace Autodesk.Revit.DB
 
         /// <summary>Failures posted in the open transaction, handed to its preprocessor at commit.</summary>
         internal List<FailureMessage> PostedFailures { get; } = new List<FailureMessage>();
+
+        /// <summary>The document's display units (stand-in: imperial until a model sets others).</summary>
+        private Units units = new Units(UnitSystem.Imperial);
+        public Units GetUnits() => units;
+        public void SetUnits(Units newUnits) { CheckModifiable(); units = newUnits; }
         public FailureMessageKey PostFailure(FailureMessage failure)
         {
             CheckModifiable();

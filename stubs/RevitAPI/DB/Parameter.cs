@@ -10,6 +10,10 @@ namespace Autodesk.Revit.DB
     {
         public Definition(string name) { Name = name; }
         public string Name { get; }
+
+        /// <summary>The parameter's spec (stand-in: set by whoever builds the model).</summary>
+        public ForgeTypeId DataType { get; set; } = new ForgeTypeId();
+        public ForgeTypeId GetDataType() => DataType;
     }
 
     public partial class InternalDefinition : Definition

@@ -1,0 +1,130 @@
+// Stand-in for the Revit API (not Autodesk's code): a document's display units, unit conversion to and from Revit's internal units, and parsing of values with units.
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.Linq;
+using System.Text.RegularExpressions;
+
+namespace Autodesk.Revit.DB
+{
+    public enum UnitSystem { Imperial, Metric }
+
+    public static partial class SpecTypeId
+    {
+        public static ForgeTypeId Length { get; } = new ForgeTypeId("autodesk.spec.aec:length-2.0.0");
+        public static ForgeTypeId Area { get; } = new ForgeTypeId("autodesk.spec.aec:area-2.0.0");
+    }
+
+    public static partial class UnitTypeId
+    {
+        public static ForgeTypeId Feet { get; } = new ForgeTypeId("autodesk.unit.unit:feet-1.0.1");
+        public static ForgeTypeId Inches { get; } = new ForgeTypeId("autodesk.unit.unit:inches-1.0.1");
+        public static ForgeTypeId Millimeters { get; } = new ForgeTypeId("autodesk.unit.unit:millimeters-1.0.1");
+        public static ForgeTypeId Centimeters { get; } = new ForgeTypeId("autodesk.unit.unit:centimeters-1.0.1");
+        public static ForgeTypeId Meters { get; } = new ForgeTypeId("autodesk.unit.unit:meters-1.0.1");
+        public static ForgeTypeId SquareFeet { get; } = new ForgeTypeId("autodesk.unit.unit:squareFeet-1.0.1");
+        public static ForgeTypeId SquareMeters { get; } = new ForgeTypeId("autodesk.unit.unit:squareMeters-1.0.1");
+    }
+
+    public static partial class SymbolTypeId
+    {
+        public static ForgeTypeId FootSingleQuote { get; } = new ForgeTypeId("autodesk.unit.symbol:footSingleQuote-1.0.1");
+        public static ForgeTypeId Ft { get; } = new ForgeTypeId("autodesk.unit.symbol:ft-1.0.1");
+        public static ForgeTypeId InchDoubleQuote { get; } = new ForgeTypeId("autodesk.unit.symbol:inchDoubleQuote-1.0.1");
+        public static ForgeTypeId Mm { get; } = new ForgeTypeId("autodesk.unit.symbol:mm-1.0.1");
+        public static ForgeTypeId Cm { get; } = new ForgeTypeId("autodesk.unit.symbol:cm-1.0.1");
+        public static ForgeTypeId Meter { get; } = new ForgeTypeId("autodesk.unit.symbol:meter-1.0.1");
+        public static ForgeTypeId FtSup2 { get; } = new ForgeTypeId("autodesk.unit.symbol:ftSup2-1.0.1");
+        public static ForgeTypeId MSup2 { get; } = new ForgeTypeId("autodesk.unit.symbol:mSup2-1.0.1");
+    }
+
+    /// <summary>Stand-in: the units the stand-in knows, with how many of each make one internal unit and their symbols.</summary>
+    internal static class UnitTable
+    {
+        internal sealed class Row
+        {
+            public ForgeTypeId Unit, Spec, Symbol;
+            public double PerInternal;
+            public string Label;
+        }
+
+        internal static readonly List<Row> Rows = new List<Row>
+        {
+            new Row { Unit = UnitTypeId.Feet, Spec = SpecTypeId.Length, Symbol = SymbolTypeId.Ft, PerInternal = 1, Label = "ft" },
+            new Row { Unit = UnitTypeId.Inches, Spec = SpecTypeId.Length, Symbol = SymbolTypeId.InchDoubleQuote, PerInternal = 12, Label = "\"" },
+            new Row { Unit = UnitTypeId.Millimeters, Spec = SpecTypeId.Length, Symbol = SymbolTypeId.Mm, PerInternal = 304.8, Label = "mm" },
+            new Row { Unit = UnitTypeId.Centimeters, Spec = SpecTypeId.Length, Symbol = SymbolTypeId.Cm, PerInternal = 30.48, Label = "cm" },
+            new Row { Unit = UnitTypeId.Meters, Spec = SpecTypeId.Length, Symbol = SymbolTypeId.Meter, PerInternal = 0.3048, Label = "m" },
+            new Row { Unit = UnitTypeId.SquareFeet, Spec = SpecTypeId.Area, Symbol = SymbolTypeId.FtSup2, PerInternal = 1, Label = "ft²" },
+            new Row { Unit = UnitTypeId.SquareMeters, Spec = SpecTypeId.Area, Symbol = SymbolTypeId.MSup2, PerInternal = 0.09290304, Label = "m²" },
+        };
+
+        internal static Row ForUnit(ForgeTypeId unit) => Rows.FirstOrDefault(r => r.Unit == unit)
+            ?? throw new Exceptions.ArgumentException("The unit is not a valid unit.");
+    }
+
+    public partial class FormatOptions
+    {
+        public FormatOptions() { }
+        public FormatOptions(ForgeTypeId unitTypeId) { SetUnitTypeId(unitTypeId); }
+        public FormatOptions(ForgeTypeId unitTypeId, ForgeTypeId symbolTypeId) { SetUnitTypeId(unitTypeId); SetSymbolTypeId(symbolTypeId); }
+
+        private ForgeTypeId unit = new ForgeTypeId(), symbol = new ForgeTypeId();
+        public double Accuracy { get; set; } = 0.01;
+        public ForgeTypeId GetUnitTypeId() => unit;
+        public void SetUnitTypeId(ForgeTypeId unitTypeId) { unit = unitTypeId; symbol = UnitTable.ForUnit(unitTypeId).Symbol; }
+        public ForgeTypeId GetSymbolTypeId() => symbol;
+        public void SetSymbolTypeId(ForgeTypeId symbolTypeId) => symbol = symbolTypeId ?? new ForgeTypeId();
+    }
+
+    public partial class Units
+    {
+        private readonly Dictionary<ForgeTypeId, FormatOptions> options = new Dictionary<ForgeTypeId, FormatOptions>();
+
+        public Units(UnitSystem unitSystem)
+        {
+            bool metric = unitSystem == UnitSystem.Metric;
+            options[SpecTypeId.Length] = new FormatOptions(metric ? UnitTypeId.Millimeters : UnitTypeId.Feet) { Accuracy = metric ? 1 : 0.01 };
+            options[SpecTypeId.Area] = new FormatOptions(metric ? UnitTypeId.SquareMeters : UnitTypeId.SquareFeet);
+        }
+
+        public FormatOptions GetFormatOptions(ForgeTypeId specTypeId) => options.TryGetValue(specTypeId, out var fo) ? fo
+            : throw new Exceptions.ArgumentException("The spec is not a measurable spec.");
+        public void SetFormatOptions(ForgeTypeId specTypeId, FormatOptions formatOptions) => options[specTypeId] = formatOptions;
+    }
+
+    public static partial class UnitUtils
+    {
+        public static bool IsMeasurableSpec(ForgeTypeId specTypeId) => UnitTable.Rows.Any(r => r.Spec == specTypeId);
+        public static double ConvertFromInternalUnits(double value, ForgeTypeId unitTypeId) => value * UnitTable.ForUnit(unitTypeId).PerInternal;
+        public static double ConvertToInternalUnits(double value, ForgeTypeId unitTypeId) => value / UnitTable.ForUnit(unitTypeId).PerInternal;
+    }
+
+    public static partial class LabelUtils
+    {
+        public static string GetLabelForSymbol(ForgeTypeId symbolTypeId) => UnitTable.Rows.FirstOrDefault(r => r.Symbol == symbolTypeId)?.Label
+            ?? throw new Exceptions.ArgumentException("The symbol is not a valid symbol.");
+        public static string GetLabelForUnit(ForgeTypeId unitTypeId) => UnitTable.ForUnit(unitTypeId).Unit.TypeId.Split(':').Last().Split('-').First();
+    }
+
+    public static partial class UnitFormatUtils
+    {
+        private static readonly Regex NumberWithUnit = new Regex(@"^\s*([-+]?(?:\d+\.?\d*|\.\d+))\s*(\S*)\s*$");
+
+        /// <summary>A number followed by a unit symbol of the spec, or a bare number in the document's unit.</summary>
+        public static bool TryParse(Units units, ForgeTypeId specTypeId, string stringToParse, out double value)
+        {
+            value = 0;
+            Match m = NumberWithUnit.Match(stringToParse ?? "");
+            if (!m.Success || !UnitUtils.IsMeasurableSpec(specTypeId)) return false;
+            double n = double.Parse(m.Groups[1].Value, CultureInfo.InvariantCulture);
+            string sym = m.Groups[2].Value;
+            var row = sym.Length == 0
+                ? UnitTable.ForUnit(units.GetFormatOptions(specTypeId).GetUnitTypeId())
+                : UnitTable.Rows.FirstOrDefault(r => r.Spec == specTypeId && (r.Label == sym || (sym == "'" && r.Unit == UnitTypeId.Feet) || (sym == "in" && r.Unit == UnitTypeId.Inches)));
+            if (row == null) return false;
+            value = n / row.PerInternal;
+            return true;
+        }
+    }
+}
