@@ -105,5 +105,18 @@ namespace Autodesk.Revit.DB
         public FamilyManager FamilyManager => IsFamilyDocument ? familyManager ??= new FamilyManager() : null;
         /// <summary>the family a family document edits (null in a project)</summary>
         public Family OwnerFamily => IsFamilyDocument ? ownerFamily ??= AddElement(new Family { Name = Title }) : null;
+        /// <summary>Failures posted in the open transaction, handed to its preprocessor at commit.</summary>
+        internal List<FailureMessage> PostedFailures { get; } = new List<FailureMessage>();
+
+        /// <summary>The document's display units (stand-in: imperial until a model sets others).</summary>
+        private Units units = new Units(UnitSystem.Imperial);
+        public Units GetUnits() => units;
+        public void SetUnits(Units newUnits) { CheckModifiable(); units = newUnits; }
+        public FailureMessageKey PostFailure(FailureMessage failure)
+        {
+            CheckModifiable();
+            PostedFailures.Add(failure);
+            return new FailureMessageKey();
+        }
     }
 }
