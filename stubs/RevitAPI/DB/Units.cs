@@ -61,6 +61,16 @@ namespace Autodesk.Revit.DB
 
         internal static Row ForUnit(ForgeTypeId unit) => Rows.FirstOrDefault(r => r.Unit == unit)
             ?? throw new Exceptions.ArgumentException("The unit is not a valid unit.");
+
+        /// <summary>Current (internal unit: amperes) and the fractional length units.</summary>
+        static UnitTable()
+        {
+            Rows.Add(new Row { Unit = UnitTypeId.Amperes, Spec = SpecTypeId.Current, Symbol = SymbolTypeId.Amp, PerInternal = 1, Label = "A" });
+            Rows.Add(new Row { Unit = UnitTypeId.Milliamperes, Spec = SpecTypeId.Current, Symbol = SymbolTypeId.MA, PerInternal = 1000, Label = "mA" });
+            Rows.Add(new Row { Unit = UnitTypeId.Kiloamperes, Spec = SpecTypeId.Current, Symbol = SymbolTypeId.KA, PerInternal = 0.001, Label = "kA" });
+            Rows.Add(new Row { Unit = UnitTypeId.FeetFractionalInches, Spec = SpecTypeId.Length, Symbol = new ForgeTypeId(), PerInternal = 1, Label = "" });
+            Rows.Add(new Row { Unit = UnitTypeId.FractionalInches, Spec = SpecTypeId.Length, Symbol = new ForgeTypeId(), PerInternal = 12, Label = "" });
+        }
     }
 
     public partial class FormatOptions
@@ -86,6 +96,7 @@ namespace Autodesk.Revit.DB
             bool metric = unitSystem == UnitSystem.Metric;
             options[SpecTypeId.Length] = new FormatOptions(metric ? UnitTypeId.Millimeters : UnitTypeId.Feet) { Accuracy = metric ? 1 : 0.01 };
             options[SpecTypeId.Area] = new FormatOptions(metric ? UnitTypeId.SquareMeters : UnitTypeId.SquareFeet);
+            options[SpecTypeId.Current] = new FormatOptions(UnitTypeId.Amperes);
         }
 
         public FormatOptions GetFormatOptions(ForgeTypeId specTypeId) => options.TryGetValue(specTypeId, out var fo) ? fo
