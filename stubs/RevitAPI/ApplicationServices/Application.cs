@@ -15,5 +15,15 @@ namespace Autodesk.Revit.ApplicationServices
 
         internal void AddDocument(Document d) => documents.Add(d);
         internal void RemoveDocument(Document d) => documents.Remove(d);
+
+        /// <summary>Raised for every transaction committed with failures, after its own preprocessor.</summary>
+        public event System.EventHandler<Autodesk.Revit.DB.Events.FailuresProcessingEventArgs> FailuresProcessing;
+
+        internal FailureProcessingResult OnFailuresProcessing(FailuresAccessor accessor)
+        {
+            var args = new Autodesk.Revit.DB.Events.FailuresProcessingEventArgs(accessor);
+            FailuresProcessing?.Invoke(this, args);
+            return args.GetProcessingResult();
+        }
     }
 }

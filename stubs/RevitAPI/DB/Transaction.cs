@@ -61,6 +61,8 @@ namespace Autodesk.Revit.DB
             var accessor = new FailuresAccessor(document.PostedFailures);
             document.PostedFailures.Clear();
             var result = failureOptions.Preprocessor?.PreprocessFailures(accessor) ?? FailureProcessingResult.Continue;
+            if (result == FailureProcessingResult.Continue && document.Application != null)
+                result = document.Application.OnFailuresProcessing(accessor);
             bool error = accessor.Remaining.Any(m => m.Severity >= FailureSeverity.Error);
             return End(result == FailureProcessingResult.ProceedWithRollBack || error ? TransactionStatus.RolledBack : TransactionStatus.Committed);
         }

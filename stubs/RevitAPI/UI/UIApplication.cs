@@ -42,6 +42,19 @@ namespace Autodesk.Revit.UI
         }
 
         internal void PostToRevitThread(System.Action work) => revitQueue.Add(work);
+
+        public event System.EventHandler<Events.DialogBoxShowingEventArgs> DialogBoxShowing;
+
+        /// <summary>
+        /// Stand-in: Revit shows one of its own dialogs. A DialogBoxShowing handler may answer it;
+        /// otherwise the user's answer is the one given (no window opens here).
+        /// </summary>
+        public int ShowRevitDialog(string dialogId, string message, int userAnswer)
+        {
+            var args = new Events.TaskDialogShowingEventArgs(dialogId, message);
+            DialogBoxShowing?.Invoke(this, args);
+            return args.Override ?? userAnswer;
+        }
     }
 
     public partial class UIDocument
