@@ -115,5 +115,19 @@ namespace Autodesk.Revit.DB
             PostedFailures.Add(failure);
             return new FailureMessageKey();
         }
+        /// <summary>stand-in: how many times the document was synchronized with central</summary>
+        public int SynchronizationCount { get; private set; }
+
+        /// <summary>Stand-in: there is no central model; synchronizing gives back what the options say and counts.</summary>
+        public void SynchronizeWithCentral(TransactWithCentralOptions transactOptions, SynchronizeWithCentralOptions syncOptions)
+        {
+            if (!IsWorkshared) throw new Exceptions.InvalidOperationException("The document is not workshared.");
+            if (IsModifiable) throw new Exceptions.InvalidOperationException("A transaction is open.");
+            string user = Application?.Username ?? "";
+            if (syncOptions?.Relinquish?.RelinquishEverything == true)
+                foreach (var e in AllElements)
+                    if (e.WorksharingOwner == user) e.WorksharingOwner = "";
+            SynchronizationCount++;
+        }
     }
 }

@@ -55,6 +55,9 @@ namespace Autodesk.Revit.UI
             DialogBoxShowing?.Invoke(this, args);
             return args.Override ?? userAnswer;
         }
+
+        /// <summary>the handle of Revit's main window (stand-in: no window, so zero unless set)</summary>
+        public System.IntPtr MainWindowHandle { get; set; } = System.IntPtr.Zero;
     }
 
     public partial class UIDocument
