@@ -230,7 +230,7 @@ namespace ZallaNix
         public static void SetFamilyType(Document famDoc, string sTypeName)
         {
             FamilyManager fm = famDoc.FamilyManager;
-            FamilyType type = fm?.Types.FirstOrDefault(t => t.Name == sTypeName);
+            FamilyType type = fm?.Types.Cast<FamilyType>().FirstOrDefault(t => t.Name == sTypeName);
             if (type != null && fm.CurrentType != type)
                 fm.CurrentType = type;
         }

@@ -5,11 +5,5 @@ namespace Autodesk.Revit.DB
     {
         public FamilyType(string name) { Name = name ?? ""; }
         public string Name { get; set; }
-
-        internal readonly System.Collections.Generic.Dictionary<FamilyParameter, object> values = new System.Collections.Generic.Dictionary<FamilyParameter, object>();
-        public bool HasValue(FamilyParameter p) => values.ContainsKey(p);
-        public double? AsDouble(FamilyParameter p) => values.TryGetValue(p, out var v) && p.StorageType == StorageType.Double ? System.Convert.ToDouble(v) : (double?)null;
-        public int? AsInteger(FamilyParameter p) => values.TryGetValue(p, out var v) && p.StorageType == StorageType.Integer ? System.Convert.ToInt32(v) : (int?)null;
-        public string AsString(FamilyParameter p) => values.TryGetValue(p, out var v) && p.StorageType == StorageType.String ? (string)v : null;
     }
 }
