@@ -6,6 +6,7 @@ using Autodesk.Revit.UI;
 using Newtonsoft.Json.Linq;
 using ZallaNix.UIForm;
 using ZallaNix.Utilities.Extensions;
+using MCPErrorCode = ZallaNix.MCP.JsonRpcErrors;
 
 namespace ZallaNix.MCP.PanelEditFire {
 
@@ -53,7 +54,7 @@ namespace ZallaNix.MCP.PanelEditFire {
             using (report = new McpWriteScope(uidoc.Application, 1)) {
             using (new DMUtil.WorkeshareCaches()) {
             using (new OneLineDiagram.Caches()) {
-            using (new DistributionEquipment.Caches(readOnly: true)) {
+            using (new DistributionEquipment.Caches(true)) {
             using (new ElementInfo.FamilyInfoCache()) {
                 foreach (FamilyInstance fi in resolved) {
                     // Ids past maxResults are not described; the collection reports the overflow
@@ -135,7 +136,7 @@ namespace ZallaNix.MCP.PanelEditFire {
             using (SuppressRevitDialogs dialogScope = new(uidoc.Application, 1))
             using (new DMUtil.WorkeshareCaches()) {
             using (new OneLineDiagram.Caches()) {
-            using (new DistributionEquipment.Caches(readOnly: true)) {
+            using (new DistributionEquipment.Caches(true)) {
             using (new ElementInfo.FamilyInfoCache()) {
                 using TransactionGroup group = new(doc, "Set panels (MCP)");
                 group.Start();
