@@ -5,5 +5,6 @@ namespace Autodesk.Revit.DB
     {
         public FamilyType(string name) { Name = name ?? ""; }
         public string Name { get; set; }
+
     }
 }
