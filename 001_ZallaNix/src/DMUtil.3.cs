@@ -345,6 +345,48 @@ namespace ZallaNix
 
         #endregion
 
+        #region Project options
+
+        /// <summary>
+        /// The text note type named by a project option, or InvalidElementId when the option is
+        /// empty or names no text note type.
+        /// </summary>
+        public static ElementId GetTextNoteTypeId(string sOptionName, Document doc)
+        {
+            string sName = ElementInfo.GetDocumentInfo(doc).GetString(sOptionName);
+            if (string.IsNullOrEmpty(sName))
+                return ElementId.InvalidElementId;
+            Element type = new FilteredElementCollector(doc).OfClass(typeof(TextNoteType)).ToElements()
+                .FirstOrDefault(t => t.Name == sName);
+            return type?.Id ?? ElementId.InvalidElementId;
+        }
+
+        /// <summary>
+        /// The line style (a projection style under Lines) named by a project option, or null when
+        /// the option is empty or names no line style.
+        /// </summary>
+        public static GraphicsStyle GetLineType(string sOptionName, Document doc)
+        {
+            string sName = ElementInfo.GetDocumentInfo(doc).GetString(sOptionName);
+            if (string.IsNullOrEmpty(sName))
+                return null;
+            return new FilteredElementCollector(doc).OfClass(typeof(GraphicsStyle)).ToElements()
+                .OfType<GraphicsStyle>()
+                .FirstOrDefault(s => s.Name == sName
+                    && s.GraphicsStyleType == GraphicsStyleType.Projection
+                    && s.GraphicsStyleCategory?.Parent?.BuiltInCategory == BuiltInCategory.OST_Lines);
+        }
+
+        /// <summary>
+        /// Notes in the add-in's log that a project was brought up to a schema version.
+        /// </summary>
+        public static void LogSchemaVersion(Document doc, int iVersion)
+        {
+            DesktopLog.Log("Project '" + doc.Title + "' updated to schema version " + iVersion.ToString(CultureInfo.InvariantCulture) + ".");
+        }
+
+        #endregion
+
         #region Worksharing
 
         /// <summary>

@@ -9,5 +9,8 @@ namespace Autodesk.Revit.DB
         public ElementId Id { get; }
         public override bool Equals(object obj) => obj is Category c && c.BuiltInCategory == BuiltInCategory;
         public override int GetHashCode() => BuiltInCategory.GetHashCode();
+
+        /// <summary>the category a subcategory (such as a line style under Lines) belongs to; null for a top category</summary>
+        public Category Parent { get; set; }
     }
 }
