@@ -230,7 +230,7 @@ namespace ZallaNix
         public static void SetFamilyType(Document famDoc, string sTypeName)
         {
             FamilyManager fm = famDoc.FamilyManager;
-            FamilyType type = fm?.Types.FirstOrDefault(t => t.Name == sTypeName);
+            FamilyType type = fm?.Types.Cast<FamilyType>().FirstOrDefault(t => t.Name == sTypeName);
             if (type != null && fm.CurrentType != type)
                 fm.CurrentType = type;
         }
@@ -341,6 +341,48 @@ namespace ZallaNix
         public static void CopySharedAndFamilyParameters(FamilyInstance fiTo, FamilyInstance fiFrom)
         {
             RestoreSharedAndFamilyParameters(fiTo, SaveSharedAndFamilyParameters(fiFrom));
+        }
+
+        #endregion
+
+        #region Project options
+
+        /// <summary>
+        /// The text note type named by a project option, or InvalidElementId when the option is
+        /// empty or names no text note type.
+        /// </summary>
+        public static ElementId GetTextNoteTypeId(string sOptionName, Document doc)
+        {
+            string sName = ElementInfo.GetDocumentInfo(doc).GetString(sOptionName);
+            if (string.IsNullOrEmpty(sName))
+                return ElementId.InvalidElementId;
+            Element type = new FilteredElementCollector(doc).OfClass(typeof(TextNoteType)).ToElements()
+                .FirstOrDefault(t => t.Name == sName);
+            return type?.Id ?? ElementId.InvalidElementId;
+        }
+
+        /// <summary>
+        /// The line style (a projection style under Lines) named by a project option, or null when
+        /// the option is empty or names no line style.
+        /// </summary>
+        public static GraphicsStyle GetLineType(string sOptionName, Document doc)
+        {
+            string sName = ElementInfo.GetDocumentInfo(doc).GetString(sOptionName);
+            if (string.IsNullOrEmpty(sName))
+                return null;
+            return new FilteredElementCollector(doc).OfClass(typeof(GraphicsStyle)).ToElements()
+                .OfType<GraphicsStyle>()
+                .FirstOrDefault(s => s.Name == sName
+                    && s.GraphicsStyleType == GraphicsStyleType.Projection
+                    && s.GraphicsStyleCategory?.Parent?.BuiltInCategory == BuiltInCategory.OST_Lines);
+        }
+
+        /// <summary>
+        /// Notes in the add-in's log that a project was brought up to a schema version.
+        /// </summary>
+        public static void LogSchemaVersion(Document doc, int iVersion)
+        {
+            DesktopLog.Log("Project '" + doc.Title + "' updated to schema version " + iVersion.ToString(CultureInfo.InvariantCulture) + ".");
         }
 
         #endregion
