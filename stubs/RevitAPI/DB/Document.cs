@@ -99,10 +99,7 @@ namespace Autodesk.Revit.DB
         private FamilyManager familyManager;
         /// <summary>the family's types and parameters; null in a project document</summary>
         public FamilyManager FamilyManager => IsFamilyDocument ? familyManager ??= new FamilyManager(this) : null;
-        private FamilyManager familyManager;
         private Family ownerFamily;
-        /// <summary>the types and parameters of the family a family document edits (null in a project)</summary>
-        public FamilyManager FamilyManager => IsFamilyDocument ? familyManager ??= new FamilyManager() : null;
         /// <summary>the family a family document edits (null in a project)</summary>
         public Family OwnerFamily => IsFamilyDocument ? ownerFamily ??= AddElement(new Family { Name = Title }) : null;
         /// <summary>Failures posted in the open transaction, handed to its preprocessor at commit.</summary>

@@ -1,5 +1,4 @@
 // Stand-in for the Revit API (not Autodesk's code): the types and parameters of the family edited in a family document.
-// Stand-in for the Revit API (not Autodesk's code): the types and parameters of the family a family document edits.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -18,20 +17,8 @@ namespace Autodesk.Revit.DB
         public Definition Definition { get; }
         public StorageType StorageType { get; }
         public bool IsInstance { get; }
-        public FamilyParameter(Definition definition, StorageType storageType) { Definition = definition; StorageType = storageType; }
-        public Definition Definition { get; }
-        public StorageType StorageType { get; }
         public bool IsShared => Definition is ExternalDefinition;
         public Guid GUID => Definition is ExternalDefinition d ? d.GUID : throw new Exceptions.InvalidOperationException("Not a shared parameter.");
-    }
-
-    public partial class FamilyTypeSet : IEnumerable
-    {
-        private readonly List<FamilyType> items;
-        internal FamilyTypeSet(IEnumerable<FamilyType> items) { this.items = items.ToList(); }
-        public int Size => items.Count;
-        public bool IsEmpty => items.Count == 0;
-        public IEnumerator GetEnumerator() => items.GetEnumerator();
     }
 
     public partial class FamilyManager
@@ -90,29 +77,6 @@ namespace Autodesk.Revit.DB
             document.RecordUndo(() => { if (had) t.values[parameter] = old; else t.values.Remove(parameter); });
             t.values[parameter] = value;
         }
-        internal readonly List<FamilyParameter> parameters = new List<FamilyParameter>();
-        internal readonly List<FamilyType> types = new List<FamilyType>();
-
-        public FamilyTypeSet Types => new FamilyTypeSet(types);
-        public FamilyType CurrentType { get; set; }
-        public IList<FamilyParameter> GetParameters() => parameters.ToList();
-        public FamilyParameter get_Parameter(string name) => parameters.FirstOrDefault(p => p.Definition.Name == name);
         public FamilyParameter get_Parameter(Guid guid) => parameters.FirstOrDefault(p => p.IsShared && p.GUID == guid);
-
-        /// <summary>Adds a parameter and a type to the family (stand-in: how a family gets its parameters and types).</summary>
-        public FamilyParameter AddParameter(FamilyParameter p) { parameters.Add(p); return p; }
-        public FamilyType AddType(FamilyType t) { types.Add(t); CurrentType ??= t; return t; }
-    }
-
-    public partial class FamilyType
-    {
-        internal readonly Dictionary<FamilyParameter, object> values = new Dictionary<FamilyParameter, object>();
-
-        /// <summary>Sets the type's value of a parameter (stand-in: how a family type gets its values).</summary>
-        public void SetValue(FamilyParameter p, object value) => values[p] = value;
-        public bool HasValue(FamilyParameter p) => p != null && values.ContainsKey(p);
-        public string AsString(FamilyParameter p) => p != null && values.TryGetValue(p, out var v) && p.StorageType == StorageType.String ? (string)v : null;
-        public double? AsDouble(FamilyParameter p) => p != null && values.TryGetValue(p, out var v) && p.StorageType == StorageType.Double ? Convert.ToDouble(v) : null;
-        public int? AsInteger(FamilyParameter p) => p != null && values.TryGetValue(p, out var v) && p.StorageType == StorageType.Integer ? Convert.ToInt32(v) : null;
     }
 }
