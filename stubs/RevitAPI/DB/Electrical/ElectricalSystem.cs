@@ -3,6 +3,8 @@ using System.Linq;
 
 namespace Autodesk.Revit.DB.Electrical
 {
+    public enum CircuitType { Circuit, Spare, Space }
+
     public enum ElectricalSystemType { UndefinedSystemType, Data, PowerCircuit, Telephone, Security, FireAlarm, NurseCall, Controls, Communication, PowerBalanced, PowerUnBalanced }
 
     public partial class ElectricalSystem : MEPSystem
@@ -29,5 +31,10 @@ namespace Autodesk.Revit.DB.Electrical
                 if (!members.Contains(e)) { members.Add(e); Document?.RecordUndo(() => members.Remove(e)); JoinConnector(e, SystemType); }
             return true;
         }
+
+        /// <summary>the circuit's voltage, its kind and its first slot on the panel (stand-in: set by whoever builds the model)</summary>
+        public double Voltage { get; set; }
+        public CircuitType CircuitType { get; set; } = CircuitType.Circuit;
+        public int StartSlot { get; set; }
     }
 }
