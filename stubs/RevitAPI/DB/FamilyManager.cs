@@ -78,5 +78,19 @@ namespace Autodesk.Revit.DB
             t.values[parameter] = value;
         }
         public FamilyParameter get_Parameter(Guid guid) => parameters.FirstOrDefault(p => p.IsShared && p.GUID == guid);
+        public IList<FamilyParameter> GetParameters() => parameters.ToList();
+        public FamilyParameter get_Parameter(Guid guid) => parameters.FirstOrDefault(p => p.IsShared && p.GUID == guid);
+    }
+
+    public partial class FamilyType
+    {
+        internal readonly Dictionary<FamilyParameter, object> values = new Dictionary<FamilyParameter, object>();
+
+        /// <summary>Sets the type's value of a parameter (stand-in: how a family type gets its values).</summary>
+        public void SetValue(FamilyParameter p, object value) => values[p] = value;
+        public bool HasValue(FamilyParameter p) => p != null && values.ContainsKey(p);
+        public string AsString(FamilyParameter p) => p != null && values.TryGetValue(p, out var v) && p.StorageType == StorageType.String ? (string)v : null;
+        public double? AsDouble(FamilyParameter p) => p != null && values.TryGetValue(p, out var v) && p.StorageType == StorageType.Double ? Convert.ToDouble(v) : null;
+        public int? AsInteger(FamilyParameter p) => p != null && values.TryGetValue(p, out var v) && p.StorageType == StorageType.Integer ? Convert.ToInt32(v) : null;
     }
 }
