@@ -77,7 +77,6 @@ namespace Autodesk.Revit.DB
             document.RecordUndo(() => { if (had) t.values[parameter] = old; else t.values.Remove(parameter); });
             t.values[parameter] = value;
         }
-        public FamilyParameter get_Parameter(Guid guid) => parameters.FirstOrDefault(p => p.IsShared && p.GUID == guid);
         public IList<FamilyParameter> GetParameters() => parameters.ToList();
         public FamilyParameter get_Parameter(Guid guid) => parameters.FirstOrDefault(p => p.IsShared && p.GUID == guid);
     }
