@@ -15,5 +15,17 @@ namespace Autodesk.Revit.ApplicationServices
 
         internal void AddDocument(Document d) => documents.Add(d);
         internal void RemoveDocument(Document d) => documents.Remove(d);
+
+        /// <summary>Stand-in: how a file becomes a document, set by the example host or a test; unset, the file opens as an empty document.</summary>
+        public System.Func<Application, string, Document> DocumentOpener { get; set; }
+
+        public Document OpenDocumentFile(string fileName)
+        {
+            if (!System.IO.File.Exists(fileName)) throw new Exceptions.FileNotFoundException("The file does not exist: " + fileName);
+            Document doc = DocumentOpener?.Invoke(this, fileName)
+                ?? new Document(this, System.IO.Path.GetFileNameWithoutExtension(fileName), fileName.EndsWith(".rfa", System.StringComparison.OrdinalIgnoreCase));
+            doc.PathName = fileName;
+            return doc;
+        }
     }
 }

@@ -87,5 +87,11 @@ namespace Autodesk.Revit.DB
 
         public void Dispose() { }
         public override string ToString() => Title;
+
+        /// <summary>True once a change has been made since the document was opened or last saved.</summary>
+        public bool IsModified => UndoMark != savedUndoMark;
+        private int savedUndoMark;
+        /// <summary>Marks the document as saved (stand-in: nothing is written, the model stays in memory).</summary>
+        public void Save() => savedUndoMark = UndoMark;
     }
 }

@@ -25,7 +25,7 @@ namespace ZallaNix.Utilities.Shared
                 try
                 {
                     Reference r = uidoc.Selection.PickObject(ObjectType.Element, "Select the device or panel whose family you want to edit");
-                    fi = doc.GetElement(r) as FamilyInstance;
+                    fi = doc.GetElement(r.ElementId) as FamilyInstance;
                 }
                 catch (Autodesk.Revit.Exceptions.OperationCanceledException)
                 {
