@@ -93,6 +93,7 @@ namespace Autodesk.Revit.DB
         private int savedUndoMark;
         /// <summary>Marks the document as saved (stand-in: nothing is written, the model stays in memory).</summary>
         public void Save() => savedUndoMark = UndoMark;
+
         /// <summary>Opens a copy of the family's document for editing; not while a transaction is open.</summary>
         public Document EditFamily(Family family)
         {
