@@ -37,7 +37,7 @@ namespace ZallaNix.UIForm
             }
             DataContext = viewModel;
             FocusOnGroupGrid();
-            Utils.WPFUtil.SetRevitAsOwner(this);
+            WPFUtil.SetRevitAsOwner(this);
         }
 
         private void BtnCancel_Click(object sender, RoutedEventArgs e)
