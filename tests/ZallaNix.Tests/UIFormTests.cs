@@ -1,7 +1,13 @@
+using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
+using Autodesk.Revit.ApplicationServices;
+using Autodesk.Revit.DB;
 using Xunit;
+using ZallaNix.Customization;
 using ZallaNix.UIForm;
+using ZallaNix.Utilities.ProjectIterator;
 
 namespace ZallaNix.Tests
 {
@@ -24,6 +30,73 @@ namespace ZallaNix.Tests
             Assert.False(vm.HasErrors);
             Assert.Null(vm.GetErrors(nameof(RenameViewModel.TextName)));
             Assert.Equal(new[] { "TextName", "TextName" }, changed);
+        }
+
+        [Fact]
+        public void UserOptionsAreStoredOnlyWhenTheDialogIsAccepted()
+        {
+            UserOptions.McpReadOnly = false;
+            var model = new UserOptionsFireModel();
+            new UserOptionsFireViewModel(model).McpReadOnly = true;
+            Assert.False(UserOptions.McpReadOnly);
+
+            model.Save();
+            Assert.True(UserOptions.McpReadOnly);
+            UserOptions.McpReadOnly = false;
+        }
+
+        // a job that changes every project it is given; the dry run discards what it did
+        public class AddElementJob : IProjectIteratorExecutable, IProjectIteratorPreExecutable
+        {
+            public bool CanExecute(string filePath) => !filePath.EndsWith("skip.rvt");
+            public bool SaveIfNotModified() => false;
+            public void Execute(Document doc)
+            {
+                if (doc.Title == "broken") throw new InvalidOperationException("cannot read");
+                using (var t = new Transaction(doc, "Change"))
+                {
+                    t.Start();
+                    doc.AddElement(new Element());
+                    t.Commit();
+                }
+            }
+        }
+
+        public class AddElementDryRun : AddElementJob, IProjectIteratorDiscardChanges { }
+
+        [Fact]
+        public void ProjectIteratorSavesChangedFilesUnlessTheJobDiscardsAndGoesOnAfterAFailure()
+        {
+            string folder = Path.Combine(Path.GetTempPath(), "iterator-" + Guid.NewGuid());
+            Directory.CreateDirectory(folder);
+            foreach (string f in new[] { "a.rvt", "broken.rvt", "skip.rvt", "notes.txt" })
+                File.WriteAllText(Path.Combine(folder, f), "");
+            try
+            {
+                var app = new Application();
+                var vm = new ProjectIteratorViewModel(new Document(app, "Active"));
+                Assert.Contains(typeof(FamilyLibraryCopier), vm.Jobs);
+                vm.FolderPath = folder;
+
+                vm.SelectedJob = typeof(AddElementJob);
+                vm.Run();
+                Assert.Equal(new[]
+                {
+                    "Saved: " + Path.Combine(folder, "a.rvt"),
+                    "Failed: " + Path.Combine(folder, "broken.rvt") + ": cannot read",
+                    "Done."
+                }, vm.Log);
+
+                vm.Log.Clear();
+                vm.SelectedJob = typeof(AddElementDryRun);
+                vm.Run();
+                Assert.StartsWith("Not saved: ", vm.Log[0]);
+                Assert.Single(app.Documents);
+            }
+            finally
+            {
+                Directory.Delete(folder, true);
+            }
         }
     }
 }

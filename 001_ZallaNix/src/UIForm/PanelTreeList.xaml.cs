@@ -16,10 +16,7 @@ namespace ZallaNix.UIForm
 
         private void Tree_SelectedItemChanged(object sender, RoutedPropertyChangedEventArgs<object> e)
         {
-            if (e.NewValue is PanelTreeItem item)
-            {
-                list.SelectedValue = item.Id;
-            }
+            list.SelectedValue = tree.SelectedValue;
         }
 
         /// <summary>

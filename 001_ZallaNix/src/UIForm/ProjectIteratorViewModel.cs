@@ -25,13 +25,28 @@ namespace ZallaNix.UIForm
         {
             _app = doc.Application;
             // Every job class with a parameterless constructor is offered.
-            Jobs = typeof(IProjectIteratorExecutable).Assembly.GetTypes()
+            Jobs = LoadableTypes()
                 .Where(t => !t.IsAbstract && typeof(IProjectIteratorExecutable).IsAssignableFrom(t) && t.GetConstructor(Type.EmptyTypes) != null)
                 .OrderBy(t => t.Name)
                 .ToList();
             SelectedJob = Jobs.FirstOrDefault();
             _folderPath = DMUtil.RegGetStr(RegFolder);
             Run_Click = new RelayCommand(o => Run());
+        }
+
+        /// <summary>
+        /// The add-in's types; a type that cannot be loaded (its assembly is missing) is left out.
+        /// </summary>
+        private static IEnumerable<Type> LoadableTypes()
+        {
+            try
+            {
+                return typeof(IProjectIteratorExecutable).Assembly.GetTypes();
+            }
+            catch (System.Reflection.ReflectionTypeLoadException e)
+            {
+                return e.Types.Where(t => t != null);
+            }
         }
 
         public List<Type> Jobs { get; }
