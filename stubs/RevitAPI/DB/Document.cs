@@ -88,6 +88,12 @@ namespace Autodesk.Revit.DB
         public void Dispose() { }
         public override string ToString() => Title;
 
+        /// <summary>True once a change has been made since the document was opened or last saved.</summary>
+        public bool IsModified => UndoMark != savedUndoMark;
+        private int savedUndoMark;
+        /// <summary>Marks the document as saved (stand-in: nothing is written, the model stays in memory).</summary>
+        public void Save() => savedUndoMark = UndoMark;
+
         /// <summary>Opens a copy of the family's document for editing; not while a transaction is open.</summary>
         public Document EditFamily(Family family)
         {
