@@ -5,7 +5,6 @@ using System.Collections.Generic;
 using ZallaNix;
 using System.Linq;
 #if REVIT2022 || REVIT2024 || REVIT2025
-using Alternative_Forms_UI;
 #else
 #endif
 
