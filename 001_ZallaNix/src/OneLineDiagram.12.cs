@@ -971,7 +971,7 @@ namespace ZallaNix
             bool endVertical,
             EndSecondaryDirection endDirection,
             bool bForceEnd,
-            int depth)
+            int depth = 0)
         {
             return FindClearPath(
                 p1,

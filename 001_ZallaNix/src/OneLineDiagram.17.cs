@@ -588,7 +588,7 @@ namespace ZallaNix
                                         ElementTransformUtils.RotateElement(fiFeederSegment.Document, tag.Id, Line.CreateBound(p1, new XYZ(p1.X, p1.Y, 10)), angle2 - angle1);
                                     }
                                 }
-                                SetVertical(fiFeederSegment);
+                                SetVertical(fiFeederSegment, trans);
                             }
 
                             if (paramSymbol != null)
@@ -626,7 +626,7 @@ namespace ZallaNix
                 trans.Start();
                 LinkNewGraphicToDistributionEquipmentImpl(fiModel);
 
-                InitOneLineInstance(fiOneLineDiagram, fiModel, GroupId, File);
+                InitOneLineInstance(fiOneLineDiagram, fiModel, GroupId, File, true);
 
                 TransferData(fiModel, fiOneLineDiagram, true);
                 trans.Commit();

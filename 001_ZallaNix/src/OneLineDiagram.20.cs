@@ -217,7 +217,7 @@ namespace ZallaNix
                                     // If every remaining entry was null or deleted, closest stays
                                     // null and InsertFeeder and TransferData receive null. The
                                     // list shrinks each pass either way, so the loop still ends.
-                                    InsertFeeder(upstreamOL, closest, false, newSys, false, false, false, view: vw);
+                                    InsertFeeder(upstreamOL, closest, false, newSys, false, false, false, vw);
                                     using (Transaction transaction = new Transaction(doc, "trans"))
                                     {
                                         transaction.Start();
@@ -230,7 +230,7 @@ namespace ZallaNix
                         }
                         else
                         {
-                            InsertFeeder(upstreamOL, downstreamOL, false, newSys, false, false, false, view: vw);
+                            InsertFeeder(upstreamOL, downstreamOL, false, newSys, false, false, false, vw);
                             using (Transaction transaction = new Transaction(doc, "trans"))
                             {
                                 transaction.Start();
@@ -327,7 +327,7 @@ namespace ZallaNix
                     }
                 }
 
-                symbol = LoadFamily(doc, name, typeName, "", true);
+                symbol = LoadFamily(doc, name, typeName, "", true, true);
                 if (symbol is null || !symbol.IsValidObject)
                 {
                     tg.RollBack();
@@ -423,7 +423,7 @@ namespace ZallaNix
                     }
                 }
 
-                symbol = LoadFamily(doc, name, typeName, "", true);
+                symbol = LoadFamily(doc, name, typeName, "", true, true);
                 if (symbol is null || !symbol.IsValidObject)
                 {
                     tg.RollBack();

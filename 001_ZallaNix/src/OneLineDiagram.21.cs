@@ -268,7 +268,7 @@ namespace ZallaNix
                             InitializeLine(ifiSegment, oneLineDownstreamDevice, oneLineUpstreamDevice, eSystem, deviceIdDownstream, numWires, viewActive);
                         else
                             InitializeBranchCircuitLine(ifiSegment, oneLineUpstreamDevice, oneLineDownstreamDevice, eSystem, viewActive);
-                        SetIsDefaultSegment(ifiSegment, true);
+                        SetIsDefaultSegmentTrue(ifiSegment);
                         createdSegments.Add(ifiSegment);
                     }
                     tx.CommitIfStarted(doc, started2);

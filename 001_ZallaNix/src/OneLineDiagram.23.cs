@@ -258,7 +258,7 @@ namespace ZallaNix
                                 }
                                 // Data is transferred to every editable segment, including those
                                 // whose type already matched.
-                                TransferData(es, fi, displayErrors: false);
+                                TransferData(es, fi, false);
                             }
                             trans.CommitIfStarted(((Element)es.BaseEquipment).Document, startedTrans);
                         }

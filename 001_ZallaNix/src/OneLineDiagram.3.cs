@@ -17,7 +17,7 @@ namespace ZallaNix
         /// symbol and from the model element. A null circuit matches segments of any circuit.
         /// Either instance may be null, and that side is then skipped.
         /// </summary>
-        public static void DeleteFeeder(FamilyInstance fiDownstreamOneLine, FamilyInstance fiDownstreamModel, ElementId idViewOneLine, int iConnectionNumber, ElectricalSystem circuit)
+        public static void DeleteFeeder(FamilyInstance fiDownstreamOneLine, FamilyInstance fiDownstreamModel, ElementId idViewOneLine, int iConnectionNumber, ElectricalSystem circuit = null)
         {
             if (fiDownstreamOneLine != null)    // from oneline to model
             {

@@ -753,7 +753,7 @@ namespace ZallaNix
         /// <returns>The InsertFeederReturn struct will be the return value.</returns>
         public static InsertFeederReturn InsertFeeder(FamilyInstance panelUpstream, FamilyInstance panelDownstream,
             bool panelDownstreamFixed, ElectricalSystem feederCircuit, bool bRiser, bool favorToAbove,
-            bool favorToRight, View viewOneLine, List<BoundingBoxXYZ> overlapBoxes, List<InsertFeederIdSegmentInfo> feederIdInfoList)
+            bool favorToRight, View viewOneLine, List<BoundingBoxXYZ> overlapBoxes = null, List<InsertFeederIdSegmentInfo> feederIdInfoList = null)
         {
             // Passes null for sibling feeder segments.
             return InsertFeeder(panelUpstream, panelDownstream, panelDownstreamFixed, feederCircuit, bRiser, favorToAbove,

@@ -12,6 +12,11 @@ namespace Autodesk.Revit.DB
         public Electrical.ElectricalSystemType ElectricalSystemType { get; set; } = Electrical.ElectricalSystemType.FireAlarm;
         public Element Owner { get; internal set; }
         public XYZ Origin { get; set; } = XYZ.Zero;
+        public string Description { get; set; } = "";
+        /// <summary>The connectors this one is joined to.</summary>
+        public ConnectorSet AllRefs { get; } = new ConnectorSet();
+        /// <summary>Joins the two connectors (stand-in: how a model is built).</summary>
+        public void ConnectTo(Connector other) { AllRefs.Insert(other); other.AllRefs.Insert(this); }
     }
 
     public partial class ConnectorSet : IEnumerable
@@ -27,6 +32,8 @@ namespace Autodesk.Revit.DB
     {
         public Element Owner { get; internal set; }
         public ConnectorSet Connectors { get; } = new ConnectorSet();
+        /// <summary>Stand-in: adds a connector to the instance (how a model is built).</summary>
+        public Connector Add(Connector c) { c.Owner = Owner; Connectors.Insert(c); return c; }
     }
 
     public partial class MEPModel

@@ -21,5 +21,9 @@ namespace Autodesk.Revit.DB
 
         public static bool operator ==(ElementId a, ElementId b) => a is null ? b is null : a.Equals(b);
         public static bool operator !=(ElementId a, ElementId b) => !(a == b);
+        public static bool operator <(ElementId a, ElementId b) => a.Value < b.Value;
+        public static bool operator >(ElementId a, ElementId b) => a.Value > b.Value;
+        public static bool operator <=(ElementId a, ElementId b) => a.Value <= b.Value;
+        public static bool operator >=(ElementId a, ElementId b) => a.Value >= b.Value;
     }
 }

@@ -12,5 +12,6 @@ namespace Autodesk.Revit.DB
         public static bool operator ==(ForgeTypeId a, ForgeTypeId b) => a is null ? b is null : a.Equals(b);
         public static bool operator !=(ForgeTypeId a, ForgeTypeId b) => !(a == b);
         public override string ToString() => TypeId;
+        public bool IsValidObject => true;
     }
 }

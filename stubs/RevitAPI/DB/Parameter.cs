@@ -16,6 +16,9 @@ namespace Autodesk.Revit.DB
     {
         public InternalDefinition(string name, BuiltInParameter bip = BuiltInParameter.INVALID) : base(name) { BuiltInParameter = bip; }
         public BuiltInParameter BuiltInParameter { get; }
+        /// <summary>The parameter group (stand-in: set by whoever builds the model).</summary>
+        public ForgeTypeId GroupTypeId { get; set; } = new ForgeTypeId();
+        public ForgeTypeId GetGroupTypeId() => GroupTypeId;
     }
 
     public partial class ExternalDefinition : Definition

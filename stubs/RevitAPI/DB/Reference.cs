@@ -4,6 +4,7 @@ namespace Autodesk.Revit.DB
     public partial class Reference
     {
         public Reference(Element element) { ElementId = element.Id; }
+        public ElementId LinkedElementId => ElementId.InvalidElementId;
         public ElementId ElementId { get; }
     }
 }

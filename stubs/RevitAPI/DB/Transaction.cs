@@ -33,7 +33,7 @@ namespace Autodesk.Revit.DB
             return status = TransactionStatus.Started;
         }
 
-        public TransactionStatus Commit() => End(TransactionStatus.Committed);
+        public TransactionStatus Commit() => End(status == TransactionStatus.Started && PreprocessFailures(document) ? TransactionStatus.RolledBack : TransactionStatus.Committed);
         public TransactionStatus RollBack() => End(TransactionStatus.RolledBack);
 
         private TransactionStatus End(TransactionStatus to)

@@ -1,7 +1,7 @@
 // Stand-in for the Revit API (not Autodesk's code): views are elements with a scale.
 namespace Autodesk.Revit.DB
 {
-    public enum ViewType { Undefined, FloorPlan, CeilingPlan, Elevation, ThreeD, Schedule, DrawingSheet, Report, DraftingView, Legend, Section, Detail }
+    public enum ViewType { Undefined, FloorPlan, CeilingPlan, Elevation, ThreeD, Schedule, DrawingSheet, Report, DraftingView, Legend, Section, Detail, PanelSchedule }
 
     public partial class View : Element
     {

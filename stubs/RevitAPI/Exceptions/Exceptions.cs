@@ -32,3 +32,24 @@ namespace Autodesk.Revit.Exceptions
         public ArgumentException(string message) : base(message) { }
     }
 }
+
+namespace Autodesk.Revit.Exceptions
+{
+    public class InvalidObjectException : InvalidOperationException
+    {
+        public InvalidObjectException() { }
+        public InvalidObjectException(string message) : base(message) { }
+    }
+
+    public class FileNotFoundException : ApplicationException
+    {
+        public FileNotFoundException() { }
+        public FileNotFoundException(string message) : base(message) { }
+    }
+
+    public class InternalException : ApplicationException
+    {
+        public InternalException() { }
+        public InternalException(string message) : base(message) { }
+    }
+}

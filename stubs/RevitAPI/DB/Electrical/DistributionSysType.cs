@@ -10,13 +10,19 @@ namespace Autodesk.Revit.DB.Electrical
     {
         public VoltageType VoltageLineToLine { get; set; }
         public VoltageType VoltageLineToGround { get; set; }
+        public ElectricalPhase ElectricalPhase { get; set; } = ElectricalPhase.ThreePhase;
+        public int NumWires { get; set; } = 4;
+    }
+
+    public enum ElectricalPhase { SinglePhase, ThreePhase }
+
+    public partial class PanelScheduleView : View
+    {
+        /// <summary>The panel whose schedule the view shows (stand-in: set by whoever builds the model).</summary>
+        public ElementId TargetId { get; set; } = ElementId.InvalidElementId;
     }
 
     public partial class Wire : MEPCurve
-    {
-    }
-
-    public partial class WireSize
     {
     }
 }

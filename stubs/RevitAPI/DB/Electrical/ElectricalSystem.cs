@@ -9,7 +9,6 @@ namespace Autodesk.Revit.DB.Electrical
 
     public partial class ElectricalSystem : MEPSystem
     {
-        private FamilyInstance baseEquipment;
         private readonly List<ElementId> members = new List<ElementId>();
 
         public ElectricalSystemType SystemType { get; set; } = ElectricalSystemType.FireAlarm;
@@ -17,8 +16,7 @@ namespace Autodesk.Revit.DB.Electrical
         public int StartSlot { get; set; }
         public string CircuitNumber { get; set; } = "";
         public string LoadName { get; set; } = "";
-        public FamilyInstance BaseEquipment => baseEquipment;
-        public string PanelName => baseEquipment?.Name ?? "";
+        public string PanelName => BaseEquipment?.Name ?? "";
 
         /// <summary>The devices on the circuit.</summary>
         public ElementSet Elements
@@ -71,6 +69,10 @@ namespace Autodesk.Revit.DB.Electrical
         }
 
         internal bool HasMember(ElementId id) => members.Contains(id);
+
+        /// <summary>Makes a circuit of the connector's owner.</summary>
+        public static ElectricalSystem Create(Connector connector, ElectricalSystemType systemType) =>
+            Create(connector.Owner.Document, new List<ElementId> { connector.Owner.Id }, systemType);
     }
 }
 
@@ -78,6 +80,9 @@ namespace Autodesk.Revit.DB
 {
     public partial class MEPSystem : Element
     {
+        internal FamilyInstance baseEquipment;
+        /// <summary>The equipment (panel) the system starts from.</summary>
+        public FamilyInstance BaseEquipment => baseEquipment;
     }
 
     /// <summary>The MEP side of a family instance: the circuits it is on, and for a panel those it feeds.</summary>

@@ -1,0 +1,110 @@
+// Stand-in for the Revit API (not Autodesk's code): a document's settings (categories), phases, owner family, regeneration and family loading.
+using System.Collections;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+
+namespace Autodesk.Revit.DB
+{
+    public partial class Settings
+    {
+        internal Settings() { }
+        public Categories Categories { get; } = new Categories();
+    }
+
+    public partial class Categories : IEnumerable
+    {
+        private readonly List<Category> items = new List<Category>();
+        public int Size => items.Count;
+        /// <summary>Every built-in category is there in a document; it is made on first use.</summary>
+        public Category this[BuiltInCategory bic] => items.FirstOrDefault(c => c.BuiltInCategory == bic) ?? Add(new Category(bic, bic.ToString()));
+        /// <summary>Stand-in: adds a category to the document (how a model is built).</summary>
+        public Category Add(Category c) { items.Add(c); return c; }
+        public IEnumerator GetEnumerator() => items.GetEnumerator();
+    }
+
+    public partial class Category
+    {
+        public bool AllowsBoundParameters { get; set; } = true;
+        public Category Parent { get; set; }
+        public CategoryNameMap SubCategories { get; } = new CategoryNameMap();
+    }
+
+    public partial class CategoryNameMap : IEnumerable
+    {
+        private readonly List<Category> items = new List<Category>();
+        public int Size => items.Count;
+        public void Insert(Category c) => items.Add(c);
+        public IEnumerator GetEnumerator() => items.GetEnumerator();
+    }
+
+    public partial class Phase : Element
+    {
+    }
+
+    public partial class PhaseArray : IEnumerable
+    {
+        private readonly List<Phase> items = new List<Phase>();
+        public int Size => items.Count;
+        public Phase get_Item(int index) => items[index];
+        internal PhaseArray(IEnumerable<Phase> phases) { items.AddRange(phases); }
+        public IEnumerator GetEnumerator() => items.GetEnumerator();
+    }
+
+    public enum FamilyPlacementType { Invalid, OneLevelBased, OneLevelBasedHosted, TwoLevelsBased, ViewBased, WorkPlaneBased, CurveBased, CurveBasedDetail, CurveDrivenStructural, Adaptive }
+
+    public partial class Family
+    {
+        public FamilyPlacementType FamilyPlacementType { get; set; } = FamilyPlacementType.ViewBased;
+    }
+
+    public interface IFamilyLoadOptions
+    {
+        bool OnFamilyFound(bool familyInUse, out bool overwriteParameterValues);
+        bool OnSharedFamilyFound(Family sharedFamily, bool familyInUse, out FamilySource source, out bool overwriteParameterValues);
+    }
+
+    public enum FamilySource { Project, Family }
+
+    public partial class Document
+    {
+        private Settings settings;
+        public Settings Settings => settings ??= new Settings();
+        public PhaseArray Phases => new PhaseArray(AllElements.OfType<Phase>());
+        /// <summary>In a family document, the family being edited (stand-in: set by whoever opens it).</summary>
+        public Family OwnerFamily { get; set; }
+        public void Regenerate() { }
+
+        /// <summary>
+        /// Loads the family file: false when it is missing. The stand-in reads no family content; it makes a
+        /// family named after the file, with one type of the same name, or finds the one already loaded.
+        /// </summary>
+        public bool LoadFamily(string filename, out Family family) => LoadFamily(filename, null, out family);
+        public bool LoadFamily(string filename, IFamilyLoadOptions familyLoadOptions, out Family family)
+        {
+            family = null;
+            if (!File.Exists(filename)) return false;
+            CheckModifiable();
+            string name = Path.GetFileNameWithoutExtension(filename);
+            if (AllElements.OfType<Family>().Any(f => f.Name == name)) return false;
+            family = AddElement(new Family { Name = name });
+            AddElement(new FamilySymbol { Name = name, Family = family });
+            return true;
+        }
+    }
+}
+
+namespace Autodesk.Revit.ApplicationServices
+{
+    public partial class Application
+    {
+        /// <summary>Opens a document file (stand-in: an empty document titled after the file; a .rfa opens as a family document).</summary>
+        public DB.Document OpenDocumentFile(string fileName)
+        {
+            if (!File.Exists(fileName)) throw new Exceptions.FileNotFoundException("The file does not exist: " + fileName);
+            var doc = new DB.Document(this, Path.GetFileName(fileName), Path.GetExtension(fileName).ToLowerInvariant() == ".rfa") { PathName = fileName };
+            if (doc.IsFamilyDocument) doc.OwnerFamily = new DB.Family { Name = Path.GetFileNameWithoutExtension(fileName) };
+            return doc;
+        }
+    }
+}
