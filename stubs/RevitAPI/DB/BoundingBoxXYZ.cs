@@ -1,4 +1,5 @@
 // Stand-in for the Revit API (not Autodesk's code): axis-aligned boxes.
+// Stand-in for the Revit API (not Autodesk's code): an axis-aligned box given by its two corners.
 namespace Autodesk.Revit.DB
 {
     public partial class BoundingBoxXYZ

@@ -87,5 +87,33 @@ namespace Autodesk.Revit.DB
 
         public void Dispose() { }
         public override string ToString() => Title;
+
+        /// <summary>Opens a copy of the family's document for editing; not while a transaction is open.</summary>
+        public Document EditFamily(Family family)
+        {
+            if (IsModifiable) throw new Exceptions.InvalidOperationException("The document is currently modifiable.");
+            if (family == null || family.Document != this) throw new Exceptions.ArgumentException("The family is not in this document.");
+            return family.FamilyDocumentBuilder?.Invoke(Application) ?? new Document(Application, family.Name + ".rfa", true);
+        }
+
+        private FamilyManager familyManager;
+        /// <summary>the family's types and parameters; null in a project document</summary>
+        public FamilyManager FamilyManager => IsFamilyDocument ? familyManager ??= new FamilyManager(this) : null;
+        private Family ownerFamily;
+        /// <summary>the family a family document edits (null in a project)</summary>
+        public Family OwnerFamily => IsFamilyDocument ? ownerFamily ??= AddElement(new Family { Name = Title }) : null;
+        /// <summary>Failures posted in the open transaction, handed to its preprocessor at commit.</summary>
+        internal List<FailureMessage> PostedFailures { get; } = new List<FailureMessage>();
+
+        /// <summary>The document's display units (stand-in: imperial until a model sets others).</summary>
+        private Units units = new Units(UnitSystem.Imperial);
+        public Units GetUnits() => units;
+        public void SetUnits(Units newUnits) { CheckModifiable(); units = newUnits; }
+        public FailureMessageKey PostFailure(FailureMessage failure)
+        {
+            CheckModifiable();
+            PostedFailures.Add(failure);
+            return new FailureMessageKey();
+        }
     }
 }

@@ -1,6 +1,7 @@
 // Stand-in for the Revit API (not Autodesk's code): moving and rotating elements, and the drawing order of detail elements.
 using System.Collections.Generic;
 
+// Stand-in for the Revit API (not Autodesk's code): moves elements by a vector.
 namespace Autodesk.Revit.DB
 {
     public static partial class ElementTransformUtils
@@ -55,6 +56,10 @@ namespace Autodesk.Revit.DB
             var before = new HashSet<ElementId>(hidden);
             Document?.RecordUndo(() => { hidden.Clear(); hidden.UnionWith(before); });
             foreach (var id in ids) { if (hide) hidden.Add(id); else hidden.Remove(id); }
+        public static void MoveElement(Document document, ElementId elementId, XYZ translation)
+        {
+            var e = document.GetElement(elementId) ?? throw new Exceptions.ArgumentException("The element does not exist in the document.");
+            e.MoveBy(translation);
         }
     }
 }

@@ -1,6 +1,7 @@
 // Stand-in for the Revit API (not Autodesk's code): where an element stands (a point with a rotation, or a curve).
 using System;
 
+// Stand-in for the Revit API (not Autodesk's code): where an element is placed, a point with a rotation.
 namespace Autodesk.Revit.DB
 {
     public partial class Location
@@ -17,6 +18,7 @@ namespace Autodesk.Revit.DB
             Owner?.Document?.RecordUndo(undoIt);
             doIt();
         }
+        public virtual bool Move(XYZ translation) => false;
     }
 
     public partial class LocationPoint : Location
@@ -78,6 +80,15 @@ namespace Autodesk.Revit.DB
         {
             get => location;
             set { location = value; if (value != null) value.Owner = this; }
+        }
+        public LocationPoint(XYZ point, double rotation = 0) { Point = point; Rotation = rotation; }
+        public XYZ Point { get; set; }
+        /// <summary>the rotation in radians about the Z axis</summary>
+        public double Rotation { get; set; }
+        public override bool Move(XYZ translation)
+        {
+            Point = Point + translation;
+            return true;
         }
     }
 }

@@ -5,6 +5,7 @@ namespace Autodesk.Revit.DB
     {
         public Reference(Element element) { ElementId = element.Id; }
         public ElementId LinkedElementId => ElementId.InvalidElementId;
+        public Reference(ElementId elementId) { ElementId = elementId; }
         public ElementId ElementId { get; }
     }
 }

@@ -1,5 +1,6 @@
 // Stand-in for the Revit API (not Autodesk's code): electrical circuits, the devices on them and the panel that feeds them.
 using System.Collections.Generic;
+// Stand-in for the Revit API (not Autodesk's code): an electrical circuit knows its panel and its elements.
 using System.Linq;
 
 namespace Autodesk.Revit.DB.Electrical
@@ -107,5 +108,31 @@ namespace Autodesk.Revit.DB
         private MEPModel mepModel;
         /// <summary>Every family instance here carries an MEP model (stand-in: electrical families only are modelled).</summary>
         public MEPModel MEPModel => mepModel ??= new MEPModel { Owner = this };
+    public enum ElectricalSystemType { UndefinedSystemType, Data, PowerCircuit, Telephone, Security, FireAlarm, NurseCall, Controls, Communication, PowerBalanced, PowerUnBalanced }
+
+    public partial class ElectricalSystem : MEPSystem
+    {
+        public ElectricalSystemType SystemType { get; set; } = ElectricalSystemType.FireAlarm;
+        public string LoadName { get; set; } = "";
+        public string CircuitNumber { get; set; } = "";
+        public string PanelName => BaseEquipment?.Name ?? "";
+
+        /// <summary>Connects the circuit to a panel (needs an open transaction).</summary>
+        public void SelectPanel(FamilyInstance panel)
+        {
+            Document?.CheckModifiable();
+            var old = BaseEquipment;
+            Document?.RecordUndo(() => BaseEquipment = old);
+            BaseEquipment = panel;
+        }
+
+        /// <summary>Adds elements to the circuit (needs an open transaction).</summary>
+        public bool AddToCircuit(ElementSet components)
+        {
+            Document?.CheckModifiable();
+            foreach (Element e in components)
+                if (!members.Contains(e)) { members.Add(e); Document?.RecordUndo(() => members.Remove(e)); JoinConnector(e, SystemType); }
+            return true;
+        }
     }
 }
