@@ -40,6 +40,7 @@ namespace Autodesk.Revit.Creation
             if (symbol == null || symbol.Document != owner) throw new Exceptions.ArgumentException("The symbol does not belong to this document.");
             if (!symbol.IsActive) throw new Exceptions.ArgumentException("The symbol is not active.");
             var fi = new FamilyInstance(symbol) { Location = new LocationPoint(p) };
+            fi.BoundingBox = new BoundingBoxXYZ { Min = p + symbol.ExtentMin, Max = p + symbol.ExtentMax };
             return owner.AddElement(fi);
         }
     }
@@ -58,25 +59,5 @@ namespace Autodesk.Revit.DB
         /// <summary>Stand-in: the extent of an instance's graphic about its insertion point, unrotated (set by whoever builds the model).</summary>
         public XYZ ExtentMin { get; set; } = new XYZ(-0.25, -0.25, 0);
         public XYZ ExtentMax { get; set; } = new XYZ(0.25, 0.25, 0);
-    }
-
-    public partial class FamilyInstance
-    {
-        /// <summary>The symbol's extent about the insertion point, turned by the rotation.</summary>
-        public override BoundingBoxXYZ get_BoundingBox(View view)
-        {
-            if (Location is not LocationPoint lp || symbol == null) return null;
-            var t = Transform.CreateRotationAtPoint(XYZ.BasisZ, lp.Rotation, XYZ.Zero);
-            var a = symbol.ExtentMin; var b = symbol.ExtentMax;
-            double minX = double.MaxValue, minY = double.MaxValue, maxX = double.MinValue, maxY = double.MinValue;
-            foreach (var c in new[] { new XYZ(a.X, a.Y, 0), new XYZ(b.X, a.Y, 0), new XYZ(a.X, b.Y, 0), new XYZ(b.X, b.Y, 0) })
-            {
-                var q = t.OfPoint(c);
-                minX = System.Math.Min(minX, q.X); minY = System.Math.Min(minY, q.Y);
-                maxX = System.Math.Max(maxX, q.X); maxY = System.Math.Max(maxY, q.Y);
-            }
-            var p = lp.Point;
-            return new BoundingBoxXYZ { Min = new XYZ(p.X + minX, p.Y + minY, p.Z + a.Z), Max = new XYZ(p.X + maxX, p.Y + maxY, p.Z + b.Z) };
-        }
     }
 }

@@ -3,7 +3,6 @@ namespace Autodesk.Revit.DB
 {
     public partial class CurveElement : Element
     {
-        public Curve GeometryCurve => (Location as LocationCurve)?.Curve;
     }
 
     public partial class DetailCurve : CurveElement

@@ -58,21 +58,11 @@ namespace Autodesk.Revit.DB
         public FamilyPlacementType FamilyPlacementType { get; set; } = FamilyPlacementType.ViewBased;
     }
 
-    public interface IFamilyLoadOptions
-    {
-        bool OnFamilyFound(bool familyInUse, out bool overwriteParameterValues);
-        bool OnSharedFamilyFound(Family sharedFamily, bool familyInUse, out FamilySource source, out bool overwriteParameterValues);
-    }
-
-    public enum FamilySource { Project, Family }
-
     public partial class Document
     {
         private Settings settings;
         public Settings Settings => settings ??= new Settings();
         public PhaseArray Phases => new PhaseArray(AllElements.OfType<Phase>());
-        /// <summary>In a family document, the family being edited (stand-in: set by whoever opens it).</summary>
-        public Family OwnerFamily { get; set; }
         public void Regenerate() { }
 
         /// <summary>
@@ -102,8 +92,7 @@ namespace Autodesk.Revit.ApplicationServices
         public DB.Document OpenDocumentFile(string fileName)
         {
             if (!File.Exists(fileName)) throw new Exceptions.FileNotFoundException("The file does not exist: " + fileName);
-            var doc = new DB.Document(this, Path.GetFileName(fileName), Path.GetExtension(fileName).ToLowerInvariant() == ".rfa") { PathName = fileName };
-            if (doc.IsFamilyDocument) doc.OwnerFamily = new DB.Family { Name = Path.GetFileNameWithoutExtension(fileName) };
+            var doc = new DB.Document(this, Path.GetFileNameWithoutExtension(fileName), Path.GetExtension(fileName).ToLowerInvariant() == ".rfa") { PathName = fileName };
             return doc;
         }
     }

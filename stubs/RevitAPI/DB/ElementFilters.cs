@@ -43,9 +43,6 @@ namespace Autodesk.Revit.DB
             Document.AllElements.Where(e => e is IndependentTag t && t.GetTaggedLocalElementIds().Contains(Id))
                 .Where(e => filter == null || filter.PassesFilter(e)).Select(e => e.Id).ToList();
 
-        /// <summary>The element's box; null when it has no extent (stand-in: elements with a point location have one).</summary>
-        public virtual BoundingBoxXYZ get_BoundingBox(View view) => null;
-
         public bool Pinned { get; set; }
         public bool ViewSpecific => OwnerViewId != ElementId.InvalidElementId;
         public ElementId GroupId { get; set; } = ElementId.InvalidElementId;

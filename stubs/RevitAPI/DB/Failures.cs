@@ -1,10 +1,3 @@
-// Stand-in for the Revit API (not Autodesk's code): the warnings a transaction raises and the hook that may look at them.
-using System.Collections.Generic;
-
-namespace Autodesk.Revit.DB
-{
-    public enum FailureProcessingResult { Continue, ProceedWithCommit, WaitForUserInput, ProceedWithRollBack }
-    public enum FailureSeverity { None, Warning, Error, DocumentCorruption }
 // Stand-in for the Revit API (not Autodesk's code): failures (warnings and errors) posted in a transaction and shown to its preprocessor at commit.
 using System.Collections.Generic;
 using System.Linq;
@@ -19,13 +12,6 @@ namespace Autodesk.Revit.DB
         FailureProcessingResult PreprocessFailures(FailuresAccessor failuresAccessor);
     }
 
-    public partial class FailureMessageAccessor
-    {
-        public FailureMessageAccessor(string description, FailureSeverity severity) { Description = description; Severity = severity; }
-        public string Description { get; }
-        public FailureSeverity Severity { get; }
-        public string GetDescriptionText() => Description;
-        public FailureSeverity GetSeverity() => Severity;
     public partial class FailureMessage
     {
         public FailureMessage(string description, FailureSeverity severity) { Description = description; Severity = severity; }
@@ -39,6 +25,8 @@ namespace Autodesk.Revit.DB
     {
         internal IFailuresPreprocessor Preprocessor { get; private set; }
         public FailureHandlingOptions SetFailuresPreprocessor(IFailuresPreprocessor preprocessor) { Preprocessor = preprocessor; return this; }
+        public bool ClearAfterRollback { get; private set; }
+        public FailureHandlingOptions SetClearAfterRollback(bool clearAfterRollback) { ClearAfterRollback = clearAfterRollback; return this; }
     }
 
     public partial class FailureMessageAccessor
@@ -53,11 +41,6 @@ namespace Autodesk.Revit.DB
     public partial class FailuresAccessor
     {
         private readonly List<FailureMessageAccessor> messages;
-        public FailuresAccessor(Document document, IList<FailureMessageAccessor> messages) { Document = document; this.messages = new List<FailureMessageAccessor>(messages); }
-        public Document Document { get; }
-        public IList<FailureMessageAccessor> GetFailureMessages() => new List<FailureMessageAccessor>(messages);
-        public void DeleteWarning(FailureMessageAccessor failure) => messages.Remove(failure);
-        public void DeleteAllWarnings() => messages.RemoveAll(m => m.Severity == FailureSeverity.Warning);
         internal FailuresAccessor(IEnumerable<FailureMessage> posted) { messages = posted.Select(m => new FailureMessageAccessor(m)).ToList(); }
         internal List<FailureMessage> Remaining => messages.Select(m => m.Message).ToList();
         public IList<FailureMessageAccessor> GetFailureMessages() => messages.ToList();

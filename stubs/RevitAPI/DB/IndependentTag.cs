@@ -3,15 +3,21 @@ using System.Collections.Generic;
 
 namespace Autodesk.Revit.DB
 {
-    public partial class IndependentTag : Element
+    public partial class IndependentTag
     {
         private readonly List<ElementId> tagged = new List<ElementId>();
-        private XYZ head = XYZ.Zero;
+        private XYZ head => (Location as LocationPoint)?.Point ?? XYZ.Zero;
 
+        /// <summary>The head is the tag's point location, so moving the tag moves it.</summary>
         public XYZ TagHeadPosition
         {
             get => head;
-            set { Document?.CheckModifiable(); var old = head; Document?.RecordUndo(() => head = old); head = value; }
+            set { Document?.CheckModifiable(); var old = head; Document?.RecordUndo(() => SetHead(old)); SetHead(value); }
+        }
+        private void SetHead(XYZ p)
+        {
+            Location = new LocationPoint(p);
+            BoundingBox = new BoundingBoxXYZ { Min = p - new XYZ(0.1, 0.05, 0), Max = p + new XYZ(0.1, 0.05, 0) };
         }
         public ICollection<ElementId> GetTaggedLocalElementIds() => new List<ElementId>(tagged);
         public void ChangeTypeId(ElementId typeId) { Document?.CheckModifiable(); var old = TypeId; Document?.RecordUndo(() => TypeId = old); TypeId = typeId; }
@@ -39,7 +45,7 @@ namespace Autodesk.Revit.DB
             document.CheckModifiable();
             var tagged = document.GetElement(referenceToTag.ElementId) ?? throw new Exceptions.ArgumentException("The reference does not name an element of the document.");
             var tag = new IndependentTag { OwnerViewId = ownerDBViewId, HasLeader = addLeader, TagOrientation = tagOrientation };
-            tag.head = pnt;
+            tag.SetHead(pnt);
             tag.tagged.Add(tagged.Id);
             return document.AddElement(tag);
         }
@@ -66,13 +72,10 @@ namespace Autodesk.Revit.DB
         public XYZ GetLeaderElbow(Reference referenceTagged) => leaderElbows.TryGetValue(referenceTagged.ElementId, out var p) ? p : throw new Exceptions.InvalidOperationException("The leader has no elbow.");
         public void SetLeaderElbow(Reference referenceTagged, XYZ pnt) { Document?.CheckModifiable(); leaderElbows[referenceTagged.ElementId] = pnt; }
 
-        /// <summary>Stand-in: a small box about the head.</summary>
-        public override BoundingBoxXYZ get_BoundingBox(View view) =>
-            new BoundingBoxXYZ { Min = head - new XYZ(0.1, 0.05, 0), Max = head + new XYZ(0.1, 0.05, 0) };
     }
 
     public partial class Reference
     {
-        internal Reference(ElementId id) { ElementId = id; }
+        public Reference(Element element) : this(element.Id) { }
     }
 }

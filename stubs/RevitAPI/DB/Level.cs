@@ -1,4 +1,3 @@
-// Stand-in for the Revit API (not Autodesk's code): a level of the building.
 // Stand-in for the Revit API (not Autodesk's code): levels and tags, plain elements.
 namespace Autodesk.Revit.DB
 {

@@ -34,7 +34,6 @@ namespace Autodesk.Revit.DB
             return status = TransactionStatus.Started;
         }
 
-        public TransactionStatus Commit() => End(status == TransactionStatus.Started && PreprocessFailures(document) ? TransactionStatus.RolledBack : TransactionStatus.Committed);
         public TransactionStatus Commit() => CommitWithFailures();
         public TransactionStatus RollBack() => End(TransactionStatus.RolledBack);
 

@@ -20,5 +20,7 @@ namespace Autodesk.Revit.DB.Electrical
         }
 
         public ElementId GetPanel() => panelId;
+        /// <summary>the element the schedule is of: its panel</summary>
+        public ElementId TargetId => panelId;
     }
 }

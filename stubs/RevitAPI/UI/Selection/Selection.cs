@@ -1,5 +1,3 @@
-// Stand-in for the Revit API (not Autodesk's code): the user's selection and picks, answered from plain state (no windows).
-using System.Collections.Generic;
 // Stand-in for the Revit API (not Autodesk's code): the user's selection and picks; a pick answers from a queue that a test or the host fills.
 using System.Collections.Generic;
 using System.Linq;
@@ -11,27 +9,6 @@ namespace Autodesk.Revit.UI.Selection
 
     public partial class Selection
     {
-        private List<ElementId> selected = new List<ElementId>();
-        /// <summary>Stand-in: what the next picks answer, in order; an empty queue answers as the user pressing ESC.</summary>
-        public Queue<Reference> PendingObjectPicks { get; } = new Queue<Reference>();
-        public Queue<XYZ> PendingPointPicks { get; } = new Queue<XYZ>();
-
-        public ICollection<ElementId> GetElementIds() => new List<ElementId>(selected);
-        public void SetElementIds(ICollection<ElementId> ids) => selected = new List<ElementId>(ids);
-
-        public Reference PickObject(ObjectType objectType, string statusPrompt) =>
-            PendingObjectPicks.Count > 0 ? PendingObjectPicks.Dequeue() : throw new Exceptions.OperationCanceledException("The user aborted the pick operation.");
-        public XYZ PickPoint(string statusPrompt) =>
-            PendingPointPicks.Count > 0 ? PendingPointPicks.Dequeue() : throw new Exceptions.OperationCanceledException("The user aborted the pick operation.");
-    }
-}
-
-namespace Autodesk.Revit.UI
-{
-    public partial class UIDocument
-    {
-        private Selection.Selection selection;
-        public Selection.Selection Selection => selection ??= new Selection.Selection();
         private readonly List<ElementId> selected = new List<ElementId>();
 
         /// <summary>What the next picks answer, in order: an ElementId or Element for an object pick, an XYZ for a
