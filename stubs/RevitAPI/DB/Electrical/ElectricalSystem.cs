@@ -36,5 +36,21 @@ namespace Autodesk.Revit.DB.Electrical
         public double Voltage { get; set; }
         public CircuitType CircuitType { get; set; } = CircuitType.Circuit;
         public int StartSlot { get; set; }
+        /// <summary>Makes a circuit of the elements (needs an open transaction).</summary>
+        public static ElectricalSystem Create(Document document, System.Collections.Generic.IList<ElementId> electricalComponents, ElectricalSystemType systemType)
+        {
+            document.CheckModifiable();
+            var es = document.AddElement(new ElectricalSystem { SystemType = systemType });
+            foreach (var id in electricalComponents)
+            {
+                var e = document.GetElement(id);
+                if (e != null) { es.members.Add(e); es.JoinConnector(e, systemType); }
+            }
+            return es;
+        }
+
+        /// <summary>Makes a circuit of the connector's element (needs an open transaction).</summary>
+        public static ElectricalSystem Create(Connector connector, ElectricalSystemType systemType) =>
+            Create(connector.Owner.Document, new System.Collections.Generic.List<ElementId> { connector.Owner.Id }, systemType);
     }
 }
