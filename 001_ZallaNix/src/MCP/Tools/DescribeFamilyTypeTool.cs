@@ -1,13 +1,9 @@
 using System; using System.Collections.Generic; using System.Reflection; using System.Threading.Tasks; using Autodesk.Revit.DB; using Autodesk.Revit.UI; using Newtonsoft.Json; using Newtonsoft.Json.Linq;
-using ZallaNix.Shared;
 using ZallaNix.MCP.FamilyEdit;
 using ZallaNix.MCP.CustomizationTables;
 using ZallaNix.MCP.InstanceEdit;
 using ZallaNix.MCP.PanelEditFire;
-using ZallaNix.MCP.PanelEditElectrical;
 using ZallaNix.MCP.CircuitEdit;
-using ZallaNix.MCP.SpaceFacilities;
-using ZallaNix.MCP.ProjectSetup;
 
 namespace ZallaNix.MCP.Tools {
     /// <summary>Composite read of a loaded family: Design Master's per-type design parameters merged with the Revit parameter table.</summary>
