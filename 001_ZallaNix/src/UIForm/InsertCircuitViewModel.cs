@@ -348,7 +348,7 @@ namespace ZallaNix.UIForm
             }
             catch (Exception ex)
             {
-                ZallaNix.Utilities.Shared.DMCommand.HandleExceptionMessage("Error saving registry value.", nameof(SaveRegistryValue), nameof(SaveRegistryValue), ex);
+                ZallaNix.DMCommand.HandleExceptionMessage("Error saving registry value.", nameof(SaveRegistryValue), nameof(SaveRegistryValue), ex);
             }
             return false;
         }
@@ -377,7 +377,7 @@ namespace ZallaNix.UIForm
             }
             catch (Exception ex)
             {
-                ZallaNix.Utilities.Shared.DMCommand.HandleExceptionMessage("Error retrieving registry value.", nameof(GetRegistryValue), nameof(GetRegistryValue), ex);
+                ZallaNix.DMCommand.HandleExceptionMessage("Error retrieving registry value.", nameof(GetRegistryValue), nameof(GetRegistryValue), ex);
             }
             return wrapDirection_Up;
         }

@@ -24,6 +24,8 @@ namespace Autodesk.Revit.ApplicationServices
             var args = new Autodesk.Revit.DB.Events.FailuresProcessingEventArgs(accessor);
             FailuresProcessing?.Invoke(this, args);
             return args.GetProcessingResult();
+        }
+
         /// <summary>Stand-in: how a file becomes a document, set by the example host or a test; unset, the file opens as an empty document.</summary>
         public System.Func<Application, string, Document> DocumentOpener { get; set; }
 
