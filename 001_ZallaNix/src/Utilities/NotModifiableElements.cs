@@ -7,6 +7,7 @@ using Autodesk.Revit.UI.Selection;
 using Autodesk.Revit.DB.Electrical;
 using System.Windows.Forms;
 using Autodesk.Revit.Attributes;
+using ZallaNix.Utilities.Extensions;
 
 namespace ZallaNix.Utilities
 {
