@@ -167,6 +167,15 @@ namespace ZallaNix
             return dValue * view.Scale / 12.0;
         }
 
+        /// <summary>
+        /// Volts from Revit's internal electrical potential, which is measured with feet: one
+        /// internal unit is a square foot in square metres (0.09290304) of a volt.
+        /// </summary>
+        public static double RevitGetVoltsConversion(double dInternal)
+        {
+            return dInternal * 0.09290304;
+        }
+
         public static BoundingBoxXYZ Copy(BoundingBoxXYZ box)
         {
             if (box == null) return null;
