@@ -372,11 +372,17 @@ namespace ZallaNix
 
         /// <summary>
         /// Compares text in natural order: runs of digits compare by their value, the rest ignoring
-        /// case, so "Circuit 2" comes before "Circuit 10".
+        /// case, so "Circuit 2" comes before "Circuit 10". Other objects compare by their text
+        /// (ToString), so lists of named items sort by name.
         /// </summary>
-        public sealed class NaturalComparer : IComparer<string>, IDisposable
+        public sealed class NaturalComparer : IComparer<string>, IComparer<object>, IDisposable
         {
             private static readonly Regex rxChunks = new Regex(@"(\d+)");
+
+            public int Compare(object x, object y)
+            {
+                return Compare(x?.ToString(), y?.ToString());
+            }
 
             public int Compare(string x, string y)
             {
