@@ -86,9 +86,12 @@ namespace ZallaNix
             return DoTaskDialog(sInstruction, sContent, new[] { sLink1, sLink2, sLink3 }, iDefault, bCancel);
         }
 
+        /// <summary>
+        /// Four links and no Cancel: the answer is always one of the links shown.
+        /// </summary>
         public static int DoTaskDialog(string sInstruction, string sContent, string sLink1, string sLink2, string sLink3, string sLink4)
         {
-            return DoTaskDialog(sInstruction, sContent, new[] { sLink1, sLink2, sLink3, sLink4 }, 1, true);
+            return DoTaskDialog(sInstruction, sContent, new[] { sLink1, sLink2, sLink3, sLink4 }, 1, false);
         }
 
         private static int DoTaskDialog(string sInstruction, string sContent, string[] links, int iDefault, bool bCancel)
