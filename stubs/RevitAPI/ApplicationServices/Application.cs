@@ -16,6 +16,14 @@ namespace Autodesk.Revit.ApplicationServices
         internal void AddDocument(Document d) => documents.Add(d);
         internal void RemoveDocument(Document d) => documents.Remove(d);
 
+        /// <summary>Raised for every transaction committed with failures, after its own preprocessor.</summary>
+        public event System.EventHandler<Autodesk.Revit.DB.Events.FailuresProcessingEventArgs> FailuresProcessing;
+
+        internal FailureProcessingResult OnFailuresProcessing(FailuresAccessor accessor)
+        {
+            var args = new Autodesk.Revit.DB.Events.FailuresProcessingEventArgs(accessor);
+            FailuresProcessing?.Invoke(this, args);
+            return args.GetProcessingResult();
         /// <summary>Stand-in: how a file becomes a document, set by the example host or a test; unset, the file opens as an empty document.</summary>
         public System.Func<Application, string, Document> DocumentOpener { get; set; }
 
