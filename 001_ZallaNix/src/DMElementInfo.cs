@@ -234,7 +234,7 @@ namespace ZallaNix
         }
 
         /// <summary>The ids of the list, in the order they were added.</summary>
-        public IEnumerable<ElementId> GetIdList(string key) => IdListEntries(key).Select(p => p.Value).ToList();
+        public List<ElementId> GetIdList(string key) => IdListEntries(key).Select(p => p.Value).ToList();
 
         /// <summary>The index under which the id stands in the list, or -1.</summary>
         public int GetIdKey(string key, ElementId id)
