@@ -167,20 +167,10 @@ namespace ZallaNix
         public Dictionary<string, string> GetStringDictionary(string prefix) =>
             Map<string>("strings").Where(p => p.Key.StartsWith(prefix)).ToDictionary(p => p.Key, p => p.Value);
 
-        /// <summary>Renames a value: every entry of the key (plain or per index) that holds oldValue gets newValue.</summary>
+        /// <summary>Renames a value: the key gets newValue where it holds oldValue.</summary>
         public void UpdateString(string key, string oldValue, string newValue)
         {
-            var map = Map<string>("strings");
-            bool bChanged = false;
-            foreach (var pair in map.ToList())
-            {
-                if ((pair.Key == key || pair.Key.EndsWith("::" + key)) && pair.Value == oldValue)
-                {
-                    map[pair.Key] = newValue ?? "";
-                    bChanged = true;
-                }
-            }
-            if (bChanged) Put("strings", map);
+            if (Map<string>("strings").TryGetValue(key, out string value) && value == oldValue) SetString(key, newValue);
         }
         #endregion
 
