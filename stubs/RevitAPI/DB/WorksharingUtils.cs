@@ -3,6 +3,8 @@ using System.Collections.Generic;
 
 namespace Autodesk.Revit.DB
 {
+    public enum CheckoutStatus { OwnedByCurrentUser, OwnedByOtherUser, NotOwned }
+
     public static partial class WorksharingUtils
     {
         /// <summary>Gives the current user the elements that nobody else holds; returns those the user now holds.</summary>
@@ -21,6 +23,15 @@ namespace Autodesk.Revit.DB
                 }
             }
             return held;
+        }
+
+        public static CheckoutStatus GetCheckoutStatus(Document document, ElementId id) => GetCheckoutStatus(document, id, out _);
+
+        public static CheckoutStatus GetCheckoutStatus(Document document, ElementId id, out string owner)
+        {
+            owner = document.IsWorkshared ? document.GetElement(id)?.WorksharingOwner ?? "" : "";
+            if (owner == "") return CheckoutStatus.NotOwned;
+            return owner == document.Application?.Username ? CheckoutStatus.OwnedByCurrentUser : CheckoutStatus.OwnedByOtherUser;
         }
     }
 }
