@@ -8,6 +8,7 @@ using Xunit;
 using ZallaNix.Customization;
 using ZallaNix.UIForm;
 using ZallaNix.Utilities.ProjectIterator;
+using ZallaNix.Utilities.Shared;
 
 namespace ZallaNix.Tests
 {
@@ -30,6 +31,22 @@ namespace ZallaNix.Tests
             Assert.False(vm.HasErrors);
             Assert.Null(vm.GetErrors(nameof(RenameViewModel.TextName)));
             Assert.Equal(new[] { "TextName", "TextName" }, changed);
+        }
+
+        [Fact]
+        public void SharedParameterPickOpensOnTheBoundParameterAndReadsItsValue()
+        {
+            var doc = new Document(new Application(), "Project");
+            var fi = doc.AddElement(new FamilyInstance());
+            fi.AddParameter(new Parameter("Standby Current", Guid.NewGuid(), StorageType.Double, 0.25));
+            fi.AddParameter(new Parameter(new Definition("Alarm Current"), StorageType.Double, 0.5));
+
+            var model = new SelectSharedParamModel(doc, fi, "Standby Current");
+            Assert.Equal(new[] { "Alarm Current", "Standby Current" }, model.ParameterNames);
+            Assert.True(model.Accept());
+            Assert.Equal("Standby Current (0.25)", model.SelectedParameter.DialogDisplay);
+
+            Assert.False(new SelectSharedParamModel(doc, fi, "").Accept());
         }
 
         [Fact]

@@ -7,7 +7,8 @@ namespace ZallaNix.Utilities.Shared
 {
     /// <summary>
     /// The parameters a field can be bound to, and the one picked. In a family document these are
-    /// the family's parameters; for a placed device, the instance's and its type's parameters.
+    /// the family's parameters; for a placed device, the instance's parameters (the ones
+    /// DMSharedParameterClass reads from an instance).
     /// SelectedParameter is set only when a pick is accepted.
     /// </summary>
     public class SelectSharedParamModel
@@ -36,10 +37,6 @@ namespace ZallaNix.Utilities.Shared
             if (fi != null)
             {
                 foreach (Parameter p in fi.Parameters) names.Add(p.Definition.Name);
-                if (fi.Symbol != null)
-                {
-                    foreach (Parameter p in fi.Symbol.Parameters) names.Add(p.Definition.Name);
-                }
             }
             ParameterNames = names.Distinct().OrderBy(x => x, StringComparer.OrdinalIgnoreCase).ToList();
             SelectedName = ParameterNames.FirstOrDefault(x => x == current);
