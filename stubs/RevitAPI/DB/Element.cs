@@ -63,6 +63,8 @@ namespace Autodesk.Revit.DB
 
         public void Dispose() { }
         public override string ToString() => GetType().Name + " " + Id;
+        /// <summary>the group the element belongs to, or InvalidElementId</summary>
+        public ElementId GroupId { get; set; } = ElementId.InvalidElementId;
 
         /// <summary>where the element is placed (stand-in: set by whoever builds the model)</summary>
         public Location Location { get; set; }
