@@ -92,10 +92,12 @@ namespace ZallaNix
 
         /// <summary>
         /// Rebuilds the tree and the list from every panel in the document. The rows are new, so the
-        /// selection is empty afterwards (SelectPanels restores it by id).
+        /// selection is empty afterwards (SelectPanels restores it by id); the rebuild itself raises
+        /// no selection change.
         /// </summary>
         public void LoadPanels()
         {
+            _changingSelection = true;
             TreePanelList.Clear();
             TreePanelRoots.Clear();
             ListBoxPanelList.Clear();
@@ -112,6 +114,7 @@ namespace ZallaNix
             {
                 ListBoxPanelList.Add(new PanelListItem(panel, 0));
             }
+            _changingSelection = false;
         }
 
         /// <summary>
