@@ -1,7 +1,7 @@
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 using ZallaNix.Circuit;
-using ZallaNix.OneLineDiagram;
+using static ZallaNix.OneLineDiagram;
 using ZallaNix.Utilities.Extensions;
 using System;
 using System.Collections.Generic;

@@ -8,7 +8,7 @@ using Autodesk.Revit.DB.Electrical;
 using Autodesk.Revit.UI;
 
 using ZallaNix.Utilities.Extensions;
-using ZallaNix.OneLineDiagram.EquipmentGraphics;
+using static ZallaNix.OneLineDiagram.EquipmentGraphics;
 using System.Linq.Expressions;
 
 namespace ZallaNix.UIForm.Quality_Control_Fields

@@ -11,7 +11,7 @@ using WinForms = System.Windows.Forms;
 
 using ZallaNix.Utilities.Extensions;
 using ZallaNix.UIForm.Quality_Control;
-using ZallaNix.OneLineDiagram.EquipmentGraphics;
+using static ZallaNix.OneLineDiagram.EquipmentGraphics;
 
 namespace ZallaNix.UIForm.Quality_Control_Fields
 {
