@@ -3,6 +3,8 @@ using System.Linq;
 
 namespace Autodesk.Revit.DB.Electrical
 {
+    public enum CircuitType { Circuit, Spare, Space }
+
     public enum ElectricalSystemType { UndefinedSystemType, Data, PowerCircuit, Telephone, Security, FireAlarm, NurseCall, Controls, Communication, PowerBalanced, PowerUnBalanced }
 
     public enum CircuitType { Circuit, Spare, Space }
@@ -32,6 +34,10 @@ namespace Autodesk.Revit.DB.Electrical
             return true;
         }
 
+        /// <summary>the circuit's voltage, its kind and its first slot on the panel (stand-in: set by whoever builds the model)</summary>
+        public double Voltage { get; set; }
+        public CircuitType CircuitType { get; set; } = CircuitType.Circuit;
+        public int StartSlot { get; set; }
         /// <summary>Makes a circuit of the elements (needs an open transaction).</summary>
         public static ElectricalSystem Create(Document document, System.Collections.Generic.IList<ElementId> electricalComponents, ElectricalSystemType systemType)
         {
