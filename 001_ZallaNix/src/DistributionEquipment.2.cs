@@ -213,7 +213,7 @@ namespace ZallaNix
                 }
                 else
                 {
-                    int iCompare= panel1.Name.StringCompare(panel2.Name);
+                    int iCompare= DMUtil.StringCompare(panel1.Name, panel2.Name);
                     return iCompare;
                 }
             }
@@ -285,7 +285,7 @@ namespace ZallaNix
                 return iCircuitNumber1.CompareTo(iCircuitNumber2);
             }
 
-            int iCompare = panel1.Name.StringCompare(panel2.Name);
+            int iCompare = DMUtil.StringCompare(panel1.Name, panel2.Name);
             return iCompare;
         }
 
@@ -1388,7 +1388,7 @@ namespace ZallaNix
                         try
                         {
                             bool bDevice = true;
-                            foreach (FamilyInstance fi in circ.ElectricalSystem_Elements())
+                            foreach (FamilyInstance fi in Circuit.ElectricalSystem_Elements(circ))
                             {
                                 if (fi.Id == panel.Id)
                                 {
@@ -1605,7 +1605,7 @@ namespace ZallaNix
 				DMElementInfo odi = es.GetCircuitInfo();
 
 				string sDescription = Circuit.GetDescription(es, odi, false, true);
-				double dCircuitLength = es.CalculateCircuitLegth(true);
+				double dCircuitLength = Circuit.CalculateCircuitLegth(es, true);
 				SetCircuitParameters(es, sDescription, dCircuitLength, true);
 
 				// update the end-of-line label on the one-line devices
@@ -1654,7 +1654,7 @@ namespace ZallaNix
         {
 			DMElementInfo odi = es.GetCircuitInfo();
             string sDescription = Circuit.GetDescription(es, odi, false, false);
-            double dCircuitLength = es.CalculateCircuitLegth(true);
+            double dCircuitLength = Circuit.CalculateCircuitLegth(es, true);
             SetCircuitParameters(es, sDescription, dCircuitLength);
         }
 		/// <summary>

@@ -118,7 +118,7 @@ namespace ZallaNix
                     {
                         deleteTransaction.Start();
 
-                        List<ElectricalSystem> feeders = downstreamEq.FindFeeders();
+                        List<ElectricalSystem> feeders = DistributionEquipment.FindFeeders(downstreamEq);
                         int ckt = 1;
                         // FindFeeders lists this panel's feeders in order; when the new system is
                         // the second one, the old one-line graphics are deleted as circuit 2
@@ -130,7 +130,7 @@ namespace ZallaNix
                         }
 
                         //old one-lines
-                        foreach (FamilyInstance downLine in downstreamEq.GetDownStreamOLD_AllView())
+                        foreach (FamilyInstance downLine in GetDownStreamOLD_AllView(downstreamEq))
                         {
                             DeleteFeeder(downLine, downstreamEq, downLine.OwnerViewId, ckt);
                         }

@@ -26,7 +26,6 @@ namespace Autodesk.Revit.DB
     public partial class Category
     {
         public bool AllowsBoundParameters { get; set; } = true;
-        public Category Parent { get; set; }
         public CategoryNameMap SubCategories { get; } = new CategoryNameMap();
     }
 
@@ -80,20 +79,6 @@ namespace Autodesk.Revit.DB
             family = AddElement(new Family { Name = name });
             AddElement(new FamilySymbol { Name = name, Family = family });
             return true;
-        }
-    }
-}
-
-namespace Autodesk.Revit.ApplicationServices
-{
-    public partial class Application
-    {
-        /// <summary>Opens a document file (stand-in: an empty document titled after the file; a .rfa opens as a family document).</summary>
-        public DB.Document OpenDocumentFile(string fileName)
-        {
-            if (!File.Exists(fileName)) throw new Exceptions.FileNotFoundException("The file does not exist: " + fileName);
-            var doc = new DB.Document(this, Path.GetFileNameWithoutExtension(fileName), Path.GetExtension(fileName).ToLowerInvariant() == ".rfa") { PathName = fileName };
-            return doc;
         }
     }
 }

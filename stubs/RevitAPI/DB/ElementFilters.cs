@@ -45,7 +45,6 @@ namespace Autodesk.Revit.DB
 
         public bool Pinned { get; set; }
         public bool ViewSpecific => OwnerViewId != ElementId.InvalidElementId;
-        public ElementId GroupId { get; set; } = ElementId.InvalidElementId;
         public ElementId CreatedPhaseId { get; set; } = ElementId.InvalidElementId;
         public ElementId DemolishedPhaseId { get; set; } = ElementId.InvalidElementId;
         public ParameterMap ParametersMap

@@ -7,8 +7,6 @@ namespace Autodesk.Revit.DB.Electrical
 
     public enum ElectricalSystemType { UndefinedSystemType, Data, PowerCircuit, Telephone, Security, FireAlarm, NurseCall, Controls, Communication, PowerBalanced, PowerUnBalanced }
 
-    public enum CircuitType { Circuit, Spare, Space }
-
     public partial class ElectricalSystem : MEPSystem
     {
         public ElectricalSystemType SystemType { get; set; } = ElectricalSystemType.FireAlarm;
@@ -54,9 +52,5 @@ namespace Autodesk.Revit.DB.Electrical
         /// <summary>Makes a circuit of the connector's element (needs an open transaction).</summary>
         public static ElectricalSystem Create(Connector connector, ElectricalSystemType systemType) =>
             Create(connector.Owner.Document, new System.Collections.Generic.List<ElementId> { connector.Owner.Id }, systemType);
-
-        public CircuitType CircuitType { get; set; } = CircuitType.Circuit;
-        /// <summary>the first slot of the circuit in its panel (stand-in: set by whoever builds the model)</summary>
-        public int StartSlot { get; set; }
     }
 }
