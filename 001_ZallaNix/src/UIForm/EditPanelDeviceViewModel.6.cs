@@ -8,7 +8,7 @@ using System.Windows.Input;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Electrical;
 using Autodesk.Revit.DB.Events;
-using ZallaNix.Circuit;
+using static ZallaNix.Circuit;
 using ZallaNix.Utilities;
 using ZallaNix.Utilities.Extensions;
 using ZallaNix.Utilities.Shared;

@@ -1,6 +1,6 @@
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
-using ZallaNix.Circuit;
+using static ZallaNix.Circuit;
 using static ZallaNix.OneLineDiagram;
 using ZallaNix.Utilities.Extensions;
 using System;

@@ -4,7 +4,7 @@ using ZallaNix.Utilities.Extensions;
 using System.Collections.Generic;
 using ZallaNix.UIForm.Quality_Control_Fields;
 using ZallaNix.UIForm.Custom;
-using ZallaNix.UIForm.Quality_Control_Fields.Panel_Fields;
+using static ZallaNix.UIForm.Quality_Control_Fields.Panel_Fields;
 using static ZallaNix.UIForm.Quality_Control_Fields.Branch_Circuit_Fields;
 using static ZallaNix.UIForm.Quality_Control_Fields.Instance_Fields;
 using System;
@@ -69,7 +69,7 @@ namespace ZallaNix.UIForm
 
         #region Constructor
 
-        public Quality_ControlRow(IQuality_ControlRow qc_row, Document doc)
+        public Quality_ControlRow(Quality_Control.IQuality_ControlRow qc_row, Document doc)
         {
             _qc_row = qc_row;
             Doc = doc;
@@ -81,7 +81,7 @@ namespace ZallaNix.UIForm
 
         Document Doc { get; set; }
 
-        private IQuality_ControlRow _qc_row { get; set; }
+        private Quality_Control.IQuality_ControlRow _qc_row { get; set; }
         public string DeviceType { get { return _qc_row.GetDeviceType(); } }
         public string Device { get { return _qc_row.GetDevice(); } }
         public string Property { get { return _qc_row.GetProperty(); } }
