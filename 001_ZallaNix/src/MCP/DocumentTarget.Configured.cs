@@ -6,9 +6,6 @@ namespace ZallaNix.MCP
 {
     internal static partial class DocumentTarget
     {
-        /// <summary>A project the add-in has configured (its schemas and shared parameters are in).</summary>
-        public static bool IsDmProject(Document doc) => doc != null && !doc.IsFamilyDocument && DMLicense.IsDocConfigured(doc);
-
         /// <summary>Configures the project for the add-in, as a command does, or refuses the call.</summary>
         public static void EnsureDmConfigured(UIDocument uidoc)
         {

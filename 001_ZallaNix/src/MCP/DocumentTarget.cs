@@ -86,6 +86,9 @@ namespace ZallaNix.MCP
                     new JObject { ["kind"] = "NotActiveDocument" });
         }
 
+        /// <summary>A project the add-in has configured (its schemas and shared parameters are in).</summary>
+        public static bool IsDmProject(Document doc) => doc != null && !doc.IsFamilyDocument && DMLicense.IsDocConfigured(doc);
+
         /// <summary>A family document's family name: its title without the .rfa extension.</summary>
         public static string FamilyNameOf(Document famDoc) => TrimExtension(famDoc.Title);
 

@@ -52,17 +52,15 @@ namespace ZallaNix.MCP
 
         // ── trial mode ──────────────────────────────────────────────────────────
 
-        /// <summary>
-        /// True while the add-in runs unlicensed. Pending the licence class: until it is in the
-        /// build nothing is licensed, so the server is in trial mode.
-        /// </summary>
-        public static bool IsTrialMode => true;
+        /// <summary>True while no licence is in force (the licence class's demo mode).</summary>
+        public static bool IsTrialMode => DMLicense.IsDemo;
 
-        /// <summary>What trial mode means for the agent's results.</summary>
+        /// <summary>What trial mode means for the agent's results, and why the licence is not in force.</summary>
         public static JToken TrialModeWarning() =>
-            $"{Product} is running in TRIAL mode (no licence is active). Labels and text that {Product} writes into " +
-            "schedules and riser diagrams are replaced with demo values; tell the user that the results are " +
-            "trial output and that a licence removes this.";
+            $"{Product} is running in TRIAL mode: {DMLicense.GetExpirationText()} Labels that {Product} writes into " +
+            $"schedules, circuits and riser diagrams (names, headers, addresses) read '{DMLicense.sDemo}' instead of their " +
+            "values; the numbers are real. Tell the user the output is trial output until a licence is activated " +
+            "(Help > Update License).";
 
         // ── the active document, for answers while Revit is busy ───────────────
 

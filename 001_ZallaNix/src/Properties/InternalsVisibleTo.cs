@@ -1,2 +1,0 @@
-// The tests call the add-in's internal classes.
-[assembly: System.Runtime.CompilerServices.InternalsVisibleTo("ZallaNix.Tests")]

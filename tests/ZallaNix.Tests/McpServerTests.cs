@@ -1,0 +1,111 @@
+using System;
+using System.Net.Http;
+using System.Text;
+using Autodesk.Revit.ApplicationServices;
+using Autodesk.Revit.DB;
+using Autodesk.Revit.UI;
+using Newtonsoft.Json.Linq;
+using Xunit;
+using ZallaNix.Customization;
+using ZallaNix.MCP;
+
+namespace ZallaNix.Tests
+{
+    /// <summary>The MCP server over HTTP on loopback, with a stand-in Revit session on its own thread.</summary>
+    public class McpServerTests : IDisposable
+    {
+        private readonly UIApplication uiapp;
+        private readonly Document doc;
+        private readonly HttpClient http = new HttpClient();
+        private int nextId;
+
+        public McpServerTests()
+        {
+            var app = new Application();
+            doc = new Document(app, "Fire Alarm Model");
+            uiapp = new UIApplication(app) { ActiveUIDocument = new UIDocument(doc) };
+            uiapp.StartRevitThread();
+            UserOptions.McpReadOnly = false;
+            McpServerHost.Start();
+        }
+
+        public void Dispose()
+        {
+            McpServerHost.Stop();
+            uiapp.StopRevitThread();
+            UserOptions.McpReadOnly = false;
+            http.Dispose();
+        }
+
+        private JObject Rpc(string method, JObject prms)
+        {
+            var request = new JObject { ["jsonrpc"] = "2.0", ["id"] = ++nextId, ["method"] = method, ["params"] = prms };
+            var content = new StringContent(request.ToString(), Encoding.UTF8, "application/json");
+            var response = http.PostAsync($"http://127.0.0.1:{McpServerHost.Port}/mcp/", content).Result;
+            return JObject.Parse(response.Content.ReadAsStringAsync().Result);
+        }
+
+        private JObject Call(string tool, JObject args)
+            => Rpc("tools/call", new JObject { ["name"] = "weldevia_" + tool, ["arguments"] = args ?? new JObject() });
+
+        private static JToken Content(JObject reply) => JToken.Parse((string)reply["result"]["content"][0]["text"]);
+
+        [Fact]
+        public void ServerAnswersInitializeListsToolsAndRunsOneOnRevitsThread()
+        {
+            var init = Rpc("initialize", new JObject { ["protocolVersion"] = "2025-03-26" });
+            Assert.Equal("2025-03-26", (string)init["result"]["protocolVersion"]);
+            Assert.NotNull(init["result"]["capabilities"]["tools"]);
+
+            var tools = (JArray)Rpc("tools/list", new JObject())["result"]["tools"];
+            var running = Assert.Single(tools, t => (string)t["name"] == "weldevia_get_running_revit_instances");
+            Assert.Equal("object", (string)running["inputSchema"]["type"]);
+
+            var instances = (JArray)Content(Call("get_running_revit_instances", null));
+            var entry = (JObject)Assert.Single(instances);
+            Assert.Equal(Environment.ProcessId, (int)entry["processId"]);
+            Assert.False((bool)entry["readOnly"]);
+            Assert.Equal("Fire Alarm Model", (string)entry["activeDocument"]["title"]);
+            Assert.NotNull(entry["trialModeWarning"]);
+        }
+            [Fact]
+        public void EditToolChangesTheModelThroughToolsCall()
+        {
+            var reply = Call("edit_electrical_settings", new JObject
+            {
+                ["op"] = "load_classification", ["action"] = "create", ["name"] = "Fire Alarm", ["abbreviation"] = "FA",
+            });
+            var result = (JObject)Content(reply);
+            Assert.True((bool)result["created"]);
+            Assert.Equal("FA", (string)result["after"]["abbreviation"]);
+            var made = Assert.Single(new FilteredElementCollector(doc).OfClass(typeof(Autodesk.Revit.DB.Electrical.ElectricalLoadClassification)).ToElements());
+            Assert.Equal("Fire Alarm", made.Name);
+        }
+
+        [Fact]
+        public void ToolRefusalsComeBackAsJsonRpcErrorsWithTheirCodeAndKind()
+        {
+            var missing = Call("edit_electrical_settings", new JObject { ["op"] = "load_classification" });
+            Assert.Equal(-32602, (int)missing["error"]["code"]);
+
+            var unknown = Call("edit_electrical_settings", new JObject { ["op"] = "load_classification", ["action"] = "edit", ["loadClassificationId"] = 999 });
+            Assert.Equal(-32002, (int)unknown["error"]["code"]);
+            Assert.Equal("NotFound", (string)unknown["error"]["data"]["kind"]);
+
+            Assert.Equal(-32601, (int)Rpc("no/such/method", new JObject())["error"]["code"]);
+        }
+
+        [Fact]
+        public void ReadOnlyModeRefusesModelChangingToolsButNotReads()
+        {
+            UserOptions.McpReadOnly = true;
+            var refused = Call("edit_electrical_settings", new JObject { ["op"] = "load_classification", ["action"] = "create", ["name"] = "X" });
+            Assert.Equal(-32011, (int)refused["error"]["code"]);
+            Assert.Equal("ReadOnly", (string)refused["error"]["data"]["kind"]);
+            Assert.Empty(new FilteredElementCollector(doc).OfClass(typeof(Autodesk.Revit.DB.Electrical.ElectricalLoadClassification)).ToElements());
+
+            var entry = ((JArray)Content(Call("get_running_revit_instances", null)))[0];
+            Assert.True((bool)entry["readOnly"]);
+        }
+    }
+}
