@@ -16,14 +16,13 @@ namespace Autodesk.Revit.ApplicationServices
         internal void AddDocument(Document d) => documents.Add(d);
         internal void RemoveDocument(Document d) => documents.Remove(d);
 
-        /// <summary>Stand-in: how a file becomes a document, set by the example host or a test; unset, the file opens as an empty document.</summary>
+        /// <summary>Stand-in: how a file becomes a document, set by a test; unset, the file is read as the stand-in's model file (see ModelFile).</summary>
         public System.Func<Application, string, Document> DocumentOpener { get; set; }
 
         public Document OpenDocumentFile(string fileName)
         {
             if (!System.IO.File.Exists(fileName)) throw new Exceptions.FileNotFoundException("The file does not exist: " + fileName);
-            Document doc = DocumentOpener?.Invoke(this, fileName)
-                ?? new Document(this, System.IO.Path.GetFileNameWithoutExtension(fileName), fileName.EndsWith(".rfa", System.StringComparison.OrdinalIgnoreCase));
+            Document doc = DocumentOpener?.Invoke(this, fileName) ?? ModelFile.Read(this, fileName);
             doc.PathName = fileName;
             return doc;
         }

@@ -1,0 +1,48 @@
+using System;
+using System.IO;
+using System.Threading;
+using Autodesk.Revit.ApplicationServices;
+using Autodesk.Revit.DB;
+using Autodesk.Revit.UI;
+using ZallaNix.MCP;
+
+namespace RevitHost
+{
+    /// <summary>
+    /// Does Revit's part on this machine and no more: opens the model file through the Revit
+    /// stand-in, makes it the active document, starts the add-in's MCP server as Main.OnStartup
+    /// does, and runs Revit's thread (the external events the server raises) until Ctrl+C or the
+    /// end of its input.
+    /// </summary>
+    internal static class Program
+    {
+        private static int Main(string[] args)
+        {
+            if (args.Length != 1)
+            {
+                Console.Error.WriteLine("usage: RevitHost <model file>");
+                return 2;
+            }
+
+            var app = new Application();
+            Document doc = app.OpenDocumentFile(Path.GetFullPath(args[0]));
+            var uiapp = new UIApplication(app);
+            uiapp.ActiveUIDocument = new UIDocument(doc) { Application = uiapp };
+            uiapp.StartRevitThread();
+
+            McpServerHost.Start();
+            Console.WriteLine($"Model '{doc.Title}' is open; the MCP server listens on http://127.0.0.1:{McpServerHost.Port}/mcp/");
+            Console.WriteLine("Ctrl+C or end of input stops it.");
+
+            using var stop = new ManualResetEventSlim();
+            Console.CancelKeyPress += (s, e) => { e.Cancel = true; stop.Set(); };
+            new Thread(() => { while (Console.In.ReadLine() != null) { } stop.Set(); }) { IsBackground = true }.Start();
+            stop.Wait();
+
+            McpServerHost.Stop();
+            uiapp.StopRevitThread();
+            doc.Close(false);
+            return 0;
+        }
+    }
+}
