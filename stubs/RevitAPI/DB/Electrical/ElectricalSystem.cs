@@ -12,7 +12,8 @@ namespace Autodesk.Revit.DB.Electrical
         public ElectricalSystemType SystemType { get; set; } = ElectricalSystemType.FireAlarm;
         public string LoadName { get; set; } = "";
         public string CircuitNumber { get; set; } = "";
-        public string PanelName => BaseEquipment?.Name ?? "";
+        /// <summary>the panel's name (its Panel Name parameter; an instance's Name is its type's)</summary>
+        public string PanelName => BaseEquipment?.get_Parameter(BuiltInParameter.RBS_ELEC_PANEL_NAME)?.AsString() ?? BaseEquipment?.Name ?? "";
 
         /// <summary>Connects the circuit to a panel (needs an open transaction).</summary>
         public void SelectPanel(FamilyInstance panel)
