@@ -30,7 +30,16 @@ namespace RevitHost
             uiapp.ActiveUIDocument = new UIDocument(doc) { Application = uiapp };
             uiapp.StartRevitThread();
 
-            McpServerHost.Start();
+            try
+            {
+                McpServerHost.Start();
+            }
+            catch (Exception ex)
+            {
+                Console.Error.WriteLine("The MCP server did not start: " + ex.Message);
+                uiapp.StopRevitThread();
+                return 1;
+            }
             Console.WriteLine($"Model '{doc.Title}' is open; the MCP server listens on http://127.0.0.1:{McpServerHost.Port}/mcp/");
             Console.WriteLine("Ctrl+C or end of input stops it.");
 
