@@ -12,6 +12,7 @@ using ZallaNix.MCP;
 namespace ZallaNix.Tests
 {
     /// <summary>The MCP server over HTTP on loopback, with a stand-in Revit session on its own thread.</summary>
+    [Collection("MCP server")]
     public class McpServerTests : IDisposable
     {
         private readonly UIApplication uiapp;
