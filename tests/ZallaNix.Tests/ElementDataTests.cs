@@ -1,14 +1,43 @@
+using System;
+using System.IO;
 using System.Linq;
 using Autodesk.Revit.ApplicationServices;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.ExtensibleStorage;
 using Xunit;
+using Autodesk.Revit.UI;
 using ZallaNix.UIForm;
 
 namespace ZallaNix.Tests
 {
     public class ElementDataTests
     {
+        [Fact]
+        public void ImportOpensWithTheCustomizationFileTheProjectStoredAndTheSectionsItHolds()
+        {
+            var uidoc = new UIDocument(new Document(new Application(), "Project"));
+            var export = new Export_Import_OptionsModel(uidoc);
+            string path = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".fbimc");
+            File.WriteAllLines(path, new[] { "3", export.INCLUDE_display, export.Wires_display, export.INCLUDE_display, export.Options_General_display });
+            try
+            {
+                export.FilePath = path;
+                using (var t = new Transaction(uidoc.Document, "Export"))
+                {
+                    t.Start();
+                    export.SaveFileToProject();
+                    t.Commit();
+                }
+
+                var import = new Export_Import_OptionsModel(uidoc, isImport: true);
+
+                Assert.Equal(path, import.FilePath);
+                Assert.True(import.Include_Wires && import.Include_Options_General);
+                Assert.False(import.Include_Circuit_Types || import.Include_Options_Circuits || import.DoesExist_Options_Riser_Diagram);
+            }
+            finally { File.Delete(path); }
+        }
+
         [Fact]
         public void PlacedVoltageDropScheduleReadsBackWhatItsElementStores()
         {
