@@ -151,7 +151,10 @@ public static partial class DMLicense
         hashConfiguredDocs.Remove(doc);
     }
 
-    /// <summary>Checks the floating licence back in so another user can take it (Help > Check In).</summary>
+    /// <summary>
+    /// Checks the floating licence back in so another user can take it (Help > Check In); the next
+    /// licence check checks one out again.
+    /// </summary>
     public static void CloseNetworkSession(bool clearDatabase)
     {
         if (pp.Load() && pp.IsFloating())
@@ -163,7 +166,6 @@ public static partial class DMLicense
         {
             DMUtil.MessageBox("No floating license is checked out on this computer.");
         }
-        Load();
     }
 
     /// <summary>
