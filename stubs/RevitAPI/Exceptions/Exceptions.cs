@@ -41,6 +41,12 @@ namespace Autodesk.Revit.Exceptions
         public InvalidObjectException(string message) : base(message) { }
     }
 
+    public class FileNotFoundException : ApplicationException
+    {
+        public FileNotFoundException() { }
+        public FileNotFoundException(string message) : base(message) { }
+    }
+
     public class InternalException : ApplicationException
     {
         public InternalException() { }
