@@ -24,6 +24,8 @@ namespace Autodesk.Revit.DB
         public static ForgeTypeId Meters { get; } = new ForgeTypeId("autodesk.unit.unit:meters-1.0.1");
         public static ForgeTypeId SquareFeet { get; } = new ForgeTypeId("autodesk.unit.unit:squareFeet-1.0.1");
         public static ForgeTypeId SquareMeters { get; } = new ForgeTypeId("autodesk.unit.unit:squareMeters-1.0.1");
+        public static ForgeTypeId SquareInches { get; } = new ForgeTypeId("autodesk.unit.unit:squareInches-1.0.1");
+        public static ForgeTypeId Watts { get; } = new ForgeTypeId("autodesk.unit.unit:watts-1.0.1");
     }
 
     public static partial class SymbolTypeId
@@ -57,6 +59,9 @@ namespace Autodesk.Revit.DB
             new Row { Unit = UnitTypeId.Meters, Spec = SpecTypeId.Length, Symbol = SymbolTypeId.Meter, PerInternal = 0.3048, Label = "m" },
             new Row { Unit = UnitTypeId.SquareFeet, Spec = SpecTypeId.Area, Symbol = SymbolTypeId.FtSup2, PerInternal = 1, Label = "ft²" },
             new Row { Unit = UnitTypeId.SquareMeters, Spec = SpecTypeId.Area, Symbol = SymbolTypeId.MSup2, PerInternal = 0.09290304, Label = "m²" },
+            new Row { Unit = UnitTypeId.SquareInches, Spec = SpecTypeId.Area, PerInternal = 144, Label = "in²" },
+            // Revit keeps power in kg·ft²/s³: one watt is 10.7639104 of them
+            new Row { Unit = UnitTypeId.Watts, PerInternal = 0.09290304, Label = "W" },
         };
 
         internal static Row ForUnit(ForgeTypeId unit) => Rows.FirstOrDefault(r => r.Unit == unit)
