@@ -14,7 +14,6 @@ namespace Autodesk.Revit.DB
 
     public partial class FamilyInstance
     {
-        public FamilyInstance SuperComponent { get; set; }
         public Element Host { get; set; }
 
         public void ChangeTypeId(ElementId typeId)
