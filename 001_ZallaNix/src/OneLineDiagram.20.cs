@@ -118,7 +118,7 @@ namespace ZallaNix
                     {
                         deleteTransaction.Start();
 
-                        List<ElectricalSystem> feeders = downstreamEq.FindFeeders();
+                        List<ElectricalSystem> feeders = DistributionEquipment.FindFeeders(downstreamEq);
                         int ckt = 1;
                         // FindFeeders lists this panel's feeders in order; when the new system is
                         // the second one, the old one-line graphics are deleted as circuit 2
@@ -130,7 +130,7 @@ namespace ZallaNix
                         }
 
                         //old one-lines
-                        foreach (FamilyInstance downLine in downstreamEq.GetDownStreamOLD_AllView())
+                        foreach (FamilyInstance downLine in GetDownStreamOLD_AllView(downstreamEq))
                         {
                             DeleteFeeder(downLine, downstreamEq, downLine.OwnerViewId, ckt);
                         }
@@ -217,7 +217,7 @@ namespace ZallaNix
                                     // If every remaining entry was null or deleted, closest stays
                                     // null and InsertFeeder and TransferData receive null. The
                                     // list shrinks each pass either way, so the loop still ends.
-                                    InsertFeeder(upstreamOL, closest, false, newSys, false, false, false, view: vw);
+                                    InsertFeeder(upstreamOL, closest, false, newSys, false, false, false, vw);
                                     using (Transaction transaction = new Transaction(doc, "trans"))
                                     {
                                         transaction.Start();
@@ -230,7 +230,7 @@ namespace ZallaNix
                         }
                         else
                         {
-                            InsertFeeder(upstreamOL, downstreamOL, false, newSys, false, false, false, view: vw);
+                            InsertFeeder(upstreamOL, downstreamOL, false, newSys, false, false, false, vw);
                             using (Transaction transaction = new Transaction(doc, "trans"))
                             {
                                 transaction.Start();
@@ -327,7 +327,7 @@ namespace ZallaNix
                     }
                 }
 
-                symbol = LoadFamily(doc, name, typeName, "", true);
+                symbol = LoadFamily(doc, name, typeName, "", true, true);
                 if (symbol is null || !symbol.IsValidObject)
                 {
                     tg.RollBack();
@@ -423,7 +423,7 @@ namespace ZallaNix
                     }
                 }
 
-                symbol = LoadFamily(doc, name, typeName, "", true);
+                symbol = LoadFamily(doc, name, typeName, "", true, true);
                 if (symbol is null || !symbol.IsValidObject)
                 {
                     tg.RollBack();

@@ -88,6 +88,12 @@ namespace Autodesk.Revit.DB
         public void Dispose() { }
         public override string ToString() => Title;
 
+        /// <summary>True once a change has been made since the document was opened or last saved.</summary>
+        public bool IsModified => UndoMark != savedUndoMark;
+        private int savedUndoMark;
+        /// <summary>Marks the document as saved (stand-in: nothing is written, the model stays in memory).</summary>
+        public void Save() => savedUndoMark = UndoMark;
+
         /// <summary>Opens a copy of the family's document for editing; not while a transaction is open.</summary>
         public Document EditFamily(Family family)
         {
@@ -114,6 +120,20 @@ namespace Autodesk.Revit.DB
             CheckModifiable();
             PostedFailures.Add(failure);
             return new FailureMessageKey();
+        }
+        /// <summary>stand-in: how many times the document was synchronized with central</summary>
+        public int SynchronizationCount { get; private set; }
+
+        /// <summary>Stand-in: there is no central model; synchronizing gives back what the options say and counts.</summary>
+        public void SynchronizeWithCentral(TransactWithCentralOptions transactOptions, SynchronizeWithCentralOptions syncOptions)
+        {
+            if (!IsWorkshared) throw new Exceptions.InvalidOperationException("The document is not workshared.");
+            if (IsModifiable) throw new Exceptions.InvalidOperationException("A transaction is open.");
+            string user = Application?.Username ?? "";
+            if (syncOptions?.Relinquish?.RelinquishEverything == true)
+                foreach (var e in AllElements)
+                    if (e.WorksharingOwner == user) e.WorksharingOwner = "";
+            SynchronizationCount++;
         }
     }
 }

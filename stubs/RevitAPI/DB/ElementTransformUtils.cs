@@ -8,5 +8,12 @@ namespace Autodesk.Revit.DB
             var e = document.GetElement(elementId) ?? throw new Exceptions.ArgumentException("The element does not exist in the document.");
             e.MoveBy(translation);
         }
+
+        /// <summary>Turns the element about the axis (stand-in: a vertical axis, as on a drafting view).</summary>
+        public static void RotateElement(Document document, ElementId elementId, Line axis, double angle)
+        {
+            var e = document.GetElement(elementId) ?? throw new Exceptions.ArgumentException("The element does not exist in the document.");
+            e.RotateBy(axis, angle);
+        }
     }
 }

@@ -25,6 +25,8 @@ namespace Autodesk.Revit.DB
     {
         internal IFailuresPreprocessor Preprocessor { get; private set; }
         public FailureHandlingOptions SetFailuresPreprocessor(IFailuresPreprocessor preprocessor) { Preprocessor = preprocessor; return this; }
+        public bool ClearAfterRollback { get; private set; }
+        public FailureHandlingOptions SetClearAfterRollback(bool clearAfterRollback) { ClearAfterRollback = clearAfterRollback; return this; }
     }
 
     public partial class FailureMessageAccessor

@@ -3,6 +3,8 @@ using System.Linq;
 
 namespace Autodesk.Revit.DB.Electrical
 {
+    public enum CircuitType { Circuit, Spare, Space }
+
     public enum ElectricalSystemType { UndefinedSystemType, Data, PowerCircuit, Telephone, Security, FireAlarm, NurseCall, Controls, Communication, PowerBalanced, PowerUnBalanced }
 
     public partial class ElectricalSystem : MEPSystem
@@ -10,7 +12,8 @@ namespace Autodesk.Revit.DB.Electrical
         public ElectricalSystemType SystemType { get; set; } = ElectricalSystemType.FireAlarm;
         public string LoadName { get; set; } = "";
         public string CircuitNumber { get; set; } = "";
-        public string PanelName => BaseEquipment?.Name ?? "";
+        /// <summary>the panel's name (its Panel Name parameter; an instance's Name is its type's)</summary>
+        public string PanelName => BaseEquipment?.get_Parameter(BuiltInParameter.RBS_ELEC_PANEL_NAME)?.AsString() ?? BaseEquipment?.Name ?? "";
 
         /// <summary>Connects the circuit to a panel (needs an open transaction).</summary>
         public void SelectPanel(FamilyInstance panel)
@@ -29,5 +32,26 @@ namespace Autodesk.Revit.DB.Electrical
                 if (!members.Contains(e)) { members.Add(e); Document?.RecordUndo(() => members.Remove(e)); JoinConnector(e, SystemType); }
             return true;
         }
+
+        /// <summary>the circuit's voltage, its kind and its first slot on the panel (stand-in: set by whoever builds the model)</summary>
+        public double Voltage { get; set; }
+        public CircuitType CircuitType { get; set; } = CircuitType.Circuit;
+        public int StartSlot { get; set; }
+        /// <summary>Makes a circuit of the elements (needs an open transaction).</summary>
+        public static ElectricalSystem Create(Document document, System.Collections.Generic.IList<ElementId> electricalComponents, ElectricalSystemType systemType)
+        {
+            document.CheckModifiable();
+            var es = document.AddElement(new ElectricalSystem { SystemType = systemType });
+            foreach (var id in electricalComponents)
+            {
+                var e = document.GetElement(id);
+                if (e != null) { es.members.Add(e); es.JoinConnector(e, systemType); }
+            }
+            return es;
+        }
+
+        /// <summary>Makes a circuit of the connector's element (needs an open transaction).</summary>
+        public static ElectricalSystem Create(Connector connector, ElectricalSystemType systemType) =>
+            Create(connector.Owner.Document, new System.Collections.Generic.List<ElementId> { connector.Owner.Id }, systemType);
     }
 }
