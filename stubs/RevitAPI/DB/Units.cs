@@ -9,23 +9,6 @@ namespace Autodesk.Revit.DB
 {
     public enum UnitSystem { Imperial, Metric }
 
-    public static partial class SpecTypeId
-    {
-        public static ForgeTypeId Length { get; } = new ForgeTypeId("autodesk.spec.aec:length-2.0.0");
-        public static ForgeTypeId Area { get; } = new ForgeTypeId("autodesk.spec.aec:area-2.0.0");
-    }
-
-    public static partial class UnitTypeId
-    {
-        public static ForgeTypeId Feet { get; } = new ForgeTypeId("autodesk.unit.unit:feet-1.0.1");
-        public static ForgeTypeId Inches { get; } = new ForgeTypeId("autodesk.unit.unit:inches-1.0.1");
-        public static ForgeTypeId Millimeters { get; } = new ForgeTypeId("autodesk.unit.unit:millimeters-1.0.1");
-        public static ForgeTypeId Centimeters { get; } = new ForgeTypeId("autodesk.unit.unit:centimeters-1.0.1");
-        public static ForgeTypeId Meters { get; } = new ForgeTypeId("autodesk.unit.unit:meters-1.0.1");
-        public static ForgeTypeId SquareFeet { get; } = new ForgeTypeId("autodesk.unit.unit:squareFeet-1.0.1");
-        public static ForgeTypeId SquareMeters { get; } = new ForgeTypeId("autodesk.unit.unit:squareMeters-1.0.1");
-    }
-
     public static partial class SymbolTypeId
     {
         public static ForgeTypeId FootSingleQuote { get; } = new ForgeTypeId("autodesk.unit.symbol:footSingleQuote-1.0.1");
@@ -61,6 +44,16 @@ namespace Autodesk.Revit.DB
 
         internal static Row ForUnit(ForgeTypeId unit) => Rows.FirstOrDefault(r => r.Unit == unit)
             ?? throw new Exceptions.ArgumentException("The unit is not a valid unit.");
+
+        /// <summary>Current (internal unit: amperes) and the fractional length units.</summary>
+        static UnitTable()
+        {
+            Rows.Add(new Row { Unit = UnitTypeId.Amperes, Spec = SpecTypeId.Current, Symbol = SymbolTypeId.Amp, PerInternal = 1, Label = "A" });
+            Rows.Add(new Row { Unit = UnitTypeId.Milliamperes, Spec = SpecTypeId.Current, Symbol = SymbolTypeId.MA, PerInternal = 1000, Label = "mA" });
+            Rows.Add(new Row { Unit = UnitTypeId.Kiloamperes, Spec = SpecTypeId.Current, Symbol = SymbolTypeId.KA, PerInternal = 0.001, Label = "kA" });
+            Rows.Add(new Row { Unit = UnitTypeId.FeetFractionalInches, Spec = SpecTypeId.Length, Symbol = new ForgeTypeId(), PerInternal = 1, Label = "" });
+            Rows.Add(new Row { Unit = UnitTypeId.FractionalInches, Spec = SpecTypeId.Length, Symbol = new ForgeTypeId(), PerInternal = 12, Label = "" });
+        }
     }
 
     public partial class FormatOptions
@@ -86,6 +79,7 @@ namespace Autodesk.Revit.DB
             bool metric = unitSystem == UnitSystem.Metric;
             options[SpecTypeId.Length] = new FormatOptions(metric ? UnitTypeId.Millimeters : UnitTypeId.Feet) { Accuracy = metric ? 1 : 0.01 };
             options[SpecTypeId.Area] = new FormatOptions(metric ? UnitTypeId.SquareMeters : UnitTypeId.SquareFeet);
+            options[SpecTypeId.Current] = new FormatOptions(UnitTypeId.Amperes);
         }
 
         public FormatOptions GetFormatOptions(ForgeTypeId specTypeId) => options.TryGetValue(specTypeId, out var fo) ? fo
