@@ -14,6 +14,8 @@ namespace Autodesk.Revit.DB
 
     public partial class FamilyInstance
     {
+        /// <summary>the instance this one is nested in, or null (stand-in: set by whoever builds the model)</summary>
+        public Element SuperComponent { get; set; }
         public Element Host { get; set; }
 
         public void ChangeTypeId(ElementId typeId)
