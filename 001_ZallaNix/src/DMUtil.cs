@@ -86,9 +86,12 @@ namespace ZallaNix
             return DoTaskDialog(sInstruction, sContent, new[] { sLink1, sLink2, sLink3 }, iDefault, bCancel);
         }
 
+        /// <summary>
+        /// Four links and no Cancel: the answer is always one of the links shown.
+        /// </summary>
         public static int DoTaskDialog(string sInstruction, string sContent, string sLink1, string sLink2, string sLink3, string sLink4)
         {
-            return DoTaskDialog(sInstruction, sContent, new[] { sLink1, sLink2, sLink3, sLink4 }, 1, true);
+            return DoTaskDialog(sInstruction, sContent, new[] { sLink1, sLink2, sLink3, sLink4 }, 1, false);
         }
 
         private static int DoTaskDialog(string sInstruction, string sContent, string[] links, int iDefault, bool bCancel)
@@ -372,11 +375,17 @@ namespace ZallaNix
 
         /// <summary>
         /// Compares text in natural order: runs of digits compare by their value, the rest ignoring
-        /// case, so "Circuit 2" comes before "Circuit 10".
+        /// case, so "Circuit 2" comes before "Circuit 10". Other objects compare by their text
+        /// (ToString), so lists of named items sort by name.
         /// </summary>
-        public sealed class NaturalComparer : IComparer<string>, IDisposable
+        public sealed class NaturalComparer : IComparer<string>, IComparer<object>, IDisposable
         {
             private static readonly Regex rxChunks = new Regex(@"(\d+)");
+
+            public int Compare(object x, object y)
+            {
+                return Compare(x?.ToString(), y?.ToString());
+            }
 
             public int Compare(string x, string y)
             {
