@@ -201,6 +201,15 @@ namespace ZallaNix
                    p.Y >= box.Min.Y - dTolerance && p.Y <= box.Max.Y + dTolerance;
         }
 
+        /// <summary>
+        /// True when the two boxes share any part of the XY plane (touching edges included).
+        /// </summary>
+        public static bool Overlaps(this BoundingBoxXYZ box, BoundingBoxXYZ other)
+        {
+            return box.Min.X <= other.Max.X + dTolerance && other.Min.X <= box.Max.X + dTolerance &&
+                   box.Min.Y <= other.Max.Y + dTolerance && other.Min.Y <= box.Max.Y + dTolerance;
+        }
+
         public static double Width(BoundingBoxXYZ box)
         {
             return box.Max.X - box.Min.X;

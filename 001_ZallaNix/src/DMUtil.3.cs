@@ -71,7 +71,11 @@ namespace ZallaNix
             return new BoundingBoxXYZ { Min = p, Max = p };
         }
 
-        public static FamilyInstance GetFamilyInstanceFromElement(this Element e)
+        /// <summary>
+        /// The element as a family instance, or null. It takes any object, as the items of an
+        /// ElementSet come untyped.
+        /// </summary>
+        public static FamilyInstance GetFamilyInstanceFromElement(this object e)
         {
             return e as FamilyInstance;
         }
