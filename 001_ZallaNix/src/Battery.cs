@@ -518,7 +518,7 @@ namespace ZallaNix
                     {
                         // Only fire alarm circuits are counted. Other systems on the panel add no
                         // device load.
-                        if (system is null || system.CircuitType != ElectricalSystemType.FireAlarm) continue;
+                        if (system is null || system.SystemType != ElectricalSystemType.FireAlarm) continue;
 
                         FireLoad? foundLoad = null;
                         var deviceConnectors = CustomConnectorLoadHelper.GetDeviceConnectorsViaSystemRefs(system);

@@ -142,6 +142,7 @@ namespace ZallaNix
         public int GetInt(string key) => Get("ints", key, 0);
         public int GetInt(string key, int defaultValue) => Get("ints", key, defaultValue);
         public int GetInt(int ix, string key) => GetInt(IndexKey(ix, key));
+        public int GetInt(int ix, string key, int defaultValue) => GetInt(IndexKey(ix, key), defaultValue);
         public int GetInt(int ix, int ix2, string key) => GetInt(IndexKey(ix, ix2, key));
         public bool TryGetInt(string key, out int value) => Map<int>("ints").TryGetValue(key, out value);
         public void SetInt(string key, int value) => Set("ints", key, value);

@@ -130,8 +130,8 @@ namespace ZallaNix
 
         public static DMElementInfo GetPanelOrFamilyInstanceInfo(this FamilyInstance fi) => fi == null ? null : new DMElementInfo(fi);
 
-        /// <summary>The instance's data, to read only: saving it writes nothing.</summary>
-        public static DMElementInfo GetElementInfoReadOnly(this FamilyInstance fi) => fi == null ? null : new DMElementInfo(fi, true);
+        /// <summary>The element's data, to read only: saving it writes nothing.</summary>
+        public static DMElementInfo GetElementInfoReadOnly(this Element e) => e == null ? null : new DMElementInfo(e, true);
 
         public static DMElementInfo GetOneLineInstanceDeviceInfo(this FamilyInstance fi) => fi == null ? null : new DMElementInfo(fi);
 

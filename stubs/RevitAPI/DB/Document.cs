@@ -108,6 +108,29 @@ namespace Autodesk.Revit.DB
         private Family ownerFamily;
         /// <summary>the family a family document edits (null in a project)</summary>
         public Family OwnerFamily => IsFamilyDocument ? ownerFamily ??= AddElement(new Family { Name = Title }) : null;
+
+        /// <summary>
+        /// Loads the family this family document edits into another document: the family of the same name there
+        /// (or a new one) takes the edited family's stored data and a type for each family type it lacks. Unless the
+        /// options decline to reload a family already there, it returns that family.
+        /// </summary>
+        public Family LoadFamily(Document targetDocument, IFamilyLoadOptions familyLoadOptions)
+        {
+            if (!IsFamilyDocument) throw new Exceptions.InvalidOperationException("The document is not a family document.");
+            string name = System.IO.Path.GetFileNameWithoutExtension(Title);
+            Family family = targetDocument.AllElements.OfType<Family>().FirstOrDefault(f => f.Name == name);
+            if (family != null && familyLoadOptions != null && !familyLoadOptions.OnFamilyFound(true, out _)) return family;
+            Transaction t = targetDocument.IsModifiable ? null : new Transaction(targetDocument, "Load family");
+            t?.Start();
+            family ??= targetDocument.AddElement(new Family { Name = name, FamilyCategory = OwnerFamily.FamilyCategory });
+            foreach (var guid in OwnerFamily.GetEntitySchemaGuids())
+                family.SetEntity(OwnerFamily.GetEntity(ExtensibleStorage.Schema.Lookup(guid)));
+            var symbols = targetDocument.AllElements.OfType<FamilySymbol>().Where(s => s.Family == family).Select(s => s.Name).ToList();
+            foreach (FamilyType type in FamilyManager.Types)
+                if (!symbols.Contains(type.Name)) targetDocument.AddElement(new FamilySymbol { Name = type.Name, Family = family });
+            t?.Commit();
+            return family;
+        }
         /// <summary>Failures posted in the open transaction, handed to its preprocessor at commit.</summary>
         internal List<FailureMessage> PostedFailures { get; } = new List<FailureMessage>();
 
