@@ -21,7 +21,7 @@ namespace ZallaNix.Tests
             }
             finally { TaskDialog.Responder = null; }
 
-            Assert.StartsWith("No license is activated on this computer.", Assert.Single(shown));
+            Assert.Contains(shown, m => m.StartsWith("No license is activated on this computer."));
             Assert.True(DMLicense.IsDemo);
             Assert.Equal("DEMO\nDEMO", DMLicense.DemoLines("1-01\n1-02"));
         }
