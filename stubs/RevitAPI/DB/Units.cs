@@ -9,25 +9,6 @@ namespace Autodesk.Revit.DB
 {
     public enum UnitSystem { Imperial, Metric }
 
-    public static partial class SpecTypeId
-    {
-        public static ForgeTypeId Length { get; } = new ForgeTypeId("autodesk.spec.aec:length-2.0.0");
-        public static ForgeTypeId Area { get; } = new ForgeTypeId("autodesk.spec.aec:area-2.0.0");
-    }
-
-    public static partial class UnitTypeId
-    {
-        public static ForgeTypeId Feet { get; } = new ForgeTypeId("autodesk.unit.unit:feet-1.0.1");
-        public static ForgeTypeId Inches { get; } = new ForgeTypeId("autodesk.unit.unit:inches-1.0.1");
-        public static ForgeTypeId Millimeters { get; } = new ForgeTypeId("autodesk.unit.unit:millimeters-1.0.1");
-        public static ForgeTypeId Centimeters { get; } = new ForgeTypeId("autodesk.unit.unit:centimeters-1.0.1");
-        public static ForgeTypeId Meters { get; } = new ForgeTypeId("autodesk.unit.unit:meters-1.0.1");
-        public static ForgeTypeId SquareFeet { get; } = new ForgeTypeId("autodesk.unit.unit:squareFeet-1.0.1");
-        public static ForgeTypeId SquareMeters { get; } = new ForgeTypeId("autodesk.unit.unit:squareMeters-1.0.1");
-        public static ForgeTypeId SquareInches { get; } = new ForgeTypeId("autodesk.unit.unit:squareInches-1.0.1");
-        public static ForgeTypeId Watts { get; } = new ForgeTypeId("autodesk.unit.unit:watts-1.0.1");
-    }
-
     public static partial class SymbolTypeId
     {
         public static ForgeTypeId FootSingleQuote { get; } = new ForgeTypeId("autodesk.unit.symbol:footSingleQuote-1.0.1");
@@ -59,9 +40,6 @@ namespace Autodesk.Revit.DB
             new Row { Unit = UnitTypeId.Meters, Spec = SpecTypeId.Length, Symbol = SymbolTypeId.Meter, PerInternal = 0.3048, Label = "m" },
             new Row { Unit = UnitTypeId.SquareFeet, Spec = SpecTypeId.Area, Symbol = SymbolTypeId.FtSup2, PerInternal = 1, Label = "ft²" },
             new Row { Unit = UnitTypeId.SquareMeters, Spec = SpecTypeId.Area, Symbol = SymbolTypeId.MSup2, PerInternal = 0.09290304, Label = "m²" },
-            new Row { Unit = UnitTypeId.SquareInches, Spec = SpecTypeId.Area, PerInternal = 144, Label = "in²" },
-            // Revit keeps power in kg·ft²/s³: one watt is 10.7639104 of them
-            new Row { Unit = UnitTypeId.Watts, PerInternal = 0.09290304, Label = "W" },
         };
 
         internal static Row ForUnit(ForgeTypeId unit) => Rows.FirstOrDefault(r => r.Unit == unit)
@@ -75,6 +53,9 @@ namespace Autodesk.Revit.DB
             Rows.Add(new Row { Unit = UnitTypeId.Kiloamperes, Spec = SpecTypeId.Current, Symbol = SymbolTypeId.KA, PerInternal = 0.001, Label = "kA" });
             Rows.Add(new Row { Unit = UnitTypeId.FeetFractionalInches, Spec = SpecTypeId.Length, Symbol = new ForgeTypeId(), PerInternal = 1, Label = "" });
             Rows.Add(new Row { Unit = UnitTypeId.FractionalInches, Spec = SpecTypeId.Length, Symbol = new ForgeTypeId(), PerInternal = 12, Label = "" });
+            Rows.Add(new Row { Unit = UnitTypeId.SquareInches, Spec = SpecTypeId.Area, Symbol = new ForgeTypeId(), PerInternal = 144, Label = "" });
+            // Revit keeps power in kg·ft²/s³: one watt is 10.7639104 of them
+            Rows.Add(new Row { Unit = UnitTypeId.Watts, Spec = new ForgeTypeId(), Symbol = new ForgeTypeId(), PerInternal = 0.09290304, Label = "" });
         }
     }
 
