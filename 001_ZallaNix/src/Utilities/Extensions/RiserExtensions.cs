@@ -1,4 +1,5 @@
 using Autodesk.Revit.DB;
+using Autodesk.Revit.DB.Electrical;
 
 namespace ZallaNix.Utilities.Extensions
 {
@@ -11,6 +12,15 @@ namespace ZallaNix.Utilities.Extensions
         public static double TagTextHeight(this FamilySymbol fsTag)
         {
             return DMUtil.GetParamDouble(fsTag, BuiltInParameter.TEXT_SIZE);
+        }
+
+        /// <summary>
+        /// The voltage type's actual value in volts. Revit keeps electrical potential in internal
+        /// units, of which one volt is 10.7639104 (a square metre's worth of square feet).
+        /// </summary>
+        public static double Actual(this VoltageType vt)
+        {
+            return vt.ActualValue * 0.09290304;
         }
     }
 }
