@@ -211,7 +211,7 @@ public static partial class OneLineDiagram {
                     }
 
                     fi.Symbol = fsSegmentType;
-                    SetParam(fi, SegmentLength, dHeight);
+                    DMUtil.SetParam(fi, SegmentLength, dHeight);
                 } else {
                     // Non-default segments stay in their own family and take the type whose name
                     // matches the chosen one. If no type matches, the segment is left unchanged.
@@ -401,8 +401,8 @@ public static partial class OneLineDiagram {
                                             // (0,0,0) with its tag head at (1,2,0), and equipment
                                             // at (10,5,0), place the new tag at (11,7,0).
                                             CreateTag(doc, view.Id, fiEquipment, fsNew.Id,
-                                                (InsertionPoint(fiEquipment) +
-                                                 (tagOriginal.TagHeadPosition - InsertionPoint(fiTag))), tagOriginal);
+                                                (DMUtil.InsertionPoint(fiEquipment) +
+                                                 (tagOriginal.TagHeadPosition - DMUtil.InsertionPoint(fiTag))), tagOriginal);
                                             trans.Commit();
                                         }
                                     }

@@ -10,7 +10,7 @@ using Autodesk.Revit.UI;
 using WinForms = System.Windows.Forms;
 
 using ZallaNix.Utilities.Extensions;
-using ZallaNix.UIForm.Quality_Control;
+using static ZallaNix.UIForm.Quality_Control;
 using static ZallaNix.OneLineDiagram.EquipmentGraphics;
 
 namespace ZallaNix.UIForm.Quality_Control_Fields
