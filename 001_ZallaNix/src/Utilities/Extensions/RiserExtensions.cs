@@ -15,6 +15,14 @@ namespace ZallaNix.Utilities.Extensions
         }
 
         /// <summary>
+        /// Whether two boxes of a drafting view meet in plan (X and Y); boxes that only touch meet.
+        /// </summary>
+        public static bool Overlaps(this BoundingBoxXYZ a, BoundingBoxXYZ b)
+        {
+            return a.Min.X <= b.Max.X && b.Min.X <= a.Max.X && a.Min.Y <= b.Max.Y && b.Min.Y <= a.Max.Y;
+        }
+
+        /// <summary>
         /// The voltage type's actual value in volts. Revit keeps electrical potential in internal
         /// units, of which one volt is 10.7639104 (a square metre's worth of square feet).
         /// </summary>
