@@ -46,7 +46,7 @@ namespace ZallaNix.MCP.Tools
         {
             string label = op == null ? tool : tool + " op " + op;
             // The document is captured while validating, so the snapshot answers for it during the job.
-            await RevitDispatcher.RunAsync(uiapp =>
+            await RevitDispatcher.RunAsync<Document>(uiapp =>
             {
                 Document doc = validate(uiapp);
                 McpServerHost.CaptureActiveDocSnapshot(uiapp);

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Concurrent;
 using System.Threading.Tasks;
 using Autodesk.Revit.UI;
+using Newtonsoft.Json.Linq;
 
 namespace ZallaNix.MCP.Tools
 {
@@ -20,7 +21,18 @@ namespace ZallaNix.MCP.Tools
             if (externalEvent == null) externalEvent = ExternalEvent.Create(new Handler());
         }
 
-        public static Task<T> RunAsync<T>(Func<UIApplication, T> work)
+        /// <summary>
+        /// A tool's work, whose result is the tool's reply. The reply is a JToken whatever the
+        /// lambda's own return type (a describe returns its JObject as the tool's JToken).
+        /// </summary>
+        public static Task<JToken> RunAsync(Func<UIApplication, JToken> work) => RunAsync<JToken>(uiapp => work(uiapp));
+
+        /// <summary>
+        /// Work with a result of the type named by the caller (RunAsync&lt;JToken&gt;, or a document for
+        /// a two-phase tool). The type is never inferred from the lambda, so a call without it
+        /// takes the JToken form above.
+        /// </summary>
+        public static Task<T> RunAsync<T>(Func<UIApplication, object> work)
         {
             if (externalEvent == null)
                 throw new McpException(JsonRpcErrors.InternalError, "The MCP server is not started.");
@@ -28,14 +40,14 @@ namespace ZallaNix.MCP.Tools
             var tcs = new TaskCompletionSource<T>(TaskCreationOptions.RunContinuationsAsynchronously);
             queue.Enqueue(uiapp =>
             {
-                try { tcs.SetResult(work(uiapp)); }
+                try { tcs.SetResult((T)work(uiapp)); }
                 catch (Exception ex) { tcs.SetException(ex); }
             });
             // Pending means a raise already waits, and its run drains this work too.
             ExternalEventRequest request = externalEvent.Raise();
             if (request == ExternalEventRequest.Denied || request == ExternalEventRequest.TimedOut)
                 throw new McpException(JsonRpcErrors.RevitApiFailed, $"Revit did not accept the request ({request}).",
-                    new Newtonsoft.Json.Linq.JObject { ["kind"] = "RevitBusy" });
+                    new JObject { ["kind"] = "RevitBusy" });
             return tcs.Task;
         }
 
