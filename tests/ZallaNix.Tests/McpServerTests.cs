@@ -108,5 +108,19 @@ namespace ZallaNix.Tests
             var entry = ((JArray)Content(Call("get_running_revit_instances", null)))[0];
             Assert.True((bool)entry["readOnly"]);
         }
+
+        [Fact]
+        public void ExampleHostsModelFileOpensThroughTheStandInAndTheServerAnswersFromIt()
+        {
+            string model = null;
+            for (var dir = new System.IO.DirectoryInfo(AppContext.BaseDirectory); model == null && dir != null; dir = dir.Parent)
+                if (System.IO.File.Exists(System.IO.Path.Combine(dir.FullName, "example", "RevitHost", "FireAlarm.json")))
+                    model = System.IO.Path.Combine(dir.FullName, "example", "RevitHost", "FireAlarm.json");
+            uiapp.ActiveUIDocument = new UIDocument(uiapp.Application.OpenDocumentFile(model));
+
+            var active = ((JArray)Content(Call("get_running_revit_instances", null)))[0]["activeDocument"];
+            Assert.Equal("FireAlarm", (string)active["title"]);
+            Assert.Equal("Level 1 - Fire Alarm", (string)active["activeView"]["name"]);
+        }
     }
 }
