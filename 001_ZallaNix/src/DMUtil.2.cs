@@ -31,6 +31,14 @@ namespace ZallaNix
         }
 
         /// <summary>
+        /// True when the point lies at the given Y.
+        /// </summary>
+        public static bool EqualY(this XYZ p, double dY)
+        {
+            return Math.Abs(p.Y - dY) < dTolerance;
+        }
+
+        /// <summary>
         /// The angle in the XY plane from p1 to p2, counter-clockwise from the X axis, from 0 to
         /// 2 pi.
         /// </summary>

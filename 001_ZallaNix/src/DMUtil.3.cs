@@ -42,20 +42,28 @@ namespace ZallaNix
             return (fi?.Location as LocationPoint)?.Rotation ?? 0.0;
         }
 
-        public static void Move(FamilyInstance fi, XYZ offset)
+        public static void Move(Element e, XYZ offset)
         {
-            Move(fi, offset, false);
+            Move(e, offset, false);
         }
 
         /// <summary>
-        /// Moves the instance by the offset; a zero offset changes nothing. Moving never snaps here,
-        /// so bNoSnap changes nothing either.
+        /// Moves the element (an instance, a tag, a text note) by the offset; a zero offset changes
+        /// nothing. Moving never snaps here, so bNoSnap changes nothing either.
         /// </summary>
-        public static void Move(FamilyInstance fi, XYZ offset, bool bNoSnap)
+        public static void Move(Element e, XYZ offset, bool bNoSnap)
         {
             if (offset == null || offset.IsZeroLength())
                 return;
-            ElementTransformUtils.MoveElement(fi.Document, fi.Id, offset);
+            ElementTransformUtils.MoveElement(e.Document, e.Id, offset);
+        }
+
+        /// <summary>
+        /// Moves the element by the vector from one point to another.
+        /// </summary>
+        public static void Move(Element e, XYZ pFrom, XYZ pTo)
+        {
+            Move(e, pTo - pFrom, false);
         }
 
         /// <summary>

@@ -86,6 +86,11 @@ namespace ZallaNix
             return DoTaskDialog(sInstruction, sContent, new[] { sLink1, sLink2, sLink3 }, iDefault, bCancel);
         }
 
+        public static int DoTaskDialog(string sInstruction, string sContent, string sLink1, string sLink2, string sLink3, string sLink4, int iDefault, bool bCancel)
+        {
+            return DoTaskDialog(sInstruction, sContent, new[] { sLink1, sLink2, sLink3, sLink4 }, iDefault, bCancel);
+        }
+
         /// <summary>
         /// Four links and no Cancel: the answer is always one of the links shown.
         /// </summary>
@@ -266,20 +271,28 @@ namespace ZallaNix
         private static readonly Regex rxInt = new Regex(@"^\s*[-+]?\d+");
 
         /// <summary>
-        /// The number at the start of the text, 0 when there is none ("12.5 ft" gives 12.5).
+        /// The number at the start of the text, 0 when there is none ("12.5 ft" gives 12.5). A
+        /// value that is already a number is taken as it is; any other value by its text.
         /// </summary>
-        public static double atof(string s)
+        public static double atof(object value)
         {
+            if (value is IConvertible && !(value is string) && !(value is char) && !(value is bool))
+                return Convert.ToDouble(value, CultureInfo.InvariantCulture);
+            string s = value?.ToString();
             if (s == null) return 0.0;
             Match m = rxFloat.Match(s);
             return m.Success && double.TryParse(m.Value.Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out double d) ? d : 0.0;
         }
 
         /// <summary>
-        /// The whole number at the start of the text, 0 when there is none.
+        /// The whole number at the start of the text, 0 when there is none. A value that is
+        /// already a whole number is taken as it is; any other value by its text.
         /// </summary>
-        public static int atoi(string s)
+        public static int atoi(object value)
         {
+            if (value is int || value is long || value is short || value is byte)
+                return Convert.ToInt32(value, CultureInfo.InvariantCulture);
+            string s = value?.ToString();
             if (s == null) return 0;
             Match m = rxInt.Match(s);
             return m.Success && int.TryParse(m.Value.Trim(), NumberStyles.Integer, CultureInfo.InvariantCulture, out int i) ? i : 0;
