@@ -17,19 +17,14 @@ using Autodesk.Revit.UI;
 using Autodesk.Revit.UI.Events;
 using Autodesk.Revit.UI.Selection;
 
-using ZallaNix.DMLoader;
 using WinUI = Autodesk.Revit.UI;
 
 using Newtonsoft.Json;
 using Newtonsoft.Json.Serialization;
 
 using ZallaNix.Utilities.Shared;
-using ZallaNix.Utilities.BIMLibrary;
-using ZallaNix.Utilities.Scheduler;
-using ZallaNix.Utilities.Wiring;
 using ZallaNix.Utilities.Extensions;
 
-using DMPluginWPF;
 using System.Security.Cryptography;
 using System.Windows.Threading;
 using System.Net.Mail;

@@ -1,6 +1,7 @@
 // Stand-in for the Revit API (not Autodesk's code): the session's application with its open documents.
 using System.Collections.Generic;
 using Autodesk.Revit.DB;
+using Autodesk.Revit.DB.Events;
 
 namespace Autodesk.Revit.ApplicationServices
 {
@@ -33,9 +34,27 @@ namespace Autodesk.Revit.ApplicationServices
         public Document OpenDocumentFile(string fileName)
         {
             if (!System.IO.File.Exists(fileName)) throw new Exceptions.FileNotFoundException("The file does not exist: " + fileName);
+            string ext = System.IO.Path.GetExtension(fileName).ToLowerInvariant();
+            DocumentOpening?.Invoke(this, new DocumentOpeningEventArgs(fileName,
+                ext == ".rfa" ? DocumentType.Family : ext == ".rte" ? DocumentType.Template : DocumentType.Project));
             Document doc = DocumentOpener?.Invoke(this, fileName) ?? ModelFile.Read(this, fileName);
             doc.PathName = fileName;
+            DocumentOpened?.Invoke(this, new DocumentOpenedEventArgs(doc, RevitAPIEventStatus.Succeeded));
             return doc;
         }
+
+        public event System.EventHandler<DocumentCreatingEventArgs> DocumentCreating;
+        public event System.EventHandler<DocumentCreatedEventArgs> DocumentCreated;
+        public event System.EventHandler<DocumentOpeningEventArgs> DocumentOpening;
+        public event System.EventHandler<DocumentOpenedEventArgs> DocumentOpened;
+        public event System.EventHandler<DocumentSavingEventArgs> DocumentSaving;
+        public event System.EventHandler<DocumentSavingAsEventArgs> DocumentSavingAs;
+        public event System.EventHandler<DocumentClosingEventArgs> DocumentClosing;
+        public event System.EventHandler<DocumentClosedEventArgs> DocumentClosed;
+        public event System.EventHandler<DocumentChangedEventArgs> DocumentChanged;
+
+        internal void OnDocumentSaving(Document doc) => DocumentSaving?.Invoke(this, new DocumentSavingEventArgs(doc));
+        internal void OnDocumentClosing(Document doc) => DocumentClosing?.Invoke(this, new DocumentClosingEventArgs(doc));
+        internal void OnDocumentClosed() => DocumentClosed?.Invoke(this, new DocumentClosedEventArgs(RevitAPIEventStatus.Succeeded));
     }
 }

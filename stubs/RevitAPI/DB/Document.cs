@@ -80,8 +80,10 @@ namespace Autodesk.Revit.DB
         public bool Close() => Close(false);
         public bool Close(bool saveModified)
         {
+            Application?.OnDocumentClosing(this);
             IsValidObject = false;
             Application?.RemoveDocument(this);
+            Application?.OnDocumentClosed();
             return true;
         }
 
@@ -92,7 +94,11 @@ namespace Autodesk.Revit.DB
         public bool IsModified => UndoMark != savedUndoMark;
         private int savedUndoMark;
         /// <summary>Marks the document as saved (stand-in: nothing is written, the model stays in memory).</summary>
-        public void Save() => savedUndoMark = UndoMark;
+        public void Save()
+        {
+            Application?.OnDocumentSaving(this);
+            savedUndoMark = UndoMark;
+        }
 
         /// <summary>Opens a copy of the family's document for editing; not while a transaction is open.</summary>
         public Document EditFamily(Family family)

@@ -23,9 +23,15 @@ namespace Autodesk.Revit.UI
             var queue = revitQueue;
             revitThread = new System.Threading.Thread(() =>
             {
-                // Revit reports a handler's exception and keeps its thread running.
-                foreach (var work in queue.GetConsumingEnumerable())
-                    try { work(); } catch (System.Exception) { }
+                // Revit reports a handler's exception and keeps its thread running. With no work
+                // waiting, it raises Idling.
+                while (!queue.IsCompleted)
+                {
+                    if (queue.TryTake(out var work, 100))
+                        try { work(); } catch (System.Exception) { }
+                    else if (!queue.IsCompleted)
+                        try { Idling?.Invoke(this, new Events.IdlingEventArgs()); } catch (System.Exception) { }
+                }
             }) { IsBackground = true, Name = "Revit" };
             revitThread.Start();
             RevitThreadApplication = this;
@@ -58,13 +64,44 @@ namespace Autodesk.Revit.UI
 
         /// <summary>the handle of Revit's main window (stand-in: no window, so zero unless set)</summary>
         public System.IntPtr MainWindowHandle { get; set; } = System.IntPtr.Zero;
+
+        public event System.EventHandler<Events.IdlingEventArgs> Idling;
+        public event System.EventHandler<Events.ViewActivatedEventArgs> ViewActivated;
+
+        internal void OnViewActivated(Document doc, View previous, View current) =>
+            ViewActivated?.Invoke(this, new Events.ViewActivatedEventArgs(doc, previous, current, DB.Events.RevitAPIEventStatus.Succeeded));
+
+        private System.EventHandler<Events.ThemeChangedEventArgs> themeChanged;
+        public event System.EventHandler<Events.ThemeChangedEventArgs> ThemeChanged
+        {
+            add
+            {
+                if (themeChanged == null) UIThemeManager.Changed += RaiseThemeChanged;
+                themeChanged += value;
+            }
+            remove
+            {
+                themeChanged -= value;
+                if (themeChanged == null) UIThemeManager.Changed -= RaiseThemeChanged;
+            }
+        }
+        private void RaiseThemeChanged() => themeChanged?.Invoke(this, new Events.ThemeChangedEventArgs());
     }
 
     public partial class UIDocument
     {
         public UIDocument(Document document) { Document = document; }
         public Document Document { get; }
-        public View ActiveView { get => Document.ActiveView; set => Document.ActiveView = value; }
+        public View ActiveView
+        {
+            get => Document.ActiveView;
+            set
+            {
+                View previous = Document.ActiveView;
+                Document.ActiveView = value;
+                if (previous != value) Application?.OnViewActivated(Document, previous, value);
+            }
+        }
         public UIApplication Application { get; set; }
         public Selection.Selection Selection { get; } = new Selection.Selection();
 
