@@ -40,9 +40,6 @@ namespace Autodesk.Revit.DB
             new Row { Unit = UnitTypeId.Meters, Spec = SpecTypeId.Length, Symbol = SymbolTypeId.Meter, PerInternal = 0.3048, Label = "m" },
             new Row { Unit = UnitTypeId.SquareFeet, Spec = SpecTypeId.Area, Symbol = SymbolTypeId.FtSup2, PerInternal = 1, Label = "ft²" },
             new Row { Unit = UnitTypeId.SquareMeters, Spec = SpecTypeId.Area, Symbol = SymbolTypeId.MSup2, PerInternal = 0.09290304, Label = "m²" },
-            new Row { Unit = UnitTypeId.SquareInches, Spec = SpecTypeId.Area, PerInternal = 144, Label = "in²" },
-            // Revit keeps power in kg·ft²/s³: one watt is 10.7639104 of them
-            new Row { Unit = UnitTypeId.Watts, PerInternal = 0.09290304, Label = "W" },
         };
 
         internal static Row ForUnit(ForgeTypeId unit) => Rows.FirstOrDefault(r => r.Unit == unit)
@@ -56,6 +53,9 @@ namespace Autodesk.Revit.DB
             Rows.Add(new Row { Unit = UnitTypeId.Kiloamperes, Spec = SpecTypeId.Current, Symbol = SymbolTypeId.KA, PerInternal = 0.001, Label = "kA" });
             Rows.Add(new Row { Unit = UnitTypeId.FeetFractionalInches, Spec = SpecTypeId.Length, Symbol = new ForgeTypeId(), PerInternal = 1, Label = "" });
             Rows.Add(new Row { Unit = UnitTypeId.FractionalInches, Spec = SpecTypeId.Length, Symbol = new ForgeTypeId(), PerInternal = 12, Label = "" });
+            Rows.Add(new Row { Unit = UnitTypeId.SquareInches, Spec = SpecTypeId.Area, Symbol = new ForgeTypeId(), PerInternal = 144, Label = "" });
+            // Revit keeps power in kg·ft²/s³: one watt is 10.7639104 of them
+            Rows.Add(new Row { Unit = UnitTypeId.Watts, Spec = new ForgeTypeId(), Symbol = new ForgeTypeId(), PerInternal = 0.09290304, Label = "" });
         }
     }
 
