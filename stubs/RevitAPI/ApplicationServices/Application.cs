@@ -53,6 +53,15 @@ namespace Autodesk.Revit.ApplicationServices
         public event System.EventHandler<DocumentClosedEventArgs> DocumentClosed;
         public event System.EventHandler<DocumentChangedEventArgs> DocumentChanged;
 
+        /// <summary>the shared parameters file's path; empty when none is set</summary>
+        public string SharedParametersFilename { get; set; } = "";
+
+        /// <summary>The shared parameters file (see DefinitionFile for the stand-in's format); null when no file is set or it does not exist.</summary>
+        public DefinitionFile OpenSharedParameterFile() =>
+            string.IsNullOrEmpty(SharedParametersFilename) || !System.IO.File.Exists(SharedParametersFilename) ? null : new DefinitionFile(SharedParametersFilename);
+
+        public Creation.Application Create { get; } = new Creation.Application();
+
         internal void OnDocumentSaving(Document doc) => DocumentSaving?.Invoke(this, new DocumentSavingEventArgs(doc));
         internal void OnDocumentClosing(Document doc) => DocumentClosing?.Invoke(this, new DocumentClosingEventArgs(doc));
         internal void OnDocumentClosed() => DocumentClosed?.Invoke(this, new DocumentClosedEventArgs(RevitAPIEventStatus.Succeeded));

@@ -29,6 +29,8 @@ namespace Autodesk.Revit.DB
     {
         public ExternalDefinition(string name, Guid guid) : base(name) { GUID = guid; }
         public Guid GUID { get; }
+        /// <summary>the shared parameters file's group holding the definition (null when not read from a file)</summary>
+        public DefinitionGroup OwnerGroup { get; internal set; }
     }
 
     public partial class Parameter
