@@ -5,6 +5,5 @@ namespace Autodesk.Revit.DB
 {
     public partial class CategorySet : HashSet<Category>
     {
-        public bool Insert(Category category) => Add(category);
     }
 }
