@@ -32,6 +32,14 @@ namespace ZallaNix.Utilities.Extensions
             if (started && t.HasStarted()) t.Commit();
         }
 
+        /// <summary>Starts the group only when no transaction is open on the document and it can be changed; AssimilateIfStarted ends it.</summary>
+        public static bool StartIfModifiable(this TransactionGroup tg, Document doc)
+        {
+            if (doc.IsModifiable || doc.IsReadOnly) return false;
+            tg.Start();
+            return true;
+        }
+
         /// <summary>Rolls the group back when it is still open.</summary>
         public static void RollbackIfStarted(this TransactionGroup tg)
         {
