@@ -37,7 +37,13 @@ namespace Autodesk.Revit.ApplicationServices
             string ext = System.IO.Path.GetExtension(fileName).ToLowerInvariant();
             DocumentOpening?.Invoke(this, new DocumentOpeningEventArgs(fileName,
                 ext == ".rfa" ? DocumentType.Family : ext == ".rte" ? DocumentType.Template : DocumentType.Project));
-            Document doc = DocumentOpener?.Invoke(this, fileName) ?? ModelFile.Read(this, fileName);
+            Document doc;
+            try { doc = DocumentOpener?.Invoke(this, fileName) ?? ModelFile.Read(this, fileName); }
+            catch
+            {
+                DocumentOpened?.Invoke(this, new DocumentOpenedEventArgs(null, RevitAPIEventStatus.Failed));
+                throw;
+            }
             doc.PathName = fileName;
             DocumentOpened?.Invoke(this, new DocumentOpenedEventArgs(doc, RevitAPIEventStatus.Succeeded));
             return doc;
