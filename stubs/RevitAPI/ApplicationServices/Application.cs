@@ -28,7 +28,6 @@ namespace Autodesk.Revit.ApplicationServices
         }
 
         /// <summary>Stand-in: how a file becomes a document, set by a test; unset, the file is read as the stand-in's model file (see ModelFile).</summary>
-        /// <summary>Stand-in: how a file becomes a document, set by the example host or a test; unset, the file opens as an empty document.</summary>
         public System.Func<Application, string, Document> DocumentOpener { get; set; }
 
         public Document OpenDocumentFile(string fileName)
