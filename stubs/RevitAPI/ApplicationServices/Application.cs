@@ -65,6 +65,8 @@ namespace Autodesk.Revit.ApplicationServices
         public DefinitionFile OpenSharedParameterFile() =>
             string.IsNullOrEmpty(SharedParametersFilename) || !System.IO.File.Exists(SharedParametersFilename) ? null : new DefinitionFile(SharedParametersFilename);
 
+        public Creation.Application Create { get; } = new Creation.Application();
+
         internal void OnDocumentSaving(Document doc) => DocumentSaving?.Invoke(this, new DocumentSavingEventArgs(doc));
         internal void OnDocumentClosing(Document doc) => DocumentClosing?.Invoke(this, new DocumentClosingEventArgs(doc));
         internal void OnDocumentClosed() => DocumentClosed?.Invoke(this, new DocumentClosedEventArgs(RevitAPIEventStatus.Succeeded));

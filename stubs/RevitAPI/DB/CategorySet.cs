@@ -5,5 +5,6 @@ namespace Autodesk.Revit.DB
 {
     public partial class CategorySet : HashSet<Category>
     {
+        public bool Insert(Category category) => Add(category);
     }
 }

@@ -15,6 +15,7 @@ namespace Autodesk.Revit.DB
     {
         internal DefinitionFile(string fileName)
         {
+            Filename = fileName;
             Groups = new DefinitionGroups(this);
             foreach (string raw in File.ReadAllLines(fileName))
             {
@@ -30,6 +31,7 @@ namespace Autodesk.Revit.DB
             }
         }
 
+        public string Filename { get; }
         public DefinitionGroups Groups { get; }
     }
 
@@ -40,12 +42,13 @@ namespace Autodesk.Revit.DB
 
         /// <summary>the group of that name, or null</summary>
         public DefinitionGroup this[string name] => groups.FirstOrDefault(g => g.Name == name);
-        internal DefinitionGroup Create(string name)
+        public DefinitionGroup Create(string name)
         {
             var group = new DefinitionGroup(name);
             groups.Add(group);
             return group;
         }
+        public int Size => groups.Count;
         public IEnumerator<DefinitionGroup> GetEnumerator() => groups.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
@@ -64,6 +67,7 @@ namespace Autodesk.Revit.DB
         /// <summary>the definition of that name, or null</summary>
         public Definition this[string name] => definitions.FirstOrDefault(d => d.Name == name);
         internal void Add(Definition definition) => definitions.Add(definition);
+        public int Size => definitions.Count;
         public IEnumerator<Definition> GetEnumerator() => definitions.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
