@@ -203,7 +203,7 @@ namespace ZallaNix
 			doc.FamilyManager.AddParameter(def, GroupTypeId.General, true);
 		}
 
-		public static string AddFamilySharedParameters(Document doc, bool deviceNotPanel)
+		public static string AddFamilySharedParameters(Document doc, bool deviceNotPanel = false)
 		{
 			// Make sure this is a family document.
 			if (!doc.IsFamilyDocument)

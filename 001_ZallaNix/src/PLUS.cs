@@ -342,7 +342,7 @@ public class cmd_Family_1_1_FamilyEdit : IExternalCommand
 						{
 							// Only device families get the newServiceSize parameters. Panel
 							// families take the default set.
-							DMParameters.AddFamilySharedParameters(document, newServiceSize: true);
+							DMParameters.AddFamilySharedParameters(document, deviceNotPanel: true);
 							UIForm.EditFamilyFireDeviceView editFamilyFireDeviceView = new UIForm.EditFamilyFireDeviceView(document);
 							editFamilyFireDeviceView.ShowDialog();
 						}

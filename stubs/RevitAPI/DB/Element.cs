@@ -24,7 +24,7 @@ namespace Autodesk.Revit.DB
         public ElementId OwnerViewId { get; set; } = ElementId.InvalidElementId;
         public ElementId LevelId { get; set; } = ElementId.InvalidElementId;
 
-        public IList<Parameter> Parameters => parameters;
+        public ParameterSet Parameters => new ParameterSet(parameters);
 
         /// <summary>Adds a parameter to the element (stand-in: how a model gets its values).</summary>
         public Parameter AddParameter(Parameter p)

@@ -79,6 +79,82 @@ namespace Autodesk.Revit.DB
         }
         public IList<FamilyParameter> GetParameters() => parameters.ToList();
         public FamilyParameter get_Parameter(Guid guid) => parameters.FirstOrDefault(p => p.IsShared && p.GUID == guid);
+
+        /// <summary>the family parameter of that definition (a shared one by its GUID), or null</summary>
+        public FamilyParameter get_Parameter(Definition definition) =>
+            definition is ExternalDefinition ed ? get_Parameter(ed.GUID) : parameters.FirstOrDefault(p => p.Definition == definition || p.Definition.Name == definition?.Name);
+
+        /// <summary>Adds a shared parameter to the family; needs an open transaction, and the name must be new.</summary>
+        public FamilyParameter AddParameter(ExternalDefinition familyDefinition, ForgeTypeId groupTypeId, bool isInstance)
+        {
+            document.CheckModifiable();
+            if (familyDefinition == null || get_Parameter(familyDefinition.Name) != null)
+                throw new Exceptions.InvalidOperationException("The family already has a parameter of that name.");
+            var parameter = new FamilyParameter(familyDefinition, BindingMap.StorageOf(familyDefinition), isInstance);
+            parameters.Add(parameter);
+            document.RecordUndo(() => parameters.Remove(parameter));
+            return parameter;
+        }
+
+        /// <summary>Removes a parameter and its values from every type; needs an open transaction.</summary>
+        public void RemoveParameter(FamilyParameter familyParameter)
+        {
+            document.CheckModifiable();
+            int index = parameters.IndexOf(familyParameter);
+            if (index < 0) throw new Exceptions.ArgumentException("The parameter is not in this family.");
+            var values = types.Where(t => t.values.ContainsKey(familyParameter)).ToDictionary(t => t, t => t.values[familyParameter]);
+            parameters.RemoveAt(index);
+            foreach (var t in values.Keys) t.values.Remove(familyParameter);
+            document.RecordUndo(() => { parameters.Insert(index, familyParameter); foreach (var kv in values) kv.Key.values[familyParameter] = kv.Value; });
+        }
+
+        private readonly Dictionary<Parameter, FamilyParameter> associations = new Dictionary<Parameter, FamilyParameter>();
+        /// <summary>Ties an element's parameter to a family parameter (stand-in: how a family document is built).</summary>
+        public void AssociateElementParameterToFamilyParameter(Parameter elementParameter, FamilyParameter familyParameter) =>
+            associations[elementParameter] = familyParameter;
+        /// <summary>the family parameter an element's parameter is tied to, or null</summary>
+        public FamilyParameter GetAssociatedFamilyParameter(Parameter elementParameter) =>
+            elementParameter != null && associations.TryGetValue(elementParameter, out var p) ? p : null;
+
+        /// <summary>Adds a type with the current type's values and makes it current; needs an open transaction.</summary>
+        public FamilyType NewType(string typeName)
+        {
+            document.CheckModifiable();
+            if (string.IsNullOrEmpty(typeName) || types.Any(t => t.Name == typeName))
+                throw new Exceptions.ArgumentException("The type name is empty or already in use.");
+            var type = new FamilyType(typeName);
+            if (currentType != null) foreach (var kv in currentType.values) type.values[kv.Key] = kv.Value;
+            var old = currentType;
+            types.Add(type);
+            currentType = type;
+            document.RecordUndo(() => { types.Remove(type); currentType = old; });
+            return type;
+        }
+
+        /// <summary>Renames the current type; needs an open transaction, and the name must be new.</summary>
+        public void RenameCurrentType(string typeName)
+        {
+            document.CheckModifiable();
+            if (currentType == null) throw new Exceptions.InvalidOperationException("The family has no current type.");
+            if (string.IsNullOrEmpty(typeName) || types.Any(t => t != currentType && t.Name == typeName))
+                throw new Exceptions.ArgumentException("The type name is empty or already in use.");
+            var type = currentType;
+            string old = type.Name;
+            type.Name = typeName;
+            document.RecordUndo(() => type.Name = old);
+        }
+
+        /// <summary>Deletes the current type (not the last one); another type becomes current. Needs an open transaction.</summary>
+        public void DeleteCurrentType()
+        {
+            document.CheckModifiable();
+            if (currentType == null || types.Count < 2) throw new Exceptions.InvalidOperationException("The family's last type can't be deleted.");
+            var type = currentType;
+            int index = types.IndexOf(type);
+            types.RemoveAt(index);
+            currentType = types[0];
+            document.RecordUndo(() => { types.Insert(index, type); currentType = type; });
+        }
     }
 
     public partial class FamilyType

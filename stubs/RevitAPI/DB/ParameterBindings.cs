@@ -49,6 +49,17 @@ namespace Autodesk.Revit.DB
         }
 
         public bool Contains(Definition key) => this[key] != null;
+
+        /// <summary>Removes the definition's binding (elements keep their parameters); needs an open transaction.</summary>
+        public bool Remove(Definition key)
+        {
+            if (key == null || this[key] == null) return false;
+            document.CheckModifiable();
+            var before = map.ToList();
+            map.RemoveAll(p => Same(p.Key, key));
+            document.RecordUndo(() => { map.Clear(); map.AddRange(before); });
+            return true;
+        }
         public int Size => map.Count;
 
         public DefinitionBindingMapIterator ForwardIterator() => new DefinitionBindingMapIterator(map.ToList());
@@ -71,12 +82,13 @@ namespace Autodesk.Revit.DB
         private static bool Same(Definition a, Definition b) =>
             a == b || (a is ExternalDefinition ea && b is ExternalDefinition eb ? ea.GUID == eb.GUID : a.Name == b?.Name);
 
-        private static StorageType StorageOf(Definition def)
+        /// <summary>the storage of a definition's spec: yes/no and integers in an Integer, texts (and no spec) in a String, measures in a Double</summary>
+        internal static StorageType StorageOf(Definition def)
         {
             ForgeTypeId spec = def.GetDataType();
-            if (spec == SpecTypeId.Boolean.YesNo) return StorageType.Integer;
-            if (spec == SpecTypeId.Length || spec == SpecTypeId.Area) return StorageType.Double;
-            return StorageType.String;
+            if (spec == SpecTypeId.Boolean.YesNo || spec == SpecTypeId.Int.Integer) return StorageType.Integer;
+            if (spec == null || spec.Empty() || spec == SpecTypeId.Custom || spec == SpecTypeId.String.Text || spec == SpecTypeId.String.MultilineText) return StorageType.String;
+            return StorageType.Double;
         }
     }
 

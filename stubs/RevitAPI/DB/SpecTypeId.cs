@@ -10,6 +10,21 @@ namespace Autodesk.Revit.DB
         {
             public static ForgeTypeId YesNo { get; } = new ForgeTypeId("autodesk.spec.aec:yesNo-1.0.0");
         }
+        public static ForgeTypeId Number { get; } = new ForgeTypeId("autodesk.spec.aec:number-2.0.0");
+        public static ForgeTypeId Volume { get; } = new ForgeTypeId("autodesk.spec.aec:volume-2.0.0");
+        public static ForgeTypeId ApparentPower { get; } = new ForgeTypeId("autodesk.spec.aec.electrical:apparentPower-2.0.0");
+        public static ForgeTypeId ElectricalPotential { get; } = new ForgeTypeId("autodesk.spec.aec.electrical:electricalPotential-2.0.0");
+        public static ForgeTypeId ElectricalPower { get; } = new ForgeTypeId("autodesk.spec.aec.electrical:electricalPower-2.0.0");
+        public static ForgeTypeId DemandFactor { get; } = new ForgeTypeId("autodesk.spec.aec.electrical:demandFactor-2.0.0");
+        public static partial class String
+        {
+            public static ForgeTypeId Text { get; } = new ForgeTypeId("autodesk.spec:spec.string-2.0.0");
+            public static ForgeTypeId MultilineText { get; } = new ForgeTypeId("autodesk.spec.string:multilineText-2.0.0");
+        }
+        public static partial class Int
+        {
+            public static ForgeTypeId Integer { get; } = new ForgeTypeId("autodesk.spec:spec.int64-2.0.0");
+        }
     }
 
     public static partial class UnitTypeId

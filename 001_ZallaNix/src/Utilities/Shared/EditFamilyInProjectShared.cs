@@ -64,7 +64,7 @@ namespace ZallaNix.Utilities.Shared
                     transactionGroup.Start();
                     if (familyClassifier.IsFireDevice)
                     {
-                        DMParameters.AddFamilySharedParameters(famDoc, newServiceSize: true);
+                        DMParameters.AddFamilySharedParameters(famDoc, deviceNotPanel: true);
                         new UIForm.EditFamilyFireDeviceView(famDoc).ShowDialog();
                     }
                     else
