@@ -22,6 +22,8 @@ namespace Autodesk.Revit.DB.ExtensibleStorage
         public Type ValueType { get; }
         public Type KeyType { get; }
         public bool IsValidObject => true;
+        /// <summary>the field's name, as the callers read it</summary>
+        public string Name => FieldName;
     }
 
     public partial class FieldBuilder
