@@ -6,7 +6,7 @@ using System.Linq;
 
 namespace Autodesk.Revit.DB
 {
-    public partial class FamilyParameter
+    public partial class FamilyParameter : APIObject
     {
         public FamilyParameter(Definition definition, StorageType storageType, bool isInstance = false)
         {
@@ -19,6 +19,9 @@ namespace Autodesk.Revit.DB
         public bool IsInstance { get; }
         public bool IsShared => Definition is ExternalDefinition;
         public Guid GUID => Definition is ExternalDefinition d ? d.GUID : throw new Exceptions.InvalidOperationException("Not a shared parameter.");
+        /// <summary>the formula that gives the values, or null</summary>
+        public string Formula { get; internal set; }
+        public bool IsDeterminedByFormula => !string.IsNullOrEmpty(Formula);
     }
 
     public partial class FamilyManager
@@ -154,6 +157,19 @@ namespace Autodesk.Revit.DB
             types.RemoveAt(index);
             currentType = types[0];
             document.RecordUndo(() => { types.Insert(index, type); currentType = type; });
+        }
+
+        public FamilyParameter get_Parameter(BuiltInParameter parameterId) =>
+            parameters.FirstOrDefault(p => p.Definition is InternalDefinition d && d.BuiltInParameter == parameterId);
+
+        /// <summary>Sets (or with null clears) the parameter's formula; needs an open transaction.</summary>
+        public void SetFormula(FamilyParameter familyParameter, string formula)
+        {
+            document.CheckModifiable();
+            if (familyParameter == null || !parameters.Contains(familyParameter)) throw new Exceptions.ArgumentException("The parameter is not in this family.");
+            string old = familyParameter.Formula;
+            familyParameter.Formula = formula;
+            document.RecordUndo(() => familyParameter.Formula = old);
         }
     }
 
