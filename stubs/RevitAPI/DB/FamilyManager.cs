@@ -19,8 +19,8 @@ namespace Autodesk.Revit.DB
         public bool IsInstance { get; }
         public bool IsShared => Definition is ExternalDefinition;
         public Guid GUID => Definition is ExternalDefinition d ? d.GUID : throw new Exceptions.InvalidOperationException("Not a shared parameter.");
-        /// <summary>the formula that gives the values, or null</summary>
-        public string Formula { get; internal set; }
+        /// <summary>The formula that gives the value, "" for none (stand-in state).</summary>
+        public string Formula { get; set; } = "";
         public bool IsDeterminedByFormula => !string.IsNullOrEmpty(Formula);
     }
 
@@ -82,6 +82,45 @@ namespace Autodesk.Revit.DB
         }
         public IList<FamilyParameter> GetParameters() => parameters.ToList();
         public FamilyParameter get_Parameter(Guid guid) => parameters.FirstOrDefault(p => p.IsShared && p.GUID == guid);
+        public FamilyParameter get_Parameter(BuiltInParameter bip) => parameters.FirstOrDefault(p => p.Definition is InternalDefinition d && d.BuiltInParameter == bip);
+
+        /// <summary>A new type of that name with the current type's values, made current (needs an open transaction).</summary>
+        public FamilyType NewType(string typeName)
+        {
+            document.CheckModifiable();
+            if (string.IsNullOrEmpty(typeName) || types.Any(t => t.Name == typeName))
+                throw new Exceptions.ArgumentException("The type name is empty or already in use.");
+            var type = new FamilyType(typeName);
+            if (currentType != null)
+                foreach (var v in currentType.values) type.values[v.Key] = v.Value;
+            types.Add(type);
+            document.RecordUndo(() => types.Remove(type));
+            CurrentType = type;
+            return type;
+        }
+
+        /// <summary>Renames the current type (needs an open transaction).</summary>
+        public void RenameCurrentType(string typeName)
+        {
+            document.CheckModifiable();
+            if (currentType == null) throw new Exceptions.InvalidOperationException("There is no current type.");
+            if (string.IsNullOrEmpty(typeName) || types.Any(t => t != currentType && t.Name == typeName))
+                throw new Exceptions.ArgumentException("The type name is empty or already in use.");
+            var type = currentType; var old = type.Name;
+            document.RecordUndo(() => type.Name = old);
+            type.Name = typeName;
+        }
+
+        /// <summary>Deletes the current type; another type becomes current (needs an open transaction).</summary>
+        public void DeleteCurrentType()
+        {
+            document.CheckModifiable();
+            if (currentType == null) throw new Exceptions.InvalidOperationException("There is no current type.");
+            var type = currentType; int ix = types.IndexOf(type);
+            types.Remove(type);
+            document.RecordUndo(() => types.Insert(ix, type));
+            CurrentType = types.FirstOrDefault();
+        }
 
         /// <summary>the family parameter of that definition (a shared one by its GUID), or null</summary>
         public FamilyParameter get_Parameter(Definition definition) =>
@@ -119,56 +158,13 @@ namespace Autodesk.Revit.DB
         public FamilyParameter GetAssociatedFamilyParameter(Parameter elementParameter) =>
             elementParameter != null && associations.TryGetValue(elementParameter, out var p) ? p : null;
 
-        /// <summary>Adds a type with the current type's values and makes it current; needs an open transaction.</summary>
-        public FamilyType NewType(string typeName)
-        {
-            document.CheckModifiable();
-            if (string.IsNullOrEmpty(typeName) || types.Any(t => t.Name == typeName))
-                throw new Exceptions.ArgumentException("The type name is empty or already in use.");
-            var type = new FamilyType(typeName);
-            if (currentType != null) foreach (var kv in currentType.values) type.values[kv.Key] = kv.Value;
-            var old = currentType;
-            types.Add(type);
-            currentType = type;
-            document.RecordUndo(() => { types.Remove(type); currentType = old; });
-            return type;
-        }
-
-        /// <summary>Renames the current type; needs an open transaction, and the name must be new.</summary>
-        public void RenameCurrentType(string typeName)
-        {
-            document.CheckModifiable();
-            if (currentType == null) throw new Exceptions.InvalidOperationException("The family has no current type.");
-            if (string.IsNullOrEmpty(typeName) || types.Any(t => t != currentType && t.Name == typeName))
-                throw new Exceptions.ArgumentException("The type name is empty or already in use.");
-            var type = currentType;
-            string old = type.Name;
-            type.Name = typeName;
-            document.RecordUndo(() => type.Name = old);
-        }
-
-        /// <summary>Deletes the current type (not the last one); another type becomes current. Needs an open transaction.</summary>
-        public void DeleteCurrentType()
-        {
-            document.CheckModifiable();
-            if (currentType == null || types.Count < 2) throw new Exceptions.InvalidOperationException("The family's last type can't be deleted.");
-            var type = currentType;
-            int index = types.IndexOf(type);
-            types.RemoveAt(index);
-            currentType = types[0];
-            document.RecordUndo(() => { types.Insert(index, type); currentType = type; });
-        }
-
-        public FamilyParameter get_Parameter(BuiltInParameter parameterId) =>
-            parameters.FirstOrDefault(p => p.Definition is InternalDefinition d && d.BuiltInParameter == parameterId);
-
         /// <summary>Sets (or with null clears) the parameter's formula; needs an open transaction.</summary>
         public void SetFormula(FamilyParameter familyParameter, string formula)
         {
             document.CheckModifiable();
             if (familyParameter == null || !parameters.Contains(familyParameter)) throw new Exceptions.ArgumentException("The parameter is not in this family.");
             string old = familyParameter.Formula;
-            familyParameter.Formula = formula;
+            familyParameter.Formula = formula ?? "";
             document.RecordUndo(() => familyParameter.Formula = old);
         }
     }

@@ -22,7 +22,7 @@ namespace Autodesk.Revit.DB.ExtensibleStorage
         public Type ValueType { get; }
         public Type KeyType { get; }
         public bool IsValidObject => true;
-        /// <summary>the field's name, as the callers read it</summary>
+        /// <summary>The field's name (the same as FieldName).</summary>
         public string Name => FieldName;
     }
 
