@@ -30,6 +30,12 @@ namespace ZallaNix
             return Math.Abs(p1.Y - p2.Y) < dTolerance;
         }
 
+        /// <summary>True when the point lies on the horizontal line at y.</summary>
+        public static bool EqualY(this XYZ p1, double y)
+        {
+            return Math.Abs(p1.Y - y) < dTolerance;
+        }
+
         /// <summary>
         /// The angle in the XY plane from p1 to p2, counter-clockwise from the X axis, from 0 to
         /// 2 pi.

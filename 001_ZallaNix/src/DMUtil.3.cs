@@ -58,6 +58,26 @@ namespace ZallaNix
             ElementTransformUtils.MoveElement(fi.Document, fi.Id, offset);
         }
 
+        /// <summary>Moves the instance so that what was at p1 comes to p2.</summary>
+        public static void Move(FamilyInstance fi, XYZ p1, XYZ p2)
+        {
+            Move(fi, p2 - p1, false);
+        }
+
+        /// <summary>Moves the tag so that what was at p1 comes to p2.</summary>
+        public static void Move(IndependentTag tag, XYZ p1, XYZ p2)
+        {
+            Move(tag, p2 - p1);
+        }
+
+        /// <summary>Moves the tag's head by the offset; a zero offset changes nothing.</summary>
+        public static void Move(IndependentTag tag, XYZ offset)
+        {
+            if (offset == null || offset.IsZeroLength())
+                return;
+            tag.TagHeadPosition = tag.TagHeadPosition + offset;
+        }
+
         /// <summary>
         /// The box of the element in the view; an element without one gets an empty box at its
         /// insertion point (or the origin), so callers never see null.
@@ -212,6 +232,48 @@ namespace ZallaNix
         public static ElementId GetParamId(Element e, BuiltInParameter bip)
         {
             return e.get_Parameter(bip)?.AsElementId() ?? ElementId.InvalidElementId;
+        }
+
+        /// <summary>
+        /// The value of the element's parameter of that name as a number, whatever the parameter
+        /// keeps: a number as stored, text read as a number (0 when it is none), 0 when the
+        /// element has no such parameter. bLookInType: when the instance has no parameter of that
+        /// name, its type's is read. bAsDisplayed: the value as the project shows it (its value
+        /// text read as a number) instead of the stored value.
+        /// </summary>
+        public static double GetParamReturnDouble(this Element e, string sName, bool bLookInType = false, bool bAsDisplayed = false)
+        {
+            Parameter p = FindParam(e, sName, bLookInType);
+            if (p == null) return 0.0;
+            if (bAsDisplayed || p.StorageType == StorageType.String)
+                return LeadingNumber(bAsDisplayed ? p.AsValueString() : p.AsString());
+            if (p.StorageType == StorageType.Double) return p.AsDouble();
+            if (p.StorageType == StorageType.Integer) return p.AsInteger();
+            return 0.0;
+        }
+
+        /// <summary>
+        /// The text of the element's parameter of that name, "" when it has none. bLookInType:
+        /// when the instance has no parameter of that name, its type's is read.
+        /// </summary>
+        public static string GetParamReturnString(this Element e, string sName, bool bLookInType = false)
+        {
+            return ParamText(FindParam(e, sName, bLookInType));
+        }
+
+        private static Parameter FindParam(Element e, string sName, bool bLookInType)
+        {
+            if (e == null || string.IsNullOrEmpty(sName)) return null;
+            Parameter p = e.LookupParameter(sName);
+            if (p == null && bLookInType)
+                p = e.Document?.GetElement(e.GetTypeId())?.LookupParameter(sName);
+            return p;
+        }
+
+        private static double LeadingNumber(string s)
+        {
+            System.Text.RegularExpressions.Match m = System.Text.RegularExpressions.Regex.Match(s ?? "", @"^\s*[-+]?(\d+\.?\d*|\.\d+)([eE][-+]?\d+)?");
+            return m.Success && double.TryParse(m.Value, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out double d) ? d : 0.0;
         }
 
         /// <summary>

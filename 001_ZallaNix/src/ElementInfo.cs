@@ -109,6 +109,9 @@ namespace ZallaNix
             return new DMElementInfo(GetDocumentDataStorage(doc));
         }
 
+        /// <summary>The data of the element's document.</summary>
+        public static DMElementInfo GetDocumentInfo(this Element e) => GetDocumentInfo(e?.Document);
+
         /// <summary>Keeps one document info for the document until ClearDocumentInfoCache.</summary>
         public static void CacheDocumentInfo(Document doc)
         {

@@ -8,7 +8,6 @@ using Autodesk.Revit.DB.Mechanical;
 using Autodesk.Revit.DB.Plumbing;
 using Autodesk.Revit.UI;
 using Autodesk.Revit.UI.Selection;
-using Autodesk.Revit.DB.Visual;
 using Autodesk.Revit.DB.Structure;
 using Autodesk.Revit.Exceptions;
 using ADWindows = System.Windows;

@@ -26,6 +26,17 @@ namespace ZallaNix.Utilities.Extensions
             return true;
         }
 
+        /// <summary>
+        /// Starts the group only when no transaction is open on the document and it can be
+        /// changed (a group cannot start inside a transaction). Returns whether it was started.
+        /// </summary>
+        public static bool StartIfModifiable(this TransactionGroup tg, Document doc)
+        {
+            if (doc.IsModifiable || doc.IsReadOnly) return false;
+            tg.Start();
+            return true;
+        }
+
         /// <summary>Commits the transaction when StartIfModifiable started it.</summary>
         public static void CommitIfStarted(this Transaction t, Document doc, bool started)
         {
@@ -64,6 +75,9 @@ namespace ZallaNix.Utilities.Extensions
 
         /// <summary>True when a is greater than b or equal to it within the tolerance.</summary>
         public static bool EqGreater(this double a, double b, double tolerance = Tolerance) => a > b || a.Eq(b, tolerance);
+
+        /// <summary>True when a is less than b or equal to it within the tolerance.</summary>
+        public static bool EqLess(this double a, double b, double tolerance = Tolerance) => a < b || a.Eq(b, tolerance);
 
         /// <summary>The value stored under the key, or the default when the key is missing.</summary>
         public static T GetValueOrDefault<T>(this IDictionary<int, T> map, int key, T defaultValue) =>

@@ -13,9 +13,9 @@ namespace ZallaNix.Utilities.Shared
     {
         /// <summary>
         /// The length (in feet) in the document's length unit, rounded to the unit's accuracy,
-        /// with the unit's symbol after it when bShowUnit is set ("12.5 ft", "3810 mm").
+        /// with the unit's symbol after it when showUnits is set ("12.5 ft", "3810 mm").
         /// </summary>
-        public static string GetLengthAsRevitString(Document doc, double dFeet, bool bShowUnit)
+        public static string GetLengthAsRevitString(Document doc, double dFeet, bool showUnits)
         {
             FormatOptions fo = doc.GetUnits().GetFormatOptions(SpecTypeId.Length);
             double value = UnitUtils.ConvertFromInternalUnits(dFeet, fo.GetUnitTypeId());
@@ -23,7 +23,7 @@ namespace ZallaNix.Utilities.Shared
             value = Math.Round(value / accuracy) * accuracy;
             int decimals = Math.Max(0, (int)Math.Ceiling(-Math.Log10(accuracy) - 1e-9));
             string s = value.ToString("F" + decimals, CultureInfo.InvariantCulture);
-            if (!bShowUnit)
+            if (!showUnits)
                 return s;
             return s + " " + LabelUtils.GetLabelForSymbol(fo.GetSymbolTypeId());
         }
