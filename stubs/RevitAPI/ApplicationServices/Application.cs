@@ -1,6 +1,7 @@
 // Stand-in for the Revit API (not Autodesk's code): the session's application with its open documents.
 using System.Collections.Generic;
 using Autodesk.Revit.DB;
+using Autodesk.Revit.DB.Events;
 
 namespace Autodesk.Revit.ApplicationServices
 {
@@ -27,15 +28,45 @@ namespace Autodesk.Revit.ApplicationServices
         }
 
         /// <summary>Stand-in: how a file becomes a document, set by a test; unset, the file is read as the stand-in's model file (see ModelFile).</summary>
-        /// <summary>Stand-in: how a file becomes a document, set by the example host or a test; unset, the file opens as an empty document.</summary>
         public System.Func<Application, string, Document> DocumentOpener { get; set; }
 
         public Document OpenDocumentFile(string fileName)
         {
             if (!System.IO.File.Exists(fileName)) throw new Exceptions.FileNotFoundException("The file does not exist: " + fileName);
-            Document doc = DocumentOpener?.Invoke(this, fileName) ?? ModelFile.Read(this, fileName);
+            string ext = System.IO.Path.GetExtension(fileName).ToLowerInvariant();
+            DocumentOpening?.Invoke(this, new DocumentOpeningEventArgs(fileName,
+                ext == ".rfa" ? DocumentType.Family : ext == ".rte" ? DocumentType.Template : DocumentType.Project));
+            Document doc;
+            try { doc = DocumentOpener?.Invoke(this, fileName) ?? ModelFile.Read(this, fileName); }
+            catch
+            {
+                DocumentOpened?.Invoke(this, new DocumentOpenedEventArgs(null, RevitAPIEventStatus.Failed));
+                throw;
+            }
             doc.PathName = fileName;
+            DocumentOpened?.Invoke(this, new DocumentOpenedEventArgs(doc, RevitAPIEventStatus.Succeeded));
             return doc;
         }
+
+        public event System.EventHandler<DocumentCreatingEventArgs> DocumentCreating;
+        public event System.EventHandler<DocumentCreatedEventArgs> DocumentCreated;
+        public event System.EventHandler<DocumentOpeningEventArgs> DocumentOpening;
+        public event System.EventHandler<DocumentOpenedEventArgs> DocumentOpened;
+        public event System.EventHandler<DocumentSavingEventArgs> DocumentSaving;
+        public event System.EventHandler<DocumentSavingAsEventArgs> DocumentSavingAs;
+        public event System.EventHandler<DocumentClosingEventArgs> DocumentClosing;
+        public event System.EventHandler<DocumentClosedEventArgs> DocumentClosed;
+        public event System.EventHandler<DocumentChangedEventArgs> DocumentChanged;
+
+        /// <summary>the shared parameters file's path; empty when none is set</summary>
+        public string SharedParametersFilename { get; set; } = "";
+
+        /// <summary>The shared parameters file (see DefinitionFile for the stand-in's format); null when no file is set or it does not exist.</summary>
+        public DefinitionFile OpenSharedParameterFile() =>
+            string.IsNullOrEmpty(SharedParametersFilename) || !System.IO.File.Exists(SharedParametersFilename) ? null : new DefinitionFile(SharedParametersFilename);
+
+        internal void OnDocumentSaving(Document doc) => DocumentSaving?.Invoke(this, new DocumentSavingEventArgs(doc));
+        internal void OnDocumentClosing(Document doc) => DocumentClosing?.Invoke(this, new DocumentClosingEventArgs(doc));
+        internal void OnDocumentClosed() => DocumentClosed?.Invoke(this, new DocumentClosedEventArgs(RevitAPIEventStatus.Succeeded));
     }
 }
