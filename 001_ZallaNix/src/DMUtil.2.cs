@@ -30,12 +30,6 @@ namespace ZallaNix
             return Math.Abs(p1.Y - p2.Y) < dTolerance;
         }
 
-        /// <summary>True when the point lies on the horizontal line at y.</summary>
-        public static bool EqualY(this XYZ p1, double y)
-        {
-            return Math.Abs(p1.Y - y) < dTolerance;
-        }
-
         /// <summary>
         /// True when the point lies at the given Y.
         /// </summary>

@@ -66,26 +66,6 @@ namespace ZallaNix
             Move(e, pTo - pFrom, false);
         }
 
-        /// <summary>Moves the instance so that what was at p1 comes to p2.</summary>
-        public static void Move(FamilyInstance fi, XYZ p1, XYZ p2)
-        {
-            Move(fi, p2 - p1, false);
-        }
-
-        /// <summary>Moves the tag so that what was at p1 comes to p2.</summary>
-        public static void Move(IndependentTag tag, XYZ p1, XYZ p2)
-        {
-            Move(tag, p2 - p1);
-        }
-
-        /// <summary>Moves the tag's head by the offset; a zero offset changes nothing.</summary>
-        public static void Move(IndependentTag tag, XYZ offset)
-        {
-            if (offset == null || offset.IsZeroLength())
-                return;
-            tag.TagHeadPosition = tag.TagHeadPosition + offset;
-        }
-
         /// <summary>
         /// The box of the element in the view; an element without one gets an empty box at its
         /// insertion point (or the origin), so callers never see null.

@@ -99,11 +99,6 @@ namespace ZallaNix
             return DoTaskDialog(sInstruction, sContent, new[] { sLink1, sLink2, sLink3, sLink4 }, 1, false);
         }
 
-        public static int DoTaskDialog(string sInstruction, string sContent, string sLink1, string sLink2, string sLink3, string sLink4, int iDefault, bool bCancel)
-        {
-            return DoTaskDialog(sInstruction, sContent, new[] { sLink1, sLink2, sLink3, sLink4 }, iDefault, bCancel);
-        }
-
         private static int DoTaskDialog(string sInstruction, string sContent, string[] links, int iDefault, bool bCancel)
         {
             TaskDialog td = new TaskDialog(sProgramName);

@@ -531,7 +531,7 @@ namespace ZallaNix
         {
             double load = 0;
             bool motorLoad = false;
-            GetLoad(fi, fi.Document, out load, out motorLoad);
+            GetConnectorInfo(fi, fi.Document, out load, out motorLoad);
             return load;
         }
         /// <summary>

@@ -34,6 +34,13 @@ namespace Autodesk.Revit.Creation
             return fi;
         }
 
+        /// <summary>A detail line along the curve on the view.</summary>
+        public DetailCurve NewDetailCurve(View view, Curve geometryCurve)
+        {
+            owner.CheckModifiable();
+            return owner.AddElement(new DetailLine { GeometryCurve = geometryCurve, OwnerViewId = view.Id });
+        }
+
         private FamilyInstance Place(XYZ p, FamilySymbol symbol)
         {
             owner.CheckModifiable();

@@ -7,6 +7,8 @@ namespace Autodesk.Revit.DB
 
     public partial class DetailCurve : CurveElement
     {
+        public Curve GeometryCurve { get; internal set; }
+        public GraphicsStyle LineStyle { get; set; }
     }
 
     public partial class DetailLine : DetailCurve
@@ -21,6 +23,34 @@ namespace Autodesk.Revit.DB
     {
         public string Text { get; set; } = "";
         public XYZ Coord { get; set; } = XYZ.Zero;
+        /// <summary>The paper width the text wraps at.</summary>
+        public double Width { get; set; }
+        public HorizontalTextAlignment HorizontalAlignment { get; set; }
+        public VerticalTextAlignment VerticalAlignment { get; set; }
+
+        /// <summary>
+        /// A note on the view at the point, wrapping at the paper width. Its box (stand-in): the
+        /// width times the view's scale across, one line of 3/32" paper text per line of the text
+        /// down, placed at the point by the alignments.
+        /// </summary>
+        public static TextNote Create(Document document, ElementId viewId, XYZ position, double width, string text, TextNoteOptions options)
+        {
+            document.CheckModifiable();
+            int scale = (document.GetElement(viewId) as View)?.Scale ?? 1;
+            var note = new TextNote
+            {
+                Text = text ?? "", Coord = position, Width = width, OwnerViewId = viewId, TypeId = options.TypeId,
+                HorizontalAlignment = options.HorizontalAlignment, VerticalAlignment = options.VerticalAlignment,
+            };
+            double w = width * scale, h = (3.0 / 32 / 12) * scale * (note.Text.Split('\n').Length);
+            double x0 = options.HorizontalAlignment == HorizontalTextAlignment.Left ? position.X
+                : options.HorizontalAlignment == HorizontalTextAlignment.Center ? position.X - w / 2 : position.X - w;
+            double y1 = options.VerticalAlignment == VerticalTextAlignment.Top ? position.Y
+                : options.VerticalAlignment == VerticalTextAlignment.Middle ? position.Y + h / 2 : position.Y + h;
+            note.Location = new LocationPoint(position);
+            note.BoundingBox = new BoundingBoxXYZ { Min = new XYZ(x0, y1 - h, position.Z), Max = new XYZ(x0 + w, y1, position.Z) };
+            return document.AddElement(note);
+        }
     }
 
     public partial class FilledRegion : Element

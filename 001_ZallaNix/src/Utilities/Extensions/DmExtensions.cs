@@ -26,17 +26,6 @@ namespace ZallaNix.Utilities.Extensions
             return true;
         }
 
-        /// <summary>
-        /// Starts the group only when no transaction is open on the document and it can be
-        /// changed (a group cannot start inside a transaction). Returns whether it was started.
-        /// </summary>
-        public static bool StartIfModifiable(this TransactionGroup tg, Document doc)
-        {
-            if (doc.IsModifiable || doc.IsReadOnly) return false;
-            tg.Start();
-            return true;
-        }
-
         /// <summary>Commits the transaction when StartIfModifiable started it.</summary>
         public static void CommitIfStarted(this Transaction t, Document doc, bool started)
         {
