@@ -79,6 +79,44 @@ namespace Autodesk.Revit.DB
         }
         public IList<FamilyParameter> GetParameters() => parameters.ToList();
         public FamilyParameter get_Parameter(Guid guid) => parameters.FirstOrDefault(p => p.IsShared && p.GUID == guid);
+
+        /// <summary>A new type of that name with the current type's values, made current (needs an open transaction).</summary>
+        public FamilyType NewType(string typeName)
+        {
+            document.CheckModifiable();
+            if (string.IsNullOrEmpty(typeName) || types.Any(t => t.Name == typeName))
+                throw new Exceptions.ArgumentException("The type name is empty or already in use.");
+            var type = new FamilyType(typeName);
+            if (currentType != null)
+                foreach (var v in currentType.values) type.values[v.Key] = v.Value;
+            types.Add(type);
+            document.RecordUndo(() => types.Remove(type));
+            CurrentType = type;
+            return type;
+        }
+
+        /// <summary>Renames the current type (needs an open transaction).</summary>
+        public void RenameCurrentType(string typeName)
+        {
+            document.CheckModifiable();
+            if (currentType == null) throw new Exceptions.InvalidOperationException("There is no current type.");
+            if (string.IsNullOrEmpty(typeName) || types.Any(t => t != currentType && t.Name == typeName))
+                throw new Exceptions.ArgumentException("The type name is empty or already in use.");
+            var type = currentType; var old = type.Name;
+            document.RecordUndo(() => type.Name = old);
+            type.Name = typeName;
+        }
+
+        /// <summary>Deletes the current type; another type becomes current (needs an open transaction).</summary>
+        public void DeleteCurrentType()
+        {
+            document.CheckModifiable();
+            if (currentType == null) throw new Exceptions.InvalidOperationException("There is no current type.");
+            var type = currentType; int ix = types.IndexOf(type);
+            types.Remove(type);
+            document.RecordUndo(() => types.Insert(ix, type));
+            CurrentType = types.FirstOrDefault();
+        }
     }
 
     public partial class FamilyType

@@ -22,6 +22,8 @@ namespace Autodesk.Revit.DB.ExtensibleStorage
         public Type ValueType { get; }
         public Type KeyType { get; }
         public bool IsValidObject => true;
+        /// <summary>The field's name (the same as FieldName).</summary>
+        public string Name => FieldName;
     }
 
     public partial class FieldBuilder
