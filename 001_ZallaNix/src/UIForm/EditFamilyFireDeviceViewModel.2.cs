@@ -20,7 +20,7 @@ namespace ZallaNix.UIForm {
             // Raising SegmentGraphicItemSource first lets the graphic combo rebuild and settle
             // SegmentGraphicSelectedItem, which the branches below read to decide which segment
             // types to offer.
-            _ = RaisePropertyChanged("SegmentGraphicItemSource");
+            RaisePropertyChanged("SegmentGraphicItemSource");
 
             // While this flag is set, assigning the selected items only updates the display and
             // writes nothing back to the family types; every return path below must clear it again
@@ -96,7 +96,7 @@ namespace ZallaNix.UIForm {
             } set {
                 segmentTypeSelectedItem = value;
                 SaveField(SegmentTypeSave, value);
-                _ = RaisePropertyChanged("SegmentTypeSelectedItem");
+                RaisePropertyChanged("SegmentTypeSelectedItem");
             }
         }
 
@@ -106,7 +106,7 @@ namespace ZallaNix.UIForm {
                 return segmentTypeIsEnabled;
             } set {
                 segmentTypeIsEnabled = value;
-                _ = RaisePropertyChanged("SegmentTypeIsEnabled");
+                RaisePropertyChanged("SegmentTypeIsEnabled");
             }
         }
 
@@ -187,7 +187,7 @@ namespace ZallaNix.UIForm {
             bool isVaries = !SelectedFamilyTypes.All(x => GetRiserGroupFromInstance(x) == type);
             if (isVaries) {
                 riserGroupSelectedItem = EditMultiUtil.Varies;
-                _ = RaisePropertyChanged("RiserGroupSelectedItem");
+                RaisePropertyChanged("RiserGroupSelectedItem");
 
                 RiserGraphicIsVisible = true;
                 RiserGraphicIsEnabled = false;
@@ -224,7 +224,7 @@ namespace ZallaNix.UIForm {
                 }
 
                 riserGroupSelectedItem = type; 
-                _ = RaisePropertyChanged("RiserGroupSelectedItem");
+                RaisePropertyChanged("RiserGroupSelectedItem");
 
                 IgnoreSave_UpdatingField = false;
                 return itemSource;
@@ -246,7 +246,7 @@ namespace ZallaNix.UIForm {
             if (string.IsNullOrEmpty(value)) return;
 
             riserGroupSelectedItem = value;
-            _ = RaisePropertyChanged("RiserGroupSelectedItem");
+            RaisePropertyChanged("RiserGroupSelectedItem");
 
             // For Varies or the project default, both dependent combos are narrowed to that one
             // entry and locked.
@@ -280,7 +280,7 @@ namespace ZallaNix.UIForm {
             RiserGraphicIsVisible = isVisible;
             _riserGraphicItemSource = itemSource;
             RiserGraphicSelectedItem = selectedItem;
-            _ = RaisePropertyChanged("RiserGraphicItemSource");
+            RaisePropertyChanged("RiserGraphicItemSource");
         }
 
         private void SetRiserTypeState(List<string> itemSource, string selectedItem, bool isEnabled, bool isVisible) {
@@ -326,7 +326,7 @@ namespace ZallaNix.UIForm {
             get => riserGraphicIsEnabled;
             set {
                 riserGraphicIsEnabled = value;
-                _ = RaisePropertyChanged("RiserGraphicIsEnabled");
+                RaisePropertyChanged("RiserGraphicIsEnabled");
             }
         }
         
@@ -335,7 +335,7 @@ namespace ZallaNix.UIForm {
             get => riserGraphicIsVisible;
             set {
                 riserGraphicIsVisible = value;
-                _ = RaisePropertyChanged("RiserGraphicIsVisible");
+                RaisePropertyChanged("RiserGraphicIsVisible");
             }
         }
 
@@ -410,7 +410,7 @@ namespace ZallaNix.UIForm {
                 }
 
                 riserGraphicSelectedItem = type;
-                _ = RaisePropertyChanged("RiserGraphicSelectedItem");
+                RaisePropertyChanged("RiserGraphicSelectedItem");
                 IgnoreSave_UpdatingField = false;
                 return itemSource;
             }
@@ -431,7 +431,7 @@ namespace ZallaNix.UIForm {
 
             riserGraphicSelectedItem = value;
             SaveField(RiserGraphicSave, value);
-            _ = RaisePropertyChanged("RiserGraphicSelectedItem");
+            RaisePropertyChanged("RiserGraphicSelectedItem");
 
             // Setting the cached list to null and raising the change makes the type combo rebuild
             // its list through GetRiserTypeItemSource.
@@ -481,7 +481,7 @@ namespace ZallaNix.UIForm {
             get => riserTypeIsVisible;
             set {
                 riserTypeIsVisible = value;
-                _ = RaisePropertyChanged("RiserTypeIsVisible");
+                RaisePropertyChanged("RiserTypeIsVisible");
             }
         }
        
@@ -514,7 +514,7 @@ namespace ZallaNix.UIForm {
             // Raising RiserGraphicItemSource lets the graphic combo be built first, which sets
             // RiserGraphicSelectedItem for the branches below.
             if (_riserGraphicItemSource == null) {
-                _ = RaisePropertyChanged("RiserGraphicItemSource");
+                RaisePropertyChanged("RiserGraphicItemSource");
             }
 
             if (SelectedFamilyTypes.Count == 0)
@@ -586,7 +586,7 @@ namespace ZallaNix.UIForm {
 
             riserTypeSelectedItem = value;
             SaveField(RiserTypeSave, value);
-            _ = RaisePropertyChanged("RiserTypeSelectedItem");
+            RaisePropertyChanged("RiserTypeSelectedItem");
         }
 
         private bool riserTypeIsEnabled { get; set; }
@@ -595,7 +595,7 @@ namespace ZallaNix.UIForm {
                 return riserTypeIsEnabled;
             } set {
                 riserTypeIsEnabled = value;
-                _ = RaisePropertyChanged("RiserTypeIsEnabled");
+                RaisePropertyChanged("RiserTypeIsEnabled");
             }
         }
 
@@ -664,7 +664,7 @@ namespace ZallaNix.UIForm {
             } set {
                 _circuitClassSelectedItem = value;
                 SaveField(CircuitClassSave, value);
-                _ = RaisePropertyChanged("CircuitClassSelectedItem");
+                RaisePropertyChanged("CircuitClassSelectedItem");
             }
         }
 
@@ -711,7 +711,7 @@ namespace ZallaNix.UIForm {
             get => _standbyLoadLabel;
             set {
                 _standbyLoadLabel = value;
-                _ = RaisePropertyChanged("StandbyLoadLabel");
+                RaisePropertyChanged("StandbyLoadLabel");
             }
         }
 
@@ -725,7 +725,7 @@ namespace ZallaNix.UIForm {
             get => standbyLoadTextIsEnabled;
             set {
                 standbyLoadTextIsEnabled = value;
-                _ = RaisePropertyChanged("StandbyLoadTextIsEnabled");
+                RaisePropertyChanged("StandbyLoadTextIsEnabled");
             }
         }
 
@@ -740,10 +740,10 @@ namespace ZallaNix.UIForm {
                 if (IgnoreSave_UpdatingField) return;
                 if (standbyLoadTextIsFocused == value) {
                     standbyLoadTextIsFocused = !value;
-                    _ = RaisePropertyChanged("StandbyLoadTextIsFocused");
+                    RaisePropertyChanged("StandbyLoadTextIsFocused");
                 }
                 standbyLoadTextIsFocused = value;
-                _ = RaisePropertyChanged("StandbyLoadTextIsFocused");
+                RaisePropertyChanged("StandbyLoadTextIsFocused");
             }
         }
 

@@ -17,10 +17,13 @@ namespace Autodesk.Revit.DB
         private readonly List<Category> items = new List<Category>();
         public int Size => items.Count;
         /// <summary>Every built-in category is there in a document; it is made on first use.</summary>
+        [System.Runtime.CompilerServices.IndexerName("Category")]
         public Category this[BuiltInCategory bic] => items.FirstOrDefault(c => c.BuiltInCategory == bic) ?? Add(new Category(bic, bic.ToString()));
         /// <summary>Stand-in: adds a category to the document (how a model is built).</summary>
         public Category Add(Category c) { items.Add(c); return c; }
         public IEnumerator GetEnumerator() => items.GetEnumerator();
+        /// <summary>The category by its built-in value (the indexer's accessor as callers name it).</summary>
+        public Category get_Item(BuiltInCategory bic) => this[bic];
     }
 
     public partial class Category

@@ -22,6 +22,8 @@ namespace Autodesk.Revit.DB
         public FilteredElementCollector WhereElementIsElementType() { items = items.Where(e => e is ElementType); return this; }
         public FilteredElementCollector WhereElementIsNotElementType() { items = items.Where(e => e is not ElementType); return this; }
         public FilteredElementCollector OwnedByView(ElementId viewId) { items = items.Where(e => e.OwnerViewId == viewId); return this; }
+        /// <summary>Adds the other collector's elements to this one's (each element once).</summary>
+        public FilteredElementCollector UnionWith(FilteredElementCollector other) { items = items.Union(other.items).ToList(); return this; }
 
         public IList<Element> ToElements() => items.ToList();
         public ICollection<ElementId> ToElementIds() => items.Select(e => e.Id).ToList();
