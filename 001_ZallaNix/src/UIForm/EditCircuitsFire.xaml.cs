@@ -299,7 +299,7 @@ namespace ZallaNix.UIForm
             /// </summary>
             void BuildList()
             {
-                var selectedPanelList = DistributionEquipment.GetSelectedPanel(uidoc, out var _);
+                var selectedPanelList = DistributionEquipment.GetSelectedPanel(uidoc, out List<int> _);
 
                 if (PickObject())
                 {

@@ -94,7 +94,7 @@ namespace ZallaNix.UIForm
 
         private void EditCircuitsCommonConstructor(EditCircuitsModel _model, bool allPanelsLoaded)
         {
-            LoadPanelsButton = new RelayCommand(LoadPanels);
+            LoadPanelsButton = new RelayCommand((Action<object>)LoadPanels);
             RiserDiagramGraphics_Click = new RelayCommand(EndOfLineGraphics);
 
             model = _model;

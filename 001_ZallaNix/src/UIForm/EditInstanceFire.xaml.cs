@@ -95,7 +95,7 @@ namespace ZallaNix.UIForm
                     if (fi == null) continue;
                     // Panels are split off from other devices here; if every usable pick is a
                     // panel, the selection goes to the panel editor instead of this window.
-                    if (fi.IsFirePanel()) panels.Add(fi);
+                    if (DistributionEquipment.IsFirePanel(fi)) panels.Add(fi);
                     else elems.Add(fi);
                 }
             }
@@ -143,7 +143,7 @@ namespace ZallaNix.UIForm
                     returnList = null;
                     return false;
                 }
-                else if (fi.IsPanel())
+                else if (DistributionEquipment.IsPanel(fi))
                 {
                     EditPanelDeviceViewModel.EditPanelCommandFromOther(uidoc, fi.Id.GetIntValue());
                     returnList = null;

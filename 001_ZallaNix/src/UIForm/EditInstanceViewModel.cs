@@ -1065,7 +1065,7 @@ namespace ZallaNix.UIForm
                     if (!circuitHasChangedClassObj.changedDevices.Contains(p.fi))
                     {
                         UpdateOneLineGraphics(p);
-                        ZallaNix.Utilities.Shared.OneLineDiagram.TransferDataFromEquipment(p.fi);
+                        ZallaNix.OneLineDiagram.TransferDataFromEquipment(p.fi);
                     }
                 }
             }

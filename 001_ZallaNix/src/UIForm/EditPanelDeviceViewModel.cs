@@ -120,7 +120,7 @@ namespace ZallaNix.UIForm
             // Load labels show the unit abbreviation from the document's current display setting.
             StandbyLoadLabel = "Standby Load (" + abbrevation + ")";
             AlarmLoadLabel = "Alarm Load (" + abbrevation + ")";
-            LoadPanels_Click = new RelayCommand(this.LoadPanels);
+            LoadPanels_Click = new RelayCommand((Action<object>)this.LoadPanels);
             OnelineGraphics_Click = new RelayCommand(this.OnelineGraphics);
             StandbyTimeSharedParameter_Click = new RelayCommand(this.StandbyTimeSharedParameter);
             AlarmTimeSharedParameter_Click = new RelayCommand(this.AlarmTimeSharedParameter);

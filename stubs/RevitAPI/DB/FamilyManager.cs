@@ -84,6 +84,7 @@ namespace Autodesk.Revit.DB
         }
         public IList<FamilyParameter> GetParameters() => parameters.ToList();
         public FamilyParameter get_Parameter(Guid guid) => parameters.FirstOrDefault(p => p.IsShared && p.GUID == guid);
+        public FamilyParameter get_Parameter(BuiltInParameter bip) => parameters.FirstOrDefault(p => p.Definition is InternalDefinition d && d.BuiltInParameter == bip);
 
         /// <summary>A new type of that name with the current type's values, made current (needs an open transaction).</summary>
         public FamilyType NewType(string typeName)

@@ -30,6 +30,9 @@ namespace Autodesk.Revit.Exceptions
     {
         public ArgumentException() { }
         public ArgumentException(string message) : base(message) { }
+        public ArgumentException(string message, string paramName) : base(message) { ParamName = paramName; }
+        /// <summary>The name of the argument that was rejected, null when not given.</summary>
+        public string ParamName { get; }
     }
 }
 

@@ -76,6 +76,9 @@ namespace ZallaNix.Utilities.Extensions
         /// <summary>True when a is less than b or equal to it within the tolerance.</summary>
         public static bool EqLess(this double a, double b, double tolerance = Tolerance) => a < b || a.Eq(b, tolerance);
 
+        /// <summary>True when the list is null or has no items.</summary>
+        public static bool IsNullOrEmpty<T>(this ICollection<T> list) => list == null || list.Count == 0;
+
         /// <summary>The value stored under the key, or the default when the key is missing.</summary>
         public static T GetValueOrDefault<T>(this IDictionary<int, T> map, int key, T defaultValue) =>
             map != null && map.TryGetValue(key, out T value) ? value : defaultValue;
