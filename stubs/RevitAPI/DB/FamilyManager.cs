@@ -19,8 +19,6 @@ namespace Autodesk.Revit.DB
         public bool IsInstance { get; }
         public bool IsShared => Definition is ExternalDefinition;
         public Guid GUID => Definition is ExternalDefinition d ? d.GUID : throw new Exceptions.InvalidOperationException("Not a shared parameter.");
-        /// <summary>Whether the value cannot be set (stand-in state, set by whoever builds the family).</summary>
-        public bool IsReadOnly { get; set; }
         /// <summary>The formula that gives the value, "" for none (stand-in state).</summary>
         public string Formula { get; set; } = "";
         public bool IsDeterminedByFormula => !string.IsNullOrEmpty(Formula);
