@@ -223,6 +223,48 @@ namespace ZallaNix
         }
 
         /// <summary>
+        /// The value of the element's parameter of that name as a number, whatever the parameter
+        /// keeps: a number as stored, text read as a number (0 when it is none), 0 when the
+        /// element has no such parameter. bLookInType: when the instance has no parameter of that
+        /// name, its type's is read. bAsDisplayed: the value as the project shows it (its value
+        /// text read as a number) instead of the stored value.
+        /// </summary>
+        public static double GetParamReturnDouble(this Element e, string sName, bool bLookInType = false, bool bAsDisplayed = false)
+        {
+            Parameter p = FindParam(e, sName, bLookInType);
+            if (p == null) return 0.0;
+            if (bAsDisplayed || p.StorageType == StorageType.String)
+                return LeadingNumber(bAsDisplayed ? p.AsValueString() : p.AsString());
+            if (p.StorageType == StorageType.Double) return p.AsDouble();
+            if (p.StorageType == StorageType.Integer) return p.AsInteger();
+            return 0.0;
+        }
+
+        /// <summary>
+        /// The text of the element's parameter of that name, "" when it has none. bLookInType:
+        /// when the instance has no parameter of that name, its type's is read.
+        /// </summary>
+        public static string GetParamReturnString(this Element e, string sName, bool bLookInType = false)
+        {
+            return ParamText(FindParam(e, sName, bLookInType));
+        }
+
+        private static Parameter FindParam(Element e, string sName, bool bLookInType)
+        {
+            if (e == null || string.IsNullOrEmpty(sName)) return null;
+            Parameter p = e.LookupParameter(sName);
+            if (p == null && bLookInType)
+                p = e.Document?.GetElement(e.GetTypeId())?.LookupParameter(sName);
+            return p;
+        }
+
+        private static double LeadingNumber(string s)
+        {
+            System.Text.RegularExpressions.Match m = System.Text.RegularExpressions.Regex.Match(s ?? "", @"^\s*[-+]?(\d+\.?\d*|\.\d+)([eE][-+]?\d+)?");
+            return m.Success && double.TryParse(m.Value, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out double d) ? d : 0.0;
+        }
+
+        /// <summary>
         /// The value of a family parameter for the current type of a family document (0 when the
         /// family has no such parameter or the type no value).
         /// </summary>
