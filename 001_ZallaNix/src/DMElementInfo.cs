@@ -158,6 +158,7 @@ namespace ZallaNix
         #region Strings
         public string GetString(string key) => Get("strings", key, "");
         public string GetString(string key, string defaultValue) => Get("strings", key, defaultValue);
+        public bool TryGetString(string key, out string value) => Map<string>("strings").TryGetValue(key, out value);
         public string GetString(int ix, string key) => GetString(IndexKey(ix, key));
         public string GetString(int ix, int ix2, string key) => GetString(IndexKey(ix, ix2, key));
         public void SetString(string key, string value) => Set("strings", key, value ?? "");

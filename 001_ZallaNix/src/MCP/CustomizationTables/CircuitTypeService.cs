@@ -7,7 +7,7 @@ using Autodesk.Revit.UI;
 using Newtonsoft.Json.Linq;
 using ZallaNix.MCP.Tools;
 using ZallaNix.UIForm;
-using GraphicMode = ZallaNix.EolGraphicValues;
+using GraphicMode = ZallaNix.CircuitTypeModel.EolGraphicValues;
 
 namespace ZallaNix.MCP.CustomizationTables
 {

@@ -5,7 +5,6 @@ using Autodesk.Revit.DB;
 using Newtonsoft.Json.Linq;
 using ZallaNix.UIForm;                  // EditFamilyFireDeviceDataModel / EditFamilyFirePanelDataModel
 using ZallaNix.Utilities.Shared;       // ElementInfo
-using ZallaNix.Utilities.InOut;        // OneLineDiagram
 using JsonRpc = ZallaNix.MCP.JsonRpcErrors;
 
 namespace ZallaNix.MCP.FamilyEdit

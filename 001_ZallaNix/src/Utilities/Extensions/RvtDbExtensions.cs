@@ -10,6 +10,10 @@ namespace ZallaNix.Utilities.Extensions
 
         public static long GetIdValue(this ElementId id) => id.Value;
 
+        /// <summary>A built-in category's id as the category's name (without OST_); any other id as its number.</summary>
+        public static string MapToString(this ElementId id) => System.Enum.IsDefined(typeof(BuiltInCategory), (int)id.Value)
+            ? ((BuiltInCategory)id.Value).ToString().Replace("OST_", "") : id.Value.ToString();
+
         public static bool IsInGroup(this Element e) => e.GroupId != ElementId.InvalidElementId;
 
         /// <summary>

@@ -22,6 +22,8 @@ namespace ZallaNix.Utilities.Shared
     /// </summary>
     public class FamilyClassifier
     {
+        public FamilyClassifier(FamilyInstance fi) : this(fi.Symbol.Family) { }
+
         public FamilyClassifier(Family family)
         {
             Family = family;
