@@ -21,9 +21,6 @@ namespace ZallaNix
     /// </summary>
     public class DMElementInfo
     {
-        private static readonly Guid schemaDataListsGuid = new Guid("1587515D-F1BE-4E25-AF36-2F87A39B2073");
-        private static readonly Guid schemaDataIdListsGuid = new Guid("A0B44001-D763-40B1-AE3E-153D4773AFA0");
-        private static readonly Guid applicationGuid = new Guid("CC733F84-60F8-4756-9E70-B9EDEFB29DE6");
 
         private readonly Element element;
         private readonly bool bReadOnly;
@@ -38,8 +35,8 @@ namespace ZallaNix
         {
             element = e;
             bReadOnly = readOnly;
-            schema = GetDataListsSchema();
-            schemaIds = GetDataIdListsSchema();
+            schema = ElectricalSchemas.GetDataListsSchema();
+            schemaIds = ElectricalSchemas.GetDataIdListsSchema();
             table = Read(e, schema);
             tableIds = Read(e, schemaIds);
         }
@@ -56,39 +53,6 @@ namespace ZallaNix
             }
             return new Entity(s);
         }
-
-        #region Schemas
-        internal static Schema GetDataListsSchema()
-        {
-            Schema s = Schema.Lookup(schemaDataListsGuid);
-            if (s != null) return s;
-            SchemaBuilder schemaBuilder = new SchemaBuilder(schemaDataListsGuid);
-            schemaBuilder.SetReadAccessLevel(AccessLevel.Public);
-            schemaBuilder.SetWriteAccessLevel(AccessLevel.Public);
-            schemaBuilder.SetVendorId("FireBIM");
-            schemaBuilder.SetSchemaName("FireBIM_DataLists");
-            schemaBuilder.SetApplicationGUID(applicationGuid);
-            schemaBuilder.AddMapField("strings", typeof(string), typeof(string));
-            schemaBuilder.AddMapField("ints", typeof(string), typeof(int));
-            schemaBuilder.AddMapField("doubles", typeof(string), typeof(double)).SetSpec(SpecTypeId.Custom);
-            schemaBuilder.AddMapField("bools", typeof(string), typeof(bool));
-            return schemaBuilder.Finish();
-        }
-
-        internal static Schema GetDataIdListsSchema()
-        {
-            Schema s = Schema.Lookup(schemaDataIdListsGuid);
-            if (s != null) return s;
-            SchemaBuilder schemaBuilder = new SchemaBuilder(schemaDataIdListsGuid);
-            schemaBuilder.SetReadAccessLevel(AccessLevel.Public);
-            schemaBuilder.SetWriteAccessLevel(AccessLevel.Public);
-            schemaBuilder.SetVendorId("FireBIM");
-            schemaBuilder.SetSchemaName("FireBIM_DataIdLists");
-            schemaBuilder.SetApplicationGUID(applicationGuid);
-            schemaBuilder.AddMapField("ids", typeof(string), typeof(ElementId));
-            return schemaBuilder.Finish();
-        }
-        #endregion
 
         #region Maps
         private IDictionary<string, T> Map<T>(string field) =>

@@ -35,7 +35,7 @@ namespace ZallaNix
             if (doc == null) return null;
             if (documentStorages.TryGetValue(doc, out DataStorage storage) && storage.IsValidObject) return storage;
 
-            Schema schema = DMElementInfo.GetDataListsSchema();
+            Schema schema = ElectricalSchemas.GetDataListsSchema();
             storage = new FilteredElementCollector(doc).OfClass(typeof(DataStorage)).Cast<DataStorage>()
                 .FirstOrDefault(d => d.GetEntity(schema).IsValid());
 
@@ -151,7 +151,7 @@ namespace ZallaNix
         /// <summary>Copies the stored data of one instance onto another (inside the caller's transaction).</summary>
         public static void Copy(FamilyInstance from, FamilyInstance to)
         {
-            foreach (Schema schema in new[] { DMElementInfo.GetDataListsSchema(), DMElementInfo.GetDataIdListsSchema() })
+            foreach (Schema schema in new[] { ElectricalSchemas.GetDataListsSchema(), ElectricalSchemas.GetDataIdListsSchema() })
             {
                 Entity entity = from.GetEntity(schema);
                 if (entity.IsValid()) to.SetEntity(entity);

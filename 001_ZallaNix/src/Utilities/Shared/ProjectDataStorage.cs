@@ -48,7 +48,7 @@ namespace ZallaNix.Utilities.Shared
         {
             if (!kept.TryGetValue(doc, out ElementId idKeep)) return;
             kept.Remove(doc);
-            Schema[] schemas = { DMElementInfo.GetDataListsSchema(), DMElementInfo.GetDataIdListsSchema() };
+            Schema[] schemas = { ElectricalSchemas.GetDataListsSchema(), ElectricalSchemas.GetDataIdListsSchema() };
             foreach (DataStorage copy in Copies(doc).Where(d => d.Id != idKeep))
             {
                 foreach (Schema schema in schemas) copy.DeleteEntity(schema);
@@ -59,14 +59,14 @@ namespace ZallaNix.Utilities.Shared
 
         private static List<DataStorage> Copies(Document doc)
         {
-            Schema schema = DMElementInfo.GetDataListsSchema();
+            Schema schema = ElectricalSchemas.GetDataListsSchema();
             return new FilteredElementCollector(doc).OfClass(typeof(DataStorage)).Cast<DataStorage>()
                 .Where(d => d.GetEntity(schema).IsValid()).ToList();
         }
 
         private static int Entries(DataStorage storage)
         {
-            Entity entity = storage.GetEntity(DMElementInfo.GetDataListsSchema());
+            Entity entity = storage.GetEntity(ElectricalSchemas.GetDataListsSchema());
             return entity.Get<IDictionary<string, string>>("strings").Count
                 + entity.Get<IDictionary<string, int>>("ints").Count
                 + entity.Get<IDictionary<string, double>>("doubles").Count
