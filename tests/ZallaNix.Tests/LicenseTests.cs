@@ -7,6 +7,7 @@ using Xunit;
 
 namespace ZallaNix.Tests
 {
+    [Collection("Task dialogs")]
     public class LicenseTests
     {
         [Fact]

@@ -1,4 +1,7 @@
 using System;
+using System.Collections.Generic;
+using Autodesk.Revit.ApplicationServices;
+using Autodesk.Revit.DB;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -9,6 +12,7 @@ using Xunit;
 
 namespace ZallaNix.Tests
 {
+    [Collection("Task dialogs")]
     public class LoaderTests
     {
         static string Root()
@@ -39,6 +43,29 @@ namespace ZallaNix.Tests
             XElement addin = XDocument.Load(Path.Combine(AddinOutput(), "ZallaNix.addin")).Root.Element("AddIn");
             Assert.Equal("ZallaNix.Main", addin.Element("FullClassName").Value);
             Assert.True(File.Exists(Path.Combine(AddinOutput(), addin.Element("Assembly").Value)));
+        }
+
+        // The loader hands a button's call on to the add-in command of the same name. Here the
+        // command's body stops where it names WinForms (DMThread.currentForm), which this machine
+        // lacks, so its own error report, naming the command, shows that its Execute ran.
+        [Fact]
+        public void AButtonsLoaderClassRunsTheCommandsOwnExecute()
+        {
+            var shown = new List<string>();
+            Assert.NotNull(typeof(ZallaNix.Main).Assembly);
+            TaskDialog.Responder = d => { shown.Add(d.MainInstruction); return TaskDialogResult.Ok; };
+            try
+            {
+                var uiapp = new UIApplication(new Application());
+                uiapp.ActiveUIDocument = new UIDocument(new Document(uiapp.Application, "Project1"));
+                Assembly loader = Assembly.LoadFrom(Path.Combine(AddinOutput(), "Loader", "FireBIMLoader2025.dll"));
+                var command = (IExternalCommand)Activator.CreateInstance(loader.GetType("DMLoader.cmd_Z_09_Help_About"));
+                string message = "";
+                command.Execute(new ExternalCommandData(uiapp), ref message, new ElementSet());
+            }
+            finally { TaskDialog.Responder = null; }
+
+            Assert.Contains("An error occurred in \"About\".", shown);
         }
     }
 }
