@@ -340,7 +340,7 @@ public class cmd_Family_1_1_FamilyEdit : IExternalCommand
 						transactionGroup.Start();
 						if (familyClassifier.IsFireDevice)
 						{
-							// Only device families get the newServiceSize parameters. Panel
+							// Only device families get the device parameters. Panel
 							// families take the default set.
 							DMParameters.AddFamilySharedParameters(document, deviceNotPanel: true);
 							UIForm.EditFamilyFireDeviceView editFamilyFireDeviceView = new UIForm.EditFamilyFireDeviceView(document);
