@@ -223,9 +223,10 @@ namespace ZallaNix
             }
         }
 
-        public static void Everything(Document doc, String commandName, bool trackCommand = false, bool rethrow = false)
+        public static void Everything(Document doc, String commandName, bool trackCommand = false, bool rethrow = false, bool fromAPI = false, bool fromMCP = false)
         {
-            Everything(null, doc, commandName, trackCommand, rethrow);
+            // A run from the API or the MCP server shows no dialog: its caller gets the exception.
+            Everything(null, doc, commandName, trackCommand, rethrow || fromAPI || fromMCP);
         }
 
         /// <summary>
@@ -351,7 +352,7 @@ namespace ZallaNix
         /// Partial update starting from a single panel. No analytics event is sent here. Unlike the
         /// whole-project update, the schedules are refreshed last and only when their switch is on.
         /// </summary>
-        public static void Part(Document doc, FamilyInstance startingPanel, String commandName, bool rethrow = false)
+        public static void Part(Document doc, FamilyInstance startingPanel, String commandName, bool rethrow = false, bool fromMCP = false)
         {
             var sw = System.DateTime.Now;
             List<FamilyInstance> startingPanelList = new List<FamilyInstance>() { startingPanel };
@@ -397,7 +398,8 @@ namespace ZallaNix
             catch (Exception e)
             {
                 ElementInfo.ClearDocumentInfoCache();
-                if (rethrow)
+                // A run from the MCP server shows no dialog: its caller gets the exception.
+                if (rethrow || fromMCP)
                 {
                     throw;
                 }
