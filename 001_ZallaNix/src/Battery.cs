@@ -134,7 +134,7 @@ namespace ZallaNix
         /// </summary>
         /// <param name="commandView"></param>
         /// <param name="bDisplayError"></param>
-        public static bool UpdateSchedule(View commandView, Element e, bool bDisplayError)
+        public static bool UpdateSchedule(View commandView, Element e, bool bDisplayError = false, bool draw = true)
         {
             Document document = commandView.Document;
 
@@ -147,13 +147,15 @@ namespace ZallaNix
             // Errors are not shown during a recalculation. A failed delete ends the draw silently,
             // and this method still returns true. It returns false only when the view is not a
             // drafting view.
-            DrawSchedule(model, commandView, false);
+            DrawSchedule(model, commandView, false, draw);
 
             return true;
         }
 
-        public static void DrawSchedule(BatteryCalculationModel model, View commandView, bool bDisplayWorkshareError = true)
+        public static void DrawSchedule(BatteryCalculationModel model, View commandView, bool bDisplayWorkshareError = true, bool draw = true)
         {
+            // With draw false the schedule is only calculated, as when the model's DrawSchedule is off.
+            model.DrawSchedule &= draw;
             // The caches last only for this draw and are released when it ends.
             using (DistributionEquipment.Caches caches = new DistributionEquipment.Caches(true))
             {

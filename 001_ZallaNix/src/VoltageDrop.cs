@@ -208,11 +208,11 @@ namespace ZallaNix {
         }
 
 
-        public static bool UpdateSchedule(View commandView, Element e, bool bDisplayError) {
+        public static bool UpdateSchedule(View commandView, Element e, bool bDisplayError = false, bool draw = true) {
             Document doc = commandView.Document;
             if (!commandView.IsDraftingView(bDisplayError)) return false;
             VoltageDropFireModel model = new VoltageDropFireModel(e);
-            DrawSchedule(model, commandView, false);
+            DrawSchedule(model, commandView, false, draw);
             return true;
         }
 
@@ -391,7 +391,9 @@ namespace ZallaNix {
             return Math.Round(value, 1);
         }
 
-        public static void DrawSchedule(VoltageDropFireModel model, View commandView, bool bDisplayWorkshareError = true) {
+        public static void DrawSchedule(VoltageDropFireModel model, View commandView, bool bDisplayWorkshareError = true, bool draw = true) {
+            // With draw false the schedule is only calculated, as when the model's DrawSchedule is off.
+            model.DrawSchedule &= draw;
             using (DistributionEquipment.Caches disable_autosave = new DistributionEquipment.Caches(true)) {
                 using (ElementInfo.FamilyInfoCache cached_infos = new ElementInfo.FamilyInfoCache()) {
                     Document doc = commandView.Document;

@@ -116,7 +116,7 @@ namespace ZallaNix.MCP
                 Keys = new[] { K("panelId", "integer", "The panel (insert_panel)."), K("graphic", "string", "The panel graphic (insert_panel)."), K("graphicType", "string", "Its type (insert_panel)."), K("drawFeeders", "boolean", "Draw the feeders (insert_panel, default true)."), K("location", "object", "{x, y} (insert_panel)."), K("circuitId", "integer", "One circuit."), K("circuitIds", "array", "Several circuits."), K("wrapDirection", "string", "up or down."), K("wrapWidth", "number", "Wrap width (modify_circuit)."), K("insertionPoint", "object", "{x, y}."), K("wrapPoint", "object", "{x, y}."), ViewId, Doc } },
             new Entry { Name = "list_schedules", ToolClass = "ListSchedulesTool",
                 Description = "The add-in's schedules in the project (battery, voltage drop).",
-                Keys = new[] { K("scheduleType", "string", "battery or voltageDrop."), Doc } },
+                Keys = new[] { K("scheduleType", "string", "battery, voltageDrop or all."), K("panelId", "integer", "Only the schedules of this panel."), Doc } },
             new Entry { Name = "insert_battery_schedule", ToolClass = "InsertBatteryScheduleTool", ChangesModel = true,
                 Description = "Draw a battery schedule of panels in a drafting view.",
                 Keys = new[] { K("panelId", "integer", "One panel."), K("panelIds", "array", "Several panels."), K("location", "object", "{x, y}."), K("title", "string", null), K("subtitle", "string", null), K("note", "string", null), ViewId, Doc } },
