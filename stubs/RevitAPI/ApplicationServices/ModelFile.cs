@@ -35,8 +35,12 @@ namespace Autodesk.Revit.ApplicationServices
 
             foreach (var v in Items(root, "views"))
             {
-                var view = doc.AddElement(new View { Id = IdOf(v, "id"), Name = Str(v, "name") });
-                if (v.TryGetProperty("viewType", out var vt)) view.ViewType = Enum.Parse<ViewType>(vt.GetString());
+                bool drafting = v.TryGetProperty("viewType", out var vt) && vt.GetString() == nameof(ViewType.DraftingView);
+                var view = drafting ? new ViewDrafting() : new View();
+                view.Id = IdOf(v, "id");
+                view.Name = Str(v, "name");
+                doc.AddElement(view);
+                if (vt.ValueKind == JsonValueKind.String) view.ViewType = Enum.Parse<ViewType>(vt.GetString());
                 if (v.TryGetProperty("scale", out var sc)) view.Scale = sc.GetInt32();
                 if (v.TryGetProperty("active", out var a) && a.GetBoolean()) doc.ActiveView = view;
             }
