@@ -1,0 +1,174 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Autodesk.Revit.ApplicationServices;
+using Autodesk.Revit.DB;
+using Autodesk.Revit.UI;
+using Xunit;
+using ZallaNix.UIForm;
+
+namespace ZallaNix.Tests
+{
+    [Collection("Task dialogs")]
+    public class CalculationTests
+    {
+        /// <summary>
+        /// The example host's model (panel 2000, circuits 3001/3002, five devices, drafting view 401), configured for the
+        /// add-in as a command configures it (with a shared parameters file beside the add-in), its device families given
+        /// connector loads (smoke detector 0.01 A standby / 0.02 A alarm, horn strobe 0 / 0.1 A) and the project its
+        /// battery settings (24 h standby, 5 min alarm, safety factor 1.25).
+        /// </summary>
+        internal static UIApplication ExampleModel()
+        {
+            var lines = new List<string>();
+            foreach (var (group, names) in new[] { ("Device", "AlarmLoad StandbyLoad SpeakerPower StrobeOutputRating Address Mounting Note"),
+                ("Circuit", "Length Type Cable Conductor EndOfLineLabel Class Class_Index"), ("Other", "LastModified") })
+                foreach (var n in names.Split(' ')) lines.Add($"{group}\tSYVAREN_{n}\t{Guid.NewGuid()}");
+            string dir = Path.GetDirectoryName(typeof(Calculate).Assembly.Location);
+            // DMParameters joins folder and name with a backslash, as on Windows; replaced whole, so a reader never sees half
+            foreach (string path in new[] { dir + "\\" + DMParameters.SharedParametersFilename, Path.Combine(dir, DMParameters.SharedParametersFilename) })
+            {
+                string temp = path + Guid.NewGuid();
+                File.WriteAllLines(temp, lines);
+                File.Move(temp, path, true);
+            }
+
+            string model = null;
+            for (var d = new DirectoryInfo(AppContext.BaseDirectory); model == null && d != null; d = d.Parent)
+                if (File.Exists(Path.Combine(d.FullName, "example", "RevitHost", "FireAlarm.json")))
+                    model = Path.Combine(d.FullName, "example", "RevitHost", "FireAlarm.json");
+            var app = new Application();
+            var uiapp = new UIApplication(app);
+            uiapp.ActiveUIDocument = new UIDocument(app.OpenDocumentFile(model)) { Application = uiapp };
+            Document doc = uiapp.ActiveUIDocument.Document;
+            Assert.True(Main.ConfigureDocumentDuringCommand(uiapp.ActiveUIDocument, false));
+
+            foreach (var (familyId, type, standby, alarm) in new[] { (1100L, "Photoelectric", 0.01, 0.02), (1200L, "Wall 75cd", 0.0, 0.1) })
+            {
+                DMElementInfo family = ElementInfo.GetFamilyInfo((Family)doc.GetElement(new ElementId(familyId)));
+                family.SetInt(ElementInfo.DMFamily.TypeName(type), 0);
+                family.SetString("FamilyConnector:0", "FACP");
+                family.SetDouble(0, 0, FamilyFields.dStandbyLoad, standby);
+                family.SetDouble(0, 0, FamilyFields.dAlarmLoad, alarm);
+                family.Save();
+            }
+            foreach (FamilyInstance device in new FilteredElementCollector(doc).OfCategory(BuiltInCategory.OST_FireAlarmDevices).OfClass(typeof(FamilyInstance)).ToElements())
+                foreach (Connector c in device.MEPModel.ConnectorManager.Connectors) c.Description = "FACP";
+
+            DMElementInfo project = ElementInfo.GetDocumentInfo(doc);
+            project.SetDouble("dStandbyTime", 24);
+            project.SetDouble("dAlarmTime", 5);
+            project.SetDouble("dBatterySafetyFactor", 1.25);
+            foreach (string column in new[] { "dBatteryDescriptionColumnWidth", "dBatteryQuantityColumnWidth", "dBatteryLoadColumnWidth" })
+                project.SetDouble(column, 1.5);
+            project.Save();
+            return uiapp;
+        }
+
+        /// <summary>The schedule cell to the right of a label on the drafting view.</summary>
+        internal static string After(Document doc, string label)
+        {
+            var notes = new FilteredElementCollector(doc).OwnedByView(new ElementId(401L)).OfClass(typeof(TextNote)).Cast<TextNote>().ToList();
+            TextNote at = notes.Single(t => t.Text == label);
+            return notes.Where(t => Math.Abs(t.Coord.Y - at.Coord.Y) < 1e-6 && t.Coord.X > at.Coord.X).OrderBy(t => t.Coord.X).First().Text;
+        }
+
+        private static void SetProject(Document doc, string key, double value)
+        {
+            DMElementInfo project = ElementInfo.GetDocumentInfo(doc);
+            project.SetDouble(key, value);
+            project.Save();
+        }
+
+        /// <summary>A circuit's voltage-drop and length walk names WPF's Vector, which does not load here.</summary>
+        private static void RemoveCircuits(Document doc)
+        {
+            using var t = new Transaction(doc, "Remove circuits");
+            t.Start();
+            doc.Delete(new List<ElementId> { new ElementId(3001L), new ElementId(3002L) });
+            t.Commit();
+        }
+
+        private static void DrawBatterySchedule(Document doc)
+        {
+            var model = new BatteryCalculationModel { Title = "Battery {PANEL}", Subtitle = "", Note = "", Insertion = XYZ.Zero, GraphNum = 1 };
+            model.PanelList.Add(new PanelItem((FamilyInstance)doc.GetElement(new ElementId(2000L))));
+            Battery.DrawSchedule(model, (View)doc.GetElement(new ElementId(401L)));
+        }
+
+        [Fact]
+        public void BatteryIsSizedFromStandbyAndAlarmLoadsWithTheSafetyFactorAndRedrawnInPlace()
+        {
+            Document doc = ExampleModel().ActiveUIDocument.Document;
+            DrawBatterySchedule(doc);
+
+            // 3 detectors: 0.03 A standby; 3 x 0.02 + 2 horn strobes x 0.1 = 0.26 A alarm
+            Assert.Equal("0.03 A", After(doc, "Standby Load"));
+            Assert.Equal("0.26 A", After(doc, "Alarm Load"));
+            Assert.Equal("0.72 Ah", After(doc, "Standby Capacity"));        // 0.03 A x 24 h
+            Assert.Equal("0.022 Ah", After(doc, "Alarm Capacity"));         // 0.26 A x 5 min / 60
+            Assert.Equal("0.742 Ah", After(doc, "Total Capacity"));
+            Assert.Equal("125%", After(doc, "Safety Factor"));
+            Assert.Equal("0.927 Ah", After(doc, "Battery Capacity"));       // 0.7417 Ah x 1.25
+
+            // in milliamperes only the display scales; the same schedule number replaces the old drawing
+            DMElementInfo project = ElementInfo.GetDocumentInfo(doc);
+            project.SetInt("iBatteryUnit", (int)BatteryUnits.mA);
+            project.Save();
+            DrawBatterySchedule(doc);
+            Assert.Equal("260 mA", After(doc, "Alarm Load"));
+            Assert.Equal("0.927 Ah", After(doc, "Battery Capacity"));
+            Assert.Single(new FilteredElementCollector(doc).OwnedByView(new ElementId(401L)).OfClass(typeof(TextNote)).Cast<TextNote>(), t => t.Text == "Battery Capacity");
+        }
+
+        [Fact]
+        public void RunnerUpdatesTheWholeProjectAndPartOfItAndRedrawsTheirSchedules()
+        {
+            UIApplication uiapp = ExampleModel();
+            Document doc = uiapp.ActiveUIDocument.Document;
+            DrawBatterySchedule(doc);
+            RemoveCircuits(doc);
+            SetProject(doc, "dBatterySafetyFactor", 1.5);
+
+            var whole = CalculateRunner.Run(uiapp, doc, CalculateRunner.ScopeWhole, null, true, "Update Whole Project", "test");
+            Assert.True(whole.Success, whole.Exception?.ToString());
+            Assert.Null(whole.PanelId);
+            Assert.Equal("150%", After(doc, "Safety Factor"));
+
+            Assert.Null(CalculateRunner.ValidatePanel(doc, 2000, "the add-in", out FamilyInstance panel, out _));
+            SetProject(doc, "dBatterySafetyFactor", 2);
+            var part = CalculateRunner.Run(uiapp, doc, CalculateRunner.ScopePart, panel, true, "Update Part of Project", "test");
+            Assert.True(part.Success, part.Exception?.ToString());
+            Assert.Equal(2000, part.PanelId);
+            Assert.Equal("200%", After(doc, "Safety Factor"));
+        }
+
+        [Fact]
+        public void RunnerRefusesWhatItCannotRecalculateAndReportsFailuresWithoutADialog()
+        {
+            UIApplication uiapp = ExampleModel();
+            Document doc = uiapp.ActiveUIDocument.Document;
+            Assert.Equal("NotFound", CalculateRunner.ValidatePanel(doc, 999, "the add-in", out _, out string message));
+            Assert.Equal("panelId 999 not found.", message);
+            Assert.Equal("NotAPanel", CalculateRunner.ValidatePanel(doc, 2101, "the add-in", out _, out _));
+
+            RemoveCircuits(doc);
+            var shown = new List<string>();
+            TaskDialog.Responder = d => { shown.Add(d.MainInstruction); return TaskDialogResult.Ok; };
+            try
+            {
+                doc.IsReadOnly = true;
+                foreach (string scope in new[] { CalculateRunner.ScopeWhole, CalculateRunner.ScopePart })
+                {
+                    var result = CalculateRunner.Run(uiapp, doc, scope, (FamilyInstance)doc.GetElement(new ElementId(2000L)), true, "Update", "test");
+                    Assert.False(result.Success);
+                    Assert.Equal("CalculationFailed", result.ErrorKind);
+                    Assert.Equal("The document is read-only.", result.Exception.Message);
+                }
+            }
+            finally { TaskDialog.Responder = null; }
+            Assert.Empty(shown);
+        }
+    }
+}
