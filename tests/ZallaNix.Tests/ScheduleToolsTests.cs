@@ -1,0 +1,88 @@
+using System;
+using System.Net.Http;
+using System.Text;
+using Autodesk.Revit.DB;
+using Autodesk.Revit.UI;
+using Newtonsoft.Json.Linq;
+using Xunit;
+using ZallaNix.Customization;
+using ZallaNix.MCP;
+
+namespace ZallaNix.Tests
+{
+    /// <summary>The schedule tools over HTTP, on the example model that CalculationTests prepares.</summary>
+    [Collection("MCP server")]
+    public class ScheduleToolsTests : IDisposable
+    {
+        private readonly UIApplication uiapp;
+        private readonly Document doc;
+        private readonly HttpClient http = new HttpClient();
+        private int nextId;
+
+        public ScheduleToolsTests()
+        {
+            uiapp = CalculationTests.ExampleModel();
+            doc = uiapp.ActiveUIDocument.Document;
+            uiapp.StartRevitThread();
+            UserOptions.McpReadOnly = false;
+            McpServerHost.Start();
+        }
+
+        public void Dispose()
+        {
+            McpServerHost.Stop();
+            uiapp.StopRevitThread();
+            http.Dispose();
+        }
+
+        private JObject Call(string tool, JObject args)
+        {
+            var request = new JObject
+            {
+                ["jsonrpc"] = "2.0", ["id"] = ++nextId, ["method"] = "tools/call",
+                ["params"] = new JObject { ["name"] = "weldevia_" + tool, ["arguments"] = args ?? new JObject() },
+            };
+            var content = new StringContent(request.ToString(), Encoding.UTF8, "application/json");
+            var response = http.PostAsync($"http://127.0.0.1:{McpServerHost.Port}/mcp/", content).Result;
+            return JObject.Parse(response.Content.ReadAsStringAsync().Result);
+        }
+
+        private static JToken Content(JObject reply) => JToken.Parse((string)reply["result"]["content"][0]["text"]);
+
+        [Fact]
+        public void BatteryScheduleIsInsertedOnADraftingViewListedAndRedrawnForItsPanel()
+        {
+            var inserted = Content(Call("insert_battery_schedule", new JObject
+            {
+                ["panelIds"] = new JArray(2000), ["viewId"] = 401, ["location"] = new JObject { ["x"] = 0, ["y"] = 0 },
+            }));
+            Assert.Equal("battery", (string)inserted["scheduleType"]);
+            Assert.Equal(1, (int)inserted["graphNum"]);
+            Assert.Equal("0.927 Ah", CalculationTests.After(doc, "Battery Capacity"));
+
+            var listed = (JObject)Content(Call("list_schedules", new JObject { ["panelId"] = 2000 }));
+            var schedule = Assert.Single((JArray)listed["schedules"]);
+            Assert.Equal(401, (long)schedule["viewId"]);
+            Assert.Equal(new JArray(2000L), schedule["panelIds"]);
+
+            DMElementInfo project = ElementInfo.GetDocumentInfo(doc);
+            project.SetDouble("dBatterySafetyFactor", 2);
+            project.Save();
+            var redrawn = Content(Call("redraw_schedule", new JObject { ["panelId"] = 2000 }));
+            Assert.Equal(1, (int)redrawn["updatedCount"]);
+            Assert.Equal("1.483 Ah", CalculationTests.After(doc, "Battery Capacity"));   // 0.7417 Ah x 2
+        }
+
+        [Fact]
+        public void ScheduleToolsRefuseWhatIsNotAScheduleOrNotAsked()
+        {
+            Assert.Equal(-32602, (int)Call("list_schedules", new JObject { ["scheduleType"] = "lighting" })["error"]["code"]);
+            Assert.Equal(-32602, (int)Call("redraw_schedule", new JObject { ["scheduleId"] = 2101, ["panelId"] = 2000 })["error"]["code"]);
+
+            var notSchedule = Call("edit_schedule", new JObject { ["scheduleId"] = 2101, ["title"] = "Batteries" });
+            Assert.Equal("NotASchedule", (string)notSchedule["error"]["data"]["kind"]);
+            var noSchedules = Call("redraw_schedule", new JObject { ["panelId"] = 2000 });
+            Assert.Equal("PanelHasNoSchedules", (string)noSchedules["error"]["data"]["kind"]);
+        }
+    }
+}
