@@ -5,7 +5,10 @@ using System.Linq;
 using Autodesk.Revit.ApplicationServices;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
+using Autodesk.Revit.DB.Electrical;
+using Newtonsoft.Json.Linq;
 using Xunit;
+using ZallaNix.MCP.CustomizationTables;
 using ZallaNix.UIForm;
 
 namespace ZallaNix.Tests
@@ -120,6 +123,31 @@ namespace ZallaNix.Tests
             Assert.Equal("260 mA", After(doc, "Alarm Load"));
             Assert.Equal("0.927 Ah", After(doc, "Battery Capacity"));
             Assert.Single(new FilteredElementCollector(doc).OwnedByView(new ElementId(401L)).OfClass(typeof(TextNote)).Cast<TextNote>(), t => t.Text == "Battery Capacity");
+        }
+
+        [Fact]
+        public void VoltageDropUpsizesTheWireUntilTheEndOfLineVoltageHoldsAndKeepsTheThickestWhenNoneDoes()
+        {
+            UIApplication uiapp = ExampleModel();
+            Document doc = uiapp.ActiveUIDocument.Document;
+            CableTypeService.Edit(uiapp, new JObject { ["action"] = "addGroup", ["group"] = "FPLR" });
+            foreach (var (name, ohms) in new[] { ("18 AWG", 6.5), ("16 AWG", 4.1), ("14 AWG", 2.6) })
+                CableTypeService.Edit(uiapp, new JObject { ["action"] = "addCable", ["group"] = "FPLR", ["name"] = name,
+                    ["areaSquareInches"] = 0.01, ["conductorAreaCircularMils"] = 1600, ["resistanceOhmsPer1000Feet"] = ohms });
+            CircuitTypeService.Edit(uiapp, new JObject { ["action"] = "edit", ["circuitType"] = "NAC", ["cableTypeGroup"] = "FPLR", ["cableSize"] = "18 AWG", ["upsizeForVoltageDrop"] = true });
+            SetProject(doc, "dCircuitStartingVoltage", 20.4);
+            SetProject(doc, "dCircuitMinVoltage", 16);
+            var circuit = (ElectricalSystem)doc.GetElement(new ElementId(3002L));
+            DMElementInfo info = ElementInfo.GetCircuitInfo(circuit);
+            info.SetString(CircuitFields.sCircuitType, "NAC");
+            info.SetInt(CircuitFields.iWireSize, -1);
+            info.Save();
+            Circuit.CircuitTypeServices.Load(doc);   // as VoltageDrop.DrawSchedule does before it calculates
+
+            // drop = feet x amperes x ohms per 1000 ft x 2 conductors / 1000, against 20.4 V less the 16 V minimum
+            Assert.Equal("18 AWG", new VoltageDrop.AutoWireSize(300, circuit).wireSize.sName);    // 3.9 V
+            Assert.Equal("16 AWG", new VoltageDrop.AutoWireSize(400, circuit).wireSize.sName);    // 5.2 V on 18, 3.28 V on 16
+            Assert.Equal("14 AWG", new VoltageDrop.AutoWireSize(1000, circuit).wireSize.sName);   // 5.2 V even on 14
         }
 
         [Fact]
