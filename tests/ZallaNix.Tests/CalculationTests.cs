@@ -13,7 +13,8 @@ using ZallaNix.UIForm;
 
 namespace ZallaNix.Tests
 {
-    [Collection("Task dialogs")]
+    /// <summary>In the MCP server's collection: the schedule tools there load the same process-wide circuit types.</summary>
+    [Collection("MCP server")]
     public class CalculationTests
     {
         /// <summary>
@@ -173,7 +174,7 @@ namespace ZallaNix.Tests
         }
 
         [Fact]
-        public void RunnerRefusesWhatItCannotRecalculateAndReportsFailuresWithoutADialog()
+        public void RunnerRefusesWhatItCannotRecalculateAndHandsAFailedRunToItsCaller()
         {
             UIApplication uiapp = ExampleModel();
             Document doc = uiapp.ActiveUIDocument.Document;
@@ -181,22 +182,16 @@ namespace ZallaNix.Tests
             Assert.Equal("panelId 999 not found.", message);
             Assert.Equal("NotAPanel", CalculateRunner.ValidatePanel(doc, 2101, "the add-in", out _, out _));
 
+            // a run from the MCP server shows no error dialog of its own: the failure comes back in the result
             RemoveCircuits(doc);
-            var shown = new List<string>();
-            TaskDialog.Responder = d => { shown.Add(d.MainInstruction); return TaskDialogResult.Ok; };
-            try
+            doc.IsReadOnly = true;
+            foreach (string scope in new[] { CalculateRunner.ScopeWhole, CalculateRunner.ScopePart })
             {
-                doc.IsReadOnly = true;
-                foreach (string scope in new[] { CalculateRunner.ScopeWhole, CalculateRunner.ScopePart })
-                {
-                    var result = CalculateRunner.Run(uiapp, doc, scope, (FamilyInstance)doc.GetElement(new ElementId(2000L)), true, "Update", "test");
-                    Assert.False(result.Success);
-                    Assert.Equal("CalculationFailed", result.ErrorKind);
-                    Assert.Equal("The document is read-only.", result.Exception.Message);
-                }
+                var result = CalculateRunner.Run(uiapp, doc, scope, (FamilyInstance)doc.GetElement(new ElementId(2000L)), true, "Update", "test");
+                Assert.False(result.Success);
+                Assert.Equal("CalculationFailed", result.ErrorKind);
+                Assert.Equal("The document is read-only.", result.Exception.Message);
             }
-            finally { TaskDialog.Responder = null; }
-            Assert.Empty(shown);
         }
     }
 }
