@@ -1,0 +1,117 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Autodesk.Revit.ApplicationServices;
+using Autodesk.Revit.DB;
+using Autodesk.Revit.UI;
+using Xunit;
+using ZallaNix.UIForm;
+
+namespace ZallaNix.Tests
+{
+    [Collection("Task dialogs")]
+    public class CustomizationTests
+    {
+        static CircuitTypeModel Type(int ix, string name, string group, string size) => new CircuitTypeModel
+        {
+            Ix = ix, Name = name, Label = name.Substring(0, 1), DefaultCableGroup = group, DefaultCableSize = size,
+            CanCalcVd = true, UpsizeForVd = ix == 1, iEolGraphicClassA = ix, sEolDeviceLabel = "EOL " + ix,
+        };
+
+        // Circuit Types (C4): the types the dialog saves are read back field by field, and the cable
+        // tables ask the stored table (DMTable) which types use a cable or cable group.
+        [Fact]
+        public void CircuitTypesSavedAreReadBackAndTheirCableUsersFoundInTheStoredTable()
+        {
+            var doc = new Document(new Application(), "Project");
+            var helper = new CircuitTypeStorageHelper(doc);
+            Assert.Empty(helper.Load(null));
+            helper.Save(new[] { Type(0, "SLC", "FPLP", "18 AWG"), Type(1, "NAC", "FPLR", "14 AWG"), Type(2, "NAC 2", "FPLR", "12 AWG") });
+
+            var loaded = helper.Load(null).OrderBy(t => t.Ix).ToList();
+            Assert.Equal(new[] { "SLC", "NAC", "NAC 2" }, loaded.Select(t => t.Name));
+            CircuitTypeModel nac = loaded[1];
+            Assert.Equal(("N", "FPLR", "14 AWG", true, true, 1, "EOL 1"),
+                (nac.Label, nac.DefaultCableGroup, nac.DefaultCableSize, nac.UpsizeForVd, nac.CanCalcVd, nac.iEolGraphicClassA, nac.sEolDeviceLabel));
+
+            Assert.Equal(new[] { "NAC", "NAC 2" }, CircuitTypeStorageHelper.CircuitTypesUsingCableGroup(doc, "FPLR"));
+            Assert.Equal(new[] { "SLC" }, CircuitTypeStorageHelper.CircuitTypesUsingCable(doc, "18 AWG"));
+            Assert.Empty(CircuitTypeStorageHelper.CircuitTypesUsingCable(doc, ""));
+        }
+
+        // A circuit type's name may not be empty, and a name another type holds (in any case) is
+        // refused with a message and the old name comes back.
+        [Fact]
+        public void CircuitTypeNameMustBeGivenAndUnique()
+        {
+            var shown = new List<string>();
+            TaskDialog.Responder = d => { shown.Add(d.MainInstruction); return TaskDialogResult.Ok; };
+            try
+            {
+                var doc = new Document(new Application(), "Project");
+                new CircuitTypeStorageHelper(doc).Save(new[] { Type(0, "SLC", "", ""), Type(1, "NAC", "", "") });
+                var types = new List<CircuitTypeModel>();
+                types.AddRange(new CircuitTypeStorageHelper(doc).Load((m, name) => !types.Any(x => x != m && x.Name.Equals(name, StringComparison.OrdinalIgnoreCase))));
+                CircuitTypeModel nac = types.Single(t => t.Name == "NAC");
+                var errorsChanged = new List<string>();
+                nac.ErrorsChanged += (s, e) => errorsChanged.Add(e.PropertyName);
+
+                nac.Name = "slc";
+                Assert.Equal("NAC", nac.Name);
+                Assert.Equal(new[] { "Circuit type with that name already exists." }, shown);
+
+                nac.Name = "";
+                Assert.True(nac.HasErrors);
+                Assert.Equal(new[] { "Name cannot be empty" }, nac.GetErrors(nameof(CircuitTypeModel.Name)).Cast<string>());
+
+                nac.Name = "NAC 1";
+                Assert.False(nac.HasErrors);
+                Assert.Null(nac.GetErrors(nameof(CircuitTypeModel.Name)));
+                Assert.Equal(new[] { "Name", "Name" }, errorsChanged);
+            }
+            finally { TaskDialog.Responder = null; }
+        }
+    
+        // Export (C7), after its dialog: the header names the ticked sections, each stored circuit
+        // type is one tagged record, and only the ticked sections' options are written, text as stored.
+        [Fact]
+        public void ExportWritesTheTickedSectionsCircuitTypeRecordsAndOptions()
+        {
+            TaskDialog.Responder = d => TaskDialogResult.Ok; // the riser graphics tables are not installed here
+            string path = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".fbimc");
+            try
+            {
+                var uidoc = new UIDocument(new Document(new Application(), "Project"));
+                Document doc = uidoc.Document;
+                new CircuitTypeStorageHelper(doc).Save(new[] { Type(1, "NAC", "FPLR", "14 AWG") });
+                DMElementInfo info = ElementInfo.GetDocumentInfo(doc);
+                info.SetDouble(Options.dSystemVoltage, 24);
+                info.SetString(Options.Panel_Circuit_Separator, "{-}");
+                info.SetDouble("dStandbyTime", 24);
+                info.Save();
+                var options = new Export_Import_OptionsModel(uidoc)
+                {
+                    Include_Options_Riser_Diagram = false, Include_Options_Circuits = false, Include_Options_Battery_Calculations = false,
+                    Include_Options_Voltage_Drop_Calculations = false, Include_Wires = false,
+                };
+
+                using (StreamWriter w = File.CreateText(path))
+                {
+                    ExportCustomization.ExportHeader(doc, w, options);
+                    ExportCustomization.ExportCircuitTypes(doc, w);
+                    ExportCustomization.ExportOptions(doc, w, options);
+                }
+
+                string[] lines = File.ReadAllLines(path);
+                Assert.Equal(new[] { options.INCLUDE_display, options.Options_General_display, options.INCLUDE_display, options.Circuit_Types_display }, lines.Take(4));
+                Assert.Equal(new[] { "<CIRCUITTYPE>", "NAC", "N", "", "", "", "", "FPLR", "14 AWG", "T", "T", "1", "", "", "0", "", "", "EOL 1" }, lines.Skip(4).Take(18));
+                string[] written = lines.Skip(22).ToArray();
+                Assert.Equal(new[] { "<OPTIONS>", "dSystemVoltage", "DOUBLE", "24" }, written.Take(4));
+                Assert.Equal(new[] { "<OPTIONS>", "Panel_Circuit_Separator", "STR", "{-}" }, written.Skip(8).Take(4));
+                Assert.DoesNotContain("dStandbyTime", written);
+            }
+            finally { TaskDialog.Responder = null; File.Delete(path); }
+        }
+    }
+}
