@@ -1,11 +1,17 @@
 using System;
+using System.Collections.Generic;
+using System.Linq;
 using Autodesk.Revit.ApplicationServices;
 using Autodesk.Revit.DB;
+using Autodesk.Revit.DB.Events;
+using Autodesk.Revit.DB.ExtensibleStorage;
+using Autodesk.Revit.UI;
 using Xunit;
 using ZallaNix.Utilities.Shared;
 
 namespace ZallaNix.Tests
 {
+    [Collection("Task dialogs")]
     public class DocumentEventsTests
     {
         [Fact]
@@ -23,6 +29,78 @@ namespace ZallaNix.Tests
             PerDocumentData after = PerDocumentData.GetData(doc);
             Assert.NotSame(data, after);
             Assert.False(after.bFamilyTypesChanged);
+        }
+
+        // S3, S6, S4: an add-in family opened is configured (its types numbered); a type renamed
+        // keeps its number, which the stored family info takes when the family is saved; a connector
+        // edit is flagged for the idle update.
+        [Fact]
+        public void AnOpenedFamilyIsConfiguredAndARenamedTypeKeepsItsNumberWhenSaved()
+        {
+            var app = new Application();
+            var doc = new Document(app, "Horn-" + Guid.NewGuid() + ".rfa", true);
+            using (var t = new Transaction(doc, "Types"))
+            {
+                t.Start();
+                doc.FamilyManager.NewType("15cd");
+                doc.FamilyManager.NewType("75cd");
+                t.Commit();
+            }
+            ElectricalSchemas.SetIsFireBIMFamily(doc, true);
+            var main = new Main();
+            app.DocumentSaving += main.DocumentSaving;
+
+            main.DocumentOpening(null, new DocumentOpeningEventArgs(doc.Title, DocumentType.Family));
+            main.DocumentOpened(null, new DocumentOpenedEventArgs(doc, RevitAPIEventStatus.Succeeded));
+            Assert.True(DMLicense.IsDocConfigured(doc));
+            Assert.Equal(new Dictionary<string, int> { ["15cd"] = 1, ["75cd"] = 2 }, PerDocumentData.GetData(doc).FamilyTypes);
+
+            using (var t = new Transaction(doc, "Rename"))
+            {
+                t.Start();
+                doc.FamilyManager.RenameCurrentType("110cd");
+                t.Commit();
+            }
+            main.DocumentChanged(null, new DocumentChangedEventArgs(doc, new[] { doc.OwnerFamily.Id }));
+            Assert.True(PerDocumentData.GetData(doc).bFamilyTypesChanged);
+            Assert.Equal(new Dictionary<string, int> { ["15cd"] = 1, ["110cd"] = 2 }, PerDocumentData.GetData(doc).FamilyTypes);
+
+            doc.Save();
+            DMElementInfo info = ElementInfo.GetFamilyInfo(doc.OwnerFamily);
+            Assert.Equal("110cd", info.GetString("FamilyType:2"));
+            Assert.Equal(2, info.GetInt(ElementInfo.DMFamily.TypeName("110cd")));
+            Assert.Equal(-1, info.GetInt(ElementInfo.DMFamily.TypeName("75cd"), -1));
+
+            ConnectorElement connector;
+            using (var t = new Transaction(doc, "Connector"))
+            {
+                t.Start();
+                connector = doc.AddElement(new ConnectorElement());
+                t.Commit();
+            }
+            main.DocumentChanged(null, new DocumentChangedEventArgs(doc, new[] { connector.Id }));
+            Assert.True(PerDocumentData.GetData(doc).bConnectorsChanged);
+        }
+
+        // S3: a new project is configured in one transaction group; without the shared parameters
+        // file that ships with the add-in the user is told, and the group leaves nothing behind.
+        [Fact]
+        public void ANewProjectWithoutTheSharedParametersFileIsToldAndKeepsNothing()
+        {
+            var shown = new List<string>();
+            TaskDialog.Responder = d => { shown.Add(d.MainInstruction); return TaskDialogResult.Ok; };
+            try
+            {
+                var doc = new Document(new Application(), "Project1") { PathName = "Project1.rvt" };
+                var main = new Main();
+                main.DocumentCreating(null, new DocumentCreatingEventArgs(DocumentType.Project));
+                main.DocumentCreated(null, new DocumentCreatedEventArgs(doc, RevitAPIEventStatus.Succeeded));
+
+                Assert.StartsWith("Configuration error.\nUnable to open shared parameters file.", Assert.Single(shown));
+                Assert.False(ElectricalSchemas.CheckIfIsFireBIMProject(doc));
+                Assert.Empty(new FilteredElementCollector(doc).OfClass(typeof(DataStorage)).ToElements());
+            }
+            finally { TaskDialog.Responder = null; }
         }
     }
 }
