@@ -109,6 +109,14 @@ namespace ZallaNix.Tests
             Assert.True((bool)entry["readOnly"]);
         }
 
+        // S7: shutting the add-in down stops the server, so it answers no more.
+        [Fact]
+        public void AddinShutdownStopsTheServer()
+        {
+            Assert.Equal(Result.Succeeded, new ZallaNix.Main().OnShutdown(new UIControlledApplication(uiapp)));
+            Assert.ThrowsAny<Exception>(() => Rpc("tools/list", new JObject()));
+        }
+
         [Fact]
         public void ExampleHostsModelFileOpensThroughTheStandInAndTheServerAnswersFromIt()
         {
