@@ -113,5 +113,27 @@ namespace ZallaNix.Tests
             }
             finally { TaskDialog.Responder = null; File.Delete(path); }
         }
+
+        // Project Options (C2) and the schedules' options: their rows need the riser graphics
+        // tables installed with the add-in. Without them the user is told, the window closes, and
+        // OK writes nothing.
+        [Fact]
+        public void ProjectOptionsWithoutTheInstalledRiserGraphicsTellTheUserAndClose()
+        {
+            var shown = new List<string>();
+            TaskDialog.Responder = d => { shown.Add(d.MainInstruction); return TaskDialogResult.Close; };
+            try
+            {
+                var doc = new Document(new Application(), "Project");
+                var vm = new FireProjectOptionsViewModel(doc, FireProjectOptionsViewModel.DialogType.Battery);
+
+                Assert.Equal("Failed to load circuit graphics. Please check your installation.", shown.Last());
+                Assert.True(vm.ShouldClose);
+                vm.CmdOK.Execute(null);
+                Assert.Null(vm.DialogResult);
+                Assert.Equal(-1, ElementInfo.GetDocumentInfo(doc).GetDouble("dStandbyTime", -1));
+            }
+            finally { TaskDialog.Responder = null; }
+        }
     }
 }
