@@ -26,7 +26,7 @@ namespace ZallaNix
             var types = new Dictionary<int, CircuitTypeModel>();
 
             string def_type = "Copper, Uncoated"; 
-            string def_size = "#18";
+            string def_size = "#18 Uncoated";
 
             types.Add(0, new CircuitTypeModel
             {
