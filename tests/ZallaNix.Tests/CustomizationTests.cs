@@ -135,5 +135,36 @@ namespace ZallaNix.Tests
             }
             finally { TaskDialog.Responder = null; }
         }
+
+        // Cable Types (C3) on a new project's defaults: a new cable type goes into the group shown;
+        // a cable or group that circuit types use stays, and the user is told which types use it.
+        [Fact]
+        public void CableTypesKeepWhatTheDefaultCircuitTypesUseAndAddToTheShownGroup()
+        {
+            var shown = new List<string>();
+            TaskDialog.Responder = d => { shown.Add(d.MainInstruction); return TaskDialogResult.Close; };
+            try
+            {
+                var doc = new Document(new Application(), "Project");
+                Assert.True(ElectricalSchemas.CheckDocumentSchemas(new UIDocument(doc)));
+                var vm = new EditWireSizeViewModel(new EditWireSizeModel(doc));
+                WireSizeGroup group = vm.WireSizeGroupSelectedItem;
+                Assert.Equal("Copper, Uncoated", group.sName);
+
+                vm.NewWireSize(null);
+                Assert.Contains("New Cable Type", new EditWireSizeModel(doc).GetWireSizesWithGroup(group).Select(w => w.sName));
+
+                vm.WireSizeSelectedItem = vm.WireSizeItemsSource.Single(r => r.wireSize.sName == "#18 Uncoated");
+                vm.DeleteWireSize(null);
+                vm.DeleteGroup_Click.Execute(null);
+
+                Assert.StartsWith("\"#18 Uncoated\" cannot be deleted because it is still in use.", shown[0]);
+                Assert.Contains("4 circuit types use it as their default cable", shown[0]);
+                Assert.StartsWith("\"Copper, Uncoated\" cannot be deleted because it is still in use.", shown[1]);
+                Assert.Equal(new[] { "Copper, Coated", "Copper, Uncoated" }, new EditWireSizeModel(doc).groupNames.OrderBy(n => n));
+                Assert.Contains("#18 Uncoated", new EditWireSizeModel(doc).wireSizes.Select(w => w.sName));
+            }
+            finally { TaskDialog.Responder = null; }
+        }
     }
 }
