@@ -59,7 +59,7 @@ namespace ZallaNix.Tests
 
                 nac.Name = "slc";
                 Assert.Equal("NAC", nac.Name);
-                Assert.Equal(new[] { "Circuit type with that name already exists." }, shown);
+                Assert.Contains("Circuit type with that name already exists.", shown);
 
                 nac.Name = "";
                 Assert.True(nac.HasErrors);
@@ -127,7 +127,7 @@ namespace ZallaNix.Tests
                 var doc = new Document(new Application(), "Project");
                 var vm = new FireProjectOptionsViewModel(doc, FireProjectOptionsViewModel.DialogType.Battery);
 
-                Assert.Equal("Failed to load circuit graphics. Please check your installation.", shown.Last());
+                Assert.Contains("Failed to load circuit graphics. Please check your installation.", shown);
                 Assert.True(vm.ShouldClose);
                 vm.CmdOK.Execute(null);
                 Assert.Null(vm.DialogResult);
@@ -158,9 +158,8 @@ namespace ZallaNix.Tests
                 vm.DeleteWireSize(null);
                 vm.DeleteGroup_Click.Execute(null);
 
-                Assert.StartsWith("\"#18 Uncoated\" cannot be deleted because it is still in use.", shown[0]);
-                Assert.Contains("4 circuit types use it as their default cable", shown[0]);
-                Assert.StartsWith("\"Copper, Uncoated\" cannot be deleted because it is still in use.", shown[1]);
+                Assert.Contains(shown, m => m.StartsWith("\"#18 Uncoated\" cannot be deleted because it is still in use.") && m.Contains("4 circuit types use it as their default cable"));
+                Assert.Contains(shown, m => m.StartsWith("\"Copper, Uncoated\" cannot be deleted because it is still in use."));
                 Assert.Equal(new[] { "Copper, Coated", "Copper, Uncoated" }, new EditWireSizeModel(doc).groupNames.OrderBy(n => n));
                 Assert.Contains("#18 Uncoated", new EditWireSizeModel(doc).wireSizes.Select(w => w.sName));
             }

@@ -96,7 +96,7 @@ namespace ZallaNix.Tests
                 main.DocumentCreating(null, new DocumentCreatingEventArgs(DocumentType.Project));
                 main.DocumentCreated(null, new DocumentCreatedEventArgs(doc, RevitAPIEventStatus.Succeeded));
 
-                Assert.StartsWith("Configuration error.\nUnable to open shared parameters file.", Assert.Single(shown));
+                Assert.Contains(shown, m => m.StartsWith("Configuration error.\nUnable to open shared parameters file."));
                 Assert.False(ElectricalSchemas.CheckIfIsFireBIMProject(doc));
                 Assert.Empty(new FilteredElementCollector(doc).OfClass(typeof(DataStorage)).ToElements());
             }

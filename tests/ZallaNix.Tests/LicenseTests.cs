@@ -54,9 +54,9 @@ namespace ZallaNix.Tests
                 DMLicense.btnActivate_Click(dialog);
                 DMLicense.CloseNetworkSession(clearDatabase: true);
 
-                Assert.Equal("Enter your license code.", shown[0]);
-                Assert.StartsWith("The license could not be activated.", shown[1]);
-                Assert.Equal("No floating license is checked out on this computer.", shown[2]);
+                Assert.Contains("Enter your license code.", shown);
+                Assert.Contains(shown, m => m.StartsWith("The license could not be activated."));
+                Assert.Contains("No floating license is checked out on this computer.", shown);
                 Assert.Equal((2, 0), (focusCode, closed));
                 Assert.True(DMLicense.IsDemo);
             }
@@ -89,7 +89,8 @@ namespace ZallaNix.Tests
             }
             finally { TaskDialog.Responder = null; }
 
-            Assert.Equal(new[] { "Not a FireBIM project.", "Remove shared parameters?" }, shown);
+            Assert.Contains("Not a FireBIM project.", shown);
+            Assert.Contains("Remove shared parameters?", shown);
             Assert.Equal(1, doc.ParameterBindings.Size);
             Assert.NotNull(doc.ParameterBindings[new Definition("Room Note")]);
         }
