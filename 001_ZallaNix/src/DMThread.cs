@@ -1,3 +1,4 @@
+using System.ComponentModel;
 using System.Threading;
 using System.Windows.Forms;
 
@@ -6,10 +7,11 @@ namespace ZallaNix
     /// <summary>
     /// The add-in's user-interface thread state: the form the running command shows (cleared at the
     /// start of every command), and the handler of exceptions that reach the WinForms message loop.
+    /// The form is held as a component, so that clearing it does not load WinForms.
     /// </summary>
     public static class DMThread
     {
-        public static Form currentForm { get; set; }
+        public static IComponent currentForm { get; set; }
 
         /// <summary>
         /// Reports an exception thrown on the UI thread outside any command's own handling, and closes
@@ -18,7 +20,7 @@ namespace ZallaNix
         public static void Exception(object sender, ThreadExceptionEventArgs e)
         {
             DMCommand.HandleException("Thread Exception", (Autodesk.Revit.ApplicationServices.Application)null, e.Exception);
-            Form form = currentForm;
+            Form form = currentForm as Form;
             currentForm = null;
             if (form != null && !form.IsDisposed) form.Close();
         }

@@ -45,15 +45,14 @@ namespace ZallaNix.Tests
             Assert.True(File.Exists(Path.Combine(AddinOutput(), addin.Element("Assembly").Value)));
         }
 
-        // The loader hands a button's call on to the add-in command of the same name. Here the
-        // command's body stops where it names WinForms (DMThread.currentForm), which this machine
-        // lacks, so its own error report, naming the command, shows that its Execute ran.
+        // The loader hands a button's call on to the add-in command of the same name: About runs
+        // through its own Execute, and with the refusing licence stand-ins its text has no licence lines.
         [Fact]
         public void AButtonsLoaderClassRunsTheCommandsOwnExecute()
         {
-            var shown = new List<string>();
-            Assert.NotNull(typeof(ZallaNix.Main).Assembly);
-            TaskDialog.Responder = d => { shown.Add(d.MainInstruction); return TaskDialogResult.Ok; };
+            var shown = new List<TaskDialog>();
+            TaskDialog.Responder = d => { shown.Add(d); return TaskDialogResult.Ok; };
+            Result result;
             try
             {
                 var uiapp = new UIApplication(new Application());
@@ -61,11 +60,14 @@ namespace ZallaNix.Tests
                 Assembly loader = Assembly.LoadFrom(Path.Combine(AddinOutput(), "Loader", "FireBIMLoader2025.dll"));
                 var command = (IExternalCommand)Activator.CreateInstance(loader.GetType("DMLoader.cmd_Z_09_Help_About"));
                 string message = "";
-                command.Execute(new ExternalCommandData(uiapp), ref message, new ElementSet());
+                result = command.Execute(new ExternalCommandData(uiapp), ref message, new ElementSet());
             }
             finally { TaskDialog.Responder = null; }
 
-            Assert.Contains("An error occurred in \"About\".", shown);
+            Assert.Equal(Result.Succeeded, result);
+            TaskDialog about = Assert.Single(shown);
+            Assert.StartsWith(ZallaNix.Version.Name + "\n", about.MainContent);
+            Assert.EndsWith("Contact Information:\nsupport@vendor.example\n1-555-010-0100 x2", about.MainContent);
         }
     }
 }
