@@ -12,5 +12,11 @@ namespace Autodesk.Revit.DB
 
         /// <summary>the category a subcategory (such as a line style under Lines) belongs to; null for a top category</summary>
         public Category Parent { get; set; }
+
+        /// <summary>the line pattern the category draws its projection or cut lines with (invalid when none is set)</summary>
+        private readonly System.Collections.Generic.Dictionary<GraphicsStyleType, ElementId> linePatternIds = new System.Collections.Generic.Dictionary<GraphicsStyleType, ElementId>();
+        public ElementId GetLinePatternId(GraphicsStyleType graphicsStyleType) =>
+            linePatternIds.TryGetValue(graphicsStyleType, out var id) ? id : ElementId.InvalidElementId;
+        public void SetLinePatternId(ElementId linePatternId, GraphicsStyleType graphicsStyleType) => linePatternIds[graphicsStyleType] = linePatternId;
     }
 }
