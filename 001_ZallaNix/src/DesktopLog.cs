@@ -35,6 +35,10 @@ namespace ZallaNix
                 {
                     // A log that cannot be written never stops the command.
                 }
+                catch (ArgumentException)
+                {
+                    // no desktop folder: the path is empty
+                }
                 catch (UnauthorizedAccessException)
                 {
                 }

@@ -70,6 +70,9 @@ namespace Autodesk.Revit.DB
             var deleted = new List<ElementId> { id };
             foreach (var owned in elements.Values.Where(x => x.OwnerViewId == id).ToList())
                 deleted.AddRange(Delete(owned.Id));
+            // a family takes its types with it
+            foreach (var type in elements.Values.OfType<FamilySymbol>().Where(s => s.Family == e).ToList())
+                deleted.AddRange(Delete(type.Id));
             e.Document = null;
             RecordUndo(() => { elements[id.Value] = e; e.Document = this; });
             return deleted;
