@@ -1,11 +1,18 @@
+using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Net.Http;
+using System.Text;
 using Autodesk.Revit.ApplicationServices;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Electrical;
 using Autodesk.Revit.UI;
+using Newtonsoft.Json.Linq;
 using Xunit;
+using ZallaNix.Customization;
+using ZallaNix.MCP;
+using ZallaNix.UIForm;
 using ZallaNix.Utilities.ProjectIterator;
 
 namespace ZallaNix.Tests
@@ -21,7 +28,7 @@ namespace ZallaNix.Tests
             return doc.AddElement(new FamilySymbol { Name = type, Family = f });
         }
 
-        static FamilyInstance ModelInstance(Document doc, BuiltInCategory bic, string name, XYZ p)
+        internal static FamilyInstance ModelInstance(Document doc, BuiltInCategory bic, string name, XYZ p)
         {
             var f = doc.AddElement(new Family { Name = name, FamilyCategory = doc.Settings.Categories[bic] });
             var s = doc.AddElement(new FamilySymbol { Name = name, Family = f });
@@ -93,6 +100,107 @@ namespace ZallaNix.Tests
             Assert.Null(doc.GetElement(old.Id));
             Assert.DoesNotContain(new FilteredElementCollector(doc).WhereElementIsElementType().ToElements(), e => e.Name.Contains("SYVAREN"));
             Assert.True(doc.IsModified);
+        }
+
+        [Fact]
+        public void CircuitNumbersKeepFixedNumbersAndCountTheRestPerTypeLabelBySlot()
+        {
+            var doc = new Document(new Application(), "Numbers");
+            var circuits = new List<ElectricalSystem>();
+            using (var t = new Transaction(doc, "Model"))
+            {
+                t.Start();
+                new CircuitTypeStorageHelper(doc).Save(new[] { new CircuitTypeModel { Ix = 1, Name = "SLC", Label = "SLC" }, new CircuitTypeModel { Ix = 2, Name = "NAC", Label = "NAC" } });
+                var panel = ModelInstance(doc, BuiltInCategory.OST_ElectricalEquipment, "FACP", XYZ.Zero);
+                DMElementInfo panelInfo = ElementInfo.GetPanelInfo(panel);
+                panelInfo.SetString(PanelFields.sCircuitType, "SLC");
+                panelInfo.SaveDuringTransaction();
+                // (slot, fixed number or null for auto, the circuit's own type); slot 0 is a spare
+                foreach (var (slot, fixedNumber, type) in new (int, string, string)[] { (6, null, "NAC"), (5, "A1", ""), (4, "", ""), (3, null, ""), (2, "2", ""), (1, null, ""), (0, null, "") })
+                {
+                    var es = ElectricalSystem.Create(doc, new List<ElementId>(), ElectricalSystemType.FireAlarm);
+                    es.SelectPanel(panel);
+                    es.StartSlot = slot;
+                    if (slot == 0) { es.CircuitType = CircuitType.Spare; es.CircuitNumber = "0"; }
+                    DMElementInfo info = ElementInfo.GetCircuitInfo(es);
+                    if (fixedNumber != null) info.SetInt(CircuitFields.iCircuitNumberingMethod, 2);
+                    info.SetString(CircuitFields.sCircuitNumber, fixedNumber ?? "");
+                    info.SetString(CircuitFields.sCircuitType, type);
+                    info.SaveDuringTransaction();
+                    circuits.Add(es);
+                }
+                t.Commit();
+            }
+            Circuit.CircuitTypeServices.Load(doc);
+
+            Assert.Equal(new[] { "NAC 1", "SLC A1", "SLC 4", "SLC 3", "SLC 2", "SLC 1", "0" },
+                circuits.Select(DistributionEquipment.ConvertCircuitNumberToString));
+        }
+    }
+
+    /// <summary>The riser's panel-walk tools over the MCP server.</summary>
+    [Collection("MCP server")]
+    public class RiserMcpTests : IDisposable
+    {
+        private readonly UIApplication uiapp;
+        private readonly Document doc;
+        private readonly HttpClient http = new HttpClient();
+
+        public RiserMcpTests()
+        {
+            var app = new Application();
+            doc = new Document(app, "Riser Model");
+            uiapp = new UIApplication(app) { ActiveUIDocument = new UIDocument(doc) };
+            uiapp.StartRevitThread();
+            UserOptions.McpReadOnly = false;
+            McpServerHost.Start();
+        }
+
+        public void Dispose()
+        {
+            McpServerHost.Stop();
+            uiapp.StopRevitThread();
+            http.Dispose();
+        }
+
+        private JObject Call(string tool, JObject args)
+        {
+            var request = new JObject { ["jsonrpc"] = "2.0", ["id"] = 1, ["method"] = "tools/call", ["params"] = new JObject { ["name"] = "weldevia_" + tool, ["arguments"] = args } };
+            var response = http.PostAsync($"http://127.0.0.1:{McpServerHost.Port}/mcp/", new StringContent(request.ToString(), Encoding.UTF8, "application/json")).Result;
+            return JObject.Parse(response.Content.ReadAsStringAsync().Result);
+        }
+
+        private static JToken Content(JObject reply) => JToken.Parse((string)reply["result"]["content"][0]["text"]);
+
+        [Fact]
+        public void PanelWalkNamesEachPanelAndTheFeederThatJoinsThem()
+        {
+            FamilyInstance main, booster, device;
+            ElectricalSystem feeder;
+            using (var t = new Transaction(doc, "Model"))
+            {
+                t.Start();
+                main = RiserTests.ModelInstance(doc, BuiltInCategory.OST_ElectricalEquipment, "FACP", XYZ.Zero);
+                booster = RiserTests.ModelInstance(doc, BuiltInCategory.OST_ElectricalEquipment, "Booster", new XYZ(10, 0, 0));
+                device = RiserTests.ModelInstance(doc, BuiltInCategory.OST_FireAlarmDevices, "Smoke", new XYZ(20, 0, 0));
+                main.AddParameter(new Parameter(BuiltInParameter.RBS_ELEC_PANEL_NAME, StorageType.String, "FACP-1"));
+                booster.AddParameter(new Parameter(BuiltInParameter.RBS_ELEC_PANEL_NAME, StorageType.String, "NAC-2"));
+                feeder = ElectricalSystem.Create(doc, new List<ElementId> { booster.Id }, ElectricalSystemType.FireAlarm);
+                feeder.SelectPanel(main);
+                feeder.CircuitNumber = "3";
+                t.Commit();
+            }
+
+            var down = (JObject)Content(Call("get_downstream_panels", new JObject { ["panelId"] = main.Id.Value }));
+            Assert.Equal("FACP-1", (string)down["name"]);
+            var child = (JObject)Assert.Single(down["downstream"]);
+            Assert.Equal(("NAC-2", feeder.Id.Value, "3"), ((string)child["name"], (long)child["viaCircuitId"], (string)child["circuitNumber"]));
+
+            var up = (JObject)Content(Call("get_upstream_panels", new JObject { ["panelId"] = booster.Id.Value }));
+            Assert.Equal(main.Id.Value, (long)Assert.Single(up["upstream"])["panelId"]);
+
+            var notAPanel = Call("get_downstream_panels", new JObject { ["panelId"] = device.Id.Value });
+            Assert.Equal("NotAPanel", (string)notAPanel["error"]["data"]["kind"]);
         }
     }
 }

@@ -18,10 +18,11 @@ namespace ZallaNix.MCP.Tools
             return RiserInsertToolsShared.ResolvePanel(doc, panelId);
         }
 
-        /// <summary>The panel's name, or null when there is no panel or its name can't be read.</summary>
+        /// <summary>The panel's name (its Panel Name parameter; an instance's Name is its type's), or
+        /// null when there is no panel or its name can't be read.</summary>
         public static JToken PanelName(FamilyInstance panel)
         {
-            try { return panel?.Name; } catch { return null; }
+            try { return panel?.get_Parameter(BuiltInParameter.RBS_ELEC_PANEL_NAME)?.AsString(); } catch { return null; }
         }
 
         /// <summary>
