@@ -46,7 +46,8 @@ namespace ZallaNix.Utilities.ProjectIterator {
                             throw new InvalidOperationException(name + ".rfa not found in " + folder);
                         doc.LoadFamily(rfaPath, new ReloadFamilyOptions(), out Family family);
                         // LoadFamily gives no Family when it is already loaded and unchanged.
-                        family ??= FindFamily(doc, name);
+                        family ??= FindFamily(doc, name)
+                            ?? throw new InvalidOperationException(name + ".rfa could not be loaded");
                         var types = family.GetFamilySymbolIds().Select(doc.GetElement).OfType<FamilySymbol>()
                             .OrderBy(s => s.Name).ToList();
                         foreach (FamilyInstance fi in new FilteredElementCollector(doc).OfClass(typeof(FamilyInstance))
