@@ -53,6 +53,7 @@ namespace Autodesk.Revit.DB
         public FamilyType AddType(FamilyType type)
         {
             types.Add(type);
+            type.Document = document;
             currentType ??= type;
             return type;
         }
@@ -90,7 +91,7 @@ namespace Autodesk.Revit.DB
             document.CheckModifiable();
             if (string.IsNullOrEmpty(typeName) || types.Any(t => t.Name == typeName))
                 throw new Exceptions.ArgumentException("The type name is empty or already in use.");
-            var type = new FamilyType(typeName);
+            var type = new FamilyType(typeName) { Document = document };
             if (currentType != null)
                 foreach (var v in currentType.values) type.values[v.Key] = v.Value;
             types.Add(type);
@@ -167,6 +168,14 @@ namespace Autodesk.Revit.DB
             familyParameter.Formula = formula ?? "";
             document.RecordUndo(() => familyParameter.Formula = old);
         }
+
+        /// <summary>the types a Family Type parameter can take: the family document's loaded family symbols</summary>
+        public ISet<ElementId> GetFamilyTypeParameterValues(FamilyParameter familyParameter)
+        {
+            if (familyParameter == null || familyParameter.StorageType != StorageType.ElementId)
+                throw new Exceptions.ArgumentException("The parameter is not a Family Type parameter.");
+            return new HashSet<ElementId>(document.AllElements.OfType<FamilySymbol>().Select(s => s.Id));
+        }
     }
 
     public partial class FamilyType
@@ -179,5 +188,17 @@ namespace Autodesk.Revit.DB
         public string AsString(FamilyParameter p) => p != null && values.TryGetValue(p, out var v) && p.StorageType == StorageType.String ? (string)v : null;
         public double? AsDouble(FamilyParameter p) => p != null && values.TryGetValue(p, out var v) && p.StorageType == StorageType.Double ? Convert.ToDouble(v) : null;
         public int? AsInteger(FamilyParameter p) => p != null && values.TryGetValue(p, out var v) && p.StorageType == StorageType.Integer ? Convert.ToInt32(v) : null;
+        /// <summary>the family document the type belongs to (set when it is added)</summary>
+        internal Document Document { get; set; }
+        public ElementId AsElementId(FamilyParameter p) => p != null && values.TryGetValue(p, out var v) && p.StorageType == StorageType.ElementId ? (ElementId)v : null;
+        /// <summary>the value as text: numbers plainly, a Family Type by its element's name</summary>
+        public string AsValueString(FamilyParameter p) => p == null || !values.TryGetValue(p, out var v) || v == null ? null : p.StorageType switch
+        {
+            StorageType.String => (string)v,
+            StorageType.Double => Convert.ToDouble(v).ToString("0.##", System.Globalization.CultureInfo.CurrentCulture),
+            StorageType.Integer => Convert.ToInt32(v).ToString(System.Globalization.CultureInfo.CurrentCulture),
+            StorageType.ElementId => Document?.GetElement((ElementId)v)?.Name,
+            _ => null,
+        };
     }
 }

@@ -14,15 +14,15 @@ namespace Autodesk.Revit.DB
         /// <summary>The parameter's spec (stand-in: set by whoever builds the model).</summary>
         public ForgeTypeId DataType { get; set; } = new ForgeTypeId();
         public ForgeTypeId GetDataType() => DataType;
+        /// <summary>The parameter group (stand-in: set by whoever builds the model).</summary>
+        public ForgeTypeId GroupTypeId { get; set; } = new ForgeTypeId();
+        public ForgeTypeId GetGroupTypeId() => GroupTypeId;
     }
 
     public partial class InternalDefinition : Definition
     {
         public InternalDefinition(string name, BuiltInParameter bip = BuiltInParameter.INVALID) : base(name) { BuiltInParameter = bip; }
         public BuiltInParameter BuiltInParameter { get; }
-        /// <summary>The parameter group (stand-in: set by whoever builds the model).</summary>
-        public ForgeTypeId GroupTypeId { get; set; } = new ForgeTypeId();
-        public ForgeTypeId GetGroupTypeId() => GroupTypeId;
     }
 
     public partial class ExternalDefinition : Definition

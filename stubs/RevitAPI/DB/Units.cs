@@ -102,6 +102,14 @@ namespace Autodesk.Revit.DB
         public static string GetLabelForSymbol(ForgeTypeId symbolTypeId) => UnitTable.Rows.FirstOrDefault(r => r.Symbol == symbolTypeId)?.Label
             ?? throw new Exceptions.ArgumentException("The symbol is not a valid symbol.");
         public static string GetLabelForUnit(ForgeTypeId unitTypeId) => UnitTable.ForUnit(unitTypeId).Unit.TypeId.Split(':').Last().Split('-').First();
+
+        public static string GetLabelForGroup(ForgeTypeId groupTypeId) =>
+            groupTypeId != null && ParameterUtils.Groups.TryGetValue(groupTypeId, out string label) ? label
+                : throw new Exceptions.ArgumentException("The group is not a built-in parameter group.");
+
+        public static string GetLabelForSpec(ForgeTypeId specTypeId) =>
+            specTypeId != null && SpecUtils.Specs.TryGetValue(specTypeId, out string label) ? label
+                : throw new Exceptions.ArgumentException("The spec is not a valid spec.");
     }
 
     public static partial class UnitFormatUtils
