@@ -1,0 +1,127 @@
+using System;
+using System.IO;
+using System.Net.Http;
+using System.Text;
+using Autodesk.Revit.ApplicationServices;
+using Autodesk.Revit.DB;
+using Autodesk.Revit.UI;
+using Newtonsoft.Json.Linq;
+using Xunit;
+using ZallaNix.Customization;
+using ZallaNix.MCP;
+using ZallaNix.Utilities.Shared;
+
+namespace ZallaNix.Tests
+{
+    /// <summary>The panel-load and family-type tools over HTTP, on the example model and a stand-in panel family.</summary>
+    [Collection("MCP server")]
+    public class FamilyAndPanelLoadsTests : IDisposable
+    {
+        private readonly UIApplication uiapp;
+        private readonly Document doc;
+        private readonly string customization = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
+        private readonly string oldCustomization = DMUtil.RegGetStr("sCustomizationPath");
+        private readonly HttpClient http = new HttpClient();
+        private int nextId;
+
+        public FamilyAndPanelLoadsTests()
+        {
+            string model = null;
+            for (var dir = new DirectoryInfo(AppContext.BaseDirectory); model == null && dir != null; dir = dir.Parent)
+                if (File.Exists(Path.Combine(dir.FullName, "example", "RevitHost", "FireAlarm.json")))
+                    model = Path.Combine(dir.FullName, "example", "RevitHost", "FireAlarm.json");
+            var app = new Application();
+            doc = app.OpenDocumentFile(model);
+            uiapp = new UIApplication(app) { ActiveUIDocument = new UIDocument(doc) };
+            // as after a command has configured the project once, with a customization folder holding
+            // the riser graphics files (headers only)
+            DMLicense.MarkDocConfigured(doc);
+            Directory.CreateDirectory(customization);
+            foreach (string file in new[] { OneLineDiagram.EquipmentFileName, OneLineDiagram.FeedersFileName })
+                File.WriteAllText(Path.Combine(customization, file), "*META\n\t1\n");
+            DMUtil.RegPut("sCustomizationPath", customization);
+            uiapp.StartRevitThread();
+            UserOptions.McpReadOnly = false;
+            McpServerHost.Start();
+        }
+
+        public void Dispose()
+        {
+            McpServerHost.Stop();
+            uiapp.StopRevitThread();
+            DMUtil.RegPut("sCustomizationPath", oldCustomization);
+            Directory.Delete(customization, true);
+            http.Dispose();
+        }
+
+        private JObject Rpc(string method, JObject prms)
+        {
+            var request = new JObject { ["jsonrpc"] = "2.0", ["id"] = ++nextId, ["method"] = method, ["params"] = prms };
+            var content = new StringContent(request.ToString(), Encoding.UTF8, "application/json");
+            var response = http.PostAsync($"http://127.0.0.1:{McpServerHost.Port}/mcp/", content).Result;
+            return JObject.Parse(response.Content.ReadAsStringAsync().Result);
+        }
+
+        private JObject Call(string tool, JObject args)
+            => Rpc("tools/call", new JObject { ["name"] = "weldevia_" + tool, ["arguments"] = args ?? new JObject() });
+
+        private static JToken Content(JObject reply) => JToken.Parse((string)reply["result"]["content"][0]["text"]);
+
+        [Fact]
+        public void AddedPanelLoadIsStoredOnThePanelAndDescribedBack()
+        {
+            var before = (JObject)Content(Call("describe_panel_loads", new JObject { ["panelId"] = 2000 }));
+            Assert.Empty((JArray)before["panelLoads"]);
+
+            var after = (JObject)Content(Call("edit_panel_loads", new JObject
+            {
+                ["op"] = "add", ["panelId"] = 2000, ["name"] = "Annunciator", ["standbyLoad"] = 0.05, ["alarmLoad"] = "120 mA", ["quantity"] = 2,
+            }));
+
+            var row = (JObject)Assert.Single((JArray)after["panelLoads"]);
+            Assert.Equal("panel:1", (string)row["loadId"]);
+            Assert.Equal(0.12, (double)row["alarmLoad"], 6);
+            Assert.True((bool)row["active"]);
+            DMElementInfo stored = ElementInfo.GetPanelInfo((FamilyInstance)doc.GetElement(new ElementId(2000L)));
+            Assert.Equal("Annunciator", stored.GetString(DMInstanceLoad.GetFireKey(1, "Name")));
+            Assert.Equal(0.05, stored.GetDouble(DMInstanceLoad.GetFireKey(1, "Standby")), 6);
+            Assert.Equal(2, stored.GetInt(DMInstanceLoad.GetFireKey(1, "Quantity")));
+        }
+
+        [Fact]
+        public void FamilyTypeFieldSetThroughTheToolIsKeptForThatTypeOnly()
+        {
+            var fam = new Document(uiapp.Application, "FACP", isFamilyDocument: true);
+            fam.OwnerFamily.FamilyCategory = new Category(BuiltInCategory.OST_ElectricalEquipment, "Electrical Equipment");
+            var model = fam.FamilyManager.AddParameter(new FamilyParameter(new InternalDefinition("Model"), StorageType.String));
+            fam.FamilyManager.AddType(new FamilyType("FACP 2-Loop")).SetValue(model, "FACP-200");
+            fam.FamilyManager.AddType(new FamilyType("FACP 4-Loop"));
+            Assert.True(Main.ConfigureFamily(fam));
+            JToken CircuitClass(string type) => Content(Call("describe_family_type", new JObject { ["familyDocument"] = "FACP", ["familyType"] = type }))
+                ["types"][0]["designMaster"]["fields"][0];
+
+            var described = (JObject)Content(Call("describe_family_type", new JObject { ["familyDocument"] = "FACP", ["familyType"] = "FACP 2-Loop" }));
+            Assert.Equal(new[] { "FACP 2-Loop", "FACP 4-Loop" }, described["availableFamilyTypes"].ToObject<string[]>());
+            Assert.Equal("FACP-200", (string)described["types"][0]["revitParameters"]["parameters"][0]["value"]["value"]);
+            Assert.Equal("Use project options setting", (string)CircuitClass("FACP 2-Loop")["value"]);
+
+            var set = (JObject)Content(Call("set_family_type", new JObject { ["familyDocument"] = "FACP", ["familyType"] = "FACP 2-Loop", ["fields"] = new JObject { ["circuitClass"] = "B" } }));
+            Assert.Equal(1, (int)set["succeeded"]);
+
+            Assert.Equal("B", (string)CircuitClass("FACP 2-Loop")["value"]);
+            Assert.Equal("Use project options setting", (string)CircuitClass("FACP 4-Loop")["value"]);
+        }
+
+        [Fact]
+        public void UnknownPanelOrFamilyTypeComesBackAsAnError()
+        {
+            var panel = Call("edit_panel_loads", new JObject { ["op"] = "add", ["panelId"] = 999, ["name"] = "X", ["standbyLoad"] = 0, ["alarmLoad"] = 0 });
+            Assert.Equal(-32002, (int)panel["error"]["code"]);
+
+            new Document(uiapp.Application, "FACP", isFamilyDocument: true).FamilyManager.AddType(new FamilyType("FACP 2-Loop"));
+            var type = Call("describe_family_type", new JObject { ["familyDocument"] = "FACP", ["familyType"] = "FACP 9-Loop" });
+            Assert.Equal(-32602, (int)type["error"]["code"]);
+            Assert.Equal("FamilyTypeNotFound", (string)type["error"]["data"]["kind"]);
+        }
+    }
+}
