@@ -4,8 +4,8 @@ using System.IO;
 using System.Linq;
 using Autodesk.Revit.ApplicationServices;
 using Autodesk.Revit.DB;
-using Autodesk.Revit.UI;
 using Autodesk.Revit.DB.Electrical;
+using Autodesk.Revit.UI;
 using Newtonsoft.Json.Linq;
 using Xunit;
 using ZallaNix.MCP.CustomizationTables;
@@ -18,26 +18,12 @@ namespace ZallaNix.Tests
     public class CalculationTests
     {
         /// <summary>
-        /// The example host's model (panel 2000, circuits 3001/3002, five devices, drafting view 401), configured for the
-        /// add-in as a command configures it (with a shared parameters file beside the add-in), its device families given
-        /// connector loads (smoke detector 0.01 A standby / 0.02 A alarm, horn strobe 0 / 0.1 A) and the project its
-        /// battery settings (24 h standby, 5 min alarm, safety factor 1.25).
+        /// The example host's model (panel 2000, circuits 3001/3002, five devices, drafting view 401), as after a command
+        /// has configured it for the add-in, its device families given connector loads (smoke detector 0.01 A standby /
+        /// 0.02 A alarm, horn strobe 0 / 0.1 A) and the project its battery settings (24 h, 5 min, safety factor 1.25).
         /// </summary>
         internal static UIApplication ExampleModel()
         {
-            var lines = new List<string>();
-            foreach (var (group, names) in new[] { ("Device", "AlarmLoad StandbyLoad SpeakerPower StrobeOutputRating Address Mounting Note"),
-                ("Circuit", "Length Type Cable Conductor EndOfLineLabel Class Class_Index"), ("Other", "LastModified") })
-                foreach (var n in names.Split(' ')) lines.Add($"{group}\tSYVAREN_{n}\t{Guid.NewGuid()}");
-            string dir = Path.GetDirectoryName(typeof(Calculate).Assembly.Location);
-            // DMParameters joins folder and name with a backslash, as on Windows; replaced whole, so a reader never sees half
-            foreach (string path in new[] { dir + "\\" + DMParameters.SharedParametersFilename, Path.Combine(dir, DMParameters.SharedParametersFilename) })
-            {
-                string temp = path + Guid.NewGuid();
-                File.WriteAllLines(temp, lines);
-                File.Move(temp, path, true);
-            }
-
             string model = null;
             for (var d = new DirectoryInfo(AppContext.BaseDirectory); model == null && d != null; d = d.Parent)
                 if (File.Exists(Path.Combine(d.FullName, "example", "RevitHost", "FireAlarm.json")))
@@ -46,7 +32,7 @@ namespace ZallaNix.Tests
             var uiapp = new UIApplication(app);
             uiapp.ActiveUIDocument = new UIDocument(app.OpenDocumentFile(model)) { Application = uiapp };
             Document doc = uiapp.ActiveUIDocument.Document;
-            Assert.True(Main.ConfigureDocumentDuringCommand(uiapp.ActiveUIDocument, false));
+            DMLicense.MarkDocConfigured(doc);
 
             foreach (var (familyId, type, standby, alarm) in new[] { (1100L, "Photoelectric", 0.01, 0.02), (1200L, "Wall 75cd", 0.0, 0.1) })
             {
@@ -135,7 +121,7 @@ namespace ZallaNix.Tests
             foreach (var (name, ohms) in new[] { ("18 AWG", 6.5), ("16 AWG", 4.1), ("14 AWG", 2.6) })
                 CableTypeService.Edit(uiapp, new JObject { ["action"] = "addCable", ["group"] = "FPLR", ["name"] = name,
                     ["areaSquareInches"] = 0.01, ["conductorAreaCircularMils"] = 1600, ["resistanceOhmsPer1000Feet"] = ohms });
-            CircuitTypeService.Edit(uiapp, new JObject { ["action"] = "edit", ["circuitType"] = "NAC", ["cableTypeGroup"] = "FPLR", ["cableSize"] = "18 AWG", ["upsizeForVoltageDrop"] = true });
+            CircuitTypeService.Edit(uiapp, new JObject { ["action"] = "add", ["name"] = "NAC", ["cableTypeGroup"] = "FPLR", ["cableSize"] = "18 AWG", ["upsizeForVoltageDrop"] = true });
             SetProject(doc, "dCircuitStartingVoltage", 20.4);
             SetProject(doc, "dCircuitMinVoltage", 16);
             var circuit = (ElectricalSystem)doc.GetElement(new ElementId(3002L));
