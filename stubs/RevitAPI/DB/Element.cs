@@ -91,5 +91,14 @@ namespace Autodesk.Revit.DB
         }
         /// <summary>who holds the element in a workshared document, "" for nobody (stand-in state)</summary>
         public string WorksharingOwner { get; set; } = "";
+
+        /// <summary>the types the element can take: the document's types of its category (a family type's category is its family's)</summary>
+        public ICollection<ElementId> GetValidTypes()
+        {
+            if (Document == null || Category == null) return new List<ElementId>();
+            return Document.AllElements.OfType<ElementType>()
+                .Where(t => Equals(t.Category ?? (t as FamilySymbol)?.Family?.FamilyCategory, Category))
+                .Select(t => t.Id).ToList();
+        }
     }
 }

@@ -22,6 +22,9 @@ namespace Autodesk.Revit.DB
         /// <summary>The formula that gives the value, "" for none (stand-in state).</summary>
         public string Formula { get; set; } = "";
         public bool IsDeterminedByFormula => !string.IsNullOrEmpty(Formula);
+
+        /// <summary>whether a formula may drive the parameter: not for a read-only one nor a built-in one</summary>
+        public bool CanAssignFormula => !IsReadOnly && !(Definition is InternalDefinition d && d.BuiltInParameter != BuiltInParameter.INVALID);
     }
 
     public partial class FamilyManager
@@ -166,6 +169,33 @@ namespace Autodesk.Revit.DB
             string old = familyParameter.Formula;
             familyParameter.Formula = formula ?? "";
             document.RecordUndo(() => familyParameter.Formula = old);
+        }
+
+        public void Set(FamilyParameter parameter, ElementId value) => Store(parameter, StorageType.ElementId, value);
+
+        /// <summary>Adds a family parameter of a spec (its storage follows the spec); needs an open transaction, and the name must be new.</summary>
+        public FamilyParameter AddParameter(string parameterName, ForgeTypeId groupTypeId, ForgeTypeId specTypeId, bool isInstance)
+        {
+            var definition = new InternalDefinition(parameterName) { GroupTypeId = groupTypeId ?? new ForgeTypeId(), DataType = specTypeId ?? new ForgeTypeId() };
+            return AddLocal(definition, BindingMap.StorageOf(definition), isInstance);
+        }
+
+        /// <summary>Adds a "Family Type" parameter (an element id) choosing a nested family of that category; needs an open transaction, and the name must be new.</summary>
+        public FamilyParameter AddParameter(string parameterName, ForgeTypeId groupTypeId, Category familyCategory, bool isInstance)
+        {
+            if (familyCategory == null) throw new Exceptions.ArgumentException("The category is null.");
+            return AddLocal(new InternalDefinition(parameterName) { GroupTypeId = groupTypeId ?? new ForgeTypeId() }, StorageType.ElementId, isInstance);
+        }
+
+        private FamilyParameter AddLocal(InternalDefinition definition, StorageType storage, bool isInstance)
+        {
+            document.CheckModifiable();
+            if (string.IsNullOrEmpty(definition.Name) || get_Parameter(definition.Name) != null)
+                throw new Exceptions.ArgumentException("The parameter name is empty or already in use in this family.");
+            var parameter = new FamilyParameter(definition, storage, isInstance);
+            parameters.Add(parameter);
+            document.RecordUndo(() => parameters.Remove(parameter));
+            return parameter;
         }
     }
 

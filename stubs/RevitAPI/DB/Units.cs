@@ -71,6 +71,13 @@ namespace Autodesk.Revit.DB
         public void SetUnitTypeId(ForgeTypeId unitTypeId) { unit = unitTypeId; symbol = UnitTable.ForUnit(unitTypeId).Symbol; }
         public ForgeTypeId GetSymbolTypeId() => symbol;
         public void SetSymbolTypeId(ForgeTypeId symbolTypeId) => symbol = symbolTypeId ?? new ForgeTypeId();
+
+        /// <summary>the symbols a unit can be shown with (an empty id where the unit has none)</summary>
+        public static IList<ForgeTypeId> GetValidSymbols(ForgeTypeId unitTypeId)
+        {
+            UnitTable.ForUnit(unitTypeId);
+            return UnitTable.Rows.Where(r => r.Unit == unitTypeId).Select(r => r.Symbol).ToList();
+        }
     }
 
     public partial class Units
