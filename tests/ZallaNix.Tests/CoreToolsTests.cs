@@ -1,0 +1,129 @@
+using System;
+using System.Linq;
+using System.Net.Http;
+using System.Text;
+using Autodesk.Revit.ApplicationServices;
+using Autodesk.Revit.DB;
+using Autodesk.Revit.DB.Electrical;
+using Autodesk.Revit.UI;
+using Newtonsoft.Json.Linq;
+using Xunit;
+using ZallaNix.Customization;
+using ZallaNix.MCP;
+
+namespace ZallaNix.Tests
+{
+    /// <summary>set_parameter, describe_circuit and the family-parameter tools through McpServerHost over HTTP.</summary>
+    [Collection("MCP server")]
+    public class CoreToolsTests : IDisposable
+    {
+        private readonly UIApplication uiapp;
+        private readonly Document doc;
+        private readonly HttpClient http = new HttpClient();
+        private int nextId;
+
+        public CoreToolsTests()
+        {
+            // The riser files a circuit's edit model loads from the customization folder.
+            string custom = System.IO.Directory.CreateDirectory(System.IO.Path.Combine(System.IO.Path.GetTempPath(), "zallanix-coretools-customization")).FullName;
+            foreach (string file in new[] { OneLineDiagram.FeedersFileName, OneLineDiagram.EquipmentFileName })
+                System.IO.File.WriteAllLines(System.IO.Path.Combine(custom, file), new[] { "*META", "VERSION\t1" });
+            DMUtil.RegPut("sCustomizationPath", custom);
+
+            var app = new Application();
+            doc = new Document(app, "Fire Alarm Model");
+            uiapp = new UIApplication(app) { ActiveUIDocument = new UIDocument(doc) };
+            uiapp.StartRevitThread();
+            UserOptions.McpReadOnly = false;
+            McpServerHost.Start();
+        }
+
+        public void Dispose()
+        {
+            McpServerHost.Stop();
+            uiapp.StopRevitThread();
+            DMLicense.RemoveDocument(doc);
+            http.Dispose();
+        }
+
+        private JObject Call(string tool, JObject args)
+        {
+            var request = new JObject
+            {
+                ["jsonrpc"] = "2.0", ["id"] = ++nextId, ["method"] = "tools/call",
+                ["params"] = new JObject { ["name"] = "weldevia_" + tool, ["arguments"] = args },
+            };
+            var content = new StringContent(request.ToString(), Encoding.UTF8, "application/json");
+            var response = http.PostAsync($"http://127.0.0.1:{McpServerHost.Port}/mcp/", content).Result;
+            return JObject.Parse(response.Content.ReadAsStringAsync().Result);
+        }
+
+        private static JObject Content(JObject reply)
+            => reply["result"] != null ? JObject.Parse((string)reply["result"]["content"][0]["text"]) : throw new Exception(reply.ToString());
+
+        /// <summary>A fire-alarm panel feeding one circuit with a horn strobe on it.</summary>
+        private ElectricalSystem PanelCircuit()
+        {
+            FamilyInstance Place(string family, string type, BuiltInCategory category)
+            {
+                var f = doc.AddElement(new Family { Name = family });
+                f.FamilyCategory = f.Category = doc.Settings.Categories[category];
+                var fi = doc.AddElement(new FamilyInstance(doc.AddElement(new FamilySymbol { Name = type, Family = f })));
+                fi.AddConnector(Domain.DomainElectrical, ElectricalSystemType.FireAlarm);
+                return fi;
+            }
+            var panel = Place("Fire Alarm Control Panel", "FACP 2-Loop", BuiltInCategory.OST_ElectricalEquipment);
+            panel.AddParameter(new Parameter(BuiltInParameter.RBS_ELEC_PANEL_NAME, StorageType.String, "FACP-1"));
+            var device = Place("Horn Strobe", "Wall 75cd", BuiltInCategory.OST_FireAlarmDevices);
+            using var t = new Transaction(doc, "Model");
+            t.Start();
+            var circuit = ElectricalSystem.Create(doc, new[] { device.Id }, ElectricalSystemType.FireAlarm);
+            circuit.SelectPanel(panel);
+            circuit.LoadName = "NAC 1";
+            circuit.CircuitNumber = "1";
+            circuit.StartSlot = 1;
+            circuit.AddParameter(new Parameter(BuiltInParameter.RBS_ELEC_CIRCUIT_LENGTH_PARAM, StorageType.Double, 50.0));
+            t.Commit();
+            return circuit;
+        }
+
+        [Fact]
+        public void SetParameterWritesAPlainParameterIntoTheModel()
+        {
+            var wall = doc.AddElement(new Element { Name = "Wall" });
+            var comments = wall.AddParameter(new Parameter(BuiltInParameter.ALL_MODEL_INSTANCE_COMMENTS, StorageType.String, ""));
+
+            var result = Content(Call("set_parameter", new JObject { ["elementId"] = wall.Id.Value, ["parameter"] = "ALL_MODEL_INSTANCE_COMMENTS", ["value"] = "Fire rated" }));
+
+            Assert.Equal("Fire rated", (string)result["value"]);
+            Assert.Equal("Fire rated", comments.AsString());
+        }
+
+        [Fact]
+        public void SetParameterRefusesAParameterTheAddInOwns()
+        {
+            var circuit = PanelCircuit();
+
+            var refused = Call("set_parameter", new JObject { ["elementId"] = circuit.Id.Value, ["parameter"] = "RBS_ELEC_CIRCUIT_LENGTH_PARAM", ["value"] = 80 });
+
+            Assert.Equal(-32010, (int)refused["error"]["code"]);
+            Assert.Equal("ProductOwnedParameter", (string)refused["error"]["data"]["kind"]);
+            Assert.Equal(50.0, circuit.get_Parameter(BuiltInParameter.RBS_ELEC_CIRCUIT_LENGTH_PARAM).AsDouble());
+        }
+
+        [Fact]
+        public void DescribeCircuitReportsTheCircuitTheDocumentHolds()
+        {
+            var circuit = PanelCircuit();
+            // The project counts as set up for the add-in (what a command's first run does).
+            DMLicense.MarkDocConfigured(doc);
+
+            var result = Content(Call("describe_circuit", new JObject { ["circuitId"] = circuit.Id.Value }));
+
+            var described = (JObject)result["circuits"].Single();
+            Assert.Equal("1", (string)described["circuitNumber"]);
+            Assert.Equal(circuit.BaseEquipment.Id.Value, (long)described["panelId"]);
+            Assert.Equal("NAC 1", (string)described["fields"].Single(f => (string)f["key"] == "description")["value"]);
+        }
+    }
+}
