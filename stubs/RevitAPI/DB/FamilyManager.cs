@@ -197,6 +197,8 @@ namespace Autodesk.Revit.DB
             parameters.Add(parameter);
             document.RecordUndo(() => parameters.Remove(parameter));
             return parameter;
+        }
+
         /// <summary>the types a Family Type parameter can take: the family document's loaded family symbols</summary>
         public ISet<ElementId> GetFamilyTypeParameterValues(FamilyParameter familyParameter)
         {
