@@ -125,5 +125,25 @@ namespace ZallaNix.Tests
             Assert.Equal(circuit.BaseEquipment.Id.Value, (long)described["panelId"]);
             Assert.Equal("NAC 1", (string)described["fields"].Single(f => (string)f["key"] == "description")["value"]);
         }
+
+        [Fact]
+        public void AddFamilyParameterCreatesOneAndEditFamilySetsItsValue()
+        {
+            var famDoc = new Document(uiapp.Application, "Horn Strobe.rfa", isFamilyDocument: true);
+            famDoc.FamilyManager.AddType(new FamilyType("Wall 75cd"));
+
+            var added = Content(Call("add_family_parameter", new JObject { ["familyDocument"] = "Horn Strobe", ["name"] = "Candela", ["parameterType"] = "Integer" }));
+            Assert.True((bool)added["created"]);
+            var candela = famDoc.FamilyManager.get_Parameter("Candela");
+            Assert.Equal(StorageType.Integer, candela.StorageType);
+
+            var set = Content(Call("edit_family", new JObject { ["op"] = "set_parameter", ["familyDocument"] = "Horn Strobe", ["parameter"] = "Candela", ["value"] = 75 }));
+            Assert.Equal(1, (int)set["appliedToTypeCount"]);
+            Assert.Equal(75, famDoc.FamilyManager.CurrentType.AsInteger(candela));
+
+            var again = Call("add_family_parameter", new JObject { ["familyDocument"] = "Horn Strobe", ["name"] = "Candela", ["parameterType"] = "Integer" });
+            Assert.Equal(-32602, (int)again["error"]["code"]);
+            Assert.Equal("FamilyParameterExists", (string)again["error"]["data"]["kind"]);
+        }
     }
 }
