@@ -41,7 +41,7 @@ namespace Autodesk.Revit.DB.Electrical
         public static ElectricalSystem Create(Document document, System.Collections.Generic.IList<ElementId> electricalComponents, ElectricalSystemType systemType)
         {
             document.CheckModifiable();
-            var es = document.AddElement(new ElectricalSystem { SystemType = systemType });
+            var es = document.AddElement(new ElectricalSystem { SystemType = systemType, Category = document.Settings.Categories[BuiltInCategory.OST_ElectricalCircuit] });
             foreach (var id in electricalComponents)
             {
                 var e = document.GetElement(id);
