@@ -83,6 +83,8 @@ namespace ZallaNix.MCP
 
         private static JObject Describe<TVm>(TVm vm, McpField<TVm> f, McpDetailLevel detail)
         {
+            // The options first, as the window binds them: a list's getter sets its selection and editability.
+            var options = f.GetOptions != null ? Try(() => f.GetOptions(vm)?.ToList()) : null;
             string label = Read(f.GetCurrentLabel, vm);
             var o = new JObject { ["key"] = f.Key, ["value"] = label };
             double? number = f.GetNumber != null ? Try(() => f.GetNumber(vm)) : null;
@@ -101,11 +103,7 @@ namespace ZallaNix.MCP
             bool editable = !f.ReadOnly && Test(f.IsEditable, vm, true);
             o["editable"] = editable;
             if (!f.ReadOnly && !editable && f.LockedReason != null) o["lockedReason"] = Read(f.LockedReason, vm);
-            if (f.GetOptions != null)
-            {
-                var options = Try(() => f.GetOptions(vm)?.ToList());
-                if (options != null) o["options"] = new JArray(options);
-            }
+            if (options != null) o["options"] = new JArray(options);
             if (!f.ReadOnly && f.CustomMode != CustomValueMode.None && f.Kind == McpFieldKind.Enum)
                 o["custom"] = f.CustomMode == CustomValueMode.ViaCustomText
                     ? $"Any {(f.CustomIsNumeric ? "number" : "text")} not in options is taken (the field switches to '{f.CustomSentinel}')."
@@ -170,6 +168,7 @@ namespace ZallaNix.MCP
 
         private static void Check<TVm>(TVm vm, McpField<TVm> f, FieldEngineOptions opts)
         {
+            if (f.GetOptions != null) Try(() => f.GetOptions(vm)?.ToList());
             if (!Test(f.IsApplicable, vm, true))
                 throw new McpException(JsonRpcErrors.InvalidParams, $"'{f.Key}' does not apply to this {opts?.TargetNoun ?? "target"}.",
                     new JObject { ["kind"] = "NotApplicable", ["field"] = f.Key });
