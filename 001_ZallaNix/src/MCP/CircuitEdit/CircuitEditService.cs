@@ -87,7 +87,7 @@ namespace ZallaNix.MCP.CircuitEdit
 
             Document doc = uidoc.Document;
             McpEditCollection col = new();
-            var byId = Resolve(doc, edits.Select(e => e.Id).ToList(), (bucket, id, reason) => col.Reject(bucket, id, reason))
+            var byId = Resolve(doc, edits.Select(e => e.Id).Distinct().ToList(), (bucket, id, reason) => col.Reject(bucket, id, reason))
                 .ToDictionary(es => es.Id.GetIdValue());
             var resolved = edits.Where(e => byId.ContainsKey(e.Id)).ToList();
             col.ResolvedCount = resolved.Count;
