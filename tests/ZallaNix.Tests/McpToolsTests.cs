@@ -1,0 +1,199 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Net.Http;
+using System.Text;
+using Autodesk.Revit.ApplicationServices;
+using Autodesk.Revit.DB;
+using Autodesk.Revit.DB.Electrical;
+using Autodesk.Revit.UI;
+using Newtonsoft.Json.Linq;
+using Xunit;
+using ZallaNix.Customization;
+using ZallaNix.MCP;
+
+namespace ZallaNix.Tests
+{
+    /// <summary>
+    /// The MCP tools through McpServerHost over HTTP, each on a stand-in project built in the test: the
+    /// device, fire-panel, electrical-settings and cable/circuit-type tools, and the errors they raise.
+    /// </summary>
+    [Collection("MCP server")]
+    public class McpToolsTests : IDisposable
+    {
+        private readonly UIApplication uiapp;
+        private readonly Document doc;
+        private readonly HttpClient http = new HttpClient();
+        private int nextId;
+
+        public McpToolsTests()
+        {
+            // What the add-in's install and customization folders hold: the shared parameters it binds when it
+            // configures a project, and the riser equipment file the edit windows load.
+            var lines = new[] { ("Device", "AlarmLoad StandbyLoad"), ("Circuit", "Length Type Cable Conductor EndOfLineLabel Class Class_Index"), ("Other", "LastModified") }
+                .SelectMany(g => g.Item2.Split(' ').Select(n => $"{g.Item1}\tSYVAREN_{n}\t{Guid.NewGuid()}"));
+            File.WriteAllLines(Path.Combine(Path.GetDirectoryName(typeof(Main).Assembly.Location), DMParameters.SharedParametersFilename), lines);
+            string custom = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "zallanix-mcp-customization")).FullName;
+            File.WriteAllLines(Path.Combine(custom, OneLineDiagram.EquipmentFileName), new[] { "*META", "VERSION\t1" });
+            DMUtil.RegPut("sCustomizationPath", custom);
+
+            var app = new Application();
+            doc = new Document(app, "Fire Alarm Model");
+            uiapp = new UIApplication(app) { ActiveUIDocument = new UIDocument(doc) };
+            uiapp.StartRevitThread();
+            UserOptions.McpReadOnly = false;
+            McpServerHost.Start();
+        }
+
+        public void Dispose()
+        {
+            McpServerHost.Stop();
+            uiapp.StopRevitThread();
+            http.Dispose();
+        }
+
+        private JObject Rpc(string method, JObject prms)
+        {
+            var request = new JObject { ["jsonrpc"] = "2.0", ["id"] = ++nextId, ["method"] = method, ["params"] = prms };
+            var content = new StringContent(request.ToString(), Encoding.UTF8, "application/json");
+            var response = http.PostAsync($"http://127.0.0.1:{McpServerHost.Port}/mcp/", content).Result;
+            return JObject.Parse(response.Content.ReadAsStringAsync().Result);
+        }
+
+        private JObject Call(string tool, JObject args)
+            => Rpc("tools/call", new JObject { ["name"] = "weldevia_" + tool, ["arguments"] = args ?? new JObject() });
+
+        private static JObject Content(JObject reply)
+            => reply["result"] != null ? JObject.Parse((string)reply["result"]["content"][0]["text"]) : throw new Exception(reply.ToString());
+
+        private static JToken Field(JObject target, string key) => target["fields"].Single(f => (string)f["key"] == key);
+
+        /// <summary>
+        /// A fire-alarm panel and a horn strobe whose family the add-in takes for a fire-alarm device. The strobe is on
+        /// no circuit: an edit recalculates the device's circuits, and the length calculation names System.Windows.Vector,
+        /// which does not load here.
+        /// </summary>
+        private (FamilyInstance panel, FamilyInstance device) PanelWithDevice()
+        {
+            FamilyInstance Place(string family, string type, BuiltInCategory category)
+            {
+                var f = doc.AddElement(new Family { Name = family });
+                f.FamilyCategory = f.Category = doc.Settings.Categories[category];
+                var fi = doc.AddElement(new FamilyInstance(doc.AddElement(new FamilySymbol { Name = type, Family = f, Category = f.FamilyCategory })));
+                fi.AddConnector(Domain.DomainElectrical, ElectricalSystemType.FireAlarm);
+                return fi;
+            }
+            var panel = Place("Fire Alarm Control Panel", "FACP 2-Loop", BuiltInCategory.OST_ElectricalEquipment);
+            panel.AddParameter(new Parameter(BuiltInParameter.RBS_ELEC_MOUNTING, StorageType.String, ""));
+            var device = Place("Horn Strobe", "Wall 75cd", BuiltInCategory.OST_FireAlarmDevices);
+            using (var t = new Transaction(doc, "Model"))
+            {
+                t.Start();
+                DMElementInfo family = device.GetFamilyInfo();
+                family.SetInt("iDeviceType", 32);
+                family.SaveDuringTransaction();
+                t.Commit();
+            }
+            return (panel, device);
+        }
+
+        [Fact]
+        public void DescribeInstanceReadsTheDevicesFieldsAndSetInstanceWritesOne()
+        {
+            var (_, device) = PanelWithDevice();
+
+            var described = (JObject)Content(Call("describe_instance", new JObject { ["instanceId"] = device.Id.Value }))["instances"].Single();
+            Assert.Equal("Horn Strobe", (string)described["familyName"]);
+            Assert.Equal("Fire Alarm Device", (string)Field(described, "deviceType")["value"]);
+            Assert.Equal("Wall 75cd", (string)Field(described, "familyType")["value"]);
+            Assert.True((bool)Field(described, "isStrobe")["editable"]);
+
+            var set = Content(Call("set_instance", new JObject { ["instanceId"] = device.Id.Value, ["fields"] = new JObject { ["isStrobe"] = "No" } }));
+            Assert.Equal(1, (int)set["succeeded"]);
+            var again = (JObject)Content(Call("describe_instance", new JObject { ["instanceId"] = device.Id.Value, ["fieldKeys"] = new JArray("isStrobe") }))["instances"].Single();
+            Assert.Equal("No", (string)Field(again, "isStrobe")["value"]);
+        }
+
+        [Fact]
+        public void DescribeFirePanelReadsThePanelsFieldsAndSetFirePanelWritesOne()
+        {
+            var (panel, _) = PanelWithDevice();
+
+            var described = (JObject)Content(Call("describe_fire_panel", new JObject { ["panelId"] = panel.Id.Value }))["panels"].Single();
+            Assert.Equal("Fire Alarm Control Panel", (string)Field(described, "family")["value"]);
+            Assert.Contains("SLC", Field(described, "circuitType")["options"].Values<string>());
+
+            var set = Content(Call("set_fire_panel", new JObject { ["panelId"] = panel.Id.Value, ["fields"] = new JObject { ["mounting"] = "Surface" } }));
+            Assert.Equal(1, (int)set["succeeded"]);
+            var again = (JObject)Content(Call("describe_fire_panel", new JObject { ["panelId"] = panel.Id.Value, ["fieldKeys"] = new JArray("mounting") }))["panels"].Single();
+            Assert.Equal("Surface", (string)Field(again, "mounting")["value"]);
+        }
+
+        [Fact]
+        public void CableAndCircuitTypeToolsListTheTablesAndEditThem()
+        {
+            var cables = Content(Call("list_cable_types", null));
+            Assert.Contains("Copper, Uncoated", cables["groups"].Select(g => (string)g["name"]));
+            var added = Content(Call("edit_cable_types", new JObject { ["action"] = "addGroup", ["group"] = "Aluminum" }));
+            Assert.Equal("Aluminum", (string)added["applied"]["group"]);
+            Assert.Contains("Aluminum", Content(Call("list_cable_types", null))["groups"].Select(g => (string)g["name"]));
+
+            var types = Content(Call("list_circuit_types", null));
+            Assert.Contains("NAC", types["circuitTypes"].Select(c => (string)c["circuitType"]));
+            var edited = Content(Call("edit_circuit_types", new JObject { ["action"] = "edit", ["circuitType"] = "NAC", ["addressPrefix"] = "N" }));
+            Assert.Equal("N", (string)edited["circuitTypes"].Single()["addressPrefix"]);
+        }
+
+        [Fact]
+        public void ElectricalSettingsToolCreatesDemandFactorsAndDistributionSystemsAndKeepsAUsedDemandFactor()
+        {
+            var factor = Content(Call("edit_electrical_settings", new JObject
+            {
+                ["op"] = "demand_factor", ["action"] = "create", ["name"] = "Fire Alarm 100%", ["rule"] = "Constant",
+                ["values"] = new JArray(new JObject { ["factor"] = 100 }),
+            }));
+            Assert.True((bool)factor["created"]);
+            var system = Content(Call("edit_electrical_settings", new JObject
+            {
+                ["op"] = "distribution_system", ["action"] = "create", ["name"] = "120 Single", ["phase"] = "single", ["wires"] = 2,
+            }));
+            Assert.Equal("120 Single", (string)system["distributionSystem"]["name"]);
+            Content(Call("edit_electrical_settings", new JObject
+            {
+                ["op"] = "load_classification", ["action"] = "create", ["name"] = "Fire Alarm", ["demandFactor"] = "Fire Alarm 100%",
+            }));
+
+            var refused = Call("edit_electrical_settings", new JObject { ["op"] = "demand_factor", ["action"] = "delete", ["name"] = "Fire Alarm 100%" });
+            Assert.Equal(-32003, (int)refused["error"]["code"]);
+            Assert.Equal("InUse", (string)refused["error"]["data"]["kind"]);
+            Assert.Single(new FilteredElementCollector(doc).OfClass(typeof(ElectricalDemandFactorDefinition)).ToElements());
+        }
+
+        [Fact]
+        public void EditToolsRefuseBadArgumentsAndReportEachTargetTheyCannotEdit()
+        {
+            var (panel, device) = PanelWithDevice();
+
+            var noFields = Call("set_instance", new JObject { ["instanceId"] = device.Id.Value });
+            Assert.Equal(-32602, (int)noFields["error"]["code"]);
+            var noDocument = Call("describe_fire_panel", new JObject { ["panelId"] = panel.Id.Value, ["documentTitle"] = "Other Project" });
+            Assert.Equal(-32002, (int)noDocument["error"]["code"]);
+            var duplicate = Call("edit_cable_types", new JObject { ["action"] = "addGroup", ["group"] = "Copper, Uncoated" });
+            Assert.Equal(-32602, (int)duplicate["error"]["code"]);
+            Assert.Equal("DuplicateGroupName", (string)duplicate["error"]["data"]["kind"]);
+
+            // One call, one device edited twice: each edit fails on its own and the other ids land in their buckets.
+            var set = Content(Call("set_instance", new JObject
+            {
+                ["edits"] = new JArray(
+                    new JObject { ["instanceId"] = device.Id.Value, ["fields"] = new JObject { ["isStrobe"] = "Maybe" } },
+                    new JObject { ["instanceId"] = device.Id.Value, ["fields"] = new JObject { ["instanceId"] = 5 } },
+                    new JObject { ["instanceId"] = panel.Id.Value, ["fields"] = new JObject { ["isStrobe"] = "No" } },
+                    new JObject { ["instanceId"] = 99999, ["fields"] = new JObject { ["isStrobe"] = "No" } }),
+            }));
+            Assert.Equal(new[] { "BadOption", "IdentityKey" }, set["instances"].Select(i => (string)i["error"]["kind"]));
+            Assert.Equal(panel.Id.Value, (long)set["notADeviceIds"].Single());
+            Assert.Equal(99999, (long)set["notFoundInstanceIds"].Single());
+        }
+    }
+}
