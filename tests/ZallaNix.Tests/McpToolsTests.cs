@@ -75,17 +75,18 @@ namespace ZallaNix.Tests
         /// </summary>
         private (FamilyInstance panel, FamilyInstance device) PanelWithDevice()
         {
-            FamilyInstance Place(string family, string type, BuiltInCategory category)
+            FamilyInstance Place(string family, BuiltInCategory category, params string[] types)
             {
                 var f = doc.AddElement(new Family { Name = family });
                 f.FamilyCategory = f.Category = doc.Settings.Categories[category];
-                var fi = doc.AddElement(new FamilyInstance(doc.AddElement(new FamilySymbol { Name = type, Family = f, Category = f.FamilyCategory })));
+                var symbols = types.Select(type => doc.AddElement(new FamilySymbol { Name = type, Family = f, Category = f.FamilyCategory })).ToList();
+                var fi = doc.AddElement(new FamilyInstance(symbols[0]));
                 fi.AddConnector(Domain.DomainElectrical, ElectricalSystemType.FireAlarm);
                 return fi;
             }
-            var panel = Place("Fire Alarm Control Panel", "FACP 2-Loop", BuiltInCategory.OST_ElectricalEquipment);
+            var panel = Place("Fire Alarm Control Panel", BuiltInCategory.OST_ElectricalEquipment, "FACP 2-Loop");
             panel.AddParameter(new Parameter(BuiltInParameter.RBS_ELEC_MOUNTING, StorageType.String, ""));
-            var device = Place("Horn Strobe", "Wall 75cd", BuiltInCategory.OST_FireAlarmDevices);
+            var device = Place("Horn Strobe", BuiltInCategory.OST_FireAlarmDevices, "Wall 75cd", "Wall 110cd");
             using (var t = new Transaction(doc, "Model"))
             {
                 t.Start();
@@ -108,10 +109,12 @@ namespace ZallaNix.Tests
             Assert.Equal("Wall 75cd", (string)Field(described, "familyType")["value"]);
             Assert.True((bool)Field(described, "isStrobe")["editable"]);
 
-            var set = Content(Call("set_instance", new JObject { ["instanceId"] = device.Id.Value, ["fields"] = new JObject { ["isStrobe"] = "No" } }));
+            var fields = new JObject { ["familyType"] = "Wall 110cd", ["isStrobe"] = "No" };
+            var set = Content(Call("set_instance", new JObject { ["instanceId"] = device.Id.Value, ["fields"] = fields }));
             Assert.Equal(1, (int)set["succeeded"]);
-            var again = (JObject)Content(Call("describe_instance", new JObject { ["instanceId"] = device.Id.Value, ["fieldKeys"] = new JArray("isStrobe") }))["instances"].Single();
-            Assert.Equal("No", (string)Field(again, "isStrobe")["value"]);
+            Assert.Equal("Wall 110cd", device.Symbol.Name);
+            var again = (JObject)Content(Call("describe_instance", new JObject { ["instanceId"] = device.Id.Value, ["fieldKeys"] = new JArray("familyType", "isStrobe") }))["instances"].Single();
+            Assert.Equal(new[] { "Wall 110cd", "No" }, again["fields"].Select(f => (string)f["value"]));
         }
 
         [Fact]
