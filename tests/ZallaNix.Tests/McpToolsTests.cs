@@ -29,17 +29,20 @@ namespace ZallaNix.Tests
         public McpToolsTests()
         {
             // What the add-in's install and customization folders hold: the shared parameters it binds when it
-            // configures a project, and the riser equipment file the edit windows load.
+            // configures a project, and the riser equipment file (one panel graphic) with the graphic's family.
             var lines = new[] { ("Device", "AlarmLoad StandbyLoad"), ("Circuit", "Length Type Cable Conductor EndOfLineLabel Class Class_Index"), ("Other", "LastModified") }
                 .SelectMany(g => g.Item2.Split(' ').Select(n => $"{g.Item1}\tSYVAREN_{n}\t{Guid.NewGuid()}"));
             File.WriteAllLines(Path.Combine(Path.GetDirectoryName(typeof(Main).Assembly.Location), DMParameters.SharedParametersFilename), lines);
             string custom = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "zallanix-mcp-customization")).FullName;
-            File.WriteAllLines(Path.Combine(custom, OneLineDiagram.EquipmentFileName), new[] { "*META", "VERSION\t1" });
+            File.WriteAllLines(Path.Combine(custom, OneLineDiagram.EquipmentFileName),
+                new[] { "*META", "VERSION\t1", "TYPE\t1\tPanels\tPANEL", "ONE-LINE\tFACP Riser\tFACP Riser\t1" });
+            File.WriteAllText(Path.Combine(custom, "FACP Riser.rfa"), "");
             DMUtil.RegPut("sCustomizationPath", custom);
 
             var app = new Application();
             doc = new Document(app, "Fire Alarm Model");
             uiapp = new UIApplication(app) { ActiveUIDocument = new UIDocument(doc) };
+            uiapp.ActiveUIDocument.Application = uiapp;
             uiapp.StartRevitThread();
             UserOptions.McpReadOnly = false;
             McpServerHost.Start();
@@ -130,6 +133,26 @@ namespace ZallaNix.Tests
             Assert.Equal(1, (int)set["succeeded"]);
             var again = (JObject)Content(Call("describe_fire_panel", new JObject { ["panelId"] = panel.Id.Value, ["fieldKeys"] = new JArray("mounting") }))["panels"].Single();
             Assert.Equal("Surface", (string)Field(again, "mounting")["value"]);
+        }
+
+        [Fact]
+        public void RiserToolInsertsAPanelsGraphicOnADraftingViewOnce()
+        {
+            var (panel, _) = PanelWithDevice();
+            var view = doc.AddElement(new ViewDrafting { Name = "Riser" });
+            var insert = new JObject
+            {
+                ["op"] = "insert_panel", ["panelId"] = panel.Id.Value, ["viewId"] = view.Id.Value, ["graphic"] = "FACP Riser",
+                ["location"] = new JObject { ["x"] = 0, ["y"] = 0 },
+            };
+
+            var symbol = (FamilyInstance)doc.GetElement(new ElementId((long)Content(Call("edit_riser", insert))["symbolId"]));
+            Assert.Equal(view.Id, symbol.OwnerViewId);
+            Assert.Equal("FACP Riser", symbol.Symbol.Family.Name);
+
+            var again = Call("edit_riser", insert);
+            Assert.Equal(-32003, (int)again["error"]["code"]);
+            Assert.Equal("AlreadyInserted", (string)again["error"]["data"]["kind"]);
         }
 
         [Fact]
