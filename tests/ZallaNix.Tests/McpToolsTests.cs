@@ -16,7 +16,7 @@ namespace ZallaNix.Tests
 {
     /// <summary>
     /// The MCP tools through McpServerHost over HTTP, each on a stand-in project built in the test: the
-    /// device, fire-panel, electrical-settings and cable/circuit-type tools, and the errors they raise.
+    /// device, fire-panel, riser, electrical-settings and cable/circuit-type tools, and the errors they raise.
     /// </summary>
     [Collection("MCP server")]
     public class McpToolsTests : IDisposable
