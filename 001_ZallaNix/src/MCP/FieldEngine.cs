@@ -83,7 +83,8 @@ namespace ZallaNix.MCP
 
         private static JObject Describe<TVm>(TVm vm, McpField<TVm> f, McpDetailLevel detail)
         {
-            // The options first, as the window binds them: a list's getter sets its selection and editability.
+            // The options are read first, as the dialog binds them first: a view model's option
+            // list getter is what loads its selected item.
             var options = f.GetOptions != null ? Try(() => f.GetOptions(vm)?.ToList()) : null;
             string label = Read(f.GetCurrentLabel, vm);
             var o = new JObject { ["key"] = f.Key, ["value"] = label };
