@@ -28,11 +28,7 @@ namespace ZallaNix.Tests
 
         public McpToolsTests()
         {
-            // What the add-in's install and customization folders hold: the shared parameters it binds when it
-            // configures a project, and the riser equipment file (one panel graphic) with the graphic's family.
-            var lines = new[] { ("Device", "AlarmLoad StandbyLoad"), ("Circuit", "Length Type Cable Conductor EndOfLineLabel Class Class_Index"), ("Other", "LastModified") }
-                .SelectMany(g => g.Item2.Split(' ').Select(n => $"{g.Item1}\tSYVAREN_{n}\t{Guid.NewGuid()}"));
-            File.WriteAllLines(Path.Combine(Path.GetDirectoryName(typeof(Main).Assembly.Location), DMParameters.SharedParametersFilename), lines);
+            // The customization folder holds the riser equipment file (one panel graphic) and the graphic's family.
             string custom = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "zallanix-mcp-customization")).FullName;
             File.WriteAllLines(Path.Combine(custom, OneLineDiagram.EquipmentFileName),
                 new[] { "*META", "VERSION\t1", "TYPE\t1\tPanels\tPANEL", "ONE-LINE\tFACP Riser\tFACP Riser\t1" });
@@ -43,6 +39,16 @@ namespace ZallaNix.Tests
             doc = new Document(app, "Fire Alarm Model");
             uiapp = new UIApplication(app) { ActiveUIDocument = new UIDocument(doc) };
             uiapp.ActiveUIDocument.Application = uiapp;
+            // The project as the add-in configures it (its flag, the default tables), less the shared parameters,
+            // whose file is not installed here (DocumentEventsTests).
+            using (var t = new Transaction(doc, "Configure"))
+            {
+                t.Start();
+                ElectricalSchemas.SetIsFireBIMProject(doc, true);
+                t.Commit();
+            }
+            ElectricalSchemas.CheckDocumentSchemas(uiapp.ActiveUIDocument);
+            DMLicense.MarkDocConfigured(doc);
             uiapp.StartRevitThread();
             UserOptions.McpReadOnly = false;
             McpServerHost.Start();
