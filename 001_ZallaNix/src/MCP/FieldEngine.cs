@@ -169,6 +169,7 @@ namespace ZallaNix.MCP
 
         private static void Check<TVm>(TVm vm, McpField<TVm> f, FieldEngineOptions opts)
         {
+            if (f.GetOptions != null) Try(() => f.GetOptions(vm)?.ToList());
             if (!Test(f.IsApplicable, vm, true))
                 throw new McpException(JsonRpcErrors.InvalidParams, $"'{f.Key}' does not apply to this {opts?.TargetNoun ?? "target"}.",
                     new JObject { ["kind"] = "NotApplicable", ["field"] = f.Key });
