@@ -64,7 +64,7 @@ namespace ZallaNix.Tests
             return notes.Where(t => Math.Abs(t.Coord.Y - at.Coord.Y) < 1e-6 && t.Coord.X > at.Coord.X).OrderBy(t => t.Coord.X).First().Text;
         }
 
-        private static void SetProject(Document doc, string key, double value)
+        internal static void SetProject(Document doc, string key, double value)
         {
             DMElementInfo project = ElementInfo.GetDocumentInfo(doc);
             project.SetDouble(key, value);
@@ -72,7 +72,7 @@ namespace ZallaNix.Tests
         }
 
         /// <summary>A circuit's voltage-drop and length walk names WPF's Vector, which does not load here.</summary>
-        private static void RemoveCircuits(Document doc)
+        internal static void RemoveCircuits(Document doc)
         {
             using var t = new Transaction(doc, "Remove circuits");
             t.Start();
@@ -80,7 +80,7 @@ namespace ZallaNix.Tests
             t.Commit();
         }
 
-        private static void DrawBatterySchedule(Document doc)
+        internal static void DrawBatterySchedule(Document doc)
         {
             var model = new BatteryCalculationModel { Title = "Battery {PANEL}", Subtitle = "", Note = "", Insertion = XYZ.Zero, GraphNum = 1 };
             model.PanelList.Add(new PanelItem((FamilyInstance)doc.GetElement(new ElementId(2000L))));
@@ -135,28 +135,6 @@ namespace ZallaNix.Tests
             Assert.Equal("18 AWG", new VoltageDrop.AutoWireSize(300, circuit).wireSize.sName);    // 3.9 V
             Assert.Equal("16 AWG", new VoltageDrop.AutoWireSize(400, circuit).wireSize.sName);    // 5.2 V on 18, 3.28 V on 16
             Assert.Equal("14 AWG", new VoltageDrop.AutoWireSize(1000, circuit).wireSize.sName);   // 5.2 V even on 14
-        }
-
-        [Fact]
-        public void RunnerUpdatesTheWholeProjectAndPartOfItAndRedrawsTheirSchedules()
-        {
-            UIApplication uiapp = ExampleModel();
-            Document doc = uiapp.ActiveUIDocument.Document;
-            DrawBatterySchedule(doc);
-            RemoveCircuits(doc);
-            SetProject(doc, "dBatterySafetyFactor", 1.5);
-
-            var whole = CalculateRunner.Run(uiapp, doc, CalculateRunner.ScopeWhole, null, true, "Update Whole Project", "test");
-            Assert.True(whole.Success, whole.Exception?.ToString());
-            Assert.Null(whole.PanelId);
-            Assert.Equal("150%", After(doc, "Safety Factor"));
-
-            Assert.Null(CalculateRunner.ValidatePanel(doc, 2000, "the add-in", out FamilyInstance panel, out _));
-            SetProject(doc, "dBatterySafetyFactor", 2);
-            var part = CalculateRunner.Run(uiapp, doc, CalculateRunner.ScopePart, panel, true, "Update Part of Project", "test");
-            Assert.True(part.Success, part.Exception?.ToString());
-            Assert.Equal(2000, part.PanelId);
-            Assert.Equal("200%", After(doc, "Safety Factor"));
         }
 
         [Fact]

@@ -49,6 +49,27 @@ namespace ZallaNix.Tests
 
         private static JToken Content(JObject reply) => JToken.Parse((string)reply["result"]["content"][0]["text"]);
 
+        // E2: the recalculate tool the edit tools send the agent to runs CalculateRunner for the
+        // whole project, or for one panel, and the schedules are redrawn with what changed.
+        [Fact]
+        public void RecalculateUpdatesTheWholeProjectAndPartOfItAndRedrawsTheirSchedules()
+        {
+            CalculationTests.DrawBatterySchedule(doc);
+            CalculationTests.RemoveCircuits(doc);
+            CalculationTests.SetProject(doc, "dBatterySafetyFactor", 1.5);
+            var whole = Content(Call("recalculate", null));
+            Assert.Equal("whole", (string)whole["scope"]);
+            Assert.Equal("150%", CalculationTests.After(doc, "Safety Factor"));
+
+            CalculationTests.SetProject(doc, "dBatterySafetyFactor", 2);
+            var part = Content(Call("recalculate", new JObject { ["panelId"] = 2000 }));
+            Assert.Equal(("part", 2000L), ((string)part["scope"], (long)part["panelId"]));
+            Assert.Equal("200%", CalculationTests.After(doc, "Safety Factor"));
+
+            var notAPanel = Call("recalculate", new JObject { ["panelId"] = 2101 });
+            Assert.Equal("NotAPanel", (string)notAPanel["error"]["data"]["kind"]);
+        }
+
         [Fact]
         public void BatteryScheduleIsInsertedOnADraftingViewListedAndRedrawnForItsPanel()
         {
