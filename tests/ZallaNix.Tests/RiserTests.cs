@@ -37,12 +37,20 @@ namespace ZallaNix.Tests
             return fi;
         }
 
-        [Fact]
-        public void APanelAndItsCircuitArePlacedOnADraftingView()
+        /// <summary>A fire panel feeding one smoke detector, both drawn on a riser drafting view through
+        /// the riser code (the same path the Riser tab's insert commands take).</summary>
+        internal sealed class DrawnRiser
+        {
+            public UIApplication uiapp; public UIDocument uidoc; public ViewDrafting view; public FamilyInstance panel, device, panelGraphic;
+            public ElectricalSystem circuit; public bool inserted; public string error; public List<long> ids;
+        }
+
+        internal static DrawnRiser DrawRiser()
         {
             var app = new Application();
             var doc = new Document(app, "Riser");
-            var uidoc = new UIApplication(app).ActiveUIDocument ?? new UIDocument(doc);
+            var uiapp = new UIApplication(app) { ActiveUIDocument = new UIDocument(doc) };
+            var uidoc = uiapp.ActiveUIDocument;
             ViewDrafting view;
             FamilyInstance panel, device;
             ElectricalSystem circuit;
@@ -75,8 +83,16 @@ namespace ZallaNix.Tests
             OneLineDiagram.LinkNewGraphicToDistributionEquipment(panel, panelGraphic, 0, PanelGraphic);
             bool inserted = OneLineDiagram.InsertCircuitHeadless(uidoc, view, panel, new List<ElectricalSystem> { circuit },
                 false, new XYZ(1, 0, 0), new XYZ(20, 0, 0), out int count, out List<long> ids, out string error);
+            return new DrawnRiser { uiapp = uiapp, uidoc = uidoc, view = view, panel = panel, device = device, panelGraphic = panelGraphic,
+                circuit = circuit, inserted = inserted, error = error, ids = ids };
+        }
 
-            Assert.True(inserted, error);
+        [Fact]
+        public void APanelAndItsCircuitArePlacedOnADraftingView()
+        {
+            var r = DrawRiser();
+            var (view, panel, device, circuit, panelGraphic, ids) = (r.view, r.panel, r.device, r.circuit, r.panelGraphic, r.ids);
+            Assert.True(r.inserted, r.error);
             Assert.Equal(panelGraphic.Id, OneLineDiagram.DeviceFromModel(panel, view.Id).Id);
             Assert.Equal(view.Id, panelGraphic.OwnerViewId);
             FamilyInstance deviceGraphic = OneLineDiagram.DeviceFromModel(device, view.Id);
