@@ -48,6 +48,8 @@ namespace Autodesk.Revit.Creation
             if (!symbol.IsActive) throw new Exceptions.ArgumentException("The symbol is not active.");
             var fi = new FamilyInstance(symbol) { Location = new LocationPoint(p) };
             fi.BoundingBox = new BoundingBoxXYZ { Min = p + symbol.ExtentMin, Max = p + symbol.ExtentMax };
+            foreach (var (definition, storageType, value) in symbol.Family?.InstanceParameters ?? new())
+                fi.AddParameter(new Parameter(definition, storageType, value));
             return owner.AddElement(fi);
         }
     }
