@@ -1,5 +1,7 @@
+using System;
 using System.Collections.Generic;
 using System.Linq;
+using Autodesk.Revit.ApplicationServices;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 using Xunit;
@@ -50,6 +52,48 @@ namespace ZallaNix.Tests
             finally { TaskDialog.Responder = null; }
             Assert.Equal("1.483 Ah", CalculationTests.After(doc, "Battery Capacity"));
             Assert.Equal(new[] { "The schedule was not updated.\n\nElements are checked out by user alice." }, shown.Select(m => m.Split("\n\nChanges")[0]));
+        }
+    }
+
+    [Collection("Task dialogs")]
+    public class CommandTests
+    {
+        // H6: Check for Updates knows no update source: asked by the user, it tells what is installed
+        // and where it runs.
+        [Fact]
+        public void CheckForUpdatesTellsTheInstalledVersionAndWhereItRuns()
+        {
+            var shown = new List<TaskDialog>();
+            TaskDialog.Responder = d => { shown.Add(d); return TaskDialogResult.Ok; };
+            var uiapp = new UIApplication(new Application());
+            try { Assert.Equal(Result.Succeeded, ExampleModelCommandTests.Run(new cmd_Z_07_Help_CheckForUpdates(), uiapp)); }
+            finally { TaskDialog.Responder = null; }
+            TaskDialog told = Assert.Single(shown);
+            Assert.Equal($"Installed {Version.Name}\nInstalled {Version.Build}", told.MainInstruction);
+            Assert.Equal($"Running in {uiapp.Application.VersionName}.", told.MainContent);
+        }
+
+        // The licence check stands in front of the riser family command's work: with the refusing
+        // licence stand-ins Insert Connection Point neither asks which graphic the family is nor
+        // places the point queued for it, and says nothing.
+        [Fact]
+        public void InsertConnectionPointDoesNothingWhileTheLicenceCheckRefuses()
+        {
+            var shown = new List<string>();
+            TaskDialog.Responder = d => { shown.Add(d.MainInstruction); return TaskDialogResult.CommandLink1; };
+            var app = new Application();
+            var doc = new Document(app, "Symbol-" + Guid.NewGuid() + ".rfa", true);
+            doc.OwnerFamily.FamilyCategory = doc.Settings.Categories[BuiltInCategory.OST_DetailComponents];
+            doc.Save();
+            var uiapp = new UIApplication(app) { ActiveUIDocument = new UIDocument(doc) };
+            uiapp.ActiveUIDocument.Selection.Picks.Enqueue(XYZ.Zero);
+            try { Assert.Equal(Result.Succeeded, ExampleModelCommandTests.Run(new cmd_Family_1_2_InsertConPt(), uiapp)); }
+            finally { TaskDialog.Responder = null; }
+
+            Assert.Empty(shown);
+            Assert.Single(uiapp.ActiveUIDocument.Selection.Picks);
+            Assert.False(doc.IsModified);
+            Assert.False(DMLicense.CheckJustLicense(false, uiapp.ActiveUIDocument, Main.releaseDate));
         }
     }
 }
