@@ -95,5 +95,30 @@ namespace ZallaNix.Tests
             Assert.False(doc.IsModified);
             Assert.False(DMLicense.CheckJustLicense(false, uiapp.ActiveUIDocument, Main.releaseDate));
         }
+
+        // S2: Main's view-activated handler, wired as OnStartup wires it (OnStartup itself names
+        // WinForms): activating a view of an add-in family not yet configured configures it.
+        [Fact]
+        public void ActivatingAViewOfAnAddinFamilyConfiguresIt()
+        {
+            var app = new Application();
+            var doc = new Document(app, "Strobe-" + Guid.NewGuid() + ".rfa", true);
+            using (var t = new Transaction(doc, "Types"))
+            {
+                t.Start();
+                doc.FamilyManager.NewType("15cd");
+                t.Commit();
+            }
+            ElectricalSchemas.SetIsFireBIMFamily(doc, true);
+            var uiapp = new UIApplication(app);
+            uiapp.ActiveUIDocument = new UIDocument(doc) { Application = uiapp };
+            new UIControlledApplication(uiapp).ViewActivated += (EventHandler<Autodesk.Revit.UI.Events.ViewActivatedEventArgs>)
+                Delegate.CreateDelegate(typeof(EventHandler<Autodesk.Revit.UI.Events.ViewActivatedEventArgs>), new Main(), "application_ViewActivated");
+
+            uiapp.ActiveUIDocument.ActiveView = new ViewDrafting { Name = "Ref. Level" };
+
+            Assert.True(DMLicense.IsDocConfigured(doc));
+            Assert.Equal(1, ElementInfo.GetFamilyInfo(doc.OwnerFamily).GetInt(ElementInfo.DMFamily.TypeName("15cd")));
+        }
     }
 }
