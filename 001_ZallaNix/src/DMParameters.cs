@@ -1325,25 +1325,25 @@ namespace ZallaNix
 						// All of these come from the Revit Duplicate group and are added to the
 						// General group as instance parameters.
 						string[] stringParams = {
-							"DBIMR_Circuit_Number",
-							"DBIMR_Enclosure",
-							"DBIMR_Height",
-							"DBIMR_Length",
-							"DBIMR_Location",
-							"DBIMR_Mark",
-							"DBIMR_Modifications",
-							"DBIMR_Mounting",
-							"DBIMR_Number_of_Elements",
-							"DBIMR_Panel",
-							"DBIMR_Panel_Name",
-							"DBIMR_PhaseCreatedIndex",
-							"DBIMR_PhaseCreatedName",
-							"DBIMR_PhaseDemolishedIndex",
-							"DBIMR_PhaseDemolishedName",
-							"DBIMR_Schedule_Circuit_Notes",
-							"DBIMR_Supply_From",
-							"DBIMR_Type_Mark",
-							"DBIMR_Type_Name"
+							"SYVAREN_Revit_Circuit_Number",
+							"SYVAREN_Revit_Enclosure",
+							"SYVAREN_Revit_Height",
+							"SYVAREN_Revit_Length",
+							"SYVAREN_Revit_Location",
+							"SYVAREN_Revit_Mark",
+							"SYVAREN_Revit_Modifications",
+							"SYVAREN_Revit_Mounting",
+							"SYVAREN_Revit_Number_of_Elements",
+							"SYVAREN_Revit_Panel",
+							"SYVAREN_Revit_Panel_Name",
+							"SYVAREN_Revit_PhaseCreatedIndex",
+							"SYVAREN_Revit_PhaseCreatedName",
+							"SYVAREN_Revit_PhaseDemolishedIndex",
+							"SYVAREN_Revit_PhaseDemolishedName",
+							"SYVAREN_Revit_Schedule_Circuit_Notes",
+							"SYVAREN_Revit_Supply_From",
+							"SYVAREN_Revit_Type_Mark",
+							"SYVAREN_Revit_Type_Name"
 	                    };
 
 	                    foreach (string sParam in stringParams)
@@ -1356,11 +1356,11 @@ namespace ZallaNix
 						{
 							// Create multi-line string values for those parameters which accept multiline input.
 							string[] MLstringParams = {
-							"DBIMR_Comments",
-							"DBIMR_Type_Comments",
-							"DBIMR_Elevation_from_Level",
-							"DBIMR_Schedule_Footer_Notes",
-							"DBIMR_Schedule_Header_Notes"
+							"SYVAREN_Revit_Comments",
+							"SYVAREN_Revit_Type_Comments",
+							"SYVAREN_Revit_Elevation_from_Level",
+							"SYVAREN_Revit_Schedule_Footer_Notes",
+							"SYVAREN_Revit_Schedule_Header_Notes"
 	                    };
 							foreach (string sParam in MLstringParams)
 							{

@@ -244,12 +244,16 @@ namespace ZallaNix
 
         /// <summary>
         /// Makes (when missing) the default customization folder under the user's application
-        /// data and returns its path.
+        /// data, puts in it the riser tables installed with the add-in that it lacks, and returns
+        /// its path.
         /// </summary>
         public static string CreateCustomizationFolder(string sName)
         {
             string path = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), sName, "Customization");
             Directory.CreateDirectory(path);
+            foreach (string sFile in new[] { OneLineDiagram.EquipmentFileName, OneLineDiagram.FeedersFileName })
+                if (!File.Exists(Path.Combine(path, sFile)) && File.Exists(InstallFilePath(sFile)))
+                    File.Copy(InstallFilePath(sFile), Path.Combine(path, sFile));
             return path;
         }
 

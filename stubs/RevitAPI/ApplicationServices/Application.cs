@@ -61,9 +61,12 @@ namespace Autodesk.Revit.ApplicationServices
         /// <summary>the shared parameters file's path; empty when none is set</summary>
         public string SharedParametersFilename { get; set; } = "";
 
-        /// <summary>The shared parameters file (see DefinitionFile for the stand-in's format); null when no file is set or it does not exist.</summary>
-        public DefinitionFile OpenSharedParameterFile() =>
-            string.IsNullOrEmpty(SharedParametersFilename) || !System.IO.File.Exists(SharedParametersFilename) ? null : new DefinitionFile(SharedParametersFilename);
+        /// <summary>The shared parameters file (see DefinitionFile); null when no file is set or it does not exist. A Windows path's backslashes are taken as this machine's separator.</summary>
+        public DefinitionFile OpenSharedParameterFile()
+        {
+            string path = (SharedParametersFilename ?? "").Replace('\\', System.IO.Path.DirectorySeparatorChar);
+            return string.IsNullOrEmpty(path) || !System.IO.File.Exists(path) ? null : new DefinitionFile(path);
+        }
 
         public Creation.Application Create { get; } = new Creation.Application();
 

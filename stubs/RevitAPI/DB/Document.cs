@@ -38,6 +38,7 @@ namespace Autodesk.Revit.DB
             else nextId = Math.Max(nextId, element.Id.Value + 1);
             element.Document = this;
             elements[element.Id.Value] = element;
+            parameterBindings?.Apply(element);
             if (IsModifiable) RecordUndo(() => { elements.Remove(element.Id.Value); element.Document = null; });
             return element;
         }

@@ -100,5 +100,8 @@ namespace Autodesk.Revit.DB
                 .Where(t => Equals(t.Category ?? (t as FamilySymbol)?.Family?.FamilyCategory, Category))
                 .Select(t => t.Id).ToList();
         }
+
+        /// <summary>Takes back a parameter added to the element (a rolled-back binding).</summary>
+        internal void RemoveParameter(Parameter p) => parameters.Remove(p);
     }
 }

@@ -67,17 +67,26 @@ namespace Autodesk.Revit.DB
         private void Put(Definition key, Binding item, ForgeTypeId groupTypeId)
         {
             document.CheckModifiable();
+            // the map keeps its own copy of the categories: changing a binding after inserting it changes nothing until ReInsert
+            if (item is InstanceBinding ib) { var categories = new CategorySet(); categories.UnionWith(ib.Categories); item = new InstanceBinding(categories); }
             var before = map.ToList();
             map.RemoveAll(p => Same(p.Key, key));
             map.Add(new KeyValuePair<Definition, Binding>(key, item));
             if (groupTypeId != null) groups[key] = groupTypeId;
             document.RecordUndo(() => { map.Clear(); map.AddRange(before); });
-            if (item is ElementBinding eb)
-            {
-                foreach (Element e in document.AllElements.ToList().Where(x => x.Category != null && eb.Categories.Contains(x.Category)))
-                    if (e.get_Parameter(key) == null) e.AddParameter(new Parameter(key, StorageOf(key)));
-            }
+            foreach (Element e in document.AllElements.ToList())
+                if (Apply(e, key, item) is Parameter added) document.RecordUndo(() => e.RemoveParameter(added));
         }
+
+        /// <summary>Gives an element added to the document the parameters bound to its category.</summary>
+        internal void Apply(Element e)
+        {
+            foreach (var p in map) Apply(e, p.Key, p.Value);
+        }
+
+        private static Parameter Apply(Element e, Definition key, Binding item) =>
+            item is ElementBinding eb && e.Category != null && eb.Categories.Contains(e.Category) && e.get_Parameter(key) == null
+                ? e.AddParameter(new Parameter(key, StorageOf(key))) : null;
 
         private static bool Same(Definition a, Definition b) =>
             a == b || (a is ExternalDefinition ea && b is ExternalDefinition eb ? ea.GUID == eb.GUID : a.Name == b?.Name);

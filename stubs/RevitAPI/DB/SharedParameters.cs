@@ -8,8 +8,10 @@ using System.Linq;
 namespace Autodesk.Revit.DB
 {
     /// <summary>
-    /// The stand-in's own file format: one definition a line, "group TAB name TAB guid", optionally
-    /// followed by "TAB spec type id"; blank lines and lines starting with # are skipped.
+    /// Revit's shared parameters text file: tab-separated lines, "#" comment lines, a "*..." header
+    /// naming the columns before each kind of line, "META version minversion", "GROUP id name" and
+    /// "PARAM guid name datatype datacategory group visible description usermodifiable hidewhennovalue"
+    /// (group is a GROUP's id). A GROUP or PARAM line that can't be read throws.
     /// </summary>
     public partial class DefinitionFile
     {
@@ -17,19 +19,35 @@ namespace Autodesk.Revit.DB
         {
             Filename = fileName;
             Groups = new DefinitionGroups(this);
+            var byId = new Dictionary<string, DefinitionGroup>();
             foreach (string raw in File.ReadAllLines(fileName))
             {
-                string line = raw.Trim();
-                if (line.Length == 0 || line.StartsWith("#")) continue;
-                string[] parts = line.Split('\t');
-                if (parts.Length < 3 || !Guid.TryParse(parts[2], out Guid guid))
+                string[] parts = raw.TrimEnd('\r').Split('\t');
+                if (parts[0] == "GROUP" && parts.Length >= 3)
+                    byId[parts[1]] = Groups[parts[2]] ?? Groups.Create(parts[2]);
+                else if (parts[0] == "PARAM" && parts.Length >= 6 && Guid.TryParse(parts[1], out Guid guid) && byId.TryGetValue(parts[5], out DefinitionGroup group))
+                    group.Definitions.Add(new ExternalDefinition(parts[2], guid) { OwnerGroup = group, DataType = DataTypeOf(parts[3]) });
+                else if (parts[0] == "PARAM" || parts[0] == "GROUP")
                     throw new Exceptions.InvalidOperationException("Not a shared parameters line: " + raw);
-                DefinitionGroup group = Groups[parts[0]] ?? Groups.Create(parts[0]);
-                var def = new ExternalDefinition(parts[1], guid) { OwnerGroup = group };
-                if (parts.Length > 3) def.DataType = new ForgeTypeId(parts[3]);
-                group.Definitions.Add(def);
             }
         }
+
+        /// <summary>the spec of a DATATYPE column value (one SpecTypeId lacks keeps its own text)</summary>
+        private static ForgeTypeId DataTypeOf(string dataType) => dataType switch
+        {
+            "TEXT" => SpecTypeId.String.Text,
+            "MULTILINETEXT" => SpecTypeId.String.MultilineText,
+            "INTEGER" => SpecTypeId.Int.Integer,
+            "NUMBER" => SpecTypeId.Number,
+            "LENGTH" => SpecTypeId.Length,
+            "AREA" => SpecTypeId.Area,
+            "VOLUME" => SpecTypeId.Volume,
+            "YESNO" => SpecTypeId.Boolean.YesNo,
+            "ELECTRICAL_CURRENT" => SpecTypeId.Current,
+            "ELECTRICAL_POTENTIAL" => SpecTypeId.ElectricalPotential,
+            "ELECTRICAL_POWER" => SpecTypeId.ElectricalPower,
+            _ => new ForgeTypeId(dataType),
+        };
 
         public string Filename { get; }
         public DefinitionGroups Groups { get; }
