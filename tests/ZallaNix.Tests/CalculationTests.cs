@@ -18,8 +18,8 @@ namespace ZallaNix.Tests
     public class CalculationTests
     {
         /// <summary>
-        /// The example host's model (panel 2000, circuits 3001/3002, five devices, drafting view 401), as after a command
-        /// has configured it for the add-in, its device families given connector loads (smoke detector 0.01 A standby /
+        /// The example host's model (panel 2000, circuits 3001/3002, five devices, drafting view 401) (the first tool or
+        /// command that runs configures it for the add-in), its device families given connector loads (smoke detector 0.01 A standby /
         /// 0.02 A alarm, horn strobe 0 / 0.1 A) and the project its battery settings (24 h, 5 min, safety factor 1.25).
         /// </summary>
         internal static UIApplication ExampleModel()
@@ -32,7 +32,6 @@ namespace ZallaNix.Tests
             var uiapp = new UIApplication(app);
             uiapp.ActiveUIDocument = new UIDocument(app.OpenDocumentFile(model)) { Application = uiapp };
             Document doc = uiapp.ActiveUIDocument.Document;
-            DMLicense.MarkDocConfigured(doc);
 
             foreach (var (familyId, type, standby, alarm) in new[] { (1100L, "Photoelectric", 0.01, 0.02), (1200L, "Wall 75cd", 0.0, 0.1) })
             {
@@ -121,12 +120,12 @@ namespace ZallaNix.Tests
             foreach (var (name, ohms) in new[] { ("18 AWG", 6.5), ("16 AWG", 4.1), ("14 AWG", 2.6) })
                 CableTypeService.Edit(uiapp, new JObject { ["action"] = "addCable", ["group"] = "FPLR", ["name"] = name,
                     ["areaSquareInches"] = 0.01, ["conductorAreaCircularMils"] = 1600, ["resistanceOhmsPer1000Feet"] = ohms });
-            CircuitTypeService.Edit(uiapp, new JObject { ["action"] = "add", ["name"] = "NAC", ["cableTypeGroup"] = "FPLR", ["cableSize"] = "18 AWG", ["upsizeForVoltageDrop"] = true });
+            CircuitTypeService.Edit(uiapp, new JObject { ["action"] = "add", ["name"] = "NAC 18", ["cableTypeGroup"] = "FPLR", ["cableSize"] = "18 AWG", ["upsizeForVoltageDrop"] = true });
             SetProject(doc, "dCircuitStartingVoltage", 20.4);
             SetProject(doc, "dCircuitMinVoltage", 16);
             var circuit = (ElectricalSystem)doc.GetElement(new ElementId(3002L));
             DMElementInfo info = ElementInfo.GetCircuitInfo(circuit);
-            info.SetString(CircuitFields.sCircuitType, "NAC");
+            info.SetString(CircuitFields.sCircuitType, "NAC 18");
             info.SetInt(CircuitFields.iWireSize, -1);
             info.Save();
             Circuit.CircuitTypeServices.Load(doc);   // as VoltageDrop.DrawSchedule does before it calculates

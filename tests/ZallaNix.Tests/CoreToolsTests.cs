@@ -24,12 +24,6 @@ namespace ZallaNix.Tests
 
         public CoreToolsTests()
         {
-            // The riser files a circuit's edit model loads from the customization folder.
-            string custom = System.IO.Directory.CreateDirectory(System.IO.Path.Combine(System.IO.Path.GetTempPath(), "zallanix-coretools-customization")).FullName;
-            foreach (string file in new[] { OneLineDiagram.FeedersFileName, OneLineDiagram.EquipmentFileName })
-                System.IO.File.WriteAllLines(System.IO.Path.Combine(custom, file), new[] { "*META", "VERSION\t1" });
-            DMUtil.RegPut("sCustomizationPath", custom);
-
             var app = new Application();
             doc = new Document(app, "Fire Alarm Model");
             uiapp = new UIApplication(app) { ActiveUIDocument = new UIDocument(doc) };
@@ -115,8 +109,6 @@ namespace ZallaNix.Tests
         public void DescribeCircuitReportsTheCircuitTheDocumentHolds()
         {
             var circuit = PanelCircuit();
-            // The project counts as set up for the add-in (what a command's first run does).
-            DMLicense.MarkDocConfigured(doc);
 
             var result = Content(Call("describe_circuit", new JObject { ["circuitId"] = circuit.Id.Value }));
 

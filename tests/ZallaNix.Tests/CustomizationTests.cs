@@ -78,7 +78,7 @@ namespace ZallaNix.Tests
         [Fact]
         public void ExportWritesTheTickedSectionsCircuitTypeRecordsAndOptions()
         {
-            TaskDialog.Responder = d => TaskDialogResult.Ok; // the riser graphics tables are not installed here
+            TaskDialog.Responder = d => TaskDialogResult.Ok;
             string path = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".fbimc");
             try
             {
@@ -115,13 +115,15 @@ namespace ZallaNix.Tests
         }
 
         // Project Options (C2) and the schedules' options: their rows need the riser graphics
-        // tables installed with the add-in. Without them the user is told, the window closes, and
+        // tables in the customization folder. Without them the user is told, the window closes, and
         // OK writes nothing.
         [Fact]
-        public void ProjectOptionsWithoutTheInstalledRiserGraphicsTellTheUserAndClose()
+        public void ProjectOptionsWithoutTheRiserGraphicsTablesTellTheUserAndClose()
         {
             var shown = new List<string>();
             TaskDialog.Responder = d => { shown.Add(d.MainInstruction); return TaskDialogResult.Close; };
+            string oldCustomization = DMUtil.RegGetStr("sCustomizationPath");
+            DMUtil.RegPut("sCustomizationPath", Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString())).FullName);
             try
             {
                 var doc = new Document(new Application(), "Project");
@@ -133,7 +135,7 @@ namespace ZallaNix.Tests
                 Assert.Null(vm.DialogResult);
                 Assert.Equal(-1, ElementInfo.GetDocumentInfo(doc).GetDouble("dStandbyTime", -1));
             }
-            finally { TaskDialog.Responder = null; }
+            finally { TaskDialog.Responder = null; DMUtil.RegPut("sCustomizationPath", oldCustomization); }
         }
 
         // Cable Types (C3) on a new project's defaults: a new cable type goes into the group shown;

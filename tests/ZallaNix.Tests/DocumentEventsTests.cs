@@ -3,9 +3,8 @@ using System.Collections.Generic;
 using System.Linq;
 using Autodesk.Revit.ApplicationServices;
 using Autodesk.Revit.DB;
+using Autodesk.Revit.DB.Electrical;
 using Autodesk.Revit.DB.Events;
-using Autodesk.Revit.DB.ExtensibleStorage;
-using Autodesk.Revit.UI;
 using Xunit;
 using ZallaNix.Utilities.Shared;
 
@@ -82,25 +81,33 @@ namespace ZallaNix.Tests
             Assert.True(PerDocumentData.GetData(doc).bConnectorsChanged);
         }
 
-        // S3: a new project is configured in one transaction group; without the shared parameters
-        // file that ships with the add-in the user is told, and the group leaves nothing behind.
+        // S3: a new project is configured by the DocumentCreated handler: it is flagged as the
+        // add-in's, and the shared parameters of the file installed beside the add-in are bound to
+        // circuits by their GUIDs (a circuit made later carries them); the user's file is put back.
         [Fact]
-        public void ANewProjectWithoutTheSharedParametersFileIsToldAndKeepsNothing()
+        public void ANewProjectIsConfiguredWithTheAddInsSharedParametersBound()
         {
-            var shown = new List<string>();
-            TaskDialog.Responder = d => { shown.Add(d.MainInstruction); return TaskDialogResult.Ok; };
-            try
-            {
-                var doc = new Document(new Application(), "Project1") { PathName = "Project1.rvt" };
-                var main = new Main();
-                main.DocumentCreating(null, new DocumentCreatingEventArgs(DocumentType.Project));
-                main.DocumentCreated(null, new DocumentCreatedEventArgs(doc, RevitAPIEventStatus.Succeeded));
+            var doc = new Document(new Application(), "Project1") { PathName = "Project1.rvt" };
+            var main = new Main();
+            main.DocumentCreating(null, new DocumentCreatingEventArgs(DocumentType.Project));
+            main.DocumentCreated(null, new DocumentCreatedEventArgs(doc, RevitAPIEventStatus.Succeeded));
 
-                Assert.Contains(shown, m => m.StartsWith("Configuration error.\nUnable to open shared parameters file."));
-                Assert.False(ElectricalSchemas.CheckIfIsFireBIMProject(doc));
-                Assert.Empty(new FilteredElementCollector(doc).OfClass(typeof(DataStorage)).ToElements());
+            Assert.True(ElectricalSchemas.CheckIfIsFireBIMProject(doc));
+            var bound = new List<Guid>();
+            for (var it = doc.ParameterBindings.ForwardIterator(); it.MoveNext();) bound.Add(((ExternalDefinition)it.Key).GUID);
+            Assert.Subset(bound.ToHashSet(), new HashSet<Guid> { DMP.SYVAREN_Length, DMP.SYVAREN_Class_Index, DMP.SYVAREN_AlarmLoad, DMP.SYVAREN_LastModified });
+            Assert.Equal("", doc.Application.SharedParametersFilename);
+
+            ElectricalSystem circuit;
+            using (var t = new Transaction(doc, "Circuit"))
+            {
+                t.Start();
+                circuit = ElectricalSystem.Create(doc, new List<ElementId>(), ElectricalSystemType.FireAlarm);
+                t.Commit();
             }
-            finally { TaskDialog.Responder = null; }
+            Assert.Equal(StorageType.Double, circuit.get_Parameter(DMP.SYVAREN_Length).StorageType);
+            Assert.Equal(StorageType.Integer, circuit.get_Parameter(DMP.SYVAREN_Class_Index).StorageType);
+            Assert.Equal(StorageType.String, circuit.get_Parameter(DMP.SYVAREN_Cable).StorageType);
         }
     }
 }

@@ -19,8 +19,6 @@ namespace ZallaNix.Tests
     {
         private readonly UIApplication uiapp;
         private readonly Document doc;
-        private readonly string customization = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
-        private readonly string oldCustomization = DMUtil.RegGetStr("sCustomizationPath");
         private readonly HttpClient http = new HttpClient();
         private int nextId;
 
@@ -33,13 +31,6 @@ namespace ZallaNix.Tests
             var app = new Application();
             doc = app.OpenDocumentFile(model);
             uiapp = new UIApplication(app) { ActiveUIDocument = new UIDocument(doc) };
-            // as after a command has configured the project once, with a customization folder holding
-            // the riser graphics files (headers only)
-            DMLicense.MarkDocConfigured(doc);
-            Directory.CreateDirectory(customization);
-            foreach (string file in new[] { OneLineDiagram.EquipmentFileName, OneLineDiagram.FeedersFileName })
-                File.WriteAllText(Path.Combine(customization, file), "*META\n\t1\n");
-            DMUtil.RegPut("sCustomizationPath", customization);
             uiapp.StartRevitThread();
             UserOptions.McpReadOnly = false;
             McpServerHost.Start();
@@ -49,8 +40,6 @@ namespace ZallaNix.Tests
         {
             McpServerHost.Stop();
             uiapp.StopRevitThread();
-            DMUtil.RegPut("sCustomizationPath", oldCustomization);
-            Directory.Delete(customization, true);
             http.Dispose();
         }
 

@@ -23,6 +23,7 @@ namespace ZallaNix.Tests
     {
         private readonly UIApplication uiapp;
         private readonly Document doc;
+        private readonly string oldCustomization;
         private readonly HttpClient http = new HttpClient();
         private int nextId;
 
@@ -33,22 +34,13 @@ namespace ZallaNix.Tests
             File.WriteAllLines(Path.Combine(custom, OneLineDiagram.EquipmentFileName),
                 new[] { "*META", "VERSION\t1", "TYPE\t1\tPanels\tPANEL", "ONE-LINE\tFACP Riser\tFACP Riser\t1" });
             File.WriteAllText(Path.Combine(custom, "FACP Riser.rfa"), "");
+            oldCustomization = DMUtil.RegGetStr("sCustomizationPath");
             DMUtil.RegPut("sCustomizationPath", custom);
 
             var app = new Application();
             doc = new Document(app, "Fire Alarm Model");
             uiapp = new UIApplication(app) { ActiveUIDocument = new UIDocument(doc) };
             uiapp.ActiveUIDocument.Application = uiapp;
-            // The project as the add-in configures it (its flag, the default tables), less the shared parameters,
-            // whose file is not installed here (DocumentEventsTests).
-            using (var t = new Transaction(doc, "Configure"))
-            {
-                t.Start();
-                ElectricalSchemas.SetIsFireBIMProject(doc, true);
-                t.Commit();
-            }
-            ElectricalSchemas.CheckDocumentSchemas(uiapp.ActiveUIDocument);
-            DMLicense.MarkDocConfigured(doc);
             uiapp.StartRevitThread();
             UserOptions.McpReadOnly = false;
             McpServerHost.Start();
@@ -58,6 +50,7 @@ namespace ZallaNix.Tests
         {
             McpServerHost.Stop();
             uiapp.StopRevitThread();
+            DMUtil.RegPut("sCustomizationPath", oldCustomization);
             http.Dispose();
         }
 

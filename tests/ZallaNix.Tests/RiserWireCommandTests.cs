@@ -36,7 +36,6 @@ namespace ZallaNix.Tests
                 NameSegmentFamily(r.circuit);
                 t.Commit();
             }
-            DMLicense.MarkDocConfigured(doc);
             bool displayError = false;
             OneLineDiagram.UpdateCircuitOnOneLine(r.circuit, ref displayError);
             return r;
