@@ -1,0 +1,53 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Autodesk.Revit.DB;
+using Autodesk.Revit.DB.Electrical;
+using Autodesk.Revit.UI;
+using Xunit;
+
+namespace ZallaNix.Tests
+{
+    /// <summary>The Riser tab's commands run through their own Execute on a drawn stand-in riser,
+    /// with the user's picks queued on the selection.</summary>
+    [Collection("Task dialogs")]
+    public class RiserCommandTests : IDisposable
+    {
+        private readonly List<TaskDialog> shown = new List<TaskDialog>();
+
+        public RiserCommandTests() => TaskDialog.Responder = d => { shown.Add(d); Console.Error.WriteLine("DLG " + d.MainInstruction + "|" + d.MainContent + "\n" + Environment.StackTrace); return TaskDialogResult.Ok; };
+        public void Dispose() => TaskDialog.Responder = null;
+
+        static Result Run(IExternalCommand command, UIApplication uiapp)
+        {
+            string message = "";
+            DMLicense.MarkDocConfigured(uiapp.ActiveUIDocument.Document);
+            return command.Execute(new ExternalCommandData(uiapp), ref message, new ElementSet());
+        }
+
+        // The drawn riser, with what its drawing told the user set aside.
+        RiserTests.DrawnRiser Draw()
+        {
+            var r = RiserTests.DrawRiser();
+            shown.Clear();
+            return r;
+        }
+
+        static XYZ At(FamilyInstance fi) => ((LocationPoint)fi.Location).Point;
+
+        [Fact]
+        public void PanelMoveMovesThePanelGraphicByThePickedOffset()
+        {
+            var r = Draw();
+            XYZ before = At(r.panelGraphic);
+            r.uidoc.Selection.Picks.Enqueue(r.panelGraphic);
+            r.uidoc.Selection.Picks.Enqueue(new XYZ(0, 0, 0));
+            r.uidoc.Selection.Picks.Enqueue(new XYZ(0, 5, 0));
+
+            Assert.Equal(Result.Succeeded, Run(new cmd_Riser_2_2_PanelMove(), r.uiapp));
+
+            Assert.Empty(shown.Select(d => d.MainInstruction + d.MainContent));
+            Assert.True(At(r.panelGraphic).IsAlmostEqualTo(before + new XYZ(0, 5, 0)));
+        }
+    }
+}
