@@ -49,5 +49,35 @@ namespace ZallaNix.Tests
             Assert.Empty(shown.Select(d => d.MainInstruction + d.MainContent));
             Assert.True(At(r.panelGraphic).IsAlmostEqualTo(before + new XYZ(0, 5, 0)));
         }
+
+        [Fact]
+        public void PanelConnectCircuitsThePickedPanelFromTheOtherAndDrawsTheFeeder()
+        {
+            var r = Draw();
+            Document doc = r.uidoc.Document;
+            FamilyInstance booster;
+            using (var t = new Transaction(doc, "Model"))
+            {
+                t.Start();
+                booster = RiserTests.ModelInstance(doc, BuiltInCategory.OST_ElectricalEquipment, "Booster", new XYZ(0, -20, 0));
+                DMElementInfo docInfo = ElementInfo.GetDocumentInfo(doc);
+                docInfo.SetString("OLD_feeder_default_Fire", "SYVAREN WIRING Segment Simple");
+                docInfo.SetString("OLD_feederType_default_Fire", "New Solid");
+                docInfo.SaveDuringTransaction();
+                t.Commit();
+            }
+            bool bDisplayError = false;
+            FamilyInstance boosterGraphic = OneLineDiagram.InsertGraphicFamilyAtPoint("SYVAREN SYMBOL Panel", "Solid", new XYZ(0, -20, 0), r.view, ref bDisplayError);
+            OneLineDiagram.LinkNewGraphicToDistributionEquipment(booster, boosterGraphic, 0, "SYVAREN SYMBOL Panel");
+            r.uidoc.Selection.Picks.Enqueue(boosterGraphic);
+            r.uidoc.Selection.Picks.Enqueue(r.panelGraphic);
+
+            Assert.Equal(Result.Succeeded, Run(new cmd_Riser_5_5_Power(), r.uiapp));
+
+            Assert.Empty(shown.Select(d => d.MainInstruction + d.MainContent));
+            ElectricalSystem feeder = Assert.Single(booster.MEPModel.GetElectricalSystems());
+            Assert.Equal(r.panel.Id, feeder.BaseEquipment.Id);
+            Assert.NotEmpty(ElementInfo.GetOneLineInstanceDeviceInfo(boosterGraphic).GetIdList("Link_FeederUpstream"));
+        }
     }
 }
