@@ -27,7 +27,11 @@ public static class GenerateBranchCircuit
         // their old position.
         if (!fi.IsEditable()) return;
         Clocks.ClockS("DL.Move");
-        DMUtil.Move(fi, offset, noSnap);
+        using (Transaction transaction = new Transaction(fi.Document, "trans")) {
+            bool bTransactionStarted = transaction.StartIfModifiable(fi.Document);
+            DMUtil.Move(fi, offset, noSnap);
+            transaction.CommitIfStarted(fi.Document, bTransactionStarted);
+        }
         Clocks.ClockE("DL.Move");
     }
     /// <summary>

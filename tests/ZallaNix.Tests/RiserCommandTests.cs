@@ -30,6 +30,16 @@ namespace ZallaNix.Tests
         {
             var r = RiserTests.DrawRiser();
             shown.Clear();
+            // The project's default circuit segment, which redraws take
+            using (var t = new Transaction(r.uidoc.Document, "Options"))
+            {
+                t.Start();
+                DMElementInfo docInfo = ElementInfo.GetDocumentInfo(r.uidoc.Document);
+                docInfo.SetString("OLD_feeder_default_Fire", "SYVAREN WIRING Segment Simple");
+                docInfo.SetString("OLD_feederType_default_Fire", "New Solid");
+                docInfo.SaveDuringTransaction();
+                t.Commit();
+            }
             return r;
         }
 
@@ -60,10 +70,6 @@ namespace ZallaNix.Tests
             {
                 t.Start();
                 booster = RiserTests.ModelInstance(doc, BuiltInCategory.OST_ElectricalEquipment, "Booster", new XYZ(0, -20, 0));
-                DMElementInfo docInfo = ElementInfo.GetDocumentInfo(doc);
-                docInfo.SetString("OLD_feeder_default_Fire", "SYVAREN WIRING Segment Simple");
-                docInfo.SetString("OLD_feederType_default_Fire", "New Solid");
-                docInfo.SaveDuringTransaction();
                 t.Commit();
             }
             bool bDisplayError = false;
@@ -78,6 +84,50 @@ namespace ZallaNix.Tests
             ElectricalSystem feeder = Assert.Single(booster.MEPModel.GetElectricalSystems());
             Assert.Equal(r.panel.Id, feeder.BaseEquipment.Id);
             Assert.NotEmpty(ElementInfo.GetOneLineInstanceDeviceInfo(boosterGraphic).GetIdList("Link_FeederUpstream"));
+        }
+
+        // Circuit Update redraws the picked circuit from the model: a device added to it since appears.
+        [Fact]
+        public void CircuitUpdateDrawsADeviceAddedToThePickedCircuit()
+        {
+            var r = Draw();
+            Document doc = r.uidoc.Document;
+            FamilyInstance horn;
+            using (var t = new Transaction(doc, "Model"))
+            {
+                t.Start();
+                horn = RiserTests.ModelInstance(doc, BuiltInCategory.OST_FireAlarmDevices, "Horn", new XYZ(20, 0, 0));
+                DMElementInfo hornInfo = ElementInfo.GetFamilyInstanceInfo(horn);
+                hornInfo.SetInt(UIForm.InstanceFields.iShowOnOneLine, UIForm.InstanceFields.Values.iYes);
+                hornInfo.SaveDuringTransaction();
+                var added = new ElementSet();
+                added.Insert(horn);
+                Assert.True(r.circuit.AddToCircuit(added));
+                t.Commit();
+            }
+            r.uidoc.Selection.Picks.Enqueue(OneLineDiagram.DeviceFromModel(r.device, r.view.Id));
+
+            Assert.Equal(Result.Succeeded, Run(new cmd_Riser_3_3_CircuitUpdate(), r.uiapp));
+
+            Assert.Empty(shown.Select(d => d.MainInstruction + d.MainContent));
+            Assert.NotNull(OneLineDiagram.DeviceFromModel(horn, r.view.Id));
+            Assert.NotNull(OneLineDiagram.DeviceFromModel(r.device, r.view.Id));
+        }
+
+        // Circuit Remove deletes the picked circuit's graphics from this view; the model circuit stays.
+        [Fact]
+        public void CircuitRemoveErasesThePickedCircuitsGraphicsFromTheView()
+        {
+            var r = Draw();
+            FamilyInstance deviceGraphic = OneLineDiagram.DeviceFromModel(r.device, r.view.Id);
+            r.uidoc.Selection.Picks.Enqueue(deviceGraphic);
+
+            Assert.Equal(Result.Succeeded, Run(new cmd_Riser_3_4_CircuitRemove(), r.uiapp));
+
+            Assert.False(deviceGraphic.IsValidObject);
+            Assert.Null(OneLineDiagram.DeviceFromModel(r.device, r.view.Id));
+            Assert.True(r.circuit.IsValidObject);
+            Assert.True(r.panelGraphic.IsValidObject);
         }
     }
 }
