@@ -129,5 +129,61 @@ namespace ZallaNix.Tests
             Assert.True(r.circuit.IsValidObject);
             Assert.True(r.panelGraphic.IsValidObject);
         }
+
+        // Match Labels copies the first pick's labels onto each later pick, at the same place beside it.
+        [Fact]
+        public void MatchLabelsCopiesTheSourceLabelsOntoThePickedDevice()
+        {
+            var r = Draw();
+            Document doc = r.uidoc.Document;
+            FamilyInstance deviceGraphic = OneLineDiagram.DeviceFromModel(r.device, r.view.Id);
+            IndependentTag label;
+            using (var t = new Transaction(doc, "Label"))
+            {
+                t.Start();
+                label = IndependentTag.Create(doc, r.view.Id, new Reference(deviceGraphic), false, TagMode.TM_ADDBY_CATEGORY, TagOrientation.Horizontal, At(deviceGraphic) + new XYZ(0, 2, 0));
+                label.ChangeTypeId(new ElementId(4242L));
+                t.Commit();
+            }
+            r.uidoc.Selection.Picks.Enqueue(deviceGraphic);
+            r.uidoc.Selection.Picks.Enqueue(r.panelGraphic);
+
+            Assert.Equal(Result.Succeeded, Run(new cmd_Riser_5_2_MatchLabels(), r.uiapp));
+
+            Assert.Empty(shown.Select(d => d.MainInstruction + d.MainContent));
+            var copy = (IndependentTag)doc.GetElement(Assert.Single(r.panelGraphic.GetDependentElements(new ElementClassFilter(typeof(IndependentTag)))));
+            Assert.Equal(label.GetTypeId(), copy.GetTypeId());
+            Assert.True(copy.TagHeadPosition.IsAlmostEqualTo(At(r.panelGraphic) + new XYZ(0, 2, 0)));
+            Assert.True(label.IsValidObject);
+        }
+
+        // Delete from Model takes the picked panel out of the riser and the model. (A device on a circuit
+        // goes the same way, then the circuit's length is measured with a WPF Vector, which can't load here.)
+        [Fact]
+        public void DeleteFromModelDeletesThePickedPanelAndItsModelInstance()
+        {
+            var r = Draw();
+            r.uidoc.Selection.Picks.Enqueue(r.panelGraphic);
+
+            Assert.Equal(Result.Succeeded, Run(new cmd_Riser_5_3_DeleteFromModel(), r.uiapp));
+
+            Assert.Empty(shown.Select(d => d.MainInstruction + d.MainContent));
+            Assert.False(r.panelGraphic.IsValidObject);
+            Assert.False(r.panel.IsValidObject);
+            Assert.True(r.device.IsValidObject);
+        }
+
+        // Highlight Device selects the model instance behind the picked riser graphic and says so.
+        [Fact]
+        public void HighlightDeviceSelectsTheModelInstanceOfThePickedGraphic()
+        {
+            var r = Draw();
+            r.uidoc.Selection.Picks.Enqueue(OneLineDiagram.DeviceFromModel(r.device, r.view.Id));
+
+            Assert.Equal(Result.Succeeded, Run(new cmd_Riser_5_4_HighlightDevice(), r.uiapp));
+
+            Assert.Equal(new[] { r.device.Id }, r.uidoc.Selection.GetElementIds());
+            Assert.Equal(r.device.Name + " is highlighted in the model.", Assert.Single(shown).MainInstruction);
+        }
     }
 }
