@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Electrical;
@@ -15,7 +16,7 @@ namespace ZallaNix.Tests
     {
         private readonly List<TaskDialog> shown = new List<TaskDialog>();
 
-        public RiserCommandTests() => TaskDialog.Responder = d => { shown.Add(d); Console.Error.WriteLine("DLG " + d.MainInstruction + "|" + d.MainContent + "\n" + Environment.StackTrace); return TaskDialogResult.Ok; };
+        public RiserCommandTests() => TaskDialog.Responder = d => { shown.Add(d); return TaskDialogResult.Ok; };
         public void Dispose() => TaskDialog.Responder = null;
 
         static Result Run(IExternalCommand command, UIApplication uiapp)
@@ -184,6 +185,48 @@ namespace ZallaNix.Tests
 
             Assert.Equal(new[] { r.device.Id }, r.uidoc.Selection.GetElementIds());
             Assert.Equal(r.device.Name + " is highlighted in the model.", Assert.Single(shown).MainInstruction);
+        }
+
+        // Insert Connection Point (behind the licence check, which refuses here: its work starts at the
+        // call it hands on to) loads the add-in's branch-circuit connection family into a riser device
+        // graphic's family document and places it at the picked point.
+        [Fact]
+        public void InsertConnectionPointPlacesTheBranchCircuitConnectionInADeviceGraphicFamily()
+        {
+            string file = DMUtil.InstallFilePath(OneLineDiagram.ConnectionFamilyBranchCircuit + ".rfa");
+            File.WriteAllText(file, "{ \"category\": \"OST_DetailComponents\" }");
+            var app = new Autodesk.Revit.ApplicationServices.Application();
+            var famDoc = new Document(app, "Smoke Riser Symbol.rfa", true);
+            famDoc.OwnerFamily.FamilyCategory = famDoc.Settings.Categories[BuiltInCategory.OST_DetailComponents];
+            famDoc.ActiveView = famDoc.AddElement(new View { Name = "Ref. Level" });
+            var uiapp = new UIApplication(app) { ActiveUIDocument = new UIDocument(famDoc) };
+            uiapp.ActiveUIDocument.Selection.Picks.Enqueue(new XYZ(0.5, 0, 0));
+            TaskDialog.Responder = d => { shown.Add(d); return TaskDialogResult.CommandLink2; };   // a device graphic
+
+            try { OneLineDiagram.InsertConnectionPoint(uiapp, cmd_Family_1_2_InsertConPt.errorName); }
+            finally { File.Delete(file); }
+
+            Assert.Equal("Which type of graphic is this?", Assert.Single(shown).MainInstruction);
+            FamilyInstance point = Assert.Single(new FilteredElementCollector(famDoc).OfClass(typeof(FamilyInstance)).Cast<FamilyInstance>());
+            Assert.Equal(OneLineDiagram.ConnectionFamilyBranchCircuit, point.Symbol.Family.Name);
+            Assert.True(At(point).IsAlmostEqualTo(new XYZ(0.5, 0, 0)));
+        }
+
+        // The riser edits refuse to run outside a drafting view, before any pick.
+        [Fact]
+        public void ARiserCommandRefusesWhenTheActiveViewIsNotADraftingView()
+        {
+            var r = Draw();
+            Document doc = r.uidoc.Document;
+            doc.ActiveView = doc.AddElement(new View { Name = "Level 1" });
+            r.uidoc.Selection.Picks.Enqueue(r.panelGraphic);
+            XYZ before = At(r.panelGraphic);
+
+            Assert.Equal(Result.Succeeded, Run(new cmd_Riser_2_2_PanelMove(), r.uiapp));
+
+            Assert.NotEmpty(shown);
+            Assert.Single(r.uidoc.Selection.Picks);
+            Assert.True(At(r.panelGraphic).IsAlmostEqualTo(before));
         }
     }
 }

@@ -18,7 +18,8 @@ namespace Autodesk.Revit.ApplicationServices
     /// systemType, voltage, elements [ids], parameters}]. A parameter is <c>"name": value</c>: a
     /// BuiltInParameter name or else a display name, or <c>"name|guid"</c> for a shared parameter; a
     /// string is stored as String, a number with a point as Double, a whole number or true/false as
-    /// Integer, <c>{"id": n}</c> as ElementId. An empty file opens as an empty document.
+    /// Integer, <c>{"id": n}</c> as ElementId. A family file (.rfa) may name its own <c>category</c>.
+    /// An empty file opens as an empty document.
     /// </summary>
     internal static class ModelFile
     {
@@ -29,6 +30,8 @@ namespace Autodesk.Revit.ApplicationServices
             if (string.IsNullOrWhiteSpace(text)) return doc;
             using var json = JsonDocument.Parse(text, new JsonDocumentOptions { CommentHandling = JsonCommentHandling.Skip, AllowTrailingCommas = true });
             JsonElement root = json.RootElement;
+            if (doc.IsFamilyDocument && root.TryGetProperty("category", out var own))
+                doc.OwnerFamily.FamilyCategory = doc.Settings.Categories[Enum.Parse<BuiltInCategory>(own.GetString())];
 
             foreach (var l in Items(root, "levels"))
                 doc.AddElement(new Level { Id = IdOf(l, "id"), Name = Str(l, "name"), Elevation = Num(l, "elevation") });

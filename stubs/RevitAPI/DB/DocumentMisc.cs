@@ -68,8 +68,9 @@ namespace Autodesk.Revit.DB
         public void Regenerate() { }
 
         /// <summary>
-        /// Loads the family file: false when it is missing. The stand-in reads no family content; it makes a
-        /// family named after the file, with one type of the same name, or finds the one already loaded.
+        /// Loads the family file: false when it is missing. The stand-in reads only the file's category (a model
+        /// file, see ModelFile); it makes a family named after the file, with one type of the same name, or finds
+        /// the one already loaded.
         /// </summary>
         public bool LoadFamily(string filename, out Family family) => LoadFamily(filename, null, out family);
         public bool LoadFamily(string filename, IFamilyLoadOptions familyLoadOptions, out Family family)
@@ -79,8 +80,10 @@ namespace Autodesk.Revit.DB
             CheckModifiable();
             string name = Path.GetFileNameWithoutExtension(filename);
             if (AllElements.OfType<Family>().Any(f => f.Name == name)) return false;
-            family = AddElement(new Family { Name = name });
-            AddElement(new FamilySymbol { Name = name, Family = family });
+            Category own = Application == null ? null : ApplicationServices.ModelFile.Read(Application, filename).OwnerFamily?.FamilyCategory;
+            Category category = own == null ? null : Settings.Categories[(BuiltInCategory)own.Id.Value];
+            family = AddElement(new Family { Name = name, FamilyCategory = category });
+            AddElement(new FamilySymbol { Name = name, Family = family, Category = category });
             return true;
         }
     }
