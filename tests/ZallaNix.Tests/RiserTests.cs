@@ -17,6 +17,7 @@ using ZallaNix.Utilities.ProjectIterator;
 
 namespace ZallaNix.Tests
 {
+    [Collection("Task dialogs")]   // DrawRiser tells of the missing default segment graphic; no other test's responder may hear it
     public class RiserTests
     {
         const string PanelGraphic = "SYVAREN SYMBOL Panel";
