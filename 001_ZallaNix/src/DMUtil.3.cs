@@ -4,6 +4,7 @@ using System.Globalization;
 using System.Linq;
 
 using Autodesk.Revit.DB;
+using ZallaNix.Utilities.Extensions;
 
 namespace ZallaNix
 {
@@ -48,14 +49,20 @@ namespace ZallaNix
         }
 
         /// <summary>
-        /// Moves the element (an instance, a tag, a text note) by the offset; a zero offset changes
-        /// nothing. Moving never snaps here, so bNoSnap changes nothing either.
+        /// Moves the element (an instance, a tag, a text note) by the offset, in a transaction of its
+        /// own when none is open; a zero offset changes nothing. Moving never snaps here, so bNoSnap
+        /// changes nothing either.
         /// </summary>
         public static void Move(Element e, XYZ offset, bool bNoSnap)
         {
             if (offset == null || offset.IsZeroLength())
                 return;
-            ElementTransformUtils.MoveElement(e.Document, e.Id, offset);
+            using (Transaction transaction = new Transaction(e.Document, "Move"))
+            {
+                bool bStarted = transaction.StartIfModifiable(e.Document);
+                ElementTransformUtils.MoveElement(e.Document, e.Id, offset);
+                transaction.CommitIfStarted(e.Document, bStarted);
+            }
         }
 
         /// <summary>

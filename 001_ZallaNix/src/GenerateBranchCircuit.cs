@@ -27,11 +27,7 @@ public static class GenerateBranchCircuit
         // their old position.
         if (!fi.IsEditable()) return;
         Clocks.ClockS("DL.Move");
-        using (Transaction transaction = new Transaction(fi.Document, "trans")) {
-            bool bTransactionStarted = transaction.StartIfModifiable(fi.Document);
-            DMUtil.Move(fi, offset, noSnap);
-            transaction.CommitIfStarted(fi.Document, bTransactionStarted);
-        }
+        DMUtil.Move(fi, offset, noSnap);
         Clocks.ClockE("DL.Move");
     }
     /// <summary>
