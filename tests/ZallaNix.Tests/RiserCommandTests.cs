@@ -22,7 +22,6 @@ namespace ZallaNix.Tests
         static Result Run(IExternalCommand command, UIApplication uiapp)
         {
             string message = "";
-            DMLicense.MarkDocConfigured(uiapp.ActiveUIDocument.Document);
             return command.Execute(new ExternalCommandData(uiapp), ref message, new ElementSet());
         }
 
