@@ -1,0 +1,143 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Net.Http;
+using System.Text;
+using Autodesk.Revit.ApplicationServices;
+using Autodesk.Revit.DB;
+using Autodesk.Revit.DB.Electrical;
+using Autodesk.Revit.UI;
+using Newtonsoft.Json.Linq;
+using Xunit;
+using ZallaNix.Customization;
+using ZallaNix.MCP;
+
+namespace ZallaNix.Tests
+{
+    /// <summary>
+    /// The riser tools over the MCP server: edit_riser's circuit ops on a drafting view, and the riser graphics tools
+    /// against the document and the customization tables.
+    /// </summary>
+    [Collection("MCP server")]
+    public class RiserToolsTests : IDisposable
+    {
+        const string PanelGraphic = "FACP Riser", DeviceGraphic = "SYVAREN SYMBOL Device";
+        private readonly UIApplication uiapp;
+        private readonly Document doc;
+        private readonly string oldCustomization, custom;
+        private readonly HttpClient http = new HttpClient();
+
+        public RiserToolsTests()
+        {
+            // The customization folder holds the riser equipment file (one panel graphic) and the graphic's family.
+            custom = Directory.CreateTempSubdirectory("zallanix-riser-tools").FullName;
+            File.WriteAllLines(Path.Combine(custom, OneLineDiagram.EquipmentFileName),
+                new[] { "*META", "VERSION\t1", "TYPE\t1\tPanels\tPANEL", "ONE-LINE\t" + PanelGraphic + "\t" + PanelGraphic + "\t1" });
+            File.WriteAllText(Path.Combine(custom, PanelGraphic + ".rfa"), "");
+            oldCustomization = DMUtil.RegGetStr("sCustomizationPath");
+            DMUtil.RegPut("sCustomizationPath", custom);
+
+            var app = new Application();
+            doc = new Document(app, "Riser Tools Model");
+            uiapp = new UIApplication(app) { ActiveUIDocument = new UIDocument(doc) };
+            uiapp.ActiveUIDocument.Application = uiapp;
+            uiapp.StartRevitThread();
+            UserOptions.McpReadOnly = false;
+            McpServerHost.Start();
+        }
+
+        public void Dispose()
+        {
+            McpServerHost.Stop();
+            uiapp.StopRevitThread();
+            DMUtil.RegPut("sCustomizationPath", oldCustomization);
+            http.Dispose();
+        }
+
+        private JObject Call(string tool, JObject args)
+        {
+            var request = new JObject { ["jsonrpc"] = "2.0", ["id"] = 1, ["method"] = "tools/call", ["params"] = new JObject { ["name"] = "weldevia_" + tool, ["arguments"] = args } };
+            var response = http.PostAsync($"http://127.0.0.1:{McpServerHost.Port}/mcp/", new StringContent(request.ToString(), Encoding.UTF8, "application/json")).Result;
+            return JObject.Parse(response.Content.ReadAsStringAsync().Result);
+        }
+
+        private static JObject Content(JObject reply)
+            => reply["result"] != null ? JObject.Parse((string)reply["result"]["content"][0]["text"]) : throw new Exception(reply.ToString());
+
+        /// <summary>
+        /// A fire panel feeding one smoke detector, with the project's default device graphic set in the project options
+        /// and the detector shown on the riser, as the riser code needs; and a drafting view.
+        /// </summary>
+        private (FamilyInstance panel, FamilyInstance device, ElectricalSystem circuit, ViewDrafting view) Model()
+        {
+            using var t = new Transaction(doc, "Model");
+            t.Start();
+            var view = doc.AddElement(new ViewDrafting { Name = "Riser", Scale = 12 });
+            var graphic = doc.AddElement(new Family { Name = DeviceGraphic, FamilyCategory = doc.Settings.Categories[BuiltInCategory.OST_DetailComponents] });
+            doc.AddElement(new FamilySymbol { Name = "Default", Family = graphic });
+            var panel = RiserTests.ModelInstance(doc, BuiltInCategory.OST_ElectricalEquipment, "FACP", XYZ.Zero);
+            var device = RiserTests.ModelInstance(doc, BuiltInCategory.OST_FireAlarmDevices, "Smoke", new XYZ(10, 0, 0));
+            var circuit = ElectricalSystem.Create(doc, new List<ElementId> { device.Id }, ElectricalSystemType.FireAlarm);
+            circuit.SelectPanel(panel);
+            DMElementInfo deviceInfo = ElementInfo.GetFamilyInstanceInfo(device);
+            deviceInfo.SetInt(UIForm.InstanceFields.iShowOnOneLine, UIForm.InstanceFields.Values.iYes);
+            deviceInfo.SaveDuringTransaction();
+            DMElementInfo docInfo = ElementInfo.GetDocumentInfo(doc);
+            docInfo.SetString(Options.Generate_Riser_defaultBranchCircuitGraphic, DeviceGraphic);
+            docInfo.SetString(Options.Generate_Riser_defaultBranchCircuitType, "Default");
+            docInfo.SaveDuringTransaction();
+            t.Commit();
+            return (panel, device, circuit, view);
+        }
+
+        private static FamilyInstance[] Graphics(Document doc, ViewDrafting view) => new FilteredElementCollector(doc).OfClass(typeof(FamilyInstance))
+            .Cast<FamilyInstance>().Where(fi => fi.OwnerViewId == view.Id).ToArray();
+
+        [Fact]
+        public void EditRiserInsertsAPanelsCircuitThenModifiesAndUpdatesIt()
+        {
+            var (panel, device, circuit, view) = Model();
+            JObject Riser(string op, JObject args) { args["op"] = op; args["circuitId"] = circuit.Id.Value; args["viewId"] = view.Id.Value; return Call("edit_riser", args); }
+            XYZ Location(FamilyInstance fi) => ((LocationPoint)fi.Location).Point;
+            var insertArgs = new JObject
+            {
+                ["wrapDirection"] = "down", ["insertionPoint"] = new JObject { ["x"] = 1, ["y"] = 0 }, ["wrapPoint"] = new JObject { ["x"] = 20, ["y"] = 0 },
+            };
+            Assert.Equal("PanelNotOnView", (string)Riser("insert_circuit", insertArgs)["error"]["data"]["kind"]);
+            Assert.Equal("CircuitNotOnView", (string)Riser("update_circuit", new JObject())["error"]["data"]["kind"]);
+
+            Content(Call("edit_riser", new JObject { ["op"] = "insert_panel", ["panelId"] = panel.Id.Value, ["viewId"] = view.Id.Value, ["graphic"] = PanelGraphic, ["location"] = new JObject { ["x"] = 0, ["y"] = 0 } }));
+            var inserted = Content(Riser("insert_circuit", insertArgs));
+            Assert.Equal(circuit.Id.Value, (long)inserted["insertedCircuitIds"].Single());
+            FamilyInstance deviceGraphic = OneLineDiagram.DeviceFromModel(device, view.Id);
+            Assert.Equal((DeviceGraphic, view.Id), (deviceGraphic.Symbol.Family.Name, deviceGraphic.OwnerViewId));
+            XYZ before = Location(deviceGraphic);
+
+            // A new wrap direction and insertion point: the circuit is laid out again, its device shifted with the insertion point.
+            Assert.Equal(-32602, (int)Riser("modify_circuit", new JObject())["error"]["code"]);
+            var modified = Content(Riser("modify_circuit", new JObject { ["wrapDirection"] = "up", ["insertionPoint"] = new JObject { ["x"] = 4, ["y"] = -3 } }));
+            Assert.Equal("up", (string)modified["applied"]["wrapDirection"]);
+            Assert.True(Location(deviceGraphic).IsAlmostEqualTo(before + new XYZ(3, -3, 0)));
+
+            // A second detector joins the circuit in the model: update_circuit draws it on the view.
+            FamilyInstance second;
+            using (var t = new Transaction(doc, "Add"))
+            {
+                t.Start();
+                second = RiserTests.ModelInstance(doc, BuiltInCategory.OST_FireAlarmDevices, "Smoke", new XYZ(20, 0, 0));
+                DMElementInfo info = ElementInfo.GetFamilyInstanceInfo(second);
+                info.SetInt(UIForm.InstanceFields.iShowOnOneLine, UIForm.InstanceFields.Values.iYes);
+                info.SaveDuringTransaction();
+                var set = new ElementSet();
+                set.Insert(second);
+                circuit.AddToCircuit(set);
+                t.Commit();
+            }
+            Assert.Null(OneLineDiagram.DeviceFromModel(second, view.Id));
+            Assert.Equal(circuit.Id.Value, (long)Content(Riser("update_circuit", new JObject()))["updatedCircuitIds"].Single());
+            Assert.Equal(view.Id, OneLineDiagram.DeviceFromModel(second, view.Id).OwnerViewId);
+            Assert.Equal(3, Graphics(doc, view).Length);
+        }
+    }
+}
