@@ -12,6 +12,7 @@ using Newtonsoft.Json.Linq;
 using Xunit;
 using ZallaNix.Customization;
 using ZallaNix.MCP;
+using ZallaNix.MCP.CustomizationTables;
 
 namespace ZallaNix.Tests
 {
@@ -22,7 +23,7 @@ namespace ZallaNix.Tests
     [Collection("MCP server")]
     public class RiserToolsTests : IDisposable
     {
-        const string PanelGraphic = "FACP Riser", DeviceGraphic = "SYVAREN SYMBOL Device";
+        const string PanelGraphic = "FACP Riser", DeviceGraphic = "SYVAREN SYMBOL Device", EolGraphic = "SYVAREN SYMBOL EOL";
         private readonly UIApplication uiapp;
         private readonly Document doc;
         private readonly string oldCustomization, custom;
@@ -30,10 +31,15 @@ namespace ZallaNix.Tests
 
         public RiserToolsTests()
         {
-            // The customization folder holds the riser equipment file (one panel graphic) and the graphic's family.
+            // The customization folder holds the riser tables (the equipment table with a panel graphic and an end-of-line
+            // graphic, each in its group) and the panel graphic's family.
             custom = Directory.CreateTempSubdirectory("zallanix-riser-tools").FullName;
-            File.WriteAllLines(Path.Combine(custom, OneLineDiagram.EquipmentFileName),
-                new[] { "*META", "VERSION\t1", "TYPE\t1\tPanels\tPANEL", "ONE-LINE\t" + PanelGraphic + "\t" + PanelGraphic + "\t1" });
+            File.WriteAllLines(Path.Combine(custom, OneLineDiagram.EquipmentFileName), new[]
+            {
+                "*META\tVERSION", "META\t1", "TYPE\t1\tPanels\tPANEL", "ONE-LINE\t" + PanelGraphic + "\t" + PanelGraphic + "\t1",
+                "TYPE\t3\tResistors\tENDOFLINE", "ONE-LINE\tEOL Resistor\t" + EolGraphic + "\t3",
+            });
+            File.WriteAllLines(Path.Combine(custom, OneLineDiagram.FeedersFileName), new[] { "*META\tVERSION", "META\t1" });
             File.WriteAllText(Path.Combine(custom, PanelGraphic + ".rfa"), "");
             oldCustomization = DMUtil.RegGetStr("sCustomizationPath");
             DMUtil.RegPut("sCustomizationPath", custom);
@@ -138,6 +144,36 @@ namespace ZallaNix.Tests
             Assert.Equal(circuit.Id.Value, (long)Content(Riser("update_circuit", new JObject()))["updatedCircuitIds"].Single());
             Assert.Equal(view.Id, OneLineDiagram.DeviceFromModel(second, view.Id).OwnerViewId);
             Assert.Equal(3, Graphics(doc, view).Length);
+        }
+
+        [Fact]
+        public void RiserGraphicsToolsListACircuitTypesEndOfLineGraphicsAndItsTypesAndSetOne()
+        {
+            using (var t = new Transaction(doc, "EOL family"))
+            {
+                t.Start();
+                var eol = doc.AddElement(new Family { Name = EolGraphic, FamilyCategory = doc.Settings.Categories[BuiltInCategory.OST_DetailComponents] });
+                foreach (string type in new[] { "Horizontal", "Vertical" }) doc.AddElement(new FamilySymbol { Name = type, Family = eol });
+                t.Commit();
+            }
+            var slot = new JObject { ["circuitType"] = "NAC", ["slot"] = "classBEol" };
+            JObject With(JObject more) { var o = (JObject)slot.DeepClone(); o.Merge(more); return o; }
+
+            var listed = Content(Call("list_riser_graphics", slot));
+            Assert.Equal(new JObject { ["group"] = "Resistors", ["graphic"] = "EOL Resistor", ["file"] = EolGraphic }, listed["graphics"].Single());
+            CircuitTypeModel Nac() => CircuitTypeService.LoadAll(doc).Single(c => c.Name == "NAC");
+            Assert.Equal(Nac().sEolGraphicClassB, (string)listed["current"]["graphic"]);
+
+            var types = Content(Call("list_riser_graphic_types", With(new JObject { ["graphic"] = "EOL Resistor" })));
+            Assert.Equal(new[] { "Horizontal", "Vertical" }, types["types"].Values<string>());
+            Assert.Equal("GraphicNotFound", (string)Call("list_riser_graphic_types", With(new JObject { ["graphic"] = PanelGraphic }))["error"]["data"]["kind"]);
+
+            var badType = Call("set_riser_graphics", With(new JObject { ["graphic"] = "EOL Resistor", ["type"] = "Diagonal" }));
+            Assert.Equal(new[] { "Horizontal", "Vertical" }, badType["error"]["data"]["validTypes"].Values<string>());
+            Content(Call("set_riser_graphics", With(new JObject { ["graphic"] = "EOL Resistor", ["type"] = "vertical" })));
+            var current = Content(Call("list_riser_graphics", slot))["current"];
+            Assert.Equal(("Custom", EolGraphic, "Vertical"), ((string)current["mode"], (string)current["graphic"], (string)current["type"]));
+            Assert.Equal((EolGraphic, "Vertical"), (Nac().sEolGraphicClassB, Nac().sEolTypeClassB));
         }
     }
 }
