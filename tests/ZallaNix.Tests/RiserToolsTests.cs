@@ -23,7 +23,7 @@ namespace ZallaNix.Tests
     [Collection("MCP server")]
     public class RiserToolsTests : IDisposable
     {
-        const string PanelGraphic = "FACP Riser", DeviceGraphic = "SYVAREN SYMBOL Device", EolGraphic = "SYVAREN SYMBOL EOL";
+        const string PanelGraphic = "FACP Riser", DeviceGraphic = "SYVAREN SYMBOL Device", EolGraphic = "SYVAREN SYMBOL EOL", Segment = "SYVAREN WIRING Segment Simple";
         private readonly UIApplication uiapp;
         private readonly Document doc;
         private readonly string oldCustomization, custom;
@@ -72,16 +72,16 @@ namespace ZallaNix.Tests
             => reply["result"] != null ? JObject.Parse((string)reply["result"]["content"][0]["text"]) : throw new Exception(reply.ToString());
 
         /// <summary>
-        /// A fire panel feeding one smoke detector, with the project's default device graphic set in the project options
-        /// and the detector shown on the riser, as the riser code needs; and a drafting view.
+        /// A fire panel feeding one smoke detector, with the project's default device graphic and circuit segment set in the
+        /// project options and the detector shown on the riser, as the riser code needs; and a drafting view.
         /// </summary>
         private (FamilyInstance panel, FamilyInstance device, ElectricalSystem circuit, ViewDrafting view) Model()
         {
             using var t = new Transaction(doc, "Model");
             t.Start();
             var view = doc.AddElement(new ViewDrafting { Name = "Riser", Scale = 12 });
-            var graphic = doc.AddElement(new Family { Name = DeviceGraphic, FamilyCategory = doc.Settings.Categories[BuiltInCategory.OST_DetailComponents] });
-            doc.AddElement(new FamilySymbol { Name = "Default", Family = graphic });
+            foreach (var (family, type) in new[] { (DeviceGraphic, "Default"), (Segment, "New Solid") })
+                doc.AddElement(new FamilySymbol { Name = type, Family = doc.AddElement(new Family { Name = family, FamilyCategory = doc.Settings.Categories[BuiltInCategory.OST_DetailComponents] }) });
             var panel = RiserTests.ModelInstance(doc, BuiltInCategory.OST_ElectricalEquipment, "FACP", XYZ.Zero);
             var device = RiserTests.ModelInstance(doc, BuiltInCategory.OST_FireAlarmDevices, "Smoke", new XYZ(10, 0, 0));
             var circuit = ElectricalSystem.Create(doc, new List<ElementId> { device.Id }, ElectricalSystemType.FireAlarm);
@@ -92,13 +92,12 @@ namespace ZallaNix.Tests
             DMElementInfo docInfo = ElementInfo.GetDocumentInfo(doc);
             docInfo.SetString(Options.Generate_Riser_defaultBranchCircuitGraphic, DeviceGraphic);
             docInfo.SetString(Options.Generate_Riser_defaultBranchCircuitType, "Default");
+            docInfo.SetString(Options.OLD_feederSegment_family_default, Segment);
+            docInfo.SetString(Options.OLD_feederSegment_type_default, "New Solid");
             docInfo.SaveDuringTransaction();
             t.Commit();
             return (panel, device, circuit, view);
         }
-
-        private static FamilyInstance[] Graphics(Document doc, ViewDrafting view) => new FilteredElementCollector(doc).OfClass(typeof(FamilyInstance))
-            .Cast<FamilyInstance>().Where(fi => fi.OwnerViewId == view.Id).ToArray();
 
         [Fact]
         public void EditRiserInsertsAPanelsCircuitThenModifiesAndUpdatesIt()
@@ -106,6 +105,8 @@ namespace ZallaNix.Tests
             var (panel, device, circuit, view) = Model();
             JObject Riser(string op, JObject args) { args["op"] = op; args["circuitId"] = circuit.Id.Value; args["viewId"] = view.Id.Value; return Call("edit_riser", args); }
             XYZ Location(FamilyInstance fi) => ((LocationPoint)fi.Location).Point;
+            FamilyInstance[] Segments() => new FilteredElementCollector(doc).OfClass(typeof(FamilyInstance)).Cast<FamilyInstance>()
+                .Where(fi => fi.OwnerViewId == view.Id && fi.Symbol.Family.Name == Segment).ToArray();
             var insertArgs = new JObject
             {
                 ["wrapDirection"] = "down", ["insertionPoint"] = new JObject { ["x"] = 1, ["y"] = 0 }, ["wrapPoint"] = new JObject { ["x"] = 20, ["y"] = 0 },
@@ -119,6 +120,7 @@ namespace ZallaNix.Tests
             FamilyInstance deviceGraphic = OneLineDiagram.DeviceFromModel(device, view.Id);
             Assert.Equal((DeviceGraphic, view.Id), (deviceGraphic.Symbol.Family.Name, deviceGraphic.OwnerViewId));
             XYZ before = Location(deviceGraphic);
+            Assert.Single(Segments());
 
             // A new wrap direction and insertion point: the circuit is laid out again, its device shifted with the insertion point.
             Assert.Equal(-32602, (int)Riser("modify_circuit", new JObject())["error"]["code"]);
@@ -143,7 +145,7 @@ namespace ZallaNix.Tests
             Assert.Null(OneLineDiagram.DeviceFromModel(second, view.Id));
             Assert.Equal(circuit.Id.Value, (long)Content(Riser("update_circuit", new JObject()))["updatedCircuitIds"].Single());
             Assert.Equal(view.Id, OneLineDiagram.DeviceFromModel(second, view.Id).OwnerViewId);
-            Assert.Equal(3, Graphics(doc, view).Length);
+            Assert.Equal(2, Segments().Length);
         }
 
         [Fact]
