@@ -165,9 +165,11 @@ namespace ZallaNix.Tests
             Assert.Equal(new JObject { ["group"] = "Resistors", ["graphic"] = "EOL Resistor", ["file"] = EolGraphic }, listed["graphics"].Single());
             CircuitTypeModel Nac() => CircuitTypeService.LoadAll(doc).Single(c => c.Name == "NAC");
             Assert.Equal(Nac().sEolGraphicClassB, (string)listed["current"]["graphic"]);
+            Assert.Equal("CircuitTypeNotFound", (string)Call("list_riser_graphics", new JObject { ["circuitType"] = "Sprinkler", ["slot"] = "classBEol" })["error"]["data"]["kind"]);
 
             var types = Content(Call("list_riser_graphic_types", With(new JObject { ["graphic"] = "EOL Resistor" })));
             Assert.Equal(new[] { "Horizontal", "Vertical" }, types["types"].Values<string>());
+            // The panel graphic's row is in a PANEL group of the table, so it is no end-of-line graphic.
             Assert.Equal("GraphicNotFound", (string)Call("list_riser_graphic_types", With(new JObject { ["graphic"] = PanelGraphic }))["error"]["data"]["kind"]);
 
             var badType = Call("set_riser_graphics", With(new JObject { ["graphic"] = "EOL Resistor", ["type"] = "Diagonal" }));
