@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Net.Http;
 using System.Text;
 using Autodesk.Revit.ApplicationServices;
@@ -75,6 +76,34 @@ namespace ZallaNix.Tests
             Assert.Equal("Annunciator", stored.GetString(DMInstanceLoad.GetFireKey(1, "Name")));
             Assert.Equal(0.05, stored.GetDouble(DMInstanceLoad.GetFireKey(1, "Standby")), 6);
             Assert.Equal(2, stored.GetInt(DMInstanceLoad.GetFireKey(1, "Quantity")));
+        }
+
+        [Fact]
+        public void PanelLoadsAreEditedReorderedAndDeletedByLoadId()
+        {
+            JObject Edit(string op, JObject args) { args["op"] = op; args["panelId"] = 2000; return Call("edit_panel_loads", args); }
+            string[] Names(JObject reply) => ((JArray)Content(reply)["panelLoads"]).Select(r => (string)r["name"]).ToArray();
+            var panel = (FamilyInstance)doc.GetElement(new ElementId(2000L));
+            double Sum(Func<FireLoad, double> load) => DistributionEquipment.GetLoads(panel).Sum(l => load(l) * l.Quantity);
+            Edit("add", new JObject { ["name"] = "Annunciator", ["standbyLoad"] = 0.05, ["alarmLoad"] = 0.1, ["quantity"] = 2 });
+            Edit("add", new JObject { ["name"] = "Relay", ["standbyLoad"] = 0.01, ["alarmLoad"] = 0.02, ["quantity"] = 1 });
+            Assert.Equal(0.22, Sum(l => l.AlarmLoad), 6);
+
+            var edited = (JObject)Content(Edit("edit", new JObject { ["loadId"] = "panel:1", ["alarmLoad"] = "200 mA", ["quantity"] = 3 }));
+            Assert.Equal(0.2, (double)edited["panelLoads"][0]["alarmLoad"], 6);
+            Assert.Equal(0.2, ElementInfo.GetPanelInfo(panel).GetDouble(DMInstanceLoad.GetFireKey(1, "Alarm")), 6);
+            Assert.Equal(0.62, Sum(l => l.AlarmLoad), 6);
+            Assert.Equal(0.16, Sum(l => l.StandbyLoad), 6);
+
+            Assert.Equal(new[] { "Relay", "Annunciator" }, Names(Edit("reorder", new JObject { ["order"] = new JArray("panel:2") })));
+            Assert.Equal(new[] { "Annunciator" }, Names(Edit("delete", new JObject { ["loadId"] = "panel:2" })));
+            Assert.Equal(0.6, Sum(l => l.AlarmLoad), 6);
+
+            var missing = Edit("edit", new JObject { ["loadId"] = "panel:7", ["quantity"] = 1 });
+            var familyRowInOrder = Edit("reorder", new JObject { ["order"] = new JArray("family:1") });
+            Assert.Equal(new[] { -32602, -32602 }, new[] { (int)missing["error"]["code"], (int)familyRowInOrder["error"]["code"] });
+            Assert.Equal("LoadNotFound", (string)missing["error"]["data"]["kind"]);
+            Assert.Equal("LoadSetMismatch", (string)familyRowInOrder["error"]["data"]["kind"]);
         }
 
         [Fact]
