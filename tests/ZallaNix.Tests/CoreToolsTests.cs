@@ -1,7 +1,5 @@
 using System;
 using System.Linq;
-using System.Net.Http;
-using System.Text;
 using Autodesk.Revit.ApplicationServices;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Electrical;
@@ -15,45 +13,20 @@ namespace ZallaNix.Tests
 {
     /// <summary>set_parameter, describe_circuit and the family-parameter tools through McpServerHost over HTTP.</summary>
     [Collection("MCP server")]
-    public class CoreToolsTests : IDisposable
+    public class CoreToolsTests : McpSession
     {
-        private readonly UIApplication uiapp;
-        private readonly Document doc;
-        private readonly HttpClient http = new HttpClient();
-        private int nextId;
-
         public CoreToolsTests()
         {
             var app = new Application();
             doc = new Document(app, "Fire Alarm Model");
-            uiapp = new UIApplication(app) { ActiveUIDocument = new UIDocument(doc) };
-            uiapp.StartRevitThread();
-            UserOptions.McpReadOnly = false;
-            McpServerHost.Start();
+            Start(new UIApplication(app) { ActiveUIDocument = new UIDocument(doc) });
         }
 
-        public void Dispose()
+        public override void Dispose()
         {
-            McpServerHost.Stop();
-            uiapp.StopRevitThread();
+            base.Dispose();
             DMLicense.RemoveDocument(doc);
-            http.Dispose();
         }
-
-        private JObject Call(string tool, JObject args)
-        {
-            var request = new JObject
-            {
-                ["jsonrpc"] = "2.0", ["id"] = ++nextId, ["method"] = "tools/call",
-                ["params"] = new JObject { ["name"] = "weldevia_" + tool, ["arguments"] = args },
-            };
-            var content = new StringContent(request.ToString(), Encoding.UTF8, "application/json");
-            var response = http.PostAsync($"http://127.0.0.1:{McpServerHost.Port}/mcp/", content).Result;
-            return JObject.Parse(response.Content.ReadAsStringAsync().Result);
-        }
-
-        private static JObject Content(JObject reply)
-            => reply["result"] != null ? JObject.Parse((string)reply["result"]["content"][0]["text"]) : throw new Exception(reply.ToString());
 
         /// <summary>A fire-alarm panel feeding one circuit with a horn strobe on it.</summary>
         private ElectricalSystem PanelCircuit()

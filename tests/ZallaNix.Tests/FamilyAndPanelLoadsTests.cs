@@ -1,8 +1,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Net.Http;
-using System.Text;
 using Autodesk.Revit.ApplicationServices;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
@@ -16,13 +14,8 @@ namespace ZallaNix.Tests
 {
     /// <summary>The panel-load and family-type tools over HTTP, on the example model and a stand-in panel family.</summary>
     [Collection("MCP server")]
-    public class FamilyAndPanelLoadsTests : IDisposable
+    public class FamilyAndPanelLoadsTests : McpSession
     {
-        private readonly UIApplication uiapp;
-        private readonly Document doc;
-        private readonly HttpClient http = new HttpClient();
-        private int nextId;
-
         public FamilyAndPanelLoadsTests()
         {
             string model = null;
@@ -31,31 +24,8 @@ namespace ZallaNix.Tests
                     model = Path.Combine(dir.FullName, "example", "RevitHost", "FireAlarm.json");
             var app = new Application();
             doc = app.OpenDocumentFile(model);
-            uiapp = new UIApplication(app) { ActiveUIDocument = new UIDocument(doc) };
-            uiapp.StartRevitThread();
-            UserOptions.McpReadOnly = false;
-            McpServerHost.Start();
+            Start(new UIApplication(app) { ActiveUIDocument = new UIDocument(doc) });
         }
-
-        public void Dispose()
-        {
-            McpServerHost.Stop();
-            uiapp.StopRevitThread();
-            http.Dispose();
-        }
-
-        private JObject Rpc(string method, JObject prms)
-        {
-            var request = new JObject { ["jsonrpc"] = "2.0", ["id"] = ++nextId, ["method"] = method, ["params"] = prms };
-            var content = new StringContent(request.ToString(), Encoding.UTF8, "application/json");
-            var response = http.PostAsync($"http://127.0.0.1:{McpServerHost.Port}/mcp/", content).Result;
-            return JObject.Parse(response.Content.ReadAsStringAsync().Result);
-        }
-
-        private JObject Call(string tool, JObject args)
-            => Rpc("tools/call", new JObject { ["name"] = "weldevia_" + tool, ["arguments"] = args ?? new JObject() });
-
-        private static JToken Content(JObject reply) => JToken.Parse((string)reply["result"]["content"][0]["text"]);
 
         [Fact]
         public void AddedPanelLoadIsStoredOnThePanelAndDescribedBack()

@@ -1,6 +1,4 @@
 using System;
-using System.Net.Http;
-using System.Text;
 using Autodesk.Revit.ApplicationServices;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
@@ -13,43 +11,14 @@ namespace ZallaNix.Tests
 {
     /// <summary>The MCP server over HTTP on loopback, with a stand-in Revit session on its own thread.</summary>
     [Collection("MCP server")]
-    public class McpServerTests : IDisposable
+    public class McpServerTests : McpSession
     {
-        private readonly UIApplication uiapp;
-        private readonly Document doc;
-        private readonly HttpClient http = new HttpClient();
-        private int nextId;
-
         public McpServerTests()
         {
             var app = new Application();
             doc = new Document(app, "Fire Alarm Model");
-            uiapp = new UIApplication(app) { ActiveUIDocument = new UIDocument(doc) };
-            uiapp.StartRevitThread();
-            UserOptions.McpReadOnly = false;
-            McpServerHost.Start();
+            Start(new UIApplication(app) { ActiveUIDocument = new UIDocument(doc) });
         }
-
-        public void Dispose()
-        {
-            McpServerHost.Stop();
-            uiapp.StopRevitThread();
-            UserOptions.McpReadOnly = false;
-            http.Dispose();
-        }
-
-        private JObject Rpc(string method, JObject prms)
-        {
-            var request = new JObject { ["jsonrpc"] = "2.0", ["id"] = ++nextId, ["method"] = method, ["params"] = prms };
-            var content = new StringContent(request.ToString(), Encoding.UTF8, "application/json");
-            var response = http.PostAsync($"http://127.0.0.1:{McpServerHost.Port}/mcp/", content).Result;
-            return JObject.Parse(response.Content.ReadAsStringAsync().Result);
-        }
-
-        private JObject Call(string tool, JObject args)
-            => Rpc("tools/call", new JObject { ["name"] = "weldevia_" + tool, ["arguments"] = args ?? new JObject() });
-
-        private static JToken Content(JObject reply) => JToken.Parse((string)reply["result"]["content"][0]["text"]);
 
         [Fact]
         public void ServerAnswersInitializeListsToolsAndRunsOneOnRevitsThread()

@@ -1,8 +1,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Net.Http;
-using System.Text;
 using Autodesk.Revit.ApplicationServices;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Electrical;
@@ -19,13 +17,9 @@ namespace ZallaNix.Tests
     /// device, fire-panel, riser, electrical-settings and cable/circuit-type tools, and the errors they raise.
     /// </summary>
     [Collection("MCP server")]
-    public class McpToolsTests : IDisposable
+    public class McpToolsTests : McpSession
     {
-        private readonly UIApplication uiapp;
-        private readonly Document doc;
         private readonly string oldCustomization;
-        private readonly HttpClient http = new HttpClient();
-        private int nextId;
 
         public McpToolsTests()
         {
@@ -39,34 +33,16 @@ namespace ZallaNix.Tests
 
             var app = new Application();
             doc = new Document(app, "Fire Alarm Model");
-            uiapp = new UIApplication(app) { ActiveUIDocument = new UIDocument(doc) };
-            uiapp.ActiveUIDocument.Application = uiapp;
-            uiapp.StartRevitThread();
-            UserOptions.McpReadOnly = false;
-            McpServerHost.Start();
+            var session = new UIApplication(app) { ActiveUIDocument = new UIDocument(doc) };
+            session.ActiveUIDocument.Application = session;
+            Start(session);
         }
 
-        public void Dispose()
+        public override void Dispose()
         {
-            McpServerHost.Stop();
-            uiapp.StopRevitThread();
+            base.Dispose();
             DMUtil.RegPut("sCustomizationPath", oldCustomization);
-            http.Dispose();
         }
-
-        private JObject Rpc(string method, JObject prms)
-        {
-            var request = new JObject { ["jsonrpc"] = "2.0", ["id"] = ++nextId, ["method"] = method, ["params"] = prms };
-            var content = new StringContent(request.ToString(), Encoding.UTF8, "application/json");
-            var response = http.PostAsync($"http://127.0.0.1:{McpServerHost.Port}/mcp/", content).Result;
-            return JObject.Parse(response.Content.ReadAsStringAsync().Result);
-        }
-
-        private JObject Call(string tool, JObject args)
-            => Rpc("tools/call", new JObject { ["name"] = "weldevia_" + tool, ["arguments"] = args ?? new JObject() });
-
-        private static JObject Content(JObject reply)
-            => reply["result"] != null ? JObject.Parse((string)reply["result"]["content"][0]["text"]) : throw new Exception(reply.ToString());
 
         private static JToken Field(JObject target, string key) => target["fields"].Single(f => (string)f["key"] == key);
 

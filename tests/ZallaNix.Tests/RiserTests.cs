@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Net.Http;
-using System.Text;
 using Autodesk.Revit.ApplicationServices;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Electrical;
@@ -157,37 +155,14 @@ namespace ZallaNix.Tests
 
     /// <summary>The riser's panel-walk tools over the MCP server.</summary>
     [Collection("MCP server")]
-    public class RiserMcpTests : IDisposable
+    public class RiserMcpTests : McpSession
     {
-        private readonly UIApplication uiapp;
-        private readonly Document doc;
-        private readonly HttpClient http = new HttpClient();
-
         public RiserMcpTests()
         {
             var app = new Application();
             doc = new Document(app, "Riser Model");
-            uiapp = new UIApplication(app) { ActiveUIDocument = new UIDocument(doc) };
-            uiapp.StartRevitThread();
-            UserOptions.McpReadOnly = false;
-            McpServerHost.Start();
+            Start(new UIApplication(app) { ActiveUIDocument = new UIDocument(doc) });
         }
-
-        public void Dispose()
-        {
-            McpServerHost.Stop();
-            uiapp.StopRevitThread();
-            http.Dispose();
-        }
-
-        private JObject Call(string tool, JObject args)
-        {
-            var request = new JObject { ["jsonrpc"] = "2.0", ["id"] = 1, ["method"] = "tools/call", ["params"] = new JObject { ["name"] = "weldevia_" + tool, ["arguments"] = args } };
-            var response = http.PostAsync($"http://127.0.0.1:{McpServerHost.Port}/mcp/", new StringContent(request.ToString(), Encoding.UTF8, "application/json")).Result;
-            return JObject.Parse(response.Content.ReadAsStringAsync().Result);
-        }
-
-        private static JToken Content(JObject reply) => JToken.Parse((string)reply["result"]["content"][0]["text"]);
 
         [Fact]
         public void PanelWalkNamesEachPanelAndTheFeederThatJoinsThem()

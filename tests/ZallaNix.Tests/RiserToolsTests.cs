@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Net.Http;
-using System.Text;
 using Autodesk.Revit.ApplicationServices;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Electrical;
@@ -21,13 +19,10 @@ namespace ZallaNix.Tests
     /// against the document and the customization tables.
     /// </summary>
     [Collection("MCP server")]
-    public class RiserToolsTests : IDisposable
+    public class RiserToolsTests : McpSession
     {
         const string PanelGraphic = "FACP Riser", DeviceGraphic = "SYVAREN SYMBOL Device", EolGraphic = "SYVAREN SYMBOL EOL", Segment = "SYVAREN WIRING Segment Simple";
-        private readonly UIApplication uiapp;
-        private readonly Document doc;
         private readonly string oldCustomization, custom;
-        private readonly HttpClient http = new HttpClient();
 
         public RiserToolsTests()
         {
@@ -46,30 +41,16 @@ namespace ZallaNix.Tests
 
             var app = new Application();
             doc = new Document(app, "Riser Tools Model");
-            uiapp = new UIApplication(app) { ActiveUIDocument = new UIDocument(doc) };
-            uiapp.ActiveUIDocument.Application = uiapp;
-            uiapp.StartRevitThread();
-            UserOptions.McpReadOnly = false;
-            McpServerHost.Start();
+            var session = new UIApplication(app) { ActiveUIDocument = new UIDocument(doc) };
+            session.ActiveUIDocument.Application = session;
+            Start(session);
         }
 
-        public void Dispose()
+        public override void Dispose()
         {
-            McpServerHost.Stop();
-            uiapp.StopRevitThread();
+            base.Dispose();
             DMUtil.RegPut("sCustomizationPath", oldCustomization);
-            http.Dispose();
         }
-
-        private JObject Call(string tool, JObject args)
-        {
-            var request = new JObject { ["jsonrpc"] = "2.0", ["id"] = 1, ["method"] = "tools/call", ["params"] = new JObject { ["name"] = "weldevia_" + tool, ["arguments"] = args } };
-            var response = http.PostAsync($"http://127.0.0.1:{McpServerHost.Port}/mcp/", new StringContent(request.ToString(), Encoding.UTF8, "application/json")).Result;
-            return JObject.Parse(response.Content.ReadAsStringAsync().Result);
-        }
-
-        private static JObject Content(JObject reply)
-            => reply["result"] != null ? JObject.Parse((string)reply["result"]["content"][0]["text"]) : throw new Exception(reply.ToString());
 
         /// <summary>
         /// A fire panel feeding one smoke detector, with the project's default device graphic and circuit segment set in the

@@ -1,6 +1,4 @@
 using System;
-using System.Net.Http;
-using System.Text;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 using Newtonsoft.Json.Linq;
@@ -12,42 +10,12 @@ namespace ZallaNix.Tests
 {
     /// <summary>The schedule tools over HTTP, on the example model that CalculationTests prepares.</summary>
     [Collection("MCP server")]
-    public class ScheduleToolsTests : IDisposable
+    public class ScheduleToolsTests : McpSession
     {
-        private readonly UIApplication uiapp;
-        private readonly Document doc;
-        private readonly HttpClient http = new HttpClient();
-        private int nextId;
-
         public ScheduleToolsTests()
         {
-            uiapp = CalculationTests.ExampleModel();
-            doc = uiapp.ActiveUIDocument.Document;
-            uiapp.StartRevitThread();
-            UserOptions.McpReadOnly = false;
-            McpServerHost.Start();
+            Start(CalculationTests.ExampleModel());
         }
-
-        public void Dispose()
-        {
-            McpServerHost.Stop();
-            uiapp.StopRevitThread();
-            http.Dispose();
-        }
-
-        private JObject Call(string tool, JObject args)
-        {
-            var request = new JObject
-            {
-                ["jsonrpc"] = "2.0", ["id"] = ++nextId, ["method"] = "tools/call",
-                ["params"] = new JObject { ["name"] = "weldevia_" + tool, ["arguments"] = args ?? new JObject() },
-            };
-            var content = new StringContent(request.ToString(), Encoding.UTF8, "application/json");
-            var response = http.PostAsync($"http://127.0.0.1:{McpServerHost.Port}/mcp/", content).Result;
-            return JObject.Parse(response.Content.ReadAsStringAsync().Result);
-        }
-
-        private static JToken Content(JObject reply) => JToken.Parse((string)reply["result"]["content"][0]["text"]);
 
         // E2: the recalculate tool the edit tools send the agent to runs CalculateRunner for the
         // whole project, or for one panel, and the schedules are redrawn with what changed.
