@@ -17,6 +17,5 @@ namespace Autodesk.Revit.DB
         private readonly System.Collections.Generic.Dictionary<GraphicsStyleType, ElementId> linePatternIds = new System.Collections.Generic.Dictionary<GraphicsStyleType, ElementId>();
         public ElementId GetLinePatternId(GraphicsStyleType graphicsStyleType) =>
             linePatternIds.TryGetValue(graphicsStyleType, out var id) ? id : ElementId.InvalidElementId;
-        public void SetLinePatternId(ElementId linePatternId, GraphicsStyleType graphicsStyleType) => linePatternIds[graphicsStyleType] = linePatternId;
     }
 }

@@ -49,7 +49,6 @@ namespace Autodesk.Revit.DB
     {
         private readonly List<Connector> items = new List<Connector>();
         public int Size => items.Count;
-        public bool IsEmpty => items.Count == 0;
         public bool Insert(Connector c) { if (items.Contains(c)) return false; items.Add(c); return true; }
         public IEnumerator GetEnumerator() => items.GetEnumerator();
     }

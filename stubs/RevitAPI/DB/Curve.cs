@@ -9,10 +9,7 @@ namespace Autodesk.Revit.DB
 
     public abstract partial class Curve : GeometryObject
     {
-        public abstract XYZ GetEndPoint(int index);
         public abstract double Length { get; }
-        public abstract Curve CreateTransformed(Transform transform);
-        public bool IsBound => true;
     }
 
     public partial class Line : Curve
@@ -25,13 +22,10 @@ namespace Autodesk.Revit.DB
             if (endpoint1.DistanceTo(endpoint2) < 1e-9) throw new Exceptions.ArgumentException("The input points are too close.");
             return new Line(endpoint1, endpoint2);
         }
-        public static Line CreateUnbound(XYZ origin, XYZ direction) => new Line(origin, origin + direction.Normalize());
 
-        public override XYZ GetEndPoint(int index) => index == 0 ? p0 : p1;
         public override double Length => p0.DistanceTo(p1);
         public XYZ Origin => p0;
         public XYZ Direction => (p1 - p0).Normalize();
-        public override Curve CreateTransformed(Transform transform) => new Line(transform.OfPoint(p0), transform.OfPoint(p1));
     }
 
     public partial class Transform
@@ -42,7 +36,6 @@ namespace Autodesk.Revit.DB
         public XYZ BasisZ { get; set; } = XYZ.BasisZ;
 
         public static Transform Identity => new Transform();
-        public static Transform CreateTranslation(XYZ v) => new Transform { Origin = v };
         /// <summary>Rotation about an axis through the point (the axis taken as Z, as on a drafting view).</summary>
         public static Transform CreateRotationAtPoint(XYZ axis, double angle, XYZ origin)
         {
@@ -51,11 +44,9 @@ namespace Autodesk.Revit.DB
             t.Origin = origin - t.OfVector(origin);
             return t;
         }
-        public static Transform CreateRotation(XYZ axis, double angle) => CreateRotationAtPoint(axis, angle, XYZ.Zero);
 
         public XYZ OfVector(XYZ v) => BasisX * v.X + BasisY * v.Y + BasisZ * v.Z;
         public XYZ OfPoint(XYZ p) => Origin + OfVector(p);
-        public bool IsIdentity => Origin.IsZeroLength() && BasisX.IsAlmostEqualTo(XYZ.BasisX) && BasisY.IsAlmostEqualTo(XYZ.BasisY) && BasisZ.IsAlmostEqualTo(XYZ.BasisZ);
         public Transform Inverse
         {
             get

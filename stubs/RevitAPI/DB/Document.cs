@@ -147,13 +147,6 @@ namespace Autodesk.Revit.DB
         /// <summary>The document's display units (stand-in: imperial until a model sets others).</summary>
         private Units units = new Units(UnitSystem.Imperial);
         public Units GetUnits() => units;
-        public void SetUnits(Units newUnits) { CheckModifiable(); units = newUnits; }
-        public FailureMessageKey PostFailure(FailureMessage failure)
-        {
-            CheckModifiable();
-            PostedFailures.Add(failure);
-            return new FailureMessageKey();
-        }
         /// <summary>stand-in: how many times the document was synchronized with central</summary>
         public int SynchronizationCount { get; private set; }
 

@@ -8,7 +8,6 @@ namespace Autodesk.Revit.DB
     {
         private readonly List<Element> items = new List<Element>();
         public int Size => items.Count;
-        public bool IsEmpty => items.Count == 0;
         public bool Insert(Element e) { if (items.Contains(e)) return false; items.Add(e); return true; }
         public void Clear() => items.Clear();
         public IEnumerator GetEnumerator() => items.GetEnumerator();

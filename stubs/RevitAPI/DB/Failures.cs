@@ -48,6 +48,5 @@ namespace Autodesk.Revit.DB
         {
             if (warning.GetSeverity() == FailureSeverity.Warning) messages.Remove(warning);
         }
-        public void DeleteAllWarnings() => messages.RemoveAll(m => m.GetSeverity() == FailureSeverity.Warning);
     }
 }

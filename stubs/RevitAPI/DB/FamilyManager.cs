@@ -155,9 +155,6 @@ namespace Autodesk.Revit.DB
         }
 
         private readonly Dictionary<Parameter, FamilyParameter> associations = new Dictionary<Parameter, FamilyParameter>();
-        /// <summary>Ties an element's parameter to a family parameter (stand-in: how a family document is built).</summary>
-        public void AssociateElementParameterToFamilyParameter(Parameter elementParameter, FamilyParameter familyParameter) =>
-            associations[elementParameter] = familyParameter;
         /// <summary>the family parameter an element's parameter is tied to, or null</summary>
         public FamilyParameter GetAssociatedFamilyParameter(Parameter elementParameter) =>
             elementParameter != null && associations.TryGetValue(elementParameter, out var p) ? p : null;

@@ -18,7 +18,6 @@ namespace Autodesk.Revit.DB
 
         public FilteredElementCollector OfClass(Type type) { items = items.Where(type.IsInstanceOfType); return this; }
         public FilteredElementCollector OfCategory(BuiltInCategory bic) { items = items.Where(e => e.Category?.BuiltInCategory == bic); return this; }
-        public FilteredElementCollector OfCategoryId(ElementId id) { items = items.Where(e => e.Category != null && e.Category.Id == id); return this; }
         public FilteredElementCollector WhereElementIsElementType() { items = items.Where(e => e is ElementType); return this; }
         public FilteredElementCollector WhereElementIsNotElementType() { items = items.Where(e => e is not ElementType); return this; }
         public FilteredElementCollector OwnedByView(ElementId viewId) { items = items.Where(e => e.OwnerViewId == viewId); return this; }
@@ -27,8 +26,6 @@ namespace Autodesk.Revit.DB
 
         public IList<Element> ToElements() => items.ToList();
         public ICollection<ElementId> ToElementIds() => items.Select(e => e.Id).ToList();
-        public Element FirstElement() => items.FirstOrDefault();
-        public int GetElementCount() => items.Count();
 
         public IEnumerator<Element> GetEnumerator() => items.ToList().GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();

@@ -11,7 +11,6 @@ namespace Autodesk.Revit.DB
 
     public static partial class SymbolTypeId
     {
-        public static ForgeTypeId FootSingleQuote { get; } = new ForgeTypeId("autodesk.unit.symbol:footSingleQuote-1.0.1");
         public static ForgeTypeId Ft { get; } = new ForgeTypeId("autodesk.unit.symbol:ft-1.0.1");
         public static ForgeTypeId InchDoubleQuote { get; } = new ForgeTypeId("autodesk.unit.symbol:inchDoubleQuote-1.0.1");
         public static ForgeTypeId Mm { get; } = new ForgeTypeId("autodesk.unit.symbol:mm-1.0.1");
@@ -94,7 +93,6 @@ namespace Autodesk.Revit.DB
 
         public FormatOptions GetFormatOptions(ForgeTypeId specTypeId) => options.TryGetValue(specTypeId, out var fo) ? fo
             : throw new Exceptions.ArgumentException("The spec is not a measurable spec.");
-        public void SetFormatOptions(ForgeTypeId specTypeId, FormatOptions formatOptions) => options[specTypeId] = formatOptions;
     }
 
     public static partial class UnitUtils

@@ -12,7 +12,6 @@ namespace Autodesk.Revit.DB
         internal readonly System.Collections.Generic.List<ElementId> DrawOrder = new System.Collections.Generic.List<ElementId>();
         public void HideElements(System.Collections.Generic.ICollection<ElementId> elementIdSet) => ChangeHidden(elementIdSet, true);
         public void UnhideElements(System.Collections.Generic.ICollection<ElementId> elementIdSet) => ChangeHidden(elementIdSet, false);
-        public bool IsElementHidden(ElementId id) => hidden.Contains(id);
         private void ChangeHidden(System.Collections.Generic.ICollection<ElementId> ids, bool hide)
         {
             Document?.CheckModifiable();

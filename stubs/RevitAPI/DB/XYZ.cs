@@ -22,20 +22,12 @@ namespace Autodesk.Revit.DB
         public XYZ Normalize() { var l = GetLength(); return l == 0 ? this : this / l; }
         public double DistanceTo(XYZ p) => (this - p).GetLength();
         public double DotProduct(XYZ p) => X * p.X + Y * p.Y + Z * p.Z;
-        public XYZ CrossProduct(XYZ p) => new XYZ(Y * p.Z - Z * p.Y, Z * p.X - X * p.Z, X * p.Y - Y * p.X);
         public XYZ Add(XYZ p) => this + p;
         public XYZ Subtract(XYZ p) => this - p;
         public XYZ Multiply(double d) => this * d;
-        public XYZ Divide(double d) => this / d;
-        public XYZ Negate() => -this;
         public bool IsAlmostEqualTo(XYZ p) => IsAlmostEqualTo(p, 1e-9);
         public bool IsAlmostEqualTo(XYZ p, double tolerance) => DistanceTo(p) <= tolerance;
         public bool IsZeroLength() => GetLength() == 0;
-        public double AngleTo(XYZ p)
-        {
-            var d = GetLength() * p.GetLength();
-            return d == 0 ? 0 : Math.Acos(Math.Max(-1, Math.Min(1, DotProduct(p) / d)));
-        }
 
         public static XYZ operator +(XYZ a, XYZ b) => new XYZ(a.X + b.X, a.Y + b.Y, a.Z + b.Z);
         public static XYZ operator -(XYZ a, XYZ b) => new XYZ(a.X - b.X, a.Y - b.Y, a.Z - b.Z);

@@ -23,8 +23,6 @@ namespace Autodesk.Revit.UI
         public static ExternalEvent Create(IExternalEventHandler handler)
             => new ExternalEvent(handler ?? throw new Exceptions.ArgumentException("handler is null."));
 
-        public bool IsPending => Volatile.Read(ref pending) == 1;
-
         /// <summary>
         /// Asks Revit's thread to run the handler once with its UIApplication. Denied when no Revit
         /// thread runs (stand-in: the host starts it with <see cref="UIApplication.StartRevitThread"/>).

@@ -113,7 +113,6 @@ namespace Autodesk.Revit.UI
         public string Name { get; internal set; }
         public string ItemText { get; set; }
         public bool Visible { get; set; } = true;
-        public bool Enabled { get; set; } = true;
         public string ToolTip { get; set; }
         public System.Windows.Media.ImageSource LargeImage { get; set; }
         public System.Windows.Media.ImageSource Image { get; set; }

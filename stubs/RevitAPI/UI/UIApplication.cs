@@ -51,17 +51,6 @@ namespace Autodesk.Revit.UI
 
         public event System.EventHandler<Events.DialogBoxShowingEventArgs> DialogBoxShowing;
 
-        /// <summary>
-        /// Stand-in: Revit shows one of its own dialogs. A DialogBoxShowing handler may answer it;
-        /// otherwise the user's answer is the one given (no window opens here).
-        /// </summary>
-        public int ShowRevitDialog(string dialogId, string message, int userAnswer)
-        {
-            var args = new Events.TaskDialogShowingEventArgs(dialogId, message);
-            DialogBoxShowing?.Invoke(this, args);
-            return args.Override ?? userAnswer;
-        }
-
         /// <summary>the handle of Revit's main window (stand-in: no window, so zero unless set)</summary>
         public System.IntPtr MainWindowHandle { get; set; } = System.IntPtr.Zero;
 

@@ -34,11 +34,6 @@ namespace Autodesk.Revit.DB.Electrical
 
         public void RemoveDistributionSysType(DistributionSysType dst) => Document.Delete(dst.Id);
 
-        public VoltageType AddVoltageType(string name, double actualValue, double minValue, double maxValue)
-        {
-            Document.CheckModifiable();
-            return Document.AddElement(new VoltageType { Name = name, ActualValue = actualValue, MinValue = minValue, MaxValue = maxValue });
-        }
     }
 
     public partial class VoltageType : ElementType

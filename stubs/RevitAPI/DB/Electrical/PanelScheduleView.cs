@@ -12,13 +12,6 @@ namespace Autodesk.Revit.DB.Electrical
     {
         private ElementId panelId = ElementId.InvalidElementId;
 
-        /// <summary>Makes the schedule of a panel (needs an open transaction).</summary>
-        public static PanelScheduleView CreateInstanceView(Document document, ElementId panelId)
-        {
-            document.CheckModifiable();
-            return document.AddElement(new PanelScheduleView { panelId = panelId });
-        }
-
         public ElementId GetPanel() => panelId;
         /// <summary>the element the schedule is of: its panel</summary>
         public ElementId TargetId => panelId;

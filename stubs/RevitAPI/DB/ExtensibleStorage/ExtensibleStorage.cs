@@ -31,7 +31,6 @@ namespace Autodesk.Revit.DB.ExtensibleStorage
         internal FieldBuilder(Field field) { Field = field; }
         internal Field Field { get; }
         public string Documentation { get; private set; }
-        public FieldBuilder SetDocumentation(string documentation) { Documentation = documentation; return this; }
         public FieldBuilder SetSpec(ForgeTypeId spec) => this;
     }
 
@@ -53,8 +52,6 @@ namespace Autodesk.Revit.DB.ExtensibleStorage
 
         public Field GetField(string name) => fields.FirstOrDefault(f => f.FieldName == name);
         public IList<Field> ListFields() => fields.ToList();
-        public bool ReadAccessGranted() => true;
-        public bool WriteAccessGranted() => true;
     }
 
     public partial class SchemaBuilder
@@ -70,10 +67,8 @@ namespace Autodesk.Revit.DB.ExtensibleStorage
         public SchemaBuilder SetReadAccessLevel(AccessLevel level) => this;
         public SchemaBuilder SetWriteAccessLevel(AccessLevel level) => this;
         public SchemaBuilder SetVendorId(string id) { vendorId = id; return this; }
-        public SchemaBuilder SetDocumentation(string documentation) => this;
 
         public FieldBuilder AddSimpleField(string fieldName, Type type) => Add(fieldName, ContainerType.Simple, type, null);
-        public FieldBuilder AddArrayField(string fieldName, Type type) => Add(fieldName, ContainerType.Array, type, null);
         public FieldBuilder AddMapField(string fieldName, Type keyType, Type valueType) => Add(fieldName, ContainerType.Map, valueType, keyType);
 
         private FieldBuilder Add(string fieldName, ContainerType container, Type valueType, Type keyType)
@@ -102,7 +97,6 @@ namespace Autodesk.Revit.DB.ExtensibleStorage
         public Entity(Guid schemaGuid) { Schema = Schema.Lookup(schemaGuid); }
 
         public Schema Schema { get; }
-        public Guid SchemaGUID => Schema?.GUID ?? Guid.Empty;
         public bool IsValid() => Schema != null;
         public bool IsValidObject => true;
 
