@@ -386,7 +386,7 @@ namespace ZallaNix
                             // Braces are doubled so that a stored "{" or "}" is written literally
                             // and does not throw a FormatException. For example, "a{b}" is written
                             // as "a{b}".
-                            fExport.WriteLine(info.GetString(entry.Key).Replace("{", "{{").Replace("}", "}}"), fExport);
+                            fExport.WriteLine(info.GetString(entry.Key, "").Replace("{", "{{").Replace("}", "}}"), fExport);
                         }
                         else if (entry.IsInt)
                         {

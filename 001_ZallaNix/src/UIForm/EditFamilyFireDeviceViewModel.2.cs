@@ -20,7 +20,7 @@ namespace ZallaNix.UIForm {
             // Raising SegmentGraphicItemSource first lets the graphic combo rebuild and settle
             // SegmentGraphicSelectedItem, which the branches below read to decide which segment
             // types to offer.
-            RaisePropertyChanged("SegmentGraphicItemSource");
+            _ = RaisePropertyChanged("SegmentGraphicItemSource");
 
             // While this flag is set, assigning the selected items only updates the display and
             // writes nothing back to the family types; every return path below must clear it again
@@ -96,7 +96,7 @@ namespace ZallaNix.UIForm {
             } set {
                 segmentTypeSelectedItem = value;
                 SaveField(SegmentTypeSave, value);
-                RaisePropertyChanged("SegmentTypeSelectedItem");
+                _ = RaisePropertyChanged("SegmentTypeSelectedItem");
             }
         }
 
@@ -106,7 +106,7 @@ namespace ZallaNix.UIForm {
                 return segmentTypeIsEnabled;
             } set {
                 segmentTypeIsEnabled = value;
-                RaisePropertyChanged("SegmentTypeIsEnabled");
+                _ = RaisePropertyChanged("SegmentTypeIsEnabled");
             }
         }
 
@@ -187,7 +187,7 @@ namespace ZallaNix.UIForm {
             bool isVaries = !SelectedFamilyTypes.All(x => GetRiserGroupFromInstance(x) == type);
             if (isVaries) {
                 riserGroupSelectedItem = EditMultiUtil.Varies;
-                RaisePropertyChanged("RiserGroupSelectedItem");
+                _ = RaisePropertyChanged("RiserGroupSelectedItem");
 
                 RiserGraphicIsVisible = true;
                 RiserGraphicIsEnabled = false;
@@ -224,7 +224,7 @@ namespace ZallaNix.UIForm {
                 }
 
                 riserGroupSelectedItem = type; 
-                RaisePropertyChanged("RiserGroupSelectedItem");
+                _ = RaisePropertyChanged("RiserGroupSelectedItem");
 
                 IgnoreSave_UpdatingField = false;
                 return itemSource;
@@ -246,7 +246,7 @@ namespace ZallaNix.UIForm {
             if (string.IsNullOrEmpty(value)) return;
 
             riserGroupSelectedItem = value;
-            RaisePropertyChanged("RiserGroupSelectedItem");
+            _ = RaisePropertyChanged("RiserGroupSelectedItem");
 
             // For Varies or the project default, both dependent combos are narrowed to that one
             // entry and locked.
@@ -280,7 +280,7 @@ namespace ZallaNix.UIForm {
             RiserGraphicIsVisible = isVisible;
             _riserGraphicItemSource = itemSource;
             RiserGraphicSelectedItem = selectedItem;
-            RaisePropertyChanged("RiserGraphicItemSource");
+            _ = RaisePropertyChanged("RiserGraphicItemSource");
         }
 
         private void SetRiserTypeState(List<string> itemSource, string selectedItem, bool isEnabled, bool isVisible) {
@@ -326,7 +326,7 @@ namespace ZallaNix.UIForm {
             get => riserGraphicIsEnabled;
             set {
                 riserGraphicIsEnabled = value;
-                RaisePropertyChanged("RiserGraphicIsEnabled");
+                _ = RaisePropertyChanged("RiserGraphicIsEnabled");
             }
         }
         
@@ -335,7 +335,7 @@ namespace ZallaNix.UIForm {
             get => riserGraphicIsVisible;
             set {
                 riserGraphicIsVisible = value;
-                RaisePropertyChanged("RiserGraphicIsVisible");
+                _ = RaisePropertyChanged("RiserGraphicIsVisible");
             }
         }
 
@@ -410,7 +410,7 @@ namespace ZallaNix.UIForm {
                 }
 
                 riserGraphicSelectedItem = type;
-                RaisePropertyChanged("RiserGraphicSelectedItem");
+                _ = RaisePropertyChanged("RiserGraphicSelectedItem");
                 IgnoreSave_UpdatingField = false;
                 return itemSource;
             }
@@ -431,7 +431,7 @@ namespace ZallaNix.UIForm {
 
             riserGraphicSelectedItem = value;
             SaveField(RiserGraphicSave, value);
-            RaisePropertyChanged("RiserGraphicSelectedItem");
+            _ = RaisePropertyChanged("RiserGraphicSelectedItem");
 
             // Setting the cached list to null and raising the change makes the type combo rebuild
             // its list through GetRiserTypeItemSource.
@@ -481,7 +481,7 @@ namespace ZallaNix.UIForm {
             get => riserTypeIsVisible;
             set {
                 riserTypeIsVisible = value;
-                RaisePropertyChanged("RiserTypeIsVisible");
+                _ = RaisePropertyChanged("RiserTypeIsVisible");
             }
         }
        
@@ -514,7 +514,7 @@ namespace ZallaNix.UIForm {
             // Raising RiserGraphicItemSource lets the graphic combo be built first, which sets
             // RiserGraphicSelectedItem for the branches below.
             if (_riserGraphicItemSource == null) {
-                RaisePropertyChanged("RiserGraphicItemSource");
+                _ = RaisePropertyChanged("RiserGraphicItemSource");
             }
 
             if (SelectedFamilyTypes.Count == 0)
@@ -586,7 +586,7 @@ namespace ZallaNix.UIForm {
 
             riserTypeSelectedItem = value;
             SaveField(RiserTypeSave, value);
-            RaisePropertyChanged("RiserTypeSelectedItem");
+            _ = RaisePropertyChanged("RiserTypeSelectedItem");
         }
 
         private bool riserTypeIsEnabled { get; set; }
@@ -595,7 +595,7 @@ namespace ZallaNix.UIForm {
                 return riserTypeIsEnabled;
             } set {
                 riserTypeIsEnabled = value;
-                RaisePropertyChanged("RiserTypeIsEnabled");
+                _ = RaisePropertyChanged("RiserTypeIsEnabled");
             }
         }
 
@@ -664,7 +664,7 @@ namespace ZallaNix.UIForm {
             } set {
                 _circuitClassSelectedItem = value;
                 SaveField(CircuitClassSave, value);
-                RaisePropertyChanged("CircuitClassSelectedItem");
+                _ = RaisePropertyChanged("CircuitClassSelectedItem");
             }
         }
 
@@ -711,7 +711,7 @@ namespace ZallaNix.UIForm {
             get => _standbyLoadLabel;
             set {
                 _standbyLoadLabel = value;
-                RaisePropertyChanged("StandbyLoadLabel");
+                _ = RaisePropertyChanged("StandbyLoadLabel");
             }
         }
 
@@ -725,7 +725,7 @@ namespace ZallaNix.UIForm {
             get => standbyLoadTextIsEnabled;
             set {
                 standbyLoadTextIsEnabled = value;
-                RaisePropertyChanged("StandbyLoadTextIsEnabled");
+                _ = RaisePropertyChanged("StandbyLoadTextIsEnabled");
             }
         }
 
@@ -740,10 +740,10 @@ namespace ZallaNix.UIForm {
                 if (IgnoreSave_UpdatingField) return;
                 if (standbyLoadTextIsFocused == value) {
                     standbyLoadTextIsFocused = !value;
-                    RaisePropertyChanged("StandbyLoadTextIsFocused");
+                    _ = RaisePropertyChanged("StandbyLoadTextIsFocused");
                 }
                 standbyLoadTextIsFocused = value;
-                RaisePropertyChanged("StandbyLoadTextIsFocused");
+                _ = RaisePropertyChanged("StandbyLoadTextIsFocused");
             }
         }
 

@@ -1,6 +1,6 @@
 using Autodesk.Revit.DB;
 using ZallaNix.Utilities.Shared;
-using static ZallaNix.OneLineDiagram.EquipmentGraphics;
+using OneLineDiagram.EquipmentGraphics;
 using System.Collections.Generic;
 using System.Linq;
 

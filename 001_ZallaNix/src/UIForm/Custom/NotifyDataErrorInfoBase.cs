@@ -18,11 +18,12 @@ namespace ZallaNix.UIForm.Custom
         public event EventHandler<DataErrorsChangedEventArgs> ErrorsChanged;
 
         /// <summary>
-        /// Without an argument the calling property's name is raised.
+        /// Without an argument the calling property's name is raised; returns the name raised.
         /// </summary>
-        public new void RaisePropertyChanged([CallerMemberName] string propertyName = null)
+        public new string RaisePropertyChanged([CallerMemberName] string propertyName = null)
         {
             base.RaisePropertyChanged(propertyName);
+            return propertyName;
         }
 
         public bool HasErrors => _errorsByPropertyName.Any();

@@ -8,6 +8,8 @@ using ZallaNix.MCP.PanelEditFire;
 using ZallaNix.UIForm;
 using ZallaNix.Utilities.Extensions;
 using ZallaNix.Utilities.Shared;
+using DMUtil;
+using ElementInfo;
 using Newtonsoft.Json.Linq;
 using Autodesk.Revit.DB;
 
