@@ -247,22 +247,8 @@ namespace ZallaNix
             }
         }
 
-        /// <summary>Loads a family over the one in the project, with its parameter values.</summary>
-        public class DMFamilyLoadOptions : IFamilyLoadOptions
-        {
-            public bool OnFamilyFound(bool familyInUse, out bool overwriteParameterValues)
-            {
-                overwriteParameterValues = true;
-                return true;
-            }
-
-            public bool OnSharedFamilyFound(Family sharedFamily, bool familyInUse, out FamilySource source, out bool overwriteParameterValues)
-            {
-                source = FamilySource.Family;
-                overwriteParameterValues = true;
-                return true;
-            }
-        }
+        /// <summary>Loads a family over the one in the project, with its parameter values (as ReloadFamilyOptions does).</summary>
+        public class DMFamilyLoadOptions : ReloadFamilyOptions { }
         #endregion
     }
 }

@@ -20,6 +20,7 @@ namespace ZallaNix.Tests
         protected Document doc;
         private readonly HttpClient http = new HttpClient();
         private int nextId;
+        private string oldCustomization;
 
         /// <summary>Starts Revit's thread for the session, then the MCP server, as OnStartup does.</summary>
         protected void Start(UIApplication session)
@@ -31,11 +32,19 @@ namespace ZallaNix.Tests
             McpServerHost.Start();
         }
 
+        /// <summary>Points the customization folder at <paramref name="folder"/>; Dispose puts the user's back.</summary>
+        protected void UseCustomization(string folder)
+        {
+            oldCustomization ??= DMUtil.RegGetStr("sCustomizationPath");
+            DMUtil.RegPut("sCustomizationPath", folder);
+        }
+
         public virtual void Dispose()
         {
             McpServerHost.Stop();
             uiapp.StopRevitThread();
             UserOptions.McpReadOnly = false;
+            if (oldCustomization != null) DMUtil.RegPut("sCustomizationPath", oldCustomization);
             http.Dispose();
         }
 

@@ -19,7 +19,6 @@ namespace ZallaNix.Tests
     [Collection("MCP server")]
     public class McpToolsTests : McpSession
     {
-        private readonly string oldCustomization;
 
         public McpToolsTests()
         {
@@ -28,20 +27,13 @@ namespace ZallaNix.Tests
             File.WriteAllLines(Path.Combine(custom, OneLineDiagram.EquipmentFileName),
                 new[] { "*META", "VERSION\t1", "TYPE\t1\tPanels\tPANEL", "ONE-LINE\tFACP Riser\tFACP Riser\t1" });
             File.WriteAllText(Path.Combine(custom, "FACP Riser.rfa"), "");
-            oldCustomization = DMUtil.RegGetStr("sCustomizationPath");
-            DMUtil.RegPut("sCustomizationPath", custom);
+            UseCustomization(custom);
 
             var app = new Application();
             doc = new Document(app, "Fire Alarm Model");
             var session = new UIApplication(app) { ActiveUIDocument = new UIDocument(doc) };
             session.ActiveUIDocument.Application = session;
             Start(session);
-        }
-
-        public override void Dispose()
-        {
-            base.Dispose();
-            DMUtil.RegPut("sCustomizationPath", oldCustomization);
         }
 
         private static JToken Field(JObject target, string key) => target["fields"].Single(f => (string)f["key"] == key);

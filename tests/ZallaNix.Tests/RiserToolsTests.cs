@@ -22,7 +22,7 @@ namespace ZallaNix.Tests
     public class RiserToolsTests : McpSession
     {
         const string PanelGraphic = "FACP Riser", DeviceGraphic = "SYVAREN SYMBOL Device", EolGraphic = "SYVAREN SYMBOL EOL", Segment = "SYVAREN WIRING Segment Simple";
-        private readonly string oldCustomization, custom;
+        private readonly string custom;
 
         public RiserToolsTests()
         {
@@ -36,20 +36,13 @@ namespace ZallaNix.Tests
             });
             File.WriteAllLines(Path.Combine(custom, OneLineDiagram.FeedersFileName), new[] { "*META\tVERSION", "META\t1" });
             File.WriteAllText(Path.Combine(custom, PanelGraphic + ".rfa"), "");
-            oldCustomization = DMUtil.RegGetStr("sCustomizationPath");
-            DMUtil.RegPut("sCustomizationPath", custom);
+            UseCustomization(custom);
 
             var app = new Application();
             doc = new Document(app, "Riser Tools Model");
             var session = new UIApplication(app) { ActiveUIDocument = new UIDocument(doc) };
             session.ActiveUIDocument.Application = session;
             Start(session);
-        }
-
-        public override void Dispose()
-        {
-            base.Dispose();
-            DMUtil.RegPut("sCustomizationPath", oldCustomization);
         }
 
         /// <summary>
