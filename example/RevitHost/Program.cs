@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Runtime.Loader;
 using System.Threading;
 using Autodesk.Revit.ApplicationServices;
 using Autodesk.Revit.DB;
@@ -18,6 +19,11 @@ namespace RevitHost
     {
         private static int Main(string[] args)
         {
+            // The real Windows desktop assemblies the build copies into desktop/ (the launch settings turn
+            // ReadyToRun off for them): the jobs that name WPF's System.Windows.Vector run here too.
+            foreach (string name in new[] { "System.Xaml", "WindowsBase", "PresentationCore", "PresentationFramework" })
+                AssemblyLoadContext.Default.LoadFromAssemblyPath(Path.Combine(AppContext.BaseDirectory, "desktop", name + ".dll"));
+
             if (args.Length != 1)
             {
                 Console.Error.WriteLine("usage: RevitHost <model file>");
