@@ -59,24 +59,18 @@ namespace ZallaNix.Tests
         internal static string After(Document doc, string label)
         {
             var notes = new FilteredElementCollector(doc).OwnedByView(new ElementId(401L)).OfClass(typeof(TextNote)).Cast<TextNote>().ToList();
-            TextNote at = notes.Single(t => t.Text == label);
+            TextNote at = Note(doc, label);
             return notes.Where(t => Math.Abs(t.Coord.Y - at.Coord.Y) < 1e-6 && t.Coord.X > at.Coord.X).OrderBy(t => t.Coord.X).First().Text;
         }
+
+        internal static TextNote Note(Document doc, string text)
+            => new FilteredElementCollector(doc).OwnedByView(new ElementId(401L)).OfClass(typeof(TextNote)).Cast<TextNote>().Single(t => t.Text == text);
 
         internal static void SetProject(Document doc, string key, double value)
         {
             DMElementInfo project = ElementInfo.GetDocumentInfo(doc);
             project.SetDouble(key, value);
             project.Save();
-        }
-
-        /// <summary>A circuit's voltage-drop and length walk names WPF's Vector, which does not load here.</summary>
-        internal static void RemoveCircuits(Document doc)
-        {
-            using var t = new Transaction(doc, "Remove circuits");
-            t.Start();
-            doc.Delete(new List<ElementId> { new ElementId(3001L), new ElementId(3002L) });
-            t.Commit();
         }
 
         internal static void DrawBatterySchedule(Document doc)
@@ -111,29 +105,59 @@ namespace ZallaNix.Tests
             Assert.Single(new FilteredElementCollector(doc).OwnedByView(new ElementId(401L)).OfClass(typeof(TextNote)).Cast<TextNote>(), t => t.Text == "Battery Capacity");
         }
 
-        [Fact]
-        public void VoltageDropUpsizesTheWireUntilTheEndOfLineVoltageHoldsAndKeepsTheThickestWhenNoneDoes()
+        /// <summary>
+        /// The NAC circuit 3002 (two horn strobes, 0.1 A alarm each) on the circuit type "NAC 18": FPLR cable from 18 AWG
+        /// (6.5 ohms per 1000 ft) up to 14 AWG, upsized for voltage drop or not; the project starts circuits at 20.4 V
+        /// with a 16 V minimum. A fixed length, where given, replaces the walk from device to device.
+        /// </summary>
+        internal static ElectricalSystem Nac18(UIApplication uiapp, bool upsize, double fixedLength = 0)
         {
-            UIApplication uiapp = ExampleModel();
             Document doc = uiapp.ActiveUIDocument.Document;
             CableTypeService.Edit(uiapp, new JObject { ["action"] = "addGroup", ["group"] = "FPLR" });
             foreach (var (name, ohms) in new[] { ("18 AWG", 6.5), ("16 AWG", 4.1), ("14 AWG", 2.6) })
                 CableTypeService.Edit(uiapp, new JObject { ["action"] = "addCable", ["group"] = "FPLR", ["name"] = name,
                     ["areaSquareInches"] = 0.01, ["conductorAreaCircularMils"] = 1600, ["resistanceOhmsPer1000Feet"] = ohms });
-            CircuitTypeService.Edit(uiapp, new JObject { ["action"] = "add", ["name"] = "NAC 18", ["cableTypeGroup"] = "FPLR", ["cableSize"] = "18 AWG", ["upsizeForVoltageDrop"] = true });
+            CircuitTypeService.Edit(uiapp, new JObject { ["action"] = "add", ["name"] = "NAC 18", ["cableTypeGroup"] = "FPLR", ["cableSize"] = "18 AWG",
+                ["upsizeForVoltageDrop"] = upsize, ["calculateVoltageDrop"] = true });
             SetProject(doc, "dCircuitStartingVoltage", 20.4);
             SetProject(doc, "dCircuitMinVoltage", 16);
             var circuit = (ElectricalSystem)doc.GetElement(new ElementId(3002L));
             DMElementInfo info = ElementInfo.GetCircuitInfo(circuit);
+            info.SetInt(CircuitFields.iCircuitType, 2);   // the circuit's own type, as the Edit Circuits window stores it
             info.SetString(CircuitFields.sCircuitType, "NAC 18");
             info.SetInt(CircuitFields.iWireSize, -1);
+            if (fixedLength > 0)
+            {
+                info.SetInt(CircuitFields.iCircuitDistanceMethod, CircuitFields.Values.iCircuitDistanceMethod_fixed);
+                info.SetDouble(CircuitFields.dCircuitLength, fixedLength);
+            }
             info.Save();
             Circuit.CircuitTypeServices.Load(doc);   // as VoltageDrop.DrawSchedule does before it calculates
+            return circuit;
+        }
+
+        [Fact]
+        public void VoltageDropUpsizesTheWireUntilTheEndOfLineVoltageHoldsAndKeepsTheThickestWhenNoneDoes()
+        {
+            ElectricalSystem circuit = Nac18(ExampleModel(), upsize: true);
 
             // drop = feet x amperes x ohms per 1000 ft x 2 conductors / 1000, against 20.4 V less the 16 V minimum
             Assert.Equal("18 AWG", new VoltageDrop.AutoWireSize(300, circuit).wireSize.sName);    // 3.9 V
             Assert.Equal("16 AWG", new VoltageDrop.AutoWireSize(400, circuit).wireSize.sName);    // 5.2 V on 18, 3.28 V on 16
             Assert.Equal("14 AWG", new VoltageDrop.AutoWireSize(1000, circuit).wireSize.sName);   // 5.2 V even on 14
+        }
+
+        // K1: a circuit of fixed length carries its whole alarm load to the far end.
+        [Fact]
+        public void VoltageDropOfACircuitOfFixedLengthTakesItsAlarmLoadOverTheWholeRun()
+        {
+            ElectricalSystem circuit = Nac18(ExampleModel(), upsize: false, fixedLength: 250);
+
+            VoltageDrop.CalculationData row = VoltageDrop.Calculate(circuit).rowData.Single();
+
+            // 250 ft x 0.2 A x 6.5 ohms / 1000 ft x 2 conductors = 0.65 V, so 20.4 V - 0.65 V at the end of the line
+            Assert.Equal((0.2, 0.65, 19.75), (row.Load, Math.Round(row.VoltageDrop, 6), Math.Round(row.EndOfLineVoltage, 6)));
+            Assert.Equal(19.75, Math.Round(ElementInfo.GetCircuitInfo(circuit).GetDouble(CircuitFields.dEndOfLineVoltage), 6));
         }
 
         [Fact]
@@ -146,7 +170,7 @@ namespace ZallaNix.Tests
             Assert.Equal("NotAPanel", CalculateRunner.ValidatePanel(doc, 2101, "the add-in", out _, out _));
 
             // a run from the MCP server shows no error dialog of its own: the failure comes back in the result
-            RemoveCircuits(doc);
+            ElectricalSchemas.CheckDocumentSchemas(uiapp.ActiveUIDocument);
             doc.IsReadOnly = true;
             foreach (string scope in new[] { CalculateRunner.ScopeWhole, CalculateRunner.ScopePart })
             {

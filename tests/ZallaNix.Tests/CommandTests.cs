@@ -21,9 +21,6 @@ namespace ZallaNix.Tests
             return command.Execute(new ExternalCommandData(uiapp), ref message, new ElementSet());
         }
 
-        static TextNote Note(Document doc, string text) =>
-            new FilteredElementCollector(doc).OwnedByView(new ElementId(401L)).OfClass(typeof(TextNote)).Cast<TextNote>().Single(t => t.Text == text);
-
         // K4: Schedule Update redraws the picked schedule with the project's settings; a schedule
         // another user holds in a workshared project stays as it was, and the user is told who holds it.
         [Fact]
@@ -39,14 +36,14 @@ namespace ZallaNix.Tests
             TaskDialog.Responder = d => { shown.Add(d.MainInstruction); return TaskDialogResult.Ok; };
             try
             {
-                uidoc.Selection.Picks.Enqueue(Note(doc, "Battery Capacity"));
+                uidoc.Selection.Picks.Enqueue(CalculationTests.Note(doc, "Battery Capacity"));
                 Assert.Equal(Result.Succeeded, Run(new cmd_Design_2_4_ScheduleUpdate(), uiapp));
                 Assert.Equal("1.483 Ah", CalculationTests.After(doc, "Battery Capacity"));   // 0.7417 Ah x 2
 
                 CalculationTests.SetProject(doc, "dBatterySafetyFactor", 1);
                 doc.IsWorkshared = true;
-                Note(doc, "Safety Factor").WorksharingOwner = "alice";
-                uidoc.Selection.Picks.Enqueue(Note(doc, "Battery Capacity"));
+                CalculationTests.Note(doc, "Safety Factor").WorksharingOwner = "alice";
+                uidoc.Selection.Picks.Enqueue(CalculationTests.Note(doc, "Battery Capacity"));
                 Assert.Equal(Result.Succeeded, Run(new cmd_Design_2_4_ScheduleUpdate(), uiapp));
             }
             finally { TaskDialog.Responder = null; }

@@ -1,10 +1,13 @@
 using System;
+using System.Linq;
 using Autodesk.Revit.DB;
+using Autodesk.Revit.DB.Electrical;
 using Autodesk.Revit.UI;
 using Newtonsoft.Json.Linq;
 using Xunit;
 using ZallaNix.Customization;
 using ZallaNix.MCP;
+using ZallaNix.UIForm;
 
 namespace ZallaNix.Tests
 {
@@ -23,11 +26,11 @@ namespace ZallaNix.Tests
         public void RecalculateUpdatesTheWholeProjectAndPartOfItAndRedrawsTheirSchedules()
         {
             CalculationTests.DrawBatterySchedule(doc);
-            CalculationTests.RemoveCircuits(doc);
             CalculationTests.SetProject(doc, "dBatterySafetyFactor", 1.5);
             var whole = Content(Call("recalculate", null));
             Assert.Equal("whole", (string)whole["scope"]);
             Assert.Equal("150%", CalculationTests.After(doc, "Safety Factor"));
+            Assert.Equal(0.2, ElementInfo.GetCircuitInfo((ElectricalSystem)doc.GetElement(new ElementId(3002L))).GetDouble(CircuitFields.dLoad), 6);   // two horn strobes
 
             CalculationTests.SetProject(doc, "dBatterySafetyFactor", 2);
             var part = Content(Call("recalculate", new JObject { ["panelId"] = 2000 }));
@@ -60,6 +63,24 @@ namespace ZallaNix.Tests
             var redrawn = Content(Call("redraw_schedule", new JObject { ["panelId"] = 2000 }));
             Assert.Equal(1, (int)redrawn["updatedCount"]);
             Assert.Equal("1.483 Ah", CalculationTests.After(doc, "Battery Capacity"));   // 0.7417 Ah x 2
+        }
+
+        // K1 through the tool: the panel's circuits, each with its wire, drop and end-of-line voltage.
+        [Fact]
+        public void VoltageDropScheduleIsInsertedWithARowForEachCircuitThatCalculatesIt()
+        {
+            CalculationTests.Nac18(uiapp, upsize: false, fixedLength: 250);
+            var inserted = Content(Call("insert_voltage_drop_schedule", new JObject
+            {
+                ["panelIds"] = new JArray(2000), ["viewId"] = 401, ["location"] = new JObject { ["x"] = 0, ["y"] = 0 },
+            }));
+            Assert.Equal(("voltageDrop", 1), ((string)inserted["scheduleType"], (int)inserted["graphNum"]));
+
+            // only circuit 3002's type calculates a drop: 250 ft x 0.2 A x 6.5 ohms / 1000 ft x 2 = 0.65 V, leaving 19.75 V
+            double y = CalculationTests.Note(doc, "18 AWG").Coord.Y;
+            var row = new FilteredElementCollector(doc).OwnedByView(new ElementId(401L)).OfClass(typeof(TextNote)).Cast<TextNote>()
+                .Where(t => Math.Abs(t.Coord.Y - y) < 1e-6).OrderBy(t => t.Coord.X).Select(t => t.Text);
+            Assert.Equal(new[] { "DEMO", "250.00 ft (Fixed)", "0.2", "18 AWG", "1.63", "0.65", "19.75" }, row);
         }
 
         [Fact]
