@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using Autodesk.Revit.ApplicationServices;
@@ -39,9 +40,8 @@ namespace ZallaNix.Tests
         private static JToken Field(JObject target, string key) => target["fields"].Single(f => (string)f["key"] == key);
 
         /// <summary>
-        /// A fire-alarm panel and a horn strobe whose family the add-in takes for a fire-alarm device. The strobe is on
-        /// no circuit: an edit recalculates the device's circuits, and the length calculation names System.Windows.Vector,
-        /// which does not load here.
+        /// A fire-alarm panel and a horn strobe on a circuit from it, whose family the add-in takes for a fire-alarm device
+        /// (an edit of the strobe recalculates its circuit).
         /// </summary>
         private (FamilyInstance panel, FamilyInstance device) PanelWithDevice()
         {
@@ -50,7 +50,7 @@ namespace ZallaNix.Tests
                 var f = doc.AddElement(new Family { Name = family });
                 f.FamilyCategory = f.Category = doc.Settings.Categories[category];
                 var symbols = types.Select(type => doc.AddElement(new FamilySymbol { Name = type, Family = f, Category = f.FamilyCategory })).ToList();
-                var fi = doc.AddElement(new FamilyInstance(symbols[0]));
+                var fi = doc.AddElement(new FamilyInstance(symbols[0]) { Location = new LocationPoint(XYZ.Zero) });
                 fi.AddConnector(Domain.DomainElectrical, ElectricalSystemType.FireAlarm);
                 return fi;
             }
@@ -63,6 +63,7 @@ namespace ZallaNix.Tests
                 DMElementInfo family = device.GetFamilyInfo();
                 family.SetInt("iDeviceType", 32);
                 family.SaveDuringTransaction();
+                ElectricalSystem.Create(doc, new List<ElementId> { device.Id }, ElectricalSystemType.FireAlarm).SelectPanel(panel);
                 t.Commit();
             }
             return (panel, device);

@@ -11,7 +11,7 @@ using ZallaNix.UIForm;
 
 namespace ZallaNix.Tests
 {
-    /// <summary>The schedule tools over HTTP, on the example model that CalculationTests prepares.</summary>
+    /// <summary>The schedule and calculation tools over HTTP, on the example model that CalculationTests prepares.</summary>
     [Collection("MCP server")]
     public class ScheduleToolsTests : McpSession
     {
@@ -81,6 +81,17 @@ namespace ZallaNix.Tests
             var row = new FilteredElementCollector(doc).OwnedByView(new ElementId(401L)).OfClass(typeof(TextNote)).Cast<TextNote>()
                 .Where(t => Math.Abs(t.Coord.Y - y) < 1e-6).OrderBy(t => t.Coord.X).Select(t => t.Text);
             Assert.Equal(new[] { "DEMO", "250.00 ft (Fixed)", "0.2", "18 AWG", "1.63", "0.65", "19.75" }, row);
+        }
+
+        [Fact]
+        public void SetCircuitWithRecomputeRecalculatesTheCircuitsVoltageDrop()
+        {
+            ElectricalSystem circuit = CalculationTests.Nac18(uiapp, upsize: false, fixedLength: 250);
+
+            var set = Content(Call("set_circuit", new JObject { ["circuitId"] = 3002, ["recompute"] = true }));
+            Assert.Equal(1, (int)set["succeeded"]);
+            DMElementInfo info = ElementInfo.GetCircuitInfo(circuit);
+            Assert.Equal((0.65, 19.75), (Math.Round(info.GetDouble(CircuitFields.dVoltageDrop), 6), Math.Round(info.GetDouble(CircuitFields.dEndOfLineVoltage), 6)));
         }
 
         [Fact]
