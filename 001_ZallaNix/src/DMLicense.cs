@@ -62,13 +62,13 @@ public static partial class DMLicense
         return "";
     }
 
-    /// <summary>True while no licence is in force: the add-in runs as a demo (trial).</summary>
+    /// <summary>True while no licence in force covers this version: the add-in runs as a demo (trial).</summary>
     public static bool IsDemo
     {
         get
         {
             if (!bLoaded) Load();
-            return sLicenseProblem != "";
+            return LicenseProblem(Main.releaseDate) != "";
         }
     }
 
@@ -80,18 +80,24 @@ public static partial class DMLicense
     public static bool CheckJustLicense(bool showMessage, UIDocument uidoc, DateTime releaseDate)
     {
         Load();
-        string sProblem = sLicenseProblem;
-        if (sProblem == "" && cl.IsFeaturePresentEx(1))
-        {
-            DateTime supportEnd = SupportEndDate();
-            if (supportEnd < releaseDate)
-                sProblem = $"Support and upgrades for your permanent license ended on {supportEnd.ToShortDateString()}, before this version was released on {releaseDate.ToShortDateString()}.";
-        }
+        string sProblem = LicenseProblem(releaseDate);
         if (sProblem == "") return true;
 
         if (showMessage)
             DMUtil.MessageBox(sProblem + "\n\nUse Help > Update License to activate your license.");
         return false;
+    }
+
+    // What keeps the licence from covering a version released on releaseDate; "" when it does.
+    static string LicenseProblem(DateTime releaseDate)
+    {
+        if (sLicenseProblem == "" && cl.IsFeaturePresentEx(1))
+        {
+            DateTime supportEnd = SupportEndDate();
+            if (supportEnd < releaseDate)
+                return $"Support and upgrades for your permanent license ended on {supportEnd.ToShortDateString()}, before this version was released on {releaseDate.ToShortDateString()}.";
+        }
+        return sLicenseProblem;
     }
 
     // The end date of a permanent licence's support: the licence file's, else the licence code's.

@@ -381,7 +381,7 @@ public class cmd_Design_1_6_FamilyEdit : IExternalCommand
 			DMThread.currentForm = null;
 			try
 			{
-				if (DMCommand.CheckProjectDocument(commandData))
+				if (DMCommand.CheckProjectDocument(commandData) && DMLicense.CheckJustLicense(showMessage: false, commandData.Application.ActiveUIDocument, Main.releaseDate))
 				{
 					// Analytics and error reporting use the pulldown name. The short name is
 					// passed on for the command's own titles.

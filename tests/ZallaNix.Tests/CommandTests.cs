@@ -96,6 +96,22 @@ namespace ZallaNix.Tests
             Assert.False(DMLicense.CheckJustLicense(false, uiapp.ActiveUIDocument, Main.releaseDate));
         }
 
+        // D6 Family Edit in Project stands behind the same check: with the refusing licence
+        // stand-ins it neither takes the pick of the device whose family it would open nor says anything.
+        [Fact]
+        public void FamilyEditInProjectDoesNothingWhileTheLicenceCheckRefuses()
+        {
+            var shown = new List<string>();
+            TaskDialog.Responder = d => { shown.Add(d.MainInstruction); return TaskDialogResult.CommandLink1; };
+            UIApplication uiapp = CalculationTests.ExampleModel();
+            uiapp.ActiveUIDocument.Selection.Picks.Enqueue(uiapp.ActiveUIDocument.Document.GetElement(new ElementId(2201L)));
+            try { Assert.Equal(Result.Succeeded, ExampleModelCommandTests.Run(new cmd_Design_1_6_FamilyEdit(), uiapp)); }
+            finally { TaskDialog.Responder = null; }
+
+            Assert.Empty(shown);
+            Assert.Single(uiapp.ActiveUIDocument.Selection.Picks);
+        }
+
         // S2: Main's view-activated handler, wired as OnStartup wires it (OnStartup itself names
         // WinForms): activating a view of an add-in family not yet configured configures it.
         [Fact]

@@ -8,6 +8,8 @@ using Newtonsoft.Json.Linq;
 using Xunit;
 using ZallaNix.Customization;
 using ZallaNix.MCP;
+using ZallaNix.MCP.FamilyEdit;
+using ZallaNix.UIForm;
 using ZallaNix.Utilities.Shared;
 
 namespace ZallaNix.Tests
@@ -76,8 +78,7 @@ namespace ZallaNix.Tests
             Assert.Equal("LoadSetMismatch", (string)familyRowInOrder["error"]["data"]["kind"]);
         }
 
-        [Fact]
-        public void FamilyTypeFieldSetThroughTheToolIsKeptForThatTypeOnly()
+        Document PanelFamily()
         {
             var fam = new Document(uiapp.Application, "FACP", isFamilyDocument: true);
             fam.OwnerFamily.FamilyCategory = new Category(BuiltInCategory.OST_ElectricalEquipment, "Electrical Equipment");
@@ -85,19 +86,49 @@ namespace ZallaNix.Tests
             fam.FamilyManager.AddType(new FamilyType("FACP 2-Loop")).SetValue(model, "FACP-200");
             fam.FamilyManager.AddType(new FamilyType("FACP 4-Loop"));
             Assert.True(Main.ConfigureFamily(fam));
-            JToken CircuitClass(string type) => Content(Call("describe_family_type", new JObject { ["familyDocument"] = "FACP", ["familyType"] = type }))
-                ["types"][0]["designMaster"]["fields"][0];
+            return fam;
+        }
 
+        // The panel family's dialog as the family-type tools load it for one type, its circuit class
+        // pull-down read as the dialog reads it.
+        static EditFamilyFirePanelViewModel Panel(Document fam, string type)
+        {
+            var vm = FamilyEditService.BuildPanelVm(fam, type, out _);
+            Assert.Equal(new[] { "Use project options setting", "A", "B" }, vm.CircuitClassItemSource);
+            return vm;
+        }
+
+        // The family edits begin past the licence gate: a field set for one family type is kept for
+        // that type only.
+        [Fact]
+        public void FamilyTypeFieldSetPastTheLicenceGateIsKeptForThatTypeOnly()
+        {
+            var fam = PanelFamily();
+            Assert.Equal("Use project options setting", Panel(fam, "FACP 2-Loop").CircuitClassSelectedItem);
+
+            Panel(fam, "FACP 2-Loop").CircuitClassSelectedItem = "B";
+
+            Assert.Equal("B", Panel(fam, "FACP 2-Loop").CircuitClassSelectedItem);
+            Assert.Equal("Use project options setting", Panel(fam, "FACP 4-Loop").CircuitClassSelectedItem);
+        }
+
+        // With the refusing licence stand-ins the family edits refuse and say a licence is needed:
+        // the describe keeps the Revit parameters only, the set changes nothing, the panel family's
+        // load table is refused outright.
+        [Fact]
+        public void FamilyEditsRefuseWithoutALicence()
+        {
+            var fam = PanelFamily();
             var described = (JObject)Content(Call("describe_family_type", new JObject { ["familyDocument"] = "FACP", ["familyType"] = "FACP 2-Loop" }));
-            Assert.Equal(new[] { "FACP 2-Loop", "FACP 4-Loop" }, described["availableFamilyTypes"].ToObject<string[]>());
-            Assert.Equal("FACP-200", (string)described["types"][0]["revitParameters"]["parameters"][0]["value"]["value"]);
-            Assert.Equal("Use project options setting", (string)CircuitClass("FACP 2-Loop")["value"]);
-
             var set = (JObject)Content(Call("set_family_type", new JObject { ["familyDocument"] = "FACP", ["familyType"] = "FACP 2-Loop", ["fields"] = new JObject { ["circuitClass"] = "B" } }));
-            Assert.Equal(1, (int)set["succeeded"]);
+            var loads = Call("describe_panel_loads", new JObject { ["familyDocument"] = "FACP", ["familyType"] = "FACP 2-Loop" });
 
-            Assert.Equal("B", (string)CircuitClass("FACP 2-Loop")["value"]);
-            Assert.Equal("Use project options setting", (string)CircuitClass("FACP 4-Loop")["value"]);
+            Assert.Equal("FACP-200", (string)described["types"][0]["revitParameters"]["parameters"][0]["value"]["value"]);
+            Assert.Equal("LicenseRequired", (string)described["types"][0]["designMasterUnavailable"]["kind"]);
+            Assert.Equal((0, "LicenseRequired"), ((int)set["succeeded"], (string)set["types"][0]["error"]["kind"]));
+            Assert.Equal(-32012, (int)loads["error"]["code"]);
+            Assert.Contains("license is needed", (string)loads["error"]["message"]);
+            Assert.Equal("Use project options setting", Panel(fam, "FACP 2-Loop").CircuitClassSelectedItem);
         }
 
         [Fact]

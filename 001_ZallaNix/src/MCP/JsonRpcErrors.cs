@@ -22,5 +22,7 @@ namespace ZallaNix.MCP
         public const int ManagedField = -32010;
         /// <summary>Read-only mode refuses every model-changing tool (kind ReadOnly).</summary>
         public const int ReadOnly = -32011;
+        /// <summary>No licence is in force: the family edits refuse (kind LicenseRequired).</summary>
+        public const int LicenseRequired = -32012;
     }
 }

@@ -19,12 +19,17 @@ namespace ZallaNix.MCP.FamilyEdit
             IdentityKeys = new HashSet<string>(StringComparer.OrdinalIgnoreCase) { "familyDocument", "ownerFamilyName", "familyType", "familyTypes" },
         };
 
-        /// <summary>Refuses a document that is not an editable fire-alarm family of the add-in.</summary>
+        /// <summary>Refuses a document that is not an editable fire-alarm family of the add-in, and every family without a licence.</summary>
         public static void GateCommon(Document famDoc)
         {
             if (famDoc == null || !famDoc.IsFamilyDocument)
                 throw new McpException(JsonRpcErrors.InvalidParams, $"'{famDoc?.Title}' is not a family document.",
                     new JObject { ["kind"] = "NotAFamilyDocument" });
+            // The family editor's Family Edit checks the licence silently; here the agent is told.
+            if (!DMLicense.CheckJustLicense(showMessage: false, null, Main.releaseDate))
+                throw new McpException(JsonRpcErrors.LicenseRequired,
+                    $"A {McpServerHost.Product} license is needed to read or edit a family's {McpServerHost.Product} fields, and none in force on this computer covers this version. Tell the user to activate one (Help > Update License).",
+                    new JObject { ["kind"] = "LicenseRequired" });
             if (famDoc.IsReadOnly)
                 throw new McpException(JsonRpcErrors.InvalidParams, $"'{famDoc.Title}' is read-only; it can't be changed.",
                     new JObject { ["kind"] = "DocumentReadOnly" });
