@@ -157,8 +157,7 @@ namespace ZallaNix.Tests
             Assert.True(label.IsValidObject);
         }
 
-        // Delete from Model takes the picked panel out of the riser and the model. (A device on a circuit
-        // goes the same way, then the circuit's length is measured with a WPF Vector, which can't load here.)
+        // Delete from Model takes the picked panel out of the riser and the model.
         [Fact]
         public void DeleteFromModelDeletesThePickedPanelAndItsModelInstance()
         {
@@ -171,6 +170,22 @@ namespace ZallaNix.Tests
             Assert.False(r.panelGraphic.IsValidObject);
             Assert.False(r.panel.IsValidObject);
             Assert.True(r.device.IsValidObject);
+        }
+
+        // A device on a circuit goes the same way; its circuit is then measured again.
+        [Fact]
+        public void DeleteFromModelDeletesThePickedDeviceOnACircuit()
+        {
+            var r = Draw();
+            FamilyInstance deviceGraphic = OneLineDiagram.DeviceFromModel(r.device, r.view.Id);
+            r.uidoc.Selection.Picks.Enqueue(deviceGraphic);
+
+            Assert.Equal(Result.Succeeded, Run(new cmd_Riser_5_3_DeleteFromModel(), r.uiapp));
+
+            Assert.Empty(shown.Select(d => d.MainInstruction + d.MainContent));
+            Assert.False(deviceGraphic.IsValidObject);
+            Assert.False(r.device.IsValidObject);
+            Assert.True(r.panel.IsValidObject);
         }
 
         // Highlight Device selects the model instance behind the picked riser graphic and says so.
