@@ -102,6 +102,21 @@ namespace ZallaNix.Tests
             Assert.Equal("Surface", (string)Field(again, "mounting")["value"]);
         }
 
+        // A new device name reloads the editor's panel list; the fields after it still reach the panel.
+        [Fact]
+        public void SetFirePanelWritesTheFieldsAfterADeviceName()
+        {
+            var (panel, _) = PanelWithDevice();
+            panel.AddParameter(new Parameter(BuiltInParameter.RBS_ELEC_PANEL_NAME, StorageType.String, "FACP-1"));
+
+            var fields = new JObject { ["deviceName"] = "FACP-9", ["mounting"] = "Surface", ["minVoltage"] = 16 };
+            Assert.Equal(1, (int)Content(Call("set_fire_panel", new JObject { ["panelId"] = panel.Id.Value, ["fields"] = fields }))["succeeded"]);
+
+            Assert.Equal("FACP-9", panel.get_Parameter(BuiltInParameter.RBS_ELEC_PANEL_NAME).AsString());
+            var again = (JObject)Content(Call("describe_fire_panel", new JObject { ["panelId"] = panel.Id.Value, ["fieldKeys"] = new JArray("mounting", "minVoltage") }))["panels"].Single();
+            Assert.Equal(new[] { "Surface", "16" }, new[] { (string)Field(again, "mounting")["value"], (string)Field(again, "minVoltage")["customText"] });
+        }
+
         [Fact]
         public void RiserToolInsertsAPanelsGraphicOnADraftingViewOnce()
         {

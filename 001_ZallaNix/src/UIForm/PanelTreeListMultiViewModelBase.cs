@@ -1,5 +1,7 @@
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
+using System.Collections.Specialized;
+using System.ComponentModel;
 using System.Linq;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Electrical;
@@ -41,8 +43,8 @@ namespace ZallaNix
     /// Base of the view models whose window picks one or more panels with PanelTreeListMulti.
     /// TreePanelList holds every node of the feeder tree (a panel fed twice is there twice),
     /// TreePanelRoots the top of it for the tree view, ListBoxPanelList each panel once.
-    /// SelectedPanels are rows of ListBoxPanelList; a change of selection in either side is
-    /// mirrored in the other and ends in RaisePropertyChanged_all.
+    /// SelectedPanels are rows of ListBoxPanelList, kept in step with their IsSelected; a change of
+    /// selection in either side is mirrored in the other and ends in RaisePropertyChanged_all.
     /// </summary>
     public abstract class PanelTreeListMultiViewModelBase : ViewModelBase
     {
@@ -56,6 +58,7 @@ namespace ZallaNix
         protected PanelTreeListMultiViewModelBase(Document _doc, object panelsToSelect)
         {
             doc = _doc;
+            ListBoxPanelList.CollectionChanged += ListBoxPanelList_CollectionChanged;
             List<ElementId> ids = new List<ElementId>();
             if (panelsToSelect is List<int> idList)
             {
@@ -115,6 +118,24 @@ namespace ZallaNix
                 ListBoxPanelList.Add(new PanelListItem(panel, 0));
             }
             _changingSelection = false;
+        }
+
+        private void ListBoxPanelList_CollectionChanged(object sender, NotifyCollectionChangedEventArgs e)
+        {
+            foreach (PanelListItem item in e.NewItems ?? new List<PanelListItem>())
+            {
+                item.PropertyChanged += ListBoxItem_PropertyChanged;
+            }
+        }
+
+        /// <summary>
+        /// A list row selected or cleared by code (as the window's list would report it) is in
+        /// SelectedPanels at once.
+        /// </summary>
+        private void ListBoxItem_PropertyChanged(object sender, PropertyChangedEventArgs e)
+        {
+            if (_changingSelection || e.PropertyName != nameof(PanelListItem.IsSelected)) return;
+            SelectedPanels = ListBoxPanelList.Where(x => x.IsSelected).ToList();
         }
 
         /// <summary>
