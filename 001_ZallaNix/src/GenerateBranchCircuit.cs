@@ -235,7 +235,7 @@ public static class GenerateBranchCircuit
             else
             {
                 FamilyInstance fiDeviceModel = OneLineDiagram.DeviceModelFromOneLine(fiDevice);
-                if (!DisplayDeviceOnRiser(fiDeviceModel) && fiDevice.CanModifyOrReport())
+                if ((fiDeviceModel == null || !DisplayDeviceOnRiser(fiDeviceModel)) && fiDevice.CanModifyOrReport())
                 {
                     using (Transaction transaction = new Transaction(doc, "trans")) {
                         bool bTransactionStarted = transaction.StartIfModifiable(doc);

@@ -91,18 +91,29 @@ namespace ZallaNix.Tests
         public void CircuitUpdateDrawsADeviceAddedToThePickedCircuit()
         {
             var r = Draw();
-            Document doc = r.uidoc.Document;
-            FamilyInstance horn;
-            using (var t = new Transaction(doc, "Model"))
+            FamilyInstance horn = RiserTests.AddShownDevice(r.circuit, "Horn", new XYZ(20, 0, 0));
+            r.uidoc.Selection.Picks.Enqueue(OneLineDiagram.DeviceFromModel(r.device, r.view.Id));
+
+            Assert.Equal(Result.Succeeded, Run(new cmd_Riser_3_3_CircuitUpdate(), r.uiapp));
+
+            Assert.Empty(shown.Select(d => d.MainInstruction + d.MainContent));
+            Assert.NotNull(OneLineDiagram.DeviceFromModel(horn, r.view.Id));
+            Assert.NotNull(OneLineDiagram.DeviceFromModel(r.device, r.view.Id));
+        }
+
+        // Circuit Update after a drawn device was deleted in the model: its graphic goes, the others stay.
+        [Fact]
+        public void CircuitUpdateErasesTheGraphicOfADeviceDeletedInTheModel()
+        {
+            var r = Draw();
+            FamilyInstance horn = RiserTests.AddShownDevice(r.circuit, "Horn", new XYZ(20, 0, 0));
+            r.uidoc.Selection.Picks.Enqueue(OneLineDiagram.DeviceFromModel(r.device, r.view.Id));
+            Assert.Equal(Result.Succeeded, Run(new cmd_Riser_3_3_CircuitUpdate(), r.uiapp));
+            FamilyInstance hornGraphic = OneLineDiagram.DeviceFromModel(horn, r.view.Id);
+            using (var t = new Transaction(r.uidoc.Document, "Delete"))
             {
                 t.Start();
-                horn = RiserTests.ModelInstance(doc, BuiltInCategory.OST_FireAlarmDevices, "Horn", new XYZ(20, 0, 0));
-                DMElementInfo hornInfo = ElementInfo.GetFamilyInstanceInfo(horn);
-                hornInfo.SetInt(UIForm.InstanceFields.iShowOnOneLine, UIForm.InstanceFields.Values.iYes);
-                hornInfo.SaveDuringTransaction();
-                var added = new ElementSet();
-                added.Insert(horn);
-                Assert.True(r.circuit.AddToCircuit(added));
+                r.uidoc.Document.Delete(horn.Id);
                 t.Commit();
             }
             r.uidoc.Selection.Picks.Enqueue(OneLineDiagram.DeviceFromModel(r.device, r.view.Id));
@@ -110,7 +121,7 @@ namespace ZallaNix.Tests
             Assert.Equal(Result.Succeeded, Run(new cmd_Riser_3_3_CircuitUpdate(), r.uiapp));
 
             Assert.Empty(shown.Select(d => d.MainInstruction + d.MainContent));
-            Assert.NotNull(OneLineDiagram.DeviceFromModel(horn, r.view.Id));
+            Assert.False(hornGraphic.IsValidObject);
             Assert.NotNull(OneLineDiagram.DeviceFromModel(r.device, r.view.Id));
         }
 

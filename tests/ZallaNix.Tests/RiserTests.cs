@@ -36,6 +36,22 @@ namespace ZallaNix.Tests
             return fi;
         }
 
+        /// <summary>A device shown on the riser, added to the circuit in the model.</summary>
+        internal static FamilyInstance AddShownDevice(ElectricalSystem circuit, string name, XYZ p)
+        {
+            using var t = new Transaction(circuit.Document, "Add");
+            t.Start();
+            FamilyInstance fi = ModelInstance(circuit.Document, BuiltInCategory.OST_FireAlarmDevices, name, p);
+            DMElementInfo info = ElementInfo.GetFamilyInstanceInfo(fi);
+            info.SetInt(UIForm.InstanceFields.iShowOnOneLine, UIForm.InstanceFields.Values.iYes);
+            info.SaveDuringTransaction();
+            var set = new ElementSet();
+            set.Insert(fi);
+            Assert.True(circuit.AddToCircuit(set));
+            t.Commit();
+            return fi;
+        }
+
         /// <summary>A fire panel feeding one smoke detector, both drawn on a riser drafting view through
         /// the riser code (the same path the Riser tab's insert commands take).</summary>
         internal sealed class DrawnRiser

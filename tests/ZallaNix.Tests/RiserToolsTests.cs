@@ -103,19 +103,7 @@ namespace ZallaNix.Tests
             Assert.True(Location(deviceGraphic).IsAlmostEqualTo(before + new XYZ(3, -3, 0)));
 
             // A second detector joins the circuit in the model: update_circuit draws it on the view.
-            FamilyInstance second;
-            using (var t = new Transaction(doc, "Add"))
-            {
-                t.Start();
-                second = RiserTests.ModelInstance(doc, BuiltInCategory.OST_FireAlarmDevices, "Smoke", new XYZ(20, 0, 0));
-                DMElementInfo info = ElementInfo.GetFamilyInstanceInfo(second);
-                info.SetInt(UIForm.InstanceFields.iShowOnOneLine, UIForm.InstanceFields.Values.iYes);
-                info.SaveDuringTransaction();
-                var set = new ElementSet();
-                set.Insert(second);
-                circuit.AddToCircuit(set);
-                t.Commit();
-            }
+            FamilyInstance second = RiserTests.AddShownDevice(circuit, "Smoke", new XYZ(20, 0, 0));
             Assert.Null(OneLineDiagram.DeviceFromModel(second, view.Id));
             Assert.Equal(circuit.Id.Value, (long)Content(Riser("update_circuit", new JObject()))["updatedCircuitIds"].Single());
             Assert.Equal(view.Id, OneLineDiagram.DeviceFromModel(second, view.Id).OwnerViewId);
