@@ -5,6 +5,7 @@ using Autodesk.Revit.ApplicationServices;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Electrical;
 using Autodesk.Revit.DB.Events;
+using Autodesk.Revit.UI;
 using Xunit;
 using ZallaNix.Utilities.Shared;
 
@@ -13,6 +14,23 @@ namespace ZallaNix.Tests
     [Collection("Task dialogs")]
     public class DocumentEventsTests
     {
+        /// <summary>An add-in family of two types, opened in Revit as the Opening/Opened events tell it.</summary>
+        static Document OpenFamily(Main main, string title)
+        {
+            var doc = new Document(new Application(), title, true);
+            using (var t = new Transaction(doc, "Types"))
+            {
+                t.Start();
+                doc.FamilyManager.NewType("15cd");
+                doc.FamilyManager.NewType("75cd");
+                t.Commit();
+            }
+            ElectricalSchemas.SetIsFireBIMFamily(doc, true);
+            main.DocumentOpening(null, new DocumentOpeningEventArgs(doc.Title, DocumentType.Family));
+            main.DocumentOpened(null, new DocumentOpenedEventArgs(doc, RevitAPIEventStatus.Succeeded));
+            return doc;
+        }
+
         [Fact]
         public void ClosingADocumentDropsItsPerDocumentDataAndItsFile()
         {
@@ -36,21 +54,9 @@ namespace ZallaNix.Tests
         [Fact]
         public void AnOpenedFamilyIsConfiguredAndARenamedTypeKeepsItsNumberWhenSaved()
         {
-            var app = new Application();
-            var doc = new Document(app, "Horn-" + Guid.NewGuid() + ".rfa", true);
-            using (var t = new Transaction(doc, "Types"))
-            {
-                t.Start();
-                doc.FamilyManager.NewType("15cd");
-                doc.FamilyManager.NewType("75cd");
-                t.Commit();
-            }
-            ElectricalSchemas.SetIsFireBIMFamily(doc, true);
             var main = new Main();
-            app.DocumentSaving += main.DocumentSaving;
-
-            main.DocumentOpening(null, new DocumentOpeningEventArgs(doc.Title, DocumentType.Family));
-            main.DocumentOpened(null, new DocumentOpenedEventArgs(doc, RevitAPIEventStatus.Succeeded));
+            var doc = OpenFamily(main, "Horn-" + Guid.NewGuid() + ".rfa");
+            doc.Application.DocumentSaving += main.DocumentSaving;
             Assert.True(DMLicense.IsDocConfigured(doc));
             Assert.Equal(new Dictionary<string, int> { ["15cd"] = 1, ["75cd"] = 2 }, PerDocumentData.GetData(doc).FamilyTypes);
 
@@ -79,6 +85,26 @@ namespace ZallaNix.Tests
             }
             main.DocumentChanged(null, new DocumentChangedEventArgs(doc, new[] { connector.Id }));
             Assert.True(PerDocumentData.GetData(doc).bConnectorsChanged);
+        }
+
+        // S3: a family opened again after a session that never closed it (a crash) is configured
+        // without the data that session left in its file.
+        [Fact]
+        public void AFamilyOpenedAfterASessionThatNeverClosedItStartsAfresh()
+        {
+            string title = "Strobe-" + Guid.NewGuid() + ".rfa";
+            var main = new Main();
+            OpenFamily(main, title);
+            var shown = new List<string>();
+            TaskDialog.Responder = d => { shown.Add(d.MainInstruction + d.MainContent); return TaskDialogResult.Ok; };
+            try
+            {
+                Document doc = OpenFamily(main, title);
+
+                Assert.Empty(shown);
+                Assert.Equal(new Dictionary<string, int> { ["15cd"] = 1, ["75cd"] = 2 }, PerDocumentData.GetData(doc).FamilyTypes);
+            }
+            finally { TaskDialog.Responder = null; }
         }
 
         // S3: a new project is configured by the DocumentCreated handler: it is flagged as the

@@ -29,17 +29,16 @@ namespace ZallaNix.Utilities.Shared
         /// <summary>Connectors were added or changed; their stored loads need updating.</summary>
         public bool bConnectorsChanged { get; set; }
 
-        /// <summary>The document's data: the one already in use, else the one in its file, else new.</summary>
+        /// <summary>
+        /// The document's data: the one already in use, else new. The file is written, not read back:
+        /// one left by a session that never closed the document is of no use to this one.
+        /// </summary>
         public static PerDocumentData GetData(Document doc)
         {
             lock (documents)
             {
                 if (documents.TryGetValue(doc, out PerDocumentData data)) return data;
-                string path = FilePath(doc);
-                data = File.Exists(path) ? JsonConvert.DeserializeObject<PerDocumentData>(File.ReadAllText(path)) : null;
-                data = data ?? new PerDocumentData();
-                data.FamilyTypes = data.FamilyTypes ?? new Dictionary<string, int>();
-                data.filePath = path;
+                data = new PerDocumentData { filePath = FilePath(doc) };
                 documents[doc] = data;
                 return data;
             }
