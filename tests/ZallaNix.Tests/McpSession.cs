@@ -6,6 +6,11 @@ using Autodesk.Revit.UI;
 using Newtonsoft.Json.Linq;
 using ZallaNix.Customization;
 using ZallaNix.MCP;
+using Xunit;
+
+// The add-in keeps process-wide state (the user's options, the customization folder, its caches): the test
+// classes run one after another.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace ZallaNix.Tests
 {
