@@ -39,13 +39,13 @@ namespace ZallaNix.Tests
         }
 
         // The panel pickers of the schedules and the riser (K1-K3, R2): only fire panels are listed,
-        // a panel fed from another stands under it in the tree, and a pick in the tree is the pick.
+        // by panel name, a panel fed from another stands under it in the tree, and a pick in the tree is the pick.
         [Fact]
         public void PanelPickersListOnlyFirePanelsWithAFedPanelUnderItsFeeder()
         {
             Document doc = Open();
             var multi = new SelectMultiDistributionEquipmentViewModel(new SelectMultiDistributionEquipmentModel(), doc);
-            Assert.Equal(new long[] { 2000, 2100 }, multi.ListBoxPanelList.Select(p => p.PanelId.Value));
+            Assert.Equal(new long[] { 2100, 2000 }, multi.ListBoxPanelList.Select(p => p.PanelId.Value));
             PanelTreeNode root = Assert.Single(multi.TreePanelRoots);
             Assert.Equal(2000, root.Item.PanelId.Value);
             Assert.Equal(2100, Assert.Single(root.Children).Item.PanelId.Value);
@@ -55,7 +55,7 @@ namespace ZallaNix.Tests
             Assert.Equal(2100, Assert.Single(multi.SelectedPanels).PanelId.Value);
 
             var single = new SelectDistributionEquipmentViewModel(new SelectDistributionEquipmentModel(), doc);
-            Assert.Equal(new[] { 2000, 2100 }, single.PanelList.Select(p => p.Id));
+            Assert.Equal(new[] { 2100, 2000 }, single.PanelList.Select(p => p.Id));
             Assert.Equal(2100, Assert.Single(Assert.Single(single.PanelTreeRoots).Children).Id);
         }
 

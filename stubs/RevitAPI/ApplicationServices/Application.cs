@@ -70,6 +70,8 @@ namespace Autodesk.Revit.ApplicationServices
 
         public Creation.Application Create { get; } = new Creation.Application();
 
+        /// <summary>Raised for every committed transaction that changed the document, with the elements it modified.</summary>
+        internal void OnDocumentChanged(Document doc, ICollection<ElementId> modified) => DocumentChanged?.Invoke(this, new DocumentChangedEventArgs(doc, modified));
         internal void OnDocumentSaving(Document doc) => DocumentSaving?.Invoke(this, new DocumentSavingEventArgs(doc));
         internal void OnDocumentClosing(Document doc) => DocumentClosing?.Invoke(this, new DocumentClosingEventArgs(doc));
         internal void OnDocumentClosed() => DocumentClosed?.Invoke(this, new DocumentClosedEventArgs(RevitAPIEventStatus.Succeeded));

@@ -12,13 +12,14 @@ namespace Autodesk.Revit.ApplicationServices
     /// <summary>
     /// A model file is one JSON object; every key is optional and every element carries its own id:
     /// <c>levels</c> [{id, name, elevation}], <c>views</c> [{id, name, viewType, scale, active}],
-    /// <c>families</c> [{id, name, category (a BuiltInCategory), connectors [ElectricalSystemType],
-    /// types [{id, name, parameters}]}], <c>elements</c> (family instances) [{id, type, level,
-    /// location [x, y, z], rotation, parameters}] and <c>circuits</c> [{id, panel, number, loadName,
-    /// systemType, voltage, elements [ids], parameters}]. A parameter is <c>"name": value</c>: a
-    /// BuiltInParameter name or else a display name, or <c>"name|guid"</c> for a shared parameter; a
-    /// string is stored as String, a number with a point as Double, a whole number or true/false as
-    /// Integer, <c>{"id": n}</c> as ElementId. A family file (.rfa) may name its own <c>category</c>.
+    /// <c>families</c> [{id, name, category (a BuiltInCategory), connectors [an ElectricalSystemType, or
+    /// {systemType, description}], types [{id, name, parameters}]}], <c>elements</c> (family instances)
+    /// [{id, type, level, location [x, y, z], rotation, parameters}] and <c>circuits</c> [{id, panel,
+    /// number, startSlot, loadName, systemType, voltage, elements [ids], parameters}]. A parameter is
+    /// <c>"name": value</c>: a BuiltInParameter name or else a display name, or <c>"name|guid"</c> for a
+    /// shared parameter; a string is stored as String, a number with a point as Double, a whole number
+    /// or true/false as Integer, <c>{"id": n}</c> as ElementId. A family file (.rfa) may name its own
+    /// <c>category</c> and its <c>types</c> [{name, parameters}] (type parameters of the family).
     /// An empty file opens as an empty document.
     /// </summary>
     internal static class ModelFile
@@ -32,6 +33,12 @@ namespace Autodesk.Revit.ApplicationServices
             JsonElement root = json.RootElement;
             if (doc.IsFamilyDocument && root.TryGetProperty("category", out var own))
                 doc.OwnerFamily.FamilyCategory = doc.Settings.Categories[Enum.Parse<BuiltInCategory>(own.GetString())];
+            foreach (var t in doc.IsFamilyDocument ? Items(root, "types") : Enumerable.Empty<JsonElement>())
+            {
+                var type = doc.FamilyManager.AddType(new FamilyType(Str(t, "name")));
+                foreach (var (def, storage, value) in Parameters(t))
+                    type.SetValue(doc.FamilyManager.get_Parameter(def.Name) ?? doc.FamilyManager.AddParameter(new FamilyParameter(def, storage)), value);
+            }
 
             foreach (var l in Items(root, "levels"))
                 doc.AddElement(new Level { Id = IdOf(l, "id"), Name = Str(l, "name"), Elevation = Num(l, "elevation") });
@@ -48,13 +55,14 @@ namespace Autodesk.Revit.ApplicationServices
                 if (v.TryGetProperty("active", out var a) && a.GetBoolean()) doc.ActiveView = view;
             }
 
-            var connectorsOf = new Dictionary<Family, List<ElectricalSystemType>>();
+            var connectorsOf = new Dictionary<Family, List<(ElectricalSystemType, string)>>();
             foreach (var f in Items(root, "families"))
             {
                 var family = doc.AddElement(new Family { Id = IdOf(f, "id"), Name = Str(f, "name") });
                 if (f.TryGetProperty("category", out var c))
                     family.FamilyCategory = family.Category = doc.Settings.Categories[Enum.Parse<BuiltInCategory>(c.GetString())];
-                connectorsOf[family] = Items(f, "connectors").Select(x => Enum.Parse<ElectricalSystemType>(x.GetString())).ToList();
+                connectorsOf[family] = Items(f, "connectors").Select(x => x.ValueKind == JsonValueKind.String
+                    ? (Enum.Parse<ElectricalSystemType>(x.GetString()), "") : (Enum.Parse<ElectricalSystemType>(Str(x, "systemType")), Str(x, "description"))).ToList();
                 foreach (var t in Items(f, "types"))
                     AddParameters(doc.AddElement(new FamilySymbol { Id = IdOf(t, "id"), Name = Str(t, "name"), Family = family, Category = family.FamilyCategory }), t);
             }
@@ -65,7 +73,7 @@ namespace Autodesk.Revit.ApplicationServices
                 var fi = doc.AddElement(new FamilyInstance(symbol) { Id = IdOf(e, "id"), LevelId = IdOf(e, "level") });
                 if (e.TryGetProperty("location", out var p))
                     fi.Location = new LocationPoint(new XYZ(p[0].GetDouble(), p[1].GetDouble(), p[2].GetDouble()), Num(e, "rotation"));
-                foreach (var kind in connectorsOf[symbol.Family]) fi.AddConnector(Domain.DomainElectrical, kind);
+                foreach (var (kind, description) in connectorsOf[symbol.Family]) fi.AddConnector(Domain.DomainElectrical, kind, description);
                 AddParameters(fi, e);
             }
 
@@ -75,6 +83,7 @@ namespace Autodesk.Revit.ApplicationServices
                 {
                     Id = IdOf(s, "id"),
                     CircuitNumber = Str(s, "number"),
+                    StartSlot = (int)Num(s, "startSlot"),
                     LoadName = Str(s, "loadName"),
                     Voltage = Num(s, "voltage"),
                     Category = doc.Settings.Categories[BuiltInCategory.OST_ElectricalCircuit],
@@ -105,7 +114,12 @@ namespace Autodesk.Revit.ApplicationServices
 
         private static void AddParameters(Element element, JsonElement o)
         {
-            if (!o.TryGetProperty("parameters", out var ps)) return;
+            foreach (var (def, storage, value) in Parameters(o)) element.AddParameter(new Parameter(def, storage, value));
+        }
+
+        private static IEnumerable<(Definition, StorageType, object)> Parameters(JsonElement o)
+        {
+            if (!o.TryGetProperty("parameters", out var ps)) yield break;
             foreach (var p in ps.EnumerateObject())
             {
                 var (storage, value) = ValueOf(p.Value);
@@ -113,7 +127,7 @@ namespace Autodesk.Revit.ApplicationServices
                 Definition def = nameGuid.Length == 2 ? new ExternalDefinition(nameGuid[0], Guid.Parse(nameGuid[1]))
                     : Enum.TryParse<BuiltInParameter>(p.Name, out var bip) ? new InternalDefinition(p.Name, bip)
                     : new InternalDefinition(p.Name);
-                element.AddParameter(new Parameter(def, storage, value));
+                yield return (def, storage, value);
             }
         }
 

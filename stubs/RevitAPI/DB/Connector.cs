@@ -120,7 +120,7 @@ namespace Autodesk.Revit.DB
             var c = fi.connectors.FirstOrDefault(x => x.Domain == Domain.DomainElectrical && x.ElectricalSystemType == systemType && !taken.Contains(x));
             if (c == null) return;
             memberConnectors.Add(c);
-            Document.RecordUndo(() => memberConnectors.Remove(c));
+            Document.RecordUndo(() => memberConnectors.Remove(c), this);
         }
     }
 }

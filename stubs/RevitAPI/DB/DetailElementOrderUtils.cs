@@ -9,7 +9,7 @@ namespace Autodesk.Revit.DB
             document.CheckModifiable();
             var order = view.DrawOrder;
             var before = new System.Collections.Generic.List<ElementId>(order);
-            document.RecordUndo(() => { order.Clear(); order.AddRange(before); });
+            document.RecordUndo(() => { order.Clear(); order.AddRange(before); }, view);
             order.Remove(detailId);
             order.Insert(0, detailId);
         }

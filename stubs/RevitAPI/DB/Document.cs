@@ -11,7 +11,9 @@ namespace Autodesk.Revit.DB
         private readonly Dictionary<long, Element> elements = new Dictionary<long, Element>();
         private long nextId = 100000;
         internal int openTransactions;
-        private readonly List<Action> undo = new List<Action>();
+        // Each change with how to take it back, and the element it added, deleted or modified (null for none).
+        private enum Change { Modified, Added, Deleted }
+        private readonly List<(Action TakeBack, ElementId Id, Change Change)> undo = new List<(Action, ElementId, Change)>();
 
         public Document(Application application, string title, bool isFamilyDocument = false)
         {
@@ -39,17 +41,25 @@ namespace Autodesk.Revit.DB
             element.Document = this;
             elements[element.Id.Value] = element;
             parameterBindings?.Apply(element);
-            if (IsModifiable) RecordUndo(() => { elements.Remove(element.Id.Value); element.Document = null; });
+            if (IsModifiable) undo.Add((() => { elements.Remove(element.Id.Value); element.Document = null; }, element.Id, Change.Added));
             return element;
         }
 
-        /// <summary>Keeps how to take back a change, so that a rolled-back transaction or group undoes it.</summary>
-        internal void RecordUndo(Action takeBack) => undo.Add(takeBack);
+        /// <summary>Keeps how to take back a change, so that a rolled-back transaction or group undoes it, and the element it modified.</summary>
+        internal void RecordUndo(Action takeBack, Element modified = null) => undo.Add((takeBack, modified?.Id, Change.Modified));
         internal int UndoMark => undo.Count;
         internal void UndoTo(int mark)
         {
-            for (int i = undo.Count - 1; i >= mark; i--) undo[i]();
+            for (int i = undo.Count - 1; i >= mark; i--) undo[i].TakeBack();
             undo.RemoveRange(mark, undo.Count - mark);
+        }
+
+        /// <summary>the elements modified since the mark, less those added or deleted since</summary>
+        internal ICollection<ElementId> ModifiedSince(int mark)
+        {
+            var changes = undo.Skip(mark).Where(u => u.Id != null).ToList();
+            var addedOrDeleted = changes.Where(u => u.Change != Change.Modified).Select(u => u.Id).ToHashSet();
+            return changes.Where(u => !addedOrDeleted.Contains(u.Id)).Select(u => u.Id).Distinct().ToList();
         }
 
         internal bool Contains(Element e) => elements.TryGetValue(e.Id.Value, out var x) && ReferenceEquals(x, e);
@@ -75,7 +85,7 @@ namespace Autodesk.Revit.DB
             foreach (var type in elements.Values.OfType<FamilySymbol>().Where(s => s.Family == e).ToList())
                 deleted.AddRange(Delete(type.Id));
             e.Document = null;
-            RecordUndo(() => { elements[id.Value] = e; e.Document = this; });
+            undo.Add((() => { elements[id.Value] = e; e.Document = this; }, id, Change.Deleted));
             return deleted;
         }
 

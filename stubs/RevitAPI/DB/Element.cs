@@ -49,14 +49,14 @@ namespace Autodesk.Revit.DB
             Document?.CheckModifiable();
             var guid = entity.Schema.GUID;
             var had = entities.TryGetValue(guid, out var old);
-            Document?.RecordUndo(() => { if (had) entities[guid] = old; else entities.Remove(guid); });
+            Document?.RecordUndo(() => { if (had) entities[guid] = old; else entities.Remove(guid); }, this);
             entities[guid] = entity.Copy();
         }
         public bool DeleteEntity(Schema schema)
         {
             Document?.CheckModifiable();
             if (!entities.Remove(schema.GUID, out var old)) return false;
-            Document?.RecordUndo(() => entities[schema.GUID] = old);
+            Document?.RecordUndo(() => entities[schema.GUID] = old, this);
             return true;
         }
         public IList<Guid> GetEntitySchemaGuids() => entities.Keys.ToList();
@@ -79,13 +79,13 @@ namespace Autodesk.Revit.DB
             if (Location is LocationPoint lp)
             {
                 var old = lp.Point;
-                Document?.RecordUndo(() => lp.Point = old);
+                Document?.RecordUndo(() => lp.Point = old, this);
                 lp.Move(v);
             }
             if (BoundingBox != null)
             {
                 var box = BoundingBox;
-                Document?.RecordUndo(() => BoundingBox = box);
+                Document?.RecordUndo(() => BoundingBox = box, this);
                 BoundingBox = new BoundingBoxXYZ { Min = box.Min + v, Max = box.Max + v };
             }
         }

@@ -22,7 +22,7 @@ namespace Autodesk.Revit.DB
         {
             Document.CheckModifiable();
             var old = Symbol;
-            Document.RecordUndo(() => Symbol = old);
+            Document.RecordUndo(() => Symbol = old, this);
             Symbol = (FamilySymbol)Document.GetElement(typeId);
         }
     }

@@ -47,7 +47,7 @@ namespace Autodesk.Revit.DB
             {
                 document.CheckModifiable();
                 var old = currentType;
-                document.RecordUndo(() => currentType = old);
+                document.RecordUndo(() => currentType = old, document.OwnerFamily);
                 currentType = value;
             }
         }
@@ -81,7 +81,7 @@ namespace Autodesk.Revit.DB
             document.CheckModifiable();
             var t = currentType;
             bool had = t.values.TryGetValue(parameter, out var old);
-            document.RecordUndo(() => { if (had) t.values[parameter] = old; else t.values.Remove(parameter); });
+            document.RecordUndo(() => { if (had) t.values[parameter] = old; else t.values.Remove(parameter); }, document.OwnerFamily);
             t.values[parameter] = value;
         }
         public IList<FamilyParameter> GetParameters() => parameters.ToList();
@@ -98,7 +98,7 @@ namespace Autodesk.Revit.DB
             if (currentType != null)
                 foreach (var v in currentType.values) type.values[v.Key] = v.Value;
             types.Add(type);
-            document.RecordUndo(() => types.Remove(type));
+            document.RecordUndo(() => types.Remove(type), document.OwnerFamily);
             CurrentType = type;
             return type;
         }
@@ -111,7 +111,7 @@ namespace Autodesk.Revit.DB
             if (string.IsNullOrEmpty(typeName) || types.Any(t => t != currentType && t.Name == typeName))
                 throw new Exceptions.ArgumentException("The type name is empty or already in use.");
             var type = currentType; var old = type.Name;
-            document.RecordUndo(() => type.Name = old);
+            document.RecordUndo(() => type.Name = old, document.OwnerFamily);
             type.Name = typeName;
         }
 
@@ -122,7 +122,7 @@ namespace Autodesk.Revit.DB
             if (currentType == null) throw new Exceptions.InvalidOperationException("There is no current type.");
             var type = currentType; int ix = types.IndexOf(type);
             types.Remove(type);
-            document.RecordUndo(() => types.Insert(ix, type));
+            document.RecordUndo(() => types.Insert(ix, type), document.OwnerFamily);
             CurrentType = types.FirstOrDefault();
         }
 
@@ -138,7 +138,7 @@ namespace Autodesk.Revit.DB
                 throw new Exceptions.InvalidOperationException("The family already has a parameter of that name.");
             var parameter = new FamilyParameter(familyDefinition, BindingMap.StorageOf(familyDefinition), isInstance);
             parameters.Add(parameter);
-            document.RecordUndo(() => parameters.Remove(parameter));
+            document.RecordUndo(() => parameters.Remove(parameter), document.OwnerFamily);
             return parameter;
         }
 
@@ -151,7 +151,7 @@ namespace Autodesk.Revit.DB
             var values = types.Where(t => t.values.ContainsKey(familyParameter)).ToDictionary(t => t, t => t.values[familyParameter]);
             parameters.RemoveAt(index);
             foreach (var t in values.Keys) t.values.Remove(familyParameter);
-            document.RecordUndo(() => { parameters.Insert(index, familyParameter); foreach (var kv in values) kv.Key.values[familyParameter] = kv.Value; });
+            document.RecordUndo(() => { parameters.Insert(index, familyParameter); foreach (var kv in values) kv.Key.values[familyParameter] = kv.Value; }, document.OwnerFamily);
         }
 
         private readonly Dictionary<Parameter, FamilyParameter> associations = new Dictionary<Parameter, FamilyParameter>();
@@ -166,7 +166,7 @@ namespace Autodesk.Revit.DB
             if (familyParameter == null || !parameters.Contains(familyParameter)) throw new Exceptions.ArgumentException("The parameter is not in this family.");
             string old = familyParameter.Formula;
             familyParameter.Formula = formula ?? "";
-            document.RecordUndo(() => familyParameter.Formula = old);
+            document.RecordUndo(() => familyParameter.Formula = old, document.OwnerFamily);
         }
 
         public void Set(FamilyParameter parameter, ElementId value) => Store(parameter, StorageType.ElementId, value);
@@ -192,7 +192,7 @@ namespace Autodesk.Revit.DB
                 throw new Exceptions.ArgumentException("The parameter name is empty or already in use in this family.");
             var parameter = new FamilyParameter(definition, storage, isInstance);
             parameters.Add(parameter);
-            document.RecordUndo(() => parameters.Remove(parameter));
+            document.RecordUndo(() => parameters.Remove(parameter), document.OwnerFamily);
             return parameter;
         }
 

@@ -12,7 +12,7 @@ namespace Autodesk.Revit.DB
         public XYZ TagHeadPosition
         {
             get => head;
-            set { Document?.CheckModifiable(); var old = head; Document?.RecordUndo(() => SetHead(old)); SetHead(value); }
+            set { Document?.CheckModifiable(); var old = head; Document?.RecordUndo(() => SetHead(old), this); SetHead(value); }
         }
         private void SetHead(XYZ p)
         {
@@ -20,7 +20,7 @@ namespace Autodesk.Revit.DB
             BoundingBox = new BoundingBoxXYZ { Min = p - new XYZ(0.1, 0.05, 0), Max = p + new XYZ(0.1, 0.05, 0) };
         }
         public ICollection<ElementId> GetTaggedLocalElementIds() => new List<ElementId>(tagged);
-        public void ChangeTypeId(ElementId typeId) { Document?.CheckModifiable(); var old = TypeId; Document?.RecordUndo(() => TypeId = old); TypeId = typeId; }
+        public void ChangeTypeId(ElementId typeId) { Document?.CheckModifiable(); var old = TypeId; Document?.RecordUndo(() => TypeId = old, this); TypeId = typeId; }
     }
 }
 
@@ -57,7 +57,7 @@ namespace Autodesk.Revit.DB
         {
             Document?.CheckModifiable();
             var before = new List<ElementId>(tagged);
-            Document?.RecordUndo(() => { tagged.Clear(); tagged.AddRange(before); });
+            Document?.RecordUndo(() => { tagged.Clear(); tagged.AddRange(before); }, this);
             change();
         }
 

@@ -31,13 +31,13 @@ namespace Autodesk.Revit.DB
             if (Location is LocationPoint lp)
             {
                 var p = lp.Point; var r = lp.Rotation;
-                Document?.RecordUndo(() => { lp.Point = p; lp.Rotation = r; });
+                Document?.RecordUndo(() => { lp.Point = p; lp.Rotation = r; }, this);
                 lp.Rotate(axis, angle);
             }
             if (BoundingBox != null)
             {
                 var box = BoundingBox;
-                Document?.RecordUndo(() => BoundingBox = box);
+                Document?.RecordUndo(() => BoundingBox = box, this);
                 XYZ a = t.OfPoint(box.Min), b = t.OfPoint(new XYZ(box.Max.X, box.Min.Y, box.Min.Z)),
                     c = t.OfPoint(new XYZ(box.Min.X, box.Max.Y, box.Max.Z)), d = t.OfPoint(box.Max);
                 BoundingBox = new BoundingBoxXYZ

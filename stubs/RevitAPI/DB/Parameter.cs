@@ -88,7 +88,7 @@ namespace Autodesk.Revit.DB
             var doc = Element?.Document;
             doc?.CheckModifiable();
             var old = value;
-            doc?.RecordUndo(() => value = old);
+            doc?.RecordUndo(() => value = old, Element);
             value = v;
             return true;
         }

@@ -42,7 +42,9 @@ namespace Autodesk.Revit.DB
             if (status != TransactionStatus.Started) throw new Exceptions.InvalidOperationException("The transaction has not been started.");
             if (to == TransactionStatus.RolledBack) { document.UndoTo(mark); document.PostedFailures.Clear(); }
             document.openTransactions--;
-            return status = to;
+            status = to;
+            if (to == TransactionStatus.Committed && document.UndoMark > mark) document.Application?.OnDocumentChanged(document, document.ModifiedSince(mark));
+            return status;
         }
 
         public void Dispose()

@@ -16,7 +16,7 @@ namespace Autodesk.Revit.DB
         {
             Document?.CheckModifiable();
             var before = new System.Collections.Generic.HashSet<ElementId>(hidden);
-            Document?.RecordUndo(() => { hidden.Clear(); hidden.UnionWith(before); });
+            Document?.RecordUndo(() => { hidden.Clear(); hidden.UnionWith(before); }, this);
             foreach (var id in ids) { if (hide) hidden.Add(id); else hidden.Remove(id); }
         }
     }

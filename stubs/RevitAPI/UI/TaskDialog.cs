@@ -16,8 +16,8 @@ namespace Autodesk.Revit.UI
     public partial class TaskDialog
     {
         /// <summary>
-        /// Answers a shown dialog (stand-in: set by a test or the host). Unset, a dialog answers with its default
-        /// button, else its first command link, else Ok or Close.
+        /// Answers a shown dialog (stand-in: set by a test or the host) that no DialogBoxShowing handler answered first. Unset,
+        /// a dialog answers with its default button, else its first command link, else Ok or Close.
         /// </summary>
         public static Func<TaskDialog, TaskDialogResult> Responder { get; set; }
 
@@ -40,6 +40,7 @@ namespace Autodesk.Revit.UI
 
         public TaskDialogResult Show()
         {
+            if (UIApplication.OnDialogBoxShowing(new Events.TaskDialogShowingEventArgs("", MainInstruction)) is int answer) return (TaskDialogResult)answer;
             if (Responder != null) return Responder(this);
             if (DefaultButton != TaskDialogResult.None) return DefaultButton;
             foreach (var id in CommandLinks.Keys) return (TaskDialogResult)id;

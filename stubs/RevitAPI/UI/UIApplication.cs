@@ -23,6 +23,7 @@ namespace Autodesk.Revit.UI
             var queue = revitQueue;
             revitThread = new System.Threading.Thread(() =>
             {
+                onRevitThread = this;
                 // Revit reports a handler's exception and keeps its thread running. With no work
                 // waiting, it raises Idling.
                 while (!queue.IsCompleted)
@@ -50,6 +51,16 @@ namespace Autodesk.Revit.UI
         internal void PostToRevitThread(System.Action work) => revitQueue.Add(work);
 
         public event System.EventHandler<Events.DialogBoxShowingEventArgs> DialogBoxShowing;
+
+        // Stand-in: the session whose Revit thread this is; a dialog shown on that thread raises its DialogBoxShowing.
+        [System.ThreadStatic] private static UIApplication onRevitThread;
+
+        /// <summary>Raises DialogBoxShowing for a dialog shown on Revit's thread; the answer a handler gave, or null.</summary>
+        internal static int? OnDialogBoxShowing(Events.DialogBoxShowingEventArgs args)
+        {
+            onRevitThread?.DialogBoxShowing?.Invoke(onRevitThread, args);
+            return args.Override;
+        }
 
         /// <summary>the handle of Revit's main window (stand-in: no window, so zero unless set)</summary>
         public System.IntPtr MainWindowHandle { get; set; } = System.IntPtr.Zero;
