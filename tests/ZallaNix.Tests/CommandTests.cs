@@ -21,9 +21,6 @@ namespace ZallaNix.Tests
             return command.Execute(new ExternalCommandData(uiapp), ref message, new ElementSet());
         }
 
-        static TextNote Note(Document doc, string text) =>
-            new FilteredElementCollector(doc).OwnedByView(new ElementId(401L)).OfClass(typeof(TextNote)).Cast<TextNote>().Single(t => t.Text == text);
-
         // K4: Schedule Update redraws the picked schedule with the project's settings; a schedule
         // another user holds in a workshared project stays as it was, and the user is told who holds it.
         [Fact]
@@ -39,14 +36,14 @@ namespace ZallaNix.Tests
             TaskDialog.Responder = d => { shown.Add(d.MainInstruction); return TaskDialogResult.Ok; };
             try
             {
-                uidoc.Selection.Picks.Enqueue(Note(doc, "Battery Capacity"));
+                uidoc.Selection.Picks.Enqueue(CalculationTests.Note(doc, "Battery Capacity"));
                 Assert.Equal(Result.Succeeded, Run(new cmd_Design_2_4_ScheduleUpdate(), uiapp));
                 Assert.Equal("1.483 Ah", CalculationTests.After(doc, "Battery Capacity"));   // 0.7417 Ah x 2
 
                 CalculationTests.SetProject(doc, "dBatterySafetyFactor", 1);
                 doc.IsWorkshared = true;
-                Note(doc, "Safety Factor").WorksharingOwner = "alice";
-                uidoc.Selection.Picks.Enqueue(Note(doc, "Battery Capacity"));
+                CalculationTests.Note(doc, "Safety Factor").WorksharingOwner = "alice";
+                uidoc.Selection.Picks.Enqueue(CalculationTests.Note(doc, "Battery Capacity"));
                 Assert.Equal(Result.Succeeded, Run(new cmd_Design_2_4_ScheduleUpdate(), uiapp));
             }
             finally { TaskDialog.Responder = null; }
@@ -94,6 +91,22 @@ namespace ZallaNix.Tests
             Assert.Single(uiapp.ActiveUIDocument.Selection.Picks);
             Assert.False(doc.IsModified);
             Assert.False(DMLicense.CheckJustLicense(false, uiapp.ActiveUIDocument, Main.releaseDate));
+        }
+
+        // D6 Family Edit in Project stands behind the same check: with the refusing licence
+        // stand-ins it neither takes the pick of the device whose family it would open nor says anything.
+        [Fact]
+        public void FamilyEditInProjectDoesNothingWhileTheLicenceCheckRefuses()
+        {
+            var shown = new List<string>();
+            TaskDialog.Responder = d => { shown.Add(d.MainInstruction); return TaskDialogResult.CommandLink1; };
+            UIApplication uiapp = CalculationTests.ExampleModel();
+            uiapp.ActiveUIDocument.Selection.Picks.Enqueue(uiapp.ActiveUIDocument.Document.GetElement(new ElementId(2201L)));
+            try { Assert.Equal(Result.Succeeded, ExampleModelCommandTests.Run(new cmd_Design_1_6_FamilyEdit(), uiapp)); }
+            finally { TaskDialog.Responder = null; }
+
+            Assert.Empty(shown);
+            Assert.Single(uiapp.ActiveUIDocument.Selection.Picks);
         }
 
         // S2: Main's view-activated handler, wired as OnStartup wires it (OnStartup itself names
