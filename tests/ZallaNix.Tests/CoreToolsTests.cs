@@ -47,8 +47,6 @@ namespace ZallaNix.Tests
             var circuit = ElectricalSystem.Create(doc, new[] { device.Id }, ElectricalSystemType.FireAlarm);
             circuit.SelectPanel(panel);
             circuit.LoadName = "NAC 1";
-            circuit.CircuitNumber = "1";
-            circuit.StartSlot = 1;
             circuit.AddParameter(new Parameter(BuiltInParameter.RBS_ELEC_CIRCUIT_LENGTH_PARAM, StorageType.Double, 50.0));
             t.Commit();
             return circuit;

@@ -48,6 +48,7 @@ namespace ZallaNix.Tests
             ElectricalSchemas.SetIsFireBIMFamily(doc, true);
             var main = new Main();
             app.DocumentSaving += main.DocumentSaving;
+            app.DocumentChanged += main.DocumentChanged;
 
             main.DocumentOpening(null, new DocumentOpeningEventArgs(doc.Title, DocumentType.Family));
             main.DocumentOpened(null, new DocumentOpenedEventArgs(doc, RevitAPIEventStatus.Succeeded));
@@ -60,7 +61,6 @@ namespace ZallaNix.Tests
                 doc.FamilyManager.RenameCurrentType("110cd");
                 t.Commit();
             }
-            main.DocumentChanged(null, new DocumentChangedEventArgs(doc, new[] { doc.OwnerFamily.Id }));
             Assert.True(PerDocumentData.GetData(doc).bFamilyTypesChanged);
             Assert.Equal(new Dictionary<string, int> { ["15cd"] = 1, ["110cd"] = 2 }, PerDocumentData.GetData(doc).FamilyTypes);
 

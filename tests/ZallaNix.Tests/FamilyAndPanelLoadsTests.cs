@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using Autodesk.Revit.ApplicationServices;
@@ -14,7 +15,7 @@ using ZallaNix.Utilities.Shared;
 
 namespace ZallaNix.Tests
 {
-    /// <summary>The panel-load and family-type tools over HTTP, on the example model and a stand-in panel family.</summary>
+    /// <summary>The panel-load, family-type and circuit tools over HTTP, on the example model and a stand-in panel family.</summary>
     [Collection("MCP server")]
     public class FamilyAndPanelLoadsTests : McpSession
     {
@@ -27,6 +28,17 @@ namespace ZallaNix.Tests
             var app = new Application();
             doc = app.OpenDocumentFile(model);
             Start(new UIApplication(app) { ActiveUIDocument = new UIDocument(doc) });
+        }
+
+        // R1: a circuit in the slot the model file gives it on its panel is the Edit Circuits row that describe_circuit reads.
+        [Fact]
+        public void DescribeCircuitListsTheFieldsOfACircuitInItsPanelsSlot()
+        {
+            var described = (JObject)Content(Call("describe_circuit", new JObject { ["circuitId"] = 3001 }))["circuits"].Single();
+
+            Assert.Equal("FACP-1", (string)described["panelName"]);
+            Assert.Subset(described["fields"].Select(f => (string)f["key"]).ToHashSet(), new HashSet<string> { "description", "circuitType", "wireSize", "circuitLength" });
+            Assert.Equal("Detection Loop 1", (string)described["fields"].Single(f => (string)f["key"] == "description")["value"]);
         }
 
         [Fact]

@@ -122,6 +122,30 @@ namespace ZallaNix.Tests
             Assert.Equal(2, Segments().Length);
         }
 
+        // A dialog the add-in shows during an MCP write (no default circuit segment in the project options) is in the reply.
+        [Fact]
+        public void InsertCircuitReportsTheDialogsItsWorkShowed()
+        {
+            var (panel, _, circuit, view) = Model();
+            using (var t = new Transaction(doc, "No default segment"))
+            {
+                t.Start();
+                DMElementInfo docInfo = ElementInfo.GetDocumentInfo(doc);
+                docInfo.SetString(Options.OLD_feederSegment_family_default, "");
+                docInfo.SaveDuringTransaction();
+                t.Commit();
+            }
+            Content(Call("edit_riser", new JObject { ["op"] = "insert_panel", ["panelId"] = panel.Id.Value, ["viewId"] = view.Id.Value, ["graphic"] = PanelGraphic, ["location"] = new JObject { ["x"] = 0, ["y"] = 0 } }));
+
+            var inserted = Content(Call("edit_riser", new JObject
+            {
+                ["op"] = "insert_circuit", ["circuitId"] = circuit.Id.Value, ["viewId"] = view.Id.Value, ["wrapDirection"] = "down",
+                ["insertionPoint"] = new JObject { ["x"] = 1, ["y"] = 0 }, ["wrapPoint"] = new JObject { ["x"] = 20, ["y"] = 0 },
+            }));
+
+            Assert.Contains(inserted["warnings"].Values<string>(), w => w.StartsWith("Dialog: Error loading \"\" family.") && w.Contains("default circuit segment"));
+        }
+
         [Fact]
         public void RiserGraphicsToolsListACircuitTypesEndOfLineGraphicsAndItsTypesAndSetOne()
         {

@@ -39,7 +39,7 @@ namespace ZallaNix.Tests
         }
 
         // The panel pickers of the schedules and the riser (K1-K3, R2): only fire panels are listed,
-        // by panel name, a panel fed from another stands under it in the tree, and a pick in the tree is the pick.
+        // in panel-name order; a panel fed from another stands under it in the tree, and a pick in the tree is the pick.
         [Fact]
         public void PanelPickersListOnlyFirePanelsWithAFedPanelUnderItsFeeder()
         {

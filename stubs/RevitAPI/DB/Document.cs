@@ -20,6 +20,7 @@ namespace Autodesk.Revit.DB
             Application = application;
             Title = title;
             IsFamilyDocument = isFamilyDocument;
+            if (isFamilyDocument) ownerFamily = AddElement(new Family { Name = title });
             application?.AddDocument(this);
         }
 
@@ -127,7 +128,7 @@ namespace Autodesk.Revit.DB
         public FamilyManager FamilyManager => IsFamilyDocument ? familyManager ??= new FamilyManager(this) : null;
         private Family ownerFamily;
         /// <summary>the family a family document edits (null in a project)</summary>
-        public Family OwnerFamily => IsFamilyDocument ? ownerFamily ??= AddElement(new Family { Name = Title }) : null;
+        public Family OwnerFamily => ownerFamily;
 
         /// <summary>
         /// Loads the family this family document edits into another document: the family of the same name there
