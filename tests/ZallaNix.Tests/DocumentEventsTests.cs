@@ -57,6 +57,7 @@ namespace ZallaNix.Tests
             var main = new Main();
             var doc = OpenFamily(main, "Horn-" + Guid.NewGuid() + ".rfa");
             doc.Application.DocumentSaving += main.DocumentSaving;
+            doc.Application.DocumentChanged += main.DocumentChanged;
             Assert.True(DMLicense.IsDocConfigured(doc));
             Assert.Equal(new Dictionary<string, int> { ["15cd"] = 1, ["75cd"] = 2 }, PerDocumentData.GetData(doc).FamilyTypes);
 
@@ -66,7 +67,6 @@ namespace ZallaNix.Tests
                 doc.FamilyManager.RenameCurrentType("110cd");
                 t.Commit();
             }
-            main.DocumentChanged(null, new DocumentChangedEventArgs(doc, new[] { doc.OwnerFamily.Id }));
             Assert.True(PerDocumentData.GetData(doc).bFamilyTypesChanged);
             Assert.Equal(new Dictionary<string, int> { ["15cd"] = 1, ["110cd"] = 2 }, PerDocumentData.GetData(doc).FamilyTypes);
 
