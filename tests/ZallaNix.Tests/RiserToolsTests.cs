@@ -164,6 +164,12 @@ namespace ZallaNix.Tests
             var current = Content(Call("list_riser_graphics", slot))["current"];
             Assert.Equal(("Custom", EolGraphic, "Vertical"), ((string)current["mode"], (string)current["graphic"], (string)current["type"]));
             Assert.Equal((EolGraphic, "Vertical"), (Nac().sEolGraphicClassB, Nac().sEolTypeClassB));
+
+            // the same slot of one circuit, through the Edit Circuits window's model
+            var (_, _, circuit, _) = Model();
+            Content(Call("set_riser_graphics", new JObject { ["circuitId"] = circuit.Id.Value, ["slot"] = "classBEol", ["graphic"] = "EOL Resistor", ["type"] = "Horizontal" }));
+            DMElementInfo info = ElementInfo.GetCircuitInfo(circuit);
+            Assert.Equal((EolGraphic, "Horizontal"), (info.GetString(UIForm.CircuitFields.sClassBEndOfLineGraphic), info.GetString(UIForm.CircuitFields.sClassBEndOfLineType)));
         }
     }
 }
