@@ -93,6 +93,7 @@ namespace ZallaNix.MCP.CircuitEdit
             col.ResolvedCount = resolved.Count;
 
             using (McpWriteScope scope = new(uidoc.Application, resolved.Count))
+            using (SuppressRevitDialogs dialogScope = new(uidoc.Application, 1))
             using (new DMUtil.WorkeshareCaches())
             using (new OneLineDiagram.Caches())
             using (new ElementInfo.FamilyInfoCache())
@@ -104,6 +105,7 @@ namespace ZallaNix.MCP.CircuitEdit
                 {
                     ElectricalSystem es = byId[fe.Id];
                     JObject one = new() { ["circuitId"] = fe.Id, ["circuitNumber"] = FieldEngine.SafeStr(() => es.CircuitNumber) };
+                    int dialogBase = dialogScope.InterceptedMessages.Count;
                     using TransactionGroup itemGroup = new(doc, "Set circuit (MCP)");
                     itemGroup.Start();
                     bool itemOpen = false;
@@ -117,11 +119,13 @@ namespace ZallaNix.MCP.CircuitEdit
                         one["applied"] = applied;
                         itemGroup.Assimilate();
                         itemOpen = true;
+                        McpEditCollection.AttachSlice(one, null, 0, dialogScope.InterceptedMessages, dialogBase);
                         col.Succeeded(one);
                     }
                     catch (Exception ex)
                     {
                         if (!itemOpen) { try { itemGroup.RollBack(); } catch { } }
+                        McpEditCollection.AttachSlice(one, null, 0, dialogScope.InterceptedMessages, dialogBase);
                         col.Failed(one, ex.Message, (ex as McpException)?.ErrorData);
                         if (stopOnError) { aborted = true; break; }
                     }

@@ -92,6 +92,7 @@ namespace ZallaNix.MCP.InstanceEdit
             col.ResolvedCount = resolved.Count;
 
             using (McpWriteScope scope = new(uidoc.Application, resolved.Count))
+            using (SuppressRevitDialogs dialogScope = new(uidoc.Application, 1))
             using (new DMUtil.WorkeshareCaches())
             using (new OneLineDiagram.Caches())
             using (new ElementInfo.FamilyInfoCache())
@@ -103,6 +104,7 @@ namespace ZallaNix.MCP.InstanceEdit
                 {
                     FamilyInstance fi = byId[fe.Id];
                     JObject one = new() { ["instanceId"] = fe.Id, ["name"] = FieldEngine.SafeStr(() => fi.Name) };
+                    int dialogBase = dialogScope.InterceptedMessages.Count;
                     using TransactionGroup itemGroup = new(doc, "Set device (MCP)");
                     itemGroup.Start();
                     bool itemOpen = false;
@@ -117,11 +119,13 @@ namespace ZallaNix.MCP.InstanceEdit
                         one["applied"] = applied;
                         itemGroup.Assimilate();
                         itemOpen = true;
+                        McpEditCollection.AttachSlice(one, null, 0, dialogScope.InterceptedMessages, dialogBase);
                         col.Succeeded(one);
                     }
                     catch (Exception ex)
                     {
                         if (!itemOpen) { try { itemGroup.RollBack(); } catch { } }
+                        McpEditCollection.AttachSlice(one, null, 0, dialogScope.InterceptedMessages, dialogBase);
                         col.Failed(one, ex.Message, (ex as McpException)?.ErrorData);
                         if (stopOnError) { aborted = true; break; }
                     }
