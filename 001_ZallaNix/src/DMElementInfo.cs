@@ -44,6 +44,9 @@ namespace ZallaNix
         /// <summary>The element whose data this is.</summary>
         public Element Element => element;
 
+        /// <summary>The document's data (ElementInfo.GetDocumentInfo).</summary>
+        public bool IsDocument { get; init; }
+
         private static Entity Read(Element e, Schema s)
         {
             if (e != null && e.IsValidObject)
@@ -68,6 +71,22 @@ namespace ZallaNix
 
         private T Get<T>(string field, string key, T defaultValue) =>
             Map<T>(field).TryGetValue(key, out T v) ? v : defaultValue;
+
+        /// <summary>
+        /// The Options.Defaults values by key: the key of the Options constant of the same name
+        /// (as the field's own name where there is none).
+        /// </summary>
+        private static Dictionary<string, object> optionDefaults;
+        private static Dictionary<string, object> OptionDefaults => optionDefaults ??= typeof(Options.Defaults).GetFields()
+            .ToDictionary(f => typeof(Options).GetField(f.Name)?.GetValue(null) as string ?? f.Name, f => f.GetValue(null));
+
+        /// <summary>
+        /// A key never stored reads unset; the document's data reads its Options.Defaults value,
+        /// where there is one of that type.
+        /// </summary>
+        private T GetOrUnset<T>(string field, string key, T unset) =>
+            Map<T>(field).TryGetValue(key, out T v) ? v
+            : IsDocument && OptionDefaults.TryGetValue(key, out object d) && d is T t ? t : unset;
 
         private void Set<T>(string field, string key, T value)
         {
@@ -98,12 +117,12 @@ namespace ZallaNix
 
         private static string ListKey(string key, int ix) => key + "#" + ix.ToString();
 
-        /// <summary>The index under which a family connector's values are kept (0 when it has none).</summary>
+        /// <summary>The index under which a family connector's values are kept (-1 when it has none).</summary>
         public int GetIxFamilyConnector(string connectorDescription) => GetInt(ElementInfo.DMFamily.ConnectorName(connectorDescription));
         #endregion
 
         #region Ints
-        public int GetInt(string key) => Get("ints", key, 0);
+        public int GetInt(string key) => GetOrUnset("ints", key, -1);
         public int GetInt(string key, int defaultValue) => Get("ints", key, defaultValue);
         public int GetInt(int ix, string key) => GetInt(IndexKey(ix, key));
         public int GetInt(int ix, string key, int defaultValue) => GetInt(IndexKey(ix, key), defaultValue);
@@ -120,7 +139,7 @@ namespace ZallaNix
         #endregion
 
         #region Strings
-        public string GetString(string key) => Get("strings", key, "");
+        public string GetString(string key) => GetOrUnset("strings", key, "");
         public string GetString(string key, string defaultValue) => Get("strings", key, defaultValue);
         public bool TryGetString(string key, out string value) => Map<string>("strings").TryGetValue(key, out value);
         public string GetString(int ix, string key) => GetString(IndexKey(ix, key));
@@ -142,7 +161,7 @@ namespace ZallaNix
         #endregion
 
         #region Doubles
-        public double GetDouble(string key) => Get("doubles", key, 0.0);
+        public double GetDouble(string key) => GetOrUnset("doubles", key, 0.0);
         public double GetDouble(string key, double defaultValue) => Get("doubles", key, defaultValue);
         public double GetDouble(int ix, string key) => GetDouble(IndexKey(ix, key));
         public double GetDouble(int ix, int ix2, string key) => GetDouble(IndexKey(ix, ix2, key));
@@ -153,7 +172,7 @@ namespace ZallaNix
         #endregion
 
         #region Bools
-        public bool GetBool(string key) => Get("bools", key, false);
+        public bool GetBool(string key) => GetOrUnset("bools", key, false);
         public bool GetBool(string key, bool defaultValue) => Get("bools", key, defaultValue);
         public void SetBool(string key, bool value) => Set("bools", key, value);
         #endregion

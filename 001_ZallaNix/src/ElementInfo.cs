@@ -106,7 +106,7 @@ namespace ZallaNix
         public static DMElementInfo GetDocumentInfo(this Document doc)
         {
             if (documentInfoCache.TryGetValue(doc, out DMElementInfo info)) return info;
-            return new DMElementInfo(GetDocumentDataStorage(doc));
+            return new DMElementInfo(GetDocumentDataStorage(doc)) { IsDocument = true };
         }
 
         /// <summary>The data of the element's document.</summary>
@@ -115,7 +115,7 @@ namespace ZallaNix
         /// <summary>Keeps one document info for the document until ClearDocumentInfoCache.</summary>
         public static void CacheDocumentInfo(Document doc)
         {
-            documentInfoCache[doc] = new DMElementInfo(GetDocumentDataStorage(doc));
+            documentInfoCache[doc] = new DMElementInfo(GetDocumentDataStorage(doc)) { IsDocument = true };
         }
 
         public static void ClearDocumentInfoCache()

@@ -30,21 +30,15 @@ namespace ZallaNix
             public double CircuitVerticalSpacing;
 
             /// <summary>
-            /// A stored 0 means the setting was never saved; with bUseDefaults it then takes the
-            /// value of Options.Defaults.
+            /// A setting never saved reads its Options.Defaults value from the document's info
+            /// (bUseDefaults adds nothing to that).
             /// </summary>
             public GenerateSettings(View view, bool bUseDefaults)
             {
                 DMElementInfo docInfo = ElementInfo.GetDocumentInfo(view.Document);
-                FeederOffset = DMUtil.Dimscale(view, Read(docInfo, Options.OLD_feeder_offset, Options.Defaults.OLD_feeder_offset, bUseDefaults));
-                DeviceSpacing = DMUtil.Dimscale(view, Read(docInfo, Options.OLD_device_spacing, Options.Defaults.OLD_device_spacing, bUseDefaults));
-                CircuitVerticalSpacing = DMUtil.Dimscale(view, Read(docInfo, Options.OLD_circuit_vertical_spacing, Options.Defaults.OLD_circuit_vertical_spacing, bUseDefaults));
-            }
-
-            static double Read(DMElementInfo info, string key, double dDefault, bool bUseDefaults)
-            {
-                double d = info.GetDouble(key);
-                return (d == 0 && bUseDefaults) ? dDefault : d;
+                FeederOffset = DMUtil.Dimscale(view, docInfo.GetDouble(Options.OLD_feeder_offset));
+                DeviceSpacing = DMUtil.Dimscale(view, docInfo.GetDouble(Options.OLD_device_spacing));
+                CircuitVerticalSpacing = DMUtil.Dimscale(view, docInfo.GetDouble(Options.OLD_circuit_vertical_spacing));
             }
 
             /// <summary>
@@ -65,23 +59,17 @@ namespace ZallaNix
                 public string BranchCircuitType;
 
                 /// <summary>
-                /// A blank stored value stays blank unless bUseDefaults, which takes the value of
-                /// Options.Defaults.
+                /// A graphic never saved reads its Options.Defaults value from the document's info
+                /// (bUseDefaults adds nothing to that).
                 /// </summary>
                 public GenerateOneLineFamilySettings(DMElementInfo docInfo, bool bUseDefaults)
                 {
-                    Panel0Graphic = Read(docInfo, Options.Generate_Riser_defaultPanel0Graphic, Options.Defaults.Generate_Riser_defaultPanel0Graphic, bUseDefaults);
-                    Panel0Type = Read(docInfo, Options.Generate_Riser_defaultPanel0Type, Options.Defaults.Generate_Riser_defaultPanel0Type, bUseDefaults);
+                    Panel0Graphic = docInfo.GetString(Options.Generate_Riser_defaultPanel0Graphic);
+                    Panel0Type = docInfo.GetString(Options.Generate_Riser_defaultPanel0Type);
                     Panel1Graphic = Panel0Graphic;
                     Panel2Graphic = Panel0Graphic;
-                    BranchCircuitGraphic = Read(docInfo, Options.Generate_Riser_defaultBranchCircuitGraphic, Options.Defaults.Generate_Riser_defaultBranchCircuitGraphic, bUseDefaults);
-                    BranchCircuitType = Read(docInfo, Options.Generate_Riser_defaultBranchCircuitType, Options.Defaults.Generate_Riser_defaultBranchCircuitType, bUseDefaults);
-                }
-
-                static string Read(DMElementInfo info, string key, string sDefault, bool bUseDefaults)
-                {
-                    string s = info.GetString(key);
-                    return (string.IsNullOrEmpty(s) && bUseDefaults) ? sDefault : s;
+                    BranchCircuitGraphic = docInfo.GetString(Options.Generate_Riser_defaultBranchCircuitGraphic);
+                    BranchCircuitType = docInfo.GetString(Options.Generate_Riser_defaultBranchCircuitType);
                 }
             }
         }

@@ -307,9 +307,9 @@ namespace ZallaNix
             string feederSegmentType = "";
 
             DMElementInfo circuitInfo = ElementInfo.GetCircuitInfo(es);
-            // -1 marks the field as unset on the circuit (as does a circuit that never stored it);
-            // any other value means the circuit names its own segment family and type.
-            if (circuitInfo.GetInt(CircuitFields.iFeederSegmentFamily, CircuitFields.Values.iDefault) != -1)
+            // -1 marks the field as unset on the circuit; any other value means the circuit names
+            // its own segment family and type.
+            if (circuitInfo.GetInt(CircuitFields.iFeederSegmentFamily) != -1)
             {
                 feederSegmentFamily = circuitInfo.GetString(CircuitFields.sFeederSegmentFamily);
                 feederSegmentType = circuitInfo.GetString(CircuitFields.sFeederSegmentType);

@@ -53,9 +53,9 @@ namespace ZallaNix
         }
 
         private int GetTypeIndex(string typeName) =>
-            typeName == null || family == null ? 0 : ElementInfo.GetFamilyInfo(family).GetInt(ElementInfo.DMFamily.TypeName(typeName));
+            typeName == null || family == null ? -1 : ElementInfo.GetFamilyInfo(family).GetInt(ElementInfo.DMFamily.TypeName(typeName));
 
-        /// <summary>The index under which the family keeps this type's values (0: none yet).</summary>
+        /// <summary>The index under which the family keeps this type's values (-1: none yet).</summary>
         public int ixFamilyType { get; set; }
 
         public string Name { get => _name; set => SetProperty(ref _name, value); }
