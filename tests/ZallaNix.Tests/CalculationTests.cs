@@ -125,6 +125,7 @@ namespace ZallaNix.Tests
             SetProject(doc, "dCircuitMinVoltage", 16);
             var circuit = (ElectricalSystem)doc.GetElement(new ElementId(3002L));
             DMElementInfo info = ElementInfo.GetCircuitInfo(circuit);
+            info.SetInt(CircuitFields.iCircuitType, 2);
             info.SetString(CircuitFields.sCircuitType, "NAC 18");
             info.SetInt(CircuitFields.iWireSize, -1);
             info.Save();
@@ -134,6 +135,26 @@ namespace ZallaNix.Tests
             Assert.Equal("18 AWG", new VoltageDrop.AutoWireSize(300, circuit).wireSize.sName);    // 3.9 V
             Assert.Equal("16 AWG", new VoltageDrop.AutoWireSize(400, circuit).wireSize.sName);    // 5.2 V on 18, 3.28 V on 16
             Assert.Equal("14 AWG", new VoltageDrop.AutoWireSize(1000, circuit).wireSize.sName);   // 5.2 V even on 14
+        }
+
+        // The circuit never stored its makeup settings (-1 defers to the next level up): the panel's count, else the
+        // project's, which never stored them either (Options.Defaults: 10 ft for the whole circuit, not per device).
+        [Fact]
+        public void MakeupOfACircuitWithoutItsOwnSettingComesFromItsPanelElseTheProject()
+        {
+            Document doc = ExampleModel().ActiveUIDocument.Document;
+            var circuit = (ElectricalSystem)doc.GetElement(new ElementId(3001L));
+            FamilyInstance panel = circuit.BaseEquipment;
+            (double, double) Makeup() => (Circuit.GetCircuitMakeupLengthWholeCircuit(circuit, panel), Circuit.GetCircuitMakeupLengthEachDevice(circuit, panel));
+            Assert.Equal((10.0, 0.0), Makeup());
+
+            // as Edit Panel stores "Yes" for each device and a custom 4 ft
+            DMElementInfo panelInfo = ElementInfo.GetPanelInfo(panel);
+            panelInfo.SetInt(PanelFields.iCircuitMakeupEachDevice, 1);
+            panelInfo.SetInt(PanelFields.iCircuitMakeup, 0);
+            panelInfo.SetDouble(PanelFields.dCircuitMakeup, 4);
+            panelInfo.Save();
+            Assert.Equal((0.0, 4.0), Makeup());
         }
 
         [Fact]

@@ -12,7 +12,8 @@ using ZallaNix.Utilities.Shared;
 
 namespace ZallaNix.Tests
 {
-    /// <summary>The panel-load and family-type tools over HTTP, on the example model and a stand-in panel family.</summary>
+    /// <summary>The panel-load and family-type tools over HTTP, on the example model and a stand-in panel family; the battery
+    /// schedule of the panel's loads.</summary>
     [Collection("MCP server")]
     public class FamilyAndPanelLoadsTests : McpSession
     {
@@ -24,7 +25,9 @@ namespace ZallaNix.Tests
                     model = Path.Combine(dir.FullName, "example", "RevitHost", "FireAlarm.json");
             var app = new Application();
             doc = app.OpenDocumentFile(model);
-            Start(new UIApplication(app) { ActiveUIDocument = new UIDocument(doc) });
+            var session = new UIApplication(app) { ActiveUIDocument = new UIDocument(doc) };
+            session.ActiveUIDocument.Application = session;
+            Start(session);
         }
 
         [Fact]
@@ -74,6 +77,17 @@ namespace ZallaNix.Tests
             Assert.Equal(new[] { -32602, -32602 }, new[] { (int)missing["error"]["code"], (int)familyRowInOrder["error"]["code"] });
             Assert.Equal("LoadNotFound", (string)missing["error"]["data"]["kind"]);
             Assert.Equal("LoadSetMismatch", (string)familyRowInOrder["error"]["data"]["kind"]);
+        }
+
+        // The project never saved its options (no Project Options step): the schedule reads Options.Defaults.
+        [Fact]
+        public void BatteryScheduleOfANewProjectSizesThePanelsLoadsWithTheDefaultTimesAndSafetyFactor()
+        {
+            Content(Call("edit_panel_loads", new JObject { ["op"] = "add", ["panelId"] = 2000, ["name"] = "Annunciator", ["standbyLoad"] = 0.05, ["alarmLoad"] = 0.12, ["quantity"] = 2 }));
+            Content(Call("insert_battery_schedule", new JObject { ["panelId"] = 2000, ["viewId"] = 401, ["location"] = new JObject { ["x"] = 0, ["y"] = 0 } }));
+
+            // standby 2 x 0.05 A x 24 h = 2.4 Ah; alarm 2 x 0.12 A x 15 min / 60 = 0.06 Ah; (2.4 + 0.06) Ah x 1.25 = 3.075 Ah
+            Assert.Equal("3.075 Ah", CalculationTests.After(doc, "Battery Capacity"));
         }
 
         [Fact]

@@ -15,7 +15,7 @@ using ZallaNix.Utilities.ProjectIterator;
 
 namespace ZallaNix.Tests
 {
-    [Collection("Task dialogs")]   // DrawRiser tells of the missing default segment graphic; no other test's responder may hear it
+    [Collection("Task dialogs")]   // the riser code tells the user what it misses; no other test's responder may hear it
     public class RiserTests
     {
         const string PanelGraphic = "SYVAREN SYMBOL Panel";
@@ -59,7 +59,12 @@ namespace ZallaNix.Tests
                 view = doc.AddElement(new ViewDrafting { Name = "Riser", Scale = 12 });
                 DetailType(doc, PanelGraphic, "Solid");
                 DetailType(doc, DeviceGraphic, "Default");
-                DetailType(doc, "SYVAREN WIRING Segment Simple", "New Solid");
+                // the project's default segment family (Options.Defaults), with its length and symbol parameters
+                var segment = DetailType(doc, "SYVAREN WIRING Segment Simple", "New Solid").Family;
+                segment.InstanceParameters.Add((new Definition(OneLineDiagram.SegmentLength), StorageType.Double, 1.0));
+                segment.InstanceParameters.Add((new Definition("SYVAREN_SymbolLocation"), StorageType.Double, 0.5));
+                // the class B end-of-line graphic of the project's default circuit type, NAC
+                DetailType(doc, "SYVAREN SYMBOL EOL (Unspecified)", "SYVAREN SYMBOL EOL (Unspecified)");
                 panel = ModelInstance(doc, BuiltInCategory.OST_ElectricalEquipment, "FACP", XYZ.Zero);
                 device = ModelInstance(doc, BuiltInCategory.OST_FireAlarmDevices, "Smoke", new XYZ(10, 0, 0));
                 circuit = ElectricalSystem.Create(doc, new List<ElementId> { device.Id }, ElectricalSystemType.FireAlarm);
@@ -128,6 +133,7 @@ namespace ZallaNix.Tests
                 new CircuitTypeStorageHelper(doc).Save(new[] { new CircuitTypeModel { Ix = 1, Name = "SLC", Label = "SLC" }, new CircuitTypeModel { Ix = 2, Name = "NAC", Label = "NAC" } });
                 var panel = ModelInstance(doc, BuiltInCategory.OST_ElectricalEquipment, "FACP", XYZ.Zero);
                 DMElementInfo panelInfo = ElementInfo.GetPanelInfo(panel);
+                panelInfo.SetInt(PanelFields.iCircuitType, 0);   // a named type, as Edit Panel stores it
                 panelInfo.SetString(PanelFields.sCircuitType, "SLC");
                 panelInfo.SaveDuringTransaction();
                 // (slot, fixed number or null for auto, the circuit's own type); slot 0 is a spare
@@ -140,6 +146,7 @@ namespace ZallaNix.Tests
                     DMElementInfo info = ElementInfo.GetCircuitInfo(es);
                     if (fixedNumber != null) info.SetInt(CircuitFields.iCircuitNumberingMethod, 2);
                     info.SetString(CircuitFields.sCircuitNumber, fixedNumber ?? "");
+                    if (type != "") info.SetInt(CircuitFields.iCircuitType, 2);   // a named type, as Edit Circuits stores it
                     info.SetString(CircuitFields.sCircuitType, type);
                     info.SaveDuringTransaction();
                     circuits.Add(es);

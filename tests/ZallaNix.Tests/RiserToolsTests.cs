@@ -54,7 +54,8 @@ namespace ZallaNix.Tests
             using var t = new Transaction(doc, "Model");
             t.Start();
             var view = doc.AddElement(new ViewDrafting { Name = "Riser", Scale = 12 });
-            foreach (var (family, type) in new[] { (DeviceGraphic, "Default"), (Segment, "New Solid") })
+            // and the class B end-of-line graphic of the project's default circuit type, NAC
+            foreach (var (family, type) in new[] { (DeviceGraphic, "Default"), (Segment, "New Solid"), ("SYVAREN SYMBOL EOL (Unspecified)", "SYVAREN SYMBOL EOL (Unspecified)") })
                 doc.AddElement(new FamilySymbol { Name = type, Family = doc.AddElement(new Family { Name = family, FamilyCategory = doc.Settings.Categories[BuiltInCategory.OST_DetailComponents] }) });
             var panel = RiserTests.ModelInstance(doc, BuiltInCategory.OST_ElectricalEquipment, "FACP", XYZ.Zero);
             var device = RiserTests.ModelInstance(doc, BuiltInCategory.OST_FireAlarmDevices, "Smoke", new XYZ(10, 0, 0));
@@ -94,7 +95,7 @@ namespace ZallaNix.Tests
             FamilyInstance deviceGraphic = OneLineDiagram.DeviceFromModel(device, view.Id);
             Assert.Equal((DeviceGraphic, view.Id), (deviceGraphic.Symbol.Family.Name, deviceGraphic.OwnerViewId));
             XYZ before = Location(deviceGraphic);
-            Assert.Single(Segments());
+            Assert.Equal(2, Segments().Length);   // the panel to the detector, the detector to its end-of-line graphic
 
             // A new wrap direction and insertion point: the circuit is laid out again, its device shifted with the insertion point.
             Assert.Equal(-32602, (int)Riser("modify_circuit", new JObject())["error"]["code"]);
@@ -119,7 +120,7 @@ namespace ZallaNix.Tests
             Assert.Null(OneLineDiagram.DeviceFromModel(second, view.Id));
             Assert.Equal(circuit.Id.Value, (long)Content(Riser("update_circuit", new JObject()))["updatedCircuitIds"].Single());
             Assert.Equal(view.Id, OneLineDiagram.DeviceFromModel(second, view.Id).OwnerViewId);
-            Assert.Equal(2, Segments().Length);
+            Assert.Equal(3, Segments().Length);
         }
 
         [Fact]

@@ -16,9 +16,8 @@ namespace ZallaNix.Tests
     {
         const string SegmentFamily = "SYVAREN WIRING Segment Simple";
 
-        /// <summary>The riser with its wire drawn: the segment family carries its length and symbol
-        /// parameters, the project and the circuit name it, and the circuit is redrawn through the
-        /// riser code, which draws one segment from the panel (0,0) to the detector (1.25,0).</summary>
+        /// <summary>The riser with its wire drawn: the project and the circuit name the segment family,
+        /// and the circuit is redrawn through the riser code, which draws one segment from the panel (0,0) to the detector (1.25,0).</summary>
         static RiserTests.DrawnRiser Wired()
         {
             var r = RiserTests.DrawRiser();
@@ -26,9 +25,6 @@ namespace ZallaNix.Tests
             using (var t = new Transaction(doc, "Segments"))
             {
                 t.Start();
-                var family = new FilteredElementCollector(doc).OfClass(typeof(Family)).Cast<Family>().Single(f => f.Name == SegmentFamily);
-                family.InstanceParameters.Add((new Definition(OneLineDiagram.SegmentLength), StorageType.Double, 1.0));
-                family.InstanceParameters.Add((new Definition("SYVAREN_SymbolLocation"), StorageType.Double, 0.5));
                 DMElementInfo docInfo = ElementInfo.GetDocumentInfo(doc);
                 docInfo.SetString("OLD_feeder_default_Fire", SegmentFamily);
                 docInfo.SetString("OLD_feederType_default_Fire", "New Solid");
@@ -52,7 +48,7 @@ namespace ZallaNix.Tests
         }
 
         /// <summary>A second detector on its own circuit from the same panel, inserted through the riser
-        /// code: (0,-0.55)-(0.625,-0.55), (0.625,-0.55)-(0.625,-2), (0.625,-2)-(1.25,-2).</summary>
+        /// code: (0,-0.35)-(0.625,-0.35), (0.625,-0.35)-(0.625,-2), (0.625,-2)-(1.25,-2).</summary>
         static void SecondCircuit(RiserTests.DrawnRiser r)
         {
             var doc = r.uidoc.Document;
@@ -134,7 +130,7 @@ namespace ZallaNix.Tests
             var s = Segments(r);
             Run(new cmd_Riser_4_03_PathSwap(), r, s[0], s[1]);
 
-            Assert.Equal(new[] { "(0,-0.55)-(1.25,-0.55)", "(0,0)-(0.625,0)", "(0.625,0)-(0.625,-2)", "(0.625,-2)-(1.25,-2)" }, Ends(r));
+            Assert.Equal(new[] { "(0,-0.35)-(1.25,-0.35)", "(0,0)-(0.625,0)", "(0.625,0)-(0.625,-2)", "(0.625,-2)-(1.25,-2)" }, Ends(r));
         }
 
         [Fact]
@@ -174,8 +170,8 @@ namespace ZallaNix.Tests
             var s = Segments(r);
             Run(new cmd_Riser_4_07_SegmentOffset(), r, s[0], s[3], new XYZ(0, -1, 0));
 
-            // the spacing falls back to 0.3 with no project setting
-            Assert.Equal(new[] { "(0,0)-(1.25,0)", "(0,-0.55)-(0.625,-0.55)", "(0.625,-0.55)-(0.625,-0.3)", "(0.625,-0.3)-(1.25,-0.3)" }, Ends(r));
+            // the spacing is the project's feeder offset, never set here: Options.Defaults' 0.1
+            Assert.Equal(new[] { "(0,0)-(1.25,0)", "(0,-0.35)-(0.625,-0.35)", "(0.625,-0.35)-(0.625,-0.1)", "(0.625,-0.1)-(1.25,-0.1)" }, Ends(r));
         }
 
         [Fact]
@@ -186,7 +182,7 @@ namespace ZallaNix.Tests
             var s = Segments(r);
             Run(new cmd_Riser_4_08_SegmentAlign(), r, s[0], s[3]);
 
-            Assert.Equal(new[] { "(0,0)-(1.25,0)", "(0,-0.55)-(0.625,-0.55)", "(0.625,-0.55)-(0.625,0)", "(0.625,0)-(1.25,0)" }, Ends(r));
+            Assert.Equal(new[] { "(0,0)-(1.25,0)", "(0,-0.35)-(0.625,-0.35)", "(0.625,-0.35)-(0.625,0)", "(0.625,0)-(1.25,0)" }, Ends(r));
         }
 
         [Fact]
@@ -198,7 +194,7 @@ namespace ZallaNix.Tests
             // the corner (0.625,0) lies inside the first segment, so a point inside the corner is asked for
             Run(new cmd_Riser_4_09_SegmentTrimExtend(), r, s[0], s[2], new XYZ(0.2, -0.3, 0));
 
-            Assert.Equal(new[] { "(0,0)-(0.625,0)", "(0,-0.55)-(0.625,-0.55)", "(0.625,0)-(0.625,-2)", "(0.625,-2)-(1.25,-2)" }, Ends(r));
+            Assert.Equal(new[] { "(0,0)-(0.625,0)", "(0,-0.35)-(0.625,-0.35)", "(0.625,0)-(0.625,-2)", "(0.625,-2)-(1.25,-2)" }, Ends(r));
         }
 
         [Fact]
