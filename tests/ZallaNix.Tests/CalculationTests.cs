@@ -160,6 +160,26 @@ namespace ZallaNix.Tests
             Assert.Equal(19.75, Math.Round(ElementInfo.GetCircuitInfo(circuit).GetDouble(CircuitFields.dEndOfLineVoltage), 6));
         }
 
+        // The circuit never stored its makeup settings (-1 defers to the next level up): the panel's count, else the
+        // project's, which never stored them either (Options.Defaults: 10 ft for the whole circuit, not per device).
+        [Fact]
+        public void MakeupOfACircuitWithoutItsOwnSettingComesFromItsPanelElseTheProject()
+        {
+            Document doc = ExampleModel().ActiveUIDocument.Document;
+            var circuit = (ElectricalSystem)doc.GetElement(new ElementId(3001L));
+            FamilyInstance panel = circuit.BaseEquipment;
+            (double, double) Makeup() => (Circuit.GetCircuitMakeupLengthWholeCircuit(circuit, panel), Circuit.GetCircuitMakeupLengthEachDevice(circuit, panel));
+            Assert.Equal((10.0, 0.0), Makeup());
+
+            // as Edit Panel stores "Yes" for each device and a custom 4 ft
+            DMElementInfo panelInfo = ElementInfo.GetPanelInfo(panel);
+            panelInfo.SetInt(PanelFields.iCircuitMakeupEachDevice, 1);
+            panelInfo.SetInt(PanelFields.iCircuitMakeup, 0);
+            panelInfo.SetDouble(PanelFields.dCircuitMakeup, 4);
+            panelInfo.Save();
+            Assert.Equal((0.0, 4.0), Makeup());
+        }
+
         [Fact]
         public void RunnerRefusesWhatItCannotRecalculateAndHandsAFailedRunToItsCaller()
         {
