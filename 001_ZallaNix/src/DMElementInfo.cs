@@ -23,6 +23,7 @@ namespace ZallaNix
     {
 
         private readonly Element element;
+        private readonly Document document;
         private readonly bool bReadOnly;
 
         /// <summary>The data lists schema and the element's entity of it (read and written in place by EditFamilyShared).</summary>
@@ -34,6 +35,7 @@ namespace ZallaNix
         public DMElementInfo(Element e, bool readOnly = false)
         {
             element = e;
+            document = e != null && e.IsValidObject ? e.Document : null;
             bReadOnly = readOnly;
             schema = ElectricalSchemas.GetDataListsSchema();
             schemaIds = ElectricalSchemas.GetDataIdListsSchema();
@@ -209,8 +211,8 @@ namespace ZallaNix
             return list.OrderBy(p => p.Key).ToList();
         }
 
-        /// <summary>The ids of the list, in the order they were added.</summary>
-        public List<ElementId> GetIdList(string key) => IdListEntries(key).Select(p => p.Value).ToList();
+        /// <summary>The ids of the list that still stand in the element's document, in the order they were added.</summary>
+        public List<ElementId> GetIdList(string key) => IdListEntries(key).Select(p => p.Value).Where(id => document?.GetElement(id) != null).ToList();
 
         /// <summary>The index under which the id stands in the list, or -1.</summary>
         public int GetIdKey(string key, ElementId id)

@@ -183,9 +183,10 @@ namespace ZallaNix.Tests
             Assert.True(r.device.IsValidObject);
         }
 
-        // A device on a circuit goes the same way; its circuit is then measured again.
+        // A device on a circuit goes the same way; its circuit is then measured again. Its panel
+        // can then go too, though the panel's riser links still named the device's feeder.
         [Fact]
-        public void DeleteFromModelDeletesThePickedDeviceOnACircuit()
+        public void DeleteFromModelDeletesThePickedDeviceOnACircuitThenItsPanel()
         {
             var r = Draw();
             FamilyInstance deviceGraphic = OneLineDiagram.DeviceFromModel(r.device, r.view.Id);
@@ -197,6 +198,13 @@ namespace ZallaNix.Tests
             Assert.False(deviceGraphic.IsValidObject);
             Assert.False(r.device.IsValidObject);
             Assert.True(r.panel.IsValidObject);
+
+            r.uidoc.Selection.Picks.Enqueue(r.panelGraphic);
+            Assert.Equal(Result.Succeeded, Run(new cmd_Riser_5_3_DeleteFromModel(), r.uiapp));
+
+            Assert.Empty(shown.Select(d => d.MainInstruction + d.MainContent));
+            Assert.False(r.panelGraphic.IsValidObject);
+            Assert.False(r.panel.IsValidObject);
         }
 
         // Highlight Device selects the model instance behind the picked riser graphic and says so.
