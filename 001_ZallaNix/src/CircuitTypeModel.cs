@@ -83,7 +83,7 @@ public class CircuitTypeModel : NotifyDataErrorInfoBase, IEquatable<CircuitTypeM
                 // editor that showed the rejected text is told to re-read the restored value.
                 this._name = tempValue;
                 //in MVVM, setting the same property does not trigger value update
-                ClearErrors(nameof(this.Name));
+                this.ValidateName();
                 RaisePropertyChanged(nameof(this.Name));
                 OnNameReverted?.Invoke();
                 return;
