@@ -50,6 +50,7 @@ namespace ZallaNix
 			DefinitionGroup DeviceGroup = source.Groups["Device"];
 			if (DeviceGroup == null)
 			{
+				doc.Application.SharedParametersFilename = originalPath;
 				return "Configuration error.\nDevice group missing from shared parameters file.";
 			}
 
@@ -57,6 +58,7 @@ namespace ZallaNix
 			DefinitionGroup CircuitGroup = source.Groups["Circuit"];
 			if (CircuitGroup == null)
 			{
+				doc.Application.SharedParametersFilename = originalPath;
 				return "Configuration error.\nCircuit group missing from shared parameters file.";
 			}
 
@@ -64,6 +66,7 @@ namespace ZallaNix
 			DefinitionGroup OtherGroup = source.Groups["Other"];
 			if (OtherGroup == null)
 			{
+				doc.Application.SharedParametersFilename = originalPath;
 				return "Configuration error.\nOther group missing from shared parameters file.";
 			}
 
@@ -224,6 +227,7 @@ namespace ZallaNix
 			DefinitionFile source = doc.Application.OpenSharedParameterFile();
 			if (source == null)
 			{
+				doc.Application.SharedParametersFilename = originalPath;
 				return "Configuration error.\nUnable to open shared parameters file.\n\nFile Location: " + System.IO.Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + "\\" + SharedParametersFilename;
 			}
 
@@ -231,11 +235,13 @@ namespace ZallaNix
 			DefinitionGroup OtherGroup = source.Groups["Other"];
 			if (DeviceGroup == null)
 			{
+				doc.Application.SharedParametersFilename = originalPath;
 				return "Configuration error.\nDevice group missing from shared parameters file.";
 			}
 
 			if (OtherGroup == null)
 			{
+				doc.Application.SharedParametersFilename = originalPath;
 				return "Configuration error.\nOther group missing from shared parameters file.";
 			}
 
@@ -343,6 +349,7 @@ namespace ZallaNix
 			DefinitionFile source = doc.Application.OpenSharedParameterFile();
 			if (source == null)
 			{
+				doc.Application.SharedParametersFilename = originalPath;
 				return;
 			}
 
@@ -357,6 +364,7 @@ namespace ZallaNix
 				DefinitionGroup RevitDefGroup = source.Groups["Revit Duplicate"];
 				if (PanelDefGroup == null || RevitDefGroup == null)
 				{
+					doc.Application.SharedParametersFilename = originalPath;
 					return;
 				}
 
@@ -410,6 +418,7 @@ namespace ZallaNix
 				DefinitionFile source = doc.Application.OpenSharedParameterFile();
 				if (source == null)
 				{
+					doc.Application.SharedParametersFilename = originalPath;
 					return;
 				}
 
@@ -439,6 +448,7 @@ namespace ZallaNix
 						DefinitionGroup RevitDefGroup = source.Groups["Revit Duplicate"];
 						if (CircuitDefGroup == null || RevitDefGroup == null)
 						{
+							doc.Application.SharedParametersFilename = originalPath;
 							return;
 						}
 
@@ -914,7 +924,7 @@ namespace ZallaNix
 						pair.sName = para2.Definition.Name;
 						pair.param = para2;
 						// Parameters whose names begin with "DME" are left out of the listing.
-						if (pair.sName.Substring(0, 3) != "DME")
+						if (!pair.sName.StartsWith("DME", StringComparison.Ordinal))
 						{
 							sorted.Add(pair);
 						}
@@ -1297,6 +1307,8 @@ namespace ZallaNix
 					DefinitionFile source = doc.Application.OpenSharedParameterFile();
 					if (source == null)
 					{
+						doc.Application.SharedParametersFilename = originalPath;
+						dmPB.JobCompleted();
 						return;
 					}
 
@@ -1319,6 +1331,8 @@ namespace ZallaNix
 						DefinitionGroup RevitDefGroup = source.Groups["Revit Duplicate"];
 						if (PanelDefGroup == null || RevitDefGroup == null)
 						{
+							doc.Application.SharedParametersFilename = originalPath;
+							dmPB.JobCompleted();
 							return;
 						}
 
