@@ -585,6 +585,8 @@ namespace ZallaNix
                 //Getting electrical systems the device is connected to
                 foreach (ElectricalSystem mes in fi.MEPModel.GetElectricalSystems())
                 {
+                    if (es != null && mes.Id != es.Id)
+                        continue;
                     //Getting connectors on electrical system
                     foreach (Connector cnntr in mes.ConnectorManager.Connectors)
                     {
