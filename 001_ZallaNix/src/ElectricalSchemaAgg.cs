@@ -109,9 +109,8 @@ namespace ZallaNix
                 {
                     string groupName = esInfo.GetString(UIForm.CircuitFields.sxWireSize);
 
-                    // This filters returnSizeList, which starts empty and is only ever filled from
-                    // itself, so the result stays empty for any input.
-                    List<ZallaNix.WireSize> sizeList = returnSizeList.Where(w=> w.sxWireSizeGroup == groupName).ToList();
+                    // This filters the wire sizes stored in the circuit's document by the circuit's group.
+                    List<ZallaNix.WireSize> sizeList = GetList(es.Document).Where(w=> w.sxWireSizeGroup == groupName).ToList();
 
                     foreach(ZallaNix.WireSize size in sizeList)
                     {
