@@ -268,7 +268,7 @@ namespace ZallaNix
 
             // Revit requires a unit argument when reading a field declared with a unit type. Which
             // unit applies depends on how each field was declared in the schema.
-            IDictionary<int, string> sName = wiresizegroupdsEnty.Get<IDictionary<int, string>>(wiresizegroupschema.GetField("sName"), UnitTypeId.SquareInches);
+            IDictionary<int, string> sName = wiresizegroupdsEnty.Get<IDictionary<int, string>>(wiresizegroupschema.GetField("sName"));
             IDictionary<string, int> sxWireSizeGroup = wiresizegroupdsEnty.Get<IDictionary<string, int>>(wiresizegroupschema.GetField("sxWireSizeGroup"));
 
             // Each group record is its tag, the group name and its number.
