@@ -1100,7 +1100,7 @@ public static class GenerateBranchCircuit
                                 {
                                     bMoveFirst = false;
                                 }
-                                else if (B == 0 || B == bcsr2.segments.Count - 1)
+                                if (B == 0 || B == bcsr2.segments.Count - 1)
                                 {
                                     bMoveSecond = false;
                                 }
