@@ -215,17 +215,18 @@ namespace ZallaNix.MCP.CustomizationTables
 				}
 				else
 				{
-					// An empty or absent type is treated as empty.
-					chosenType = "";
+					// An empty or absent type is treated as empty; for feederSegment the graphic's
+					// first catalogue type is used, since an empty segment type reads back as Default.
+					chosenType = slot == "feederSegment" ? (TypesFor(doc, slot, g.Item2).FirstOrDefault() ?? "") : "";
 				}
 
-				// An empty type is stored as is; for feederSegment that makes SegmentJson report
-				// the slot as Default even though a graphic file was set.
+				// An empty type is stored as is; for feederSegment (a graphic with no types) that
+				// makes SegmentJson report the slot as Default even though a graphic file was set.
 				SetSlot(m, slot, mode: 1, file: g.Item2, type: chosenType);
 				applied["graphic"] = g.Item1;
 				applied["file"] = g.Item2;
 				applied["type"] = chosenType;
-				applied["mode"] = "Custom";
+				applied["mode"] = slot == "feederSegment" && chosenType == "" ? ModeDefault : "Custom";
 			}
 
 			using (var tg = new Autodesk.Revit.DB.TransactionGroup(doc, "Set circuit type graphic"))
