@@ -363,6 +363,15 @@ namespace ZallaNix.MCP.CustomizationTables
                     group = CustomizationCommon.CanonicalGroupName(doc, ElectricalSchemas.GetWireSizeGroupSchema(), group)
                         ?? throw CustomizationCommon.Refuse("GroupNotFound",
                             "No cable type group named '" + group + "'. See list_cable_types.");
+                // A group change without a cableSize in the same call must still hold the stored cable.
+                if (group.Length > 0 && args.Value<string>("cableSize") == null && !string.IsNullOrEmpty(model.DefaultCableSize))
+                {
+                    WireSize current = WireSize.GetList(doc).FirstOrDefault(c => string.Equals(c.sName, model.DefaultCableSize, StringComparison.Ordinal));
+                    if (current != null && current.sxWireSizeGroup != group)
+                        throw CustomizationCommon.Refuse("CableNotInGroup",
+                            $"Cable '{model.DefaultCableSize}' belongs to group '{current.sxWireSizeGroup}', but the new " +
+                            $"cableTypeGroup is '{group}'. Set cableSize in the same call, or pick a group that holds that cable.");
+                }
                 model.DefaultCableGroup = group;
                 applied["cableTypeGroup"] = group;
             }
