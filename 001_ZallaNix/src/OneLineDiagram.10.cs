@@ -3,6 +3,7 @@ using Autodesk.Revit.DB.Electrical;
 using System;
 using System.Collections.Generic;
 using ZallaNix;
+using ZallaNix.Utilities.Extensions;
 using System.Linq;
 #if REVIT2022 || REVIT2024 || REVIT2025
 #else
@@ -192,9 +193,9 @@ namespace ZallaNix
                 return returnObj;
 
             List<FamilyInstance> panelSegments = new List<FamilyInstance>();
-            using (Transaction t = new Transaction(panelUpstream.Document))
+            using (Transaction t = new Transaction(panelUpstream.Document, "trans"))
             {
-                t.Start("trans");
+                bool didTransaction = DmExtensions.StartIfModifiable(t, panelUpstream.Document);
                 panelSegments.AddRange(InsertLines(viewOneLine, newPoints, fsLine, t));
 
                 foreach (var segment in panelSegments)
@@ -208,7 +209,7 @@ namespace ZallaNix
                     returnObj.segments = panelSegments;
                 }
 
-                t.Commit();
+                DmExtensions.CommitIfStarted(t, panelUpstream.Document, didTransaction);
             }
             AddFeederLinkIds(panelSegments, true);
             return returnObj;

@@ -188,15 +188,15 @@ namespace ZallaNix
                         deviceOneLineClosest = DeviceFromModel(deviceDownstream, viewOneLine.Id);
 
                     // Delete parallel feeders for re-draw
-                    using (Transaction tx = new Transaction(doc))
+                    using (Transaction tx = new Transaction(doc, "Delete parallel feeders for angle-redraw"))
                     {
-                        tx.Start("Delete parallel feeders for angle-redraw");
+                        bool didTransaction = DmExtensions.StartIfModifiable(tx, doc);
                         foreach (var famCircuit in fromOtherDistImp)
                         {
                             int iConnectionNumber = ElementInfo.GetOneLineInstanceElectricalSystemInfo(famCircuit.Item1).GetInt("iConnectionNumber");
                             DeleteFeeder(deviceOneLineClosest, deviceDownstream, viewOneLine.Id, iConnectionNumber, famCircuit.Item2);
                         }
-                        tx.Commit();
+                        DmExtensions.CommitIfStarted(tx, doc, didTransaction);
                     }
 
                     ElementId idClosest = null;
@@ -618,7 +618,7 @@ namespace ZallaNix
                     if ((pStart2.X > pEnd.X && eDir == 1) || (pStart2.X < pEnd.X && eDir == -1))
                     {
                         if (Math.Abs(pStart2.X - pEnd.X) < feeder_offset_length)
-                            pStart2 = new XYZ(pEnd2.X + feeder_offset_length, pStart2.Y, 0);
+                            pStart2 = new XYZ(pEnd2.X + feeder_offset_length * eDir, pStart2.Y, 0);
                         pList = FindClearPath(pStart2, pEnd2, obstructionBoxes, feeder_offset_length, true,
                             eType, false,
                             eType2, true);
