@@ -31,7 +31,7 @@ namespace ZallaNix
             // Restricting to elements owned by the view keeps model elements out; only
             // view-specific detail instances drawn on the one-line sheet count as feeder runs.
             FilteredElementCollector collectorOneLineGraphics = new FilteredElementCollector(viewOneLine.Document, viewOneLine.Id);
-            collectorOneLineGraphics.OfCategory(BuiltInCategory.OST_GenericModel);
+            collectorOneLineGraphics.OfCategory(BuiltInCategory.OST_DetailComponents);
             collectorOneLineGraphics.OfClass(typeof(FamilyInstance));
             collectorOneLineGraphics.OwnedByView(viewOneLine.Id);
 
