@@ -473,11 +473,13 @@ namespace ZallaNix
                         dw = FindDevicesInTheWay(boxes, p1, qMid1);
                         if (dw.GetOverlap(false, true) == null)
                         {
-                            // This call is not forced and its stopping point is not read. p2 is
-                            // appended directly after whatever point the sub-path ends with.
-                            List<XYZ> getoutOfRightTriangle = OneLineDiagram.FindClearPath(qMid1, qMid2, boxes, dFeederOffset, false, EndSecondaryDirection.None, false, EndSecondaryDirection.None, false, depth + 1);
+                            // This call is not forced. If it stops short of qMid2, the rest of
+                            // the way to p2 is routed from its stopping point.
+                            XYZ p2a1sut;
+                            List<XYZ> getoutOfRightTriangle = OneLineDiagram.FindClearPath(qMid1, qMid2, boxes, dFeederOffset, false, EndSecondaryDirection.None, false, EndSecondaryDirection.None, false, out p2a1sut, depth + 1);
                             path.AddRange(getoutOfRightTriangle);
-                            path.Add(p2);
+                            if (DMUtil.Eq(qMid2, p2a1sut)) path.Add(p2);
+                            else path.AddRange(FindClearPath(p2a1sut, p2, boxes, dFeederOffset, false, EndSecondaryDirection.None, true, EndSecondaryDirection.None, true, depth + 1));
                         }
                         else
                         {
@@ -674,11 +676,13 @@ namespace ZallaNix
                         dw = FindDevicesInTheWay(boxes, p1, qMid1);
                         if (dw.GetOverlap(false, true) == null)
                         {
-                            // Not forced and its stopping point is not read, so p2 is appended
-                            // directly after it.
-                            List<XYZ> getoutOfRightTriangle = OneLineDiagram.FindClearPath(qMid1, qMid2, boxes, dFeederOffset, true, EndSecondaryDirection.None, true, EndSecondaryDirection.None, false, depth + 1);
+                            // Not forced. If it stops short of qMid2, the rest of the way to p2 is
+                            // routed from its stopping point.
+                            XYZ p2a1sut;
+                            List<XYZ> getoutOfRightTriangle = OneLineDiagram.FindClearPath(qMid1, qMid2, boxes, dFeederOffset, true, EndSecondaryDirection.None, true, EndSecondaryDirection.None, false, out p2a1sut, depth + 1);
                             path.AddRange(getoutOfRightTriangle);
-                            path.Add(p2);
+                            if (DMUtil.Eq(qMid2, p2a1sut)) path.Add(p2);
+                            else path.AddRange(FindClearPath(p2a1sut, p2, boxes, dFeederOffset, true, EndSecondaryDirection.None, false, EndSecondaryDirection.None, true, depth + 1));
                         }
                         else
                         {
