@@ -34,7 +34,7 @@ namespace ZallaNix
         if (parameter.IsShared && !parameter.IsReadOnly)
         {
           Definition definition = parameter.Definition;
-          if ((definition is InternalDefinition internalDefinition) && internalDefinition.BuiltInParameter == BuiltInParameter.INVALID && !internalDefinition.GetGroupTypeId().IsValidObject)
+          if ((definition is InternalDefinition internalDefinition) && internalDefinition.BuiltInParameter == BuiltInParameter.INVALID && internalDefinition.GetGroupTypeId().IsValidObject)
           {
             if (parameter.StorageType == StorageType.Integer)
             {
