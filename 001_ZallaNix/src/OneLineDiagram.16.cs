@@ -580,7 +580,7 @@ public static partial class OneLineDiagram {
         circuitOneLineIds.AddRange(infoOldCircuit.GetIdList("OL_Device"));
 
         using Transaction transDelete = new Transaction(doc, "Delete circuit from riser diagram");
-        transDelete.StartIfModifiable(doc);
+        bool bTransDelete = transDelete.StartIfModifiable(doc);
         foreach (var id in circuitOneLineIds) {
             if (doc.GetElement(id) is not FamilyInstance fiODevice)
             {
@@ -595,6 +595,7 @@ public static partial class OneLineDiagram {
             }
             doc.Delete(id);
         }
+        transDelete.CommitIfStarted(doc, bTransDelete);
     }
 
     public static void LinkCircuitUpstream(FamilyInstance? fiPanelUpstreamModel, FamilyInstance? fiFeederSegmentOneLine, ElectricalSystem circuitNew,
