@@ -313,9 +313,10 @@ namespace ZallaNix
         #endregion CopySegmentLabels
         #region SetSegmentX
         /// <summary>
-        /// The caller's transaction is committed and restarted here, so the length change is
-        /// regenerated before the label heads are put back at their recorded positions. Without
-        /// this the labels would follow the resized segment.
+        /// The caller's transaction, when given, is committed and restarted here (without one the
+        /// document is regenerated), so the length change is regenerated before the label heads
+        /// are put back at their recorded positions. Without this the labels would follow the
+        /// resized segment.
         /// </summary>
         public static void SetSegmentLength(FamilyInstance fiFeederSegment, double dLength, Transaction trans = null)
         {
@@ -335,8 +336,15 @@ namespace ZallaNix
                 }
                 DMUtil.SetParam(fiFeederSegment, SegmentLength, dLength);
 
-                trans.Commit();
-                trans.Start();
+                if (trans != null)
+                {
+                    trans.Commit();
+                    trans.Start();
+                }
+                else
+                {
+                    doc.Regenerate();
+                }
                 foreach (Tuple<IndependentTag, XYZ> tuple in tupleTags)
                 {
                     tuple.Item1.TagHeadPosition = tuple.Item2;
@@ -460,7 +468,7 @@ namespace ZallaNix
                                     XYZ pOldSym = DMUtil.Polar(p1, angle1, dSymbol);
                                     // Commit before setting the symbol location; SetSymbolLocation
                                     // also commits and restarts an open transaction itself.
-                                    trans.Commit(); // commit transaction to insure SetSymbolLocation is a discrete step, if angle is same
+                                    trans?.Commit(); // commit transaction to insure SetSymbolLocation is a discrete step, if angle is same
                                     // The symbol keeps its model position only if it still lies
                                     // ahead of the new start. With the new start at (2,0) it stays
                                     // at (4,0), a distance of 2. With the new start at (6,0) the
@@ -474,7 +482,7 @@ namespace ZallaNix
                                     {
                                         SetSymbolLocation(fiFeederSegment, p1New.DistanceTo(p2) * 0.5, trans);
                                     }
-                                    trans.Start();
+                                    trans?.Start();
                                 }
                             }
 
