@@ -580,7 +580,7 @@ namespace ZallaNix
       Document graphicDoc = OpenProjectFileCached(sGraphic, doc);
       try
       {
-        View viewBefore = doc.ActiveView;
+        View viewBefore = (pInsertion != null && viewToCreateOn != null) ? viewToCreateOn : doc.ActiveView;
 
         FamilyInstance graphicTemplate;
         FamilySymbol graphicType = LoadGraphic(graphicDoc, sGraphic, doc, sType, bDisplayError, out graphicTemplate);
@@ -669,7 +669,7 @@ namespace ZallaNix
             tagsInOneLineToCreate = new List<TagInfoCacheEntry>();
 
             // For each tag not tagging an invalid element on a line,
-            // create same tag type on device inside active view, with same offset from device.
+            // create same tag type on device inside the graphic's view, with same offset from device.
 
             XYZ insertPoint = DMUtil.InsertionPoint(graphicTemplate);
 
