@@ -616,9 +616,9 @@ namespace ZallaNix
 
                             //if this is a panel, delete anything related to the panel
                             //  this also deletes any circuits fed by the panel in the model and on one-lines
-                            doc.Delete(einfoDevice.GetIdList("OL_Circuit"));
-                            doc.Delete(einfoDevice.GetIdList("OL_Device"));
-                            doc.Delete(einfoDevice.GetIdList("OL_Feeder"));
+                            doc.Delete(einfoDeviceModel.GetIdList("OL_Circuit"));
+                            doc.Delete(einfoDeviceModel.GetIdList("OL_Device"));
+                            doc.Delete(einfoDeviceModel.GetIdList("OL_Feeder"));
                         }
 
                         t.Commit();
@@ -757,7 +757,7 @@ namespace ZallaNix
                         }
 
                         //Highlight the model devices in the model
-                        DMUtil.HighlightDevice(uidoc, list, esModel.BaseEquipment.Name + "-" + esModel.Name + " is highlighted in the model.");
+                        DMUtil.HighlightDevice(uidoc, list, (esModel.BaseEquipment != null ? esModel.BaseEquipment.Name + "-" : "") + esModel.Name + " is highlighted in the model.");
                     }
                 }
             }
@@ -812,16 +812,17 @@ namespace ZallaNix
                     List<string> viewNames = new List<string>();
                     Dictionary<string, ElementId> viewMap = new Dictionary<string, ElementId>();
 
-                    // Entries that no longer resolve, or that have no owner view, are skipped. The
-                    // dialog can therefore list fewer views than the list holds, and if none
-                    // remain, nothing is highlighted and no message is shown.
+                    // Entries that no longer resolve, that have no owner view, or whose view is
+                    // already listed are skipped. The dialog can therefore list fewer views than
+                    // the list holds, and if none remain, nothing is highlighted and no message is
+                    // shown.
                     foreach (ElementId id in liOneLine)
                     {
                         Element candidate = doc.GetElement(id);
                         if (candidate != null)
                         {
                             View candidateView = doc.GetElement(candidate.OwnerViewId) as View;
-                            if (candidateView != null)
+                            if (candidateView != null && !viewMap.ContainsKey(candidateView.Name))
                             {
                                 viewNames.Add(candidateView.Name);
                                 viewMap.Add(candidateView.Name, id);
