@@ -342,8 +342,8 @@ namespace ZallaNix
                                             else
                                             {
                                                 var mid = (fb1 + fb2) * 0.5 + move; // mid-point
-                                                SetSegmentPoints(feederSegment, fb1, mid, trans); // set end of fa
-                                                SetSegmentPoints(fb, mid, fb2, trans); // set start of fb
+                                                SetSegmentPoints(feederSegment, fb1 + move, mid, trans); // set end of fa
+                                                SetSegmentPoints(fb, mid, fb2 + move, trans); // set start of fb
                                             }
                                         }
                                         else
@@ -383,14 +383,14 @@ namespace ZallaNix
                         {
                             if (GetFeederPoints(fb3, out var fb31, out var fb32))
                             {
-                                if (DMUtil.Eq(fb31, fb1)) { var t = fb31; fb31 = fb32; fb32 = t; }
+                                if (DMUtil.Eq(fb32, fb2)) { var t = fb31; fb31 = fb32; fb32 = t; }
                                 // This is the downstream counterpart of the upstream intersection.
                                 // Here fb is dropped, and fb3 is extended back to meet the line of
                                 // fa.
                                 if (DMUtil.Inters(fa1, fa2, fb31, fb32, out var fx))
                                 {
                                     // Move start of fb3, unless it will be zero length then delete fb3
-                                    if (!fb31.IsAlmostEqualTo(fx))
+                                    if (!fb32.IsAlmostEqualTo(fx))
                                     {
                                         // If moving fb3 would leave it with zero length, it is
                                         // deleted instead.
@@ -448,10 +448,10 @@ namespace ZallaNix
                                         doc.Delete(fb.Id);
                                         var pt = DMUtil.Polar(fa1, DMUtil.Angle(fa1, fa2) + Math.PI * 0.5, 1.0) - fa1;
                                         // This uses the same projection as the upstream case. Only
-                                        // the part of fb31 - fb2 along the quarter-turn vector of
+                                        // the part of fb31 - fa2 along the quarter-turn vector of
                                         // fa is kept, so fa shifts sideways and does not slide
                                         // along its own line.
-                                        var move = pt * pt.DotProduct(fb31 - fb2);
+                                        var move = pt * pt.DotProduct(fb31 - fa2);
                                         FeederOffset(fa, fa1, fa2, move, view, true, trans);
 
                                         if (deleteGraphic)
@@ -465,8 +465,8 @@ namespace ZallaNix
                                             else
                                             {
                                                 var mid = (fa1 + fa2) * 0.5 + move; // mid-point
-                                                SetSegmentPoints(fa, fa1, mid, trans); // set end of fa
-                                                SetSegmentPoints(feederSegment, mid, fa2, trans); // set start of fb
+                                                SetSegmentPoints(fa, fa1 + move, mid, trans); // set end of fa
+                                                SetSegmentPoints(feederSegment, mid, fa2 + move, trans); // set start of fb
                                             }
                                         }
                                         else
@@ -573,7 +573,7 @@ namespace ZallaNix
                             {
                                 if (GetFeederPoints(fb3, out var fb31, out var fb32))
                                 {
-                                    if (DMUtil.Eq(fb31, fb1)) { var t = fb31; fb31 = fb32; fb32 = t; }
+                                    if (DMUtil.Eq(fb32, fb2)) { var t = fb31; fb31 = fb32; fb32 = t; }
                                     if (DMUtil.Inters(fa1, fa2, fb31, fb32, out var fx))
                                     {
                                         if (deleteGraphic)
@@ -650,7 +650,7 @@ namespace ZallaNix
                                 }
                                 else if (fb3 != null && GetFeederPoints(fb3, out var fb31, out var fb32))
                                 {
-                                    if (DMUtil.Eq(fb31, fb1)) { var t = fb31; fb31 = fb32; fb32 = t; }
+                                    if (DMUtil.Eq(fb32, fb2)) { var t = fb31; fb31 = fb32; fb32 = t; }
                                     if (DMUtil.Inters(fa1, fa2, fb31, fb32, out var fx))
                                     {
                                         // This mirrors the upstream case. fb moves onto fa's line
@@ -676,13 +676,13 @@ namespace ZallaNix
                                     {
                                         if (deleteGraphic)
                                         {
-                                            var fm = (to + fb2) * 0.5;
-                                            SetSegmentPoints(feederSegment, to, fm, trans);
+                                            var fm = (fr + fb2) * 0.5;
+                                            SetSegmentPoints(feederSegment, fr, fm, trans);
                                             SetSegmentPoints(fb, fm, fb2, trans);
                                         }
                                         else
                                         {
-                                            SetSegmentPoints(fb, to, fb2, trans);
+                                            SetSegmentPoints(fb, fr, fb2, trans);
                                         }
                                     }
                                 }
