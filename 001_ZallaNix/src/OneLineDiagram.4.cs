@@ -43,9 +43,8 @@ namespace ZallaNix
         /// </summary>
         public static FamilyInstance FindNextFeederNotParallel(List<FamilyInstance> feederSegmentList, XYZ pCheck, XYZ p2, List<ElementId> idIgnore)
         {
-            // Only the first id is skipped during the search; a hit on any other listed id ends
-            // with null.
-            FamilyInstance fi = FindNextFeeder(feederSegmentList, pCheck, idIgnore.First());
+            // Every listed id is skipped during the search.
+            FamilyInstance fi = FindNextFeeder(feederSegmentList.Where(f => f == null || !f.IsValidObject || !idIgnore.Contains(f.Id)).ToList(), pCheck, idIgnore.First());
             if (fi == null)
                 return null;
             if (idIgnore.Contains(fi.Id))
