@@ -35,9 +35,9 @@ namespace ZallaNix
                 XYZ A, B;
                 if (!GetFeederPoints(segment, out A, out B))
                     continue;
-                // Only a segment with equal X at both ends is taken as the parent's drop. The
-                // first such segment found is used.
-                if (DMUtil.EqualX(A, B))
+                // Only a segment with equal X and different Y at its ends is taken as the parent's
+                // drop. The first such segment found is used.
+                if (DMUtil.EqualX(A, B) && !DMUtil.EqualY(A, B))
                 {
                     parentDropX = A.X;
                     break;
@@ -298,7 +298,7 @@ namespace ZallaNix
                 {
                     // A parent feeder drawn with a diagonal is left as drawn, because the parallel
                     // route has no vertical drop to follow.
-                    if (HasDiagonalFeederLeg(segments))
+                    if (HasDiagonalFeederLeg(FeederFromCircuit(esParent, viewOneLine.Id)))
                         return;
 
                     DMElementInfo documentInfo = ElementInfo.GetDocumentInfo(viewOneLine.Document);
