@@ -370,8 +370,8 @@ namespace ZallaNix
                         return;
                     if (iResult == 2)
                         iFeeder = 2;
-                    // FeederFromDeviceModel is given a zero-based feeder index here.
-                    segments = FeederFromDeviceModel(fiDevice, iFeeder - 1, viewOneLine.Id);
+                    // FeederFromDeviceModel is given a one-based feeder index here.
+                    segments = FeederFromDeviceModel(fiDevice, iFeeder, viewOneLine.Id);
                 }
             }
             else if (fiSegment != null)
