@@ -481,7 +481,7 @@ namespace ZallaNix
             private void BuildBranchCircuitList()
             {
                 UseEditCircuit = true;
-                foreach (FamilyInstance right in branchCircuitList)
+                foreach (FamilyInstance right in branchCircuitList.Concat(_feederList))
                 {
                     ElectricalSystem es = OneLineDiagram.CircuitModelFromOneLine(right);
 
