@@ -320,12 +320,12 @@ namespace ZallaNix
                             if (row.FullWidthText2 != "")
                             {
                                 // The subheader is placed half a subheader height below the header
-                                // text's box and bottom-aligned at that point.
+                                // text's box and top-aligned at that point.
                                 var origin2 = new XYZ(origin.X, box1.Min.Y - (_subheaderTextHeight * 0.5), 0);
                                 textOpts = new TextNoteOptions(_subheaderTextType)
                                 {
                                     HorizontalAlignment = HorizontalTextAlignment.Center,
-                                    VerticalAlignment = VerticalTextAlignment.Bottom,
+                                    VerticalAlignment = VerticalTextAlignment.Top,
                                 };
                                 var textNote2 = TextNote.Create(_doc, _view.Id, origin2, Math.Min(ToWidth(totalWidth, row.Type == RowType.Header ? _headerTextOffset : _sectionTextOffset), _subheaderTextMaxWidth), row.FullWidthText2, textOpts);
                                 InsertedElements.Add(textNote2);
@@ -423,6 +423,10 @@ namespace ZallaNix
                             if (notes.Count > 0)
                             {
                                 _doc.Regenerate();
+                            }
+                            else
+                            {
+                                bottomRowY = currentY - textHeight - textOffset * 2;
                             }
                             // Row height comes from the tallest cell; every note is then moved so
                             // its vertical centre lands on bottomMidlineY.
