@@ -154,7 +154,7 @@ namespace ZallaNix.UIForm
             ActiveGroup = group ?? System.Linq.Enumerable.FirstOrDefault(groups);
 
             // The baseline HasGraphicChanged compares against.
-            _initialFile = _model.SelectedGraphic == null ? "" : _model.SelectedGraphic.File ?? "";
+            _initialFile = seeded == null ? "" : seeded.File ?? "";
         }
 
         /// <summary>Of the selected group's graphics, the one the model already
