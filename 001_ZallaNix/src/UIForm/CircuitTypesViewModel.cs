@@ -173,7 +173,7 @@ namespace ZallaNix.UIForm
                 // list. If the stored name is missing, the first entry is used and written back to
                 // the model.
                 SelectedCableGroup = CableGroupItemSource.FirstOrDefault(x => x.sName == SelectedCircuitType.DefaultCableGroup) ?? CableGroupItemSource.First();
-                SelectedCableSize = CableSizeItemSource.FirstOrDefault(x => x.sName == SelectedCircuitType.DefaultCableSize) ?? CableSizeItemSource.First();
+                SelectedCableSize = CableSizeItemSource.FirstOrDefault(x => x.sName == SelectedCircuitType.DefaultCableSize) ?? CableSizeItemSource.FirstOrDefault();
                 UpsizeForVoltageDropSelectedItem = SelectedCircuitType.UpsizeForVd ? @"Yes" : @"No";
                 CanCalculateVoltageDropSelectedItem = SelectedCircuitType.CanCalcVd ? @"Yes" : @"No";
 
@@ -1073,10 +1073,10 @@ namespace ZallaNix.UIForm
                 if (SelectedCircuitType != null)
                 {
                     // If the stored size is not in the group, the first size is taken instead.
-                    // This throws when the group has no sizes.
+                    // No size is selected when the group has no sizes.
                     SelectedCableSize = CableSizeItemSource.FirstOrDefault
                         (x => x.sName == SelectedCircuitType.DefaultCableSize) ??
-                        CableSizeItemSource.First();
+                        CableSizeItemSource.FirstOrDefault();
                 }
                 else
                 {
