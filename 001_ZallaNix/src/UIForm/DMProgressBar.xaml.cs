@@ -69,21 +69,45 @@ namespace ZallaNix.UIForm
         private async void PerformWorkInBackground(DoWorkDelegate doWork)
         {
             progress.IsIndeterminate = true;
-            await Task.Run(() => {
-                doWork(this);
-            });
-            progress.IsIndeterminate = false;
-            Close();
+            try
+            {
+                await Task.Run(() => {
+                    doWork(this);
+                });
+            }
+            catch (Exception ex)
+            {
+                // Work that failed counts as cancelled, so callers don't use its partial results.
+                Cancel = true;
+                MessageBox.Show(ex.Message);
+            }
+            finally
+            {
+                progress.IsIndeterminate = false;
+                Close();
+            }
         }
         private async void PerformWorkInBackground(DoWorkDelegateWithObject doWork)
         {
             progress.IsIndeterminate = true;
             
-            await Task.Run(() => {
-                doWork(this, ObjForDelegate);
-            });
-            progress.IsIndeterminate = false;
-            Close();
+            try
+            {
+                await Task.Run(() => {
+                    doWork(this, ObjForDelegate);
+                });
+            }
+            catch (Exception ex)
+            {
+                // Work that failed counts as cancelled, so callers don't use its partial results.
+                Cancel = true;
+                MessageBox.Show(ex.Message);
+            }
+            finally
+            {
+                progress.IsIndeterminate = false;
+                Close();
+            }
         }
 
         public bool IsIndeterminate 
