@@ -29,8 +29,6 @@ namespace ZallaNix.UIForm
         /// </summary>
         private List<CircuitRow> LoadCircuitsFromPanel(PanelListItem pli)
         {
-            List<CircuitRow> circuits = new List<CircuitRow>();
-
             var ans = pli.fi?.MEPModel;
             if (ans == null)
                 return null;
@@ -207,7 +205,7 @@ namespace ZallaNix.UIForm
                 circuitItems = GridCircuitsFill(DistributionEquipment.NumberOfCircuits(pli.fi), PanelRowId(pli));
             }
 
-            return circuits;
+            return circuitItems;
         }
 
         List<CircuitRow> circuitsItemsSource { get; set; }
