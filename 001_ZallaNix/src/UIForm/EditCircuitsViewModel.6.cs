@@ -178,8 +178,9 @@ namespace ZallaNix.UIForm
         private List<OneLine> GetClassAEndOfLineOneLines()
         {
             var selectedGroup = GetSelectedClassAEndOfLineGroup();
-            // selectedGroup is dereferenced with no null check; the result is null when there are
-            // no groups or when the selected name matches none of them.
+            // selectedGroup is null when there are no groups or when the selected name matches
+            // none of them; then no one-lines are listed.
+            if (selectedGroup == null) return new List<OneLine>();
             return model.oneLineEndOfLineOneLines.Where(x => x.GroupId == selectedGroup.Id).ToList();
         }
         private bool classAEndOfLineGraphicIsEnabled { get; set; }
@@ -303,7 +304,7 @@ namespace ZallaNix.UIForm
                 intValue = 2;
                 // Looked up by display name within the currently selected group; the stored value
                 // is the family file, and the name itself is used when the file is empty.
-                sFamilyName = GetClassAEndOfLineOneLines().FirstOrDefault(x => x.Name == value).File;
+                sFamilyName = GetClassAEndOfLineOneLines().FirstOrDefault(x => x.Name == value)?.File;
                 if (sFamilyName is null || sFamilyName == "")
                 {
                     sFamilyName = value;
@@ -580,6 +581,7 @@ namespace ZallaNix.UIForm
         private List<OneLine> GetClassBEndOfLineOneLines()
         {
             var selectedGroup = GetSelectedClassBEndOfLineGroup();
+            if (selectedGroup == null) return new List<OneLine>();
             return model.oneLineEndOfLineOneLines.Where(x => x.GroupId == selectedGroup.Id).ToList();
         }
         #endregion
