@@ -142,7 +142,7 @@ namespace ZallaNix.UIForm
             if (oneLine != null)
             {
                 SaveField(ClassAEndOfLineGraphicSave, oneLine.Name);
-                var typeList = OneLineDiagram.EquipmentGraphics.TypeList(oneLine.Name, doc);
+                var typeList = OneLineDiagram.EquipmentGraphics.TypeList(oneLine.File, doc);
                 if (typeList.Count > 0)
                 {
                     SaveField(ClassAEndOfLineTypeSave, typeList.First());
@@ -546,7 +546,7 @@ namespace ZallaNix.UIForm
             if (oneLine != null)
             {
                 SaveField(ClassBEndOfLineGraphicSave, oneLine.Name);
-                var typeList = OneLineDiagram.EquipmentGraphics.TypeList(oneLine.Name, doc);
+                var typeList = OneLineDiagram.EquipmentGraphics.TypeList(oneLine.File, doc);
                 if (typeList.Count > 0)
                 {
                     SaveField(ClassBEndOfLineTypeSave, typeList.First());

@@ -258,7 +258,7 @@ namespace ZallaNix.UIForm {
                 if (firstOneLine != null) {
                     SaveField(RiserGraphicSave, firstOneLine.Name);
 
-                    var allTypes = OneLineDiagram.EquipmentGraphics.TypeList(firstOneLine.Name, Model.Doc);
+                    var allTypes = OneLineDiagram.EquipmentGraphics.TypeList(firstOneLine.File, Model.Doc);
                     if (allTypes.Count > 0) {
                         SaveField(RiserTypeSave, allTypes.First());
                     }

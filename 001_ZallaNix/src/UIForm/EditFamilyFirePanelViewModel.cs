@@ -832,9 +832,7 @@ namespace ZallaNix.UIForm
                     // before storing.
                     SaveField(RiserGraphicSave, oneLine.Name);
 
-                    // TypeList is asked for the name here, whereas GetRiserTypeItemSource asks for
-                    // oneLine.File.
-                    List<string> typeList = OneLineDiagram.EquipmentGraphics.TypeList(oneLine.Name, Model.Doc);
+                    List<string> typeList = OneLineDiagram.EquipmentGraphics.TypeList(oneLine.File, Model.Doc);
                     if (typeList.Count > 0)
                     {
                         SaveField(RiserTypeSave, typeList.First());
