@@ -142,6 +142,8 @@ namespace ZallaNix.UIForm
         {
             // An empty selection is ignored. This can arrive while the item list is rebuilt.
             if( string.IsNullOrEmpty(value) )return;
+            // Choosing the option that is already selected does nothing.
+            if( value == standbyLoadSelectedItem ) return;
 
             standbyLoadSelectedItem = value;
             SaveField(StandbyLoadSave, value);
