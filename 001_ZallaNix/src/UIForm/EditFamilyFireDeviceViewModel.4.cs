@@ -182,7 +182,7 @@ namespace ZallaNix.UIForm {
         public void StandbyTimeSharedParameter(object obj) {
             // If no item source has been built with the shared parameter option,
             // standbyTimeSharedParameterClassObject may still be null here.
-            var model = new SelectSharedParamModel(Model.Doc, standbyTimeSharedParameterClassObject.Name);
+            var model = new SelectSharedParamModel(Model.Doc, standbyTimeSharedParameterClassObject?.Name ?? "");
             var viewModel = new SelectSharedParamViewModel(model);
             var view = new SelectSharedParamView(viewModel);
             if (view.ShowDialog() == true) {
@@ -400,7 +400,7 @@ namespace ZallaNix.UIForm {
         public void AlarmTimeSharedParameter(object obj) {
             // alarmTimeSharedParameterClassObject is only set by GetAlarmTimeItemSource or by an
             // earlier confirmed pick.
-            var model = new SelectSharedParamModel(Model.Doc, alarmTimeSharedParameterClassObject.Name);
+            var model = new SelectSharedParamModel(Model.Doc, alarmTimeSharedParameterClassObject?.Name ?? "");
             var viewModel = new SelectSharedParamViewModel(model);
             var view = new SelectSharedParamView(viewModel);
             if (view.ShowDialog() == true) {

@@ -41,9 +41,9 @@ namespace ZallaNix.UIForm
         public ICommand BatterySafetyFactorSharedParameter_Click { get; set; }
         public void BatterySafetyFactorSharedParameter(object obj)
         {
-            // The battery picker requires batterySafetyFactorSharedParameterClassObject to be
-            // non-null when clicked. Nothing shown here sets it before the first pick.
-            var modelSelect = new SelectSharedParamModel(Model.Doc, batterySafetyFactorSharedParameterClassObject.Name);
+            // batterySafetyFactorSharedParameterClassObject may still be null here, since nothing
+            // shown here sets it before the first pick.
+            var modelSelect = new SelectSharedParamModel(Model.Doc, batterySafetyFactorSharedParameterClassObject?.Name ?? "");
             var viewModelSelect = new SelectSharedParamViewModel(modelSelect);
             var viewSelect = new SelectSharedParamView(viewModelSelect);
 
@@ -553,10 +553,10 @@ namespace ZallaNix.UIForm
         public ICommand SpeakerWattageSharedParameter_Click { get; set; }
         public void SpeakerWattageSharedParameter(object obj)
         {
-            // Opens the picker preselected with the current parameter name. It requires the
-            // shared-parameter object to exist, which the item source builds in shared-parameter
+            // Opens the picker preselected with the current parameter name. The shared-parameter
+            // object may still be null when the item source was not built in shared-parameter
             // mode.
-            var modelSelect = new SelectSharedParamModel(Model.Doc, speakerWattageSharedParameterClassObject.Name);
+            var modelSelect = new SelectSharedParamModel(Model.Doc, speakerWattageSharedParameterClassObject?.Name ?? "");
             var viewModelSelect = new SelectSharedParamViewModel(modelSelect);
             var viewSelect = new SelectSharedParamView(viewModelSelect);
 

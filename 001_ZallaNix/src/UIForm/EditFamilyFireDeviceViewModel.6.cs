@@ -174,9 +174,8 @@ namespace ZallaNix.UIForm
 
         public void StrobeCandelaRatingSharedParameter(object obj)
         {
-            // This dereferences strobeCandelaRatingSharedParameterClassObject, so that object must
-            // be set before the command can run.
-            SelectSharedParamModel model = new SelectSharedParamModel(Model.Doc, this.strobeCandelaRatingSharedParameterClassObject.Name);
+            // strobeCandelaRatingSharedParameterClassObject may still be null here.
+            SelectSharedParamModel model = new SelectSharedParamModel(Model.Doc, this.strobeCandelaRatingSharedParameterClassObject?.Name ?? "");
             SelectSharedParamViewModel viewModel = new SelectSharedParamViewModel(model);
             SelectSharedParamView view = new SelectSharedParamView(viewModel);
             bool? dialogResult = view.ShowDialog();
