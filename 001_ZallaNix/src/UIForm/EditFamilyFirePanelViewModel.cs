@@ -1869,6 +1869,7 @@ namespace ZallaNix.UIForm
             }
 
             PanelLoadsSource?.Remove(row);
+            UpdateLoadParam();
             SelectedLoad = PanelLoadsSource?.FirstOrDefault();
         }
         private bool? _dialogResult = null;
@@ -2088,7 +2089,7 @@ namespace ZallaNix.UIForm
             {
                 double fireStandbyLoad = 0.0;
                 double fireAlarmLoad = 0.0;
-                foreach (LoadModel row in _panelLoadsSource)
+                foreach (LoadModel row in DMFamilyLoad.GetFirePanelLoads(InfoFamily, pli.ixFamilyType))
                 {
                     fireStandbyLoad += row.StandbyLoad.GetValueOrDefault();
                     fireAlarmLoad += row.AlarmLoad.GetValueOrDefault();
