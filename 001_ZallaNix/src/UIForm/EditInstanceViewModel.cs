@@ -1013,7 +1013,7 @@ namespace ZallaNix.UIForm
                 int iRiserFamilyType = infoFamily.GetInt(OneLineDiagram.OneLineFieldName.iRiserFamily0);
                 if (iRiserFamilyType == OneLineDiagram.OneLineFieldValue.iCustom)
                 {
-                    OneLineDiagram.LoadFamilySymbolList(infoFamily.GetString(OneLineDiagram.OneLineFieldName.iRiserFamily0), Doc);
+                    OneLineDiagram.LoadFamilySymbolList(infoFamily.GetString(OneLineDiagram.OneLineFieldName.sRiserFamily0), Doc);
                 }
                 OneLineDiagram.LoadFamilySymbolList("", Doc);
             }
