@@ -102,8 +102,9 @@ namespace ZallaNix.UIForm
 
         private void HighlightPanel_Click(object sender, RoutedEventArgs e)
         {
+            if (_vm.SelectedPanels.Count < 1) return;
             Close();
-            // Uses only the first selected panel and assumes one is selected.
+            // Uses only the first selected panel.
             var highlightClass = new HighlightClass(_vm.SelectedPanels.First().fi);
             highlightClass.Highlight();
         }
