@@ -809,7 +809,7 @@ namespace ZallaNix.UIForm
 					}
 				}
 				SetOneLineFamilyAndTypeState(null);
-				OneLineFamilySelectedItem = oneLineFamilyItemSource.FirstOrDefault();
+				if (oneLineFamilyItemSource is not null) OneLineFamilySelectedItem = oneLineFamilyItemSource.FirstOrDefault();
 				
 				UpdateOneLine();
 			}

@@ -182,7 +182,7 @@ namespace ZallaNix.UIForm
                 var oneline = GetOneLines().FirstOrDefault(x => x.Name == oneLineFamilySelectedItem);
                 // With no matching graphic the type falls back to the first entry of the current
                 // type list.
-                string s = oneLineTypeItemSource.FirstOrDefault();
+                string s = OneLineTypeItemSource?.FirstOrDefault();
                 if (oneline != null)
                 {
                     string file = oneline.File;
