@@ -29,8 +29,9 @@ namespace ZallaNix.UIForm
         List<OneLineDiagram.EquipmentGraphics.OneLine> GetOneLines()
         {
             OneLineDiagram.EquipmentGraphics.Group selectedGroup = GetSelectedRiserGroup();
-            // Only graphics belonging to the selected group are listed; a null group would throw
-            // here.
+            // Only graphics belonging to the selected group are listed; with no group the list is
+            // empty.
+            if (selectedGroup == null) return new List<OneLineDiagram.EquipmentGraphics.OneLine>();
             return model.oneLineOneLines.Where(x => x.GroupId == selectedGroup.Id).ToList();
         }
         #endregion
@@ -298,13 +299,14 @@ namespace ZallaNix.UIForm
             string sRiserType0 = GetPanelInfo(FirstSelectedPanelListItem).GetString(PanelFields.sRiserType0);
 
             // A panel with no stored type falls back to the default type of the graphic's family.
+            string sDefaultType0 = OneLineDiagram.GetDefaultTypeFromFamily(fileName, Doc);
             if (string.IsNullOrEmpty(sRiserType0))
             {
-                sRiserType0 = OneLineDiagram.GetDefaultTypeFromFamily(fileName, Doc);
+                sRiserType0 = sDefaultType0;
             }
 
             // If any selected panel stores a different type, Varies is placed first and selected.
-            if (!SelectedPanels.All(x => GetPanelInfo(x).GetString(PanelFields.sRiserType0) == sRiserType0))
+            if (!SelectedPanels.All(x => { string t = GetPanelInfo(x).GetString(PanelFields.sRiserType0); return (string.IsNullOrEmpty(t) ? sDefaultType0 : t) == sRiserType0; }))
             {
                 types.Insert(0, EditMultiUtil.Varies);
                 SetOneLineTypeState(types, EditMultiUtil.Varies, true);
@@ -573,7 +575,8 @@ namespace ZallaNix.UIForm
         void CircuitBuildingAngleSave(PanelListItem pli, string value)
         {
             DMElementInfo infoPanel = GetPanelInfo(pli);
-            infoPanel.SetDouble(PanelFields.dCircuitBuildingAngle, Convert.ToDouble(value));
+            if (!double.TryParse(value, out double dAngle)) return;
+            infoPanel.SetDouble(PanelFields.dCircuitBuildingAngle, dAngle);
             infoPanel.SaveDuringTransaction();
             RemovePanelInfo(pli);
         }
