@@ -256,13 +256,17 @@ namespace ZallaNix.UIForm
             using (Transaction transaction = new(model.Doc, "Family Edit: Delete Load"))
             {
                 transaction.Start();
+                int iPanel = 0;
                 foreach (var pli in SelectedPanels)
                 {
                     DMElementInfo _data = GetPanelInfo(pli);
+                    // Each panel's own load sits at the panel's position in PerTypeLoads.
+                    var panelLoads = row.PerTypeLoads.Count == SelectedPanels.Count ? row.PerTypeLoads.Skip(iPanel).Take(1) : row.PerTypeLoads;
+                    iPanel++;
 
                     if (_data == null) continue;
 
-                    foreach (var load in row.PerTypeLoads)
+                    foreach (var load in panelLoads)
                     {
                         // A negative index was never saved to storage, so there are no keys to
                         // remove.
@@ -331,8 +335,11 @@ namespace ZallaNix.UIForm
             );
             newRow.DisplayUnitType = DisplayLoadType;
 
-            // This per-type load starts with IndexLoad -1, so SavePanelLoadRow assigns it a
-            // storage index.
+            // One per-type load per selected panel. Each starts with IndexLoad -1, so
+            // SavePanelLoadRow assigns it a storage index in its own panel.
+            int perTypeCount = Math.Max(1, SelectedPanels?.Count ?? 0);
+            for (int i = 0; i < perTypeCount; i++)
+            {
             LoadModel newPerTypeRow = new LoadModel(
                 name: newLoadName,
                 alarmLoad: 0.0,
@@ -347,6 +354,7 @@ namespace ZallaNix.UIForm
             };
             newPerTypeRow.AcceptChanges();
             newRow.PerTypeLoads.Add(newPerTypeRow);
+            }
 
             newRow.NameChanged += OnPanelRowNameChanged;
             // Placed after all existing rows. An empty grid gives Order 0.
@@ -445,13 +453,17 @@ namespace ZallaNix.UIForm
                 // the writes.
                 bool hadStarted = transaction.StartIfModifiable(model.Doc);
 
+                int iPanel = 0;
                 foreach (var pli in SelectedPanels)
                 {
                     DMElementInfo _data = GetPanelInfo(pli);
+                    // Each panel's own load sits at the panel's position in PerTypeLoads.
+                    var panelLoads = row.PerTypeLoads.Count == SelectedPanels.Count ? row.PerTypeLoads.Skip(iPanel).Take(1) : row.PerTypeLoads;
+                    iPanel++;
 
                     if (_data == null) continue;
 
-                    foreach (var load in row.PerTypeLoads)
+                    foreach (var load in panelLoads)
                     {
                         // A new row carries IndexLoad -1 until its first save. The first free fire
                         // index found in this panel's data is then kept on the per-type load.
