@@ -446,7 +446,7 @@ namespace ZallaNix.UIForm {
 
     public void StandbyTimeSharedParameter(object obj) {
       // The picker opens at the parameter currently held, which may be the Varies placeholder.
-      var m = new SelectSharedParamModel(Doc, FirstSelectedFamilyInstance, standbyTimeSharedParameterClassObject.SaveString);
+      var m = new SelectSharedParamModel(Doc, FirstSelectedFamilyInstance, standbyTimeSharedParameterClassObject?.SaveString ?? "");
       var vm = new SelectSharedParamViewModel(m);
       var view = new SelectSharedParamView(vm);
       if (view.ShowDialog() == true) {
