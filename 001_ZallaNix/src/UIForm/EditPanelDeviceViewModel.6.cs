@@ -26,7 +26,7 @@ namespace ZallaNix.UIForm
         {
             // Same flow as the battery factor picker: the choice made on the first selected panel
             // is saved to all selected panels.
-            SelectSharedParamModel thisSelectSharedParamModel = new SelectSharedParamModel(this.Doc, FirstSelectedFamilyInstance, this.alarmTimeSharedParameterClassObject.SaveString);
+            SelectSharedParamModel thisSelectSharedParamModel = new SelectSharedParamModel(this.Doc, FirstSelectedFamilyInstance, this.alarmTimeSharedParameterClassObject?.SaveString);
             SelectSharedParamViewModel thisSelectSharedParamViewModel = new SelectSharedParamViewModel(thisSelectSharedParamModel);
             SelectSharedParamView thisSelectSharedParamView = new SelectSharedParamView(thisSelectSharedParamViewModel);
 
@@ -439,9 +439,8 @@ namespace ZallaNix.UIForm
         /// </summary>
         public void BatterySafetyFactorSharedParameter(object obj)
         {
-            // The current choice is read without a null check, so a shared parameter object has to
-            // exist before this command runs.
-            SelectSharedParamModel thisSelectSharedParamModel = new SelectSharedParamModel(this.Doc, FirstSelectedFamilyInstance, this.batterySafetyFactorSharedParameterClassObject.SaveString);
+            // The current choice is passed as null when no shared parameter object exists yet.
+            SelectSharedParamModel thisSelectSharedParamModel = new SelectSharedParamModel(this.Doc, FirstSelectedFamilyInstance, this.batterySafetyFactorSharedParameterClassObject?.SaveString);
             SelectSharedParamViewModel thisSelectSharedParamViewModel = new SelectSharedParamViewModel(thisSelectSharedParamModel);
             SelectSharedParamView thisSelectSharedParamView = new SelectSharedParamView(thisSelectSharedParamViewModel);
 
@@ -923,9 +922,11 @@ namespace ZallaNix.UIForm
                     var paramName = GetSystemVoltageSharedParamFromInstance(FirstSelectedPanelListItem);
 
                     // When the first panel has no parameter saved, the shared parameter display
-                    // keeps its earlier value.
+                    // is cleared.
                     if (string.IsNullOrEmpty(paramName))
                     {
+                        _systemVoltageSharedParameterClassObject = null;
+                        RaisePropertyChanged("SystemVoltageSharedParameterText");
                         return;
                     }
 
