@@ -262,10 +262,11 @@ namespace ZallaNix.UIForm
 					StartingVoltageTextIsVisible = false;
 					StartingVoltageSharedParamIsVisible = true;
 					string paramName = GetStartingVoltageSharedParamFromInstance(FirstSelectedPanelListItem);
-					// An empty name leaves the parameter object as it was; nothing is loaded.
+					// An empty name clears the parameter object; nothing is loaded.
 					if (string.IsNullOrEmpty(paramName))
 					{
-						;//don't show anything
+						_startingVoltageSharedParameterClassObject = null;//don't show anything
+						RaisePropertyChanged(nameof(StartingVoltageSharedParameterText));
 					}
 					else if (SelectedPanels.All(x => GetStartingVoltageSharedParamFromInstance(x) == paramName))
 					{
@@ -660,7 +661,8 @@ namespace ZallaNix.UIForm
 					string paramName = GetMinVoltageSharedParamFromInstance(FirstSelectedPanelListItem);
 					if (string.IsNullOrEmpty(paramName))
 					{
-						;//don't show anything
+						_minVoltageSharedParameterClassObject = null;//don't show anything
+						RaisePropertyChanged(nameof(MinVoltageSharedParameterText));
 					}
 					else if (SelectedPanels.All(x => GetMinVoltageSharedParamFromInstance(x) == paramName))
 					{
