@@ -97,7 +97,7 @@ namespace ZallaNix.UIForm
 
                 // Captured before the rows are replaced, because the new rows start with HasSaved
                 // unset and an earlier save in the old group would otherwise be forgotten.
-                HavePreviousSizesSaved = WireSizeItemsSource.Any(x => x.HasSaved);
+                HavePreviousSizesSaved |= WireSizeItemsSource.Any(x => x.HasSaved);
                 List<WireSizeRow> rows = model.GetWireSizesWithGroup(_wireSizeGroupSelectedItem).Select(x => new WireSizeRow(x, model.doc)).ToList();
                 wireSizeItemsSource = new ObservableCollection<WireSizeRow>(rows);
                 RaisePropertyChanged("WireSizeItemsSource");
@@ -159,6 +159,16 @@ namespace ZallaNix.UIForm
 
                 foreach ( string usage in CircuitTypeStorageHelper.CircuitTypesUsingCable(model.doc, sSize) )
                     if ( !inUseWireSizeGroups.Contains(usage) ) inUseWireSizeGroups.Add(usage);
+
+                // A panel still using a cable in this group also blocks the delete.
+                foreach ( FamilyInstance famInst in DistributionEquipment.FindAllPanels(model.doc, false, false, false) )
+                {
+                    if ( ElementInfo.GetPanelInfo(famInst).GetString("sxWireSize") == sSize )
+                    {
+                        DMUtil.MessageBoxError("\"" + sGroupName + "\" cannot be deleted because cable type \"" + sSize + "\" in it is used by a panel.");
+                        return;
+                    }
+                }
                 // Also need circuit types that use a wire size in this group
             }
 
@@ -426,8 +436,10 @@ namespace ZallaNix.UIForm
         public ICommand DeleteWireSize_Click { get; set; }
         public void DeleteWireSize(object obj)
         {
-            // Assumes a cable row is selected; WireSizeSelectedItem is null when the group has no
-            // cables.
+            // WireSizeSelectedItem is null when the group has no cables, so there is nothing to
+            // delete.
+            if ( WireSizeSelectedItem == null )
+                return;
             int nWireSizeIndex = WireSizeSelectedItem.wireSize.ixWireSize;
             string sWireSize = WireSizeSelectedItem.wireSize.sName;
 
