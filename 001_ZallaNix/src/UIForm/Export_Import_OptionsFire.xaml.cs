@@ -138,9 +138,9 @@ namespace ZallaNix.UIForm
                 // sections it lacks and untick them.
                 Model.FilePath = value;
                 Model.UpdateFromFile();
-                // Only the OK state is refreshed here; the checkboxes update when
-                // RefreshCheckBoxes runs.
+                // The OK state and the checkboxes are refreshed here.
                 RaisePropertyChanged("CmdOk_IsEnabled");
+                RefreshCheckBoxes();
             }
         }
 
