@@ -1053,7 +1053,7 @@ public void OnDeviceGraphicChanged(OptionsRowModel changedRow) {
         // The current type is kept if the new family also has it. Otherwise the stored type is
         // used, and failing that the first type. For example, "Standard" carries over when the new
         // family also has "Standard".
-        string typeValue = string.IsNullOrEmpty(GraphicType.Value.ToString())
+        string typeValue = string.IsNullOrEmpty(GraphicType.Value?.ToString())
             ? InfoDoc.GetString("Generate_Riser_defaultBranchCircuitType_Fire")
             : GraphicType.Value.ToString();
         if (string.IsNullOrEmpty(typeValue) || !types.Contains(typeValue)) {
@@ -1190,7 +1190,7 @@ public void OnClassAEOLGraphicChanged(OptionsRowModel changedRow) {
 
         // Same rule as for devices: keep the current type if the new family has it, otherwise use
         // the stored type, otherwise the first type.
-        string typeValue = string.IsNullOrEmpty(GraphicType.Value.ToString())
+        string typeValue = string.IsNullOrEmpty(GraphicType.Value?.ToString())
             ? InfoDoc.GetString("Generate_Riser_defaultEndOfLineTypeClassA")
             : GraphicType.Value.ToString();
 
@@ -1320,7 +1320,7 @@ public void OnClassBEOLGraphicChanged(OptionsRowModel changedRow) {
         GraphicType.SetKeyValuePairs(types, types);
 
         // Same type carry-over rule as class A, using the class B stored type as the fallback.
-        string typeValue = string.IsNullOrEmpty(GraphicType.Value.ToString())
+        string typeValue = string.IsNullOrEmpty(GraphicType.Value?.ToString())
             ? InfoDoc.GetString("Generate_Riser_defaultEndOfLineTypeClassB")
             : GraphicType.Value.ToString();
 
@@ -1504,7 +1504,7 @@ public void OnSegmentGraphicChanged(OptionsRowModel changedRow) {
         GraphicType.SetKeyValuePairs(types, types);
 
         // get the type we want
-        string typeValue = string.IsNullOrEmpty(GraphicType.Value.ToString())
+        string typeValue = string.IsNullOrEmpty(GraphicType.Value?.ToString())
             ? InfoDoc.GetString("OLD_feederType_default_Fire")
             : GraphicType.Value.ToString();
 
@@ -1676,7 +1676,7 @@ public void OnPanelGraphicChanged(OptionsRowModel changedRow) {
         var types = EquipmentGraphics.TypeList(fileValue, _doc);
         GraphicType.SetKeyValuePairs(types, types);
 
-        string typeValue = string.IsNullOrEmpty(GraphicType.Value.ToString())
+        string typeValue = string.IsNullOrEmpty(GraphicType.Value?.ToString())
             ? InfoDoc.GetString("Generate_Riser_defaultPanel0Type_Fire")
             : GraphicType.Value.ToString();
         if (string.IsNullOrEmpty(typeValue) || !types.Contains(typeValue)) {
