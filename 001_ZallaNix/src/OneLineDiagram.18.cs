@@ -144,10 +144,10 @@ namespace ZallaNix
               // Choosing from the list fixes the graphic now, and isOneLineGraphicSaved = false
               // skips the graphic-selection dialog later. graphic and fileName are both taken from
               // File.
-              graphic = InsertDistributionEquipmentModel.OneLineGraphic.File;
+              graphic = InsertDistributionEquipmentModel.OneLineGraphic?.File ?? "";
               type = InsertDistributionEquipmentModel.OneLineType;
-              nGroupId = InsertDistributionEquipmentModel.OneLineGraphic.GroupId; // Panels only
-              fileName = InsertDistributionEquipmentModel.OneLineGraphic.File; // Taps only
+              nGroupId = InsertDistributionEquipmentModel.OneLineGraphic?.GroupId ?? 0; // Panels only
+              fileName = InsertDistributionEquipmentModel.OneLineGraphic?.File ?? ""; // Taps only
               deviceModel = currentDoc.GetElement(InsertDistributionEquipmentModel.ID) as FamilyInstance;
               isOneLineGraphicSaved = false;
             }

@@ -90,11 +90,11 @@ namespace ZallaNix.UIForm
         }
 
         /// <summary>
-        /// Saves only when a real element is chosen; a null type is stored as "".
+        /// Saves only when a real element and a graphic are chosen; a null type is stored as "".
         /// </summary>
         private void SaveGraphics()
         {
-            if (doc != null && 
+            if (doc != null && Model.OneLineGraphic != null &&
                 Model.ID != null && Model.ID != ElementId.InvalidElementId)
             {
                 string sFile = Model.OneLineGraphic.File;
@@ -270,8 +270,8 @@ namespace ZallaNix.UIForm
                 {
                     // Picking a graphic with the same Name does nothing; a new graphic resets the
                     // type so the type getter chooses a default.
-                    if (Model.OneLineGraphic == null ||
-                        Model.OneLineGraphic.Name != value.Name)
+                    if (value != null && (Model.OneLineGraphic == null ||
+                        Model.OneLineGraphic.Name != value.Name))
                     {
                         Model.OneLineGraphic = value;
                         Model.OneLineType = "";
