@@ -173,7 +173,7 @@ namespace ZallaNix.UIForm
             row.SetKeyValuePairs(keys, values);
 
             // Guard against a stored key that isn't in the valid list
-            if (row.KeyValuePairs.Count > 0 && !row.KeyValuePairs.ContainsKey(storedKey))
+            if (row.KeyValuePairs.Count > 0 && (storedKey == null || !row.KeyValuePairs.ContainsKey(storedKey)))
                 storedKey = row.KeyValuePairs.Keys.First();
 
             // With an empty key list Value stays null, because nothing is found and the fallback
