@@ -130,7 +130,7 @@ namespace ZallaNix.UIForm
 					ElectricalSystem circuit = Doc.GetElement(ViewModel.Selected_Row.eId) as ElectricalSystem; ;
 					// The dialog closes before highlighting so the user can see and interact with
 					// the model view.
-					this.DialogResult = true;
+					if (!IsModeless) this.DialogResult = true;
 					this.Close();
 					HighlightClass highlightClass = new HighlightClass(circuit);
 					highlightClass.Highlight();
@@ -139,7 +139,7 @@ namespace ZallaNix.UIForm
 				else
 				{
 					FamilyInstance elem = Doc.GetElement(ViewModel.Selected_Row.eId) as FamilyInstance;
-					this.DialogResult = true;
+					if (!IsModeless) this.DialogResult = true;
 					this.Close();
 					HighlightClass highlightClass = new HighlightClass(elem);
 					highlightClass.Highlight();
