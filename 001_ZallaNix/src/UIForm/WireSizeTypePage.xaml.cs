@@ -161,6 +161,7 @@ namespace ZallaNix.UIForm
                     this.name = old_name;
                     return;
                 }
+                xWireSize.Remove(new_name);
             }
 
             xWireSize.Add(new_name, this.wireSize.ixWireSize);
