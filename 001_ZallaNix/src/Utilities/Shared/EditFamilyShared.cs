@@ -388,6 +388,7 @@ namespace ZallaNix.Utilities.Shared
                         infoFamily.SetString("FamilyType:" + ixNewType.ToString(), famType.Name);
                         infoFamily.SetInt(ElementInfo.DMFamily.TypeName(famType.Name), ixNewType);
                         CopyFamilyTypeValues(infoFamily, ixFamilyType, ixNewType);
+                        dataTypes.FamilyTypes.Add(famType.Name, ixNewType);
                         bChanged = true;
                     }
                 }
@@ -514,6 +515,8 @@ namespace ZallaNix.Utilities.Shared
                     bDirty = true;
                 }
             }
+
+            dataTypes.SaveData();
 
             if (bDirty)
             {
