@@ -736,9 +736,9 @@ namespace ZallaNix {
             /// </summary>
             private void CalculateResistance() {
                 if (IsFixed()) return;
-                // circuitTypeModel can be null from the constructor, and this line dereferences it
-                // whenever IsFixed returns false.
-                if (!circuitTypeModel.UpsizeForVd) return;
+                // circuitTypeModel can be null from the constructor, in which case the size chosen
+                // there stands.
+                if (circuitTypeModel == null || !circuitTypeModel.UpsizeForVd) return;
                 List<WireSize> wss = CheckGroups();
                 WireSize wsDefault = wss.FirstOrDefault();
                 if (wss.Any(x => x.sName == circuitTypeModel.DefaultCableSize)) {
