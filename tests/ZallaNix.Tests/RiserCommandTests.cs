@@ -207,6 +207,36 @@ namespace ZallaNix.Tests
             Assert.False(r.panel.IsValidObject);
         }
 
+        // A panel drawn on two risers: deleting it from one also erases its graphic and its circuit's
+        // segment on the other.
+        [Fact]
+        public void DeleteFromModelOfAPanelErasesItsGraphicAndCircuitOnAnotherRiser()
+        {
+            var r = Draw();
+            Document doc = r.uidoc.Document;
+            ViewDrafting other;
+            using (var t = new Transaction(doc, "View"))
+            {
+                t.Start();
+                other = doc.AddElement(new ViewDrafting { Name = "Riser 2", Scale = 12 });
+                t.Commit();
+            }
+            bool bDisplayError = false;
+            FamilyInstance otherPanelGraphic = OneLineDiagram.InsertGraphicFamilyAtPoint("SYVAREN SYMBOL Panel", "Solid", XYZ.Zero, other, ref bDisplayError);
+            OneLineDiagram.LinkNewGraphicToDistributionEquipment(r.panel, otherPanelGraphic, 0, "SYVAREN SYMBOL Panel");
+            Assert.True(OneLineDiagram.InsertCircuitHeadless(r.uidoc, other, r.panel, new List<ElectricalSystem> { r.circuit },
+                false, new XYZ(1, 0, 0), new XYZ(20, 0, 0), out _, out _, out string error), error);
+            FamilyInstance otherSegment = Assert.Single(new FilteredElementCollector(doc, other.Id).OwnedByView(other.Id)
+                .OfClass(typeof(FamilyInstance)).Cast<FamilyInstance>(), OneLineDiagram.IsFeederSegment);
+            r.uidoc.Selection.Picks.Enqueue(r.panelGraphic);
+
+            Assert.Equal(Result.Succeeded, Run(new cmd_Riser_5_3_DeleteFromModel(), r.uiapp));
+
+            Assert.False(r.panel.IsValidObject);
+            Assert.False(otherPanelGraphic.IsValidObject);
+            Assert.False(otherSegment.IsValidObject);
+        }
+
         // Highlight Device selects the model instance behind the picked riser graphic and says so.
         [Fact]
         public void HighlightDeviceSelectsTheModelInstanceOfThePickedGraphic()
@@ -218,6 +248,35 @@ namespace ZallaNix.Tests
 
             Assert.Equal(new[] { r.device.Id }, r.uidoc.Selection.GetElementIds());
             Assert.Equal(r.device.Name + " is highlighted in the model.", Assert.Single(shown).MainInstruction);
+        }
+
+        // From a model view, a device shown twice on the same riser is offered as that one riser,
+        // and choosing it highlights the device there.
+        [Fact]
+        public void HighlightDeviceFromAModelViewFindsADeviceShownTwiceOnOneRiser()
+        {
+            var r = Draw();
+            Document doc = r.uidoc.Document;
+            FamilyInstance deviceGraphic = OneLineDiagram.DeviceFromModel(r.device, r.view.Id);
+            bool bDisplayError = false;
+            FamilyInstance second = OneLineDiagram.InsertGraphicFamilyAtPoint("SYVAREN SYMBOL Device", "Default", new XYZ(0, -10, 0), r.view, ref bDisplayError);
+            using (var t = new Transaction(doc, "Link"))
+            {
+                t.Start();
+                DMElementInfo info = ElementInfo.GetFamilyInstanceInfo(r.device);
+                info.SetIdList("OL_Device", second.Id);
+                info.SaveDuringTransaction();
+                t.Commit();
+            }
+            doc.ActiveView = doc.AddElement(new View { Name = "Level 1" });
+            r.uidoc.Selection.Picks.Enqueue(r.device);
+            TaskDialog.Responder = d => { shown.Add(d); return TaskDialogResult.CommandLink1; };   // the first riser offered
+
+            Assert.Equal(Result.Succeeded, Run(new cmd_Riser_5_4_HighlightDevice(), r.uiapp));
+
+            Assert.Equal(new[] { "Highlight on Riser" }, shown[0].CommandLinks.Values);
+            Assert.Equal(new[] { deviceGraphic.Id }, r.uidoc.Selection.GetElementIds());
+            Assert.Equal(r.device.Name + " is highlighted on the riser diagram.", shown[^1].MainInstruction);
         }
 
         // Insert Connection Point (behind the licence check, which refuses here: its work starts at the

@@ -119,6 +119,30 @@ namespace ZallaNix.Tests
             Assert.NotNull(deviceGraphic);
             Assert.Equal(DeviceGraphic, deviceGraphic.Symbol.Family.Name);
             Assert.Equal(new[] { circuit.Id.Value }, ids);
+            // the drawn panel-to-device segment is among the view's feeder runs, starting at the panel
+            XYZ[] run = Assert.Single(OneLineDiagram.FindFeederRuns(view));
+            Assert.True(run[0].IsAlmostEqualTo(((LocationPoint)panelGraphic.Location).Point));
+        }
+
+        // A Z-shaped route whose middle run has to step around devices on the sheet still reaches
+        // its end in straight legs, turning only at right angles.
+        [Fact]
+        public void AClearPathAroundDevicesTurnsOnlyAtRightAngles()
+        {
+            var boxes = new List<BoundingBoxXYZ>   // the devices on the sheet, by their left edge
+            {
+                new BoundingBoxXYZ { Min = new XYZ(8, 14, 0), Max = new XYZ(12, 16, 0) },
+                new BoundingBoxXYZ { Min = new XYZ(19, 12, 0), Max = new XYZ(21, 14, 0) },
+            };
+            var end = new XYZ(20, 20, 0);
+
+            List<XYZ> path = OneLineDiagram.FindClearPath(XYZ.Zero, end, boxes, 1.0,
+                true, OneLineDiagram.EndSecondaryDirection.None, true, OneLineDiagram.EndSecondaryDirection.None, true);
+
+            Assert.True(path[^1].IsAlmostEqualTo(end));
+            for (int i = 1; i < path.Count; i++)
+                Assert.True(Math.Abs(path[i].X - path[i - 1].X) < 1e-9 || Math.Abs(path[i].Y - path[i - 1].Y) < 1e-9,
+                    $"diagonal leg {path[i - 1]} -> {path[i]}");
         }
 
         [Fact]
