@@ -160,6 +160,20 @@ namespace ZallaNix.Tests
             Assert.Equal(19.75, Math.Round(ElementInfo.GetCircuitInfo(circuit).GetDouble(CircuitFields.dEndOfLineVoltage), 6));
         }
 
+        // A circuit whose circuit type is gone (its stored name no longer exists) and whose wire is not pinned still
+        // calculates: no voltage drop is reported for it, and it keeps the thinnest cable on hand rather than being upsized.
+        [Fact]
+        public void VoltageDropOfACircuitWhoseCircuitTypeIsGoneIsNotReported()
+        {
+            ElectricalSystem circuit = Nac18(ExampleModel(), upsize: true, fixedLength: 250);
+            DMElementInfo info = ElementInfo.GetCircuitInfo(circuit);
+            info.SetString(CircuitFields.sCircuitType, "NAC 18 (removed)");
+            info.Save();
+
+            Assert.False(VoltageDrop.Calculate(circuit).CanCalculateVoltageDrop);
+            Assert.Same(WireSizeCache.GetList(circuit.Document).First(), new VoltageDrop.AutoWireSize(1000, circuit).wireSize);
+        }
+
         // The circuit never stored its makeup settings (-1 defers to the next level up): the panel's count, else the
         // project's, which never stored them either (Options.Defaults: 10 ft for the whole circuit, not per device).
         [Fact]

@@ -5,7 +5,10 @@ using System.Linq;
 using Autodesk.Revit.ApplicationServices;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
+using Newtonsoft.Json.Linq;
 using Xunit;
+using ZallaNix.MCP;
+using ZallaNix.MCP.CustomizationTables;
 using ZallaNix.UIForm;
 
 namespace ZallaNix.Tests
@@ -69,10 +72,39 @@ namespace ZallaNix.Tests
                 Assert.False(nac.HasErrors);
                 Assert.Null(nac.GetErrors(nameof(CircuitTypeModel.Name)));
                 Assert.Equal(new[] { "Name", "Name" }, errorsChanged);
+
+                // a taken name typed over an emptied one brings the empty name back, still in error
+                nac.Name = "";
+                nac.Name = "SLC";
+                Assert.Equal("", nac.Name);
+                Assert.True(nac.HasErrors);
             }
             finally { TaskDialog.Responder = null; }
         }
     
+        // edit_circuit_types: a type's cable must be in its group, so moving the type to another
+        // group alone is refused and leaves it as it was; with a cable from that group it moves.
+        [Fact]
+        public void CircuitTypeMovesToAnotherCableGroupOnlyWithACableFromIt()
+        {
+            UIApplication uiapp = CalculationTests.ExampleModel();
+            CalculationTests.Nac18(uiapp, upsize: false);
+            CableTypeService.Edit(uiapp, new JObject { ["action"] = "addGroup", ["group"] = "FPLP" });
+            CableTypeService.Edit(uiapp, new JObject { ["action"] = "addCable", ["group"] = "FPLP", ["name"] = "18 AWG FPLP",
+                ["areaSquareInches"] = 0.01, ["conductorAreaCircularMils"] = 1600, ["resistanceOhmsPer1000Feet"] = 6.5 });
+            (string, string) Cable() => CircuitTypeService.LoadAll(uiapp.ActiveUIDocument.Document)
+                .Where(c => c.Name == "NAC 18").Select(c => (c.DefaultCableGroup, c.DefaultCableSize)).Single();
+            var edit = new JObject { ["action"] = "edit", ["circuitType"] = "NAC 18", ["cableTypeGroup"] = "FPLP" };
+
+            var refused = Assert.Throws<McpException>(() => CircuitTypeService.Edit(uiapp, edit));
+            Assert.Equal("CableNotInGroup", (string)refused.ErrorData["kind"]);
+            Assert.Equal(("FPLR", "18 AWG"), Cable());
+
+            edit["cableSize"] = "18 AWG FPLP";
+            CircuitTypeService.Edit(uiapp, edit);
+            Assert.Equal(("FPLP", "18 AWG FPLP"), Cable());
+        }
+
         // Export (C7), after its dialog: the header names the ticked sections, each stored circuit
         // type is one tagged record, and only the ticked sections' options are written, text as stored.
         [Fact]
@@ -164,6 +196,46 @@ namespace ZallaNix.Tests
                 Assert.Contains(shown, m => m.StartsWith("\"Copper, Uncoated\" cannot be deleted because it is still in use."));
                 Assert.Equal(new[] { "Copper, Coated", "Copper, Uncoated" }, new EditWireSizeModel(doc).groupNames.OrderBy(n => n));
                 Assert.Contains("#18 Uncoated", new EditWireSizeModel(doc).wireSizes.Select(w => w.sName));
+
+                // the cable added before looking at another group and back still refreshes the cached cables on exit
+                int version = ElementInfo.GetDocumentInfo(doc).GetInt("iWireSizeVersion");
+                vm.WireSizeGroupSelectedItem = vm.WireSizeGroupItemSource.Single(g => g.sName == "Copper, Coated");
+                vm.WireSizeGroupSelectedItem = group;
+                vm.ExitCommand.Execute(null);
+                Assert.Equal(version + 1, ElementInfo.GetDocumentInfo(doc).GetInt("iWireSizeVersion"));
+            }
+            finally { TaskDialog.Responder = null; }
+        }
+
+        // Cable Types (C3) on a project with a panel: an empty group has no cable to delete, and a
+        // group holding the panel's cable stays even though no circuit type uses it.
+        [Fact]
+        public void CableTypesKeepAGroupWhoseCableAPanelUsesAndDeleteNothingFromAnEmptyGroup()
+        {
+            var shown = new List<string>();
+            TaskDialog.Responder = d => { shown.Add(d.MainInstruction); return TaskDialogResult.Close; };
+            try
+            {
+                UIApplication uiapp = CalculationTests.ExampleModel();
+                Document doc = uiapp.ActiveUIDocument.Document;
+                foreach (string name in new[] { "FPLR", "FPLP" })
+                    CableTypeService.Edit(uiapp, new JObject { ["action"] = "addGroup", ["group"] = name });
+                CableTypeService.Edit(uiapp, new JObject { ["action"] = "addCable", ["group"] = "FPLR", ["name"] = "18 AWG",
+                    ["areaSquareInches"] = 0.01, ["conductorAreaCircularMils"] = 1600, ["resistanceOhmsPer1000Feet"] = 6.5 });
+                DMElementInfo panel = ElementInfo.GetPanelInfo((FamilyInstance)doc.GetElement(new ElementId(2000L)));
+                panel.SetString("sxWireSize", "18 AWG");
+                panel.Save();
+                var vm = new EditWireSizeViewModel(new EditWireSizeModel(doc));
+
+                vm.WireSizeGroupSelectedItem = vm.WireSizeGroupItemSource.Single(g => g.sName == "FPLP");
+                Assert.Null(vm.WireSizeSelectedItem);
+                vm.DeleteWireSize(null);
+
+                vm.WireSizeGroupSelectedItem = vm.WireSizeGroupItemSource.Single(g => g.sName == "FPLR");
+                vm.DeleteGroup_Click.Execute(null);
+                Assert.Contains("\"FPLR\" cannot be deleted because cable type \"18 AWG\" in it is used by a panel.", shown);
+                Assert.Contains("FPLR", new EditWireSizeModel(doc).groupNames);
+                Assert.Contains("18 AWG", new EditWireSizeModel(doc).wireSizes.Select(w => w.sName));
             }
             finally { TaskDialog.Responder = null; }
         }
