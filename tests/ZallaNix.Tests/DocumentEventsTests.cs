@@ -1,11 +1,14 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
+using System.Reflection;
 using Autodesk.Revit.ApplicationServices;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Electrical;
 using Autodesk.Revit.DB.Events;
 using Autodesk.Revit.UI;
+using Newtonsoft.Json.Linq;
 using Xunit;
 using ZallaNix.Utilities.Shared;
 
@@ -26,9 +29,21 @@ namespace ZallaNix.Tests
                 t.Commit();
             }
             ElectricalSchemas.SetIsFireBIMFamily(doc, true);
+            Opened(main, doc);
+            return doc;
+        }
+
+        static void Opened(Main main, Document doc)
+        {
             main.DocumentOpening(null, new DocumentOpeningEventArgs(doc.Title, DocumentType.Family));
             main.DocumentOpened(null, new DocumentOpenedEventArgs(doc, RevitAPIEventStatus.Succeeded));
-            return doc;
+        }
+
+        /// <summary>The type numbers in the document's data file, as the add-ins that cannot read the family's storage see them.</summary>
+        static JObject FamilyTypesInDataFile(Document doc)
+        {
+            var file = (string)typeof(PerDocumentData).GetField("filePath", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(PerDocumentData.GetData(doc));
+            return (JObject)JObject.Parse(File.ReadAllText(file))["FamilyTypes"];
         }
 
         [Fact]
@@ -76,6 +91,17 @@ namespace ZallaNix.Tests
             Assert.Equal(2, info.GetInt(ElementInfo.DMFamily.TypeName("110cd")));
             Assert.Equal(-1, info.GetInt(ElementInfo.DMFamily.TypeName("75cd"), -1));
 
+            using (var t = new Transaction(doc, "Add"))
+            {
+                t.Start();
+                doc.FamilyManager.NewType("185cd");
+                t.Commit();
+            }
+            Assert.Equal(-1, (int)FamilyTypesInDataFile(doc)["185cd"]);
+            doc.Save();
+            Assert.Equal(3, ElementInfo.GetFamilyInfo(doc.OwnerFamily).GetInt(ElementInfo.DMFamily.TypeName("185cd")));
+            Assert.Equal(3, (int)FamilyTypesInDataFile(doc)["185cd"]);
+
             ConnectorElement connector;
             using (var t = new Transaction(doc, "Connector"))
             {
@@ -105,6 +131,24 @@ namespace ZallaNix.Tests
                 Assert.Equal(new Dictionary<string, int> { ["15cd"] = 1, ["75cd"] = 2 }, PerDocumentData.GetData(doc).FamilyTypes);
             }
             finally { TaskDialog.Responder = null; }
+        }
+
+        // S3: a family whose stored types share a number, opened again, gives the second type a new
+        // number in the per-document data as in the family's info.
+        [Fact]
+        public void AFamilyWhoseTypesShareANumberGivesTheSecondANewOneWhenOpened()
+        {
+            var main = new Main();
+            var doc = OpenFamily(main, "Speaker-" + Guid.NewGuid() + ".rfa");
+            DMElementInfo info = ElementInfo.GetFamilyInfo(doc.OwnerFamily);
+            info.SetInt(ElementInfo.DMFamily.TypeName("75cd"), 1);
+            info.Save();
+            main.DocumentClosing(null, new DocumentClosingEventArgs(doc));
+
+            Opened(main, doc);
+
+            Assert.Equal(3, ElementInfo.GetFamilyInfo(doc.OwnerFamily).GetInt(ElementInfo.DMFamily.TypeName("75cd")));
+            Assert.Equal(new Dictionary<string, int> { ["15cd"] = 1, ["75cd"] = 3 }, PerDocumentData.GetData(doc).FamilyTypes);
         }
 
         // S3: a new project is configured by the DocumentCreated handler: it is flagged as the

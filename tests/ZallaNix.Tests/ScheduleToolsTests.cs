@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Electrical;
@@ -44,6 +45,11 @@ namespace ZallaNix.Tests
         [Fact]
         public void BatteryScheduleIsInsertedOnADraftingViewListedAndRedrawnForItsPanel()
         {
+            // the subtitle in a 3/32" text type
+            doc.AddElement(new TextNoteType { Name = "SYVAREN 3/32\"" }).AddParameter(new Parameter(BuiltInParameter.TEXT_SIZE, StorageType.Double, 3.0 / 32 / 12));
+            DMElementInfo options = ElementInfo.GetDocumentInfo(doc);
+            options.SetString("sBatterySubtitleTextType", "SYVAREN 3/32\"");
+            options.Save();
             var inserted = Content(Call("insert_battery_schedule", new JObject
             {
                 ["panelIds"] = new JArray(2000), ["viewId"] = 401, ["location"] = new JObject { ["x"] = 0, ["y"] = 0 },
@@ -51,6 +57,11 @@ namespace ZallaNix.Tests
             Assert.Equal("battery", (string)inserted["scheduleType"]);
             Assert.Equal(1, (int)inserted["graphNum"]);
             Assert.Equal("0.927 Ah", CalculationTests.After(doc, "Battery Capacity"));
+            // the default subtitle "Panel {PANEL}" stands below the title, clear of it
+            var view = (View)doc.GetElement(new ElementId(401L));
+            var top = new FilteredElementCollector(doc).OwnedByView(view.Id).OfClass(typeof(TextNote)).Cast<TextNote>().OrderByDescending(t => t.Coord.Y).Take(2).ToList();
+            Assert.Equal("Panel FACP-1", top[1].Text);
+            Assert.True(top[1].get_BoundingBox(view).Max.Y <= top[0].get_BoundingBox(view).Min.Y);
 
             var listed = (JObject)Content(Call("list_schedules", new JObject { ["panelId"] = 2000 }));
             var schedule = Assert.Single((JArray)listed["schedules"]);
@@ -92,6 +103,21 @@ namespace ZallaNix.Tests
             Assert.Equal(1, (int)set["succeeded"]);
             DMElementInfo info = ElementInfo.GetCircuitInfo(circuit);
             Assert.Equal((0.65, 19.75), (Math.Round(info.GetDouble(CircuitFields.dVoltageDrop), 6), Math.Round(info.GetDouble(CircuitFields.dEndOfLineVoltage), 6)));
+        }
+
+        // A data row whose cells are all empty is drawn as a blank row; the schedule is kept.
+        [Fact]
+        public void AScheduleWithABlankDataRowIsDrawn()
+        {
+            var maker = new ScheduleMaker(doc, (View)doc.GetElement(new ElementId(401L)));
+            maker.AddColumn(2);
+            maker.AddColumn(1);
+            maker.InsertColumnHeaders(new List<string> { "Description", "Quantity" });
+            maker.InsertData(new List<ScheduleMaker.CellInfo> { "Horn", "2" });
+            maker.InsertData(new List<ScheduleMaker.CellInfo> { "", "" });
+            maker.Draw();
+
+            Assert.Equal("2", CalculationTests.After(doc, "Horn"));
         }
 
         [Fact]

@@ -7,6 +7,7 @@ using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 using Xunit;
 using ZallaNix.UIForm;
+using ZallaNix.Utilities.Shared;
 
 namespace ZallaNix.Tests
 {
@@ -21,7 +22,7 @@ namespace ZallaNix.Tests
     { ""id"": 1200, ""name"": ""Lighting Panel"", ""category"": ""OST_ElectricalEquipment"", ""connectors"": [], ""types"": [ { ""id"": 1201, ""name"": ""LP"" } ] }
   ],
   ""elements"": [
-    { ""id"": 2000, ""type"": 1001, ""location"": [0, 0, 0], ""parameters"": { ""RBS_ELEC_PANEL_NAME"": ""FACP-1"" } },
+    { ""id"": 2000, ""type"": 1001, ""location"": [0, 0, 0], ""parameters"": { ""RBS_ELEC_PANEL_NAME"": ""FACP-1"", ""Panel Start Voltage"": 24.0 } },
     { ""id"": 2100, ""type"": 1101, ""location"": [10, 0, 0], ""parameters"": { ""RBS_ELEC_PANEL_NAME"": ""BP-1"" } },
     { ""id"": 2200, ""type"": 1201, ""location"": [20, 0, 0], ""parameters"": { ""RBS_ELEC_PANEL_NAME"": ""LP-1"" } }
   ],
@@ -37,6 +38,17 @@ namespace ZallaNix.Tests
             try { return new Application().OpenDocumentFile(path); }
             finally { File.Delete(path); }
         }
+
+        /// <summary>The panel editor on these panels, filled as when its window has loaded.</summary>
+        static EditPanelDeviceViewModel PanelEditor(Document doc, params int[] panelIds)
+        {
+            var vm = new EditPanelDeviceViewModel(new EditPanelDeviceModel(new UIDocument(doc)), panelIds.ToList()) { IsWPFLoaded = true };
+            vm.RaisePropertyChanged_all();
+            return vm;
+        }
+
+        static IEnumerable<string> LoadNames(Document doc, long panelId)
+            => DMInstanceLoad.GetFirePanelLoads(ElementInfo.GetPanelInfo((FamilyInstance)doc.GetElement(new ElementId(panelId)))).Select(l => l.Name).OrderBy(n => n);
 
         // The panel pickers of the schedules and the riser (K1-K3, R2): only fire panels are listed,
         // in panel-name order; a panel fed from another stands under it in the tree, and a pick in the tree is the pick.
@@ -82,6 +94,49 @@ namespace ZallaNix.Tests
             vm.RemoveCurve(null);
             Assert.Equal(new long[] { 2100 }, order());
             Assert.Equal(2100, vm.SelectedPanel.Panel.Id.Value);
+        }
+
+        // The panel editor on two panels (E1): a load added to both gets a free index in each, and
+        // deleting it removes each panel's own entry, so a load only the second panel has stays.
+        [Fact]
+        public void ALoadAddedToAndDeletedFromTwoPanelsLeavesTheOtherLoadsOfEach()
+        {
+            Document doc = Open();
+            var booster = PanelEditor(doc, 2100);
+            booster.GridNewPanelLoad();
+            booster.SelectedPanelLoad.Name = "Annunciator";
+            booster.SavePanelLoadRow(booster.SelectedPanelLoad);
+
+            var both = PanelEditor(doc, 2000, 2100);
+            both.GridNewPanelLoad();
+            Assert.Equal(new[] { "New Load" }, LoadNames(doc, 2000));
+            Assert.Equal(new[] { "Annunciator", "New Load" }, LoadNames(doc, 2100));
+
+            both.RaisePropertyChanged_all();
+            both.DeletePanelLoadRow(Assert.Single(both.PanelLoadsSource));
+            Assert.Empty(LoadNames(doc, 2000));
+            Assert.Equal(new[] { "Annunciator" }, LoadNames(doc, 2100));
+        }
+
+        // The panel editor's fields (E1): an emptied building angle keeps the stored angle, and a
+        // panel set to a shared parameter it has not named shows none, not the previous panel's.
+        [Fact]
+        public void PanelEditorFieldsKeepTheAngleWhenEmptiedAndShowEachPanelsOwnParameter()
+        {
+            Document doc = Open();
+            var vm = PanelEditor(doc, 2000, 2100);
+            vm.SelectPanels(new List<ElementId> { new ElementId(2000) });
+            vm.CircuitBuildingAngleText = "30";
+            vm.CircuitBuildingAngleText = "";
+            Assert.Equal(30, ElementInfo.GetPanelInfo((FamilyInstance)doc.GetElement(new ElementId(2000))).GetDouble(PanelFields.dCircuitBuildingAngle));
+
+            vm.SelectPanels(new List<ElementId> { new ElementId(2100) });
+            vm.StartingVoltageSelectedItem = FamilyOptions.sSharedParameter_UseParameter;
+            vm.SelectPanels(new List<ElementId> { new ElementId(2000) });
+            vm.Mcp_SetSharedParamName("startingVoltage", "Panel Start Voltage");
+            Assert.Equal("Panel Start Voltage (24)", vm.StartingVoltageSharedParameterText);
+            vm.SelectPanels(new List<ElementId> { new ElementId(2100) });
+            Assert.Equal("", vm.StartingVoltageSharedParameterText);
         }
     }
 }
