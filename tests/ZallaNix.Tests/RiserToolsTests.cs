@@ -171,6 +171,13 @@ namespace ZallaNix.Tests
             Content(Call("set_riser_graphics", new JObject { ["circuitId"] = circuit.Id.Value, ["slot"] = "classBEol", ["graphic"] = "EOL Resistor", ["type"] = "Horizontal" }));
             DMElementInfo info = ElementInfo.GetCircuitInfo(circuit);
             Assert.Equal((EolGraphic, "Horizontal"), (info.GetString(UIForm.CircuitFields.sClassBEndOfLineGraphic), info.GetString(UIForm.CircuitFields.sClassBEndOfLineType)));
+
+            // a feeder segment graphic given without a type takes its first type, and is read back as set
+            File.AppendAllLines(Path.Combine(custom, OneLineDiagram.FeedersFileName), new[] { "TYPE\t5\tWiring\tSEGMENT", "GRAPHIC\tSimple\t" + Segment + "\t5" });
+            var feeder = new JObject { ["circuitType"] = "NAC", ["slot"] = "feederSegment" };
+            Assert.Equal("Custom", (string)Content(Call("set_riser_graphics", new JObject(feeder) { ["graphic"] = "Simple" }))["applied"]["mode"]);
+            current = Content(Call("list_riser_graphics", feeder))["current"];
+            Assert.Equal(("Custom", Segment, "New Solid"), ((string)current["mode"], (string)current["graphic"], (string)current["type"]));
         }
     }
 }
