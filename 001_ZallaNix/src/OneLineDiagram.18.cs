@@ -144,10 +144,10 @@ namespace ZallaNix
               // Choosing from the list fixes the graphic now, and isOneLineGraphicSaved = false
               // skips the graphic-selection dialog later. graphic and fileName are both taken from
               // File.
-              graphic = InsertDistributionEquipmentModel.OneLineGraphic.File;
+              graphic = InsertDistributionEquipmentModel.OneLineGraphic?.File ?? "";
               type = InsertDistributionEquipmentModel.OneLineType;
-              nGroupId = InsertDistributionEquipmentModel.OneLineGraphic.GroupId; // Panels only
-              fileName = InsertDistributionEquipmentModel.OneLineGraphic.File; // Taps only
+              nGroupId = InsertDistributionEquipmentModel.OneLineGraphic?.GroupId ?? 0; // Panels only
+              fileName = InsertDistributionEquipmentModel.OneLineGraphic?.File ?? ""; // Taps only
               deviceModel = currentDoc.GetElement(InsertDistributionEquipmentModel.ID) as FamilyInstance;
               isOneLineGraphicSaved = false;
             }
@@ -580,7 +580,7 @@ namespace ZallaNix
       Document graphicDoc = OpenProjectFileCached(sGraphic, doc);
       try
       {
-        View viewBefore = doc.ActiveView;
+        View viewBefore = (pInsertion != null && viewToCreateOn != null) ? viewToCreateOn : doc.ActiveView;
 
         FamilyInstance graphicTemplate;
         FamilySymbol graphicType = LoadGraphic(graphicDoc, sGraphic, doc, sType, bDisplayError, out graphicTemplate);
@@ -669,7 +669,7 @@ namespace ZallaNix
             tagsInOneLineToCreate = new List<TagInfoCacheEntry>();
 
             // For each tag not tagging an invalid element on a line,
-            // create same tag type on device inside active view, with same offset from device.
+            // create same tag type on device inside the graphic's view, with same offset from device.
 
             XYZ insertPoint = DMUtil.InsertionPoint(graphicTemplate);
 

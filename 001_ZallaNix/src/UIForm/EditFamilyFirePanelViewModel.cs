@@ -832,9 +832,7 @@ namespace ZallaNix.UIForm
                     // before storing.
                     SaveField(RiserGraphicSave, oneLine.Name);
 
-                    // TypeList is asked for the name here, whereas GetRiserTypeItemSource asks for
-                    // oneLine.File.
-                    List<string> typeList = OneLineDiagram.EquipmentGraphics.TypeList(oneLine.Name, Model.Doc);
+                    List<string> typeList = OneLineDiagram.EquipmentGraphics.TypeList(oneLine.File, Model.Doc);
                     if (typeList.Count > 0)
                     {
                         SaveField(RiserTypeSave, typeList.First());
@@ -1871,6 +1869,7 @@ namespace ZallaNix.UIForm
             }
 
             PanelLoadsSource?.Remove(row);
+            UpdateLoadParam();
             SelectedLoad = PanelLoadsSource?.FirstOrDefault();
         }
         private bool? _dialogResult = null;
@@ -2090,7 +2089,7 @@ namespace ZallaNix.UIForm
             {
                 double fireStandbyLoad = 0.0;
                 double fireAlarmLoad = 0.0;
-                foreach (LoadModel row in _panelLoadsSource)
+                foreach (LoadModel row in DMFamilyLoad.GetFirePanelLoads(InfoFamily, pli.ixFamilyType))
                 {
                     fireStandbyLoad += row.StandbyLoad.GetValueOrDefault();
                     fireAlarmLoad += row.AlarmLoad.GetValueOrDefault();
