@@ -43,8 +43,8 @@ namespace ZallaNix
 
             // Circuits already on the view can't be placed twice.
             var activeViewOnlyCircuits = new List<ElectricalSystem>();
-            // CreateInput returning null is taken as the sign that the circuit already has
-            // graphics on this view.
+            // CreateInput returns null when the circuit's first device has no graphic on this
+            // view, so only those circuits are kept for placement.
             foreach (var circuit in circuits)
                 if (GenerateBranchCircuit.CreateInput(view, circuit) == null)
                     activeViewOnlyCircuits.Add(circuit);
