@@ -517,11 +517,11 @@ namespace ZallaNix
             DMElementInfo infoCircuit = ElementInfo.GetCircuitInfo(es);
             int iCircuitClass = infoCircuit.GetInt(CircuitFields.iCircuitClass);
 
-            if (iCircuitClass == 30) // class A
+            if (iCircuitClass == CircuitFields.Values.iCircuitClass_A)
             {
                 return true;
             }
-            if(iCircuitClass == 31) // class B
+            if(iCircuitClass == CircuitFields.Values.iCircuitClass_B)
             {
                 return false;
             }
@@ -530,11 +530,11 @@ namespace ZallaNix
             DMElementInfo infoPanel = ElementInfo.GetPanelInfo(es.BaseEquipment);
             int iPanelClass = infoPanel.GetInt(PanelFields.iCircuitClass);
 
-            if (iPanelClass == 30) // class A
+            if (iPanelClass == PanelFields.Values.iCircuitClass_A)
             {
                 return true;
             }
-            if (iPanelClass == 31) // class B
+            if (iPanelClass == PanelFields.Values.iCircuitClass_B)
             {
                 return false;
             }
@@ -557,7 +557,7 @@ namespace ZallaNix
             // If still not found, check revit options
             DMElementInfo docInfo = ElementInfo.GetDocumentInfo((Element)es.BaseEquipment);
             int iClass = docInfo.GetInt("iCircuitClass");
-            if(iClass == 0)
+            if(iClass == Options.iCircuitClass_A)
             {
                 return true;
             }
@@ -647,19 +647,19 @@ namespace ZallaNix
                 // no angle.
                 switch (circuitDistanceMethod)
                 {
-                    case 30: // orthogonal
+                    case CircuitFields.Values.iCircuitDistanceMethod_orthogonal:
                         dBuildingAngle = infoCircuit.GetDouble(CircuitFields.dBuildingAngle);
                         isOrthogonal = true;
                         break;
-                    case 31: // euclidian
+                    case CircuitFields.Values.iCircuitDistanceMethod_shortest: // euclidian
                         dBuildingAngle = 0;
                         isOrthogonal = false;
                         break;
-                    case 32: // Revit
+                    case CircuitFields.Values.iCircuitDistanceMethod_revit:
                         dBuildingAngle = 0;
                         isRevit = true;
                         break;
-                    case 33: // fixed length
+                    case CircuitFields.Values.iCircuitDistanceMethod_fixed:
                         isFixed = true;
                         break;
                 }
@@ -676,14 +676,14 @@ namespace ZallaNix
                     DMElementInfo docInfo = ElementInfo.GetDocumentInfo(es.BaseEquipment);
                     // Codes differ by level: the project uses 1 for orthogonal, while the panel
                     // uses 31, which is Euclidean at circuit level.
-                    isOrthogonal = docInfo.GetInt("iCircuitDistanceMethod") == 1;
+                    isOrthogonal = docInfo.GetInt("iCircuitDistanceMethod") == Options.iCircuitDistanceMethod_orthogonal;
                     dBuildingAngle = docInfo.GetDouble("dBuildingAngle");
                 }
                 else
                 {
                     // Apply panel-specific settings
                     dBuildingAngle = infoPanel.GetDouble(PanelFields.dCircuitBuildingAngle);
-                    isOrthogonal = panelDistanceMethod == 31;
+                    isOrthogonal = panelDistanceMethod == PanelFields.Values.iCircuitDistanceMethod_orthogonal;
                 }
             }
         }
@@ -1707,11 +1707,11 @@ namespace ZallaNix
                 DMElementInfo infoCircuit = ElementInfo.GetCircuitInfo(es);
                 int iCircuitClass = infoCircuit.GetInt(CircuitFields.iCircuitClass);
 
-                if (iCircuitClass == 31) // class B
+                if (iCircuitClass == CircuitFields.Values.iCircuitClass_B)
                 {
                     return true;
                 }
-                else if (iCircuitClass == 30) // class A
+                else if (iCircuitClass == CircuitFields.Values.iCircuitClass_A)
                 {
                     return false;
                 }
@@ -1719,11 +1719,11 @@ namespace ZallaNix
                 // If not found, check the panel
                 DMElementInfo infoPanel = ElementInfo.GetPanelInfo(es.BaseEquipment);
                 int iPanelClass = infoPanel.GetInt(PanelFields.iCircuitClass);
-                if (iPanelClass == 31) // class B
+                if (iPanelClass == PanelFields.Values.iCircuitClass_B)
                 {
                     return true;
                 }
-                else if (iPanelClass == 30) // class A
+                else if (iPanelClass == PanelFields.Values.iCircuitClass_A)
                 {
                     return false;
                 }
@@ -1744,7 +1744,7 @@ namespace ZallaNix
                 // If still not found, check revit options
                 DMElementInfo docInfo = ElementInfo.GetDocumentInfo(es.BaseEquipment.Document);
                 int iClass = docInfo.GetInt("iCircuitClass");
-                if (iClass == 1)
+                if (iClass == Options.iCircuitClass_B)
                 {
                     return true;
                 }
