@@ -551,11 +551,11 @@ namespace ZallaNix.UIForm
                         // Panel method 31 gives orthogonal routing in this path, while circuit
                         // method 31 gives a straight line. The panel codes are read differently
                         // from the circuit codes.
-                        c.isOrthogonal = panelDistanceMethod == 31;
+                        c.isOrthogonal = panelDistanceMethod == PanelFields.Values.iCircuitDistanceMethod_orthogonal;
 
                         if (panelDistanceMethod == -1)
                         {
-                            c.isOrthogonal = model.infoDoc.GetInt("iCircuitDistanceMethod") == 1;
+                            c.isOrthogonal = model.infoDoc.GetInt("iCircuitDistanceMethod") == Options.iCircuitDistanceMethod_orthogonal;
                             c.dBuildingAngle = model.infoDoc.GetDouble("dBuildingAngle");
                         }
 
@@ -563,7 +563,7 @@ namespace ZallaNix.UIForm
                         value = Circuit.CalculateCircuitLength(c);
                         break;
                     }
-                case 30:
+                case CircuitFields.Values.iCircuitDistanceMethod_orthogonal:
                     {
                         c.dBuildingAngle = GetCircuitInfo(pli).GetDouble(CircuitFields.dBuildingAngle);
                         c.isOrthogonal = true;
@@ -573,17 +573,17 @@ namespace ZallaNix.UIForm
                     }
                 // Fixed lengths are read from storage and not calculated. Any other code not
                 // listed here leaves the value at 0 and the resolution empty.
-                case 33:
+                case CircuitFields.Values.iCircuitDistanceMethod_fixed:
                     resolution = "Fixed";
                     value = GetCircuitInfo(pli).GetDouble(CircuitFields.dCircuitLength);
                     break;
-                case 31:
+                case CircuitFields.Values.iCircuitDistanceMethod_shortest:
                     c.dBuildingAngle = 0;
                     c.isOrthogonal = false;
                     resolution = "Straight line";
                     value = Circuit.CalculateCircuitLength(c);
                     break;
-                case 32:
+                case CircuitFields.Values.iCircuitDistanceMethod_revit:
                     c.dBuildingAngle = 0;
                     // isOrthogonal is not set here, so the calculator keeps its default value for
                     // it.
@@ -852,19 +852,19 @@ namespace ZallaNix.UIForm
 
             if (value == "Right angles")
             {
-                iCircuitDistanceMethod = 30;
+                iCircuitDistanceMethod = CircuitFields.Values.iCircuitDistanceMethod_orthogonal;
             }
             else if (value == "Straight line")
             {
-                iCircuitDistanceMethod = 31;
+                iCircuitDistanceMethod = CircuitFields.Values.iCircuitDistanceMethod_shortest;
             }
             else if (value == "Revit calculated length")
             {
-                iCircuitDistanceMethod = 32;
+                iCircuitDistanceMethod = CircuitFields.Values.iCircuitDistanceMethod_revit;
             }
             else if (value == "Fixed")
             {
-                iCircuitDistanceMethod = 33;
+                iCircuitDistanceMethod = CircuitFields.Values.iCircuitDistanceMethod_fixed;
             }
 
             DMElementInfo circuitInfo = GetCircuitInfo(pli);
@@ -943,7 +943,7 @@ namespace ZallaNix.UIForm
             // For circuits not set to right angles, the angle shown is the inherited one: the
             // panel's angle, or the document's angle when the panel uses project options.
             int iCircuitDistanceMethod = GetCircuitInfo(pli).GetInt(CircuitFields.iCircuitDistanceMethod);
-            if (iCircuitDistanceMethod != 30)
+            if (iCircuitDistanceMethod != CircuitFields.Values.iCircuitDistanceMethod_orthogonal)
             {
                 DMElementInfo panelInfo = GetPanelInfo(pli.es.BaseEquipment);
                 int panelDistanceMethod = panelInfo.GetInt(PanelFields.iCircuitDistanceMethod);
