@@ -375,11 +375,11 @@ namespace ZallaNix.UIForm
             // angles and -3 Revit calculated length.
             int i = infoDoc.GetInt("iCircuitDistanceMethod", 0);
             string sProject = "Default (Straight line)";
-            if (i == 1)
+            if (i == Options.iCircuitDistanceMethod_orthogonal)
             {
                 sProject = "Default (Right angles)";
             }
-            else if (i == -3)
+            else if (i == Options.iCircuitDistanceMethod_revit)
             {
                 sProject = "Default (Revit calculated length)";
             }
@@ -388,15 +388,15 @@ namespace ZallaNix.UIForm
         string GetCircuitDistanceMethodDisplayString(PanelListItem pli)
         {
             int i_DisplayMethod = GetPanelInfo(pli).GetInt(PanelFields.iCircuitDistanceMethod);
-            if (i_DisplayMethod == 30)
+            if (i_DisplayMethod == PanelFields.Values.iCircuitDistanceMethod_shortest)
             {
                 return "Straight line";
             }
-            else if (i_DisplayMethod == 31)
+            else if (i_DisplayMethod == PanelFields.Values.iCircuitDistanceMethod_orthogonal)
             {
                 return "Right angles";
             }
-            else if (i_DisplayMethod == 32)
+            else if (i_DisplayMethod == PanelFields.Values.iCircuitDistanceMethod_revit)
             {
                 return "Revit calculated length";
             }
@@ -494,15 +494,15 @@ namespace ZallaNix.UIForm
             int i = -1;
             if (value == "Straight line")
             {
-                i = 30;
+                i = PanelFields.Values.iCircuitDistanceMethod_shortest;
             }
             else if (value == "Right angles")
             {
-                i = 31;
+                i = PanelFields.Values.iCircuitDistanceMethod_orthogonal;
             }
             else if (value == "Revit calculated length")
             {
-                i = 32;
+                i = PanelFields.Values.iCircuitDistanceMethod_revit;
             }
             infoPanel.SetInt(PanelFields.iCircuitDistanceMethod, i);
             infoPanel.SaveDuringTransaction();
@@ -528,7 +528,7 @@ namespace ZallaNix.UIForm
             // The panel's own angle is shown only when the panel stores 31 (right angles);
             // otherwise the document angle is shown, so a panel left on the project method shows
             // the project value.
-            bool iRadio = infoPanel.GetInt(PanelFields.iCircuitDistanceMethod) == 31;
+            bool iRadio = infoPanel.GetInt(PanelFields.iCircuitDistanceMethod) == PanelFields.Values.iCircuitDistanceMethod_orthogonal;
             if (iRadio)
             {
                 string d = infoPanel.GetDouble(PanelFields.dCircuitBuildingAngle).ToString();
