@@ -407,7 +407,7 @@ namespace ZallaNix {
                     double dOutputFactor = 1;
                     // Setting 1 shows loads in milliamps by scaling the amp values by 1000.
                     // Example: 0.025 A is shown as 25 mA.
-                    if (infoDoc.GetInt("iVoltageDropUnit") == 1) {
+                    if (infoDoc.GetInt("iVoltageDropUnit") == Options.iUnit_milliA) {
                         sOutputUnit = "mA";
                         dOutputFactor = 1000;
                     }
@@ -444,7 +444,7 @@ namespace ZallaNix {
                     string sTitle = model.Title.Replace("{PANEL}", sPanels);
                     string sSubtitle = model.Subtitle.Replace("{PANEL}", sPanels);
                     string sDropVoltageHeader = "End of Line Voltage (V)";
-                if (infoDoc.GetInt("iVoltageDropCalculationMethod") == 0) {
+                if (infoDoc.GetInt("iVoltageDropCalculationMethod") == Options.iVoltageDropCalculationMethod_running) {
                     sDropVoltageHeader = "Voltage (V)";
                 }
                     sm.InsertHeader(sTitle, sSubtitle);
@@ -483,7 +483,7 @@ namespace ZallaNix {
                                 CalculateReturn cr = VoltageDrop.Calculate(es);
                                 if (cr.CanCalculateVoltageDrop == false) continue;
                                 string sLoad = DMLicense.DemoValue(circuitLabelMap[es]);
-                                if (infoDoc.GetInt("iVoltageDropCalculationMethod") == 0 && !cr.fixedLength) {
+                                if (infoDoc.GetInt("iVoltageDropCalculationMethod") == Options.iVoltageDropCalculationMethod_running && !cr.fixedLength) {
                                     sm.InsertDataSection(new List<ScheduleMaker.CellInfo> {
                                         sLoad, "", "", "", "", "",
                                         dCircuitStartingVoltage.ToString("0.##")
@@ -972,7 +972,7 @@ namespace ZallaNix {
                             }
                         }
                     }
-                    if (infoDoc.GetInt("iVoltageDropCalculationMethod") == 0) {
+                    if (infoDoc.GetInt("iVoltageDropCalculationMethod") == Options.iVoltageDropCalculationMethod_running) {
                         dAlarmLoad += dev_AlarmLoad;
                         double dr1 = 0;
                         // The feeder makeup is added only to the first device's tap, so it is
@@ -1001,7 +1001,7 @@ namespace ZallaNix {
                     fi_start = fi_run;
                     insertion_start = insertion_run;
                 }
-                if (infoDoc.GetInt("iVoltageDropCalculationMethod") == 1) {
+                if (infoDoc.GetInt("iVoltageDropCalculationMethod") == Options.iVoltageDropCalculationMethod_endOfLine) {
                     dRunLoad = dRunLength1 * dAlarmLoad;
                 }
 
@@ -1036,7 +1036,7 @@ namespace ZallaNix {
                                 }
                             }
                         }
-                        if (infoDoc.GetInt("iVoltageDropCalculationMethod") == 0) {
+                        if (infoDoc.GetInt("iVoltageDropCalculationMethod") == Options.iVoltageDropCalculationMethod_running) {
                             dAlarmLoadReverse += dev_AlarmLoad;
                             double dr1 = 0;
                             // After the Reverse, First() is the far-end device, which now takes
@@ -1058,7 +1058,7 @@ namespace ZallaNix {
                         fi_start = fi_run;
                         insertion_start = insertion_run;
                     }
-                    if (infoDoc.GetInt("iVoltageDropCalculationMethod") == 1) {
+                    if (infoDoc.GetInt("iVoltageDropCalculationMethod") == Options.iVoltageDropCalculationMethod_endOfLine) {
                         dRunLoadReverse = dRunLength2 * dAlarmLoadReverse;
                     }
                 }
@@ -1075,7 +1075,7 @@ namespace ZallaNix {
             double dZ = aws.wireSize.dZ;
             // Per-device rows only exist when method 0 ran the traced walk, so fixed lengths (32
             // and 33) fall through to the single-row summary even under method 0.
-            if (cr.CanCalculateVoltageDrop && infoDoc.GetInt("iVoltageDropCalculationMethod") == 0 && iDMethod != 33 && iDMethod != 32) {
+            if (cr.CanCalculateVoltageDrop && infoDoc.GetInt("iVoltageDropCalculationMethod") == Options.iVoltageDropCalculationMethod_running && iDMethod != 33 && iDMethod != 32) {
                 double dEndOfLine = aws.dCircuitStartingVoltage;
                 foreach (CalculationData d in cr.rowData) {
                     d.WireSize = sWireSize;

@@ -32,7 +32,7 @@ namespace ZallaNix.UIForm
             // Header follows the document's voltage-drop unit setting: 1 means mA, any other value
             // shows A.
             var headerText = "A";
-            if (vm.model.infoDoc.GetInt("iVoltageDropUnit") == 1)
+            if (vm.model.infoDoc.GetInt("iVoltageDropUnit") == Options.iUnit_milliA)
             {
                 headerText = "mA";
             }

@@ -99,7 +99,7 @@ namespace ZallaNix.UIForm
                     double voltageDropUnitMultiplier = 1;
                     // A setting of 1 scales displayed load by 1000; otherwise the load is shown
                     // unscaled, for example 0.0123 stays 0.0123.
-                    if (docInfo.GetInt("iVoltageDropUnit") == 1)
+                    if (docInfo.GetInt("iVoltageDropUnit") == Options.iUnit_milliA)
                     {
                         voltageDropUnitMultiplier = 1000;
                     }
