@@ -958,7 +958,7 @@ namespace ZallaNix
                     }
                 }
 
-                // PLUS-8736: don't allow line where from and to are the same
+                // don't allow line where from and to are the same
                 RemoveProblemPoints(ref pList);
                 // Fewer than two points after cleanup means there is nothing to draw.
                 if (pList.Count < 2)

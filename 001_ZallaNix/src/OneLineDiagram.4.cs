@@ -586,7 +586,7 @@ namespace ZallaNix
                             pEndFixed = new XYZ(pStartFixed.X, pEndMove.Y, 0);
                         }
 
-                        // we were using: pStartMove/pStartFixed--pStartFixed/pEndFixed--pEndFixed/pEndMove - replaced because of Bug #26
+                        // we were using: pStartMove/pStartFixed--pStartFixed/pEndFixed--pEndFixed/pEndMove
                         if (DMUtil.Eq(pStartMove, pStartFixed) || DMUtil.Eq(pStartFixed, pEndFixed) || DMUtil.Eq(pEndFixed, pEndMove))
                         {
                             // fix position issues when one of the 3 points is too close to another

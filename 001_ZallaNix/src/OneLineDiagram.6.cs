@@ -777,7 +777,7 @@ public static partial class OneLineDiagram
 		return pStart;
 	}
 
-	// IMAC-10945: Sort helper to avoid unstable ordering on equal positions
+	// Sort helper to avoid unstable ordering on equal positions
 	private static int CompareCoordThenId(double dPrimaryLeft, double dPrimaryRight, bool bDescending, double dSecondaryLeft, double dSecondaryRight, ElementId idLeft, ElementId idRight)
 	{
 		// Only the primary key can be reversed. The secondary is always ascending, and element ids
@@ -887,7 +887,7 @@ public static partial class OneLineDiagram
 		}
 
 		// FEEDERS ARE IN CORRECT ORDER, ASC OR DESC, AS REQUIRED
-		// IMAC-10945: Use stable sort with ElementId tiebreaker to ensure consistent ordering
+		// Use stable sort with ElementId tiebreaker to ensure consistent ordering
 		feederOrder.Sort(delegate(CircuitFeederOrderInfo a, CircuitFeederOrderInfo b)
 		{
 			// Example for horizontal feeders: starts at (0,5), (3,5) and (1,8) sort as (1,8),
@@ -899,7 +899,7 @@ public static partial class OneLineDiagram
 	}
 
     /// <summary>
-    /// IMAC-11260: Get circuits connected to device on feeder and ordered appropriately
+    /// Get circuits connected to device on feeder and ordered appropriately
     /// </summary>
     /// <param name="panelOneLine"></param>
     /// <returns></returns>
@@ -937,7 +937,7 @@ public static partial class OneLineDiagram
         return feederOrder;
 	}
 	
-	// IMAC-12204: Find the parent circuit on the riser feeding this downstream device
+	// Find the parent circuit on the riser feeding this downstream device
 	// By testing against which model the riser feeder terminates on
 	public static ElectricalSystem FindParentCircuitOnRiser(ElectricalSystem es, FamilyInstance fiFirstDeviceOneLine, FamilyInstance fiPanelModel, View viewOneLine)
 	{

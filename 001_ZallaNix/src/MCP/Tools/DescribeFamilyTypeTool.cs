@@ -20,7 +20,7 @@ namespace ZallaNix.MCP.Tools {
             // Non-string, null or blank entries fail the whole request. Names are trimmed, so " A
             // " matches "A".
             if (arr != null) foreach (JToken t in arr) { string n = (t != null && t.Type == JTokenType.String) ? ((string)t)?.Trim() : null; if (string.IsNullOrEmpty(n)) throw new McpException(-32602, "familyTypes entries must be family type NAMES (strings)."); manyTypes.Add(n); }
-            // PR-68 Tier-1-1: exclusive selectors (see DescribeInstanceTool).
+            // Exclusive selectors (see DescribeInstanceTool).
             if (!string.IsNullOrEmpty(single) && manyTypes.Count > 0) throw new McpException(-32602,
                 "Pass familyType (one name) or familyTypes (several), not both.",
                 new JObject { ["kind"] = "ConflictingSelectors" });
@@ -28,9 +28,9 @@ namespace ZallaNix.MCP.Tools {
             int maxResults = ArgParse.ReadMaxResults(args, 50);
             bool wantDm = args.Value<bool?>("includeDesignMaster") ?? true;
             bool wantParams = args.Value<bool?>("includeParameters") ?? true;
-            // PR-74: nothing to return at all is an error, never a {} envelope.
+            // Nothing to return at all is an error, never a {} envelope.
             if (!wantDm && !wantParams) throw new McpException(-32602, "includeDesignMaster and includeParameters are both false, which asks for nothing. Leave one on.");
-            // PR-74: requestedParameters entries are validated before any document is touched.
+            // requestedParameters entries are validated before any document is touched.
             if (wantParams) FamilyParameterTable.Validate(args);
             return RevitDispatcher.RunAsync(uiapp => {
                 // Revit dialogs are suppressed for the whole read, and their warnings are attached

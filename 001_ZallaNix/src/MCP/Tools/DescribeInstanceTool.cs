@@ -16,14 +16,14 @@ namespace ZallaNix.MCP.Tools {
             if (args == null) throw new McpException(-32602, "request is required.");
             long? single = args?.Value<long?>("instanceId");
             List<long> manyIds = ArgParse.ReadIdList(args?["instanceIds"]);
-            // PR-68 Tier-1-1: conflicting selectors are an error, never a silent "single wins" — resolving one and
+            // Conflicting selectors are an error, never a silent "single wins" — resolving one and
             // ignoring the other produces a confident answer about the wrong device.
             if (single.HasValue && manyIds.Count > 0) throw new McpException(-32602,
                 "Pass instanceId (one device) or instanceIds (several), not both.",
                 new JObject { ["kind"] = "ConflictingSelectors" });
             if (!single.HasValue && manyIds.Count == 0) throw new McpException(-32602, "instanceId or instanceIds is required.");
             List<long> ids = single.HasValue ? new List<long> { single.Value } : manyIds;
-            // PR-70 Tier-3-2: the many-target response budget.
+            // The many-target response budget.
             McpDescribeSpec spec = McpDescribeSpec.Parse(args);
             // Up to 50 devices are described unless the caller sets maxResults.
             int maxResults = ArgParse.ReadMaxResults(args, 50);
@@ -65,7 +65,7 @@ namespace ZallaNix.MCP.Tools {
             long? single = args.Value<long?>("instanceId");
             List<long> manyIds = ArgParse.ReadIdList(args["instanceIds"]);
             JObject sharedFields = args["fields"] as JObject;
-            // PR-68 Tier-1-1: the three sub-forms are mutually exclusive, so `edits` + `instanceIds` is rejected
+            // The three sub-forms are mutually exclusive, so `edits` + `instanceIds` is rejected
             // rather than silently discarding the id list.
             if (arr != null && (single.HasValue || manyIds.Count > 0 || sharedFields != null)) throw new McpException(-32602,
                 "Pass `edits` (per-device values) OR instanceId/instanceIds + `fields` (the same values on each), not both.",
@@ -75,7 +75,7 @@ namespace ZallaNix.MCP.Tools {
                 // messages. For example, the third item is reported as edits[2].
                 int i = 0; foreach (JToken t in arr) { i++; JObject o = t as JObject; if (o == null) throw new McpException(-32602, $"edits[{i - 1}] must be an object {{ instanceId, fields }}.");
                     long id = o.Value<long?>("instanceId") ?? throw new McpException(-32602, $"edits[{i - 1}] needs a instanceId.");
-                    // PR-73: an item without fields is accepted as a fieldless touch when recompute is on.
+                    // An item without fields is accepted as a fieldless touch when recompute is on.
                     JObject f = o["fields"] as JObject; if (f == null && !recompute) throw new McpException(-32602, $"edits[{i - 1}] (instanceId {id}) needs a fields object.");
                     // A fieldless item allowed by recompute gets an empty object, so later code
                     // always sees a non-null fields value.
@@ -87,7 +87,7 @@ namespace ZallaNix.MCP.Tools {
                 if (single.HasValue && manyIds.Count > 0) throw new McpException(-32602, "Pass instanceId (one device) or instanceIds (several), not both.",
                     new JObject { ["kind"] = "ConflictingSelectors" });
                 if (!single.HasValue && manyIds.Count == 0) throw new McpException(-32602, "instanceId, instanceIds or edits is required.");
-                // PR-73: missing fields with recompute:true is a fieldless touch, not an error.
+                // Missing fields with recompute:true is a fieldless touch, not an error.
                 if (sharedFields == null && recompute) sharedFields = new JObject();
                 if (sharedFields == null) throw new McpException(-32602, "fields is required and must be an object of { fieldKey: value }. (Use `edits` to give each device its own values, or recompute:true to refresh without changing a field.)");
                 // Every id is paired with the same sharedFields instance, not a per-device copy.

@@ -15,7 +15,7 @@ namespace ZallaNix.MCP.Tools {
             if (args == null) throw new McpException(-32602, "request is required.");
             long? single = args?.Value<long?>("panelId");
             List<long> manyIds = ArgParse.ReadIdList(args?["panelIds"]);
-            // PR-68 Tier-1-1: conflicting selectors are an error, never a silent "single wins".
+            // Conflicting selectors are an error, never a silent "single wins".
             if (single.HasValue && manyIds.Count > 0) throw new McpException(-32602,
                 "Pass panelId (one panel) or panelIds (several), not both.",
                 new JObject { ["kind"] = "ConflictingSelectors" });
@@ -56,7 +56,7 @@ namespace ZallaNix.MCP.Tools {
         private static List<McpFieldEdit> ReadEdits(JObject args) {
             List<McpFieldEdit> edits = new List<McpFieldEdit>();
             JArray arr = args["edits"] as JArray; long? single = args.Value<long?>("panelId"); List<long> manyIds = ArgParse.ReadIdList(args["panelIds"]); JObject sharedFields = args["fields"] as JObject;
-            // PR-68 Tier-1-1: exclusive sub-forms — no silent "single wins" resolution of a mixed input.
+            // Exclusive sub-forms — no silent "single wins" resolution of a mixed input.
             if (arr != null && (single.HasValue || manyIds.Count > 0 || sharedFields != null)) throw new McpException(-32602,
                 "Pass `edits` (per-panel values) OR panelId/panelIds + `fields` (the same values on each), not both.",
                 new JObject { ["kind"] = "ConflictingSelectors" });
