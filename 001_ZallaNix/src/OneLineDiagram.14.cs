@@ -293,7 +293,7 @@ namespace ZallaNix
                 if (i + 1 < pList.Count)
                 {
                     XYZ p3 = pList[i + 1];
-                    // Bug 26024 - Points not in a straight line                       
+                    // The middle of three points on one vertical or horizontal line is dropped.
                     if ((p1.EqualX(p2) && p1.EqualX(p3)) ||
                          (p1.EqualY(p2) && p1.EqualY(p3)))
                     {

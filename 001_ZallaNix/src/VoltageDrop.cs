@@ -884,12 +884,12 @@ namespace ZallaNix {
                 iDMethod = infoPanel.GetInt(PanelFields.iCircuitDistanceMethod);
                 if (iDMethod == -1) {
                     iDMethod = infoDoc.GetInt("iCircuitDistanceMethod");
-                    // The document setting uses its own coding (1 = straight line), which is
+                    // The document setting uses its own coding (1 = right angles), which is
                     // mapped onto the circuit and panel codes 30 and 31 used below.
-                    if (iDMethod == 1) {    //Straight Line
+                    if (iDMethod == 1) {    //Right angles
                         iDMethod = 30;
                     }
-                    else {  //Manhattan, Horizontal First
+                    else {  //Straight line
                         iDMethod = 31;
                     }
                 }
@@ -909,7 +909,7 @@ namespace ZallaNix {
             double dAlarmLoad = 0;
             double dStandbyLoad = 0;
             // Methods 32 and 33 take a fixed length and skip geometry entirely. 30 is
-            // straight-line with the building angle, and any other value gets the plain XY
+            // right angles with the building angle, and any other value gets the plain XY
             // distance. Both of those add the vertical offset and device makeup.
             if (iDMethod == 33 || iDMethod == 32) {
                 cr.fixedLength = true;
