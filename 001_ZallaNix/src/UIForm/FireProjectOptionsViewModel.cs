@@ -176,7 +176,7 @@ namespace ZallaNix.UIForm {
         private void SaveDoubleValue(OptionsRowModel option, bool bMakeAbs = true) {
             if (option.Value == null)
                 return;
-            InfoDoc.SetDouble(option.Key, bMakeAbs ? Math.Abs((double)DMUtil.atof(option.Value)) : (double)DMUtil.atof(option.Value));
+            InfoDoc.SetDouble(option.Key, bMakeAbs ? Math.Abs(DMUtil.atof(option.Value)) : DMUtil.atof(option.Value));
         }
 
         private void SaveIntValue(OptionsRowModel option) {
