@@ -213,8 +213,7 @@ namespace ZallaNix
                 }
                 else
                 {
-                    int iCompare= DMUtil.StringCompare(panel1.Name, panel2.Name);
-                    return iCompare;
+                    return DMUtil.StringCompare(panel1.Name, panel2.Name);
                 }
             }
             else
@@ -285,8 +284,7 @@ namespace ZallaNix
                 return iCircuitNumber1.CompareTo(iCircuitNumber2);
             }
 
-            int iCompare = DMUtil.StringCompare(panel1.Name, panel2.Name);
-            return iCompare;
+            return DMUtil.StringCompare(panel1.Name, panel2.Name);
         }
 
         public static bool IsFireDevice(FamilyInstance deviceToCheck)

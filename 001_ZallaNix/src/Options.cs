@@ -622,8 +622,7 @@ namespace ZallaNix
                 {
                     string s = param.AsString();
 
-                    double d = DMUtil.atof(s);
-                    return d;
+                    return DMUtil.atof(s);
                 }
             }
 

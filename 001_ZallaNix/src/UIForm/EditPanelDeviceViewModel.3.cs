@@ -531,8 +531,7 @@ namespace ZallaNix.UIForm
             bool iRadio = infoPanel.GetInt(PanelFields.iCircuitDistanceMethod) == PanelFields.Values.iCircuitDistanceMethod_orthogonal;
             if (iRadio)
             {
-                string d = infoPanel.GetDouble(PanelFields.dCircuitBuildingAngle).ToString();
-                return d;
+                return infoPanel.GetDouble(PanelFields.dCircuitBuildingAngle).ToString();
             }
 
             string d_project = infoDoc.GetDouble("dBuildingAngle").ToString();
