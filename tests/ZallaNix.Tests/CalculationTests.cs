@@ -147,7 +147,7 @@ namespace ZallaNix.Tests
             Assert.Equal("14 AWG", new VoltageDrop.AutoWireSize(1000, circuit).wireSize.sName);   // 5.2 V even on 14
         }
 
-        // K1: a circuit of fixed length carries its whole alarm load to the far end.
+        // A circuit of fixed length carries its whole alarm load to the far end.
         [Fact]
         public void VoltageDropOfACircuitOfFixedLengthTakesItsAlarmLoadOverTheWholeRun()
         {

@@ -21,7 +21,7 @@ namespace ZallaNix.Tests
             return command.Execute(new ExternalCommandData(uiapp), ref message, new ElementSet());
         }
 
-        // K4: Schedule Update redraws the picked schedule with the project's settings; a schedule
+        // Schedule Update redraws the picked schedule with the project's settings; a schedule
         // another user holds in a workshared project stays as it was, and the user is told who holds it.
         [Fact]
         public void ScheduleUpdateRedrawsThePickedScheduleUnlessAnotherUserHoldsIt()
@@ -55,7 +55,7 @@ namespace ZallaNix.Tests
     [Collection("Task dialogs")]
     public class CommandTests
     {
-        // H6: Check for Updates knows no update source: asked by the user, it tells what is installed
+        // Check for Updates knows no update source: asked by the user, it tells what is installed
         // and where it runs.
         [Fact]
         public void CheckForUpdatesTellsTheInstalledVersionAndWhereItRuns()
@@ -93,7 +93,7 @@ namespace ZallaNix.Tests
             Assert.False(DMLicense.CheckJustLicense(false, uiapp.ActiveUIDocument, Main.releaseDate));
         }
 
-        // D6 Family Edit in Project stands behind the same check: with the refusing licence
+        // Family Edit in Project stands behind the same check: with the refusing licence
         // stand-ins it neither takes the pick of the device whose family it would open nor says anything.
         [Fact]
         public void FamilyEditInProjectDoesNothingWhileTheLicenceCheckRefuses()
@@ -109,7 +109,7 @@ namespace ZallaNix.Tests
             Assert.Single(uiapp.ActiveUIDocument.Selection.Picks);
         }
 
-        // S2: Main's view-activated handler, wired as OnStartup wires it (OnStartup itself names
+        // Main's view-activated handler, wired as OnStartup wires it (OnStartup itself names
         // WinForms): activating a view of an add-in family not yet configured configures it.
         [Fact]
         public void ActivatingAViewOfAnAddinFamilyConfiguresIt()

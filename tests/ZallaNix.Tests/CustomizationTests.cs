@@ -22,7 +22,7 @@ namespace ZallaNix.Tests
             CanCalcVd = true, UpsizeForVd = ix == 1, iEolGraphicClassA = ix, sEolDeviceLabel = "EOL " + ix,
         };
 
-        // Circuit Types (C4): the types the dialog saves are read back field by field, and the cable
+        // Circuit Types: the types the dialog saves are read back field by field, and the cable
         // tables ask the stored table (DMTable) which types use a cable or cable group.
         [Fact]
         public void CircuitTypesSavedAreReadBackAndTheirCableUsersFoundInTheStoredTable()
@@ -105,7 +105,7 @@ namespace ZallaNix.Tests
             Assert.Equal(("FPLP", "18 AWG FPLP"), Cable());
         }
 
-        // Export (C7), after its dialog: the header names the ticked sections, each stored circuit
+        // Export, after its dialog: the header names the ticked sections, each stored circuit
         // type is one tagged record, and only the ticked sections' options are written, text as stored.
         [Fact]
         public void ExportWritesTheTickedSectionsCircuitTypeRecordsAndOptions()
@@ -146,7 +146,7 @@ namespace ZallaNix.Tests
             finally { TaskDialog.Responder = null; File.Delete(path); }
         }
 
-        // Project Options (C2) and the schedules' options: their rows need the riser graphics
+        // Project Options and the schedules' options: their rows need the riser graphics
         // tables in the customization folder. Without them the user is told, the window closes, and
         // OK writes nothing.
         [Fact]
@@ -170,7 +170,7 @@ namespace ZallaNix.Tests
             finally { TaskDialog.Responder = null; DMUtil.RegPut("sCustomizationPath", oldCustomization); }
         }
 
-        // Cable Types (C3) on a new project's defaults: a new cable type goes into the group shown;
+        // Cable Types on a new project's defaults: a new cable type goes into the group shown;
         // a cable or group that circuit types use stays, and the user is told which types use it.
         [Fact]
         public void CableTypesKeepWhatTheDefaultCircuitTypesUseAndAddToTheShownGroup()
@@ -207,7 +207,7 @@ namespace ZallaNix.Tests
             finally { TaskDialog.Responder = null; }
         }
 
-        // Cable Types (C3) on a project with a panel: an empty group has no cable to delete, and a
+        // Cable Types on a project with a panel: an empty group has no cable to delete, and a
         // group holding the panel's cable stays even though no circuit type uses it.
         [Fact]
         public void CableTypesKeepAGroupWhoseCableAPanelUsesAndDeleteNothingFromAnEmptyGroup()

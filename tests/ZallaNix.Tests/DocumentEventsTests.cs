@@ -63,7 +63,7 @@ namespace ZallaNix.Tests
             Assert.False(after.bFamilyTypesChanged);
         }
 
-        // S3, S6, S4: an add-in family opened is configured (its types numbered); a type renamed
+        // An add-in family opened is configured (its types numbered); a type renamed
         // keeps its number, which the stored family info takes when the family is saved; a connector
         // edit is flagged for the idle update.
         [Fact]
@@ -113,7 +113,7 @@ namespace ZallaNix.Tests
             Assert.True(PerDocumentData.GetData(doc).bConnectorsChanged);
         }
 
-        // S3: a family opened again after a session that never closed it (a crash) is configured
+        // A family opened again after a session that never closed it (a crash) is configured
         // without the data that session left in its file.
         [Fact]
         public void AFamilyOpenedAfterASessionThatNeverClosedItStartsAfresh()
@@ -133,7 +133,7 @@ namespace ZallaNix.Tests
             finally { TaskDialog.Responder = null; }
         }
 
-        // S3: a family whose stored types share a number, opened again, gives the second type a new
+        // A family whose stored types share a number, opened again, gives the second type a new
         // number in the per-document data as in the family's info.
         [Fact]
         public void AFamilyWhoseTypesShareANumberGivesTheSecondANewOneWhenOpened()
@@ -151,7 +151,7 @@ namespace ZallaNix.Tests
             Assert.Equal(new Dictionary<string, int> { ["15cd"] = 1, ["75cd"] = 3 }, PerDocumentData.GetData(doc).FamilyTypes);
         }
 
-        // S3: a new project is configured by the DocumentCreated handler: it is flagged as the
+        // A new project is configured by the DocumentCreated handler: it is flagged as the
         // add-in's, and the shared parameters of the file installed beside the add-in are bound to
         // circuits by their GUIDs (a circuit made later carries them); the user's file is put back.
         [Fact]

@@ -33,7 +33,7 @@ namespace ZallaNix.Tests
             Start(session);
         }
 
-        // R1: a circuit in the slot the model file gives it on its panel is the Edit Circuits row that describe_circuit reads.
+        // A circuit in the slot the model file gives it on its panel is the Edit Circuits row that describe_circuit reads.
         [Fact]
         public void DescribeCircuitListsTheFieldsOfACircuitInItsPanelsSlot()
         {

@@ -32,7 +32,7 @@ namespace ZallaNix.Tests
             Assert.Equal("DEMO\nDEMO", DMLicense.DemoLines("1-01\n1-02"));
         }
 
-        // L1 Update License and L2 Check In, past their windows: the activation asks for a missing
+        // Update License and Check In, past their windows: the activation asks for a missing
         // code, then reports the licence server's refusal and stays open; check-in finds no floating
         // licence checked out.
         [Fact]
@@ -63,7 +63,7 @@ namespace ZallaNix.Tests
             finally { TaskDialog.Responder = null; }
         }
 
-        // L3 Remove Parameters: in a project not configured for the add-in the user is asked
+        // Remove Parameters: in a project not configured for the add-in the user is asked
         // first; going on removes the add-in's bound shared parameters only, and Cancel removes none.
         [Fact]
         public void RemoveParametersUnbindsOnlyTheAddinsParametersOnceConfirmed()

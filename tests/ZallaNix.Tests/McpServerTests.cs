@@ -78,7 +78,7 @@ namespace ZallaNix.Tests
             Assert.True((bool)entry["readOnly"]);
         }
 
-        // S7: shutting the add-in down stops the server, so it answers no more.
+        // Shutting the add-in down stops the server, so it answers no more.
         [Fact]
         public void AddinShutdownStopsTheServer()
         {

@@ -9,7 +9,7 @@ using ZallaNix.UIForm;
 
 namespace ZallaNix.Tests
 {
-    /// <summary>The Riser tab's wire jobs (W1-W10), each through its command's own Execute on the riser
+    /// <summary>The Riser tab's wire jobs, each through its command's own Execute on the riser
     /// that RiserTests.DrawRiser draws, with the picks the command asks for queued on the selection.</summary>
     [Collection("Task dialogs")]
     public class RiserWireCommandTests

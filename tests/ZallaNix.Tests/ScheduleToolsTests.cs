@@ -21,7 +21,7 @@ namespace ZallaNix.Tests
             Start(CalculationTests.ExampleModel());
         }
 
-        // E2: the recalculate tool the edit tools send the agent to runs CalculateRunner for the
+        // The recalculate tool the edit tools send the agent to runs CalculateRunner for the
         // whole project, or for one panel, and the schedules are redrawn with what changed.
         [Fact]
         public void RecalculateUpdatesTheWholeProjectAndPartOfItAndRedrawsTheirSchedules()
@@ -76,7 +76,7 @@ namespace ZallaNix.Tests
             Assert.Equal("1.483 Ah", CalculationTests.After(doc, "Battery Capacity"));   // 0.7417 Ah x 2
         }
 
-        // K1 through the tool: the panel's circuits, each with its wire, drop and end-of-line voltage.
+        // The voltage drop through the tool: the panel's circuits, each with its wire, drop and end-of-line voltage.
         [Fact]
         public void VoltageDropScheduleIsInsertedWithARowForEachCircuitThatCalculatesIt()
         {

@@ -50,7 +50,7 @@ namespace ZallaNix.Tests
         static IEnumerable<string> LoadNames(Document doc, long panelId)
             => DMInstanceLoad.GetFirePanelLoads(ElementInfo.GetPanelInfo((FamilyInstance)doc.GetElement(new ElementId(panelId)))).Select(l => l.Name).OrderBy(n => n);
 
-        // The panel pickers of the schedules and the riser (K1-K3, R2): only fire panels are listed,
+        // The panel pickers of the schedules and the riser: only fire panels are listed,
         // in panel-name order; a panel fed from another stands under it in the tree, and a pick in the tree is the pick.
         [Fact]
         public void PanelPickersListOnlyFirePanelsWithAFedPanelUnderItsFeeder()
@@ -71,7 +71,7 @@ namespace ZallaNix.Tests
             Assert.Equal(2100, Assert.Single(Assert.Single(single.PanelTreeRoots).Children).Id);
         }
 
-        // The voltage drop schedule's panel list (K1, K3): moving and removing panels edit the
+        // The voltage drop schedule's panel list: moving and removing panels edit the
         // schedule's own list; the ends do not move further, and a removal selects the first left.
         [Fact]
         public void VoltageDropScheduleListMovesAndRemovesPanelsInTheSchedule()
@@ -96,7 +96,7 @@ namespace ZallaNix.Tests
             Assert.Equal(2100, vm.SelectedPanel.Panel.Id.Value);
         }
 
-        // The panel editor on two panels (E1): a load added to both gets a free index in each, and
+        // The panel editor on two panels: a load added to both gets a free index in each, and
         // deleting it removes each panel's own entry, so a load only the second panel has stays.
         [Fact]
         public void ALoadAddedToAndDeletedFromTwoPanelsLeavesTheOtherLoadsOfEach()
@@ -118,7 +118,7 @@ namespace ZallaNix.Tests
             Assert.Equal(new[] { "Annunciator" }, LoadNames(doc, 2100));
         }
 
-        // The panel editor's fields (E1): an emptied building angle keeps the stored angle, and a
+        // The panel editor's fields: an emptied building angle keeps the stored angle, and a
         // panel set to a shared parameter it has not named shows none, not the previous panel's.
         [Fact]
         public void PanelEditorFieldsKeepTheAngleWhenEmptiedAndShowEachPanelsOwnParameter()
