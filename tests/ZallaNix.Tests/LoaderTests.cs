@@ -32,7 +32,7 @@ namespace ZallaNix.Tests
         [Fact]
         public void EveryButtonCommandHasItsLoaderClassAndTheManifestNamesTheAddin()
         {
-            string[] commands = Regex.Matches(File.ReadAllText(Path.Combine(Root(), "001_ZallaNix", "src", "Main.cs")), "\"(cmd_\\w+)\"")
+            string[] commands = Regex.Matches(File.ReadAllText(Path.Combine(Root(), "src", "Main.cs")), "\"(cmd_\\w+)\"")
                 .Select(m => m.Groups[1].Value).Distinct().ToArray();
             Assert.True(commands.Length > 50);
 
