@@ -346,22 +346,22 @@ namespace ZallaNix
                             qMid2 = new XYZ(p2.X, middleY, 0.0);
                         }
                         List<XYZ> nextpath;
-                        XYZ p2a1sut;
-                        // Not forced, so a middle run that must detour stops at p2a1sut. From
+                        XYZ subPathEnd;
+                        // Not forced, so a middle run that must detour stops at subPathEnd. From
                         // there the rest of the way to p2 is routed separately with a vertical
                         // finish.
-                        nextpath = FindClearPath(qMid1, qMid2, boxes, dFeederOffset, false, EndSecondaryDirection.None, false, EndSecondaryDirection.None, false, out p2a1sut, depth + 1);
+                        nextpath = FindClearPath(qMid1, qMid2, boxes, dFeederOffset, false, EndSecondaryDirection.None, false, EndSecondaryDirection.None, false, out subPathEnd, depth + 1);
                         path.AddRange(nextpath);
                         // Reaching qMid2 means the middle run went through unchanged, so only the
                         // last vertical leg into p2 remains.
-                        if (DMUtil.Eq(qMid2, p2a1sut))
+                        if (DMUtil.Eq(qMid2, subPathEnd))
                         {
                             path.Add(p2);
 
                         }
                         else
                         {
-                            nextpath = FindClearPath(p2a1sut, p2, boxes, dFeederOffset, false, EndSecondaryDirection.None, true, EndSecondaryDirection.None, true, depth + 1);
+                            nextpath = FindClearPath(subPathEnd, p2, boxes, dFeederOffset, false, EndSecondaryDirection.None, true, EndSecondaryDirection.None, true, depth + 1);
                             path.AddRange(nextpath);
                         }
                     }
@@ -401,17 +401,17 @@ namespace ZallaNix
                         dw2 = FindDevicesInTheWay(boxes, qMid2, p2);
                         if (dw2.GetOverlap(true, false) == null)
                         {
-                            XYZ p2a1sut;
-                            List<XYZ> nextpath = FindClearPath(qMid1, qMid2, boxes, dFeederOffset, false, EndSecondaryDirection.None, false, EndSecondaryDirection.None, false, out p2a1sut, depth + 1);
+                            XYZ subPathEnd;
+                            List<XYZ> nextpath = FindClearPath(qMid1, qMid2, boxes, dFeederOffset, false, EndSecondaryDirection.None, false, EndSecondaryDirection.None, false, out subPathEnd, depth + 1);
                             path.AddRange(nextpath);
-                            if (DMUtil.Eq(qMid2, p2a1sut))
+                            if (DMUtil.Eq(qMid2, subPathEnd))
                             {
                                 path.Add(p2);
 
                             }
                             else
                             {
-                                nextpath = FindClearPath(p2a1sut, p2, boxes, dFeederOffset, false, EndSecondaryDirection.None, true, EndSecondaryDirection.None, true, depth + 1);
+                                nextpath = FindClearPath(subPathEnd, p2, boxes, dFeederOffset, false, EndSecondaryDirection.None, true, EndSecondaryDirection.None, true, depth + 1);
                                 path.AddRange(nextpath);
                             }
                         }
@@ -475,11 +475,11 @@ namespace ZallaNix
                         {
                             // This call is not forced. If it stops short of qMid2, the rest of
                             // the way to p2 is routed from its stopping point.
-                            XYZ p2a1sut;
-                            List<XYZ> getoutOfRightTriangle = OneLineDiagram.FindClearPath(qMid1, qMid2, boxes, dFeederOffset, false, EndSecondaryDirection.None, false, EndSecondaryDirection.None, false, out p2a1sut, depth + 1);
+                            XYZ subPathEnd;
+                            List<XYZ> getoutOfRightTriangle = OneLineDiagram.FindClearPath(qMid1, qMid2, boxes, dFeederOffset, false, EndSecondaryDirection.None, false, EndSecondaryDirection.None, false, out subPathEnd, depth + 1);
                             path.AddRange(getoutOfRightTriangle);
-                            if (DMUtil.Eq(qMid2, p2a1sut)) path.Add(p2);
-                            else path.AddRange(FindClearPath(p2a1sut, p2, boxes, dFeederOffset, false, EndSecondaryDirection.None, true, EndSecondaryDirection.None, true, depth + 1));
+                            if (DMUtil.Eq(qMid2, subPathEnd)) path.Add(p2);
+                            else path.AddRange(FindClearPath(subPathEnd, p2, boxes, dFeederOffset, false, EndSecondaryDirection.None, true, EndSecondaryDirection.None, true, depth + 1));
                         }
                         else
                         {
@@ -559,19 +559,19 @@ namespace ZallaNix
                             qMid2 = new XYZ(middleX, p2.Y, 0.0);
                         }
                         List<XYZ> nextpath;
-                        XYZ p2a1sut;
-                        // The middle run is vertical, so any remaining part from p2a1sut is routed
+                        XYZ subPathEnd;
+                        // The middle run is vertical, so any remaining part from subPathEnd is routed
                         // with a vertical start and a horizontal finish.
-                        nextpath = FindClearPath(qMid1, qMid2, boxes, dFeederOffset, true, EndSecondaryDirection.None, true, EndSecondaryDirection.None, false, out p2a1sut, depth + 1);
+                        nextpath = FindClearPath(qMid1, qMid2, boxes, dFeederOffset, true, EndSecondaryDirection.None, true, EndSecondaryDirection.None, false, out subPathEnd, depth + 1);
                         path.AddRange(nextpath);
-                        if (DMUtil.Eq(qMid2, p2a1sut))
+                        if (DMUtil.Eq(qMid2, subPathEnd))
                         {
                             path.Add(p2);
 
                         }
                         else
                         {
-                            nextpath = FindClearPath(p2a1sut, p2, boxes, dFeederOffset, true, EndSecondaryDirection.None, false, EndSecondaryDirection.None, true, depth + 1);
+                            nextpath = FindClearPath(subPathEnd, p2, boxes, dFeederOffset, true, EndSecondaryDirection.None, false, EndSecondaryDirection.None, true, depth + 1);
                             path.AddRange(nextpath);
                         }
                     }
@@ -608,17 +608,17 @@ namespace ZallaNix
                         dw2 = FindDevicesInTheWay(boxes, qMid2, p2);
                         if (dw2.GetOverlap(true, false) == null)
                         {
-                            XYZ p2a1sut;
-                            List<XYZ> nextpath = FindClearPath(qMid1, qMid2, boxes, dFeederOffset, true, EndSecondaryDirection.None, true, EndSecondaryDirection.None, false, out p2a1sut, depth + 1);
+                            XYZ subPathEnd;
+                            List<XYZ> nextpath = FindClearPath(qMid1, qMid2, boxes, dFeederOffset, true, EndSecondaryDirection.None, true, EndSecondaryDirection.None, false, out subPathEnd, depth + 1);
                             path.AddRange(nextpath);
-                            if (DMUtil.Eq(qMid2, p2a1sut))
+                            if (DMUtil.Eq(qMid2, subPathEnd))
                             {
                                 path.Add(p2);
 
                             }
                             else
                             {
-                                nextpath = FindClearPath(p2a1sut, p2, boxes, dFeederOffset, true, EndSecondaryDirection.None, false, EndSecondaryDirection.None, true, depth + 1);
+                                nextpath = FindClearPath(subPathEnd, p2, boxes, dFeederOffset, true, EndSecondaryDirection.None, false, EndSecondaryDirection.None, true, depth + 1);
                                 path.AddRange(nextpath);
                             }
                         }
@@ -678,11 +678,11 @@ namespace ZallaNix
                         {
                             // Not forced. If it stops short of qMid2, the rest of the way to p2 is
                             // routed from its stopping point.
-                            XYZ p2a1sut;
-                            List<XYZ> getoutOfRightTriangle = OneLineDiagram.FindClearPath(qMid1, qMid2, boxes, dFeederOffset, true, EndSecondaryDirection.None, true, EndSecondaryDirection.None, false, out p2a1sut, depth + 1);
+                            XYZ subPathEnd;
+                            List<XYZ> getoutOfRightTriangle = OneLineDiagram.FindClearPath(qMid1, qMid2, boxes, dFeederOffset, true, EndSecondaryDirection.None, true, EndSecondaryDirection.None, false, out subPathEnd, depth + 1);
                             path.AddRange(getoutOfRightTriangle);
-                            if (DMUtil.Eq(qMid2, p2a1sut)) path.Add(p2);
-                            else path.AddRange(FindClearPath(p2a1sut, p2, boxes, dFeederOffset, true, EndSecondaryDirection.None, false, EndSecondaryDirection.None, true, depth + 1));
+                            if (DMUtil.Eq(qMid2, subPathEnd)) path.Add(p2);
+                            else path.AddRange(FindClearPath(subPathEnd, p2, boxes, dFeederOffset, true, EndSecondaryDirection.None, false, EndSecondaryDirection.None, true, depth + 1));
                         }
                         else
                         {

@@ -580,7 +580,7 @@ namespace ZallaNix
       Document graphicDoc = OpenProjectFileCached(sGraphic, doc);
       try
       {
-        View viewBefore = (pInsertion != null && viewToCreateOn != null) ? viewToCreateOn : doc.ActiveView;
+        View viewForTags = (pInsertion != null && viewToCreateOn != null) ? viewToCreateOn : doc.ActiveView;
 
         FamilyInstance graphicTemplate;
         FamilySymbol graphicType = LoadGraphic(graphicDoc, sGraphic, doc, sType, bDisplayError, out graphicTemplate);
@@ -714,7 +714,7 @@ namespace ZallaNix
             {
               bool hasTransaction = t.StartIfModifiable(doc);
               CreateTag(doc,
-                viewBefore.Id,
+                viewForTags.Id,
                 graphicFoundOrInserted,
                 cacheEntry.familySymbolTag.Id,
                 graphicFoundOrInsertedPoint + cacheEntry.tagOffsetFromGraphic,
@@ -781,12 +781,12 @@ namespace ZallaNix
       Document graphicDoc = OpenProjectFileCached(sGraphic, model);
       try
       {
-        View viewBefore = model.ActiveView;
+        View viewForTags = model.ActiveView;
         // Tags are recreated in the instance's own view when it is view-specific, not necessarily
         // in the active view.
         if (instanceToUpdate.ViewSpecific && instanceToUpdate.OwnerViewId != ElementId.InvalidElementId)
         {
-          viewBefore = model.GetElement(instanceToUpdate.OwnerViewId) as View;
+          viewForTags = model.GetElement(instanceToUpdate.OwnerViewId) as View;
         }
 
         FamilyInstance graphicTemplate;
@@ -877,7 +877,7 @@ namespace ZallaNix
                     {
                       t.Start();
                       CreateTag(model,
-                                viewBefore.Id,
+                                viewForTags.Id,
                                 instanceToUpdate,
                                 fsModelTag.Id,
                                 DMUtil.InsertionPoint(instanceToUpdate) + (itFamilyGraphicTag.TagHeadPosition - DMUtil.InsertionPoint(graphicTemplate)),
