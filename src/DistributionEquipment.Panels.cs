@@ -1448,8 +1448,8 @@ namespace ZallaNix
         }
 
         /// <summary>
-        /// Uses line-to-ground when present. Otherwise line-to-line is divided by root 3 for single
-        /// phase or three-wire systems, for example 208 / 1.732 ≈ 120, and by 2 for the others.
+        /// Uses line-to-ground when present. Otherwise line-to-line is divided by root 3 for three
+        /// phase systems, for example 208 / 1.732 ≈ 120, and by 2 for single phase, 240 / 2 = 120.
         /// </summary>
         public static double GetVoltageLineToNeutral(DistributionSysType ds)
         {
@@ -1466,7 +1466,7 @@ namespace ZallaNix
                     vt = ds.VoltageLineToLine;
                     if (vt != null)
                     {
-                        if (ds.ElectricalPhase == ElectricalPhase.SinglePhase || ds.NumWires == 3)
+                        if (ds.ElectricalPhase == ElectricalPhase.ThreePhase)
                         {
                             voltage = vt.Actual() / DMUtil.root3;
                         }

@@ -232,13 +232,9 @@ namespace ZallaNix
                         pneq1 = FindNextFeeder(circuit1, prev1P1, prev1.Id);
                     }
 
-                    // Here the walk stops as soon as either side has no earlier segment, so the
-                    // upstream test below never sees a null.
-                    if (pneq0 == null || pneq1 == null)
-                    {
-                        break;
-                    }
-
+                    // A missing earlier segment ends the walk, unless the segment about to be
+                    // swapped is the first one from upstream. In that case it is still swapped and
+                    // the loop then stops on the null.
                     DMElementInfo fii0 = ElementInfo.GetOneLineInstanceElectricalSystemInfo(prev0);
                     DMElementInfo fii1 = ElementInfo.GetOneLineInstanceElectricalSystemInfo(prev1);
 
@@ -249,13 +245,13 @@ namespace ZallaNix
 
                     DoSwap(prev0, prev1, view);
 
-                    prev0 = pneq0;
-                    prev1 = pneq1;
-
                     // The segment just swapped becomes the reference for the next intersection
                     // test.
                     neq0 = prev0;
                     neq1 = prev1;
+
+                    prev0 = pneq0;
+                    prev1 = pneq1;
                 }
 
                 tg.AssimilateIfStarted();

@@ -28,7 +28,7 @@ public static partial class OneLineDiagram
 	{
 		sUpstreamOutName = Connection_ToRightDown;
 		XYZ pStart = null;
-		Document doc = panelUpstream.Document;
+		Document doc = viewOneLine.Document;
 		
 		if (es != null)
 		{
@@ -171,12 +171,12 @@ public static partial class OneLineDiagram
 								if (pEndNormal.DotProduct(pBendA) < 0.9 &&
 									pEndNormal.DotProduct(pBendB) < 0.9)
 								{
-									sUpstreamOutName = Connection_ToRightFromSegment;
+									sUpstreamOutName = Connection_ToLeftFromSegment;
 									return pBend1;
 								}
 								else
 								{
-									sUpstreamOutName = Connection_ToLeftFromSegment;
+									sUpstreamOutName = Connection_ToRightFromSegment;
 									return pBend1;
 								}
 							}
@@ -185,12 +185,12 @@ public static partial class OneLineDiagram
 								if (pEndNormal.DotProduct(pBendA) < 0.9 &&
 									pEndNormal.DotProduct(pBendB) < 0.9)
 								{
-									sUpstreamOutName = Connection_ToLeftFromSegment;
+									sUpstreamOutName = Connection_ToRightFromSegment;
 									return pBend1;
 								}
 								else
 								{
-									sUpstreamOutName = Connection_ToRightFromSegment;
+									sUpstreamOutName = Connection_ToLeftFromSegment;
 									return pBend1;
 								}
 							}

@@ -979,10 +979,8 @@ namespace ZallaNix {
                         // counted once per direction.
                         if (fi_run.Id == fi_nodes.First().Id) dr1 = dFeederLength;
                         double dTap1 = dTap + dr1;
-                        // Under method 0 dRunLoad sums each tap times the cumulative load at that
-                        // point. Example: taps 100 and 50 ft with loads 0.1 and 0.2 A give 100·0.1
-                        // + 50·0.3 = 25.
-                        dRunLoad += dTap1 * dAlarmLoad;
+                        // Under method 0 each row first takes the cumulative load at its device;
+                        // after the walk it becomes the load its segment carries.
                         CalculationData cd_data = new CalculationData();
                         cd_data.Device = fi_run;
                         cd_data.Length = dTap1;
@@ -1003,6 +1001,9 @@ namespace ZallaNix {
                 }
                 if (infoDoc.GetInt("iVoltageDropCalculationMethod") == Options.iVoltageDropCalculationMethod_endOfLine) {
                     dRunLoad = dRunLength1 * dAlarmLoad;
+                }
+                else if (infoDoc.GetInt("iVoltageDropCalculationMethod") == Options.iVoltageDropCalculationMethod_running) {
+                    dRunLoad = CarryLoadsPastEachDevice(cr.rowData, dAlarmLoad);
                 }
 
                 if (Circuit.IsClassA(es)) {
@@ -1043,7 +1044,6 @@ namespace ZallaNix {
                             // the feeder makeup for the reverse direction.
                             if (fi_run.Id == fi_nodes.First().Id) dr1 = dFeederLength;
                             double dTap1 = dTap + dr1;
-                            dRunLoadReverse += dTap1 * dAlarmLoadReverse;
                             CalculationData cd_data = new CalculationData();
                             cd_data.Device = fi_run;
                             cd_data.Length = dTap1;
@@ -1060,6 +1060,9 @@ namespace ZallaNix {
                     }
                     if (infoDoc.GetInt("iVoltageDropCalculationMethod") == Options.iVoltageDropCalculationMethod_endOfLine) {
                         dRunLoadReverse = dRunLength2 * dAlarmLoadReverse;
+                    }
+                    else if (infoDoc.GetInt("iVoltageDropCalculationMethod") == Options.iVoltageDropCalculationMethod_running) {
+                        dRunLoadReverse = CarryLoadsPastEachDevice(cr.rowDataReversed, dAlarmLoadReverse);
                     }
                 }
             }
@@ -1083,9 +1086,8 @@ namespace ZallaNix {
                     // the panel. Resistance is therefore per segment, and the drops below
                     // accumulate.
                     d.Resistance = (dZ / 1000) * d.Length;
-                    // Load here is the running sum of alarm loads up to and including this device,
-                    // so every segment carries all load seen so far along the walk. The 2 is for
-                    // both conductors.
+                    // Load here is what the segment carries: the alarm load of this device and of
+                    // every device past it. The 2 is for both conductors.
                     d.VoltageDrop = d.Load * d.Resistance * 2;
                     // End-of-line voltage falls cumulatively from the starting voltage, row by
                     // row, in trace order.
@@ -1160,6 +1162,20 @@ namespace ZallaNix {
             // the Class A reverse pass cannot double-count it.
             Circuit.UpdateCircuitLoadParamClass.UpdateLoadParameters(es, dAlarmLoad, dStandbyLoad);
             return cr;
+        }
+
+        /// <summary>
+        /// Turns each row's cumulative load (the loads up to and including its device) into the load
+        /// its segment carries: its own device's and every load past it. Returns the sum of each tap
+        /// times that load. Example: taps 100 and 50 ft with loads 0.1 and 0.2 A give 100·0.3 + 50·0.2 = 40.
+        /// </summary>
+        private static double CarryLoadsPastEachDevice(List<CalculationData> rows, double dTotalLoad) {
+            double dRunLoad = 0;
+            foreach (CalculationData d in rows) {
+                d.Load = dTotalLoad - d.Load + d.SegmentLoad;
+                dRunLoad += d.Length * d.Load;
+            }
+            return dRunLoad;
         }
 
 

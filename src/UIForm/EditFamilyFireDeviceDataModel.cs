@@ -47,9 +47,8 @@ namespace ZallaNix.UIForm
                 .Where(x => x.Type == EquipmentGraphics.Group.GroupType.DEVICE)
                 .Select(x => x).ToList();                
             
-            // This is the same list object as OneLineListPanel, so the AddRange below also adds
-            // the device one-lines to that shared list, and each new model adds them again.
-            oneLineOneLines = EquipmentGraphics.OneLineListPanel;
+            // A copy of OneLineListPanel, so the AddRange below leaves that shared list as it is.
+            oneLineOneLines = EquipmentGraphics.OneLineListPanel.ToList();
             oneLineOneLines.AddRange(EquipmentGraphics.OneLineListDevice);
         }
         private void BuildSegmentFamilies()

@@ -46,10 +46,9 @@ namespace ZallaNix.UIForm
                  where x.Type == EquipmentGraphics.Group.GroupType.DEVICE
                  select x).ToList();
 
-            // This keeps the list returned by EquipmentGraphics.OneLineListPanel itself, so
-            // AddRange below also appends the device lines to that list, and each rebuild appends
-            // them again.
-            oneLineOneLines = EquipmentGraphics.OneLineListPanel;
+            // A copy of EquipmentGraphics.OneLineListPanel, so AddRange below leaves that shared
+            // list as it is.
+            oneLineOneLines = EquipmentGraphics.OneLineListPanel.ToList();
             oneLineOneLines.AddRange(EquipmentGraphics.OneLineListDevice);
         }
         private void BuildSegmentFamilies()

@@ -87,15 +87,23 @@ namespace ZallaNix.UIForm
 				bool IsQCFileInsideProjectFolder = Path.GetDirectoryName(dialog.FileName) == Path.GetDirectoryName(Uidoc.Document.PathName);
 
 				// Writing project info needs an open transaction; the export location is saved
-				// before the file is written, so it is kept even if writing fails.
-				using (Transaction t = new Transaction(Uidoc.Document, "Saving file Loation"))
+				// before the file is written, so it is kept even if writing fails. A modeless
+				// window runs outside Revit's API context, where no transaction starts: the
+				// location is then not kept and the file is still written.
+				try
 				{
-					t.Start();
-					var infoProject = ElementInfo.GetDocumentInfo(Uidoc.Document);
-					infoProject.SetBool(InProjectFolderAtt, IsQCFileInsideProjectFolder);
-					infoProject.SetString(ExportFullFilePathAtt, dialog.FileName);
-					infoProject.SaveDuringTransaction();
-					t.Commit();
+					using (Transaction t = new Transaction(Uidoc.Document, "Saving file Loation"))
+					{
+						t.Start();
+						var infoProject = ElementInfo.GetDocumentInfo(Uidoc.Document);
+						infoProject.SetBool(InProjectFolderAtt, IsQCFileInsideProjectFolder);
+						infoProject.SetString(ExportFullFilePathAtt, dialog.FileName);
+						infoProject.SaveDuringTransaction();
+						t.Commit();
+					}
+				}
+				catch (Autodesk.Revit.Exceptions.InvalidOperationException)
+				{
 				}
 				if (Path.GetExtension(dialog.FileName) == ".csv")
 				{
