@@ -116,8 +116,8 @@ namespace ZallaNix.UIForm
 
                         #region Computation and description parameter
                         // Only circuits whose start slot matches a grid row fill that row. A
-                        // multi-pole circuit that is no spare or space clears the spare flag on
-                        // every row sharing that start slot.
+                        // multi-pole circuit clears the spare flag on every row sharing that start
+                        // slot.
                         if (circuitItems.Any(x => x.CircuitNumber == es.StartSlot))
                         {
                             cr = circuitItems.First(x => x.CircuitNumber == es.StartSlot);
@@ -130,7 +130,7 @@ namespace ZallaNix.UIForm
                             {
                                 cr.IsSelected = true;
                             }
-                            if (es.CircuitType != CircuitType.Space && es.CircuitType != CircuitType.Spare && circuitItems.Any(x => x.CircuitNumber == es.StartSlot && x.IsSpare))
+                            if (circuitItems.Any(x => x.CircuitNumber == es.StartSlot && x.IsSpare))
                             {
                                 foreach (CircuitRow altCr in circuitItems.Where(x => x.CircuitNumber == es.StartSlot && x.IsSpare))
                                 {

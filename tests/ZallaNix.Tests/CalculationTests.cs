@@ -160,6 +160,33 @@ namespace ZallaNix.Tests
             Assert.Equal(19.75, Math.Round(ElementInfo.GetCircuitInfo(circuit).GetDouble(CircuitFields.dEndOfLineVoltage), 6));
         }
 
+        // Per device, each segment carries the alarm load of its own device and of every device past it: the run from the
+        // panel to the first horn strobe carries both (0.2 A), the run on to the second only its own (0.1 A).
+        [Fact]
+        public void VoltageDropPerDeviceGivesEachSegmentTheLoadOfTheDevicesPastIt()
+        {
+            ElectricalSystem circuit = Nac18(ExampleModel(), upsize: false);
+
+            var rows = VoltageDrop.Calculate(circuit).rowData;
+
+            // 12 ft out, 1.67 ft up and the 10 ft makeup, then 36 ft on: 23.67 x 0.2 + 36 x 0.1 = 8.334 A ft, at 6.5 ohms per
+            // 1000 ft on two conductors 0.108342 V, so 20.291658 V at the end of the line
+            Assert.Equal(new[] { (23.67, 0.2), (36.0, 0.1) }, rows.Select(r => (Math.Round(r.Length, 6), Math.Round(r.Load, 6))));
+            Assert.Equal(20.291658, Math.Round(ElementInfo.GetCircuitInfo(circuit).GetDouble(CircuitFields.dEndOfLineVoltage), 6));
+        }
+
+        // A distribution system with only its line-to-line voltage: three phase gives it over root 3 (208 V, 120 V to
+        // neutral), single phase over 2 (240 V, 120 V).
+        [Fact]
+        public void LineToNeutralVoltageWithoutALineToGroundComesFromTheLineToLineByPhase()
+        {
+            VoltageType Volts(double v) => new VoltageType { ActualValue = v / 0.09290304 };
+            var threePhase = new DistributionSysType { ElectricalPhase = ElectricalPhase.ThreePhase, NumWires = 4, VoltageLineToLine = Volts(208) };
+            var singlePhase = new DistributionSysType { ElectricalPhase = ElectricalPhase.SinglePhase, NumWires = 3, VoltageLineToLine = Volts(240) };
+
+            Assert.Equal((120.09, 120.0), (Math.Round(DistributionEquipment.GetVoltageLineToNeutral(threePhase), 2), Math.Round(DistributionEquipment.GetVoltageLineToNeutral(singlePhase), 2)));
+        }
+
         // A circuit whose circuit type is gone (its stored name no longer exists) and whose wire is not pinned still
         // calculates: no voltage drop is reported for it, and it keeps the thinnest cable on hand rather than being upsized.
         [Fact]

@@ -179,5 +179,18 @@ namespace ZallaNix.Tests
             current = Content(Call("list_riser_graphics", feeder))["current"];
             Assert.Equal(("Custom", Segment, "New Solid"), ((string)current["mode"], (string)current["graphic"], (string)current["type"]));
         }
+
+        // The family editors list the panel and the device graphics together; the shared list of panel graphics keeps only those.
+        [Fact]
+        public void FamilyEditorsGraphicListsLeaveTheSharedPanelGraphicsAsTheyAre()
+        {
+            File.AppendAllLines(Path.Combine(custom, OneLineDiagram.EquipmentFileName), new[] { "TYPE\t2\tDevices\tDEVICE", "ONE-LINE\tSmoke Riser\t" + DeviceGraphic + "\t2" });
+
+            var device = new UIForm.EditFamilyFireDeviceDataModel(doc);
+            var panel = new UIForm.EditFamilyFirePanelDataModel(doc);
+
+            Assert.All(new[] { device.oneLineOneLines, panel.oneLineOneLines }, list => Assert.Equal(new[] { PanelGraphic, DeviceGraphic }, list.Select(g => g.File)));
+            Assert.Equal(new[] { PanelGraphic }, OneLineDiagram.EquipmentGraphics.OneLineListPanel.Select(g => g.File));
+        }
     }
 }

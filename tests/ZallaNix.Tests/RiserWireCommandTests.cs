@@ -120,6 +120,14 @@ namespace ZallaNix.Tests
             Assert.Equal(new[] { "(0,0)-(0,2)", "(0,2)-(1.25,2)", "(1.25,2)-(1.25,0)" }, Ends(r));
             Assert.Equal(new[] { true, false, false },
                 Segments(r).Select(fi => ElementInfo.GetOneLineInstanceElectricalSystemInfo(fi).GetBool("IsFirstSegmentFromUpstream")));
+
+            // Another feeder of the circuit toward a point up and mostly left of the corner at (0,2), along neither of its
+            // segments, starts at that corner and leaves it to the left, with or without an upstream panel.
+            foreach (FamilyInstance panel in new[] { r.panelGraphic, null })
+            {
+                XYZ start = OneLineDiagram.GetDefaultFeederStart(panel, r.circuit, r.panelGraphic, new XYZ(-3, 3.5, 0), r.view, false, false, false, out string outlet);
+                Assert.Equal(("(0,2)", OneLineDiagram.Connection_ToLeftFromSegment), (Text(start), outlet));
+            }
         }
 
         [Fact]
@@ -131,6 +139,20 @@ namespace ZallaNix.Tests
             Run(new cmd_Riser_4_03_PathSwap(), r, s[0], s[1]);
 
             Assert.Equal(new[] { "(0,-0.35)-(1.25,-0.35)", "(0,0)-(0.625,0)", "(0.625,0)-(0.625,-2)", "(0.625,-2)-(1.25,-2)" }, Ends(r));
+        }
+
+        [Fact]
+        public void PathSwapWalksBackTwoPairsAndSwapsTheFirstSegmentFromUpstream()
+        {
+            // the second circuit runs against the first, so the walk goes back along it to its panel: the vertical pair, then its first segment's pair
+            var r = Wired();
+            SecondCircuit(r);
+            Run(new cmd_Riser_4_02_PathManualDraw(), r, Segments(r)[0], new XYZ(1.25, -1.5, 0), new XYZ(0.3, -1.5, 0), new XYZ(0.3, -0.8, 0), new XYZ(1, -0.8, 0), new XYZ(1, 0, 0));
+            var s = Segments(r);
+            Run(new cmd_Riser_4_03_PathSwap(), r, s[3], s[2]);
+
+            Assert.Equal(new[] { "(0,-0.8)-(0.3,-0.8)", "(0.3,-0.8)-(0.3,-1.5)", "(0.3,-1.5)-(1.25,-1.5)",
+                "(1.25,-2)-(0.625,-2)", "(0.625,-2)-(0.625,-0.35)", "(0.625,-0.35)-(1,-0.35)", "(1,-0.35)-(1,0)" }, Ends(r));
         }
 
         [Fact]
